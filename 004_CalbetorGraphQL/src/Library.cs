@@ -1,0 +1,23 @@
+using Calbetor.GraphQL.Model.Input.Types;
+using Calbetor.GraphQL.Model.Types;
+using HotChocolate.Configuration;
+using HotChocolate;
+
+namespace Calbetor.GraphQL
+{
+  public static class Library
+  {
+    /// <summary>
+    /// Both overloads register the same resource type, one for each schema-building style.
+    /// </summary>
+    public static void ConfigureSchema (ISchemaConfiguration c)
+    {
+      c.RegisterType<ResourceType> ();
+    }
+
+    public static void ConfigureSchema (ISchemaBuilder schemaBuilder)
+    {
+      schemaBuilder.AddType<ResourceType> ();
+    }
+  }
+}

@@ -1,0 +1,21 @@
+using HotChocolate.Subscriptions;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Calbetor.GraphQL
+{
+    public static class ServiceCollectionExtensions
+    {
+        public static IServiceCollection AddCalbetorGraphQL (this IServiceCollection services)
+        {
+            // One registry instance serves as both registry and sender, so events sent by
+            // mutations reach the same channel subscribers listen on. Registering them separately
+            // would split the channel.
+            var registry = new InMemoryEventRegistry ();
+
+            services.AddSingleton<IEventRegistry> (registry);
+            services.AddSingleton<IEventSender> (registry);
+
+            return services;
+        }
+    }
+}

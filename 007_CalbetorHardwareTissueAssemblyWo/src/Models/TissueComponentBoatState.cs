@@ -1,0 +1,12 @@
+namespace Calbetor.Hardware.TissueAssembly.Workstation.Models
+{
+    public enum TissueComponentBoatState
+    {
+        /// <summary>
+        /// Starts at 1; default(TissueComponentBoatState) is 0, which is no named state.
+        /// </summary>
+        IDLE = 1,
+        RAISING,
+        LOWERING
+    }
+}

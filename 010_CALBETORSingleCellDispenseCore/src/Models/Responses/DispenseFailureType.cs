@@ -1,0 +1,72 @@
+using System;
+using System.ComponentModel;
+
+namespace CALBETOR.SingleCellDispense.Core.Models.Responses
+{
+    /// <summary>
+    /// Zero means no cause was set. The numeric values can reach logs or callers, so new values
+    /// should be appended and existing ones never renumbered.
+    /// </summary>
+    public enum DispenseFailureType
+    {
+        /// <summary>
+        /// The default when no cause was set.
+        /// </summary>
+        Unknown = 0,
+
+        /// <summary>
+        /// The Description text is meant to be read when the failure is reported.
+        /// </summary>
+        [Description("Single Cell tool hardware is not ready for dispense")]
+        SingleCellHardwareNotReady = 1,
+
+        /// <summary>
+        /// Covers call failures. Timeouts have their own value, SingleCellServiceEndpointTimedOut.
+        /// </summary>
+        [Description("Single Cell tool call failed, likely during a dispense.  Endpoint possibly down")]
+        SingleCellServiceEndpointFailed = 2,
+
+        /// <summary>
+        /// The count differs from the number requested.
+        /// </summary>
+        [Description("Single Cell tool dispensed the wrong number of organoids/cells")]
+        WrongNumberOfCellsDispensed = 3,
+
+        /// <summary>
+        /// The count may be right, but the impedance values were out of the accepted range.
+        /// </summary>
+        [Description("Single Cell tool dispensed objects outside of the desired impedance range")]
+        ImpedanceValuesOutOfRange = 4,
+
+        /// <summary>
+        /// A physical blockage, not a service failure.
+        /// </summary>
+        [Description("Single cell tool has a clogged tip")]
+        TipClogged = 5,
+
+        /// <summary>
+        /// A parameter error that the caller can fix.
+        /// </summary>
+        [Description("Single cell tool workflow has invalid number of objects specified for workflow")]
+        InvalidUserParameters_NumberOfEventsRequested = 6,
+
+        /// <summary>
+        /// Dispense parameters were required but missing.
+        /// </summary>
+        [Description("Single cell tool workflow did not specify dispense parameters for objects, but needs to for proper workflow")]
+        DispenseParametersNotSet = 7,
+
+        /// <summary>
+        /// Set by a user policy. The dispense itself may have succeeded.
+        /// </summary>
+        [Description("Per user settings, the first success into a well plate is considered a failure, and automatically discarded in waste.")]
+        AutomaticallyFailFirstSuccess = 8,
+
+        /// <summary>
+        /// Kept separate from SingleCellServiceEndpointFailed so that timeouts can be handled apart
+        /// from call failures.
+        /// </summary>
+        [Description("Single Cell tool call timed out, likely during a dispense.")]
+        SingleCellServiceEndpointTimedOut = 9,
+    }
+}

@@ -1,0 +1,52 @@
+using BioAssemblyBot.Core.Gpio;
+using System;
+using System.Xml.Serialization;
+
+namespace BioAssemblyBot.Core.Calibration.Gpio
+{
+    /// <summary>
+    /// Channel of an digital output to the enum
+    /// </summary>
+    public sealed class OutputDigitalChannel
+    {
+        /// <summary>
+        /// This is a named null that callers can compare against. It is never written to XML.
+        /// </summary>
+        [NonSerialized]
+        [XmlIgnore]
+        public static readonly OutputDigitalChannel Unavailable = null;
+
+        private OutputDigitalEnum outputDigitalEnum;
+        private int channel;
+        private string deviceIdentifier;
+
+        /// <summary>
+        /// An entry without DeviceIdentifier belongs to the microcontroller device.
+        /// </summary>
+        public OutputDigitalChannel()
+        {
+            DeviceIdentifier = GpioManager.MicrocontrollerDeviceName;
+        }
+
+        [XmlAttribute]
+        public OutputDigitalEnum OutputDigitalEnum
+        {
+            get => outputDigitalEnum;
+            set => outputDigitalEnum = value;
+        }
+
+        [XmlAttribute]
+        public int Channel
+        {
+            get => channel;
+            set => channel = value;
+        }
+
+        [XmlAttribute]
+        public string DeviceIdentifier
+        {
+            get => deviceIdentifier;
+            set => deviceIdentifier = value;
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace BioAssemblyBot.Core.DispensingTool
+{
+    /// <summary>
+    /// Whether dispensing begins at once or waits for an input signal.
+    /// </summary>
+    public enum DispensingToolStart
+    {
+        Immediately = 0,
+        WaitForInput = 1
+    }
+}

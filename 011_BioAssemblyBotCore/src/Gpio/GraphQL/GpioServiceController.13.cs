@@ -1,0 +1,6 @@
+namespace BioAssemblyBot.Core.Gpio.GraphQL
+{
+    public partial class GpioServiceController : IGpioServiceController
+    {
+    }
+}

@@ -1,0 +1,45 @@
+using System;
+using System.Threading.Tasks;
+
+using BioAssemblyBot.Core.Logging;
+using BioAssemblyBot.Core.Gpio.Diagnostic;
+
+using GraphQL;
+using GraphQL.Client;
+
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+
+namespace BioAssemblyBot.Core.Gpio.GraphQL
+{
+    public partial class GpioServiceController : IGpioServiceController
+    {
+        public async Task<GpioResult> SetAsync(string doutName, int? channel, int value)
+        {
+            // An unconfigured output is refused before any request is sent, so the board never
+            // receives a mutation for it.
+            if (GetOutput(doutName) == null)
+            {
+                return new GpioResult(false, doutName + ", is not configured on the GPIO board.");
+            }
+
+            // A null channel becomes an empty argument in the mutation text.
+            var query = "mutation {Set(doutName: " + doutName + ", channel: " + channel + ", value: " + value + "){result}}";
+            try
+            {
+                GraphQLRequest request = new GraphQLRequest { Query = query };
+                GraphQLResponse<dynamic> response = await GpioService.Client.SendQueryAsync<dynamic>(request);
+                // The dynamic cast throws if the service returns no Set field or a non-boolean
+                // result; the catch turns that into a failed result.
+                var r = (bool)response.Data.Set.result;
+                return new GpioResult(r, string.Empty);
+            }
+            catch (Exception e)
+            {
+                _log.Error($"D-OUT {doutName} value {value}: {e.Data}:{e.StackTrace}:{e.Message}:{e.InnerException}:{query}");
+                return new GpioResult(false, $"D-OUT {doutName} return value: {value}");
+            }
+        }
+    }
+}

@@ -1,0 +1,53 @@
+using log4net.Appender;
+using log4net.Config;
+using log4net.Repository;
+using System;
+using System.IO;
+using System.Linq;
+
+public class LogFileCleanup
+{
+    public LogFileCleanup()
+    {
+    }
+
+    /// <summary>
+    /// The pattern matches files named fileName followed by any extension, for example "app.log.1".
+    /// Only files last written before dtCutoff are deleted. A missing folder or no matches returns
+    /// without doing anything.
+    /// </summary>
+    private void RemoveOldFiles(string folderName, string fileName, DateTime dtCutoff)
+    {
+        if (string.IsNullOrEmpty(folderName))
+        {
+            throw new ArgumentException("Folder cannot be empty");
+        }
+
+        if (string.IsNullOrEmpty(fileName))
+        {
+            throw new ArgumentException("File name cannot be empty");
+        }
+
+        DirectoryInfo root = new DirectoryInfo(folderName);
+
+        if (!root.Exists)
+        {
+            return;
+        }
+
+        FileInfo[] files;
+        string filePattern = $"{fileName}.*";
+        files = root.GetFiles(filePattern);
+
+        if(files.Length == 0)
+        {
+            return;
+        }
+
+        var filesToBeDeleted = files.Where(file => file.LastWriteTime < dtCutoff);
+        foreach (FileInfo f in filesToBeDeleted)
+        {
+            f.Delete();
+        }
+    }
+}

@@ -1,0 +1,100 @@
+using BioAssemblyBot.Core.Orchestration.Components;
+using BioAssemblyBot.Core.Physical;
+using BioAssemblyBot.Core.Physical.Dispenser;
+using BioAssemblyBot.Core.Pressure;
+using BioAssemblyBot.Core.Provider;
+using log4net;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace BioAssemblyBot.Core.Orchestration.AirLines
+{
+    /// <summary>
+    /// Applies each configured air line setting: on at its pressure, or off with pressure zeroed.
+    /// </summary>
+    public sealed class SetAirLineOrchestration : PrintStateOrchestration
+    {
+        private readonly ILog _logger = LogManager.GetLogger(typeof(SetAirLineOrchestration));
+        private readonly IEventSender _eventSender;
+        private readonly IPhysicalProvider _physicalProvider;
+        private readonly List<AirLineSetting> _airlines;
+
+        public override void Execute()
+        {
+            Status = OrchestratalStatus.Executing;
+            try
+            {
+                var dispenser = _physicalProvider.Dispenser;
+                if (dispenser != null)
+                    foreach (var airlineSetting in _airlines)
+                    {
+                        var airline = airlineSetting.AirLine;
+                        // Skips air line indices outside 0..AirLineCount-1. With 4 lines, index 4
+                        // is skipped.
+                        if (airline < 0 || dispenser.AirLineCount < airline + 1)
+                            continue;
+                        // The tasks are not awaited, so Finished is set before the lines change.
+                        // Their faults never reach the catch below.
+                        if (airlineSetting.Status)
+                            SetAirLine(airline, airlineSetting.Pressure).ContinueWith((ignore) =>
+                            {
+                                // Once a line has been set, removes " measured" from the step
+                                // text, if there is any.
+                                IRobotProvider hwi = Hwi;
+                                if (hwi == null)
+                                    return;
+                                var stepDescription = hwi.StepDescription;
+                                if (string.IsNullOrWhiteSpace(stepDescription))
+                                    return;
+                                
+                                hwi.StepDescription = stepDescription.Replace(" measured", "");
+                            });
+                        else
+                            SetAirLine(airline).ContinueWith((ignore) =>
+                            {
+                                IRobotProvider hwi = Hwi;
+                                if (hwi == null)
+                                    return;
+                                var stepDescription = hwi.StepDescription;
+                                if (string.IsNullOrWhiteSpace(stepDescription))
+                                    return;
+                                hwi.StepDescription = stepDescription.Replace(" measured", "");
+                            });
+                    }
+            }
+            catch (Exception ex)
+            {
+                Status = OrchestratalStatus.Faulted;
+                _logger.Error("Set Air Line orchestration failed!", ex);
+                _eventSender.SendEvent("DispensingControllerError", BabEvent.SeverityLevel.Anomaly);
+                FireOnExceptionThrown(new OrchestrationException(this,
+                    "Orchestration failed! " + ex.Message));
+
+                return;
+            }
+
+            Status = OrchestratalStatus.Finished;
+        }
+
+        /// <summary>
+        /// Pressure goes to zero before the line stops, so no pressure is left on it.
+        /// </summary>
+        private async Task SetAirLine(int airLine)
+        {
+            var dispenser = _physicalProvider.Dispenser;
+            await dispenser.SetPressureAsync(0, airLine);
+            await dispenser.StopDispensingAsync(airLine);
+        }
+
+        /// <summary>
+        /// Pressure is set before dispensing starts, so flow begins at the requested value.
+        /// </summary>
+        private async Task SetAirLine(int airLine, double pressure)
+        {
+            var dispenser = _physicalProvider.Dispenser;
+            await dispenser.SetPressureAsync(pressure, airLine);
+            await dispenser.DispenseAsync(airLine);
+        }
+    }
+}

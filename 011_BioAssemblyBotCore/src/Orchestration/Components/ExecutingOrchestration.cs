@@ -1,0 +1,33 @@
+using System.Threading;
+
+using BioAssemblyBot.Core.Orchestration.Interfaces;
+
+
+
+namespace BioAssemblyBot.Core.Orchestration.Components;
+
+
+
+public class ExecutingOrchestration
+
+{
+
+    public readonly IOrchestration Orchestration;
+
+    /// <summary>
+    /// Starts unsignalled with a maximum count of one, so a waiter blocks until the run signals
+    /// once. A second Release without a wait throws SemaphoreFullException.
+    /// </summary>
+    public readonly SemaphoreSlim ExecutingFinished = new(0, 1);
+
+
+
+    public ExecutingOrchestration(IOrchestration orchestration)
+
+    {
+
+        Orchestration = orchestration;
+
+    }
+
+}

@@ -1,0 +1,56 @@
+using System;
+using log4net;
+using BioAssemblyBot.Core.Orchestration.Components;
+using BioAssemblyBot.Core.Provider;
+using BioAssemblyBot.Core.Physical;
+using Calbetor.Robot.ReadOnlyCalibration;
+
+namespace BioAssemblyBot.Core.Orchestration.Movement
+{
+    /// <summary>
+    /// Moves the robot above and to the side of a storage bay.
+    /// </summary>
+    public sealed class GoOutsideStorageBayOrchestration : StorageBayOrchestration
+    {
+        private readonly IEventSender eventSender;
+        /// <summary>
+        /// Logger for use in this class.
+        /// </summary>
+        private readonly ILog log;
+        private readonly StorageBay bay;
+        private readonly CALBETOR.Core.Geometry.RobotPartArm arm;
+
+        public override void Execute()
+        {
+            this.Status = OrchestratalStatus.Executing;
+
+            try
+            {
+                log.Info($"Moving to bay {bay.Number}");
+                Robot.StepDescription = $"Moving to bay { bay.Number + 1}";
+                Robot.PowerHigh = Robot.Robot.GetAllowedPowerHighSetting();
+                Robot.Speed = StorageBays.HighSpeed;
+                Robot.Acceleration = StorageBays.HighAcceleration;
+
+                // Only T-slot connector bays are handled; any other setup faults with
+                // NotSupportedException.
+                if (StorageBays.TSlotConnectors)
+                    GoOutsideStorageBayWithOrientation(bay, arm);
+                else
+                    throw new NotSupportedException(
+                        "'GoOutsideStorageBayWithOrientation' is the only implemented way to move to outside of storage bay.");
+            }
+            catch (Exception e)
+            {
+                this.Status = OrchestratalStatus.Faulted;
+                log.Error("Exception Thrown", e);
+                // The event uses the one-based bay number to match the step description.
+                eventSender.SendEvent($"Failed to move the robot Above Outside Bay number {bay.Number + 1}.", BabEvent.SeverityLevel.Error);
+                FireOnExceptionThrown(new OrchestrationException(this, "Bay preparation failed. " + e.Message));
+                return;
+            }
+
+            this.Status = OrchestratalStatus.Finished;
+        }
+    }
+}

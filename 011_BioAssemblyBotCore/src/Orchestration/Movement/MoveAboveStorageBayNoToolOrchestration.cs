@@ -1,0 +1,75 @@
+using BioAssemblyBot.Core.Calibration;
+using BioAssemblyBot.Core.Orchestration.Components;
+using BioAssemblyBot.Core.Physical;
+using CALBETOR.Core.Geometry;
+using BioAssemblyBot.Core.Provider;
+using System;
+using log4net;
+using Calbetor.Robot.ReadOnlyCalibration;
+
+namespace BioAssemblyBot.Core.Orchestration.Movement
+{
+    /// <summary>
+    /// Moves the robot to the storage bay set.
+    /// Goes above the max Z if there is enough room to minimize the amount of linear movement.
+    /// </summary>
+    public sealed class MoveAboveStorageBayNoToolOrchestration : PrintStateOrchestration
+    {
+        private readonly IEventSender eventSender;
+        /// <summary>
+        /// Logger for use in this class.
+        /// </summary>
+        private readonly ILog log;
+        private readonly StorageBay bay;
+        /// <summary>
+        /// Add'l height to 'a bove' the max height (or limited movement).
+        /// </summary>
+        private readonly int additionalHeight;
+
+        /// <summary>
+        /// Executes the orchestration.
+        /// </summary>
+        public override void Execute()
+        {
+            this.Status = OrchestratalStatus.Executing;
+
+            try
+            {
+                log.Info($"Moving to storage bay {bay.Number}");
+                Robot.StepDescription = $"Moving to storage bay {bay.Number + 1}";
+
+                // Take the bay and return the xyz and uvw points. Add height to Z and then pass them into the robot.
+                Point3d basePoint = bay.Position.XYZ;
+                Point3d toolAngles = new Point3d(
+                    bay.Position.UVW.U,
+                    bay.Position.UVW.V,
+                    bay.Position.UVW.W);
+
+                // The above point is the bay's Z plus the approach distance plus additionalHeight.
+                // Example: 100 + 50 + 20 = 170.
+                Point3d abovePoint = new Point3d(basePoint.X, basePoint.Y, basePoint.Z + ReadOnlyCalibration.StorageBays.RetrieveApproachDistanceAbove + additionalHeight);
+
+                Robot.PowerHigh = Robot.Robot.GetAllowedPowerHighSetting();
+                Robot.Speed = ReadOnlyCalibration.StorageBays.HighSpeed;
+                Robot.Acceleration = ReadOnlyCalibration.StorageBays.HighAcceleration;
+
+                // Move in Local to the above point. 
+                // Exception may be thrown.
+                if (!Robot.MoveInLocal(abovePoint, toolAngles, 1, null, null, null, null, 0))
+                    throw new RobotException("Failed to move the robot above the storage bay.");
+            }
+            catch (Exception e)
+            {
+                this.Status = OrchestratalStatus.Faulted;
+                // A failure is logged with the zero-based bay number but sent as an event with the
+                // one-based number.
+                log.WarnFormat("STORAGE BAY {0} could not be prepared. SKIPPING.\nReason: {1}", bay.Number, e);
+                eventSender.SendEvent($"Failed to move the robot Above Bay number {bay.Number + 1}.", BabEvent.SeverityLevel.Error);
+                FireOnExceptionThrown(new OrchestrationException(this, "Bay preparation failed. " + e.Message));
+                return;
+            }
+
+            this.Status = OrchestratalStatus.Finished;
+        }
+    }
+}

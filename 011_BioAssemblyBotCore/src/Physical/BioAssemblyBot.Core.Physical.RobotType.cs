@@ -1,0 +1,31 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace BioAssemblyBot.Core.Physical
+{
+    /// <summary>
+    /// Integer values are noted beside each member; new types go at the end to keep them.
+    /// </summary>
+    [Serializable]
+    [DataContract]
+    public enum RobotType
+    {
+        [EnumMember]
+        Unknown, // = 0
+
+        [EnumMember]
+        C4, // = 1
+
+        [EnumMember]
+        T3, // = 2
+
+        [EnumMember]
+        LS3, // = 3
+
+        [EnumMember]
+        QuaviDexBasic, // = 4
+
+        [EnumMember]
+        T6, // = 5
+    }
+}

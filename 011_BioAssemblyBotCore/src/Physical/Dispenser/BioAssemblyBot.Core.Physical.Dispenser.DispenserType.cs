@@ -1,0 +1,30 @@
+namespace BioAssemblyBot.Core.Physical.Dispenser
+{
+    /// <summary>
+    /// Dispenser hardware fitted. Festo is zero and so the default; NoDispenser is last.
+    /// </summary>
+    public enum DispenserType
+    {
+        Festo,
+
+        IdeaDrive,
+
+        IdeaDriveTest,
+
+        ClippardCordis,
+
+        FestoIdeaDrive,
+
+        FestoAllMotion,
+
+        FestoAllMotionPuredyneKitB,
+
+        CordisVipro,
+
+        CordisAllMotion,
+
+        CordisAllMotionPuredyneKitB,
+
+        NoDispenser,
+    }
+}

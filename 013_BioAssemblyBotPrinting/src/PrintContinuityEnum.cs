@@ -1,0 +1,12 @@
+namespace BioAssemblyBot.Printing
+{
+    /// <summary>
+    /// None is the default (zero) value of an unset field.
+    /// </summary>
+    public enum PrintContinuityEnum
+    {
+        None,
+        Intralayer,
+        Full
+    }
+}
