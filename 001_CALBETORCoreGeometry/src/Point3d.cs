@@ -810,7 +810,7 @@ namespace CALBETOR.Core.Geometry
         {
             var first3D = new Vector3D(first.X, first.Y, first.Z);
             var last3D = new Vector3D(last.X, last.Y, last.Z);
-            var v3D = last3D.Subtract(first3D);
+            var v3D = last3D - first3D;
 
             double distanceBetweenCells;
 
@@ -841,7 +841,7 @@ namespace CALBETOR.Core.Geometry
             var lastRow3D = new Vector3D(last.X, last.Y, last.Z);
 
             // Column direction runs from first to firstRowLast, along the first row.
-            var vCol3D = firstRowLast3D.Subtract(firstRow3D);
+            var vCol3D = firstRowLast3D - firstRow3D;
 
             double columnDistanceBetweenCells;
 

@@ -139,7 +139,7 @@ public sealed class EzStepperController
                 throw new IOException($"Failed to set limit polarity ({deviceOptions[i].LimitPolarity}), " +
                                       $"address {address}, axis {i + 1}: {response.Status.Error}");
 
-            response = await SetLimitEnablement(address, i + 1, deviceOptions[i].IsRangeLimited ? LimitMode.Enabled : LimitMode.Disabled,
+            response = await SetLimitEnablement(address, i + 1, deviceOptions[i].IsRangeLimited ? LimitMode.LimitSensors : LimitMode.Unlimited,
                 cancelToken);
             if (response.Status.IsError)
                 throw new IOException($"Failed to set limit enablement ({deviceOptions[i].IsRangeLimited}), " +

@@ -124,7 +124,7 @@ namespace Calbetor.Hardware.MotorController.Devices.Zaber
 
 			// turns alert messages on which let us detect events happening on the device
 			// such as the device becomming non busy
-			var alertsCommand = new ZaberCommandSetCommAlert(this, turnOn: true);
+			var alertsCommand = new ZaberCommandSetCommAlert(this, alertOn: true);
 			if (!SendCommand(alertsCommand))
 				throw new Exception($"Unable to turn alerts on for Zaber {Manufacturer} {Model} device ({Id})");
 		}

@@ -1,4 +1,4 @@
-using CALBETOR.SingleCellDispense.Core.Models.DispenseJournal;
+using static CALBETOR.SingleCellDispense.Core.Models.DispenseJournal;
 
 namespace CALBETOR.SingleCellDispense.Core.Configuration
 {

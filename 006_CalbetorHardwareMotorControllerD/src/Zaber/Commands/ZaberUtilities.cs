@@ -68,7 +68,7 @@ namespace Calbetor.Hardware.MotorController.Devices.Zaber.Commands
         /// </summary>
         /// <param name="warningCode">Warning code from zaber response</param>
         /// <returns></returns>
-        public static ZaberWarningFlagEnum GetEnumFromWarningCode(string warningCode)
+        public static ZaberWarningFlagEnum GetEnumFromWarningCode(this string warningCode)
         {
             // Anything that is not exactly two characters is reported as Unknown without
             // searching.
@@ -92,7 +92,7 @@ namespace Calbetor.Hardware.MotorController.Devices.Zaber.Commands
         /// </summary>
         /// <param name="rejectedCommandCode">Warning code from zaber response</param>
         /// <returns></returns>
-        public static ZaberCommandReplyRejectedEnum GetEnumFromReplyRejectedCode(string rejectedCommandCode)
+        public static ZaberCommandReplyRejectedEnum GetEnumFromReplyRejectedCode(this string rejectedCommandCode)
         {
             // Null or empty input maps to Unknown.
             if (string.IsNullOrEmpty(rejectedCommandCode))
