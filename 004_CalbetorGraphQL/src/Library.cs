@@ -2,6 +2,8 @@ using Calbetor.GraphQL.Model.Input.Types;
 using Calbetor.GraphQL.Model.Types;
 using HotChocolate.Configuration;
 using HotChocolate;
+using HotChocolate.Execution.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Calbetor.GraphQL
 {
@@ -10,9 +12,9 @@ namespace Calbetor.GraphQL
     /// <summary>
     /// Both overloads register the same resource type, one for each schema-building style.
     /// </summary>
-    public static void ConfigureSchema (ISchemaConfiguration c)
+    public static void ConfigureSchema (IRequestExecutorBuilder c)
     {
-      c.RegisterType<ResourceType> ();
+      c.AddType<ResourceType> ();
     }
 
     public static void ConfigureSchema (ISchemaBuilder schemaBuilder)

@@ -10,10 +10,7 @@ namespace Calbetor.GraphQL
             // One registry instance serves as both registry and sender, so events sent by
             // mutations reach the same channel subscribers listen on. Registering them separately
             // would split the channel.
-            var registry = new InMemoryEventRegistry ();
-
-            services.AddSingleton<IEventRegistry> (registry);
-            services.AddSingleton<IEventSender> (registry);
+            services.AddGraphQL ().AddInMemorySubscriptions ();
 
             return services;
         }

@@ -49,7 +49,7 @@ namespace Calbetor.GraphQL
         /// <summary>
         /// Ignores the event payload and always returns the current resource from the root.
         /// </summary>
-        public IResource Resource (IEventMessage message) { return Root.Resource; }
+        public IResource Resource ([HotChocolate.EventMessage] object message) { return Root.Resource; }
         private Root Root { get; set; }
     }
 }

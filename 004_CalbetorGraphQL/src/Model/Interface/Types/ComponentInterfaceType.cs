@@ -37,7 +37,7 @@ namespace Calbetor.GraphQL.Model.Interface.Types
 		public static void Configure <T> (IObjectTypeDescriptor<T> descriptor) where T : IComponent
 		{
 			// Define an interface
-			descriptor.Interface<ComponentInterfaceType> ();
+			descriptor.Implements<ComponentInterfaceType> ();
 
 			// Must stay non-null to match the interface field declared above.
 			descriptor.Field (t => t.Id)

@@ -49,7 +49,7 @@ namespace Calbetor.GraphQL.Model.Interface.Types
 		{
 		    // Links the object to IMutationStatus. Each field mirrors the interface:
 		    // executionState is non-null, while message and mutationId may be null.
-		    descriptor.Interface<MutationStatusInterfaceType> ();
+		    descriptor.Implements<MutationStatusInterfaceType> ();
 
 		    descriptor.Field (t => t.ExecutionState)
 		        .Type<NonNullType<EnumType<MutationExecutionState>>> ();

@@ -78,7 +78,7 @@ namespace Calbetor.GraphQL.Model.Interface.Types
 		{
 			// Any type configured through this helper gets the schema name "Resource", so only one
 			// such type can be registered in a schema.
-			descriptor.Interface<ResourceInterfaceType> ();
+			descriptor.Implements<ResourceInterfaceType> ();
 
 		    descriptor.Name ("Resource");
 
@@ -102,20 +102,20 @@ namespace Calbetor.GraphQL.Model.Interface.Types
 
 			// The default arguments only select the method. The event sender is not declared as a
 			// GraphQL argument, so only "input" appears in the schema.
-			descriptor.Field (t => t.MutationStatus (default (MutationStatusInput), default (IEventSender)))
+			descriptor.Field (t => t.MutationStatus (default (MutationStatusInput), default (ITopicEventSender)))
 				.Type<MutationStatusType> ()
 				.Argument ("input", a => a.Type<NonNullType<Input.Types.MutationStatusInputType>> ());
 
-			descriptor.Field (t => t.SetReserved (default (ReserveResourceInput), default (IEventSender)))
+			descriptor.Field (t => t.SetReserved (default (ReserveResourceInput), default (ITopicEventSender)))
 				.Type<NonNullType<MutationStatusType>> ()
 				.Argument ("input", inputDescriptor => { inputDescriptor.Type<NonNullType<Input.Types.ReserveResourceInputType>> (); });
 
-			descriptor.Field (t => t.SetBusy (default (ResourceBusyInput), default (IEventSender)))
+			descriptor.Field (t => t.SetBusy (default (ResourceBusyInput), default (ITopicEventSender)))
 				.Type<NonNullType<MutationStatusType>> ()
 				.Argument ("input", inputDescriptor => { inputDescriptor.Type<NonNullType<Input.Types.ResourceBusyInputType>> (); });
 
 			// Only the event sender is passed, so the field exposes no arguments.
-			descriptor.Field (t => t.ReleaseReserved (default (IEventSender)))
+			descriptor.Field (t => t.ReleaseReserved (default (ITopicEventSender)))
 				.Type<NonNullType<MutationStatusType>> ();
 
 		}

@@ -40,7 +40,7 @@ namespace Calbetor.GraphQL.Model.Interface.Types
         /// </summary>
         public static void Configure<T> (IObjectTypeDescriptor<T> descriptor) where T : IResourceStatusObject
         {
-            descriptor.Interface<ResourceStatusObjectInterfaceType> ();
+            descriptor.Implements<ResourceStatusObjectInterfaceType> ();
 
             // Every type configured through this helper is named "StatusObject", so only one such
             // object type can be registered in a schema.

@@ -12,6 +12,7 @@ namespace Calbetor.BioApp.GraphQL.Types
     {
         protected override void Configure (IObjectTypeDescriptor<T> descriptor)
             => descriptor.Field (t => t.Resource (null))
-                         .Type<ResourceType> ();
+                         .Type<ResourceType> ()
+                         .SubscribeToTopic<object> ("resource");
     }
 }

@@ -1,0 +1,7 @@
+namespace Calbetor.GraphQL.Model.Inputs
+{
+    public class ResourceBusyInput
+    {
+        public bool Busy { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Calbetor.GraphQL.Model.Interfaces
+{
+    public interface IComponent
+    {
+        string Id { get; }
+    }
+}
