@@ -490,7 +490,7 @@ namespace CALBETOR.Core.Geometry
             var po1po2u1 = u1.X * po2.X - u1.X * po1.X + u1.Y * po2.Y - u1.Y * po1.Y + u1.Z * po2.Z - u1.Z * po1.Z;
             var nu2u2 = Math.Pow(u2.X, 2) + Math.Pow(u2.Y, 2) + Math.Pow(u2.Z, 2);
             var nu1u2 = -(u1.X * u2.X) - u1.Y * u2.Y - u1.Z * u2.Z;
-            var nu2po2po1 = u2.X * po2.X - u2.X * po1.X + u2.Y * po2.Y - u2.Y * pu1.Y + u2.Z * po2.Z - u2.Z * po1.Z;
+            var nu2po2po1 = u2.X * po2.X - u2.X * po1.X + u2.Y * po2.Y - u2.Y * po1.Y + u2.Z * po2.Z - u2.Z * po1.Z;
 
             var matrix = new double[,] {{
                     u1u2,
@@ -671,7 +671,7 @@ namespace CALBETOR.Core.Geometry
             var po1po2u1 = u1.X * po2.X - u1.X * po1.X + u1.Y * po2.Y - u1.Y * po1.Y;
             var nu2u2 = Math.Pow(u2.X, 2) + Math.Pow(u2.Y, 2);
             var nu1u2 = -(u1.X * u2.X) - u1.Y * u2.Y;
-            var nu2po2po1 = u2.X * po2.X - u2.X * po1.X + u2.Y * po2.Y - u2.Y * pu1.Y;
+            var nu2po2po1 = u2.X * po2.X - u2.X * po1.X + u2.Y * po2.Y - u2.Y * po1.Y;
 
             var matrix = new double[,] {{
                     u1u2,
