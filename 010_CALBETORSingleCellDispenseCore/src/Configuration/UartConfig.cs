@@ -21,7 +21,6 @@ namespace CALBETOR.SingleCellDispense.Core.Configuration
         /// <summary>
         /// Defaults to communicationg without Parity bits
         /// </summary>
-        [JsonConverter(typeof(StringEnumConverter))]
         public string Parity { get; set; } = "None";
         /// <summary>
         /// Defaults to 8 data bits
