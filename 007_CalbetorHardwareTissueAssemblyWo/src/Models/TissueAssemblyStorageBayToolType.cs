@@ -6,6 +6,6 @@ namespace Calbetor.Hardware.TissueAssembly.Workstation.Models
     public enum TissueAssemblyStorageBayToolType
     {
         UNKNOWN,
-        AMBIENTTISSUEGRIPPER
+        AmbientTissueGripper
     }
 }

@@ -8,6 +8,10 @@ namespace Calbetor.Hardware.TissueAssembly.Workstation.Models
         /// </summary>
         UNKNOWN = 1,
         RAISED,
-        LOWERED
+        LOWERED,
+        Picking,
+        Retracted,
+        WasteBay,
+        AlignedMain
     }
 }

@@ -5,8 +5,10 @@ namespace Calbetor.Hardware.TissueAssembly.Workstation.Models
         /// <summary>
         /// Starts at 1; default(TissueComponentBoatState) is 0, which is no named state.
         /// </summary>
-        IDLE = 1,
+        Idle = 1,
         RAISING,
-        LOWERING
+        LOWERING,
+        Loaded,
+        TipSoaked
     }
 }
