@@ -94,11 +94,11 @@ namespace BioAssemblyBot.Printing
             switch (matProp.LightWavelength)
             {
                 case 365.0:
-                    wavelengthToolType = matProp.NeedsHeating ? ToolType.UltravioletLight365NanometersHeated : ToolType.UltravioletLight365Nanometers;
+                    wavelengthToolType = matProp.NeedsHeating ? ToolType.HeatingRingLight365 : ToolType.AmbientRingLight365;
                     break;
 
                 case 405.0:
-                    wavelengthToolType = matProp.NeedsHeating ? ToolType.UltravioletLight405NanometersHeated : ToolType.UltravioletLight405Nanometers;
+                    wavelengthToolType = matProp.NeedsHeating ? ToolType.HeatingRingLight405 : ToolType.AmbientRingLight405;
                     break;
                 default:
                     throw new NotImplementedException(string.Format("Wavelength {0} is not implemented for Ring Light", matProp.LightWavelength));
@@ -133,9 +133,9 @@ namespace BioAssemblyBot.Printing
         {
             switch (mat.UvLightSource)
             {
-                case MaterialProperty.UvLightSourceTypes.BasementBv:
+                case MaterialProperty.UvLightSourceTypes.OmniCure:
                     return CureParametersCfm(mat, cal);
-                case MaterialProperty.UvLightSourceTypes.RingLightArray:
+                case MaterialProperty.UvLightSourceTypes.RingLight:
                     return CureParametersRingLight(mat, cal);
             }
 

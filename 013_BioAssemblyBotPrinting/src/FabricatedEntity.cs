@@ -4,8 +4,6 @@ namespace BioAssemblyBot.Printing
 {
     using CALBETOR.Core.Geometry;
 
-    using BioAssemblyBot.Core.CaptureVision;
-
     /// <summary>
     /// Describes one entity to fabricate, including its material, source file and orientation and
     /// slicing overrides.

@@ -236,7 +236,7 @@ namespace BioAssemblyBot.Printing
       // Sorting by bounding-box area ascending means every candidate j > i is at least as large as
       // i. So the first polyline found to contain i is its smallest enclosing outline, which is
       // its direct parent, and the break below stops there.
-      var printPolylines = printPolylinesOriginal.OrderBy(x => x.BoundingBox2D.Area).ToList();
+      var printPolylines = printPolylinesOriginal.OrderBy(x => x.BoundingBox2D.AreaXY).ToList();
 
       // Relations are rebuilt from scratch on every call, so stale ParentRelation, NextSibling or
       // ChildRelations from an earlier pass cannot leak into this one.
@@ -267,7 +267,7 @@ namespace BioAssemblyBot.Printing
 
       // Parents are connected largest first, so outer outlines get their connectors before the
       // outlines nested inside them.
-      parentChildRelations = parentChildRelations.OrderByDescending(x => x.Item1.BoundingBox2D.Area).ToList();
+      parentChildRelations = parentChildRelations.OrderByDescending(x => x.Item1.BoundingBox2D.AreaXY).ToList();
 
       foreach (var (parent, child) in parentChildRelations)
       {
@@ -291,7 +291,7 @@ namespace BioAssemblyBot.Printing
 
       // The returned list is ordered largest first, which is the opposite of the working order
       // used above.
-      printPolylines = printPolylines.OrderByDescending(x => x.BoundingBox2D.Area).ToList();
+      printPolylines = printPolylines.OrderByDescending(x => x.BoundingBox2D.AreaXY).ToList();
       return printPolylines;
     }
 
@@ -471,7 +471,7 @@ namespace BioAssemblyBot.Printing
         var b = printPolyline.Path[nextIndex];
 
         var lineSegment = new LineSegment(a, b);
-        var count = lineSegment.Find2DCircleIntersections(desiredConnectionPointOnPrintPolyline, (float) margin, ref p0, ref p1, ref aOnDirectionMatch, ref bOnDirectionMatch);
+        var count = lineSegment.Find2DCircleIntersections(desiredConnectionPointOnPrintPolyline, (float) margin, out p0, out p1, out aOnDirectionMatch, out bOnDirectionMatch);
         
         switch (count)
         {
@@ -640,7 +640,7 @@ namespace BioAssemblyBot.Printing
         currentSegment++;
       }
 
-      var pathsList = paths.OrderBy(x => x.Item1.LineLength).ToList();
+      var pathsList = paths.OrderBy(x => x.Item1.Length()).ToList();
 
       return pathsList;
     }

@@ -22,6 +22,12 @@ public class PrintPolylineRelation
     }
 
     public PrintPolylineRelation(PrintPolyline currentPrintPolyline, int currentPrintPolylineIndex,
+        PrintPolyline destinationPrintPolyline, int destinationPrintPolylineIndex)
+        : this(currentPrintPolyline, currentPrintPolylineIndex, destinationPrintPolyline, destinationPrintPolylineIndex, null, null, null, null)
+    {
+    }
+
+    public PrintPolylineRelation(PrintPolyline currentPrintPolyline, int currentPrintPolylineIndex,
         PrintPolyline destinationPrintPolyline, int destinationPrintPolylineIndex, Point3d firstOnPath,
         int? firstOnPathIndex, Point3d lastOnPath, int? lastOnPathIndex)
     {
