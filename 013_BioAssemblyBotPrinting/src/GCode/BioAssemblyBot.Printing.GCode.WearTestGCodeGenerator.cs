@@ -57,6 +57,9 @@ namespace BioAssemblyBot.Printing.GCode {
                     SetCaseMaxPressureSustained(testMoveCmds);
                     break;
                 }
+                case WearTestEnum.StageLevel: {
+                    return StageLevelTestGCodeGenerator.Generate(robotMaximumSpeedInZ, robotStrokeLength, stagePointList);
+                }
                 case WearTestEnum.RepeatZ: {
                     GCodes.ToolChange(cmds, 0);
                     GCodes.TipDetect(cmds);

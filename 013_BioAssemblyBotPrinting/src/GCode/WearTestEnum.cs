@@ -18,9 +18,8 @@ namespace BioAssemblyBot.Printing.GCode
 
         MaxPressureSustained,
 
-        /// <summary>
-        /// No member has the value 8, and the members below continue from 10 to 14.
-        /// </summary>
+        StageLevel = 8,
+
         RepeatZ = 9,
 
         MoveThroughCenter,
