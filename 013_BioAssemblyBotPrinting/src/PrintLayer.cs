@@ -161,7 +161,9 @@ namespace BioAssemblyBot.Printing
                         continue;
                     }
                     XmlSerializer serializer = new XmlSerializer(printFeatureType);
+                    reader.ReadStartElement();
                     IPrintFeature feature = (IPrintFeature)serializer.Deserialize(reader);
+                    reader.ReadEndElement();
                     Features.Add(feature);
                 }
                 reader.ReadEndElement();
@@ -182,7 +184,7 @@ namespace BioAssemblyBot.Printing
             foreach(var feature in Features)
             {
                 // Each feature is wrapped in its own element inside Features.
-                writer.WriteStartElement("PrintFeature");
+                writer.WriteStartElement(feature.GetType().FullName);
                 XmlSerializer xmlSerializer = new XmlSerializer(feature.GetType());
                 xmlSerializer.Serialize(writer, feature, ns);
                 writer.WriteEndElement();
