@@ -87,7 +87,7 @@ namespace Calbetor.Hardware.PlugAndPlay
         /// <param name="productId">The device's product ID.</param>
         /// <param name="multipleInterfaceId">The device's multiple interface identifier.</param>
         /// <returns>True, if the device has a vendor and a product id.</returns>
-        public static bool GetHardwareIdentifiers(ManagementBaseObject deviceObj, out string vendorId, out string productId, out string multipleInterfaceId)
+        public static bool GetHardwareIdentifiers(this ManagementBaseObject deviceObj, out string vendorId, out string productId, out string multipleInterfaceId)
         {
             // Outputs start empty so a false result never leaves them unassigned.
             vendorId = string.Empty;
@@ -141,7 +141,7 @@ namespace Calbetor.Hardware.PlugAndPlay
         /// </summary>
         /// <param name="port">A management object to search for COM port info.</param>
         /// <returns>The name of the com port (might be null-ish if insufficient data about port available). </returns>
-        public static string GetComPortName(ManagementBaseObject port)
+        public static string GetComPortName(this ManagementBaseObject port)
         {
             // Only the Caption property is read, e.g. "USB Serial Port (COM88)" gives "COM88".
             foreach (PropertyData prop in port.Properties)
@@ -165,7 +165,7 @@ namespace Calbetor.Hardware.PlugAndPlay
         /// <summary>
         /// Given a ComPortName (like COM7), return the ID (7)
         /// </summary>
-        public static int GetComPortId(string comPortName)
+        public static int GetComPortId(this string comPortName)
         {
             // Matches the first "COM" followed by digits anywhere in the name, so "\\.\COM20"
             // gives 20.
