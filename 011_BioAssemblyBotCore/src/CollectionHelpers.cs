@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("QuaviDex.Basic")]
+
 /// <summary>
 /// Every helper throws ArgumentNullException on a null argument. An empty argument yields
 /// default(T) or false, never an exception.

@@ -12,8 +12,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 
 using QuaviDex;
-using BioLib;
-using QuaviDex.MeshFilter;
 using QuaviDex.Printing;
 using Calbetor.Hardware.PlugAndPlay;
 
@@ -260,7 +258,7 @@ namespace QuaviDex.Basic
         {
             // Watchers poll WMI every 2 and 3 seconds, so a change can take that long to be seen.
             WqlEventQuery insertionQuery = new WqlEventQuery(string.Format("SELECT * FROM __InstanceCreationEvent WITHIN {0} WHERE TargetInstance ISA 'Win32_PnPEntity'", 2));
-            WqlEventQuery removalQuery = new WqlEventQuery(string.Format("SELECT * FROM __InstanceCreationEvent WITHIN {0} WHERE TargetInstance ISA 'Win32_PnPEntity'", 3));
+            WqlEventQuery removalQuery = new WqlEventQuery(string.Format("SELECT * FROM __InstanceDeletionEvent WITHIN {0} WHERE TargetInstance ISA 'Win32_PnPEntity'", 3));
 
             insertionWatcher = new ManagementEventWatcher(insertionQuery);
             removalWatcher = new ManagementEventWatcher(removalQuery);
@@ -684,14 +682,14 @@ namespace QuaviDex.Basic
             if (!TryWriteLine(command, out response))
                 return false;
 
-            //The response must not match ok and must not be an unknown command
-            bool processSuccess = !okMessageReceivedRegex.Match(response).Success && string.Compare(response, "unknown command", StringComparison.CurrentCultureIgnoreCase) != 0;
+            //The response must match ok and must not be an unknown command
+            bool processSuccess = okMessageReceivedRegex.Match(response).Success && string.Compare(response, "unknown command", StringComparison.CurrentCultureIgnoreCase) != 0;
             if (!processSuccess)
             {
                 receivedMessageDelegate?.Invoke(this, "Invalid Response: (Response: " + response + "ok not found)");
             }
 
-            //return processSuccess, which is whether or not the response did not include ok
+            //return processSuccess, which is whether or not the response included ok
             return processSuccess;
         }
 
@@ -749,7 +747,7 @@ namespace QuaviDex.Basic
                         // The reply counts as complete only when a terminator has been seen and
                         // nothing more is waiting in the buffer, so a reply split across several
                         // reads is put together before returning.
-                        if ((response.Contains("ok ") || response.Contains("ok^J") || response.Contains("<unreadable>")) && port.BytesToRead == 0)
+                        if ((response.Contains("ok ") || response.Contains("ok\n")) && port.BytesToRead == 0)
                         {
                             break;
                         }

@@ -6,8 +6,6 @@ namespace QuaviDex.Basic
     using BAB_Service_Lib.ServiceMethodImplementations;
     using BioAssemblyBot.Core;
     using BioAssemblyBot.Core.Action.Parameters;
-    using BioAssemblyBot.Core.Logging;
-    using BioAssemblyBot.MeshFilter;
     using BioAssemblyBot.Printing;
     using BioAssemblyBot.Printing.GCode;
     using Newtonsoft.Json;
@@ -666,8 +664,8 @@ namespace QuaviDex.Basic
                 return;
             }
 
-            // Nothing is sent when CollectionHelpers.bg rejects the list.
-            if (!CollectionHelpers.bg(gCodes))
+            // Nothing is sent when the list is empty.
+            if (!CollectionHelpers.HasItemsList(gCodes))
             {
                 return;
             }
@@ -748,8 +746,9 @@ namespace QuaviDex.Basic
 
                 if (response.StartsWith("<json>"))
                 {
-                    var jsonLength = response.IndexOf("</json>", StringComparison.Ordinal) + 1;
-                    var operationParameters = JsonConvert.DeserializeObject<OperationParameters>(response.Substring(0, jsonLength));
+                    var jsonStart = "<json>".Length;
+                    var jsonLength = response.IndexOf("</json>", StringComparison.Ordinal) - jsonStart;
+                    var operationParameters = JsonConvert.DeserializeObject<OperationParameters>(response.Substring(jsonStart, jsonLength));
                     // When the device asks for calibration, the stream stops only if the measured
                     // radius travel differs from the expected one by more than 0.25. The measured
                     // value goes out as the status message, written with invariant culture.
@@ -854,7 +853,7 @@ namespace QuaviDex.Basic
                 // configuration below.
                 if (firmwareLightsContents.Length <= 0)
                 {
-                    throw new ArgumentException(StringTable.bq(1720846681) + firmwareVersionFile.FullName + StringTable.bq(1720846397), StringTable.bq(1720850400));
+                    throw new ArgumentException(StringTable.bq(1720846681) + firmwareLightsFile.FullName + StringTable.bq(1720846397), StringTable.bq(1720850400));
                 }
 
                 //Ensure that we do not have the latest version already installed.
@@ -1121,7 +1120,7 @@ namespace QuaviDex.Basic
                         ReportStatus();
 
                         var moveAbsoluteCommandBuilder = new StringBuilder();
-                        GCodes.GoLinearly(moveAbsoluteCommandBuilder, x, y, z);
+                        GCodes.GoLinearly(moveAbsoluteCommandBuilder, x, y, z, 60);
 
                         if (!QuaviDexHardware.Execute(moveAbsoluteCommandBuilder.ToString(), out _))
                         {
@@ -1382,7 +1381,7 @@ namespace QuaviDex.Basic
 
                         // Parse response
                         var match = _posRegex.Match(response);
-                        if (match.Groups.Count >= 4)
+                        if (match.Success)
                         {
                             posX = double.Parse(match.Groups[1].Value);
                             posY = double.Parse(match.Groups[2].Value);
@@ -1426,7 +1425,7 @@ namespace QuaviDex.Basic
                     var match = _toolOffsetRegex.Match(response);
                     // Only the two offsets are parsed. Any other reply is reported as an error
                     // together with the device text.
-                    if (2 < match.Groups.Count)
+                    if (match.Success)
                     {
                         offsetX = double.Parse(match.Groups[1].Value);
                         offsetY = double.Parse(match.Groups[2].Value);
@@ -1758,7 +1757,7 @@ namespace QuaviDex.Basic
                         var moveToShelteredTipPositionCommandBuilder = new StringBuilder();
                         GCodes.TipDetect(moveToShelteredTipPositionCommandBuilder);
                         // The move below is relative, from the position where tip detection ends.
-                        GCodes.SetCoordinateMode(moveToShelteredTipPositionCommandBuilder, CoordinateMode.RelativeToLastPosition);
+                        GCodes.SetCoordinateMode(moveToShelteredTipPositionCommandBuilder, CoordinateMode.Relative);
 
                         GetConfigurationSetting<double>(StringTable.bq(1720849549), out var positionX);
                         GetConfigurationSetting<double>(StringTable.bq(1720849575), out var positionY);
@@ -1946,9 +1945,9 @@ namespace QuaviDex.Basic
             // Generate new setting
             var newSetting = setting ?? string.Empty;
             // For example, "CustomR" with the value 12.5 becomes "CustomR" followed by 39 spaces,
-            // then "Value:12.5;".
+            // then ":12.5;".
             newSetting = newSetting.PadRight(TotalSettingLength);
-            newSetting += string.Format("Value:{0};", value);
+            newSetting += string.Format(":{0};", value);
 
             // If setting does not exist, append
             if (configurationMatch == null)
@@ -2003,7 +2002,7 @@ namespace QuaviDex.Basic
                         // homed position.
                         GCodes.HomeWithoutRadiusOffset(moveToStageEdgeCalibrationPositionCommandBuilder);
                         GCodes.ToolChange(moveToStageEdgeCalibrationPositionCommandBuilder, 0, true, true);
-                        GCodes.SetCoordinateMode(moveToStageEdgeCalibrationPositionCommandBuilder, CoordinateMode.RelativeToLastPosition);
+                        GCodes.SetCoordinateMode(moveToStageEdgeCalibrationPositionCommandBuilder, CoordinateMode.Relative);
                         GCodes.GoLinearly(moveToStageEdgeCalibrationPositionCommandBuilder, -75.0, 75.0, 190, 50);
 
                         if (!QuaviDexHardware.Execute(moveToStageEdgeCalibrationPositionCommandBuilder.ToString(), out _))
