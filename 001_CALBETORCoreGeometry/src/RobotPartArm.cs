@@ -12,5 +12,9 @@ namespace CALBETOR.Core.Geometry
 		Righty,
 		Lefty,
 		None,
+		/// <summary>
+		/// Every arm at once; the robot provider's default where a call names no arm.
+		/// </summary>
+		All,
 	}
 }

@@ -1,5 +1,4 @@
 using BioAssemblyBot.Core.Physical;
-using BioAssemblyBot.Core.Restrictions;
 using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;

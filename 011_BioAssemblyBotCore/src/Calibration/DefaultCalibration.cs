@@ -1,5 +1,3 @@
-using BioAssemblyBot.Core.CellInspection;
-using BioAssemblyBot.Core.Tools.Pipette;
 using System;
 using System.Xml.Serialization;
 using CALBETOR.Core.Geometry;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Xml.Serialization;
 using BioAssemblyBot.ComputerVision;
 using BioAssemblyBot.Core.Calibration.Gpio;
-using BioAssemblyBot.Core.Communication;
 using BioAssemblyBot.Core.Temperature;
 using BioAssemblyBot.Core.Physical;
 

@@ -1,7 +1,6 @@
 using BioAssemblyBot.Core.Physical;
 using System.Xml.Serialization;
 using CALBETOR.Core.Geometry;
-using BioAssemblyBot.Core.Utilities;
 
 namespace BioAssemblyBot.Core.Calibration
 {

@@ -1,6 +1,5 @@
 using BioAssemblyBot.Core.Calibration.Gpio;
 using BioAssemblyBot.Core.Physical;
-using BioAssemblyBot.Core.PressureLineMonitor;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

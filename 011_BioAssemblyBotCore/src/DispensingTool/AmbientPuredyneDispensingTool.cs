@@ -7,11 +7,9 @@ using Calbetor.Hardware.MotorController.Devices.AllMotion;
 using Calbetor.Hardware.MotorController.Devices.AllMotion.Configuration;
 using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.DispensingTool.Puredyne;
-using BioAssemblyBot.Core.Player;
 using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.Physical.Dispenser;
 using BioAssemblyBot.Core.Provider;
-using BioAssemblyBot.Ejector;
 using log4net;
 using Microsoft.Extensions.Options;
 

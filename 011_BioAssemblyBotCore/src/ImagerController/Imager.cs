@@ -5,7 +5,6 @@ using log4net;
 using Newtonsoft.Json;
 using System;
 using System.Runtime.Serialization;
-using Util;
 
 
 namespace BioAssemblyBot.Core.ImagerController

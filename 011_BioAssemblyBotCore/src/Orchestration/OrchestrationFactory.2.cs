@@ -1,8 +1,4 @@
 using CALBETOR.Core.Geometry;
-using CALBETOR.Core.Orchestration;
-using CALBETOR.Core.Orchestration.Movement;
-using CALBETOR.Core.Orchestration.StorageBays;
-using CALBETOR.DeviceCommon.Contracts;
 using BioAssemblyBot.Core.BioStorageBotController;
 using BioAssemblyBot.Core.GantryController;
 using BioAssemblyBot.Core.ImagerController;

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using CALBETOR.Core.Geometry;
-using CALBETOR.Lib;
 using BioAssemblyBot.Core.BioStorageBotController;
 using BioAssemblyBot.Core.GantryController;
 using BioAssemblyBot.Core.ImagerController;

@@ -1,15 +1,11 @@
 using CALBETOR.Core.Geometry;
 using BioAssemblyBot.ComputerVision;
 using BioAssemblyBot.Core.BioStorageBotController;
-using BioAssemblyBot.Core.Dispensers;
 using BioAssemblyBot.Core.GantryController;
-using BioAssemblyBot.Core.Imager;
 using BioAssemblyBot.Core.ImagerController;
 using BioAssemblyBot.Core.IncubatorController;
 using BioAssemblyBot.Core.MicroscopeController;
 using BioAssemblyBot.Core.LightController;
-using BioAssemblyBot.Core.OperationValidation;
-using BioAssemblyBot.Core.OperationValidation.QC.WellContentValidation;
 using BioAssemblyBot.Core.Orchestration.Calibration;
 using BioAssemblyBot.Core.Orchestration.Components;
 using BioAssemblyBot.Core.Orchestration.General;
@@ -17,25 +13,12 @@ using BioAssemblyBot.Core.Orchestration.Interfaces;
 using BioAssemblyBot.Core.Orchestration.Movement;
 using BioAssemblyBot.Core.Orchestration.Movement._200;
 using BioAssemblyBot.Core.Orchestration.Movement._200Clickwell;
-using BioAssemblyBot.Core.Orchestration.Movement._500;
 using BioAssemblyBot.Core.Orchestration.Movement._400;
-using BioAssemblyBot.Core.Orchestration.Movement.QuaviDex200;
-using BioAssemblyBot.Core.Orchestration.Movement.QuaviDexLink;
 using BioAssemblyBot.Core.Orchestration.Movement.TorqueMeasurement;
-using BioAssemblyBot.Core.Orchestration.Movement.TorqueMeasurement._500;
-using BioAssemblyBot.Core.Orchestration.Rinse;
 using BioAssemblyBot.Core.Orchestration.StorageBays;
-using BioAssemblyBot.Core.Orchestration.Tissue;
-using BioAssemblyBot.Core.Orchestration.WellContentValidation;
 using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.Physical.Dispenser;
-using BioAssemblyBot.Core.Physical.Imager;
-using BioAssemblyBot.Core.Physical.Incubator;
-using BioAssemblyBot.Core.Physical.Microscope;
-using BioAssemblyBot.Core.Physical.MovingStage;
-using BioAssemblyBot.Core.PickAndPlace;
 using BioAssemblyBot.Core.Pipette;
-using BioAssemblyBot.Core.Printing;
 using BioAssemblyBot.Core.Provider;
 using Calbetor.Hardware.MotorController;
 using System;
@@ -120,7 +103,7 @@ namespace BioAssemblyBot.Core.Orchestration
                             .Then(new MoveAboveStorageBayWithToolOrchestration(robot, eventSender, physicalProvider, pipette8ChannelController, bay))
                             .WhenRolledBack(CreateMoveHomeOrchestration(robot, eventSender, physicalProvider, bioStorageBotController, gantryController, imagerController, incubatorController, microscopeController, pipette8ChannelController, forceCloseGripper: false, forceOpenGripper: false, keepStorageBayCarrierOpen: default, forceRetractXAxis: true, doFinalMoveToSafetyPosition: true).Orchestration)
                             .Then(new ReturnToolOrchestration(robot, eventSender, physicalProvider, bay))
-                            .WhenRolledBack(new ReturnToolRollback200Orchestration(robot, eventSender, physicalProvider, bioStorageBotController, gantryController, imagerController, bay, RobotPartArm.Left))
+                            .WhenRolledBack(new ReturnToolRollback200Orchestration(robot, eventSender, physicalProvider, bioStorageBotController, gantryController, imagerController, bay, RobotPartArm.Lefty))
                             .Then(new DropToolOrchestration(robot, eventSender, physicalProvider, bay))
                             .WhenRolledBack(new DropToolRollback200Orchestration(robot, eventSender, physicalProvider, bioStorageBotController, gantryController, imagerController, bay))
                             .Then(CreateMoveHomeOrchestration(robot, eventSender, physicalProvider, bioStorageBotController, gantryController, imagerController, incubatorController, microscopeController, pipette8ChannelController, forceCloseGripper: false, forceOpenGripper: true, keepStorageBayCarrierOpen: false, forceRetractXAxis: false, doFinalMoveToSafetyPosition: doFinalMoveToSafetyPosition).Orchestration);
@@ -155,31 +138,31 @@ namespace BioAssemblyBot.Core.Orchestration
                         clearPeakTorqueOrchestration.Add(moveHomeOrchestration);
 
                         // The arm is flipped before approaching the bays, and the whole return
-                        // below is done with RobotPartArm.Right. The final step flips back, so a
+                        // below is done with RobotPartArm.Righty. The final step flips back, so a
                         // run ends with the arm in the same orientation it started from.
-                        IOrchestration flipToLeftArmOrchestration = CreateMoveToAndFlipArmOrchestration(robot, eventSender, physicalProvider, RobotPartArm.Left).Orchestration;
+                        IOrchestration flipToLeftArmOrchestration = CreateMoveToAndFlipArmOrchestration(robot, eventSender, physicalProvider, RobotPartArm.Lefty).Orchestration;
                         moveHomeOrchestration.Add(flipToLeftArmOrchestration);
 
                         // The escape point is visited both on the way in and on the way out. Each
                         // bay operation therefore starts and ends at the same clearance position.
                         IOrchestration moveToBaysEscapePointOrchestration = new MoveToBaysEscapePointOrchestration(robot, eventSender, physicalProvider, bay)
-                            .WhenRolledBack(new MoveAboveOutsideStorageBay200ClickwellRollbackOrchestration(robot, eventSender, physicalProvider, bay, o.aff(-86281918), RobotPartArm.Right));
+                            .WhenRolledBack(new MoveAboveOutsideStorageBay200ClickwellRollbackOrchestration(robot, eventSender, physicalProvider, bay, o.aff(-86281918), RobotPartArm.Righty));
                         flipToLeftArmOrchestration.Add(moveToBaysEscapePointOrchestration);
 
                         // Each WhenRolledBack covers the step directly before it, and each one
                         // carries its own message key. This lets a failure report which stage of
                         // the return it stopped in.
                         IOrchestration returnToolSequence = moveToBaysEscapePointOrchestration
-                            .Then(new GoOutsideStorageBayOrchestration(robot, eventSender, physicalProvider, bay, RobotPartArm.Right))
-                            .WhenRolledBack(new MoveAboveOutsideStorageBay200ClickwellRollbackOrchestration(robot, eventSender, physicalProvider, bay, o.aff(-86281872), RobotPartArm.Right))
-                            .Then(new MoveAboveStorageBayWithToolOrchestration(robot, eventSender, physicalProvider, pipette8ChannelController, bay, RobotPartArm.Right))
-                            .WhenRolledBack(new MoveAboveStorageBay200ClickwellRollbackOrchestration(robot, physicalProvider, bay, o.aff(-86282080), RobotPartArm.Right))
-                            .Then(new ReturnToolOrchestration(robot, eventSender, physicalProvider, bay, RobotPartArm.Right))
-                            .WhenRolledBack(new ReturnTool200ClickwellRollbackOrchestration(robot, physicalProvider, bay, o.aff(-86282008), RobotPartArm.Right))
-                            .Then(new DropToolOrchestration(robot, eventSender, physicalProvider, bay, RobotPartArm.Right))
-                            .WhenRolledBack(new ReturnTool200ClickwellRollbackOrchestration(robot, physicalProvider, bay, o.aff(-86282239), RobotPartArm.Right))
+                            .Then(new GoOutsideStorageBayOrchestration(robot, eventSender, physicalProvider, bay, RobotPartArm.Righty))
+                            .WhenRolledBack(new MoveAboveOutsideStorageBay200ClickwellRollbackOrchestration(robot, eventSender, physicalProvider, bay, o.aff(-86281872), RobotPartArm.Righty))
+                            .Then(new MoveAboveStorageBayWithToolOrchestration(robot, eventSender, physicalProvider, pipette8ChannelController, bay, RobotPartArm.Righty))
+                            .WhenRolledBack(new MoveAboveStorageBay200ClickwellRollbackOrchestration(robot, physicalProvider, bay, o.aff(-86282080), RobotPartArm.Righty))
+                            .Then(new ReturnToolOrchestration(robot, eventSender, physicalProvider, bay, RobotPartArm.Righty))
+                            .WhenRolledBack(new ReturnTool200ClickwellRollbackOrchestration(robot, physicalProvider, bay, o.aff(-86282008), RobotPartArm.Righty))
+                            .Then(new DropToolOrchestration(robot, eventSender, physicalProvider, bay, RobotPartArm.Righty))
+                            .WhenRolledBack(new ReturnTool200ClickwellRollbackOrchestration(robot, physicalProvider, bay, o.aff(-86282239), RobotPartArm.Righty))
                             .Then(new MoveToBaysEscapePointOrchestration(robot, eventSender, physicalProvider, bay))
-                            .Then(CreateMoveToAndFlipArmOrchestration(robot, eventSender, physicalProvider, RobotPartArm.Right).Orchestration);
+                            .Then(CreateMoveToAndFlipArmOrchestration(robot, eventSender, physicalProvider, RobotPartArm.Righty).Orchestration);
 
                         // The final home opens the gripper, which makes sure the tool is no longer
                         // held after the drop. The safety-position move is the only step
@@ -224,7 +207,7 @@ namespace BioAssemblyBot.Core.Orchestration
                         // On this model the bay is approached with the left arm. The drop's final
                         // home keeps the storage bay carrier open and does not force X retraction.
                         IOrchestration returnToolSequence = moveOutsideBayRightSide400Orchestration
-                                .Then(new GoOutsideStorageBayOrchestration(robot, eventSender, physicalProvider, bay, RobotPartArm.Left))
+                                .Then(new GoOutsideStorageBayOrchestration(robot, eventSender, physicalProvider, bay, RobotPartArm.Lefty))
                                 .WhenRolledBack(new MoveAboveOutsideStorageBayRollbackOrchestration(robot, physicalProvider, bay, o.aff(-86280811)))
                                 .Then(new MoveAboveStorageBayWithToolOrchestration(robot, eventSender, physicalProvider, pipette8ChannelController, bay))
                                 .WhenRolledBack(new MoveAboveStorageBayWithToolRollbackOrchestration(robot, eventSender, physicalProvider, bay))

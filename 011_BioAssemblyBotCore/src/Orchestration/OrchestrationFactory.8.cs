@@ -393,7 +393,7 @@ namespace BioAssemblyBot.Core.Orchestration
             RobotPartArm arm)
         {
             // Opposite arm we will move away from
-            var oppositeArm = arm == RobotPartArm.Left ? RobotPartArm.Right : RobotPartArm.Left;
+            var oppositeArm = arm == RobotPartArm.Lefty ? RobotPartArm.Righty : RobotPartArm.Lefty;
 
             // Set arm flip speed
             var moveToSpeedOrchestration = new SpeedOrchestration(
@@ -435,7 +435,7 @@ namespace BioAssemblyBot.Core.Orchestration
         {
             // The check covers any arm value other than Left and Right before the model series is
             // looked at.
-            if (arm != RobotPartArm.Left && arm != RobotPartArm.Right)
+            if (arm != RobotPartArm.Lefty && arm != RobotPartArm.Righty)
             {
                 throw new NotSupportedException($"RobotPartArm '{arm}' not supported");
             }
@@ -465,7 +465,7 @@ namespace BioAssemblyBot.Core.Orchestration
             IPhysicalProvider physicalProvider,
             RobotPartArm arm)
         {
-            if (arm != RobotPartArm.Left && arm != RobotPartArm.Right)
+            if (arm != RobotPartArm.Lefty && arm != RobotPartArm.Righty)
             {
                 throw new NotSupportedException($"RobotPartArm '{arm}' not supported");
             }

@@ -20,7 +20,6 @@ using BioAssemblyBot.Core.Orchestration.SingleCell;
 using BioAssemblyBot.Core.Orchestration.TissueAssembly;
 using BioAssemblyBot.Core.Orchestration.UnderwritersLaboratories;
 using BioAssemblyBot.Core.Physical;
-using BioAssemblyBot.Core.Physical.Disk;
 using BioAssemblyBot.Core.Physical.Dispenser;
 using BioAssemblyBot.Core.Physical.Robots;
 using BioAssemblyBot.Core.Pipette;

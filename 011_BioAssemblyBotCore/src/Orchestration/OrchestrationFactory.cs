@@ -107,7 +107,7 @@ namespace BioAssemblyBot.Core.Orchestration
 
 					switch (currentPositionSixAxis.Arm)
 					{
-						case CALBETOR.Core.Geometry.RobotPartArm.Right:
+						case CALBETOR.Core.Geometry.RobotPartArm.Righty:
 							{
 								// A right-arm pose needs no flip, so without a final move nothing
 								// is left to do.
@@ -117,7 +117,7 @@ namespace BioAssemblyBot.Core.Orchestration
 								}
 								return new OrchestratalToken(new Movement.MoveHomeOrchestration(robot, eventSender, physicalProvider, bioStorageBotController, gantryController, imagerController, pointToPointAllowed, zMovementAlwaysFirst));
 							}
-						case CALBETOR.Core.Geometry.RobotPartArm.Left:
+						case CALBETOR.Core.Geometry.RobotPartArm.Lefty:
 							{
 								BioAssemblyBot.Core.Physical.StorageBay bayToWithdrawRobotFrontNozzle = null;
 
@@ -138,7 +138,7 @@ namespace BioAssemblyBot.Core.Orchestration
 								OrchestratalToken escapeOrchestration = null;
 								if (bayToWithdrawRobotFrontNozzle != null)
 								{
-									var moveAwayOrchestration = new MoveAwayStorageBayOrchestration(robot, eventSender, physicalProvider, bayToWithdrawRobotFrontNozzle, RobotPartArm.Left);
+									var moveAwayOrchestration = new MoveAwayStorageBayOrchestration(robot, eventSender, physicalProvider, bayToWithdrawRobotFrontNozzle, RobotPartArm.Lefty);
 									// Then returns the escape-point step, so the arm flip is
 									// attached after it: withdraw from the bay, go to the bays'
 									// escape point, then flip.
@@ -229,7 +229,7 @@ namespace BioAssemblyBot.Core.Orchestration
 					robot.PrepareToMove();
 					var layoutBPosition = robot.GetFullPositionAsSixAxisPoint(1);
 					var arm = layoutBPosition.Arm;
-					if (arm == CALBETOR.Core.Geometry.RobotPartArm.Left)
+					if (arm == CALBETOR.Core.Geometry.RobotPartArm.Lefty)
 					{
 						var incubatorRobotIsIn = incubatorController?.GetIncubatorRobotIsIn();
 						// Assume Robot is in Incubator
@@ -251,7 +251,7 @@ namespace BioAssemblyBot.Core.Orchestration
 						}
 						return new OrchestratalToken(leftMoveHome);
 					}
-					else if (arm == CALBETOR.Core.Geometry.RobotPartArm.Right)
+					else if (arm == CALBETOR.Core.Geometry.RobotPartArm.Righty)
 					{
 						var imagerRobotIsIn = imagerController?.GetImagerRobotIsIn();
 						var microscopeRobotIsIn = microscopeController?.GetMicroscopeRobotIsIn();
@@ -412,11 +412,11 @@ namespace BioAssemblyBot.Core.Orchestration
 				// moving sideways to the entry point.
 				var elevatedEntryPointPoint = currentCoords;
 				elevatedEntryPointPoint.XYZ.Z = entryPoint.XYZ.Z;
-				var elevatorOrchestration = new MoveOrchestration(robot, eventSender, elevatedEntryPointPoint, 1, RobotPartArm.Right);
+				var elevatorOrchestration = new MoveOrchestration(robot, eventSender, elevatedEntryPointPoint, 1, RobotPartArm.Righty);
 				speedOrchestration.Add(elevatorOrchestration);
 				previousOrchestration = elevatorOrchestration;
 			}
-			var moveTo200SeriesEntryToLeftSide = new MoveOrchestration(robot, eventSender, entryPoint, 1, RobotPartArm.Right);
+			var moveTo200SeriesEntryToLeftSide = new MoveOrchestration(robot, eventSender, entryPoint, 1, RobotPartArm.Righty);
 			previousOrchestration.Add(moveTo200SeriesEntryToLeftSide);
 			// The route continues through the left crossover and then the right one, which ends in
 			// the move home.
@@ -430,7 +430,7 @@ namespace BioAssemblyBot.Core.Orchestration
 			var speedOrchestration = new SpeedOrchestration(robot, eventSender, SpeedType.Default, SpeedSetting.Default);
 			// Move to crossover
 			var crossOverPoint = gantryController.CrossoverPoint(smallChamber, ToolType.MechanicalPickAndPlace, CrossoverPointType.Left);
-			var moveCrossOverOrchestration = new MoveOrchestration(robot, eventSender, crossOverPoint, 1, RobotPartArm.Right);
+			var moveCrossOverOrchestration = new MoveOrchestration(robot, eventSender, crossOverPoint, 1, RobotPartArm.Righty);
 			speedOrchestration.Add(moveCrossOverOrchestration);
 			var moveHomeOn = CreateQuaviDexLinkLayoutMoveHomeOnRightSide(robot, eventSender, physicalProvider, bioStorageBotController, gantryController, imagerController, smallChamber, pointToPointAllowed, zMovementAlwaysFirst);
 			moveCrossOverOrchestration.Add(moveHomeOn);
@@ -451,7 +451,7 @@ namespace BioAssemblyBot.Core.Orchestration
 			// crossover.
 			var moveToSafetyZHeightIfLowerOrchestration = new MoveToSafetyZHeightIfLowerOrchestration(robot, physicalProvider);
 			waitForGantryToStopMoving.Add(moveToSafetyZHeightIfLowerOrchestration);
-			var moveCrossOverOrchestration = new MoveOrchestration(robot, eventSender, crossOverPoint, 1, RobotPartArm.Right);
+			var moveCrossOverOrchestration = new MoveOrchestration(robot, eventSender, crossOverPoint, 1, RobotPartArm.Righty);
 			moveToSafetyZHeightIfLowerOrchestration.Add(moveCrossOverOrchestration);
 			var moveHomeOn = new Movement.MoveHomeOrchestration(robot, eventSender, physicalProvider, bioStorageBotController, gantryController, imagerController, pointToPointAllowed, zMovementAlwaysFirst);
 			moveCrossOverOrchestration.Add(moveHomeOn);
@@ -478,7 +478,7 @@ namespace BioAssemblyBot.Core.Orchestration
 			var currentPosition = robot.GetFullPositionAsSixAxisPoint(1);
 			// The left-side escape assumes the front nozzle is on the left arm. Any other pose
 			// throws after logging, before any move is built.
-			if (currentPosition.Arm != CALBETOR.Core.Geometry.RobotPartArm.Left)
+			if (currentPosition.Arm != CALBETOR.Core.Geometry.RobotPartArm.Lefty)
 			{
 				var message = $"Expected to be arm Left but front is on {currentPosition.Arm} arm";
 				log.Error(message);
@@ -488,19 +488,19 @@ namespace BioAssemblyBot.Core.Orchestration
 			// values. The left copy is the escape point and the right copy is the target after the
 			// flip.
 			var escapeSix = new SixAxisPoint(robot.Robot.Flip.Arm.Position);
-			escapeSix.Arm = CALBETOR.Core.Geometry.RobotPartArm.Left;
+			escapeSix.Arm = CALBETOR.Core.Geometry.RobotPartArm.Lefty;
 			var rearEscapeSix = new SixAxisPoint(robot.Robot.Flip.Arm.Position);
-			rearEscapeSix.Arm = CALBETOR.Core.Geometry.RobotPartArm.Right;
+			rearEscapeSix.Arm = CALBETOR.Core.Geometry.RobotPartArm.Righty;
 			// The first move keeps the current X and Y and changes only Z to the escape height, so
 			// the robot travels vertically before moving to the escape point.
 			var rearZTravel = new SixAxisPoint(currentPosition);
 			rearZTravel.XYZ.Z = escapeSix.XYZ.Z;
-			var moveRearNozzleToTravelHeight = new MoveOrchestration(robot, eventSender, rearZTravel, 1, CALBETOR.Core.Geometry.RobotPartArm.Left);
-			var moveRearNozzleToEscape = new MoveOrchestration(robot, eventSender, escapeSix, 1, CALBETOR.Core.Geometry.RobotPartArm.Left);
+			var moveRearNozzleToTravelHeight = new MoveOrchestration(robot, eventSender, rearZTravel, 1, CALBETOR.Core.Geometry.RobotPartArm.Lefty);
+			var moveRearNozzleToEscape = new MoveOrchestration(robot, eventSender, escapeSix, 1, CALBETOR.Core.Geometry.RobotPartArm.Lefty);
 			moveRearNozzleToTravelHeight.Add(moveRearNozzleToEscape);
 			// A Go to the right-arm copy of the flip position performs the arm flip.
 			// overrideRelativeZ is set for this step only.
-			var flipRobotOrchestration = new GoOrchestration(robot, eventSender, rearEscapeSix, 1, RobotPartArm.Right, overrideRelativeZ: true);
+			var flipRobotOrchestration = new GoOrchestration(robot, eventSender, rearEscapeSix, 1, RobotPartArm.Righty, overrideRelativeZ: true);
 			moveRearNozzleToEscape.Add(flipRobotOrchestration);
 			return moveRearNozzleToTravelHeight;
 		}
@@ -509,19 +509,19 @@ namespace BioAssemblyBot.Core.Orchestration
 		{
 			// The right-side return starts from the flip position with the right arm and finishes
 			// at the safety point.
-			var escapeSix = new SixAxisPoint(robot.Robot.Flip.Arm.Position) { Arm = CALBETOR.Core.Geometry.RobotPartArm.Right };
+			var escapeSix = new SixAxisPoint(robot.Robot.Flip.Arm.Position) { Arm = CALBETOR.Core.Geometry.RobotPartArm.Righty };
 			var safe = new SixAxisPoint(robot.GetSafety(1));
 			var rearZTravel = new SixAxisPoint(escapeSix);
 			// It rises to safety Z at the flip X and Y, then moves to safety Y at the flip X, then
 			// goes to the full safety point. This order keeps each leg to one or two axes.
 			rearZTravel.XYZ.Z = safe.XYZ.Z;
-			var moveRearNozzleToTravelHeight = new MoveOrchestration(robot, eventSender, rearZTravel, 1, RobotPartArm.Right);
+			var moveRearNozzleToTravelHeight = new MoveOrchestration(robot, eventSender, rearZTravel, 1, RobotPartArm.Righty);
 			var moveXYEscapeVertex = new SixAxisPoint(escapeSix);
 			moveXYEscapeVertex.XYZ.Y = safe.XYZ.Y;
 			moveXYEscapeVertex.XYZ.Z = safe.XYZ.Z;
-			var moveRearNozzleToEscape = new MoveOrchestration(robot, eventSender, moveXYEscapeVertex, 1, RobotPartArm.Right);
+			var moveRearNozzleToEscape = new MoveOrchestration(robot, eventSender, moveXYEscapeVertex, 1, RobotPartArm.Righty);
 			moveRearNozzleToTravelHeight.Add(moveRearNozzleToEscape);
-			var moveBackInHome = new MoveOrchestration(robot, eventSender, safe, 1, RobotPartArm.Right);
+			var moveBackInHome = new MoveOrchestration(robot, eventSender, safe, 1, RobotPartArm.Righty);
 			moveRearNozzleToEscape.Add(moveBackInHome);
 			return moveRearNozzleToTravelHeight;
 		}

@@ -118,5 +118,43 @@ namespace BioAssemblyBot.Core.Physical
         /// </summary>
         [Description("Heating V2 (200 C)")]
         HeatingV2,
+
+        // Camera and nozzle tools that the sanity checks name (heating/cooling signal, light
+        // controller power).
+        [Description("Dual Bore")]
+        DualBore,
+
+        [Description("Nozzle Calibration")]
+        NozzleCalibration,
+
+        [Description("Nozzle Depth Profiler")]
+        NozzleDepthProfiler,
+
+        [Description("Pipette Gripper")]
+        PipetteGripper,
+
+        [Description("Sirfa")]
+        Sirfa,
+
+        [Description("TrueAlign")]
+        TrueAlign,
+
+        [Description("TrueAlign V2")]
+        TrueAlignV2,
+
+        [Description("TrueAlign Nozzle Holder")]
+        TrueAlignNozzleHolder,
+
+        [Description("Imaging")]
+        Imaging,
+
+        [Description("Imaging V2")]
+        ImagingV2,
+
+        [Description("Imaging V3")]
+        ImagingV3,
+
+        [Description("Imaging V4")]
+        ImagingV4,
     }
 }

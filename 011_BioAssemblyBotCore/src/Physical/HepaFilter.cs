@@ -1,6 +1,5 @@
 using CALBETOR;
 using CALBETOR.Core.Geometry;
-using BioAssemblyBot.Core.Utilities;
 using System;
 using System.Runtime.Serialization;
 using System.Xml.Serialization;

@@ -5,7 +5,6 @@ using BioAssemblyBot.Core.Calibration.Gpio;
 using BioAssemblyBot.Core.Gpio;
 using BioAssemblyBot.Core.Physical.ModularStage;
 using BioAssemblyBot.Core.Physical.ModularStage.Insert;
-using BioAssemblyBot.Core.Utilities;
 using log4net;
 using System;
 using System.Collections.Generic;

@@ -1,8 +1,5 @@
-using BioAssemblyBot.Core.Calibration.Deserializers;
 using BioAssemblyBot.Core.Calibration.Gpio;
-using BioAssemblyBot.Core.Configuration;
 using BioAssemblyBot.Core.Gpio;
-using BioAssemblyBot.Core.Robotics.Calibration;
 using BioAssemblyBot.Core.Temperature;
 using log4net;
 using System;

@@ -1,18 +1,8 @@
 using BioAssemblyBot.ComputerVision;
-using Calbetor.Data.Injection.V1;
-using Calbetor.Data.TissueAssembly.V1;
-using Calbetor.Data.TissueAssembly.V1.KitAssemblyWorkstationToolTypes;
-using Calbetor.Hardware.MotorController.V1;
-using Calbetor.Hardware.TissueAssembly.Workstation.V1;
 using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.Containers;
 using BioAssemblyBot.Core.Extensions;
-using BioAssemblyBot.Core.Logging;
-using BioAssemblyBot.Core.Rendering;
-using BioAssemblyBot.Core.ResourceAccess;
-using BioAssemblyBot.Core.Service.TissueAssembly;
 using BioAssemblyBot.Core.Temperature;
-using BioAssemblyBot.Core.Visualization;
 using BioAssemblyBot.Core.Provider;
 using BioAssemblyBot.Tools.Pipette;
 using System;
@@ -27,12 +17,8 @@ using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using CALBETOR.PickAndPlace;
-using BioAssemblyBot.Core.ToolPickUp;
 using BioAssemblyBot.Core.Pipette;
-using Calbetor.Hardware.TissueGripper.Core.V1;
-using Machine.V1;
 using CALBETOR.SingleCellDispense.Core;
-using Calbetor.Data.SingleCell.V1.WellMap;
 
 namespace BioAssemblyBot.Core.Physical {
   /// <summary>

@@ -1,12 +1,9 @@
 using CALBETOR.Core.Geometry;
-using CALBETOR.Core.Math;
 using BioAssemblyBot.Core.Containers;
-using BioAssemblyBot.Core.Experiment;
 using BioAssemblyBot.Core.Gpio;
 using BioAssemblyBot.Core.LightController;
 using BioAssemblyBot.Core.Microcontroller;
 using BioAssemblyBot.Core.Physical.Dispenser;
-using BioAssemblyBot.Core.PrintJob;
 using BioAssemblyBot.Core.Provider;
 using BioAssemblyBot.Core.SingleCell;
 using BioAssemblyBot.Core.Temperature;
@@ -51,32 +48,32 @@ namespace BioAssemblyBot.Core.Physical {
         /// enumeration, takes no lock, and reflects tools added or removed since the property was
         /// read.
         /// </summary>
-        public IEnumerable<Tool> AmbientTools => Tools.Where(t => t.ToolType == ToolType.A);
-        public IEnumerable<Tool> AmbientLargeCapacityTools => Tools.Where(t => t.ToolType == ToolType.AA);
-        public IEnumerable<Tool> AmbientDualDispenseTools => Tools.Where(t => t.ToolType == ToolType.AE);
-        public IEnumerable<Tool> AmbientDualTipTools => Tools.Where(t => t.ToolType == ToolType.AF);
-        public IEnumerable<Tool> AmbientLightHead278Tools => Tools.Where(t => t.ToolType == ToolType.C278);
-        public IEnumerable<Tool> AmbientLightHead365Tools => Tools.Where(t => t.ToolType == ToolType.C365);
-        public IEnumerable<Tool> AmbientLightHead385Tools => Tools.Where(t => t.ToolType == ToolType.C385);
-        public IEnumerable<Tool> AmbientLightHead400Tools => Tools.Where(t => t.ToolType == ToolType.C400);
+        public IEnumerable<Tool> AmbientTools => Tools.Where(t => t.ToolType == ToolType.Ambient);
+        public IEnumerable<Tool> AmbientLargeCapacityTools => Tools.Where(t => t.ToolType == ToolType.AmbientLargeCapacity);
+        public IEnumerable<Tool> AmbientDualDispenseTools => Tools.Where(t => t.ToolType == ToolType.AmbientDualDispense);
+        public IEnumerable<Tool> AmbientDualTipTools => Tools.Where(t => t.ToolType == ToolType.AmbientDualTip);
+        public IEnumerable<Tool> AmbientLightHead278Tools => Tools.Where(t => t.ToolType == ToolType.AmbientLightHead278);
+        public IEnumerable<Tool> AmbientLightHead365Tools => Tools.Where(t => t.ToolType == ToolType.AmbientLightHead365);
+        public IEnumerable<Tool> AmbientLightHead385Tools => Tools.Where(t => t.ToolType == ToolType.AmbientLightHead385);
+        public IEnumerable<Tool> AmbientLightHead400Tools => Tools.Where(t => t.ToolType == ToolType.AmbientLightHead400);
         /// <summary>
         /// The order of the Concat calls sets the enumeration order: all 278 tools come first, then
         /// 365, 385 and 400.
         /// </summary>
         public IEnumerable<Tool> AmbientLightHeadTools => AmbientLightHead278Tools.Concat(AmbientLightHead365Tools).Concat(AmbientLightHead385Tools).Concat(AmbientLightHead400Tools);
-        public IEnumerable<Tool> AmbientMechanicalDispenseTools => Tools.Where(t => t.ToolType == ToolType.D);
-        public IEnumerable<Tool> AmbientMechanicalDispenseCustomTools => Tools.Where(t => t.ToolType == ToolType.DC);
+        public IEnumerable<Tool> AmbientMechanicalDispenseTools => Tools.Where(t => t.ToolType == ToolType.AmbientMechanicalDispense);
+        public IEnumerable<Tool> AmbientMechanicalDispenseCustomTools => Tools.Where(t => t.ToolType == ToolType.AmbientMechanicalDispenseCustom);
 
-        public IEnumerable<Tool> AmbientViproHead500Tools => Tools.Where(t => t.ToolType == ToolType.E500);
-        public IEnumerable<Tool> AmbientPipetteTools => Tools.Where(t => t.ToolType == ToolType.P);
-        public IEnumerable<Tool> AmbientPipette8ChannelTools => Tools.Where(t => t.ToolType == ToolType.P8);
-        public IEnumerable<Tool> AmbientRingLight365Tools => Tools.Where(t => t.ToolType == ToolType.R365);
-        public IEnumerable<Tool> AmbientRingLight405Tools => Tools.Where(t => t.ToolType == ToolType.R405);
-        public IEnumerable<Tool> AmbientSingleCellTools => Tools.Where(t => t.ToolType == ToolType.S);
-        public IEnumerable<Tool> AmbientPuredyneKitBTools => Tools.Where(t => t.ToolType == ToolType.A4K2B);
+        public IEnumerable<Tool> AmbientViproHead500Tools => Tools.Where(t => t.ToolType == ToolType.AmbientViproHead500);
+        public IEnumerable<Tool> AmbientPipetteTools => Tools.Where(t => t.ToolType == ToolType.AmbientPipette);
+        public IEnumerable<Tool> AmbientPipette8ChannelTools => Tools.Where(t => t.ToolType == ToolType.AmbientPipette8Channel);
+        public IEnumerable<Tool> AmbientRingLight365Tools => Tools.Where(t => t.ToolType == ToolType.AmbientRingLight365);
+        public IEnumerable<Tool> AmbientRingLight405Tools => Tools.Where(t => t.ToolType == ToolType.AmbientRingLight405);
+        public IEnumerable<Tool> AmbientSingleCellTools => Tools.Where(t => t.ToolType == ToolType.AmbientSingleCell);
+        public IEnumerable<Tool> AmbientPuredyneKitBTools => Tools.Where(t => t.ToolType == ToolType.AmbientPuredyneKitB);
 
-        public IEnumerable<Tool> CoolingTools => Tools.Where(t => t.ToolType == ToolType.TCV2);
-        public IEnumerable<Tool> CoolingV2Tools => Tools.Where(t => t.ToolType == ToolType.TC2);
+        public IEnumerable<Tool> CoolingTools => Tools.Where(t => t.ToolType == ToolType.Cooling);
+        public IEnumerable<Tool> CoolingV2Tools => Tools.Where(t => t.ToolType == ToolType.CoolingV2);
 
         /// <summary>
         /// Pipette, 8-channel pipette, single-cell, probe, heating/cooling (TC), heating
@@ -89,24 +86,24 @@ namespace BioAssemblyBot.Core.Physical {
                 .Concat(AmbientMechanicalDispenseTools).Concat(AmbientMechanicalDispenseCustomTools).Concat(AmbientViproHead500Tools)
                 .Concat(CoolingTools).Concat(CoolingV2Tools).Concat(HeatingTools).Concat(HeatingV2Tools);
 
-        public IEnumerable<Tool> DisplacementSensorTools => Tools.Where(t => t.ToolType == ToolType.X);
-        public IEnumerable<Tool> HeatingTools => Tools.Where(t => t.ToolType == ToolType.TH3);
-        public IEnumerable<Tool> HeatingCoolingTools => Tools.Where(t => t.ToolType == ToolType.TC);
-        public IEnumerable<Tool> HeatingRingLight365Tools => Tools.Where(t => t.ToolType == ToolType.TR365);
-        public IEnumerable<Tool> HeatingRingLight405Tools => Tools.Where(t => t.ToolType == ToolType.TR405);
-        public IEnumerable<Tool> HeatingV2Tools => Tools.Where(t => t.ToolType == ToolType.TH2);
+        public IEnumerable<Tool> DisplacementSensorTools => Tools.Where(t => t.ToolType == ToolType.DisplacementSensor);
+        public IEnumerable<Tool> HeatingTools => Tools.Where(t => t.ToolType == ToolType.Heating);
+        public IEnumerable<Tool> HeatingCoolingTools => Tools.Where(t => t.ToolType == ToolType.HeatingCooling);
+        public IEnumerable<Tool> HeatingRingLight365Tools => Tools.Where(t => t.ToolType == ToolType.HeatingRingLight365);
+        public IEnumerable<Tool> HeatingRingLight405Tools => Tools.Where(t => t.ToolType == ToolType.HeatingRingLight405);
+        public IEnumerable<Tool> HeatingV2Tools => Tools.Where(t => t.ToolType == ToolType.HeatingV2);
         public IEnumerable<Tool> RingLightTools => AmbientRingLight365Tools.Concat(AmbientRingLight405Tools).Concat(HeatingRingLight365Tools).Concat(HeatingRingLight405Tools);
         public IEnumerable<Tool> UvCuringTools => RingLightTools.Concat(AmbientLightHeadTools);
-        public IEnumerable<Tool> MechanicalPickAndPlaceTools => Tools.Where(t => t.ToolType == ToolType.Mp);
-        public IEnumerable<Tool> ProbeTools => Tools.Where(t => t.ToolType == ToolType.Ps);
+        public IEnumerable<Tool> MechanicalPickAndPlaceTools => Tools.Where(t => t.ToolType == ToolType.MechanicalPickAndPlace);
+        public IEnumerable<Tool> ProbeTools => Tools.Where(t => t.ToolType == ToolType.Probe);
         /// <summary>
         /// This is a plain Concat with no Distinct, so a dispensable tool that is also flagged
         /// VisionDetectable is yielded twice.
         /// </summary>
         public IEnumerable<Tool> VisionDetectableTools => DispensableTools.Concat(Tools.Where(t => t.VisionDetectable));
-        public IEnumerable<Tool> VoltronTools => Tools.Where(t => t.ToolType == ToolType.T);
+        public IEnumerable<Tool> VoltronTools => Tools.Where(t => t.ToolType == ToolType.Voltron);
 
-        public IEnumerable<Tool> AmbientTissueGripperTools => Tools.Where(t => t.ToolType == ToolType.Tg);
+        public IEnumerable<Tool> AmbientTissueGripperTools => Tools.Where(t => t.ToolType == ToolType.AmbientTissueGripper);
 
         public ToolChangeSystem ToolChangeSystem => ToolChangeSystem.QuickConnector;
 
@@ -214,8 +211,8 @@ namespace BioAssemblyBot.Core.Physical {
         /// This list covers TCV2, TH3, TC, TR405, TR365 and TH2. It must be kept in step with the
         /// temperature ToolType values by hand.
         /// </summary>
-        public IEnumerable<Tool> TemperatureTools => Tools.Where(t => t.ToolType == ToolType.TCV2 || t.ToolType == ToolType.TH3 || t.ToolType == ToolType.TC 
-        || t.ToolType == ToolType.TR405 || t.ToolType == ToolType.TR365 || t.ToolType == ToolType.TH2);
+        public IEnumerable<Tool> TemperatureTools => Tools.Where(t => t.ToolType == ToolType.Cooling || t.ToolType == ToolType.Heating || t.ToolType == ToolType.HeatingCooling 
+        || t.ToolType == ToolType.HeatingRingLight405 || t.ToolType == ToolType.HeatingRingLight365 || t.ToolType == ToolType.HeatingV2);
         public VisionTipDetector VisionTipDetector {
             get {
                 lock (_lockPhysicalObjects) {
@@ -250,15 +247,15 @@ namespace BioAssemblyBot.Core.Physical {
         /// </summary>
         public ILightController LightControllerForToolType(ToolType? toolType) {
             switch (toolType) {
-                case ToolType.C365:
-                case ToolType.C278:
-                case ToolType.C385:
-                case ToolType.C400:
+                case ToolType.AmbientLightHead365:
+                case ToolType.AmbientLightHead278:
+                case ToolType.AmbientLightHead385:
+                case ToolType.AmbientLightHead400:
                     return LightHeadController;
-                case ToolType.R365:
-                case ToolType.R405:
-                case ToolType.TR365:
-                case ToolType.TR405:
+                case ToolType.AmbientRingLight365:
+                case ToolType.AmbientRingLight405:
+                case ToolType.HeatingRingLight365:
+                case ToolType.HeatingRingLight405:
                     return RingLightController;
             }
             return null;

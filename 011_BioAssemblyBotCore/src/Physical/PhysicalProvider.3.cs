@@ -6,10 +6,10 @@ using System.ServiceModel;
 using Calbetor.Hardware;
 using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.Calibration.Gpio;
-using BioAssemblyBot.Core.Calibration.Hardware;
 using BioAssemblyBot.Core.Calibration.PhysicalObject;
 using BioAssemblyBot.Core.Temperature;
 using Newtonsoft.Json;
+using BioAssemblyBot.Core.Properties;
 
 namespace BioAssemblyBot.Core.Physical
 {

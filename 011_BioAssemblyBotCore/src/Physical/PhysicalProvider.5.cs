@@ -3,7 +3,6 @@ using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.Calibration.Gpio;
 using BioAssemblyBot.Core.Calibration.RobotCalibration;
 using BioAssemblyBot.Core.Physical.Dispenser;
-using BioAssemblyBot.Core.Physical.HeaterCooler;
 using log4net;
 using System;
 using System.Linq;

@@ -6,15 +6,10 @@ using BioAssemblyBot.ComputerVision;
 
 using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.Calibration.Gpio;
-using CALBETOR.Utilities;
 using BioAssemblyBot.Core.Microcontroller;
-using BioAssemblyBot.Core.Messaging;
-using CALBETOR_UI.Service;
-using BioAssemblyBot.Core.Settings;
 using BioAssemblyBot.Core.RobotController;
 using BioAssemblyBot.Core.SingleCell;
 using BioAssemblyBot.Core.Temperature;
-using BioAssemblyBot.Core.ChipLocator;
 using BioAssemblyBot.Core.LightController;
 
 namespace BioAssemblyBot.Core.Physical
@@ -248,7 +243,7 @@ namespace BioAssemblyBot.Core.Physical
         var ti = robot.IdentifyTool(e.Signal);
 
         // Control for flickering tool ID readings 
-        var addingNewTool = currentTool == null && ti.Type != ToolType.NoTool;
+        var addingNewTool = currentTool == null && ti.Type != ToolType.Unknown;
         // A reading that matches the current tool type does nothing, so repeated identical
         // readings never remove and re-add the tool.
         var changingToolType = currentTool != null && ti.Type != currentTool.ToolType;
@@ -283,7 +278,7 @@ namespace BioAssemblyBot.Core.Physical
           // event is still raised.
           if (Tools != null)
           {
-            if (ti.Type != ToolType.NoTool)
+            if (ti.Type != ToolType.Unknown)
             {
               // try to identify which tool we have, given what we've learned from the arm
 
@@ -337,7 +332,7 @@ namespace BioAssemblyBot.Core.Physical
           var toolId = new ToolIdentifier(tool.ToolType, tool.Identifier);
 
         // Control for flickering tool ID readings 
-        var addingNewTool = currentTool == null && tool.ToolType != ToolType.NoTool; //adding new tool
+        var addingNewTool = currentTool == null && tool.ToolType != ToolType.Unknown; //adding new tool
         var changingToolType = currentTool != null && tool.ToolType != currentTool.ToolType; //changing tool type
         if (addingNewTool || changingToolType)
         {
@@ -346,7 +341,7 @@ namespace BioAssemblyBot.Core.Physical
 
             if (Tools != null)
             {
-                if (tool.ToolType != ToolType.NoTool)
+                if (tool.ToolType != ToolType.Unknown)
                 {
                   bay.AddTool(tool);
                 }
@@ -388,7 +383,7 @@ namespace BioAssemblyBot.Core.Physical
         var ti = bay.IdentifyTool(e.Signal);
 
         // Control for flickering tool ID readings 
-        var addingNewTool = currentTool == null && ti.Type != ToolType.NoTool;
+        var addingNewTool = currentTool == null && ti.Type != ToolType.Unknown;
         var changingToolType = currentTool != null && ti.Type != currentTool.ToolType;
         if (addingNewTool || changingToolType)
         {
@@ -397,7 +392,7 @@ namespace BioAssemblyBot.Core.Physical
 
           if (Tools != null)
           {
-            if (ti.Type != ToolType.NoTool)
+            if (ti.Type != ToolType.Unknown)
             {
               // try to identify which tool we have, given what we've learned from the bay
               var tool = GetMostAppropriateTool(ti);

@@ -1,5 +1,4 @@
 using Calbetor.Hardware.MotorController;
-using CALBETOR.Core.Exceptions;
 using CALBETOR.Core.Geometry;
 using BioAssemblyBot.Core.Calibration.Gpio;
 using BioAssemblyBot.Core.Gpio;

@@ -1,6 +1,5 @@
 using BioAssemblyBot.Core.ResourceConsumption;
 using BioAssemblyBot.Core.SingleCell;
-using BioAssemblyBot.Core.Util;
 using log4net;
 using System;
 using System.IO;

@@ -1,4 +1,3 @@
-using BioAssemblyBot.Core.Util;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

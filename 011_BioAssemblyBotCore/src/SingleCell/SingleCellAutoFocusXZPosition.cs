@@ -1,5 +1,4 @@
 using CALBETOR.Core.Geometry;
-using BioAssemblyBot.Core.Vision;
 
 namespace BioAssemblyBot.Core.SingleCell
 {

@@ -1,6 +1,5 @@
 using CALBETOR.Core.Geometry;
 using BioAssemblyBot.Core.SingleCellStageProvider;
-using BioAssemblyBot.Core.Vision;
 
 namespace BioAssemblyBot.Core.SingleCell
 {

@@ -10,7 +10,6 @@ using CALBETOR.SingleCellDispense.Core.Models.Responses;
 using Newtonsoft.Json;
 using log4net;
 using CALBETOR.Core;
-using CALBETOR.Core.Models.Responses;
 using System.Threading;
 using BioAssemblyBot.Core.SingleCellStageProvider;
 using System.Linq;

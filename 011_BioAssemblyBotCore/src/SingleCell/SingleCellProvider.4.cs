@@ -1,12 +1,9 @@
 using CALBETOR;
 using CALBETOR.Core.Geometry;
-using CALBETOR.DispenseCore;
 using CALBETOR.SingleCellDispense.Core.Models;
 using CALBETOR.SingleCellDispense.Core.Models.Requests;
 using CALBETOR.SingleCellDispense.Core.Models.Responses;
-using BioAssemblyBot.Core.Cartridge;
 using BioAssemblyBot.Core.SingleCellStageProvider;
-using BioAssemblyBot.Core.Slides;
 using log4net;
 using MathNet.Numerics;
 using Newtonsoft.Json;

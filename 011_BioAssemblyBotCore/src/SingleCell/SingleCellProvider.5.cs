@@ -16,11 +16,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using CALBETOR.SingleCellDispense.Core;
 using Grpc.Core;
-using SpecializedTools.Pipette.Enums;
-using CALBETOR.SingleCellDispense.Core.Enums;
-using CALBETOR.SingleCellDispense.Core.Exceptions;
-using LamarWrapper;
-using BioAssemblyBot.Core.Utilities;
 
 namespace BioAssemblyBot.Core.SingleCell
 {

@@ -8,30 +8,19 @@ using System.ServiceModel;
 using System.Net.Http;
 using System.Text;
 using Newtonsoft.Json;
-using Calbetor.Data.TissueAssembly.Requests;
-using BioAssemblyBot.ComputerVision.Services.Funding.SingleCell;
-using Calbetor.Data.TissueAssembly.Responses;
 using BioAssemblyBot.Core.SingleCellStageProvider;
 using CALBETOR.SingleCellDispense.Core.Models;
 using GraphQL;
 using GraphQL.Client.Http;
 using System.IO;
 using CALBETOR.SingleCellDispense.Core.Models.Responses;
-using BioAssemblyBot.Core.Comm;
-using Calbetor.Data.Pipette.GraphQl;
-using Calbetor.Data.Pipette.Interfaces;
 using CALBETOR.SingleCellDispense.Core.Models.Requests;
-using Calbetor.Data.SingleCell.GraphQl.Requests;
 using BioAssemblyBot.Tools.Pipette;
 using CALBETOR.Core.Geometry;
-using BioAssemblyBot.ComputerVision.Entities.CameraStreaming;
 using Calbetor.Data.SingleCell.ToolPath;
 using Color = System.Drawing.Color;
-using Calbetor.Data.SingleCell.GraphQl;
 using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.ComputerVision;
-using Calbetor.Data.SingleCell.Process;
-using Calbetor.Data.SingleCell.RobotParameters;
 
 #nullable enable
 namespace BioAssemblyBot.Core.SingleCell;
@@ -294,7 +283,7 @@ public sealed partial class SingleCellProvider : ISingleCellProvider
 				_ = Logger.Info("Tip-center scan: " + $"move up dz={vertDist}");
 			}
 
-			if (!_robotTransportLayer.MoveToPoint(candidate, 1, RobotPartArm.Left))
+			if (!_robotTransportLayer.MoveToPoint(candidate, 1, RobotPartArm.Lefty))
 			{
 				string msg = $"Unable to move to the selected compressed tip XZ scan point={candidate}" + $", iteration {itCount} out of 20";
 				_ = Logger.Error(msg);

@@ -6,7 +6,6 @@ using BioAssemblyBot.Core.Calibration.Gpio;
 using BioAssemblyBot.Core.Calibration.Temperature;
 using BioAssemblyBot.Core.Gpio;
 using BioAssemblyBot.Core.Physical;
-using BioAssemblyBot.Core.WebApi.WebApiLite;
 using log4net;
 
 namespace BioAssemblyBot.Core.Temperature

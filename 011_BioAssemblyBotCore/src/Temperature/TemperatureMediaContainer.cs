@@ -1,6 +1,5 @@
 using CALBETOR.Core.Geometry;
 using BioAssemblyBot.Core.Calibration;
-using BioAssemblyBot.Core.Database;
 using BioAssemblyBot.Core.Gpio;
 using BioAssemblyBot.Core.Physical;
 using log4net;

@@ -2,7 +2,6 @@ using CALBETOR.Core.Geometry;
 using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.Calibration.RobotCalibration;
 using BioAssemblyBot.Core.Calibration.Temperature;
-using BioAssemblyBot.Core.Database;
 using BioAssemblyBot.Core.Gpio;
 using BioAssemblyBot.Core.Physical;
 using log4net;

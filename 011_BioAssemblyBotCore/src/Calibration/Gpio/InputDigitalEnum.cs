@@ -1,4 +1,3 @@
-using BioAssemblyBot.Core.Communications;
 
 namespace BioAssemblyBot.Core.Calibration.Gpio
 {

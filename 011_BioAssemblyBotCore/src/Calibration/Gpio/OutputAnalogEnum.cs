@@ -1,4 +1,3 @@
-using BioAssemblyBot.Core.Communications;
 using System;
 
 namespace BioAssemblyBot.Core.Calibration.Gpio

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using BioAssemblyBot.Core.Calibration.RobotCalibration;
 using BioAssemblyBot.Core.Physical;
-using BioAssemblyBot.Core.Profile;
 using System.Xml.Serialization;
 using CALBETOR.Core.Geometry;
 

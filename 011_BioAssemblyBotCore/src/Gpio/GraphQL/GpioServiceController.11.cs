@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using BioAssemblyBot.Tools.Pipette;
 using System.Linq.Expressions;
 using GraphQL;
-using CALBETOR.Extensions.Linq.Expressions;
 using BioAssemblyBot.Core.Calibration.Gpio;
 using BioAssemblyBot.Core.Gpio.Diagnostic;
 

@@ -3,7 +3,6 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using BioAssemblyBot.Core.Calibration.Gpio;
 using BioAssemblyBot.Core.Gpio.Diagnostic;
-using BioAssemblyBot.Core.Service;
 
 namespace BioAssemblyBot.Core.Gpio.GraphQL
 {

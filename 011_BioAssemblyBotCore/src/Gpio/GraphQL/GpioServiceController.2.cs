@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 
-using BioAssemblyBot.Core.Logging;
 using BioAssemblyBot.Core.Gpio.Diagnostic;
 
 using GraphQL;

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using AssemblyControlServiceTest.Resources;
 using BioAssemblyBot.Core.Calibration.Gpio;
 using BioAssemblyBot.Core.Gpio.Diagnostic;
 using GraphQL;

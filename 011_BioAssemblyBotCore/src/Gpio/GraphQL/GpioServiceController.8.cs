@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Threading.Tasks;
 using BioAssemblyBot.Core.Gpio.Diagnostic;
-using BioAssemblyBot.Core.Settings;
 using GraphQL;
 using Newtonsoft.Json;
 using log4net;

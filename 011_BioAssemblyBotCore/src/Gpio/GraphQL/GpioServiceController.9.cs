@@ -6,7 +6,6 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Threading.Tasks;
 using Calbetor.Hardware;
-using Calbetor.Hardware.MotorController.Core;
 using System.Linq.Expressions;
 using BioAssemblyBot.Core.Gpio.Diagnostic;
 using static BioAssemblyBot.Core.Gpio.Diagnostic.DiagnosticDigitalPwmsChangedEventArgs;

@@ -1,4 +1,3 @@
-using MotionControllerManualTest;
 
 namespace BioAssemblyBot.Core.Gpio.GraphQL
 {

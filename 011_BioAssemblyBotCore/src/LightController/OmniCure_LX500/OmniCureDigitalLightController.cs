@@ -5,7 +5,6 @@ using BioAssemblyBot.Core.Calibration.LightHead;
 using BioAssemblyBot.Core.LightController.OmniCure_LS100;
 using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.Provider;
-using BioAssemblyBot.Core.Service;
 using log4net;
 using System;
 using System.Collections.Generic;

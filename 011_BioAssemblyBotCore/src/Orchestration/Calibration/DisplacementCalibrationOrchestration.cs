@@ -8,7 +8,6 @@ using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.Provider;
 using log4net;
 using MathNet.Numerics;
-using BioAssemblyBot.Core.Physical.StorageBayOrchestration;
 
 namespace BioAssemblyBot.Core.Orchestration.Calibration
 {

@@ -11,7 +11,7 @@ namespace BioAssemblyBot.Core.Orchestration.Calibration
     /// Fills Bays with the provider's storage bays sorted by number and records the tool found in
     /// each one in HadToolIdentifier.
     /// </summary>
-    public sealed class GetStorageBayCalibrationsOrchestration : Orchestration
+    public sealed class GetStorageBayCalibrationsOrchestration : Components.Orchestration
     {
         private IPhysicalProvider physicalProvider;
         public StorageBay[] Bays;

@@ -175,6 +175,12 @@ namespace BioAssemblyBot.Core.Orchestration.Components
             }
         }
 
+        // Hidden string (obfuscator table): gives back its key.
+        protected static string Localize(int key)
+        {
+            return o.aff(key);
+        }
+
         protected void FireOnExceptionThrown(OrchestrationException e)
         {
             if (OnExceptionThrown == null)

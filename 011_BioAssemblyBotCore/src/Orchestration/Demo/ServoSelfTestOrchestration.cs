@@ -45,7 +45,7 @@ namespace BioAssemblyBot.Core.Orchestration.Demo
     /// Base for servo self tests: verifies every taught point exists, counts down, then repeats
     /// RunOneDemoIteration while the robot stays in the Calibration print state.
     /// </summary>
-    public abstract class ServoSelfTestOrchestration : Orchestration
+    public abstract class ServoSelfTestOrchestration : Components.Orchestration
     {
         protected readonly IRobotProvider Robot;
         protected readonly IPhysicalProvider PhysicalProvider;

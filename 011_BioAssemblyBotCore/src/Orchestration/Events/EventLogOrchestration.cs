@@ -11,7 +11,7 @@ namespace BioAssemblyBot.Core.Orchestration.Events
     /// <seealso cref="BioAssemblyBot.Core.Orchestration.Components.Orchestration" />
     [DataContract]
     [KnownType(typeof(EventLogOrchestration))]
-    public sealed class EventLogOrchestration : Orchestration
+    public sealed class EventLogOrchestration : Components.Orchestration
     {
         /// <summary>
         /// The event sender

@@ -11,7 +11,7 @@ namespace BioAssemblyBot.Core.Orchestration.General
     /// Orchestration to engage the connector to the tool
     /// </summary>
     /// <seealso cref="BioAssemblyBot.Core.Orchestration.Components.Orchestration" />
-    public sealed class EngageConnectionOrchestration : Orchestration
+    public sealed class EngageConnectionOrchestration : Components.Orchestration
     {
         /// <summary>
         /// The robot object

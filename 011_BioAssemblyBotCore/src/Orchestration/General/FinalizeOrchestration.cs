@@ -10,7 +10,7 @@ namespace BioAssemblyBot.Core.Orchestration.General
     /// Orchestration that returns the robot to the ready state after a series of orchestrations has been run
     /// </summary>
     /// <seealso cref="BioAssemblyBot.Core.Orchestration.Components.Orchestration" />
-    public sealed class FinalizeOrchestration : Orchestration
+    public sealed class FinalizeOrchestration : Components.Orchestration
     {
         /// <summary>
         /// The robot

@@ -4,14 +4,8 @@ using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.Gpio;
 using BioAssemblyBot.Core.Orchestration.Components;
 using BioAssemblyBot.Core.Physical;
-using BioAssemblyBot.Core.Physical.Centrifuges;
 using BioAssemblyBot.Core.Physical.Dispenser;
-using BioAssemblyBot.Core.Physical.Hepafan;
-using BioAssemblyBot.Core.Physical.ThermoCyclers;
-using BioAssemblyBot.Core.PositionController;
 using BioAssemblyBot.Core.Provider;
-using BioAssemblyBot.Core.Shaking;
-using BioAssemblyBot.Core.Tools;
 using log4net;
 
 namespace BioAssemblyBot.Core.Orchestration.General
@@ -20,7 +14,7 @@ namespace BioAssemblyBot.Core.Orchestration.General
     /// Orchestration to reset the controller.
     /// </summary>
     /// <seealso cref="BioAssemblyBot.Core.Orchestration.Components.Orchestration" />
-    public sealed class ResetControllerOrchestration : Orchestration
+    public sealed class ResetControllerOrchestration : Components.Orchestration
     {
         /// <summary>
         /// The robot

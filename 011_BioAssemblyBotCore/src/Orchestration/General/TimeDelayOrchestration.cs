@@ -10,7 +10,7 @@ namespace BioAssemblyBot.Core.Orchestration.General
     /// Orchestration which delays the system for a defined amount of time
     /// </summary>
     /// <seealso cref="BioAssemblyBot.Core.Orchestration.Components.Orchestration" />
-    public sealed class TimeDelayOrchestration : Orchestration
+    public sealed class TimeDelayOrchestration : Components.Orchestration
     {
         /// <summary>
         /// The _log

@@ -14,7 +14,7 @@ namespace BioAssemblyBot.Core.Orchestration.HepaFan
     /// </summary>
     [DataContract]
     [KnownType(typeof(HepaFanOrchestration))]
-    public sealed class HepaFanOrchestration : Orchestration
+    public sealed class HepaFanOrchestration : Components.Orchestration
     {
         private readonly IRobotProvider _robotProvider;
         private readonly ILog _log = LogManager.GetLogger(typeof(HepaFanOrchestration));

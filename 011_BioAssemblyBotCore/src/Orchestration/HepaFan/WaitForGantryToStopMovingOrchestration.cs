@@ -11,7 +11,7 @@ namespace BioAssemblyBot.Core.Orchestration.HepaFan
     /// </summary>
     [DataContract]
     [KnownType(typeof(WaitForGantryToStopMovingOrchestration))]
-    public sealed class WaitForGantryToStopMovingOrchestration : Orchestration
+    public sealed class WaitForGantryToStopMovingOrchestration : Components.Orchestration
     {
         private readonly ILog _log;
         private readonly IGantryController _gantryController;

@@ -14,7 +14,7 @@ namespace BioAssemblyBot.Core.Orchestration.Lights
     /// </summary>
     [DataContract]
     [KnownType(typeof(GetLightsOrchestration))]
-    public sealed class GetLightsOrchestration : Orchestration
+    public sealed class GetLightsOrchestration : Components.Orchestration
     {
         private readonly ILog _log = LogManager.GetLogger(typeof(GetLightsOrchestration));
 

@@ -15,7 +15,7 @@ namespace BioAssemblyBot.Core.Orchestration.Lights
     /// </summary>
     [DataContract]
     [KnownType(typeof(SetLightsOrchestration))]
-    public sealed class SetLightsOrchestration : Orchestration
+    public sealed class SetLightsOrchestration : Components.Orchestration
     {
         private readonly ILog _log = LogManager.GetLogger(typeof(SetLightsOrchestration));
 

@@ -16,7 +16,7 @@ namespace BioAssemblyBot.Core.Orchestration.Lights
     /// </summary>
     [DataContract]
     [KnownType(typeof(ToggleLightOrchestration))]
-    public sealed class ToggleLightOrchestration : Orchestration
+    public sealed class ToggleLightOrchestration : Components.Orchestration
     {
         private readonly ILog _log = LogManager.GetLogger(typeof(ToggleLightOrchestration));
 

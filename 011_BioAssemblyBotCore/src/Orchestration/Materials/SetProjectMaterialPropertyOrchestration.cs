@@ -37,7 +37,7 @@ namespace BioAssemblyBot.Core.Orchestration.Materials
     /// optionally saves it, and pushes it to the running print when the print belongs to the same
     /// project.
     /// </summary>
-    public class SetProjectMaterialPropertyOrchestration : Orchestration
+    public class SetProjectMaterialPropertyOrchestration : Components.Orchestration
     {
         private readonly ILog _logger = LogManager.GetLogger(typeof(SetProjectMaterialPropertyOrchestration));
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using log4net;
 
 using BioAssemblyBot.Core.Orchestration.Components;
-using BioAssemblyBot.Core.Orchestration.Components.RobotSpecification;
 using BioAssemblyBot.Core.Physical.Dispenser;
 using BioAssemblyBot.Core.Provider;
 

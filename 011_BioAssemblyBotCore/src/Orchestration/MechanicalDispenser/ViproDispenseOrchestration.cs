@@ -5,7 +5,6 @@ using System.Threading;
 using log4net;
 
 using BioAssemblyBot.Core.Orchestration.Components;
-using BioAssemblyBot.Core.Orchestration.Components.RobotSpecification;
 using BioAssemblyBot.Core.Physical.Dispenser;
 using BioAssemblyBot.Core.Provider;
 

@@ -1,6 +1,5 @@
 using System;
 using log4net;
-using Calbetor.Robot.ReadOnlyCalibration;
 using BioAssemblyBot.Core.Calibration;
 using CALBETOR.Core.Geometry;
 using BioAssemblyBot.Core.Gamepad;

@@ -3,7 +3,6 @@ using log4net;
 using BioAssemblyBot.Core.Orchestration.Components;
 using BioAssemblyBot.Core.Provider;
 using BioAssemblyBot.Core.Physical;
-using Calbetor.Robot.ReadOnlyCalibration;
 
 namespace BioAssemblyBot.Core.Orchestration.Movement
 {

@@ -5,7 +5,6 @@ using CALBETOR.Core.Geometry;
 using System;
 using System.Collections.Generic;
 using log4net;
-using Calbetor.Robot.ReadOnlyCalibration;
 
 namespace BioAssemblyBot.Core.Orchestration.Movement
 {

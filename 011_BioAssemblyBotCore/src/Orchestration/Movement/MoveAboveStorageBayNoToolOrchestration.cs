@@ -5,7 +5,6 @@ using CALBETOR.Core.Geometry;
 using BioAssemblyBot.Core.Provider;
 using System;
 using log4net;
-using Calbetor.Robot.ReadOnlyCalibration;
 
 namespace BioAssemblyBot.Core.Orchestration.Movement
 {

@@ -3,7 +3,6 @@ using BioAssemblyBot.Core.Orchestration.Components;
 using BioAssemblyBot.Core.Orchestration.Utilities;
 using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.Provider;
-using BioAssemblyBot.Core.VisionSystem.Providers;
 using log4net;
 using System;
 using System.Collections.Generic;
@@ -26,7 +25,7 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
         /// <summary>
         /// The arm defaults to the right arm; the requirements below only accept Right or Left.
         /// </summary>
-        public MoveAwayStorageBayRollbackOrchestration(IRobotProvider robot, IPhysicalProvider physicalProvider, StorageBay bay, string name, RobotPartArm arm = RobotPartArm.Right) :
+        public MoveAwayStorageBayRollbackOrchestration(IRobotProvider robot, IPhysicalProvider physicalProvider, StorageBay bay, string name, RobotPartArm arm = RobotPartArm.Righty) :
         base(robot, physicalProvider, name)
         {
             _storageBay = bay;
@@ -44,7 +43,7 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
                 new OrchestrationValidation(() => _storageBay.Position!=null, $"Bay Lacks Position - is this a plate in a bay?"),
                 new OrchestrationValidation(() => PhysicalProvider.Plate != null, $"Physical Provider Lacks Plate - is this a plate in a bay?"),
                 new OrchestrationValidation(() => !(_storageBay.Position?.XYZ?.X==0 && _storageBay.Position?.XYZ?.Y==0), $"Bay Position has 0 values in X and Y - is this a plate in a bay?"),
-                new OrchestrationValidation(() => _arm == RobotPartArm.Right || _arm == RobotPartArm.Left, $"Invalid arm used: {_arm}.")
+                new OrchestrationValidation(() => _arm == RobotPartArm.Righty || _arm == RobotPartArm.Lefty, $"Invalid arm used: {_arm}.")
             };
 
             // The requirements list is frozen here, so it cannot change after the orchestration is

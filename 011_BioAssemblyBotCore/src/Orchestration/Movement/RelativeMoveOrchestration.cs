@@ -1,5 +1,4 @@
 using CALBETOR.Core.Geometry;
-using BioAssemblyBot.Core.CALBETOR;
 using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.Extensions;
 using BioAssemblyBot.Core.Orchestration.Components;

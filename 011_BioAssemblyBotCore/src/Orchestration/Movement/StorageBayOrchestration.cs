@@ -11,7 +11,7 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
 	/// <summary>
 	/// Orchestration to move the scara stage above the specified Cal Station.
 	/// </summary>
-	public abstract class StorageBayOrchestration : Orchestration
+	public abstract class StorageBayOrchestration : Components.Orchestration
 	{
 		protected readonly IRobotProvider Robot;
 		protected readonly IPhysicalProvider PhysicalProvider;

@@ -9,9 +9,7 @@ using BioAssemblyBot.Core.BioStorageBotController;
 using BioAssemblyBot.Core.MicroscopeController;
 using BioAssemblyBot.Core.Provider;
 using BioAssemblyBot.Core.Physical;
-using BioAssemblyBot.Core.Physical.Modules;
 using BioAssemblyBot.Core.Physical.Robots;
-using BioAssemblyBot.Core.Utility;
 using log4net;
 using System;
 using System.Collections.Generic;
@@ -19,8 +17,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using BioAssemblyBot.Core.Orchestration.Components;
-using BioAssemblyBot.Core.PickAndPlace;
-using CALBETOR.Core.Communications.Jobs;
 using System.ComponentModel;
 
 namespace BioAssemblyBot.Core.Orchestration.Pick_And_Place
@@ -564,7 +560,7 @@ namespace BioAssemblyBot.Core.Orchestration.Pick_And_Place
                 ToolU = station.FirstMicroplateGripperLocation.UVW.U,
                 ToolV = station.FirstMicroplateGripperLocation.UVW.V,
                 ToolW = station.FirstMicroplateGripperLocation.UVW.W,
-                ToolArmOrientation = RobotPartArm.Right.ToString(),
+                ToolArmOrientation = RobotPartArm.Righty.ToString(),
                 ToolSpeed = wayPoint.ToolSpeed,
                 ToolAcceleration = wayPoint.ToolAcceleration,
                 ToolVelocity = wayPoint.ToolVelocity
@@ -609,7 +605,7 @@ namespace BioAssemblyBot.Core.Orchestration.Pick_And_Place
                 ToolU = station.FirstMicroplateGripperLocation.UVW.U,
                 ToolV = station.FirstMicroplateGripperLocation.UVW.V,
                 ToolW = station.FirstMicroplateGripperLocation.UVW.W,
-                ToolArmOrientation = RobotPartArm.Right.ToString(),
+                ToolArmOrientation = RobotPartArm.Righty.ToString(),
                 ToolSpeed = wayPoint.ToolSpeed,
                 ToolAcceleration = wayPoint.ToolAcceleration,
                 ToolVelocity = wayPoint.ToolVelocity
@@ -660,7 +656,7 @@ namespace BioAssemblyBot.Core.Orchestration.Pick_And_Place
                 ToolU = station.FirstMicroplateGripperLocation.UVW.U,
                 ToolV = station.FirstMicroplateGripperLocation.UVW.V,
                 ToolW = station.FirstMicroplateGripperLocation.UVW.W,
-                ToolArmOrientation = RobotPartArm.Right.ToString(),
+                ToolArmOrientation = RobotPartArm.Righty.ToString(),
                 ToolSpeed = wayPoint.ToolSpeed,
                 ToolAcceleration = wayPoint.ToolAcceleration,
                 ToolVelocity = wayPoint.ToolVelocity
@@ -706,7 +702,7 @@ namespace BioAssemblyBot.Core.Orchestration.Pick_And_Place
                 ToolU = station.FirstMicroplateGripperLocation.UVW.U,
                 ToolV = station.FirstMicroplateGripperLocation.UVW.V,
                 ToolW = station.FirstMicroplateGripperLocation.UVW.W,
-                ToolArmOrientation = RobotPartArm.Right.ToString(),
+                ToolArmOrientation = RobotPartArm.Righty.ToString(),
                 ToolSpeed = wayPoint.ToolSpeed,
                 ToolAcceleration = wayPoint.ToolAcceleration,
                 ToolVelocity = wayPoint.ToolVelocity
@@ -863,7 +859,7 @@ namespace BioAssemblyBot.Core.Orchestration.Pick_And_Place
 
             var position = new Point3d(wayPoint.ToolX, wayPoint.ToolY, wayPoint.ToolZ);
             var orientation = new Point3d(wayPoint.ToolU, wayPoint.ToolV, wayPoint.ToolW);
-            RobotPartArm arm = RobotPartArm.Right;
+            RobotPartArm arm = RobotPartArm.Righty;
 
             RobotPartArm parsedArm;
             // An arm orientation that parses is honoured only on SeriesQuaviDexLinkLayoutB. On other
@@ -994,7 +990,7 @@ namespace BioAssemblyBot.Core.Orchestration.Pick_And_Place
                         var currentPoint = Robot.GetFullPositionAsSixAxisPoint(1);
                         // Which exit is used depends on the current arm. A Left arm must be
                         // flipped to Right before it can reach safety.
-                        if (currentPoint.Arm == RobotPartArm.Left)
+                        if (currentPoint.Arm == RobotPartArm.Lefty)
                         {
                             string incubatorName = Incubator?.GetIncubatorRobotIsIn();
                             if (!string.IsNullOrEmpty(incubatorName))
@@ -1007,7 +1003,7 @@ namespace BioAssemblyBot.Core.Orchestration.Pick_And_Place
                                 MoveFromFlipPositionToSafety(Robot);
                             }
                         }
-                        else if (currentPoint.Arm == RobotPartArm.Right)
+                        else if (currentPoint.Arm == RobotPartArm.Righty)
                         {
                             string imagerName = Imager?.GetImagerRobotIsIn();
                             string microscopeName = Microscope?.GetMicroscopeRobotIsIn();
@@ -1059,7 +1055,7 @@ namespace BioAssemblyBot.Core.Orchestration.Pick_And_Place
             if (currentPoint.XYZ.Z < entryPoint.XYZ.Z)
             {
                 currentPoint.XYZ.Z = entryPoint.XYZ.Z;
-                if (!robot.MoveToPoint(currentPoint, 1, RobotPartArm.Right))
+                if (!robot.MoveToPoint(currentPoint, 1, RobotPartArm.Righty))
                 {
                     string message = $"Failed to raise the robot to {currentPoint} inside the imager.";
                     Log.Error(message);
@@ -1067,7 +1063,7 @@ namespace BioAssemblyBot.Core.Orchestration.Pick_And_Place
                 }
             }
 
-            if (!robot.MoveToPoint(entryPoint, 1, RobotPartArm.Right))
+            if (!robot.MoveToPoint(entryPoint, 1, RobotPartArm.Righty))
             {
                 string message = $"Failed to move the robot to the imager entry point {entryPoint}.";
                 Log.Error(message);
@@ -1080,7 +1076,7 @@ namespace BioAssemblyBot.Core.Orchestration.Pick_And_Place
         private static void MoveThroughLeftCrossover(IRobotProvider robot, IGantryController gantry, string gantryName)
         {
             var leftCrossover = gantry.CrossoverPoint(gantryName, ToolType.MechanicalPickAndPlace, CrossoverPointType.Left);
-            if (!robot.MoveToPoint(leftCrossover, 1, RobotPartArm.Right))
+            if (!robot.MoveToPoint(leftCrossover, 1, RobotPartArm.Righty))
             {
                 string message = $"Failed to move the robot to the left gantry crossover point {leftCrossover}.";
                 Log.Error(message);
@@ -1103,7 +1099,7 @@ namespace BioAssemblyBot.Core.Orchestration.Pick_And_Place
             if (currentPoint.XYZ.Z < safetyPoint.XYZ.Z)
             {
                 currentPoint.XYZ.Z = safetyPoint.XYZ.Z;
-                if (!robot.MoveToPoint(currentPoint, 1, RobotPartArm.Right))
+                if (!robot.MoveToPoint(currentPoint, 1, RobotPartArm.Righty))
                 {
                     string message = $"Failed to raise the robot to {currentPoint} before crossing the gantry.";
                     Log.Error(message);
@@ -1111,7 +1107,7 @@ namespace BioAssemblyBot.Core.Orchestration.Pick_And_Place
                 }
             }
 
-            if (!robot.MoveToPoint(rightCrossover, 1, RobotPartArm.Right))
+            if (!robot.MoveToPoint(rightCrossover, 1, RobotPartArm.Righty))
             {
                 string message = $"Failed to move the robot to the right gantry crossover point {rightCrossover}.";
                 Log.Error(message);
@@ -1135,7 +1131,7 @@ namespace BioAssemblyBot.Core.Orchestration.Pick_And_Place
         private static void FlipToRightArm(IRobotProvider robot)
         {
             var currentPoint = robot.GetFullPositionAsSixAxisPoint(1);
-            if (currentPoint.Arm != RobotPartArm.Left)
+            if (currentPoint.Arm != RobotPartArm.Lefty)
             {
                 string message = $"Cannot flip the arm from orientation {robot.Robot.Position.Arm}.";
                 Log.Error(message);
@@ -1145,22 +1141,22 @@ namespace BioAssemblyBot.Core.Orchestration.Pick_And_Place
             // Both flip points share one position and differ only in the arm, so the flip itself
             // happens at a fixed place.
             var leftFlipPoint = new SixAxisPoint(robot.Robot.Flip.Arm.Position);
-            leftFlipPoint.Arm = RobotPartArm.Left;
+            leftFlipPoint.Arm = RobotPartArm.Lefty;
             var rightFlipPoint = new SixAxisPoint(robot.Robot.Flip.Arm.Position);
-            rightFlipPoint.Arm = RobotPartArm.Right;
+            rightFlipPoint.Arm = RobotPartArm.Righty;
 
             var raisedPoint = new SixAxisPoint(currentPoint);
             // The tool rises to the flip height first and then moves across, so it does not sweep
             // through the workspace at a low height.
             raisedPoint.XYZ.Z = leftFlipPoint.XYZ.Z;
-            if (!robot.MoveToPointContinuousPath(raisedPoint, 1, RobotPartArm.Left))
+            if (!robot.MoveToPointContinuousPath(raisedPoint, 1, RobotPartArm.Lefty))
             {
                 string message = $"Failed to move the robot to {raisedPoint}.";
                 Log.Error(message);
                 throw new Exception(message);
             }
 
-            if (!robot.MoveToPointContinuousPath(leftFlipPoint, 1, RobotPartArm.Left))
+            if (!robot.MoveToPointContinuousPath(leftFlipPoint, 1, RobotPartArm.Lefty))
             {
                 string message = $"Failed to move the robot to the flip position {leftFlipPoint}.";
                 Log.Error(message);
@@ -1169,7 +1165,7 @@ namespace BioAssemblyBot.Core.Orchestration.Pick_And_Place
 
             // The change of arm is done with GoToPoint targeting the Right arm, while the other
             // moves use the continuous path.
-            if (!robot.GoToPoint(rightFlipPoint, 1, RobotPartArm.Right, true))
+            if (!robot.GoToPoint(rightFlipPoint, 1, RobotPartArm.Righty, true))
             {
                 string message = $"Failed to flip the arm at {rightFlipPoint}.";
                 Log.Error(message);
@@ -1179,14 +1175,14 @@ namespace BioAssemblyBot.Core.Orchestration.Pick_And_Place
 
         private static void MoveFromFlipPositionToSafety(IRobotProvider robot)
         {
-            var flipPoint = new SixAxisPoint(robot.Robot.Flip.Arm.Position) { Arm = RobotPartArm.Right };
+            var flipPoint = new SixAxisPoint(robot.Robot.Flip.Arm.Position) { Arm = RobotPartArm.Righty };
             var safetyPoint = new SixAxisPoint(robot.GetSafety(1));
 
             var raisedPoint = new SixAxisPoint(flipPoint);
             // The order is: rise to the safety Z, then move to the safety Y, then go to the full
             // safety point. This keeps the tool high before it moves horizontally.
             raisedPoint.XYZ.Z = safetyPoint.XYZ.Z;
-            if (!robot.MoveToPointContinuousPath(raisedPoint, 1, RobotPartArm.Right))
+            if (!robot.MoveToPointContinuousPath(raisedPoint, 1, RobotPartArm.Righty))
             {
                 string message = $"Failed to move the robot from the flip position to {raisedPoint}.";
                 Log.Error(message);
@@ -1196,14 +1192,14 @@ namespace BioAssemblyBot.Core.Orchestration.Pick_And_Place
             var alignedPoint = new SixAxisPoint(flipPoint);
             alignedPoint.XYZ.Y = safetyPoint.XYZ.Y;
             alignedPoint.XYZ.Z = safetyPoint.XYZ.Z;
-            if (!robot.MoveToPointContinuousPath(alignedPoint, 1, RobotPartArm.Right))
+            if (!robot.MoveToPointContinuousPath(alignedPoint, 1, RobotPartArm.Righty))
             {
                 string message = $"Failed to move the robot from the flip position to {alignedPoint}.";
                 Log.Error(message);
                 throw new Exception(message);
             }
 
-            if (!robot.MoveToPointContinuousPath(safetyPoint, 1, RobotPartArm.Right))
+            if (!robot.MoveToPointContinuousPath(safetyPoint, 1, RobotPartArm.Righty))
             {
                 string message = $"Failed to move the robot to the safety point {safetyPoint}.";
                 Log.Error(message);
@@ -1218,7 +1214,7 @@ namespace BioAssemblyBot.Core.Orchestration.Pick_And_Place
 
             var raisedPoint = new SixAxisPoint(currentPoint);
             raisedPoint.XYZ.Z = safetyPoint.XYZ.Z;
-            if (!robot.MoveToPointContinuousPath(raisedPoint, 1, RobotPartArm.Right))
+            if (!robot.MoveToPointContinuousPath(raisedPoint, 1, RobotPartArm.Righty))
             {
                 string message = $"Failed to move the robot to {raisedPoint}.";
                 Log.Error(message);
@@ -1228,14 +1224,14 @@ namespace BioAssemblyBot.Core.Orchestration.Pick_And_Place
             var alignedPoint = new SixAxisPoint(currentPoint);
             alignedPoint.XYZ.Y = safetyPoint.XYZ.Y;
             alignedPoint.XYZ.Z = safetyPoint.XYZ.Z;
-            if (!robot.MoveToPointContinuousPath(alignedPoint, 1, RobotPartArm.Right))
+            if (!robot.MoveToPointContinuousPath(alignedPoint, 1, RobotPartArm.Righty))
             {
                 string message = $"Failed to move the robot to {alignedPoint}.";
                 Log.Error(message);
                 throw new Exception(message);
             }
 
-            if (!robot.MoveToPointContinuousPath(safetyPoint, 1, RobotPartArm.Right))
+            if (!robot.MoveToPointContinuousPath(safetyPoint, 1, RobotPartArm.Righty))
             {
                 string message = $"Failed to move the robot to the safety point {safetyPoint}.";
                 Log.Error(message);

@@ -1,6 +1,5 @@
 using log4net;
 using Calbetor.Data.Pipette.ToolPath;
-using CALBETOR.Core.Extensions;
 using CALBETOR.Core.Geometry;
 using BioAssemblyBot.Core.Containers;
 using BioAssemblyBot.Core.Orchestration.Components;
@@ -8,7 +7,6 @@ using BioAssemblyBot.Core.Orchestration.StorageBays;
 using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.Pipette;
 using BioAssemblyBot.Core.Provider;
-using BioAssemblyBot.Core.Robot;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CALBETOR.Core.Exceptions;
 using CALBETOR.Core.Geometry;
 using BioAssemblyBot.Core.Orchestration.Components;
 using BioAssemblyBot.Core.Orchestration.Movement;

@@ -37,7 +37,7 @@ namespace BioAssemblyBot.Core.Orchestration.StorageBays
                 new OrchestrationValidation(()=> ReadOnlyCalibration!=null, nameof(ReadOnlyCalibration)),
                 new OrchestrationValidation(()=> ReadOnlyCalibration.StorageBays.IsCalibrated, nameof(ReadOnlyCalibration.StorageBays.IsCalibrated)),
                 new OrchestrationValidation(()=> robot.Robot.HasTool(false), nameof(robot.Robot.HasTool)),
-                new OrchestrationValidation(()=> this.arm != RobotPartArm.None, $"Given value {arm} is not RobotPartArm.Left or RobotPartArm.Right")
+                new OrchestrationValidation(()=> this.arm != RobotPartArm.None, $"Given value {arm} is not RobotPartArm.Lefty or RobotPartArm.Righty")
             };
             this.Requirements = requirements.AsReadOnly();
         }

@@ -1,7 +1,6 @@
 using System;
 using BioAssemblyBot.Core.Orchestration.Components;
 using BioAssemblyBot.Core.Orchestration.Interfaces;
-using BioAssemblyBot.Core.Others;
 using BioAssemblyBot.Core.Properties;
 
 namespace BioAssemblyBot.Core.Orchestration.Test_Orchestration

@@ -13,7 +13,6 @@ using BioAssemblyBot.Core.Orchestration.Components;
 using BioAssemblyBot.Core.Orchestration.Utilities;
 using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.Provider;
-using BioAssemblyBot.Core.Structures;
 
 using log4net;
 
@@ -22,7 +21,7 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
     /// <summary>
     /// Orchestration that stores the tissue gripper in its storage bay
     /// </summary>
-    public sealed class StoreTissueGripperOrchestration : Orchestration
+    public sealed class StoreTissueGripperOrchestration : Components.Orchestration
     {
         #region Fields 
 

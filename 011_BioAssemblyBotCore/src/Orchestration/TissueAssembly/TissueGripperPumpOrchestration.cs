@@ -1,7 +1,5 @@
 using BioAssemblyBot.Core.Orchestration.Components;
-using BioAssemblyBot.Core.Provider.Internal;
 using Calbetor.Data.TissueAssembly;
-using Calbetor.Hardware.TissueGripper.Core.Models.Definitions;
 using System;
 using System.Collections.Generic;
 using log4net;

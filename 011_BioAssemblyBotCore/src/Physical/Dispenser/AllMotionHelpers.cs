@@ -1,5 +1,4 @@
 using System.ServiceProcess;
-using BioAssemblyBot.Core.Dispenser;
 
 namespace BioAssemblyBot.Core.Physical.Dispenser
 {

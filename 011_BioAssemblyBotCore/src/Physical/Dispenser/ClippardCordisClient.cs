@@ -5,7 +5,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
-using JetBrains.Annotations;
 
 using log4net;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using BioAssemblyBot.Core.Calibration.Gpio;
-using Calbetor.SingleCellDispense.Core;
 
 namespace BioAssemblyBot.Core.Physical.Dispenser;
 

@@ -1,12 +1,9 @@
-using CALBETOR.CommonLibraries;
 using CALBETOR.Core.Geometry;
 using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.Calibration.Gpio;
-using BioAssemblyBot.Core.ExternalSystem;
 using BioAssemblyBot.Core.Gpio;
 using BioAssemblyBot.Core.Microcontroller;
 using BioAssemblyBot.Core.Provider;
-using BioAssemblyBot.Core.UtilityLibraries;
 using log4net;
 using System;
 using System.Collections.Generic;

@@ -2,18 +2,13 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using log4net;
-using BioAssemblyBot.Core.Console;
 using CALBETOR.SingleCellDispense.Core.Models;
 using System.Collections.Generic;
-using BioAssemblyBot.Core.Exceptions;
 using BioAssemblyBot.Core.Extensions;
 using System.Linq;
 using BioAssemblyBot.Core.Calibration;
-using BioAssemblyBot.Core.Utilities;
 using BioAssemblyBot.Core.SingleCell;
-using CALBETOR.SingleCellDispense.Core.Models.Requests.SingleCell;
 using CALBETOR.SingleCellDispense.Core.Models.Requests.Color;
-using CALBETOR.SingleCellDispense.Core.Models.Requests.Move;
 
 namespace BioAssemblyBot.Core.SingleCellStageProvider.Mock
 {

@@ -6,7 +6,7 @@ using BioAssemblyBot.Core.Provider;
 
 namespace BioAssemblyBot.Core.Orchestration.Movement.TorqueMeasurement
 {
-    public sealed class ClearPeakTorqueMeasurementOrchestration : Orchestration
+    public sealed class ClearPeakTorqueMeasurementOrchestration : Components.Orchestration
     {
         private readonly IEventSender eventSender;
         private readonly IRobotProvider robot;

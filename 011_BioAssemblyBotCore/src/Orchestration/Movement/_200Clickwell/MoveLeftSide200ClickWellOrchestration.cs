@@ -75,7 +75,7 @@ namespace BioAssemblyBot.Core.Orchestration.Movement._200Clickwell
         /// </summary>
         public SixAxisPoint GetStorageBayEscapePoint(StorageBay bay)
         {
-            var po = GetOutsideStorageBayPosition(bay, RobotPartArm.Left);
+            var po = GetOutsideStorageBayPosition(bay, RobotPartArm.Lefty);
             var point = RobotProvider.Robot.Flip.Arm.Position;
             point.XYZ.X = po.X;
             point.UVW = bay.Position.UVW;

@@ -33,7 +33,7 @@ public class MoveToBaysEscapePointOrchestration : MoveLeftSide200ClickWellOrches
             {
                 SixAxisPoint escapePoint = GetStorageBayEscapePoint(Bay);
 
-                if (!Robot.LinearMoveInLocal(escapePoint, 1, RobotPartArm.Left))
+                if (!Robot.LinearMoveInLocal(escapePoint, 1, RobotPartArm.Lefty))
                 {
                     throw new RobotException($"Unable to move to storage bay {Bay.Number} escape point.");
                 }

@@ -35,7 +35,7 @@ public class PickUpToolClickwell200RollbackOrchestration : ClickwellFlipRollback
             new OrchestrationValidation(() => Robot.Robot != null, Validation.RobotCantBeNull),
             new OrchestrationValidation(() => Robot.Robot.Flip != null, Validation.RobotsFlipCantBeNull),
             new OrchestrationValidation(() => Robot.Robot.Flip.Arm != null, Validation.RobotsFlipArmCantBeNull),
-            new OrchestrationValidation(()=>arm.IsAnyOf(RobotPartArm.Left,RobotPartArm.Right),
+            new OrchestrationValidation(()=>arm.IsAnyOf(RobotPartArm.Lefty,RobotPartArm.Righty),
                                           string.Format(Validation.ArmTypeSelectionError, arm))
         };
         Requirements = requirements.AsReadOnly();
@@ -95,7 +95,7 @@ public class PickUpToolClickwell200RollbackOrchestration : ClickwellFlipRollback
             // given.
             SixAxisPoint escapePoint = GetStorageBayEscapePoint(bay);
 
-            if (!Robot.LinearMoveInLocal(escapePoint, 1, RobotPartArm.Left))
+            if (!Robot.LinearMoveInLocal(escapePoint, 1, RobotPartArm.Lefty))
             {
                 throw new RobotException($"Unable to move to storage bay {bay.Number} escape point.");
             }
