@@ -202,7 +202,7 @@ namespace BioAssemblyBot.Core.ToolSensor
         {
             switch (orientation)
             {
-                case CameraImageOrientation.YAxis:  // Noramlly, do nothing
+                case CameraImageOrientation.Normal:  // Noramlly, do nothing
                     {
                         // Crop the Image                        
                         var croppedImage = inputImage;
@@ -222,7 +222,7 @@ namespace BioAssemblyBot.Core.ToolSensor
                         OpenCVFunctions.flip(inputImage, bufferImage, 1);
 
                         // Save
-                        diagnosticImageStore.SaveDiagnosticImage(imageAResized, $"{filename}_{orientation}");
+                        diagnosticImageStore.SaveDiagnosticImage(bufferImage, $"{filename}_{orientation}");
 
                         // Crop the Image
                         var croppedImage = bufferImage;

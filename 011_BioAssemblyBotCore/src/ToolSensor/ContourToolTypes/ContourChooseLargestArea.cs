@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace BioAssemblyBot.Core.ToolSensor.ContourToolTypes
 {
-    public class ContourChooseLargestArea : ContourToolParser
+    public class ContourChooseLargestArea : IContourToolType
     {
         public ContourChooseLargestArea() { }
 

@@ -4,7 +4,7 @@ using BioAssemblyBot.Core.ToolSensor;
 
 namespace BioAssemblyBot.Core.ToolSensor.ContourToolTypes
 {
-    public sealed class ContourChooseLowest : ContourToolParser
+    public sealed class ContourChooseLowest : IContourToolType
     {
         public ContourChooseLowest()
         {
