@@ -25,6 +25,10 @@ namespace BioAssemblyBot.Tools.Pipette
         CloggedTip = 16,
         AirInFluid = 17,
         BubblesOrFoamInFluid = 18,
-        OperationVolumeError = 19
+        OperationVolumeError = 19,
+        // The two states below have no status letter in PipetteDtResponseParser (the letters are unknown),
+        // so no parsed reply carries them yet.
+        PENDING_CMD = 20,
+        AC_BOARD_BUSY = 21
     }
 }
