@@ -593,6 +593,7 @@ namespace Calbetor.Hardware.MotorController.Devices.Pololu
 
                 if (this._ethernetClient != null && this._ethernetClient.Connected)
                 {
+                    CommunicationVerified = CommunicationRequested;
                     return;
                 }
 
@@ -637,6 +638,10 @@ namespace Calbetor.Hardware.MotorController.Devices.Pololu
                                    $"fatal error for this port.  Continuing on all other devices, if any...";
                     Log.Error(opfailed);
                 }
+                else
+                {
+                    CommunicationVerified = CommunicationRequested;
+                }
 
                 return;
             }
@@ -653,6 +658,10 @@ namespace Calbetor.Hardware.MotorController.Devices.Pololu
                     var opfailed = $"Unable to open serial port on {portName} for {Manufacturer} {Model}; " +
                                    $"fatal error for this port.  Continuing on all other devices, if any...";
                     Log.Error(opfailed);
+                }
+                else
+                {
+                    CommunicationVerified = CommunicationRequested;
                 }
             }
         }
@@ -757,8 +766,17 @@ namespace Calbetor.Hardware.MotorController.Devices.Pololu
         }
         
         /// <summary>
-        /// Always returns exactly one message: either the decoded error flags or a message saying
-        /// they could not be read.
+        /// The error word is a bit field: one value per set bit, or NoError when none is set.
+        /// </summary>
+        private static IEnumerable<MaestroErrorsEnum> ErrorFlags(MaestroErrorsEnum errors)
+        {
+            return Enum.GetValues(typeof(MaestroErrorsEnum)).Cast<MaestroErrorsEnum>()
+                .Where(flag => flag == errors || flag != MaestroErrorsEnum.NoError && errors.HasFlag(flag));
+        }
+
+        /// <summary>
+        /// Returns one message per error flag set (NoError's message when none is), or one message
+        /// saying they could not be read.
         /// </summary>
         public List<string> GetHumanReadableErrorState()
         {
@@ -773,7 +791,7 @@ namespace Calbetor.Hardware.MotorController.Devices.Pololu
             }
             else
             {
-                errMsgs.Add(MaestroUtilities.HumanReadableErrorDetails(getErrors.Error));
+                errMsgs.AddRange(ErrorFlags(getErrors.Error).Select(MaestroUtilities.HumanReadableErrorDetails));
             }
 
             return errMsgs;
@@ -792,7 +810,7 @@ namespace Calbetor.Hardware.MotorController.Devices.Pololu
             }
             else
             {
-                errMsgs.Add(MaestroUtilities.SpecificErrorDetails(getErrors.Error));
+                errMsgs.AddRange(ErrorFlags(getErrors.Error).Select(MaestroUtilities.SpecificErrorDetails));
             }
 
             return errMsgs;

@@ -643,6 +643,8 @@ namespace Calbetor.Hardware.MotorController.Devices.Zaber
 						string s = $"Unable to open serial port on {portName} for {Manufacturer} {Model}; fatal error for this port.  Continuing on all other devices, if any...";
 						_log.Error(s);
 					}
+					else
+						CommunicationVerified = CommunicationRequested;
 
 					return;
 				}
@@ -662,6 +664,8 @@ namespace Calbetor.Hardware.MotorController.Devices.Zaber
 						string s = $"Unable to open serial port on {portName} for {Manufacturer} {Model}; fatal error for this port.  Continuing on all other devices, if any...";
 						_log.Error(s);
 					}
+					else
+						CommunicationVerified = CommunicationRequested;
 				}
 		}
 
