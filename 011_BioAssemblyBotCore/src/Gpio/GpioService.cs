@@ -106,10 +106,9 @@ namespace BioAssemblyBot.Core.Gpio
                     Query = "{systemStatus {gpioService {devices { id} } } }"
                 };
                 var graphResponse = Client.SendQueryAsync<dynamic>(graphRequest).Result;
-                // Devices come back as objects with an id field and are converted straight to
-                // strings. A failure here gives an empty list, which GetGpioDevices still turns
-                // into a query.
-                deviceIds = graphResponse.Data.systemStatus.gpioService.devices.ToObject<List<string>>();
+                // Devices come back as objects with an id field. A failure here gives an empty
+                // list, which GetGpioDevices still turns into a query.
+                deviceIds = ((IEnumerable<dynamic>)graphResponse.Data.systemStatus.gpioService.devices).Select(d => (string)d.id).ToList();
             }
             catch (Exception e)
             {
@@ -142,11 +141,11 @@ namespace BioAssemblyBot.Core.Gpio
                 for (int i = 0; i < count; i++)
                 {
                     var device = graphResponse.Data.gpioConfiguration.devices[i];
-                    GpioDevice gpioDevice = new GpioDevice(device.id.ToString(), (int)device.gpioCards.numOfDigitalInputsCards,
-                        (int)device.gpioCards.numOfDigitalOutputsCards, (int)device.gpioCards.numOfAnalogInputsCards,
-                        (int)device.gpioCards.numOfAnalogOutputsCards, (int)device.gpioCards.digitalInputsCardOffset,
-                        (int)device.gpioCards.digitalOutputsCardOffset, (int)device.gpioCards.analogInputsCardOffset,
-                        (int)device.gpioCards.analogOutputsCardOffset, device.gpioCards.address.ToString());
+                    GpioDevice gpioDevice = new GpioDevice(device.id.ToString(), (int)device.gpioCards.analogInputsCardOffset,
+                        (int)device.gpioCards.analogOutputsCardOffset, (int)device.gpioCards.digitalInputsCardOffset,
+                        (int)device.gpioCards.digitalOutputsCardOffset, (int)device.gpioCards.numOfAnalogInputsCards,
+                        (int)device.gpioCards.numOfAnalogOutputsCards, (int)device.gpioCards.numOfDigitalInputsCards,
+                        (int)device.gpioCards.numOfDigitalOutputsCards, device.gpioCards.version.ToString());
                     GpioDevices.Add(gpioDevice);
                 }
             }
@@ -165,10 +164,10 @@ namespace BioAssemblyBot.Core.Gpio
 
         private async Task<bool> GetGpioSignalConfigurations()
         {
-            string deviceIds = GetIdListString(GpioDevices.Select(d => d.Id).ToList());
+            string deviceIds = GetIdListString(GpioDevices.Select(d => d.DeviceId).ToList());
             // Uses the ids gathered by GetGpioDevices, so this must run after GpioDevices is
             // filled. Each returned device is matched back to an existing GpioDevice by id.
-            string query = "{gpioConfiguration {devices (ids: [" + deviceIds + "*]){signalConfigurations {pinNumber cardNumber signalName type " +
+            string query = "{gpioConfiguration {devices (ids: [" + deviceIds + "*]){id signalConfigurations {pinNumber cardNumber signalName type " +
                 " invertedLogic physicalPort dotNetInterfaceType pressureSensorPowerSupply resistanceInterfaceType description } } } }";
 
             try
@@ -192,7 +191,7 @@ namespace BioAssemblyBot.Core.Gpio
 
                     // If the same id appears twice, only the first matching device gets the
                     // signals.
-                    GpioDevice device = GpioDevices.FirstOrDefault(d => d.Id == deviceId);
+                    GpioDevice device = GpioDevices.FirstOrDefault(d => d.DeviceId == deviceId);
                     if (device == null)
                         throw new ArgumentNullException(string.Format("GPIO device {0} not found", deviceId));
 
@@ -209,7 +208,7 @@ namespace BioAssemblyBot.Core.Gpio
                         bool physicalPort = (bool)signal.physicalPort;
                         string dotNetInterfaceType = (string)signal.dotNetInterfaceType;
                         float? pressureSensorPowerSupply = (float?)signal.pressureSensorPowerSupply;
-                        int? resistance = (int?)signal.resistance;
+                        int? resistance = (int?)signal.resistanceInterfaceType;
                         string description = (string)signal.description;
 
 
@@ -284,7 +283,7 @@ namespace BioAssemblyBot.Core.Gpio
         public void GetAllFloat()
         {
         }
-        public void SetDigitalOutputs(string deviceId, List<Tuple<int?, bool>> channelValueList)
+        public Task<GpioResult> SetDigitalOutputs(string deviceId, List<Tuple<int?, bool>> channelValueList)
         {
             string channelValueListString = string.Empty;
             foreach (var channelValue in channelValueList)
@@ -297,10 +296,7 @@ namespace BioAssemblyBot.Core.Gpio
             }
 
             var mutate = "mutation{ setDigitalOutputs(deviceChannelValueList: [" + channelValueListString + "]){ deviceId responses{ deviceId errorMessages channel value invalidChannelNumber}}}";
-            // Each call starts its own thread and returns at once, so calls are not ordered
-            // against each other and the caller never sees whether the mutation succeeded.
-            Thread thread = new Thread(() => SendGpioMessage(mutate));
-            thread.Start();
+            return SendGpioMessage(mutate);
         }
     }
 
