@@ -156,5 +156,7 @@ namespace BioAssemblyBot.Core.Physical
 
         [Description("Imaging V4")]
         ImagingV4,
+
+        ThermoplasticExtruder, PneumaticDispenser, // tools the Epson provider (012) raises before moving to safety
     }
 }

@@ -943,7 +943,7 @@ namespace BioAssemblyBot.Epson.Clients
                     }
 
                     var match = _digitalOutputRegex.Match(line);
-                    state = match.Groups[1].Value == "1";
+                    state = match.Groups[2].Value == "1";
 
                     return true;
                 }
@@ -1029,7 +1029,7 @@ namespace BioAssemblyBot.Epson.Clients
                         return false;
                     }
 
-                    var data = _digitalOutputRegex.Match(rio).Groups[1].Value;
+                    var data = _digitalOutputRegex.Match(rio).Groups[2].Value;
 
                     state = int.Parse(data);
 

@@ -25,7 +25,7 @@ namespace BioAssemblyBot.Epson.Clients
         }
 
         /// <summary>
-        /// Takes the first complete line (including its line feed) out of the buffer, or returns null if there is none yet.
+        /// Takes the first complete line out of the buffer without its CR LF, or returns null if there is none yet.
         /// </summary>
         public string GetLine()
         {
@@ -34,7 +34,7 @@ namespace BioAssemblyBot.Epson.Clients
                 return null;
 
             var lineLength = lineEnd + 1;
-            var line = Encoding.ASCII.GetString(_buffer, 0, lineLength);
+            var line = Encoding.ASCII.GetString(_buffer, 0, lineLength).TrimEnd('\r', '\n');
 
             // The bytes after the line are shifted to the front so the next call finds the
             // following line at offset zero.

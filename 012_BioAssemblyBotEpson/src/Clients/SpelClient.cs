@@ -299,13 +299,14 @@ namespace BioAssemblyBot.Epson.Clients
             {
                 try
                 {
-                    // On every (re)start the queue is emptied, because replies to commands sent on
-                    // an earlier connection can no longer arrive.
-                    lock (_queueEntrySync)
-                        _commandQueue.Clear();
-
                     if (_tcpClient == null || _stream == null)
                     {
+                        // On every reconnect the queue is emptied, because replies to commands sent
+                        // on an earlier connection can no longer arrive. The constructor's own
+                        // connection keeps the commands already queued on it.
+                        lock (_queueEntrySync)
+                            _commandQueue.Clear();
+
                         _tcpClient = null;
                         _stream = null;
                         _tcpClient = TryGetClient();

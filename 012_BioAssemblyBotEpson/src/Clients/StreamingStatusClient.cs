@@ -71,7 +71,7 @@ namespace BioAssemblyBot.Epson.Clients
         /// Safety and Arm are optional in the pattern; when absent, Safety reads as off and Arm
         /// falls back to the left arm.
         /// </summary>
-        private readonly Regex _statusRegex = new Regex(@"Motor(?: Arm)?=(?<motor>On|Off) Eact=(?<emergency>On|Off) (?:Safety=(?<safety>On|Off) )?Error Code=(?<error>\d+) Pause=(?<pause>On|Off) (?:Movemdlg|MCalcRslt)=(?<x>-?\d+(\.\d+)?) (?<y>-?\d+(\.\d+)?) (?<z>-?\d+(\.\d+)?) (?<u>-?\d+(\.\d+)?) (?<v>-?\d+(\.\d+)?) (?<w>-?\d+(\.\d+)?)(?: Arm=(?<arm>0|1|2))?", RegexOptions.Compiled);
+        private readonly Regex _statusRegex = new Regex(@"Motor(?: Arm)?=(?<motor>On|Off) Eact=(?<emergency>On|Off) (?:Safety=(?<safety>On|Off) )?Error Code=(?<error>\d+) Pause=(?<pause>On|Off) (?:Movemdlg|MCalcRslt)=(?<x>-?\d+(\.\d+)?) (?<y>-?\d+(\.\d+)?) (?<z>-?\d+(\.\d+)?) (?<u>-?\d+(\.\d+)?) (?<v>-?\d+(\.\d+)?) (?<w>-?\d+(\.\d+)?)(?: Arm=(?<arm>0|1|2))?(?: Vel=(?<vel>-?\d+(\.\d+)?))?", RegexOptions.Compiled);
 
         public StreamingStatusClient(IPEndPoint ipEndPoint)
         {
@@ -230,28 +230,27 @@ namespace BioAssemblyBot.Epson.Clients
                             _status.SetU(double.Parse(match.Groups["u"].Value));
                             _status.SetV(double.Parse(match.Groups["v"].Value));
                             _status.SetW(double.Parse(match.Groups["w"].Value));
-                            // The pattern defines no vel group, so this parse gets an empty string
-                            // and throws; it runs after the position fields, so those keep their
-                            // new values, while the arm and message count are left unchanged.
-                            _status.SetVelocity(double.Parse(match.Groups["vel"].Value));
+                            // Velocity is optional at the end of the line; without it the last value is kept.
+                            if (match.Groups["vel"].Success)
+                                _status.SetVelocity(double.Parse(match.Groups["vel"].Value));
                             if (!string.IsNullOrEmpty(match.Groups["arm"].Value))
                             {
                                 switch (int.Parse(match.Groups["arm"].Value))
                                 {
                                     case 1:
-                                        _status.SetArm(RobotPartArm.LeftArm);
+                                        _status.SetArm(RobotPartArm.Lefty);
                                         break;
                                     case 2:
-                                        _status.SetArm(RobotPartArm.RightArm);
+                                        _status.SetArm(RobotPartArm.Righty);
                                         break;
                                     // Arm value 0, like a missing Arm field, maps to the left arm.
                                     default:
-                                        _status.SetArm(RobotPartArm.LeftArm);
+                                        _status.SetArm(RobotPartArm.Lefty);
                                         break;
                                 }
                             }
                             else
-                                _status.SetArm(RobotPartArm.LeftArm);
+                                _status.SetArm(RobotPartArm.Lefty);
                             // MessageCount grows with each line that is applied in full, so
                             // callers can tell whether the status has updated since their last
                             // read.

@@ -1302,6 +1302,8 @@ namespace BioAssemblyBot.Core.Calibration.Gpio
         /// </summary>
         LightCurtainDisable = -1205,
 
+        TipDetectorSoftReset = -1206, TipDetectorHardReset = -1207, CameraServiceHardReset = -1208, PowerCycleRelay1 = -1209, PowerCycleRelay2 = -1210, PowerCycleRelay3 = -1211, PowerCycleRelay4 = -1212, PowerCycleRelay5 = -1213, RobotControllerIndicatorLED = -1214, // reset pulses and indicator of the Epson provider (012)
+
         #endregion Privoto GPIO Board
 
         /// <summary>

@@ -5,7 +5,8 @@ namespace BioAssemblyBot.Core.Physical.Robots
     /// </summary>
     public enum RobotPart
     {
-        Battery = 1, Belt = 2, Motor = 3, Gear=4, Grease=5
+        Battery = 1, Belt = 2, Motor = 3, Gear=4, Grease=5,
+        A, U, V, W, Tool, Accel, MDev, Speed, IT, Posint // Epson health streams (012 StreamingHealthClient) and alarm queries (012 IsHealthAlarmOn)
     }
     /// <summary>
     /// Low is 0 and is the default value.

@@ -1,0 +1,140 @@
+using System;
+using System.Diagnostics;
+using System.Net;
+using System.Threading;
+using BioAssemblyBot.Core;
+using BioAssemblyBot.Core.Physical.Robots;
+using BioAssemblyBot.Epson.Clients;
+using EpsonController;
+using Xunit;
+
+namespace BioAssemblyBot.Epson.Tests
+{
+    /// <summary>The controller clients of part 012 against the controller stand-in, each on its own ports.</summary>
+    public sealed class ClientTests : IDisposable
+    {
+        private readonly EpsonControllerStandIn _controller = new EpsonControllerStandIn("secret");
+
+        public void Dispose() => _controller.Dispose();
+
+        internal static IPEndPoint Local(int port) => new IPEndPoint(IPAddress.Loopback, port);
+
+        internal static bool WaitFor(Func<bool> condition, int milliseconds = 20000)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds > milliseconds) return false;
+                Thread.Sleep(50);
+            }
+            return true;
+        }
+
+        private RemoteEthernetClient Supervise(out Func<bool> started)
+        {
+            var client = new RemoteEthernetClient(Local(_controller.RemotePort), "secret");
+            var startedTasks = false;
+            client.StartedBackgroundTasks += (s, e) => startedTasks = true;
+            started = () => startedTasks;
+            Assert.True(WaitFor(() => startedTasks && client.Status.Running && client.Status.Ready), "supervisor task not started");
+            return client;
+        }
+
+        [Fact]
+        public void LoginStatusPollAndSupervisorStart()
+        {
+            var client = Supervise(out _);
+            var status = client.Status;
+            Assert.True(status.Auto && !status.Error && !status.EStop);
+            Assert.True(_controller.Running);
+            client.Stop();
+        }
+
+        [Fact]
+        public void WrongPasswordNeverConnects()
+        {
+            var client = new RemoteEthernetClient(Local(_controller.RemotePort), "wrong");
+            var failed = false;
+            client.FailedToConnect += (s, e) => failed = true;
+            Assert.True(WaitFor(() => failed));
+            Assert.False(_controller.Running);
+            client.Stop();
+        }
+
+        [Fact]
+        public void RejectedMoveRaisesControllerErrorAndResetRestartsTheSupervisor()
+        {
+            var client = Supervise(out _);
+            int occurred = 0, cleared = 0;
+            client.ErrorOccurred += (s, e) => occurred++;
+            client.ErrorCleared += (s, e) => cleared++;
+            var spel = new SpelClient(Local(_controller.SpelPort));
+            try
+            {
+                Assert.False(SpelClient.IsSpelErrorResponse(spel.SendSpelCommand("MOTOR ON")));
+                // an unknown command is refused without touching the controller state
+                Assert.Contains("SYNTAX ERROR", spel.GetResponseError(spel.SendSpelCommand("FLY AWAY")));
+                // a point beyond the reach stops the controller with an error
+                var reply = spel.SendSpelCommand("MOVEX X(5000,)Y(0,)Z(100,)U(0,)V(0,)W(180,) /0 /R /AB /F /NJ4 /NJ6");
+                Assert.True(SpelClient.IsSpelErrorResponse(reply));
+                Assert.Contains("limit of motion range", spel.GetResponseError(reply));
+                Assert.True(WaitFor(() => occurred == 1 && client.Status.Error && client.Status.ErrorCode == 4001));
+                Assert.Contains("limit of motion range", client.GetErrorMessage());
+
+                client.Reset();
+                Assert.True(WaitFor(() => cleared == 1 && client.Status.Running && !client.Status.Error));
+            }
+            finally
+            {
+                spel.Stop();
+                client.Stop();
+            }
+        }
+
+        [Fact]
+        public void DigitalInputsAndOutputsOverRemoteEthernet()
+        {
+            var client = Supervise(out _);
+            client.SetDigitalOutput(3, true);
+            client.SetDigitalOutput(8, true);
+            Assert.True(_controller.GetOutput(3));
+            Assert.True(client.TryGetDigitalOutput(3, out var on) && on);
+            Assert.True(client.TryGetDigitalOutput(4, out var off) && !off);
+            Assert.True(client.TryGetDigitalOutputs(1, out var high) && high == 1);
+
+            _controller.SetInput(10, true);
+            Assert.True(client.TryGetDigitalInput(10, out var input) && input);
+            Assert.True(client.TryGetDigitalInputs(1, out var inputs) && inputs == 4);
+            // an output the controller does not have is refused
+            Assert.Throws<RobotException>(() => client.SetDigitalOutput(40, true));
+            client.Stop();
+        }
+
+        [Fact]
+        public void StatusStreamFollowsMovesAndHealthStreamReportsWear()
+        {
+            var spel = new SpelClient(Local(_controller.SpelPort));
+            var status = new StreamingStatusClient(Local(_controller.StatusPort));
+            var health = new StreamingHealthClient(Local(_controller.HealthPort));
+            try
+            {
+                spel.SendSpelCommand("MOTOR ON");
+                Assert.False(SpelClient.IsSpelErrorResponse(spel.SendSpelCommand("MOVEX X(120.5,)Y(250,)Z(80,)U(0,)V(0,)W(180,) /0 /R /AB /F /NJ4 /NJ6")));
+                Assert.True(WaitFor(() => status.Status.X == 120.5 && status.Status.Y == 250 && status.Status.Z == 80));
+                Assert.Equal(CALBETOR.Core.Geometry.RobotPartArm.Righty, status.Status.Arm);
+                Assert.False(status.Status.EmergencyStop);
+
+                Assert.True(WaitFor(() => health.GetHealth().Count == 5));
+                var parts = health.GetHealth();
+                Assert.Equal(RobotPart.A, parts[0].RobotPart);
+                Assert.Equal(RobotPart.Tool, parts[4].RobotPart);
+            }
+            finally
+            {
+                spel.Stop();
+                status.Stop();
+                health.Stop();
+            }
+        }
+    }
+}
