@@ -1,0 +1,49 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Threading.Tasks;
+using BioAssemblyBot.Tools.Pipette;
+using DeviceStandIns;
+using Xunit;
+
+public class PipetteClientTests
+{
+    [Fact]
+    public async Task CommandsAndRepliesThroughThePipette()
+    {
+        using (var pipette = new PipetteStandIn(new IPEndPoint(IPAddress.Loopback, 0)))
+        {
+            var client = new TriContinentPipetteTcpClient(pipette.Port);
+            var notReady = await client.SendCommandAsync("ASP 100");
+            Assert.Equal(PipetteErrorCode.NotInitialized, notReady.ErrorCode);
+            Assert.True(notReady.IsError && notReady.InitializationRequired && !notReady.IsBusy);
+
+            Assert.False((await client.RetrySendCommandAsync("INIT")).IsError);
+            Assert.False((await client.SendCommandAsync("RAT 2000")).IsError);
+            var aspirate = await client.SendCommandAsync("ASP 500");
+            Assert.True(aspirate.IsBusy && !aspirate.IsError);
+            var overflow = await client.SendCommandAsync("DSP 10");
+            Assert.Equal(PipetteErrorCode.CommandOverflow, overflow.ErrorCode);
+            Assert.True(overflow.IsBusy);
+            while ((await client.SendCommandAsync("STA")).IsBusy) await Task.Delay(20);
+
+            var position = await client.RetrySendCommandAsync("POS");
+            Assert.Equal(0, position.Address);
+            Assert.Equal("500", position.Data);
+            Assert.Equal(PipetteErrorCode.InvalidOperand, (await client.SendCommandAsync("DSP 600")).ErrorCode);
+            Assert.Equal(PipetteErrorCode.TipEjectError, (await client.SendCommandAsync("ETP")).ErrorCode);
+            Assert.Equal(PipetteErrorCode.InvalidCommand, (await client.SendCommandAsync("NOPE")).ErrorCode);
+        }
+    }
+
+    [Fact]
+    public void ParserFindsTheFrameAndRejectsBrokenReplies()
+    {
+        var reply = PipetteDtResponseParser.Parse("\xff/3`TIP_PRESENT\x03\r\n");
+        Assert.Equal((3, false, PipetteErrorCode.NoError, "TIP_PRESENT"), (reply.Address, reply.IsBusy, reply.ErrorCode, reply.Data));
+        Assert.Equal(PipetteErrorCode.OverPressure, PipetteDtResponseParser.Parse("/0E\x03\r\n").ErrorCode);
+        Assert.Throws<InvalidDataException>(() => PipetteDtResponseParser.Parse("/0`123\r\n"));
+        Assert.Throws<InvalidDataException>(() => PipetteDtResponseParser.Parse("/0Z\x03\r\n"));
+        Assert.Throws<InvalidDataException>(() => PipetteDtResponseParser.Parse("/x`\x03\r\n"));
+    }
+}
