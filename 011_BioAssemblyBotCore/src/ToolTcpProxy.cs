@@ -66,9 +66,9 @@ namespace BioAssemblyBot.Core
                 return;
             }
             
-            if (_calibration.SourceType == ToolProxySourceType.None)
+            if (_calibration.SourceType == ToolProxySourceType.Unknown)
             {
-                _log.Error($"{"XAlanQkLQY"} should not be {ToolProxySourceType.None}. " +
+                _log.Error($"{nameof(calibration.SourceType)} should not be {ToolProxySourceType.Unknown}. " +
                                 $"If transport is disabled, you should not construct this class.  {calibration.SourceType}");
                 return;
             }
@@ -81,11 +81,11 @@ namespace BioAssemblyBot.Core
 
             if (mcu == null)
             {
-                throw new ArgumentNullException($"{"XAlanQkMNS"} is null");
+                throw new ArgumentNullException($"{nameof(mcu)} is null");
             }
             if (physical == null)
             {
-                throw new ArgumentNullException($"{"XAlanQkXRS"} is null");
+                throw new ArgumentNullException($"{nameof(physical)} is null");
             }
             
             _physical.RobotToolChanged += OnRobotToolChanged;
@@ -196,7 +196,7 @@ namespace BioAssemblyBot.Core
             {
                 try
                 {
-                    var tool = _physical.Robot.CurrentTool(subscribe: true);
+                    var tool = _physical.Robot.CurrentTool(true);
                     if (tool == null)
                     {
                         _log.Info("XAlanTmCbu");

@@ -19,10 +19,10 @@ namespace Calbetor.Hardware.MotorController.Devices.HaydonKerk.Commands
             Priority = 4
         };
 
-        public IdeaCommandConfigureInputInterrupts(IdeaInputInterrupt? input1,
-                                                        IdeaInputInterrupt? input2,
-                                                        IdeaInputInterrupt? input3,
-                                                        IdeaInputInterrupt? input4)
+        public IdeaCommandConfigureInputInterrupts(IdeaInputInterrupt? input1 = null,
+                                                        IdeaInputInterrupt? input2 = null,
+                                                        IdeaInputInterrupt? input3 = null,
+                                                        IdeaInputInterrupt? input4 = null)
         {
             // Fields are grouped by kind, then by destination, then by priority, each in input
             // order 1 to 4, not input by input.

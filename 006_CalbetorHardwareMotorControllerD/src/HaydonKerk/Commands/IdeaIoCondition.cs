@@ -22,5 +22,8 @@ namespace Calbetor.Hardware.MotorController.Devices.HaydonKerk.Commands
 		Output3High = 0x4400,
 		Output4Low =  0x8000,
 		Output4High = 0x8800,
+		// The limit inputs of the mechanical dispenser's wiring; the inputs are not documented (input 2 stops the dispense, input 1 taken for the 5 V limit).
+		Limit2 = Input2High,
+		Limit5V = Input1High,
 	}
 }

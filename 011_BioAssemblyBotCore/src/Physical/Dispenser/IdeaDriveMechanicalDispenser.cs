@@ -507,16 +507,16 @@ namespace BioAssemblyBot.Core.Physical.Dispenser
       // speeds are scalars of the retract rate, truncated. For example, a scalar of 0.25 and a
       // rate of 1000 give 250.
       RunCommand(new IdeaCommandIndex(
-        steps: steps,
-        pulseRate: config.DefaultRetractRate,
+        distance: steps,
+        runSpeed: config.DefaultRetractRate,
         startSpeed: (int)(config.StartSpeedScalar * config.DefaultRetractRate),
         endSpeed: (int)(config.EndSpeedScalar * config.DefaultRetractRate),
-        accelerationRate: config.AccelerationRate,
-        decelerationRate: config.DecelerationRate,
+        accelRate: config.AccelerationRate,
+        decelRate: config.DecelerationRate,
         runCurrent: config.RunCurrent,
         holdCurrent: config.HoldCurrent,
-        accelerationCurrent: config.AccelerationCurrent,
-        decelerationCurrent: config.DecelerationCurrent,
+        accelCurrent: config.AccelerationCurrent,
+        decelCurrent: config.DecelerationCurrent,
         delay: config.Delay,
         stepMode: config.StepMode));
     }
@@ -529,16 +529,16 @@ namespace BioAssemblyBot.Core.Physical.Dispenser
     {
       RunCommand(new IdeaCommandAbort());
       RunCommand(new IdeaCommandIndex(
-        steps: -steps,
-        pulseRate: config.DefaultExtendRate,
+        distance: -steps,
+        runSpeed: config.DefaultExtendRate,
         startSpeed: (int)(config.StartSpeedScalar * config.DefaultExtendRate),
         endSpeed: (int)(config.EndSpeedScalar * config.DefaultExtendRate),
-        accelerationRate: config.AccelerationRate,
-        decelerationRate: config.DecelerationRate,
+        accelRate: config.AccelerationRate,
+        decelRate: config.DecelerationRate,
         runCurrent: config.RunCurrent,
         holdCurrent: config.HoldCurrent,
-        accelerationCurrent: config.AccelerationCurrent,
-        decelerationCurrent: config.DecelerationCurrent,
+        accelCurrent: config.AccelerationCurrent,
+        decelCurrent: config.DecelerationCurrent,
         delay: config.Delay,
         stepMode: config.StepMode));
     }
@@ -639,55 +639,55 @@ namespace BioAssemblyBot.Core.Physical.Dispenser
       var returnInterrupt = new IdeaInputInterrupt()
       {
         Destination = 0,
-        Kind = IdeaInputInterruptKind.Change,
+        Kind = IdeaInputInterruptKind.FallingOrRisingEdge,
         Priority = 0,
       };
 
       var logInterrupt = new IdeaInputInterrupt()
       {
         Destination = 0,
-        Kind = IdeaInputInterruptKind.Change,
+        Kind = IdeaInputInterruptKind.FallingOrRisingEdge,
         Priority = 1,
       };
 
       var interruptConfigCommand = new IdeaCommandConfigureInputInterrupts(
-        interrupt2: returnInterrupt,
-        interrupt3: logInterrupt);
+        input2: returnInterrupt,
+        input3: logInterrupt);
       program.Add(interruptConfigCommand);
 
       // This is a placeholder. It is overwritten further down with a jump to spinWaitLimitHigh2
       // and must keep its position in the list.
-      var gotoifLimitLow = new IdeaCommandGotoIf(checkHighIndex: 0, new[] { IdeaIoCondition.Limit2 });
+      var gotoifLimitLow = new IdeaCommandGotoIf(destination: 0, new[] { IdeaIoCondition.Limit2 });
       program.Add(gotoifLimitLow);
 
       // Distances and rates are in full steps and are multiplied by StepMode for microstepping.
       // For example, an extend of 100 at StepMode 8 becomes -800 microsteps, a downward move.
       program.Add(new IdeaCommandIndex(
-        steps: -extendDistance * config.StepMode,
-        pulseRate: extendRate * config.StepMode,
+        distance: -extendDistance * config.StepMode,
+        runSpeed: extendRate * config.StepMode,
         startSpeed: (int)(extendRate * config.StartSpeedScalar * config.StepMode),
         endSpeed: (int)(extendRate * config.EndSpeedScalar * config.StepMode),
-        accelerationRate: config.AccelerationRate * config.StepMode,
-        decelerationRate: config.DecelerationRate * config.StepMode,
+        accelRate: config.AccelerationRate * config.StepMode,
+        decelRate: config.DecelerationRate * config.StepMode,
         runCurrent: config.RunCurrent,
         holdCurrent: config.HoldCurrent,
-        accelerationCurrent: config.AccelerationCurrent,
-        decelerationCurrent: config.DecelerationCurrent,
+        accelCurrent: config.AccelerationCurrent,
+        decelCurrent: config.DecelerationCurrent,
         delay: config.Delay,
         stepMode: config.StepMode));
 
       program.Add(new IdeaCommandWaitForMove());
 
       program.Add(new IdeaCommandGoAtSpeed(
-        velocity: -retractRate * config.StepMode,
+        runSpeed: -retractRate * config.StepMode,
         startSpeed: (int)(retractRate * config.StartSpeedScalar * config.StepMode),
         endSpeed: (int)(retractRate * config.EndSpeedScalar * config.StepMode),
-        accelerationRate: config.AccelerationRate * config.StepMode,
-        decelerationRate: config.DecelerationRate * config.StepMode,
+        accelRate: config.AccelerationRate * config.StepMode,
+        decelRate: config.DecelerationRate * config.StepMode,
         runCurrent: config.RunCurrent,
         holdCurrent: config.HoldCurrent,
-        accelerationCurrent: config.AccelerationCurrent,
-        decelerationCurrent: config.DecelerationCurrent,
+        accelCurrent: config.AccelerationCurrent,
+        decelCurrent: config.DecelerationCurrent,
         delay: config.Delay,
         stepMode: config.StepMode));
 
@@ -699,16 +699,16 @@ namespace BioAssemblyBot.Core.Physical.Dispenser
       var spinWaitLimitLowLabel = new IdeaCommandLabel("spinWaitLimitLow");
       program.Add(spinWaitLimitLowLabel);
       program.Add(new IdeaCommandIndex(
-        steps: retractDistance * config.StepMode,
-        pulseRate: returnRate * config.StepMode,
+        distance: retractDistance * config.StepMode,
+        runSpeed: returnRate * config.StepMode,
         startSpeed: (int)(returnRate * config.StartSpeedScalar * config.StepMode),
         endSpeed: (int)(returnRate * config.EndSpeedScalar * config.StepMode),
-        accelerationRate: config.AccelerationRate * config.StepMode,
-        decelerationRate: config.DecelerationRate * config.StepMode,
+        accelRate: config.AccelerationRate * config.StepMode,
+        decelRate: config.DecelerationRate * config.StepMode,
         runCurrent: config.RunCurrent,
         holdCurrent: config.HoldCurrent,
-        accelerationCurrent: config.AccelerationCurrent,
-        decelerationCurrent: config.DecelerationCurrent,
+        accelCurrent: config.AccelerationCurrent,
+        decelCurrent: config.DecelerationCurrent,
         delay: config.Delay,
         stepMode: config.StepMode));
 
@@ -720,10 +720,10 @@ namespace BioAssemblyBot.Core.Physical.Dispenser
       // Unlike the moves above, the stop speeds are not multiplied by StepMode.
       var waitForStop = new IdeaCommandStop(
           endSpeed: (int)(retractRate * config.EndSpeedScalar),
-          decelerationRate: config.DecelerationRate,
+          decelRate: config.DecelerationRate,
         runCurrent: config.RunCurrent,
         holdCurrent: config.HoldCurrent,
-        decelerationCurrent: config.DecelerationCurrent,
+        decelCurrent: config.DecelerationCurrent,
         delay: config.Delay,
         stepMode: config.StepMode);
 
@@ -737,7 +737,7 @@ namespace BioAssemblyBot.Core.Physical.Dispenser
       // Patch the placeholder now that spinWaitLimitHigh2 has an address. It is replaced by index
       // so the order of commands, and with it every computed address, is preserved.
       program[program.IndexOf(gotoifLimitLow)] = new IdeaCommandGotoIf(
-        checkHighIndex: cycleLoop2Position + IdeaCommandProgram.AddressOf(spinWaitLimitHigh2Label, program),
+        destination: cycleLoop2Position + IdeaCommandProgram.AddressOf(spinWaitLimitHigh2Label, program),
         conditions: new[] { IdeaIoCondition.Limit2 });
 
       var cl2 = program;
@@ -747,20 +747,20 @@ namespace BioAssemblyBot.Core.Physical.Dispenser
       var newReturnInterrupt = new IdeaInputInterrupt()
       {
         Destination = cycleLoop2Position + IdeaCommandProgram.AddressOf(spinWaitLimitHigh2Label, program),
-        Kind = IdeaInputInterruptKind.Change,
+        Kind = IdeaInputInterruptKind.FallingOrRisingEdge,
         Priority = 0,
       };
 
       var newLogInterrupt = new IdeaInputInterrupt()
       {
         Destination = cycleLoop2Position + IdeaCommandProgram.AddressOf(spinWaitLimitLowLabel, program),
-        Kind = IdeaInputInterruptKind.Change,
+        Kind = IdeaInputInterruptKind.FallingOrRisingEdge,
         Priority = 1,
       };
 
       cl2[returnIndex] = new IdeaCommandConfigureInputInterrupts(
-        interrupt2: newReturnInterrupt,
-        interrupt3: newLogInterrupt);
+        input2: newReturnInterrupt,
+        input3: newLogInterrupt);
 
       return program;
     }

@@ -22,7 +22,7 @@ namespace BioAssemblyBot.Core.Pipette.TriContinent.MSeries
     public sealed class PipetteTriContinentMSeriesController : PipetteTriContinentControllerBase
     {
         public PipetteTriContinentMSeriesController(Pipette8ChannelCalibration calibration, IRobotProvider robot, int tcpListenPort)
-            : base(isFinalTipDispense : false, calibration.InitRetryAttemptMax, robot, tcpListenPort)
+            : base(enablePressureStreaming : false, calibration.InitRetryAttemptMax, robot, tcpListenPort)
         {
             // Microsteps per milliliter is the tip size divided by the calibration's volume per
             // step. For example, 250 µL at 0.5 per step gives 500. A zero increment gives infinity
