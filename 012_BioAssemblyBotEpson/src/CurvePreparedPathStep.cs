@@ -18,7 +18,7 @@ namespace BioAssemblyBot.Epson
         private readonly PathDispensingMode _dispenseMode;
         private readonly IEnumerable<OutputDigitalChannel> _channels;
 
-        public CurvePreparedPathStep(IEpsonRobot robot, string filename, double dispensedLength, ContinuousPathMode cpMode, double waitDelay = 0, PathDispensingMode dispenseMode = PathDispensingMode.CP, IEnumerable<OutputDigitalChannel> channels = null)
+        public CurvePreparedPathStep(IEpsonRobot robot, string filename, double dispensedLength, ContinuousPathMode cpMode, double waitDelay = 0, PathDispensingMode dispenseMode = PathDispensingMode.None, IEnumerable<OutputDigitalChannel> channels = null)
         {
             // Whitespace-only names are rejected along with null, yet the exception type is
             // ArgumentNullException in both cases.

@@ -92,7 +92,7 @@ namespace BioAssemblyBot.Epson
 		private readonly Regex _sfwPathPattern = new Regex(@"\((0|1)\)", RegexOptions.Compiled);
 		private readonly Regex _ctlTrqPattern = new Regex(@"\((0|1)\)", RegexOptions.Compiled);
 		private readonly Regex _dateRegex = new Regex(@"^\s+(\d+)\r", RegexOptions.Compiled);
-		private readonly Regex _fullPointPattern = new Regex(@"\(([-0-9\.]+),\s*([-0-9\.]+),\s*([-0-9\.]+)\)\s*\(([-0-9\.]+),\s*([-0-9\.]+),\s*([-0-9\.]+)\).*$", RegexOptions.Compiled);
+		private readonly Regex _fullPointPattern = new Regex(@"\(([-0-9\.]+),\s*([-0-9\.]+),\s*([-0-9\.]+)\)\s*\(([-0-9\.]+),\s*([-0-9\.]+),\s*([-0-9\.]+)\)\s*(-?1)?.*$", RegexOptions.Compiled);
 		private readonly Regex _brakePattern = new Regex(@"\((0|1)\)", RegexOptions.Compiled);
 		private readonly Regex _digitalIoPattern = new Regex(@"\((0|1)\)", RegexOptions.Compiled);
 		private readonly Regex _collisionDetectPattern = new Regex(@"CU 1,\((0|1)\), CU 2,\((0|1)\), CU 3,\((0|1)\), CU 4,\((0|1)\), CU 5,\((0|1)\), CU 6,\((0|1)\)", RegexOptions.Compiled);
@@ -742,8 +742,8 @@ namespace BioAssemblyBot.Epson
 
 			var match = this._fullPointPattern.Match(pointResponse);
 
-			// Group 7 is only present when the pattern is extended; here the pattern has 6 groups,
-			// so this gets an empty value and GetArm throws.
+			// Group 7 is the shoulder sign after the two triples ("-1" righty, "1" lefty); without it
+			// GetArm throws.
 			var arm = GetArm(match.Groups[7].Value);
 
 			return new SixAxisPoint(
@@ -924,7 +924,7 @@ namespace BioAssemblyBot.Epson
 			}
 
 			// starting overall RobotState is default operator awaiting manual decision
-			PrintState = PrintStates.ErrorOccurred;
+			PrintState = PrintStates.Error;
 		}
 
 		/// <summary>
@@ -936,7 +936,7 @@ namespace BioAssemblyBot.Epson
 				return;
 
 			// ready to resume again
-			if (PrintState == PrintStates.ErrorOccurred)
+			if (PrintState == PrintStates.Error)
 			{
 				// Returns to Ready only from ErrorOccurred, so a pause or cancel made during the
 				// error is kept.
@@ -956,7 +956,7 @@ namespace BioAssemblyBot.Epson
 			}
 
 			// ready to resume again
-			if (PrintState == PrintStates.Stopped)
+			if (PrintState == PrintStates.Estop)
 			{
 				PrintState = PrintStates.Ready;
 			}
@@ -970,7 +970,7 @@ namespace BioAssemblyBot.Epson
 			StopStatusMonitor(false);
 
 			// starting overall RobotState is e-stopped
-			PrintState = PrintStates.Stopped;
+			PrintState = PrintStates.Estop;
 			OnError?.Invoke(this, new EventArgs());
 		}
 
@@ -988,7 +988,7 @@ namespace BioAssemblyBot.Epson
 
 			// Clears both states because the safeguard, the emergency stop and errors all lead
 			// into them.
-			if (PrintState == PrintStates.ErrorOccurred || PrintState == PrintStates.Stopped)
+			if (PrintState == PrintStates.Error || PrintState == PrintStates.Estop)
 				PrintState = PrintStates.Ready;
 		}
 
@@ -1000,7 +1000,7 @@ namespace BioAssemblyBot.Epson
 			StopStatusMonitor(false);
 
 			// starting overall RobotState is e-stopped
-			PrintState = PrintStates.Stopped;
+			PrintState = PrintStates.Estop;
 			OnError?.Invoke(this, new EventArgs());
 		}
 
@@ -1568,7 +1568,7 @@ namespace BioAssemblyBot.Epson
 			var relPoint = GetRelativeOffset(0, 0, 0, 0, 0, 0, rx.GetValueOrDefault(), ry.GetValueOrDefault(), rz.GetValueOrDefault(), trackLen.GetValueOrDefault());
 
 			var command = $"MOVEX {absPoint.ToPointExpression(SpelPointRenderEnum.All)}:{relPoint.ToRelativeOffsetExpression(SpelOffsetRenderEnum.RotationOnly, false)}";
-			if (cpFlag == ContinuousPathMode.NonStop && this.Robot.GetDefaultAllowedContinuousPathSetting())
+			if (cpFlag == ContinuousPathMode.On && this.Robot.GetDefaultAllowedContinuousPathSetting())
 			{
 				command += ",FINE 0,0";
 			}
@@ -1599,7 +1599,7 @@ namespace BioAssemblyBot.Epson
 			var relPoint = GetRelativeOffset(0, 0, 0, 0, 0, 0, rx.GetValueOrDefault(), ry.GetValueOrDefault(), rz.GetValueOrDefault(), trackLen.GetValueOrDefault());
 
 			var command = $"MOVEX {absPoint.ToPointExpression(SpelPointRenderEnum.All)}:{relPoint.ToRelativeOffsetExpression(SpelOffsetRenderEnum.RotationOnly, false)}";
-			if (cpFlag == ContinuousPathMode.NonStop && this.Robot.GetDefaultAllowedContinuousPathSetting())
+			if (cpFlag == ContinuousPathMode.On && this.Robot.GetDefaultAllowedContinuousPathSetting())
 			{
 				command += ",FINE 0,0";
 			}
@@ -1628,7 +1628,7 @@ namespace BioAssemblyBot.Epson
 			var relPoint = GetRelativeOffset(0, 0, 0, 0, 0, 0, rx.GetValueOrDefault(), ry.GetValueOrDefault(), rz.GetValueOrDefault(), trackLen.GetValueOrDefault());
 
 			var command = $"MOVE {absPoint.ToPointExpression(SpelPointRenderEnum.All)}:{relPoint.ToRelativeOffsetExpression(SpelOffsetRenderEnum.RotationOnly, false)}";
-			if (cpFlag == ContinuousPathMode.NonStop && this.Robot.GetDefaultAllowedContinuousPathSetting())
+			if (cpFlag == ContinuousPathMode.On && this.Robot.GetDefaultAllowedContinuousPathSetting())
 			{
 				command += ",FINE 0,0";
 			}
@@ -1750,7 +1750,7 @@ namespace BioAssemblyBot.Epson
 			{
 				if (HasHardResetTipDetector())
 				{
-					BioAssemblyBot.Core.EventLog.AddEvent(new BabEvent("Resetting the tip detector.", BabEvent.SeverityLevel.Info, null));
+					BioAssemblyBot.Core.EventLog.AddEvent(new BabEvent("Resetting the tip detector.", BabEvent.SeverityLevel.Normal, null));
 					HardResetTipDetector();
 				}
 			}
@@ -1784,17 +1784,17 @@ namespace BioAssemblyBot.Epson
 						if (this._calibration.Default.ModelSeries == ModelSeries.Undefined3)
 						{
 							isAutomatic = false;
-							BioAssemblyBot.Core.EventLog.AddEvent(new BabEvent("Please power cycle the robot controller manually.", BabEvent.SeverityLevel.Warning, null));
+							BioAssemblyBot.Core.EventLog.AddEvent(new BabEvent("Please power cycle the robot controller manually.", BabEvent.SeverityLevel.Anomaly, null));
 						}
 						else
 						{
 							isAutomatic = true;
-							BioAssemblyBot.Core.EventLog.AddEvent(new BabEvent("Cannot sign off with this approach for automaticallyResetRobotControllerAsync.", BabEvent.SeverityLevel.Warning, null));
+							BioAssemblyBot.Core.EventLog.AddEvent(new BabEvent("Cannot sign off with this approach for automaticallyResetRobotControllerAsync.", BabEvent.SeverityLevel.Anomaly, null));
 						}
 					}
 					else
 					{
-						BioAssemblyBot.Core.EventLog.AddEvent(new BabEvent("Resetting the robot controller.", BabEvent.SeverityLevel.Info, null));
+						BioAssemblyBot.Core.EventLog.AddEvent(new BabEvent("Resetting the robot controller.", BabEvent.SeverityLevel.Normal, null));
 						log.Info("Starting the robot controller reset command.");
 						this._gpioManager.AutomaticallyResetRobotControllerAsync(GpioManager.MicrocontrollerDeviceName, (ushort)this.Robot.GetRequiredResetTime()).Wait();
 					}
@@ -1823,7 +1823,7 @@ namespace BioAssemblyBot.Epson
 				if (!channel.HasValue)
 					return;
 
-				BioAssemblyBot.Core.EventLog.AddEvent(new BabEvent($"Resetting hardware on {output}.", BabEvent.SeverityLevel.Info, null));
+				BioAssemblyBot.Core.EventLog.AddEvent(new BabEvent($"Resetting hardware on {output}.", BabEvent.SeverityLevel.Normal, null));
 				log.Info($"Starting reset of {output}.");
 				SetDigitalOutput(channel.Value, true);
 				Thread.Sleep(1000);
@@ -1992,7 +1992,7 @@ namespace BioAssemblyBot.Epson
 				case Direction.Back:
 					MoveRelativeOffset(new SixAxisPoint(new Point3d(0d, -1d * mm, 0d), new PointUVW(0f, 0f, 0f)), 1);
 					break;
-				case Direction.Forward:
+				case Direction.Front:
 					MoveRelativeOffset(new SixAxisPoint(new Point3d(0d, mm, 0d), new PointUVW(0f, 0f, 0f)), 1);
 					break;
 				case Direction.Up:
@@ -2030,7 +2030,7 @@ namespace BioAssemblyBot.Epson
 				case Direction.Back:
 					GoRelativeOffset(new SixAxisPoint(new Point3d(0d, -1d * mm, 0d), new PointUVW(0f, 0f, 0f)), 1);
 					break;
-				case Direction.Forward:
+				case Direction.Front:
 					GoRelativeOffset(new SixAxisPoint(new Point3d(0d, mm, 0d), new PointUVW(0f, 0f, 0f)), 1);
 					break;
 				case Direction.Up:
@@ -2062,20 +2062,20 @@ namespace BioAssemblyBot.Epson
 					// its XYZ equals the first.
 					if (ReferenceEquals(first, second) && ReferenceEquals(second, third))
 					{
-						CreateMoveJCommand(third, 0, null, null, null, null, false, false, ContinuousPathMode.Full, RobotPartArm.Righty);
+						CreateMoveJCommand(third, 0, null, null, null, null, false, false, ContinuousPathMode.Off, RobotPartArm.Righty);
 						return true;
 					}
 
 					if (ReferenceEquals(first, second) || ReferenceEquals(second, third))
 					{
-						CreateMoveJCommand(first, 0, null, null, null, null, false, false, ContinuousPathMode.Full, RobotPartArm.Righty);
-						CreateMoveJCommand(third, first, 0, null, null, null, null, false, false, ContinuousPathMode.Full, RobotPartArm.Righty);
+						CreateMoveJCommand(first, 0, null, null, null, null, false, false, ContinuousPathMode.Off, RobotPartArm.Righty);
+						CreateMoveJCommand(third, first, 0, null, null, null, null, false, false, ContinuousPathMode.Off, RobotPartArm.Righty);
 						return true;
 					}
 
-					CreateMoveJCommand(first, 0, null, null, null, null, false, false, ContinuousPathMode.Full, RobotPartArm.Righty);
-					CreateMoveJCommand(second, 0, null, null, null, null, false, false, ContinuousPathMode.Full, RobotPartArm.Righty);
-					CreateMoveJCommand(third, 0, null, null, null, null, false, false, ContinuousPathMode.Full, RobotPartArm.Righty);
+					CreateMoveJCommand(first, 0, null, null, null, null, false, false, ContinuousPathMode.Off, RobotPartArm.Righty);
+					CreateMoveJCommand(second, 0, null, null, null, null, false, false, ContinuousPathMode.Off, RobotPartArm.Righty);
+					CreateMoveJCommand(third, 0, null, null, null, null, false, false, ContinuousPathMode.Off, RobotPartArm.Righty);
 					return true;
 				}
 
@@ -2396,7 +2396,7 @@ namespace BioAssemblyBot.Epson
 		/// </remarks>
 		public bool MoveInLocal(Point3d pt, Point3d uvw, int coordinateSpace, double? rx = null, double? ry = null, double? rz = null, double? tlu = null, RobotPartArm arm = RobotPartArm.Righty)
 		{
-			CreateMoveJCommand(new SixAxisPoint(pt, uvw), coordinateSpace, rx, ry, rz, tlu, false, false, ContinuousPathMode.Full, arm);
+			CreateMoveJCommand(new SixAxisPoint(pt, uvw), coordinateSpace, rx, ry, rz, tlu, false, false, ContinuousPathMode.Off, arm);
 
 			return true;
 		}
@@ -2428,7 +2428,7 @@ namespace BioAssemblyBot.Epson
 				}
 			}
 
-			CreateMoveTCommand(new SixAxisPoint(pt, uvw), coordinateSpace, rx, ry, rz, tlu, false, false, ContinuousPathMode.Full, arm);
+			CreateMoveTCommand(new SixAxisPoint(pt, uvw), coordinateSpace, rx, ry, rz, tlu, false, false, ContinuousPathMode.Off, arm);
 
 			return true;
 		}
@@ -2446,7 +2446,7 @@ namespace BioAssemblyBot.Epson
 		/// <returns></returns>
 		public bool UnsafeGoInLocal(Point3d pt, Point3d uvw, int coordinateSpace, double? rx = null, double? ry = null, double? rz = null, double? tlu = null)
 		{
-			CreateMoveTCommand(new SixAxisPoint(pt, uvw), coordinateSpace, rx, ry, rz, tlu, false, false, ContinuousPathMode.Full, RobotPartArm.Righty);
+			CreateMoveTCommand(new SixAxisPoint(pt, uvw), coordinateSpace, rx, ry, rz, tlu, false, false, ContinuousPathMode.Off, RobotPartArm.Righty);
 
 			return true;
 		}
@@ -2509,7 +2509,7 @@ namespace BioAssemblyBot.Epson
 				}
 			}
 
-			CreateMoveTCommand(new SixAxisPoint(pt, uvw), coordinateSpace, rx, ry, rz, tlu, false, false, ContinuousPathMode.NonStop, arm);
+			CreateMoveTCommand(new SixAxisPoint(pt, uvw), coordinateSpace, rx, ry, rz, tlu, false, false, ContinuousPathMode.On, arm);
 
 			return true;
 		}
@@ -2778,7 +2778,7 @@ namespace BioAssemblyBot.Epson
 			// request cancel if printing
 			if (PrintState == PrintStates.Printing)
 			{
-				PrintState = PrintStates.Canceling;
+				PrintState = PrintStates.Finishing;
 			}
 		}
 
@@ -2829,7 +2829,7 @@ namespace BioAssemblyBot.Epson
 		public void RequestCancel()
 		{
 			log.Info($"Canceling Epson parallel operation from {nameof(RequestCancel)}");
-			PrintState = PrintStates.Canceling;
+			PrintState = PrintStates.Finishing;
 		}
 
 		/// <summary>
@@ -3597,7 +3597,7 @@ namespace BioAssemblyBot.Epson
 			var startCommand = string.Empty;
 			foreach (var channel in channels)
 			{
-				if (dispenseMode == PathDispensingMode.StartOnly || dispenseMode == PathDispensingMode.StartAndEnd)
+				if (dispenseMode == PathDispensingMode.StartDispensing || dispenseMode == PathDispensingMode.StartAndStopDispensing)
 				{
 					startCommand += "OP(" + channel.Channel + ",ON);";
 				}
@@ -3609,12 +3609,12 @@ namespace BioAssemblyBot.Epson
 			}
 
 			// must call FINE 0,0 to allow "soft" CP movement, as this is by default 'off' in Epson RC5+ V7
-			bool nonStop = cpMode == ContinuousPathMode.NonStop
+			bool nonStop = cpMode == ContinuousPathMode.On
 										&& (this.Robot.GetDefaultAllowedContinuousPathSetting() || filePointsCheckedForSafeBounds); // points assumed safe allow CP on non-stop moves
 
 			startCommand += "CVMOVE " + filename + (nonStop ? ",FINE 0,0" : string.Empty) + ",NONE";
 
-			if (dispenseMode == PathDispensingMode.EndOnly || dispenseMode == PathDispensingMode.StartAndEnd)
+			if (dispenseMode == PathDispensingMode.StopDispensing || dispenseMode == PathDispensingMode.StartAndStopDispensing)
 			{
 				startCommand += ";";
 				foreach (var channel in channels)
@@ -3724,11 +3724,11 @@ namespace BioAssemblyBot.Epson
 
 			if (this._calibration.FeatureGates.EnableCurveDecimation)
 			{
-				log.Info($"Dispense sequence considering Original Point count: {originalPoints.Count} on {nameof(CalibrationFeatureGates.EnableCurveDecimation)} calibration.");
+				log.Info($"Dispense sequence considering Original Point count: {originalPoints.Count} on {nameof(FeatureGateCalibration.EnableCurveDecimation)} calibration.");
 				// Decimation runs before padding, so a path decimated below 3 points is padded
 				// again by ExpandShortPath.
 				originalPoints = CurveDecimation.Decimate(originalPoints.ToList(), this._calibration.FeatureGates.CurveDecimationThreshold);
-				log.Info($"Dispense sequence moving forward with Decimated Point count: {originalPoints.Count} on {nameof(CalibrationFeatureGates.EnableCurveDecimation)} calibration.");
+				log.Info($"Dispense sequence moving forward with Decimated Point count: {originalPoints.Count} on {nameof(FeatureGateCalibration.EnableCurveDecimation)} calibration.");
 			}
 
 			var basePts = ExpandShortPath(originalPoints);
@@ -4074,15 +4074,15 @@ namespace BioAssemblyBot.Epson
 				// the last chunk it ends dispensing too and stops fully.
 				if (i == 0)
 				{
-					preparedPathSequence.Add(new CurvePreparedPathStep(this, currentCommand, chunkLength, isLastChunk ? ContinuousPathMode.Full : ContinuousPathMode.NonStop, waitDelay, isLastChunk ? PathDispensingMode.StartAndEnd : PathDispensingMode.StartOnly, channelsArray));
+					preparedPathSequence.Add(new CurvePreparedPathStep(this, currentCommand, chunkLength, isLastChunk ? ContinuousPathMode.Off : ContinuousPathMode.On, waitDelay, isLastChunk ? PathDispensingMode.StartAndStopDispensing : PathDispensingMode.StartDispensing, channelsArray));
 				}
 				else if (isLastChunk && isDispensing)
 				{
-					preparedPathSequence.Add(new CurvePreparedPathStep(this, currentCommand, chunkLength, ContinuousPathMode.Full, 0.0, PathDispensingMode.EndOnly, channelsArray));
+					preparedPathSequence.Add(new CurvePreparedPathStep(this, currentCommand, chunkLength, ContinuousPathMode.Off, 0.0, PathDispensingMode.StopDispensing, channelsArray));
 				}
 				else
 				{
-					preparedPathSequence.Add(new CurvePreparedPathStep(this, currentCommand, chunkLength, isLastChunk ? ContinuousPathMode.Full : ContinuousPathMode.NonStop, 0.0, PathDispensingMode.Off, null));
+					preparedPathSequence.Add(new CurvePreparedPathStep(this, currentCommand, chunkLength, isLastChunk ? ContinuousPathMode.Off : ContinuousPathMode.On, 0.0, PathDispensingMode.None, null));
 				}
 
 				// Every chunk gets the next generated file name, so the files of one path never
@@ -4234,13 +4234,13 @@ namespace BioAssemblyBot.Epson
 
 			switch (this.EpsonJointedArmRobot.WristOrientationType)
 			{
-				case RobotWristOrientationType.CannotDetect:
+				case RobotWristOrientationType.NoWrist:
 					wrist = Wrist.None;
 					break;
-				case RobotWristOrientationType.Flipped:
+				case RobotWristOrientationType.Flip:
 					wrist = Wrist.Flipped;
 					break;
-				case RobotWristOrientationType.NotFlipped:
+				case RobotWristOrientationType.NoFlip:
 					wrist = Wrist.NotFlipped;
 					break;
 				default:
@@ -4468,7 +4468,7 @@ namespace BioAssemblyBot.Epson
 				// not allowed to move
 				if (IsEmergencyStopped)
 				{
-					PrintState = PrintStates.Stopped;
+					PrintState = PrintStates.Estop;
 					return;
 				}
 
@@ -4477,7 +4477,7 @@ namespace BioAssemblyBot.Epson
 			}
 
 			// consistency error
-			PrintState = PrintStates.ErrorOccurred;
+			PrintState = PrintStates.Error;
 		}
 	}
 }

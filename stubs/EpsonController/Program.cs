@@ -1,8 +1,9 @@
-// Starts the Epson controller stand-in (see EpsonControllerStandIn.cs) on 127.0.0.1 until stdin closes:
+// Starts the Epson controller stand-in (see EpsonControllerStandIn.cs) on 127.0.0.1 until the process is stopped:
 //   mono EpsonController.exe [--password epson] [--remote 5000] [--spel 5001] [--status 5002] [--health 5003] [--points 5004]
 // Operator lines on stdin: "estop on|off", "safeguard on|off", "input <bit> on|off", "status".
 using System;
 using System.Collections.Generic;
+using System.Threading;
 
 namespace EpsonController
 {
@@ -33,6 +34,7 @@ namespace EpsonController
                         case "status": Console.WriteLine($"running {controller.Running}, error {controller.ErrorCode}"); break;
                     }
                 }
+                Thread.Sleep(Timeout.Infinite);
             }
         }
     }
