@@ -40,6 +40,7 @@ public class MotorControllerTests
         Assert.IsType<MiniMaestro18>(FromConfig("Pololu", "Mini-Maestro-18", 12, "127.0.0.1:1"));
         Assert.IsType<MicroMaestro6>(FromConfig("pololu", "micro-maestro-6", 12));
         Assert.IsType<MockMotorController>(FromConfig("mock", "any", 3));
+        Assert.Equal(500, FromConfig("Zaber", "X-GLP-E", 1, "COM3").DeviceConfiguration.CommandTimeout); // serial needs the timeouts
         Assert.Contains("x-glp-e", Assert.Throws<Exception>(() => FromConfig("Zaber", "T-LSM", 1)).InnerException.Message);
         Assert.IsType<NotImplementedException>(Assert.Throws<Exception>(() => FromConfig("Acme", "x", 1)).InnerException);
         Assert.Throws<NotSupportedException>(() => FromConfig("mock", "any", 256));
@@ -60,6 +61,8 @@ public class MotorControllerTests
     {
         using (var stage = new ZaberStandIn(AnyLocalPort))
         {
+            var log = new log4net.Appender.MemoryAppender();
+            log4net.Config.BasicConfigurator.Configure(log);
             var zaber = (X_GLP_E)FromConfig("Zaber", "X-GLP-E", 1, $"127.0.0.1:{stage.Port}");
             zaber.Initialize();
             Assert.Equal(zaber.CommunicationRequested, zaber.CommunicationVerified);
@@ -78,6 +81,7 @@ public class MotorControllerTests
 
             Assert.True(zaber.Park(false));
             Assert.False(zaber.PositionRelative(0, 10)); // rejected: parked
+            Assert.Contains(log.GetEvents(), e => e.RenderedMessage.EndsWith("rejection was (Parked)"));
             Assert.True(zaber.Park(true) && zaber.PositionRelative(0, 10));
             Assert.False(zaber.SetAbsolutePosition(0, 5000000)); // rejected: past limit.max
             Assert.True(zaber.GetPositionAbsoluteBounds(0, out var min, out var max));

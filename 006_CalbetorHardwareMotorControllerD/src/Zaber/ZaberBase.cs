@@ -813,7 +813,7 @@ namespace Calbetor.Hardware.MotorController.Devices.Zaber
 				// Setting stays unset.
 				if (matches.Groups["SuccessFail"].Value == "RJ")
 				{
-					ZaberCommandReplyRejectedEnum rejectValue = matches.Groups["ReturnValue"].Value.GetEnumFromReplyRejectedCode();
+					ZaberCommandReplyRejectedEnum rejectValue = response.Substring(response.LastIndexOf(' ') + 1).GetEnumFromReplyRejectedCode();
 					_log.Error($"Command rejected: command was ({command}), response was ({response}), rejection was ({rejectValue.ToString()})");
 					return false;
 				}

@@ -101,8 +101,8 @@ namespace Calbetor.Hardware.MotorController.Devices.Zaber.Commands
             foreach (ZaberCommandReplyRejectedEnum enumVal in Enum.GetValues(
                 typeof(ZaberCommandReplyRejectedEnum)))
             {
-                // Matching is exact and case-sensitive against the enum member name.
-                if (Enum.GetName(typeof(ZaberCommandReplyRejectedEnum), enumVal) == rejectedCommandCode)
+                // Matching ignores case against the enum member name: the device sends "BADDATA".
+                if (string.Equals(Enum.GetName(typeof(ZaberCommandReplyRejectedEnum), enumVal), rejectedCommandCode, StringComparison.OrdinalIgnoreCase))
                     return enumVal;
             }
             return ZaberCommandReplyRejectedEnum.Unknown;

@@ -60,8 +60,8 @@ namespace Calbetor.Hardware.MotorController
             
             try
             {
-                // DeviceConfiguration is optional, and when it is absent the drivers receive null.
-                var deviceConfiguration=jsonMotorControllerConfiguration["DeviceConfiguration"]?.ToObject<MotorControllerDeviceConfiguration>();
+                // DeviceConfiguration is optional, and when it is absent the drivers receive its defaults.
+                var deviceConfiguration=jsonMotorControllerConfiguration["DeviceConfiguration"]?.ToObject<MotorControllerDeviceConfiguration>() ?? new MotorControllerDeviceConfiguration();
                 
                 switch (manufacturer)
                 {
