@@ -16,6 +16,8 @@ namespace BioAssemblyBot.Core.Pressure
         [DataMember]
         public double Pressure;
 
+        public AirLineType AirLineType => (AirLineType)AirLine;
+
         public AirLineSetting(int airLine, bool status, double pressure)
         {
             this.AirLine = airLine;

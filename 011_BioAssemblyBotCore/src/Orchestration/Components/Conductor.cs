@@ -480,6 +480,8 @@ public sealed class Conductor : IConductor, IResourceConsumer
 
         }
 
+        token.InvokeTokenComplete();
+
 
 
         lock (_queueLocks[(int)prioritylevel])

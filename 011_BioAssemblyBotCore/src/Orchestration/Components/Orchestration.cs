@@ -435,9 +435,9 @@ namespace BioAssemblyBot.Core.Orchestration.Components
 
             try
             {
-                // A validation that returns true counts as a failure: each ValidationMethod
-                // reports whether its failure condition holds.
-                foreach (OrchestrationValidation validation in Requirements.Where(v => v.ValidationMethod()))
+                // A validation that returns false counts as a failure: each ValidationMethod
+                // reports whether its requirement is met.
+                foreach (OrchestrationValidation validation in Requirements.Where(v => !v.ValidationMethod()))
                 {
                     wasSuccessful = false;
 

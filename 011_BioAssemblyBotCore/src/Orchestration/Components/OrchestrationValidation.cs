@@ -5,7 +5,8 @@ using System.Collections.Generic;
 namespace BioAssemblyBot.Core.Orchestration.Components
 {
     /// <summary>
-    /// A precondition check. ValidationMethod returns true when the check fails.
+    /// A precondition check. In an orchestration's Requirements, ValidationMethod returns true when
+    /// the requirement is met; the print-state checks below return true when their fault holds.
     /// </summary>
     public sealed class OrchestrationValidation
     {
@@ -25,6 +26,7 @@ namespace BioAssemblyBot.Core.Orchestration.Components
         public Func<bool> ValidationMethod { get; }
         public string UserFriendlyMessage { get; }
         public string LogMessage { get; }
+        public ValidationType Type { get; set; } = ValidationType.CriticalFailure;
 
         /// <summary>
         /// Each check reads robot.PrintState at the moment it is called, not when the list is

@@ -25,11 +25,13 @@ namespace BioAssemblyBot.Core.Orchestration.Components
         {
             Name = name;
 
-            // The processor thread is started here and is never joined or marked background, so it
-            // runs until the queue is completed or the thread is aborted.
+            // The processor thread is started here and is never joined; it runs until the queue is
+            // completed or the thread is aborted, and as a background thread it does not keep the
+            // process alive.
             processor = new Thread(ProcessOrchestration)
             {
                 Name = Name + "Processor",
+                IsBackground = true,
                 Priority = ThreadPriority.AboveNormal
             };
             processor.Start();

@@ -33,7 +33,7 @@ namespace BioAssemblyBot.Core.Orchestration.Components
         }
         
         /// <summary>
-        /// Every critical-failure validation makes the result invalid; conditional operators still
+        /// Every critical-failure validation whose fault holds makes the result invalid; conditional operators still
         /// fail, but they add no reasons and log nothing.
         /// </summary>
         private bool ValidatePrintStateOrchestration(ref List<string> failReasons)
@@ -43,7 +43,7 @@ namespace BioAssemblyBot.Core.Orchestration.Components
             var isValid = true;
 
             foreach (var validation in
-                validations.Where(v => v.Type.HasFlag(ValidationType.CriticalFailure)))
+                validations.Where(v => v.Type.HasFlag(ValidationType.CriticalFailure) && v.ValidationMethod()))
             {
                 isValid = false;
                 if (IsConditionalOperator)
