@@ -33,6 +33,31 @@ namespace QuaviDex.Basic.Tests
         }
 
         [Fact]
+        public void DryRunLeavesOutSensorCommandsAndBadArchivesAreReported()
+        {
+            using (var rig = new Rig())
+            {
+                rig.Basic.RunAsync(rig.MakeArchive("dry"), false);
+                rig.WaitIdle();
+                Assert.Equal(new[] { "M999", "G21", "G90", "M200 S000", "M17", "M200 S000", "M200" }, rig.Board.Received);
+
+                var bad = Path.Combine(rig.Dir, "bad.zip");
+                File.WriteAllText(bad, "not an archive");
+                rig.Basic.RunAsync(bad, false);
+                rig.WaitIdle();
+                Assert.Contains(rig.Statuses, s => s.Item1 == QuaviDexBasicOperation.Error && s.Item3 == "The requested model " + bad + " was corrupted");
+
+                rig.Basic.RunAsync(Path.Combine(rig.Dir, "none.zip"));
+                Assert.Contains(rig.Statuses, s => s.Item1 == QuaviDexBasicOperation.Error && s.Item3.EndsWith("does not exist"));
+
+                File.Delete(Path.Combine(rig.Board.DriveLetter, "firmware.config"));
+                rig.Basic.RunAsync(rig.MakeArchive("uncalibrated"));
+                rig.WaitIdle();
+                Assert.Contains(rig.Statuses, s => s.Item1 == QuaviDexBasicOperation.Error && s.Item3 == "Your device is not calibrated!");
+            }
+        }
+
+        [Fact]
         public void RunsWearAndStageLevelTests()
         {
             using (var rig = new Rig())
@@ -122,7 +147,9 @@ namespace QuaviDex.Basic.Tests
                 Assert.Equal(151.25, value);
                 Assert.Single(Regex.Matches(File.ReadAllText(Path.Combine(rig.Board.DriveLetter, "configuration.mrlnc")), "CustomO"));
                 Assert.Equal(151.25, rig.Board.ExpectedRAxisLength);
-                Assert.True(rig.Basic.GetConfigurationSetting("DefaultX", out int defaultX));
+                File.AppendAllText(Path.Combine(rig.Board.DriveLetter, "configuration.mrlnc"), "DefaultY :7;\r\n");
+                Assert.True(rig.Basic.GetConfigurationSetting("DefaultY", out int defaultY));
+                Assert.Equal(0, defaultY);
             }
         }
 
