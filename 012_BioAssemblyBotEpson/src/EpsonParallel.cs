@@ -712,6 +712,9 @@ namespace BioAssemblyBot.Epson
 		{
 			switch (value)
 			{
+				// All is what callers through IRobotProvider pass when they name no arm; this
+				// provider's own default is the right arm.
+				case RobotPartArm.All:
 				case RobotPartArm.Righty:
 					return "-1";
 				case RobotPartArm.Lefty:
@@ -1142,19 +1145,19 @@ namespace BioAssemblyBot.Epson
 		/// </returns>
 		private bool IsWarmReady()
 		{
-			// Only Proto1 allows the safeguarded MOVE family; every other known series falls back
+			// Only Series400 allows the safeguarded MOVE family; every other known series falls back
 			// to MOVEX or MOVE AUTO, and an unknown series throws.
 			var platform = this.Robot.PhysicalProvider.ModelSeries;
 			switch (platform)
 			{
-				case ModelSeries.Undefined1:
-				case ModelSeries.Undefined2:
-				case ModelSeries.Undefined3:
-				case ModelSeries.Undefined4:
+				case ModelSeries.Series200:
+				case ModelSeries.Series200ClickWell:
+				case ModelSeries.SeriesQuaviDexLinkLayoutA:
+				case ModelSeries.SeriesQuaviDexLinkLayoutB:
 					return false;
-				case ModelSeries.Proto1:
+				case ModelSeries.Series400:
 					return true;
-				case ModelSeries.Legacy1:
+				case ModelSeries.Series500:
 					return false;
 				default:
 					throw new NotImplementedException($"Cannot handle platform checking warmready for {this.Robot.PhysicalProvider.ModelSeries}");
@@ -1779,9 +1782,9 @@ namespace BioAssemblyBot.Epson
 					if (!this._gpioManager.CanAutomaticallyResetRobotController())
 					{
 						log.Info("Cannot automatically reset the robot controller with this approach.");
-						// Only Undefined3 reports a manual power cycle, as isAutomatic false; any
+						// Only SeriesQuaviDexLinkLayoutA reports a manual power cycle, as isAutomatic false; any
 						// other series that cannot reset reports true.
-						if (this._calibration.Default.ModelSeries == ModelSeries.Undefined3)
+						if (this._calibration.Default.ModelSeries == ModelSeries.SeriesQuaviDexLinkLayoutA)
 						{
 							isAutomatic = false;
 							BioAssemblyBot.Core.EventLog.AddEvent(new BabEvent("Please power cycle the robot controller manually.", BabEvent.SeverityLevel.Anomaly, null));
@@ -2110,7 +2113,7 @@ namespace BioAssemblyBot.Epson
 				return true;
 
 			var tool = this.Robot.CurrentTool(false);
-			if (this.Robot.PhysicalProvider.ModelSeries == ModelSeries.Proto1 && tool != null)
+			if (this.Robot.PhysicalProvider.ModelSeries == ModelSeries.Series400 && tool != null)
 			{
 				if (tool.ToolType == ToolType.ThermoplasticExtruder || tool.ToolType == ToolType.PneumaticDispenser)
 				{
@@ -2127,7 +2130,7 @@ namespace BioAssemblyBot.Epson
 						var uvw = positions[1];
 						var safety = GetSafetyPosition(1);
 						var current = new SixAxisPoint(new Point3d(xyz.X, xyz.Y, xyz.Z), new PointUVW(uvw.X, uvw.Y, uvw.Z));
-						// On Proto1 with an extruder or dispenser, a tool more than 45 mm below
+						// On Series400 with an extruder or dispenser, a tool more than 45 mm below
 						// safety is first raised by 45 mm above the safety XY, then oriented,
 						// before the move to safety.
 						if (current.XYZ.Z <= safety.XYZ.Z - 45d)
@@ -2213,8 +2216,8 @@ namespace BioAssemblyBot.Epson
 			if (success || !pointToPointAllowed)
 				return success;
 
-			// Legacy1 never falls back to a point to point move.
-			if (this.Robot.PhysicalProvider.ModelSeries == ModelSeries.Legacy1)
+			// Series500 never falls back to a point to point move.
+			if (this.Robot.PhysicalProvider.ModelSeries == ModelSeries.Series500)
 			{
 				log.Error("Point to point move to safety is not allowed on this platform.");
 				return false;
@@ -2296,6 +2299,7 @@ namespace BioAssemblyBot.Epson
 		{
 			switch (arm)
 			{
+				case RobotPartArm.All:
 				case RobotPartArm.Righty:
 					return Arm.Righty;
 				case RobotPartArm.Lefty:

@@ -39,7 +39,5 @@ namespace BioAssemblyBot.Core.Physical
 
         [Description("203")]
         SeriesQuaviDexLinkLayoutB,
-
-        Undefined1, Undefined2, Undefined3, Undefined4, Proto1, Legacy1, // platforms the Epson provider (012) tells apart
     }
 }
