@@ -947,7 +947,7 @@ namespace BioAssemblyBot.Core.Gpio
             {
                 _inputAnalogChannels.Add(inputAnalogChannel.InputAnalogEnum, new Tuple<string, int>(inputAnalogChannel.DeviceIdentifier, inputAnalogChannel.Channel));
             }
-            foreach(GpioService gpioService in calibration.Gpio.GpioServices)
+            foreach(Calibration.Gpio.GpioService gpioService in calibration.Gpio.GpioServices)
             {
                 foreach (InputAnalogChannel inputAnalogChannel in gpioService.InputAnalogChannels.Where(iac => iac.DeviceIdentifier != RobotControllerDeviceName))
                 {
@@ -959,7 +959,7 @@ namespace BioAssemblyBot.Core.Gpio
             {
                 _outputAnalogChannels.Add(outputAnalogChannel.OutputAnalogEnum, new Tuple<string, int>(outputAnalogChannel.DeviceIdentifier, outputAnalogChannel.Channel));
             }
-            foreach(GpioService gpioService in calibration.Gpio.GpioServices)
+            foreach(Calibration.Gpio.GpioService gpioService in calibration.Gpio.GpioServices)
             {
                 foreach (OutputAnalogChannel outputAnalogChannel in gpioService.OutputAnalogChannels.Where(oac => oac.DeviceIdentifier != RobotControllerDeviceName))
                 {
@@ -973,7 +973,7 @@ namespace BioAssemblyBot.Core.Gpio
                 // with the input's Channel field.
                 _inputDigitalChannels.Add(inputDigitalChannel.InputDigitalEnum, new Tuple<string, int>(inputDigitalChannel.DeviceIdentifier, inputDigitalChannel.BitFieldValue));
             }
-            foreach(GpioService gpioService in calibration.Gpio.GpioServices)
+            foreach(Calibration.Gpio.GpioService gpioService in calibration.Gpio.GpioServices)
             {
                 foreach (InputDigitalChannel inputDigitalChannel in gpioService.InputDigitalChannels.Where(idc => idc.DeviceIdentifier != RobotControllerDeviceName))
                 {
@@ -985,7 +985,7 @@ namespace BioAssemblyBot.Core.Gpio
             {
                 _outputDigitalChannels.Add(outputDigitalChannel.OutputDigitalEnum, new Tuple<string, int>(outputDigitalChannel.DeviceIdentifier, outputDigitalChannel.Channel));
             }
-            foreach(GpioService gpioService in calibration.Gpio.GpioServices)
+            foreach(Calibration.Gpio.GpioService gpioService in calibration.Gpio.GpioServices)
             {
                 foreach (OutputDigitalChannel outputDigitalChannel in gpioService.OutputDigitalChannels.Where(odc => odc.DeviceIdentifier != RobotControllerDeviceName))
                 {
@@ -1005,7 +1005,7 @@ namespace BioAssemblyBot.Core.Gpio
             foreach (InputAnalogChannel localChannels in calibration.Channels.InputAnalogChannels)
             {
 
-                foreach (GpioService gpioServiceChannels in calibration.Gpio.GpioServices)
+                foreach (Calibration.Gpio.GpioService gpioServiceChannels in calibration.Gpio.GpioServices)
                 {
                     foreach (InputAnalogChannel gpioServiceChannel in gpioServiceChannels.InputAnalogChannels)
                     {
@@ -1067,7 +1067,7 @@ namespace BioAssemblyBot.Core.Gpio
             foreach (OutputAnalogChannel localChannels in calibration.Channels.OutputAnalogChannels)
             {
 
-                foreach (GpioService gpioServiceChannels in calibration.Gpio.GpioServices)
+                foreach (Calibration.Gpio.GpioService gpioServiceChannels in calibration.Gpio.GpioServices)
                 {
                     foreach (OutputAnalogChannel gpioServiceChannel in gpioServiceChannels.OutputAnalogChannels)
                     {
@@ -1086,7 +1086,7 @@ namespace BioAssemblyBot.Core.Gpio
             foreach (InputDigitalChannel localChannels in calibration.Channels.InputDigitalChannels)
             {
 
-                foreach (GpioService gpioServiceChannels in calibration.Gpio.GpioServices)
+                foreach (Calibration.Gpio.GpioService gpioServiceChannels in calibration.Gpio.GpioServices)
                 {
                     foreach (InputDigitalChannel gpioServiceChannel in gpioServiceChannels.InputDigitalChannels)
                     {
@@ -1105,7 +1105,7 @@ namespace BioAssemblyBot.Core.Gpio
             foreach (OutputDigitalChannel localChannels in calibration.Channels.OutputDigitalChannels)
             {
 
-                foreach (GpioService gpioServiceChannels in calibration.Gpio.GpioServices)
+                foreach (Calibration.Gpio.GpioService gpioServiceChannels in calibration.Gpio.GpioServices)
                 {
                     foreach (OutputDigitalChannel gpioServiceChannel in gpioServiceChannels.OutputDigitalChannels)
                     {

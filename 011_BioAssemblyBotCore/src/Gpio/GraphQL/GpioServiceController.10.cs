@@ -9,7 +9,7 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
     /// <summary>
     /// Provides control for a GPIO microservice over its GraphQL API.
     /// </summary>
-    public class GpioServiceController : IGpioServiceController
+    public partial class GpioServiceController : IGpioServiceController
     {
         #region Methods
 

@@ -13,7 +13,7 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
     /// <summary>
     ///     This class will orchestrate requests to any registered GPIO services.
     /// </summary>
-    public class GpioServiceController : IGpioServiceController
+    public partial class GpioServiceController : IGpioServiceController
     {
         private static readonly ILog Log = LogManager.GetLogger(typeof(GpioServiceController));
         private readonly CalibrationValues _calibration;
@@ -154,21 +154,19 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
                 return new Tuple<GpioResult, DiagnosticDigitalInputsChangedEventArgs>(result, null);
             }
 
-            var inputStates = (JObject) result.GraphQlResponse.Data;
-            // The args are dynamic, so DigitalInputValues is resolved at run time. A renamed
-            // member compiles but fails when this line executes.
+            var inputStates = (JObject) result.GraphQlResponse.Data.digitalInputs;
+            // The args are dynamic, so Inputs is resolved at run time.
             dynamic args = new DiagnosticDigitalInputsChangedEventArgs();
             // The number of channels comes from the number of enum members, not from the response.
             // Adding a member to InputDigitalEnum makes this loop read one more key.
             var digInputs = typeof(InputDigitalEnum).GetEnumValues().Length;
             for (var i = 0; i < digInputs; i++)
             {
-                var arg = new DiagnosticDigitalInputValue
+                var arg = new DiagnosticDigitalInputsChangedEventArgs.DigitalInput(i, new List<InputDigitalEnum>(), null, false)
                 {
-                    Channel = i,
-                    Value = inputStates.GetValue<byte>((i + 1).ToString()) == 1
+                    Value = inputStates.Value<byte>((i + 1).ToString())
                 };
-                args.DigitalInputValues.Add(arg);
+                args.Inputs.Add(arg);
             }
 
             return new Tuple<GpioResult, DiagnosticDigitalInputsChangedEventArgs>(result, args);
@@ -189,19 +187,18 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
                 return new Tuple<GpioResult, DiagnosticDigitalOutputsChangedEventArgs>(result, null);
             }
 
-            var outputStates = (JObject) result.GraphQlResponse.Data;
+            var outputStates = (JObject) result.GraphQlResponse.Data.digitalOutputs;
             dynamic args = new DiagnosticDigitalOutputsChangedEventArgs();
             // The channel count comes from OutputDigitalEnum, and keys are offset by one as for
             // the inputs.
             var digInputs = typeof(OutputDigitalEnum).GetEnumValues().Length;
             for (var i = 0; i < digInputs; i++)
             {
-                var arg = new DiagnosticDigitalOutputValue
+                var arg = new DiagnosticDigitalOutputsChangedEventArgs.DigitalOutput(i, new List<OutputDigitalEnum>(), null)
                 {
-                    Channel = i,
-                    Value = outputStates.GetValue<byte>((i + 1).ToString()) == 1
+                    Value = outputStates.Value<byte>((i + 1).ToString())
                 };
-                args.DigitalOutputValues.Add(arg);
+                args.Outputs.Add(arg);
             }
 
             return new Tuple<GpioResult, DiagnosticDigitalOutputsChangedEventArgs>(result, args);
@@ -220,21 +217,20 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
                 return new Tuple<GpioResult, DiagnosticDigitalPwmsChangedEventArgs>(result, null);
             }
 
-            var outputStates = (JObject) result.GraphQlResponse.Data;
+            var outputStates = (JObject) result.GraphQlResponse.Data.digitalPwms;
             dynamic args = new DiagnosticDigitalPwmsChangedEventArgs();
             // Each PWM channel reads three keys built from its one-based number. For example,
             // channel 0 reads "1Enabled", "1DutyCycle" and "1Frequency".
             var digInputs = typeof(OutputDigitalPwmEnum).GetEnumValues().Length;
             for (var i = 0; i < digInputs; i++)
             {
-                var arg = new DiagnosticDigitalPwmValue
+                var arg = new DiagnosticDigitalPwmsChangedEventArgs.DigitalPwm(i, new List<OutputDigitalEnum>(), null)
                 {
-                    Channel = i,
-                    Enabled = outputStates.GetValue<bool>( (i + 1) + "Enabled")
-                    , DutyCycle = outputStates.GetValue<int>((i + 1) + "DutyCycle")
-                    , Frequency = outputStates.GetValue<int>((i + 1) + "Frequency")
+                    Enabled = outputStates.Value<bool>( (i + 1) + "Enabled")
+                    , DutyCycle = outputStates.Value<int>((i + 1) + "DutyCycle")
+                    , Frequency = outputStates.Value<int>((i + 1) + "Frequency")
                 };
-                args.DigitalPwmValues.Add(arg);
+                args.Pwms.Add(arg);
             }
 
             return new Tuple<GpioResult, DiagnosticDigitalPwmsChangedEventArgs>(result, args);
@@ -256,23 +252,17 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
             }
 
             dynamic args = new DiagnosticAnalogInputsChangedEventArgs();
-            var inputs = (JObject) result.GraphQlResponse.Data;
+            var inputs = (JObject) result.GraphQlResponse.Data.analogInputs;
             var analogInputs = typeof(InputAnalogEnum).GetEnumValues().Length;
-            // Each analog channel reads five keys: the bare one-based number for the value, plus
-            // the Default, Min, Max and Valid suffixes. For example, channel 1 reads "2",
-            // "2Default", "2Min", "2Max" and "2Valid".
+            // Each analog channel reads the key of its one-based number. For example, channel 1
+            // reads "2".
             for (var i = 0; i < analogInputs; i++)
             {
-                var analogInput = new DiagnosticAnalogInputValue
+                var analogInput = new DiagnosticAnalogInputsChangedEventArgs.AnalogInput(i, new List<InputAnalogEnum>(), null)
                 {
-                    Channel = i,
-                    Default = (float) inputs.GetValue<double>((i + 1) + "Default"),
-                    Min = (float) inputs.GetValue<double>((i + 1) + "Min"),
-                    Max = (float) inputs.GetValue<double>((i + 1) + "Max"),
-                    Value = (float) inputs.GetValue<double>((i + 1).ToString()),
-                    Valid = inputs.GetValue<bool>((i + 1) + "Valid")
+                    Value = (float) inputs.Value<double>((i + 1).ToString())
                 };
-                args.AnalogInputValues.Add(analogInput);
+                args.Inputs.Add(analogInput);
             }
 
             return new Tuple<GpioResult, DiagnosticAnalogInputsChangedEventArgs>(result, args);
@@ -296,22 +286,17 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
             }
 
             dynamic args = new DiagnosticAnalogOutputsChangedEventArgs();
-            var inputs = (JObject) result.GraphQlResponse.Data;
+            var inputs = (JObject) result.GraphQlResponse.Data.analogOutputs;
             // The channel count comes from OutputAnalogEnum and uses the same one-based key scheme
             // as the analog inputs.
             var analogOutputs = typeof(OutputAnalogEnum).GetEnumValues().Length;
             for (var i = 0; i < analogOutputs; i++)
             {
-                var analogOuput = new DiagnosticAnalogOutputValue
+                var analogOuput = new DiagnosticAnalogOutputsChangedEventArgs.AnalogOutput(i, new List<OutputAnalogEnum>(), null)
                 {
-                    Channel = i,
-                    Default = inputs.GetValue<float>((i + 1) + "Default"),
-                    Min = inputs.GetValue<float>((i + 1) + "Min"),
-                    Max = inputs.GetValue<float>((i + 1) + "Max"),
-                    Value = inputs.GetValue<float>((i + 1) + ""),
-                    Valid = inputs.GetValue<bool>((i + 1) + "Valid")
+                    Value = inputs.Value<float>((i + 1).ToString())
                 };
-                args.AnalogOutputValues.Add(analogOuput);
+                args.Outputs.Add(analogOuput);
             }
 
             return new Tuple<GpioResult, DiagnosticAnalogOutputsChangedEventArgs>(result, args);
@@ -341,7 +326,7 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
                     DiagnosticDigitalInputsChangedEventArgs>(result, null, null);
             }
 
-            // Both loops below read from this one data object.
+            // Both loops below read from this one data object, each from its own group.
             dynamic inputs = (JObject) result.GraphQlResponse.Data;
 
             //analog
@@ -351,16 +336,11 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
             var analogInputs = typeof(InputAnalogEnum).GetEnumValues().Length;
             for (var i = 0; i < analogInputs; i++)
             {
-                var analogInput = new DiagnosticAnalogInputValue
+                var analogInput = new DiagnosticAnalogInputsChangedEventArgs.AnalogInput(i, new List<InputAnalogEnum>(), null)
                 {
-                    Channel = i,
-                    Default = inputs.GetValue<float>((i + 1) + "Default"),
-                    Min = inputs.GetValue<float>((i + 1) + "Min"),
-                    Max = inputs.GetValue<float>((i + 1) + "Max"),
-                    Value = inputs.GetValue<float>((i + 1).ToString()),
-                    Valid = inputs.GetValue<bool>((i + 1) + "Valid")
+                    Value = ((JObject) inputs.analogInputs).Value<float>((i + 1).ToString())
                 };
-                aArgs.AnalogInputValues.Add(analogInput);
+                aArgs.Inputs.Add(analogInput);
             }
 
             //digital
@@ -368,12 +348,11 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
             var digInputs = typeof(InputDigitalEnum).GetEnumValues().Length;
             for (var i = 0; i < digInputs; i++)
             {
-                var arg = new DiagnosticDigitalInputValue
+                var arg = new DiagnosticDigitalInputsChangedEventArgs.DigitalInput(i, new List<InputDigitalEnum>(), null, false)
                 {
-                    Channel = i,
-                    Value = inputs.GetValue<byte>((i + 1).ToString()) == 1
+                    Value = ((JObject) inputs.digitalInputs).Value<byte>((i + 1).ToString())
                 };
-                dArgs.DigitalInputValues.Add(arg);
+                dArgs.Inputs.Add(arg);
             }
 
             return new Tuple<GpioResult, DiagnosticAnalogInputsChangedEventArgs, DiagnosticDigitalInputsChangedEventArgs>(
@@ -400,7 +379,8 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
                     null, null);
             }
 
-            // Both the analog and the digital output loops read from this one data object.
+            // Both the analog and the digital output loops read from this one data object, each
+            // from its own group.
             dynamic inputs = (JObject) result.GraphQlResponse.Data;
 
             //analog
@@ -408,16 +388,11 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
             var analogOutputs = typeof(OutputAnalogEnum).GetEnumValues().Length;
             for (var i = 0; i < analogOutputs; i++)
             {
-                var analogOuput = new DiagnosticAnalogOutputValue
+                var analogOuput = new DiagnosticAnalogOutputsChangedEventArgs.AnalogOutput(i, new List<OutputAnalogEnum>(), null)
                 {
-                    Channel = i,
-                    Default = inputs.GetValue<float>((i + 1) + "Default"),
-                    Min = inputs.GetValue<float>((i + 1) + "Min"),
-                    Max = inputs.GetValue<float>((i + 1) + "Max"),
-                    Value = inputs.GetValue<float>((i + 1) + ""),
-                    Valid = inputs.GetValue<bool>((i + 1) + "Valid")
+                    Value = ((JObject) inputs.analogOutputs).Value<float>((i + 1).ToString())
                 };
-                aArgs.AnalogOutputValues.Add(analogOuput);
+                aArgs.Outputs.Add(analogOuput);
             }
 
             //digital
@@ -425,12 +400,11 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
             var digOutputs = typeof(OutputDigitalEnum).GetEnumValues().Length;
             for (var i = 0; i < digOutputs; i++)
             {
-                var arg = new DiagnosticDigitalOutputValue
+                var arg = new DiagnosticDigitalOutputsChangedEventArgs.DigitalOutput(i, new List<OutputDigitalEnum>(), null)
                 {
-                    Channel = i,
-                    Value = inputs.GetValue<byte>((i + 1).ToString()) == 1
+                    Value = ((JObject) inputs.digitalOutputs).Value<byte>((i + 1).ToString())
                 };
-                dArgs.DigitalOutputValues.Add(arg);
+                dArgs.Outputs.Add(arg);
             }
 
             return new Tuple<GpioResult, DiagnosticAnalogOutputsChangedEventArgs, DiagnosticDigitalOutputsChangedEventArgs>(
@@ -458,8 +432,8 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
                     null, null, null);
             }
 
-            // All four loops below read keys from this single data object, each using the
-            // one-based channel numbering.
+            // All four loops below read keys from this single data object, each from its own
+            // group and using the one-based channel numbering.
             dynamic inputs = (JObject) result.GraphQlResponse.Data;
 
             //analog inputs
@@ -467,16 +441,11 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
             var analogInputs = typeof(InputAnalogEnum).GetEnumValues().Length;
             for (var i = 0; i < analogInputs; i++)
             {
-                var analogInput = new DiagnosticAnalogInputValue
+                var analogInput = new DiagnosticAnalogInputsChangedEventArgs.AnalogInput(i, new List<InputAnalogEnum>(), null)
                 {
-                    Channel = i,
-                    Default = inputs.GetValue<float>((i + 1) + "Default"),
-                    Min = inputs.GetValue<float>((i + 1) + "Min"),
-                    Max = inputs.GetValue<float>((i + 1) + "Max"),
-                    Value = inputs.GetValue<float>((i + 1).ToString()),
-                    Valid = inputs.GetValue<bool>((i + 1) + "Valid")
+                    Value = ((JObject) inputs.analogInputs).Value<float>((i + 1).ToString())
                 };
-                aiArgs.AnalogInputValues.Add(analogInput);
+                aiArgs.Inputs.Add(analogInput);
             }
 
             //analog outputs
@@ -484,16 +453,11 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
             var analogOutputs = typeof(OutputAnalogEnum).GetEnumValues().Length;
             for (var i = 0; i < analogOutputs; i++)
             {
-                var analogOuput = new DiagnosticAnalogOutputValue
+                var analogOuput = new DiagnosticAnalogOutputsChangedEventArgs.AnalogOutput(i, new List<OutputAnalogEnum>(), null)
                 {
-                    Channel = i,
-                    Default = inputs.GetValue<float>((i + 1) + "Default"),
-                    Min = inputs.GetValue<float>((i + 1) + "Min"),
-                    Max = inputs.GetValue<float>((i + 1) + "Max"),
-                    Value = inputs.GetValue<float>((i + 1).ToString()),
-                    Valid = inputs.GetValue<bool>((i + 1) + "Valid")
+                    Value = ((JObject) inputs.analogOutputs).Value<float>((i + 1).ToString())
                 };
-                aoArgs.AnalogOutputValues.Add(analogOuput);
+                aoArgs.Outputs.Add(analogOuput);
             }
 
             //digital inputs
@@ -501,12 +465,11 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
             var digInputs = typeof(InputDigitalEnum).GetEnumValues().Length;
             for (var i = 0; i < digInputs; i++)
             {
-                var arg = new DiagnosticDigitalInputValue
+                var arg = new DiagnosticDigitalInputsChangedEventArgs.DigitalInput(i, new List<InputDigitalEnum>(), null, false)
                 {
-                    Channel = i,
-                    Value = inputs.GetValue<byte>((i + 1).ToString()) == 1
+                    Value = ((JObject) inputs.digitalInputs).Value<byte>((i + 1).ToString())
                 };
-                diArgs.DigitalInputValues.Add(arg);
+                diArgs.Inputs.Add(arg);
             }
 
             //digital outputs
@@ -514,12 +477,11 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
             var digOutputs = typeof(OutputDigitalEnum).GetEnumValues().Length;
             for (var i = 0; i < digOutputs; i++)
             {
-                var arg = new DiagnosticDigitalOutputValue
+                var arg = new DiagnosticDigitalOutputsChangedEventArgs.DigitalOutput(i, new List<OutputDigitalEnum>(), null)
                 {
-                    Channel = i,
-                    Value = inputs.GetValue<byte>((i + 1).ToString()) == 1
+                    Value = ((JObject) inputs.digitalOutputs).Value<byte>((i + 1).ToString())
                 };
-                doArgs.DigitalOutputValues.Add(arg);
+                doArgs.Outputs.Add(arg);
             }
 
             return new Tuple<GpioResult, DiagnosticAnalogInputsChangedEventArgs, DiagnosticAnalogOutputsChangedEventArgs
@@ -619,6 +581,59 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
             if (gpioService == null) return null;
             var response = await gpioService.SetAnalogOutputFloat(deviceId, channel, value).ConfigureAwait(false);
             return response;
+        }
+
+        /// <summary>
+        /// The service is polled by the GPIO manager, so there is nothing to start.
+        /// </summary>
+        public void Run(string deviceId)
+        {
+        }
+
+        /// <summary>
+        /// A device is connected while the service that lists it answers who-am-I.
+        /// </summary>
+        public bool Connected(string deviceId)
+        {
+            var gpioService = FindGpioServiceByDeviceId(deviceId);
+            return gpioService != null && gpioService.WhoAmI().Result.CommandSuccess;
+        }
+
+        public bool Ready(string deviceId)
+        {
+            return Connected(deviceId);
+        }
+
+        /// <summary>
+        /// Asks the owning service who it is and reloads its devices.
+        /// </summary>
+        public void Connect(string deviceId)
+        {
+            var gpioService = FindGpioServiceByDeviceId(deviceId);
+            if (gpioService == null) return;
+            var result = gpioService.WhoAmI(true).Result;
+            if (!result.CommandSuccess)
+                Log.Error($"GPIO service {gpioService.Address} did not connect for {deviceId}: {result.HumanReadableResponse}");
+        }
+
+        /// <summary>
+        /// Each request is its own HTTP call, so there is no connection to close.
+        /// </summary>
+        public void Disconnect(string deviceId)
+        {
+        }
+
+        /// <summary>
+        /// GPIO services are polled, not streamed, so they have no frame rate.
+        /// </summary>
+        public ushort CurrentFrameRate(string deviceId)
+        {
+            return 0;
+        }
+
+        public ushort BallparkFrameRate(string deviceId)
+        {
+            return 0;
         }
     }
 }
