@@ -1,5 +1,5 @@
 // Starts one dispenser stand-in from the command line:
-//   mono DispenserStandIns.exe festo|cordis|allmotion HOST:PORT
+//   mono DispenserStandIns.exe festo|cordis|allmotion|vipro HOST:PORT
 // festo listens on UDP, the others on TCP. It runs until killed.
 using System;
 using System.Net;
@@ -13,7 +13,7 @@ namespace DispenserStandIns
         {
             if (args.Length < 2)
             {
-                Console.Error.WriteLine("usage: DispenserStandIns festo|cordis|allmotion HOST:PORT");
+                Console.Error.WriteLine("usage: DispenserStandIns festo|cordis|allmotion|vipro HOST:PORT");
                 return 2;
             }
 
@@ -25,6 +25,7 @@ namespace DispenserStandIns
                 case "festo": standIn = new FestoStandIn(endPoint); break;
                 case "cordis": standIn = new CordisStandIn(endPoint); break;
                 case "allmotion": standIn = new AllMotionDispenserStandIn(endPoint); break;
+                case "vipro": standIn = new ViproStandIn(endPoint); break;
                 default:
                     Console.Error.WriteLine("unknown stand-in " + args[0]);
                     return 2;
