@@ -29,7 +29,7 @@ namespace BioAssemblyBot.Core.Orchestration
         private static Components.Orchestration CreateLayout_A_MoveHome(IRobotProvider robot, IEventSender eventSender)
         {
             const int ROBOT = 1; // always 1 right now
-            RobotPartArm armEnum = RobotPartArm.EndOfArm;
+            RobotPartArm armEnum = RobotPartArm.All;
 
             // Both points are read once when the plan is built, not when it runs, so the arm
             // should not move between building and running it.
@@ -149,14 +149,14 @@ namespace BioAssemblyBot.Core.Orchestration
 
                         // The arm is moved and flipped to EndOfArm before the bays are approached;
                         // the bay steps after it all address Arm1.
-                        var shuffle_to_clickwell = CreateMoveToAndFlipArmOrchestration(robot, eventSender, physicalProvider, RobotPartArm.EndOfArm).Orchestration;
+                        var shuffle_to_clickwell = CreateMoveToAndFlipArmOrchestration(robot, eventSender, physicalProvider, RobotPartArm.All).Orchestration;
                         movehome.Add(shuffle_to_clickwell);
 
                         // The escape point takes no rollback of its own; if it is rolled back, the
                         // arm is moved above and outside the return bay on Arm1, the same recovery
                         // used by the next step.
                         var shuffle_to_clickwell_escape_point = new MoveToBaysEscapePointOrchestration(robot, eventSender, physicalProvider, returnBay).WhenRolledBack(
-                            new MoveAboveOutsideStorageBay200ClickwellRollbackOrchestration(robot, eventSender, physicalProvider, returnBay, "Move to return bay escape point", arm: RobotPartArm.Arm1)); ;
+                            new MoveAboveOutsideStorageBay200ClickwellRollbackOrchestration(robot, eventSender, physicalProvider, returnBay, "Move to return bay escape point", arm: RobotPartArm.Righty)); ;
                         shuffle_to_clickwell.Add(shuffle_to_clickwell_escape_point);
 
                         // Return chain: go outside the return bay, move above it with the tool,
@@ -164,40 +164,40 @@ namespace BioAssemblyBot.Core.Orchestration
                         // it, and the last two share the same return-tool rollback.
                         var shuffle_to_clickwell_return = shuffle_to_clickwell_escape_point
                             .Then(
-                                new GoOutsideStorageBayOrchestration(robot, eventSender, physicalProvider, returnBay, arm: RobotPartArm.Arm1)).WhenRolledBack(
-                                new MoveAboveOutsideStorageBay200ClickwellRollbackOrchestration(robot, eventSender, physicalProvider, returnBay, "Go outside return bay", arm: RobotPartArm.Arm1))
+                                new GoOutsideStorageBayOrchestration(robot, eventSender, physicalProvider, returnBay, arm: RobotPartArm.Righty)).WhenRolledBack(
+                                new MoveAboveOutsideStorageBay200ClickwellRollbackOrchestration(robot, eventSender, physicalProvider, returnBay, "Go outside return bay", arm: RobotPartArm.Righty))
                                 .Then(
-                                new MoveAboveStorageBayWithToolOrchestration(robot, eventSender, physicalProvider, pipette8ChannelController, returnBay, arm: RobotPartArm.Arm1)).WhenRolledBack(
-                                new MoveAboveStorageBay200ClickwellRollbackOrchestration(robot, physicalProvider, returnBay, "Move above return bay with tool", arm: RobotPartArm.Arm1))
+                                new MoveAboveStorageBayWithToolOrchestration(robot, eventSender, physicalProvider, pipette8ChannelController, returnBay, arm: RobotPartArm.Righty)).WhenRolledBack(
+                                new MoveAboveStorageBay200ClickwellRollbackOrchestration(robot, physicalProvider, returnBay, "Move above return bay with tool", arm: RobotPartArm.Righty))
                                 .Then(
-                                new ReturnToolOrchestration(robot, eventSender, physicalProvider, returnBay, arm: RobotPartArm.Arm1)).WhenRolledBack(
-                                new ReturnTool200ClickwellRollbackOrchestration(robot, physicalProvider, returnBay, "Return tool", arm: RobotPartArm.Arm1))
+                                new ReturnToolOrchestration(robot, eventSender, physicalProvider, returnBay, arm: RobotPartArm.Righty)).WhenRolledBack(
+                                new ReturnTool200ClickwellRollbackOrchestration(robot, physicalProvider, returnBay, "Return tool", arm: RobotPartArm.Righty))
                                 .Then(
-                                new DropToolOrchestration(robot, eventSender, physicalProvider, returnBay, arm: RobotPartArm.Arm1)).WhenRolledBack(
-                                new ReturnTool200ClickwellRollbackOrchestration(robot, physicalProvider, returnBay, "Drop tool", arm: RobotPartArm.Arm1));
+                                new DropToolOrchestration(robot, eventSender, physicalProvider, returnBay, arm: RobotPartArm.Righty)).WhenRolledBack(
+                                new ReturnTool200ClickwellRollbackOrchestration(robot, physicalProvider, returnBay, "Drop tool", arm: RobotPartArm.Righty));
 
                         // Retrieve chain starts above the retrieve bay with no tool; it is
                         // attached after the drop step, so it runs only once the old tool has been
                         // left in the return bay.
-                        var shuffle_to_clickwell_retrieve = new GoAboveStorageBayNoToolOrchestration(robot, eventSender, physicalProvider, retrieveBay, 0, arm: RobotPartArm.Arm1).WhenRolledBack(
-                                new MoveAboveOutsideStorageBay200ClickwellRollbackOrchestration(robot, eventSender, physicalProvider, retrieveBay, "Go above retrieve bay", arm: RobotPartArm.Arm1));
+                        var shuffle_to_clickwell_retrieve = new GoAboveStorageBayNoToolOrchestration(robot, eventSender, physicalProvider, retrieveBay, 0, arm: RobotPartArm.Righty).WhenRolledBack(
+                                new MoveAboveOutsideStorageBay200ClickwellRollbackOrchestration(robot, eventSender, physicalProvider, retrieveBay, "Go above retrieve bay", arm: RobotPartArm.Righty));
                         shuffle_to_clickwell_return.Add(shuffle_to_clickwell_retrieve);
 
                         // After picking up the tool and moving away from the retrieve bay, the
                         // escape-point move and the flip back carry no rollback of their own.
                         var shuffle_to_clickwell_detail = shuffle_to_clickwell_retrieve
                                 .Then(
-                                new MoveToStorageBayOrchestration(robot, eventSender, physicalProvider, retrieveBay, arm: RobotPartArm.Arm1)).WhenRolledBack(
-                                new MoveToStorageBay200ClickwellRollbackOrchestration(robot, physicalProvider, retrieveBay, "Move to retrieve bay", arm: RobotPartArm.Arm1))
+                                new MoveToStorageBayOrchestration(robot, eventSender, physicalProvider, retrieveBay, arm: RobotPartArm.Righty)).WhenRolledBack(
+                                new MoveToStorageBay200ClickwellRollbackOrchestration(robot, physicalProvider, retrieveBay, "Move to retrieve bay", arm: RobotPartArm.Righty))
                                 .Then(
-                                new PickUpToolOrchestration(robot, eventSender, physicalProvider, retrieveBay, arm: RobotPartArm.Arm1)).WhenRolledBack(
-                                new PickUpToolClickwell200RollbackOrchestration(robot, physicalProvider, retrieveBay, "Pick up tool", arm: RobotPartArm.Arm1))
+                                new PickUpToolOrchestration(robot, eventSender, physicalProvider, retrieveBay, arm: RobotPartArm.Righty)).WhenRolledBack(
+                                new PickUpToolClickwell200RollbackOrchestration(robot, physicalProvider, retrieveBay, "Pick up tool", arm: RobotPartArm.Righty))
                                 .Then(
-                                new MoveAwayStorageBayOrchestration(robot, eventSender, physicalProvider, retrieveBay, arm: RobotPartArm.Arm1)).WhenRolledBack(
-                                new MoveAwayStorageBay200ClickwellRollbackOrchestration(robot, physicalProvider, retrieveBay, "Move away from retrieve bay", arm: RobotPartArm.Arm1))
+                                new MoveAwayStorageBayOrchestration(robot, eventSender, physicalProvider, retrieveBay, arm: RobotPartArm.Righty)).WhenRolledBack(
+                                new MoveAwayStorageBay200ClickwellRollbackOrchestration(robot, physicalProvider, retrieveBay, "Move away from retrieve bay", arm: RobotPartArm.Righty))
                                 .Then(
                                 new MoveToBaysEscapePointOrchestration(robot, eventSender, physicalProvider, retrieveBay))
-                                .Then(CreateMoveToAndFlipArmOrchestration(robot, eventSender, physicalProvider, RobotPartArm.Arm1).Orchestration);
+                                .Then(CreateMoveToAndFlipArmOrchestration(robot, eventSender, physicalProvider, RobotPartArm.Righty).Orchestration);
 
                         // The final home move differs from the first one only in its second flag
                         // and in the last argument, so the caller can skip the closing move to the

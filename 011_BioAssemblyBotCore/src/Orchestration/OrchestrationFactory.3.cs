@@ -106,7 +106,7 @@ namespace BioAssemblyBot.Core.Orchestration
                     // failure partway through can be undone for that stage.
                     var moveToBay =
                         orchestrationStart
-                            .Then(new GoAboveStorageBayNoToolOrchestration(robot, eventSender, physicalProvider, bay, 0, RobotPartArm.Forward)
+                            .Then(new GoAboveStorageBayNoToolOrchestration(robot, eventSender, physicalProvider, bay, 0, RobotPartArm.Righty)
                                 .WhenRolledBack(CreateMoveHomeOrchestration(robot, eventSender, physicalProvider,
                                         bioStorageBotController, gantryController, imagerController,
                                         incubatorController, microscopeController, pipette8ChannelController,
@@ -124,7 +124,7 @@ namespace BioAssemblyBot.Core.Orchestration
                             .Then(new MoveAwayStorageBayOrchestration(robot, eventSender, physicalProvider, bay))
                             .WhenRolledBack(new MoveAwayStorageBayRollback200Orchestration(robot, eventSender,
                                     physicalProvider, bioStorageBotController, gantryController, imagerController, bay,
-                                    RobotPartArm.Forward))
+                                    RobotPartArm.Righty))
                             .Then(CreateMoveHomeOrchestration(robot, eventSender, physicalProvider,
                                     bioStorageBotController, gantryController, imagerController, incubatorController,
                                     microscopeController, pipette8ChannelController, skipInitialZHomeCheck: false,
@@ -158,32 +158,32 @@ namespace BioAssemblyBot.Core.Orchestration
                                 homeTools: false)
                                 .Orchestration)
                             .Then(CreateMoveToAndFlipArmOrchestration(robot, eventSender, physicalProvider,
-                                RobotPartArm.Forward).Orchestration);
-                    // Approach, pick-up and move-away all take RobotPartArm.Reverse to match the
+                                RobotPartArm.Righty).Orchestration);
+                    // Approach, pick-up and move-away all take RobotPartArm.Lefty to match the
                     // flip done just before. Their recovery moves are named by the ClickWell
                     // constants.
                     var moveAboveStorageBayClickWellOrchestration =
-                        new GoAboveStorageBayNoToolOrchestration(robot, eventSender, physicalProvider, bay, 0, RobotPartArm.Reverse)
+                        new GoAboveStorageBayNoToolOrchestration(robot, eventSender, physicalProvider, bay, 0, RobotPartArm.Lefty)
                             .WhenRolledBack(new MoveAboveOutsideStorageBay200ClickwellRollbackOrchestration(robot, eventSender, physicalProvider,
-                                bay, Constants.methodMoveAboveOutsideStorageBay200ClickWellRollback, RobotPartArm.Reverse));
+                                bay, Constants.methodMoveAboveOutsideStorageBay200ClickWellRollback, RobotPartArm.Lefty));
                     // Add joins the separately built approach step onto the end of the
                     // home-and-flip chain. The later steps can then be chained from that step
                     // directly.
                     retrieveAndRequestedAtMeasuredSpeed200ClickWell.Add(moveAboveStorageBayClickWellOrchestration);
                     var retrieveAndRequestedAtMeasuredSpeed200ClickWellWithFlip =
                         moveAboveStorageBayClickWellOrchestration
-                            .Then(new MoveToStorageBayOrchestration(robot, eventSender, physicalProvider, bay, RobotPartArm.Reverse))
+                            .Then(new MoveToStorageBayOrchestration(robot, eventSender, physicalProvider, bay, RobotPartArm.Lefty))
                             .WhenRolledBack(new MoveToStorageBay200ClickwellRollbackOrchestration(robot, physicalProvider,
-                                    bay, Constants.methodMoveToStorageBay200ClickWellRollback, RobotPartArm.Reverse))
-                            .Then(new PickUpToolOrchestration(robot, eventSender, physicalProvider, bay, RobotPartArm.Reverse))
+                                    bay, Constants.methodMoveToStorageBay200ClickWellRollback, RobotPartArm.Lefty))
+                            .Then(new PickUpToolOrchestration(robot, eventSender, physicalProvider, bay, RobotPartArm.Lefty))
                             .WhenRolledBack(new PickUpToolClickwell200RollbackOrchestration(robot, physicalProvider, bay,
-                                    Constants.methodPickUpToolClickWell200Rollback, RobotPartArm.Reverse))
-                            .Then(new MoveAwayStorageBayOrchestration(robot, eventSender, physicalProvider, bay, RobotPartArm.Reverse))
+                                    Constants.methodPickUpToolClickWell200Rollback, RobotPartArm.Lefty))
+                            .Then(new MoveAwayStorageBayOrchestration(robot, eventSender, physicalProvider, bay, RobotPartArm.Lefty))
                             .WhenRolledBack(new MoveAwayStorageBay200ClickwellRollbackOrchestration(robot, physicalProvider,
-                                    bay, Constants.methodMoveAwayStorageBay200ClickWellRollback, RobotPartArm.Reverse))
+                                    bay, Constants.methodMoveAwayStorageBay200ClickWellRollback, RobotPartArm.Lefty))
                             .Then(new MoveToBaysEscapePointOrchestration(robot, eventSender, physicalProvider, bay))
                             .Then(CreateMoveToAndFlipArmOrchestration(robot, eventSender, physicalProvider,
-                                RobotPartArm.Reverse).Orchestration);
+                                RobotPartArm.Lefty).Orchestration);
                     // isLeftExtended is null here, unlike the true or false given elsewhere. The
                     // final safety move follows the caller's doFinalMoveToSafetyPosition.
                     var moveHome200ClickWell =
@@ -229,7 +229,7 @@ namespace BioAssemblyBot.Core.Orchestration
                     // Series400 keeps the arm forward and uses the generic rollback classes. It
                     // still passes the ClickWell-named method constants to them.
                     var moveAboveStorageBayNoToolClickWellOrchestration400 =
-                        new GoAboveStorageBayNoToolOrchestration(robot, eventSender, physicalProvider, bay, 0, RobotPartArm.Forward)
+                        new GoAboveStorageBayNoToolOrchestration(robot, eventSender, physicalProvider, bay, 0, RobotPartArm.Righty)
                             .WhenRolledBack(
                                 new MoveAboveOutsideStorageBayRollbackOrchestration(robot, physicalProvider,
                                     bay, Constants.methodMoveAboveOutsideStorageBay200ClickWellRollback));

@@ -309,7 +309,7 @@ namespace BioAssemblyBot.Core.Orchestration
 
         public static OrchestratalToken CreatePrepareTemperaturesOrchestration(IRobotProvider robotProvider, IPhysicalProvider physicalProvider, IEventSender eventSender, TemperatureOperationMode? stageMode, float? stageTemperature, List<PrintToolTemperature> printToolTemperatures)
         {
-            return new OrchestratalToken(new PrepareTemperaturesOrchestration(robotProvider, physicalProvider, eventSender, stageMode, stageTemperature, printToolTemperatures));
+            return new OrchestratalToken(new PrepareTemperaturesOrchestration(robotProvider, physicalProvider, eventSender, stageTemperature, stageMode, printToolTemperatures));
         }
 
         public static OrchestratalToken CreateServoSelfTestOrchestration(IRobotProvider robot, IPhysicalProvider physicalProvider, IGpioManager io, IEventSender eventSender)

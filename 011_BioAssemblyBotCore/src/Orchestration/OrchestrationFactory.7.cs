@@ -514,11 +514,11 @@ public static OrchestratalToken CreateSetStageHeightOrchestration(IEventSender e
 
   // Both moves use the primary arm and the default tool, the same frame the two positions were
   // read in.
-  var lidStageGantryPosition = new MoveOrchestration(robot, eventSender, target: stage_gantry_pos,
-    tool: (int)ToolTypes.Default, RobotPartArm.Primary);
+  var lidStageGantryPosition = new MoveOrchestration(robot, eventSender, destination: stage_gantry_pos,
+    local: (int)ToolTypes.Default, arm: RobotPartArm.All);
 
-  var moveForStageHeightCalibration = new MoveOrchestration(robot, eventSender, target: stage_pos,
-    tool: (int)ToolTypes.Default, RobotPartArm.Primary);
+  var moveForStageHeightCalibration = new MoveOrchestration(robot, eventSender, destination: stage_pos,
+    local: (int)ToolTypes.Default, arm: RobotPartArm.All);
 
   var setStageHeight = new SetStageHeightOrchestration(robot, physicalProvider, eventSender,
     target: stage_pos);

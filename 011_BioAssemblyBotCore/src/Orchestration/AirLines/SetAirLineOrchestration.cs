@@ -20,6 +20,14 @@ namespace BioAssemblyBot.Core.Orchestration.AirLines
         private readonly IPhysicalProvider _physicalProvider;
         private readonly List<AirLineSetting> _airlines;
 
+        public SetAirLineOrchestration(IPhysicalProvider physicalProvider, IRobotProvider robot, IEventSender eventSender, List<AirLineSetting> airLineSettings)
+            : base(robot, nameof(SetAirLineOrchestration))
+        {
+            _physicalProvider = physicalProvider;
+            _eventSender = eventSender;
+            _airlines = airLineSettings;
+        }
+
         public override void Execute()
         {
             Status = OrchestratalStatus.Executing;
@@ -41,7 +49,7 @@ namespace BioAssemblyBot.Core.Orchestration.AirLines
                             {
                                 // Once a line has been set, removes " measured" from the step
                                 // text, if there is any.
-                                IRobotProvider hwi = Hwi;
+                                IRobotProvider hwi = Robot;
                                 if (hwi == null)
                                     return;
                                 var stepDescription = hwi.StepDescription;
@@ -53,7 +61,7 @@ namespace BioAssemblyBot.Core.Orchestration.AirLines
                         else
                             SetAirLine(airline).ContinueWith((ignore) =>
                             {
-                                IRobotProvider hwi = Hwi;
+                                IRobotProvider hwi = Robot;
                                 if (hwi == null)
                                     return;
                                 var stepDescription = hwi.StepDescription;

@@ -18,6 +18,14 @@ namespace BioAssemblyBot.Core.Orchestration.Calibration
         private readonly List<AirLineSetting> _airLineSettings;
         private readonly IEventSender _eventSender;
 
+        public SetAirPressureOrchestration(IEventSender eventSender, List<AirLineSetting> airLineSettings)
+            : base(nameof(SetAirPressureOrchestration))
+        {
+            _log = log4net.LogManager.GetLogger(typeof(SetAirPressureOrchestration));
+            _eventSender = eventSender;
+            _airLineSettings = airLineSettings;
+        }
+
         public override void Execute()
         {
             Status = Components.OrchestratalStatus.Executing;

@@ -143,7 +143,7 @@ public sealed class OrchestratalToken : IOrchestrationToken
 
         {
 
-            Utilities.HandleBeginInvoke(this, OnTokenComplete);
+            global::BioAssemblyBot.Core.Utilities.HandleBeginInvoke(this, OnTokenComplete);
 
         }
 

@@ -11,7 +11,7 @@ namespace BioAssemblyBot.Core.Orchestration.Components
     [Serializable]
     [DataContract]
     [KnownType(typeof(OrchestrationDecision))]
-    public sealed class OrchestrationDecision
+    public class OrchestrationDecision
     {
         /// <summary>
         /// Create a new OrchestrationDecision, which should point to one or multiple other OrchestrationDecision, that must be notified upon reception of

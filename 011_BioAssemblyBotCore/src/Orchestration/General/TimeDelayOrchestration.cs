@@ -27,13 +27,18 @@ namespace BioAssemblyBot.Core.Orchestration.General
         /// </summary>
         private readonly IEventSender _eventSender;
         
+        public TimeDelayOrchestration(TimeSpan delay, IEventSender eventSender)
+            : base(nameof(TimeDelayOrchestration))
+        {
+            _delay = delay;
+            _eventSender = eventSender;
+        }
+
         /// <summary>
         /// Executes this instance.
         /// </summary>
         public override void Execute()
         {
-            // No constructor sets _delay or _eventSender, so they keep default values unless set
-            // elsewhere in the class.
             Status = OrchestratalStatus.Executing;
 
             try

@@ -39,7 +39,7 @@ namespace BioAssemblyBot.Core.Orchestration.HepaFan
             {
                 // The output channel comes from calibration, so moving the fan's wiring needs only
                 // a calibration change.
-                var hepaPowerSwitch = ReadOnlyCalibration.Channels.OutputDigital(Calibration.Gpio.OutputDigitalEnum.HEPAPower);
+                var hepaPowerSwitch = ReadOnlyCalibration.Channels.OutputDigital(global::BioAssemblyBot.Core.Calibration.Gpio.OutputDigitalEnum.HEPAPower);
                 _robotProvider.SetDigitalOutput(hepaPowerSwitch.Value, !_robotProvider.GetDigitalOutput(hepaPowerSwitch.Value)); 
             }
             catch (Exception ex)

@@ -17,13 +17,19 @@ namespace BioAssemblyBot.Core.Orchestration.HepaFan
         private readonly IGantryController _gantryController;
         private readonly string _gantryIdentifier;
 
+        public WaitForGantryToStopMovingOrchestration(IGantryController gantryController, string gantryIdentifier)
+            : base(nameof(WaitForGantryToStopMovingOrchestration))
+        {
+            _log = LogManager.GetLogger(typeof(WaitForGantryToStopMovingOrchestration));
+            _gantryController = gantryController;
+            _gantryIdentifier = gantryIdentifier;
+        }
+
         public override void Execute()
         {
             Status = OrchestratalStatus.Executing; 
             try
             {
-                // No constructor sets these fields, so they keep default values unless set
-                // elsewhere in the class.
                 _gantryController.WaitForGantryToStopMoving(_gantryIdentifier);
             }
             catch (Exception ex)

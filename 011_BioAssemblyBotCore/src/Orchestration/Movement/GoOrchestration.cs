@@ -18,6 +18,23 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
         private readonly RobotPartArm arm;
         private readonly bool? noRepeatRotation;
 
+        /// <summary>
+        /// The default move group is 0, the robot provider's default coordinate space. What
+        /// optimize and overrideRelativeZ should change is not known: they are accepted and
+        /// have no effect.
+        /// </summary>
+        public GoOrchestration(IRobotProvider robot, IEventSender eventSender, SixAxisPoint point, int moveGroup = 0,
+            RobotPartArm arm = RobotPartArm.All, bool? noRepeatRotation = false, bool optimize = false, bool overrideRelativeZ = false)
+            : base(robot, nameof(GoOrchestration))
+        {
+            log = LogManager.GetLogger(typeof(GoOrchestration));
+            this.eventSender = eventSender;
+            this.point = point;
+            this.moveGroup = moveGroup;
+            this.arm = arm;
+            this.noRepeatRotation = noRepeatRotation;
+        }
+
         public override void Execute()
         {
             this.Status = OrchestratalStatus.Executing;

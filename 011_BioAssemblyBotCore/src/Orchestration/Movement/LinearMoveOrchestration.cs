@@ -22,6 +22,20 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
         private readonly bool ForceHighSpeed;
 
         /// <summary>
+        /// The tool number is the local coordinate space of the move, 0 by default; high speed is
+        /// off unless asked for.
+        /// </summary>
+        public LinearMoveOrchestration(IRobotProvider robot, IEventSender eventSender, Point3d point, int toolNum = 0, bool forceHighSpeed = false)
+            : base(robot, nameof(LinearMoveOrchestration))
+        {
+            log = LogManager.GetLogger(typeof(LinearMoveOrchestration));
+            this.eventSender = eventSender;
+            this.point = point;
+            this.toolNum = toolNum;
+            ForceHighSpeed = forceHighSpeed;
+        }
+
+        /// <summary>
         /// Executes the orchestration.
         /// </summary>
         public override void Execute()

@@ -23,16 +23,24 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
         /// A single destination is wrapped in a one-element list, so both constructors share the
         /// same Execute path.
         /// </summary>
-        public MoveOrchestration(IRobotProvider robot, IEventSender eventSender, SixAxisPoint destination, int local = 0, RobotPartArm arm = RobotPartArm.Arm)
+        public MoveOrchestration(IRobotProvider robot, IEventSender eventSender, SixAxisPoint destination, int local = 0, RobotPartArm arm = RobotPartArm.All)
             : base(robot, Localize(-73336051))
         {
             Setup(robot, eventSender, new List<SixAxisPoint>() { destination}, local, arm);
         }
 
-        public MoveOrchestration(IRobotProvider robot, IEventSender eventSender, IList<SixAxisPoint> destinationPoints, int local = 0, RobotPartArm arm = RobotPartArm.Arm)
+        public MoveOrchestration(IRobotProvider robot, IEventSender eventSender, IList<SixAxisPoint> destinationPoints, int local = 0, RobotPartArm arm = RobotPartArm.All)
             : base(robot, Localize(-73336051))
         {
             Setup(robot, eventSender, destinationPoints, local, arm);
+        }
+
+        private void Setup(IRobotProvider robot, IEventSender eventSender, IList<SixAxisPoint> destinationPoints, int local, RobotPartArm arm)
+        {
+            this.eventSender = eventSender;
+            this.destinationPoints = destinationPoints;
+            this.local = local;
+            this.arm = arm;
         }
 
         /// <summary>

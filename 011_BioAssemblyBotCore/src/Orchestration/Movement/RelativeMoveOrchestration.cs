@@ -6,6 +6,7 @@ using BioAssemblyBot.Core.Physical;
 using log4net;
 using System;
 using System.Linq;
+using BioAssemblyBot.Core.Provider;
 
 namespace BioAssemblyBot.Core.Orchestration.Movement
 {
@@ -36,6 +37,14 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
 
         public bool HasTool { get; private set; }
 
+        public RelativeMoveOrchestration(IRobotProvider robot, IEventSender eventSender, IPhysicalProvider physicalProvider, Point3d relativeMovementVector)
+            : base(robot, nameof(RelativeMoveOrchestration))
+        {
+            logger = LogManager.GetLogger(typeof(RelativeMoveOrchestration));
+            this.eventSender = eventSender;
+            this.physicalProvider = physicalProvider;
+            RelativeMovementVector = relativeMovementVector;
+        }
 
         /// <summary>
         /// Runs the relative move. Speed and acceleration are reset to the calibrated defaults, the

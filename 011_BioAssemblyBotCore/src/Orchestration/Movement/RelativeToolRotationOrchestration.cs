@@ -1,6 +1,7 @@
 using log4net;
 using System;
 using BioAssemblyBot.Core.Orchestration.Components;
+using BioAssemblyBot.Core.Provider;
 
 namespace BioAssemblyBot.Core.Orchestration.Movement
 {
@@ -15,6 +16,16 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
         readonly double rotationVector0;
         readonly double rotationVector1;
         readonly double rotationVector2;
+
+        public RelativeToolRotationOrchestration(IRobotProvider robot, IEventSender eventSender, double rotationVector0, double rotationVector1, double rotationVector2)
+            : base(robot, nameof(RelativeToolRotationOrchestration))
+        {
+            logger = LogManager.GetLogger(typeof(RelativeToolRotationOrchestration));
+            sender = eventSender;
+            this.rotationVector0 = rotationVector0;
+            this.rotationVector1 = rotationVector1;
+            this.rotationVector2 = rotationVector2;
+        }
 
         /// <summary>
         /// Resets rotation speed and acceleration to the calibrated defaults before every rotation.

@@ -1,6 +1,7 @@
 using log4net;
 using System;
 using BioAssemblyBot.Core.Orchestration.Components;
+using BioAssemblyBot.Core.Provider;
 
 namespace BioAssemblyBot.Core.Orchestration.Movement
 {
@@ -16,6 +17,15 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
         readonly IEventSender sender;
         readonly int jointNumber;
         readonly double angleToRotate;
+        public RotateJointOrchestration(IRobotProvider robot, IEventSender eventSender, int jointNumber, double angleToRotate)
+            : base(robot, nameof(RotateJointOrchestration))
+        {
+            logger = LogManager.GetLogger(typeof(RotateJointOrchestration));
+            sender = eventSender;
+            this.jointNumber = jointNumber;
+            this.angleToRotate = angleToRotate;
+        }
+
         /// <summary>
         /// The angle is relative to the current joint angle.
         /// </summary>

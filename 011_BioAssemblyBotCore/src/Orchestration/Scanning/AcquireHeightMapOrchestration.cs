@@ -164,7 +164,7 @@ namespace BioAssemblyBot.Core.Orchestration.Scanning
                 // Get the point on stage for the tip so that we can return to it later if needed
                 Robot.StepDescription = "Getting point on stage under tip";
                 var pointOnStage = Robot.ConvertCoordinate(new SixAxisPoint(ReadOnlyCalibration.TipToStageOffset.PointOnStage, new Point3d(0f, 0f, 0f)), GetSessionRequiredTo(),
-                    RobotPartArm.Specimen_Tip);
+                    RobotPartArm.All);
 
                 var scanData = new ScanData
                 {

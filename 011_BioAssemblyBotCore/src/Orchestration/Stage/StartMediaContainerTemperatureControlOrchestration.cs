@@ -22,7 +22,7 @@ namespace BioAssemblyBot.Core.Orchestration.Stage
         /// </summary>
         /// <param name="physicalProvider"></param>
         public StartMediaContainerTemperatureControlOrchestration(IPhysicalProvider physicalProvider, TemperatureOperationMode mode, float temperature)
-        : base(name: "StartMedCntTempCtrlOrch", priority: OrchestratalPriorityLevel.Background)
+        : base(name: "StartMedCntTempCtrlOrch", priorityLevel: OrchestratalPriorityLevel.Background)
         {
             _physProvider = physicalProvider;
             _mode = mode;

@@ -22,7 +22,7 @@ namespace BioAssemblyBot.Core.Orchestration.Stage
         /// </summary>
         /// <param name="physicalProvider"></param>
         public StartStageTemperatureControlOrchestration(IPhysicalProvider physicalProvider, TemperatureOperationMode mode, float temperature)
-        : base(name: "StartTempCtrlOrch", priority: OrchestratalPriorityLevel.Background )
+        : base(name: "StartTempCtrlOrch", priorityLevel: OrchestratalPriorityLevel.Background )
         {
             _physProvider = physicalProvider;
             _mode = mode;

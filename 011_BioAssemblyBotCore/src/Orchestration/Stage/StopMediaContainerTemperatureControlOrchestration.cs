@@ -20,7 +20,7 @@ namespace BioAssemblyBot.Core.Orchestration.Stage
         /// </summary>
         /// <param name="physicalProvider"></param>
         public StopMediaContainerTemperatureControlOrchestration(IPhysicalProvider physicalProvider)
-        : base(name: "StopMedCntTempCtrlOrch", priority: OrchestratalPriorityLevel.Background)
+        : base(name: "StopMedCntTempCtrlOrch", priorityLevel: OrchestratalPriorityLevel.Background)
         {
             _physProvider = physicalProvider;
 

@@ -19,7 +19,7 @@ namespace BioAssemblyBot.Core.Orchestration.Stage
         /// </summary>
         /// <param name="physicalProvider"></param>
         public StopStageTemperatureControlOrchestration(IPhysicalProvider physicalProvider)
-        : base(name: "StopTempCtrlOrch", priority: OrchestratalPriorityLevel.Background)
+        : base(name: "StopTempCtrlOrch", priorityLevel: OrchestratalPriorityLevel.Background)
         {
             _physProvider = physicalProvider;
 

@@ -92,7 +92,7 @@ namespace BioAssemblyBot.Core.Orchestration.StorageBays
                 Robot.Acceleration = ReadOnlyCalibration.StorageBays.HighAcceleration;
                 // Moves to the point RetrieveApproachDistanceAbove over the bay, the same target
                 // as the normal drop, through a point-to-point move instead of a linear one.
-                if (!Robot.GoInLocal(storageBayPositionAbove, storageBayAngles, 1, null, null, null, null, RobotPartArm.Default, null))
+                if (!Robot.GoInLocal(storageBayPositionAbove, storageBayAngles, 1, null, null, null, null, RobotPartArm.All, null))
                 {
                     throw new RobotException($"Aborting DropToolOrchestration: Cannot perform movement to Place Tool Above Storage Bay");
                 }

@@ -43,7 +43,7 @@ namespace BioAssemblyBot.Core.Orchestration.Temperature
             TemperatureOperationMode? operationMode,
             List<PrintToolTemperature> temperatureTools
         )
-            : base("Prepare Temperatures Orchestration", 10, orchestrationDecisions: new OrchestrationDecision[] { operationMode == TemperatureOperationMode.OffBeforeStart ? new TurnTemperatureControllersOffDecision(physicalProvider) : null })
+            : base("Prepare Temperatures Orchestration", 10, decisions: new OrchestrationDecision[] { operationMode == TemperatureOperationMode.OffBeforeStart ? new TurnTemperatureControllersOffDecision(physicalProvider) : null })
         {
             this.log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
             this.robotProvider = robotProvider;

@@ -64,8 +64,8 @@ namespace BioAssemblyBot.Core.Orchestration.Temperature
                 // The value is the on-arm reading minus the later reading; for example, 37.5 minus
                 // 36.0 gives an offset of 1.5.
                 float? biasTemp = onRobotArmPreviousOrchestration.AverageTemperature - previousOrchestration.AverageTemperature;
-                Calibration.Temperature.TemperatureMeasurementHardware tempHardware;
-                Calibration.CalibrationValues writableValues;
+                global::BioAssemblyBot.Core.Calibration.Temperature.TemperatureMeasurementHardware tempHardware;
+                global::BioAssemblyBot.Core.Calibration.CalibrationValues writableValues;
 
                 try
                 {
@@ -73,34 +73,34 @@ namespace BioAssemblyBot.Core.Orchestration.Temperature
                     {
                         // Every path after this point reaches ReleaseWritableLock in the finally
                         // block; a commit only happens when all checks pass.
-                        writableValues = Calibration.CalibrationValues.GetWritableLock();
+                        writableValues = global::BioAssemblyBot.Core.Calibration.CalibrationValues.GetWritableLock();
 
                         // Find the correct temperature hardware to update
                         switch (tool.ToolType)
                         {
                             case Physical.ToolType.Cooling:
-                                tempHardware = Calibration.Temperature.TemperatureMeasurementHardware.CoolingTool;
+                                tempHardware = global::BioAssemblyBot.Core.Calibration.Temperature.TemperatureMeasurementHardware.CoolingTool;
                                 break;
                             case Physical.ToolType.CoolingV2:
-                                tempHardware = Calibration.Temperature.TemperatureMeasurementHardware.CoolingV2Tool;
+                                tempHardware = global::BioAssemblyBot.Core.Calibration.Temperature.TemperatureMeasurementHardware.CoolingV2Tool;
                                 break;
                             case Physical.ToolType.Heating:
-                                tempHardware = Calibration.Temperature.TemperatureMeasurementHardware.HeatingTool;
+                                tempHardware = global::BioAssemblyBot.Core.Calibration.Temperature.TemperatureMeasurementHardware.HeatingTool;
                                 break;
                             case Physical.ToolType.HeatingV2:
-                                tempHardware = Calibration.Temperature.TemperatureMeasurementHardware.HeatingV2Tool;
+                                tempHardware = global::BioAssemblyBot.Core.Calibration.Temperature.TemperatureMeasurementHardware.HeatingV2Tool;
                                 break;
                             case Physical.ToolType.HeatingRingLight365:
-                                tempHardware = Calibration.Temperature.TemperatureMeasurementHardware.HeatingRingLight365Tool;
+                                tempHardware = global::BioAssemblyBot.Core.Calibration.Temperature.TemperatureMeasurementHardware.HeatingRingLight365Tool;
                                 break;
                             case Physical.ToolType.HeatingRingLight405:
-                                tempHardware = Calibration.Temperature.TemperatureMeasurementHardware.HeatingRingLight405Tool;
+                                tempHardware = global::BioAssemblyBot.Core.Calibration.Temperature.TemperatureMeasurementHardware.HeatingRingLight405Tool;
                                 break;
                             case Physical.ToolType.HeatingCooling:
-                                tempHardware = Calibration.Temperature.TemperatureMeasurementHardware.HeatingCoolingTool;
+                                tempHardware = global::BioAssemblyBot.Core.Calibration.Temperature.TemperatureMeasurementHardware.HeatingCoolingTool;
                                 break;
                             case Physical.ToolType.Voltron:
-                                tempHardware = Calibration.Temperature.TemperatureMeasurementHardware.VoltronTool;
+                                tempHardware = global::BioAssemblyBot.Core.Calibration.Temperature.TemperatureMeasurementHardware.VoltronTool;
                                 break;
                             default:
                                 throw new NotSupportedException($"Cannot set the temperature bias with an unsupported tool type {tool.ToolType}");
@@ -123,14 +123,14 @@ namespace BioAssemblyBot.Core.Orchestration.Temperature
                         // Missing offsets are created inside the writable copy, so they are
                         // persisted only by the commit below.
                         if (tempInstance.Offsets == null)
-                            tempInstance.Offsets = new Calibration.Temperature.TemperatureOffsets();
+                            tempInstance.Offsets = new global::BioAssemblyBot.Core.Calibration.Temperature.TemperatureOffsets();
 
-                        Calibration.Temperature.TemperatureOffsets temperatureOffsets = tempInstance.Offsets;
+                        global::BioAssemblyBot.Core.Calibration.Temperature.TemperatureOffsets temperatureOffsets = tempInstance.Offsets;
                         if (!biasTemp.HasValue)
                             throw new Exception($"Cannot set temperature bias for tool type {tool.ToolType} with a starting temperature of {onRobotArmPreviousOrchestration.AverageTemperature} and ending temperature {previousOrchestration.AverageTemperature}");
 
                         temperatureOffsets.OffsetOnRobotArmCelsius = biasTemp.Value;
-                        Calibration.CalibrationValues.CommitWritableLock(writableValues);
+                        global::BioAssemblyBot.Core.Calibration.CalibrationValues.CommitWritableLock(writableValues);
                     }
                     catch (Exception e)
                     {
@@ -143,7 +143,7 @@ namespace BioAssemblyBot.Core.Orchestration.Temperature
                 }
                 finally
                 {
-                    Calibration.CalibrationValues.ReleaseWritableLock();
+                    global::BioAssemblyBot.Core.Calibration.CalibrationValues.ReleaseWritableLock();
                 }
             }
             catch (Exception e)

@@ -25,9 +25,9 @@ namespace BioAssemblyBot.Core.Orchestration.ToolDetectTests
             var requirements = new List<OrchestrationValidation>();
             requirements.Add(new OrchestrationValidation(() => _events != null, "Event sender can not be null to check type"));
             requirements.Add(new OrchestrationValidation(() => _bay != null, "Storage bay can not be null to check the type"));
-            // UNKNOWN_TOOL is rejected as an expectation, so a tool reporting that type can never
+            // Unknown is rejected as an expectation, so a tool reporting that type can never
             // pass.
-            requirements.Add(new OrchestrationValidation(() => _expectedToolType != Physical.ToolType.UNKNOWN_TOOL, "The expected tool can not be unknown type"));
+            requirements.Add(new OrchestrationValidation(() => _expectedToolType != Physical.ToolType.Unknown, "The expected tool can not be unknown type"));
             Requirements = requirements.AsReadOnly();
         }
 

@@ -25,7 +25,7 @@ namespace BioAssemblyBot.Core.Orchestration.ToolDetectTests
             var requirements = new List<OrchestrationValidation>();
             requirements.Add(new OrchestrationValidation(() => _robot != null, "Robot can not be null to check type"));
             requirements.Add(new OrchestrationValidation(() => _events != null, "Event sender can not be null to check type"));
-            requirements.Add(new OrchestrationValidation(() => _expectedType != Physical.ToolType.UNKNOWN_TOOL, "The expected tool can not be unknown type"));
+            requirements.Add(new OrchestrationValidation(() => _expectedType != Physical.ToolType.Unknown, "The expected tool can not be unknown type"));
             Requirements = requirements.AsReadOnly();
         }
 

@@ -28,7 +28,7 @@ namespace BioAssemblyBot.Core.Orchestration.Calibration.LightHead
 
                 // The eventsender field is never assigned in this class, so the catch block
                 // depends on it being non-null when it sends the event.
-                if (!Robot.GoToPoint(goToPosition, 1, CALBETOR.Core.Geometry.RobotPartArm.Default, false))
+                if (!Robot.GoToPoint(goToPosition, 1, CALBETOR.Core.Geometry.RobotPartArm.All, false))
                     throw new RobotException("Unable to go to the position above the light sensor.");
             }
             catch (Exception ex)

@@ -22,7 +22,7 @@ namespace BioAssemblyBot.Core.Orchestration.Calibration.LightHead
                 var abovelightsensor = this.AboveSensorPosition;
                 // A null AboveSensorPosition is not checked first; building the error message
                 // would then throw while reading its coordinates.
-                if (!Robot.MoveToPoint(abovelightsensor, 1, CALBETOR.Core.Geometry.RobotPartArm.Default))
+                if (!Robot.MoveToPoint(abovelightsensor, 1, CALBETOR.Core.Geometry.RobotPartArm.All))
                     throw new RobotException($"Unable to use MoveToPoint to move robot to location: x:{abovelightsensor.XYZ.X},y: {abovelightsensor.XYZ.Y},z: {abovelightsensor.XYZ.Z}," +
                         $"u: {abovelightsensor.UVW.U},v: {abovelightsensor.UVW.V},w: {abovelightsensor.UVW.W}");
             

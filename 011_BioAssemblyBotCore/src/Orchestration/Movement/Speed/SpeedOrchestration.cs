@@ -1,6 +1,7 @@
 using BioAssemblyBot.Core.Orchestration.Components;
 using System;
 using log4net;
+using BioAssemblyBot.Core.Provider;
 
 namespace BioAssemblyBot.Core.Orchestration.Movement.Speed
 {
@@ -11,6 +12,15 @@ namespace BioAssemblyBot.Core.Orchestration.Movement.Speed
         readonly IEventSender sender;
         readonly SpeedType speedType;
         readonly SpeedSetting speedSetting;
+        public SpeedOrchestration(IRobotProvider robot, IEventSender eventSender, SpeedType speedType, SpeedSetting speedSetting)
+            : base(robot, nameof(SpeedOrchestration))
+        {
+            logger = LogManager.GetLogger(typeof(SpeedOrchestration));
+            sender = eventSender;
+            this.speedType = speedType;
+            this.speedSetting = speedSetting;
+        }
+
         public override void Execute()
         {
             try

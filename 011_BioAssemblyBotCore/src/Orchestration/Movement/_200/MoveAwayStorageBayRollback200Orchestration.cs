@@ -23,7 +23,7 @@ namespace BioAssemblyBot.Core.Orchestration.Movement._200
         private readonly StorageBay _bay;
         private readonly RobotPartArm _arm;
 
-        public MoveAwayStorageBayRollback200Orchestration(IRobotProvider robot, IEventSender eventSender, IPhysicalProvider physicalProvider, IBioStorageBotController bioStorageBotController, IGantryController gantryController, IImagerController imagerController, StorageBay bay, RobotPartArm arm = RobotPartArm.EOAT) : base(robot, eventSender, physicalProvider, bioStorageBotController, gantryController, imagerController, bay)
+        public MoveAwayStorageBayRollback200Orchestration(IRobotProvider robot, IEventSender eventSender, IPhysicalProvider physicalProvider, IBioStorageBotController bioStorageBotController, IGantryController gantryController, IImagerController imagerController, StorageBay bay, RobotPartArm arm = RobotPartArm.All) : base(robot, eventSender, physicalProvider, bioStorageBotController, gantryController, imagerController, bay)
         {
             this._bay = bay;
             this._arm = arm;

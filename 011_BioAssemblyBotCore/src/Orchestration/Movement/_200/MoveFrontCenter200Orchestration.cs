@@ -26,7 +26,7 @@ namespace BioAssemblyBot.Core.Orchestration.Movement._200
             Robot.Acceleration = ReadOnlyCalibration.StorageBays.HighAcceleration;
             // The target takes X, Z and orientation from the safety point and Y from the first
             // bay's outside point.
-            if (!Robot.LinearMoveInLocal(FrontCenterPoint.XYZ.X, FrontCenterPoint.XYZ.Y, FrontCenterPoint.XYZ.Z, FrontCenterPoint.UVW.U, FrontCenterPoint.UVW.V, FrontCenterPoint.UVW.W, 1, RobotPartArm.EOAT))
+            if (!Robot.LinearMoveInLocal(FrontCenterPoint.XYZ.X, FrontCenterPoint.XYZ.Y, FrontCenterPoint.XYZ.Z, FrontCenterPoint.UVW.U, FrontCenterPoint.UVW.V, FrontCenterPoint.UVW.W, 1, RobotPartArm.All))
             {
                 // A failed move throws without setting Faulted, so the status stays Executing.
                 throw new Exception("MoveToFrontOfStorageBayOrchestration LinearMoveInMachine FAILED");

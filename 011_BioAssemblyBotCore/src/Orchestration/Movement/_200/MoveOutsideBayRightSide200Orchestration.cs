@@ -49,7 +49,7 @@ namespace BioAssemblyBot.Core.Orchestration.Movement._200
                     {
                         throw new Exception("1MoveOutsideBayRightSide200Orchestration GoInMachine FAILED");
                     }
-                    if (!Robot.LinearMoveInLocal(FirstBay.DistanceOutsidePoint.X, FirstBay.DistanceOutsidePoint.Y, Safety.XYZ.Z, FirstBay.Position.UVW.U, FirstBay.Position.UVW.V, FirstBay.Position.UVW.W, 1, RobotPartArm.EOAT))
+                    if (!Robot.LinearMoveInLocal(FirstBay.DistanceOutsidePoint.X, FirstBay.DistanceOutsidePoint.Y, Safety.XYZ.Z, FirstBay.Position.UVW.U, FirstBay.Position.UVW.V, FirstBay.Position.UVW.W, 1, RobotPartArm.All))
                     {
                         throw new Exception("2MoveOutsideBayRightSide200Orchestration GoInMachine FAILED");
                     }
@@ -59,7 +59,7 @@ namespace BioAssemblyBot.Core.Orchestration.Movement._200
                     {
                         throw new Exception("3MoveOutsideBayRightSide200Orchestration GoInMachine FAILED");
                     }
-                    if (!Robot.LinearMoveInLocal(SecondBay.DistanceOutsidePoint.X, SecondBay.DistanceOutsidePoint.Y, Safety.XYZ.Z, SecondBay.Position.UVW.U, SecondBay.Position.UVW.V, SecondBay.Position.UVW.W, 1, RobotPartArm.EOAT))
+                    if (!Robot.LinearMoveInLocal(SecondBay.DistanceOutsidePoint.X, SecondBay.DistanceOutsidePoint.Y, Safety.XYZ.Z, SecondBay.Position.UVW.U, SecondBay.Position.UVW.V, SecondBay.Position.UVW.W, 1, RobotPartArm.All))
                     {
                         throw new Exception("4WMoveOutsideBayRightSide200Orchestration GoInMachine FAILED");
                     }
@@ -69,7 +69,7 @@ namespace BioAssemblyBot.Core.Orchestration.Movement._200
                     {
                         throw new Exception("5MoveOutsideBayRightSide200Orchestration GoInMachine FAILED");
                     }
-                    if (!Robot.LinearMoveInLocal(ThirdBay.DistanceOutsidePoint.X, ThirdBay.DistanceOutsidePoint.Y, Safety.XYZ.Z, ThirdBay.Position.UVW.U, ThirdBay.Position.UVW.V, ThirdBay.Position.UVW.W, 1, RobotPartArm.EOAT))
+                    if (!Robot.LinearMoveInLocal(ThirdBay.DistanceOutsidePoint.X, ThirdBay.DistanceOutsidePoint.Y, Safety.XYZ.Z, ThirdBay.Position.UVW.U, ThirdBay.Position.UVW.V, ThirdBay.Position.UVW.W, 1, RobotPartArm.All))
                     {
                         throw new Exception("6MoveOutsideBayRightSide200Orchestration GoInMachine FAILED");
                     }
@@ -80,11 +80,11 @@ namespace BioAssemblyBot.Core.Orchestration.Movement._200
                     {
                         throw new Exception($"7MoveOutsideBayRightSide200Orchestration GoInMachine FAILED (Bay: {_bay.Number + 1})");
                     }
-                    if (!Robot.LinearMoveInLocal(ThirdBay.DistanceOutsidePoint.X, ThirdBay.DistanceOutsidePoint.Y, Safety.XYZ.Z, ThirdBay.Position.UVW.U, ThirdBay.Position.UVW.V, ThirdBay.Position.UVW.W, 1, RobotPartArm.EOAT))
+                    if (!Robot.LinearMoveInLocal(ThirdBay.DistanceOutsidePoint.X, ThirdBay.DistanceOutsidePoint.Y, Safety.XYZ.Z, ThirdBay.Position.UVW.U, ThirdBay.Position.UVW.V, ThirdBay.Position.UVW.W, 1, RobotPartArm.All))
                     {
                         throw new Exception($"8MoveOutsideBayRightSide200Orchestration GoInMachine FAILED (Bay: {_bay.Number + 1})");
                     }
-                    if (!Robot.LinearMoveInLocal(_bay.DistanceOutsidePoint.X, _bay.DistanceOutsidePoint.Y, Safety.XYZ.Z, _bay.Position.UVW.U, _bay.Position.UVW.V, _bay.Position.UVW.W, 1, RobotPartArm.EOAT))
+                    if (!Robot.LinearMoveInLocal(_bay.DistanceOutsidePoint.X, _bay.DistanceOutsidePoint.Y, Safety.XYZ.Z, _bay.Position.UVW.U, _bay.Position.UVW.V, _bay.Position.UVW.W, 1, RobotPartArm.All))
                     {
                         throw new Exception($"9MoveOutsideBayRightSide200Orchestration GoInMachine FAILED (Bay: {_bay.Number + 1})");
                     }

@@ -23,7 +23,7 @@ namespace BioAssemblyBot.Core.Orchestration.Movement._200
 
         public ReturnToolRollback200Orchestration(IRobotProvider robot, IEventSender eventSender,
             IPhysicalProvider physicalProvider, IBioStorageBotController bioStorageBotController, IGantryController gantryController, IImagerController imagerController,
-            StorageBay bay, RobotPartArm arm = RobotPartArm.ARM1)
+            StorageBay bay, RobotPartArm arm = RobotPartArm.Righty)
             : base(robot, eventSender, physicalProvider, bioStorageBotController, gantryController, imagerController, true, true)
         {
             _storageBay = bay;

@@ -22,7 +22,7 @@ namespace BioAssemblyBot.Core.Orchestration.Movement._200Clickwell
         public SixAxisPoint GetStorageBayEscapePoint(StorageBay bay)
         {
             // Escape from storage bay
-            var tPoint = GetOutsideStorageBayPosition(bay, RobotPartArm.ARM2);
+            var tPoint = GetOutsideStorageBayPosition(bay, RobotPartArm.Lefty);
 
             // The returned flip position is changed in place; whether this changes shared state
             // depends on whether Position returns a copy.
@@ -41,8 +41,8 @@ namespace BioAssemblyBot.Core.Orchestration.Movement._200Clickwell
             if (!Robot.MoveToPoint(Robot.Robot.Flip.Arm.Position, arm: arm))
                 throw new RobotException("Failed to move to Flip and home");
 
-            if (arm ==  RobotPartArm.ARM2 &&
-                !Robot.GoToPoint(Robot.Robot.Flip.Arm.Position, arm: RobotPartArm.ARM1, locationCorrection: true))
+            if (arm ==  RobotPartArm.Lefty &&
+                !Robot.GoToPoint(Robot.Robot.Flip.Arm.Position, arm: RobotPartArm.Righty, locationCorrection: true))
                 throw new RobotException("Failed to move to Flip and home");
 
             if (!Robot.MoveToSafety(true, true))

@@ -25,7 +25,7 @@ namespace BioAssemblyBot.Core.Orchestration.Movement._200Clickwell
         private readonly log4net.ILog Log = log4net.LogManager.GetLogger(typeof(MoveAboveOutsideStorageBay200ClickwellRollbackOrchestration));
         public MoveAboveOutsideStorageBay200ClickwellRollbackOrchestration(IRobotProvider robot, IEventSender eventSender,
             IPhysicalProvider physicalProvider, StorageBay bay,
-            string name, RobotPartArm arm = RobotPartArm.ARM1)
+            string name, RobotPartArm arm = RobotPartArm.Righty)
             : base(robot, physicalProvider, name)
         {
             _eventSender = eventSender;
