@@ -1,5 +1,8 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
+
+using BioAssemblyBot.Core.Calibration.Gpio;
 
 using BioAssemblyBot.Core.Gpio.Diagnostic;
 
@@ -36,9 +39,19 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
             }
             catch (Exception e)
             {
-                _log.Error($"D-OUT {doutName} value {value}: {e.Data}:{e.StackTrace}:{e.Message}:{e.InnerException}:{query}");
+                Log.Error($"D-OUT {doutName} value {value}: {e.Data}:{e.StackTrace}:{e.Message}:{e.InnerException}:{query}");
                 return new GpioResult(false, $"D-OUT {doutName} return value: {value}");
             }
+        }
+
+        /// <summary>
+        /// The digital output a GPIO service has configured under this enum name, or null.
+        /// </summary>
+        private OutputDigitalChannel GetOutput(string doutName)
+        {
+            return _calibration.Gpio.GpioServices
+                .SelectMany(gpioService => gpioService.OutputDigitalChannels)
+                .FirstOrDefault(output => output.OutputDigitalEnum.ToString() == doutName);
         }
     }
 }

@@ -7,7 +7,6 @@ using GraphQL.Client.Serializer.Newtonsoft;
 using Newtonsoft.Json.Linq;
 using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.Gpio.Diagnostic;
-using System.Reactive.Linq;
 using System.Diagnostics;
 
 namespace BioAssemblyBot.Core.Gpio.GraphQL
@@ -19,7 +18,7 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
     {
         public async Task<Tuple<GpioResult, DiagnosticAnalogInputsChangedEventArgs>> GetInputAnalogValuesAsync(string gpioServiceName)
         {
-            var service = GetServiceByName(gpioServiceName);
+            var service = FindGpioServiceByDeviceId(gpioServiceName);
 
             if (service is null)
             {
@@ -48,7 +47,7 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
                         var channel = (int)input.channel;
 
                         // Get the corresponding service associated with this address
-                        var service2 = Rig.Gpio.GetServiceByAddress(service.Address);
+                        var service2 = _calibration.Gpio.GetServiceByAddress(service.Address);
 
                         // get all inputs with the same channel number
                         var analogInput = new DiagnosticAnalogInputsChangedEventArgs.AnalogInput(

@@ -13,7 +13,7 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
     {
         public async System.Threading.Tasks.Task<System.Tuple<GpioResult, DiagnosticDigitalOutputsChangedEventArgs>> GetDigitalOutputSignal(string name)
         {
-            GpioService gpioService = GetGpioService(name);
+            GpioService gpioService = FindGpioServiceByDeviceId(name);
             if (gpioService == null)
                 return new System.Tuple<GpioResult, DiagnosticDigitalOutputsChangedEventArgs>(
                     new GpioResult(false, $"{name}: Cannot Read because it is not defined."),
@@ -33,7 +33,7 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
                         dynamic json_Value = signals[i];
                         int channel = (int)json_Value.channel;
 
-                        BioAssemblyBot.Core.Calibration.Gpio.GpioService gpio = _instrument.Gpio.GetServiceByAddress(gpioService.Address);
+                        BioAssemblyBot.Core.Calibration.Gpio.GpioService gpio = _calibration.Gpio.GetServiceByAddress(gpioService.Address);
                         DiagnosticDigitalOutputsChangedEventArgs.DigitalOutput item = new DiagnosticDigitalOutputsChangedEventArgs.DigitalOutput(channel, gpio.GetOutputDigitalEnumsFromChannelNumber(channel), DateTime.Parse(json_Value.lastChanged.ToString()));
                         item.Value = (int)json_Value.value;
                         e.Outputs.Add(item);

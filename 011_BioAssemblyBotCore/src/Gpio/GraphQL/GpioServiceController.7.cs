@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using BioAssemblyBot.Core.Calibration.Gpio;
 using BioAssemblyBot.Core.Gpio.Diagnostic;
+using BioAssemblyBot.Core.Properties;
 using GraphQL;
 using log4net;
 
@@ -19,7 +20,7 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
         {
             // A null result means no service is registered for this address; the caller then gets
             // a failure flag and an empty input list, and no query is sent.
-            GpioService targetGpioService = GetGpioService(addr);
+            GpioService targetGpioService = FindGpioServiceByDeviceId(addr);
 
             if (targetGpioService == null)
             {
@@ -68,10 +69,9 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
 
                         DiagnosticDigitalInputsChangedEventArgs.DigitalInput input =
                             new DiagnosticDigitalInputsChangedEventArgs.DigitalInput(
-                                typeof(DiagnosticDigitalInputsChangedEventArgs.DigitalInput),
                                 channelNumber,
                                 calibrationGpioService.GetInputDigitalEnumsFromChannelNumber(channelNumber, addr).
-                                    Select(x => x.InputDigitalEnum).ToList(),
+                                    Select(x => x.Item1).ToList(),
                                 DateTime.Parse(socsiInput.Time.ToString()),
                                 false);
                         // Value is set after construction and cast to int, so a non-numeric value
@@ -93,7 +93,7 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
                                    e.Data + " " + "\n" + e.StackTrace + "\n" + e.Message + "\n" + e.InnerException +
                                    "\n" +
                                    "Trying to run command: " + socsiQuery;
-                log.Error(errorMessage);
+                Log.Error(errorMessage);
                 var msg =
                     $"{Strings.GpioReadfailed}: {addr}: {Strings.GpioPoppedWarning}";
                 return new Tuple<GpioResult, DiagnosticDigitalInputsChangedEventArgs>(new GpioResult(false, msg),

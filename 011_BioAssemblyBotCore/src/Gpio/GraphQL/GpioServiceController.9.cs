@@ -23,7 +23,7 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
         /// <returns>A Task that when completed, returns the PWMs as a tuple.</returns>
         public async Task<Tuple<GpioResult, DiagnosticDigitalPwmsChangedEventArgs>> GetDigitalPwmAsync(string name)
         {
-            var service = GetGpioService(name);
+            var service = FindGpioServiceByDeviceId(name);
             if (service == null)
             {
                 return new Tuple<GpioResult, DiagnosticDigitalPwmsChangedEventArgs>(
@@ -66,7 +66,7 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
             catch (Exception ex)
             {
                 var msg = $"Exception encountered getting diagnostic pwms. name={name} Data={ex.Data} trace={ex.StackTrace} message={ex.Message} innerex={ex.InnerException} query={query}";
-                LOGGER.Error(msg);
+                Log.Error(msg);
 
                 return new Tuple<GpioResult, DiagnosticDigitalPwmsChangedEventArgs>(
                     item1: new GpioResult(passed: false, reason: $"Exception encountered getting diagnostic {name} pwms."),
