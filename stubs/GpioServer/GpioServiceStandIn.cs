@@ -183,7 +183,10 @@ namespace GpioServer
                     ((JArray)response["errorMessages"]).Add(error);
                     continue;
                 }
-                response["value"] = entry.TryGetValue("value", out var v) ? v : entry["enabled"];
+                string text = entry.TryGetValue("value", out var v) ? v : entry["enabled"];
+                response["value"] = bool.TryParse(text, out bool flag) ? new JValue(flag)
+                    : double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double number) ? new JValue(number)
+                    : new JValue(text);
             }
             return results;
         }
