@@ -1,6 +1,9 @@
 using System;
 using System.Configuration;
+using System.Threading;
 using IxneMex.Wrapper;
+using QuaviDex.Basic;
+using QuaviDex.Basic.Automation;
 
 namespace ZENSAZA
 {
@@ -20,6 +23,20 @@ namespace ZENSAZA
             }
 
             // The other parts are created and started here, after the licence gate, as each comes in.
+
+            // QuaviDex Basic on the board its settings name (the stand-in board here: discovery needs WMI),
+            // served to automation clients until stopped.
+            IGCodeInterpreter board = new QuaviDexBoard.StubBoard(settings["QuaviDexBoardDrive"]);
+            var basic = new QuaviDexBasic(board);
+            using (var host = new AutomationHost(basic))
+            {
+                string project = null;
+                host.OpenZensazaProjectFileRequested += path => project = path;
+                host.StartPrintRequested += () => basic.RunAsync(project);
+                var stop = new ManualResetEvent(false);
+                Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
+                stop.WaitOne();
+            }
 
             return 0;
         }
