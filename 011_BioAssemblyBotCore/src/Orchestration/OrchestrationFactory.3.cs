@@ -284,7 +284,7 @@ namespace BioAssemblyBot.Core.Orchestration
                     // rather than the GoAbove variant the other series use. Its rollback uses the
                     // 500-specific constant.
                     var moveAboveStorageBayNoToolClickWellOrchestration500 =
-                        new MoveAboveStorageBayNoToolOrchestration(robot, eventSender, physicalProvider, bay, passIndex: 0)
+                        new MoveAboveStorageBayNoToolOrchestration(robot, eventSender, physicalProvider, bay, additionalHeight: 0)
                             .WhenRolledBack(
                                 new MoveAboveOutsideStorageBayRollbackOrchestration(robot, physicalProvider,
                                     bay, Constants.methodMoveAboveOutsideStorageBay500Rollback));

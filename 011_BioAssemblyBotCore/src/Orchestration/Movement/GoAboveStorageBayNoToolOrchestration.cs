@@ -4,7 +4,6 @@ using BioAssemblyBot.Core.Orchestration.Components;
 using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.Provider;
 using log4net;
-using ReadOnlyStorageBayCalibration = Calbetor.Robot.ReadOnlyCalibration.StorageBays;
 
 namespace BioAssemblyBot.Core.Orchestration.Movement
 {
@@ -21,6 +20,20 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
         /// </summary>
         private readonly int additionalHeight;
         private readonly RobotPartArm arm;
+
+        /// <summary>
+        /// The physical provider the factory passes is not kept: the robot provider gives what the
+        /// move needs. With no arm named, the robot provider's default (All) is used.
+        /// </summary>
+        public GoAboveStorageBayNoToolOrchestration(IRobotProvider robot, IEventSender eventSender, IPhysicalProvider physicalProvider, StorageBay bay, int additionalHeight = 0, RobotPartArm arm = RobotPartArm.All)
+            : base(robot, nameof(GoAboveStorageBayNoToolOrchestration))
+        {
+            log = LogManager.GetLogger(typeof(GoAboveStorageBayNoToolOrchestration));
+            this.eventSender = eventSender;
+            this.bay = bay;
+            this.additionalHeight = additionalHeight;
+            this.arm = arm;
+        }
 
         /// <summary>
         /// Executes the orchestration.
@@ -44,11 +57,11 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
                     bay.Position.UVW.W);
                 // The approach height is the bay's Z plus the calibrated approach distance plus
                 // additionalHeight. Example: 100 + 50 + 20 = 170.
-                Point3d abovePoint = new Point3d(basePoint.X, basePoint.Y, basePoint.Z + ReadOnlyStorageBayCalibration.RetrieveApproachDistanceAbove + additionalHeight);
+                Point3d abovePoint = new Point3d(basePoint.X, basePoint.Y, basePoint.Z + ReadOnlyCalibration.StorageBays.RetrieveApproachDistanceAbove + additionalHeight);
 
                 Robot.PowerHigh = Robot.Robot.GetAllowedPowerHighSetting();
-                Robot.Speed = ReadOnlyStorageBayCalibration.HighSpeed;
-                Robot.Acceleration = ReadOnlyStorageBayCalibration.HighAcceleration;
+                Robot.Speed = ReadOnlyCalibration.StorageBays.HighSpeed;
+                Robot.Acceleration = ReadOnlyCalibration.StorageBays.HighAcceleration;
 
                 // Move in Local to the above point. 
                 // Exception may be thrown.

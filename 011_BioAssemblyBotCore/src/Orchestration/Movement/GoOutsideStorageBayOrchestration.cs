@@ -19,6 +19,15 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
         private readonly StorageBay bay;
         private readonly CALBETOR.Core.Geometry.RobotPartArm arm;
 
+        public GoOutsideStorageBayOrchestration(IRobotProvider robot, IEventSender eventSender, IPhysicalProvider physicalProvider, StorageBay bay, CALBETOR.Core.Geometry.RobotPartArm arm = CALBETOR.Core.Geometry.RobotPartArm.All)
+            : base(robot, physicalProvider, nameof(GoOutsideStorageBayOrchestration))
+        {
+            log = LogManager.GetLogger(typeof(GoOutsideStorageBayOrchestration));
+            this.eventSender = eventSender;
+            this.bay = bay;
+            this.arm = arm;
+        }
+
         public override void Execute()
         {
             this.Status = OrchestratalStatus.Executing;
@@ -28,12 +37,12 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
                 log.Info($"Moving to bay {bay.Number}");
                 Robot.StepDescription = $"Moving to bay { bay.Number + 1}";
                 Robot.PowerHigh = Robot.Robot.GetAllowedPowerHighSetting();
-                Robot.Speed = StorageBays.HighSpeed;
-                Robot.Acceleration = StorageBays.HighAcceleration;
+                Robot.Speed = ReadOnlyCalibration.StorageBays.HighSpeed;
+                Robot.Acceleration = ReadOnlyCalibration.StorageBays.HighAcceleration;
 
                 // Only T-slot connector bays are handled; any other setup faults with
                 // NotSupportedException.
-                if (StorageBays.TSlotConnectors)
+                if (ReadOnlyCalibration.StorageBays.TSlotConnectors)
                     GoOutsideStorageBayWithOrientation(bay, arm);
                 else
                     throw new NotSupportedException(

@@ -30,7 +30,7 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
         {
             Requirements = new List<OrchestrationValidation>
             {
-                new OrchestrationValidation(()=> StorageBays.IsEnabled, "Storage bays are not enabled."),
+                new OrchestrationValidation(()=> ReadOnlyCalibration.StorageBays.IsEnabled, "Storage bays are not enabled."),
                 new OrchestrationValidation(() => robot.IsHomed, "The robot has not been homed."),
                 new OrchestrationValidation(() => robot.IsPrepared, "The robot has not been prepared."),
                 new OrchestrationValidation(() => !robot.DataAccessor.ForceNoMovementInWell, "No movement into bay is allowed."),
@@ -54,8 +54,8 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
                 // PrepareToMove runs before any motion settings are applied.
                 Robot.PrepareToMove();
                 Robot.PowerHigh = Robot.Robot.GetAllowedPowerHighSetting();
-                Robot.Speed = StorageBays.HighSpeed;
-                Robot.Acceleration = StorageBays.HighAcceleration;
+                Robot.Speed = ReadOnlyCalibration.StorageBays.HighSpeed;
+                Robot.Acceleration = ReadOnlyCalibration.StorageBays.HighAcceleration;
 
                 // Whether to move to safety depends only on the bay number; when it is not needed,
                 // this step only sets power and speed and then finishes.

@@ -26,6 +26,19 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
         private readonly int additionalHeight;
 
         /// <summary>
+        /// The physical provider the factory passes is not kept: the robot provider gives what the
+        /// move needs.
+        /// </summary>
+        public MoveAboveStorageBayNoToolOrchestration(IRobotProvider robot, IEventSender eventSender, IPhysicalProvider physicalProvider, StorageBay bay, int additionalHeight = 0)
+            : base(robot, nameof(MoveAboveStorageBayNoToolOrchestration))
+        {
+            log = LogManager.GetLogger(typeof(MoveAboveStorageBayNoToolOrchestration));
+            this.eventSender = eventSender;
+            this.bay = bay;
+            this.additionalHeight = additionalHeight;
+        }
+
+        /// <summary>
         /// Executes the orchestration.
         /// </summary>
         public override void Execute()

@@ -9,6 +9,7 @@ using log4net;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using BioAssemblyBot.Core.Provider;
 
 namespace BioAssemblyBot.Core.Orchestration.Movement
 {
@@ -24,6 +25,16 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
         private readonly StorageBay _storageBay;
         private readonly RobotPartArm _arm;
         private readonly IPipetteController _pipetteController;
+
+        public MoveAboveStorageBayWithToolOrchestration(IRobotProvider robot, IEventSender eventSender, IPhysicalProvider physicalProvider, IPipetteController pipetteController, StorageBay storageBay, RobotPartArm arm = RobotPartArm.All)
+            : base(robot, physicalProvider, nameof(MoveAboveStorageBayWithToolOrchestration))
+        {
+            _log = LogManager.GetLogger(typeof(MoveAboveStorageBayWithToolOrchestration));
+            _eventSender = eventSender;
+            _pipetteController = pipetteController;
+            _storageBay = storageBay;
+            _arm = arm;
+        }
 
         /// <summary>
         /// Each tool has a different approach to docking (whether during decommissioning, or moving about the

@@ -5,7 +5,6 @@ using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.Provider;
 using log4net;
 using System;
-using static BioAssemblyBot.Core.Orchestration.Movement.MoveAboveStorageBayOrchestration;
 
 namespace BioAssemblyBot.Core.Orchestration.Movement
 {
@@ -20,6 +19,16 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
         private readonly ILog _log;
         private readonly StorageBay _storageBay;
         private readonly RobotPartArm _arm;
+
+        public MoveAboveStorageBayWithToolRollbackOrchestration(IRobotProvider robot, IEventSender eventSender, IPhysicalProvider physicalProvider, StorageBay storageBay, RobotPartArm arm = RobotPartArm.All)
+            : base(robot, physicalProvider, nameof(MoveAboveStorageBayWithToolRollbackOrchestration))
+        {
+            _log = LogManager.GetLogger(typeof(MoveAboveStorageBayWithToolRollbackOrchestration));
+            _physicalProvider = physicalProvider;
+            _eventSender = eventSender;
+            _storageBay = storageBay;
+            _arm = arm;
+        }
 
         public override void Execute()
         {

@@ -8,6 +8,7 @@ using log4net;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using BioAssemblyBot.Core.Provider;
 
 namespace BioAssemblyBot.Core.Orchestration.Movement
 {
@@ -20,6 +21,15 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
         private readonly ILog _log;
         private readonly StorageBay _storageBay;
         private readonly RobotPartArm _arm;
+
+        public MoveAwayStorageBayOrchestration(IRobotProvider robot, IEventSender eventSender, IPhysicalProvider physicalProvider, StorageBay storageBay, RobotPartArm arm = RobotPartArm.All)
+            : base(robot, physicalProvider, nameof(MoveAwayStorageBayOrchestration))
+        {
+            _log = LogManager.GetLogger(typeof(MoveAwayStorageBayOrchestration));
+            _eventSender = eventSender;
+            _storageBay = storageBay;
+            _arm = arm;
+        }
 
         /// <summary>
         /// Each tool has a different approach to docking (whether during decommissioning, or moving about the

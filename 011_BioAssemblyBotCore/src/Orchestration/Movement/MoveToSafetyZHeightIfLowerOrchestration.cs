@@ -3,6 +3,7 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
     using BioAssemblyBot.Core.Orchestration.Components;
 
     using System;
+    using BioAssemblyBot.Core.Provider;
 
     /// <summary>
     /// Raises the robot to the safety Z height if it is lower.
@@ -10,6 +11,11 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
     public sealed class MoveToSafetyZHeightIfLowerOrchestration : StorageBayOrchestration
     {
         private readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(MoveToSafetyZHeightIfLowerOrchestration));
+
+        public MoveToSafetyZHeightIfLowerOrchestration(IRobotProvider robot, Physical.IPhysicalProvider physicalProvider)
+            : base(robot, physicalProvider, nameof(MoveToSafetyZHeightIfLowerOrchestration))
+        {
+        }
 
         /// <summary>
         /// Executes this orchestration.

@@ -17,9 +17,17 @@ namespace BioAssemblyBot.Core.Orchestration.StorageBays
     public sealed class DropToolOrchestration : Movement.StorageBayOrchestration
     {
         private readonly ILog _log = LogManager.GetLogger(typeof(DropToolOrchestration));
-        private readonly IEventSender _IEventSender = GlobalConfiguration.EventSender;
+        private readonly IEventSender _IEventSender;
         private readonly StorageBay _storageBay;
         private readonly RobotPartArm _arm;
+
+        public DropToolOrchestration(IRobotProvider robot, IEventSender eventSender, IPhysicalProvider physicalProvider, StorageBay storageBay, RobotPartArm arm = RobotPartArm.All)
+            : base(robot, physicalProvider, nameof(DropToolOrchestration))
+        {
+            _IEventSender = eventSender;
+            _storageBay = storageBay;
+            _arm = arm;
+        }
 
         public override void Execute()
         {

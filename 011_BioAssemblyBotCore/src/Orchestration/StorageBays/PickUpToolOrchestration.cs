@@ -26,6 +26,15 @@ namespace BioAssemblyBot.Core.Orchestration.StorageBays
         private readonly RobotPartArm m_Arm;
         private ToolType m_ToolType;
 
+        public PickUpToolOrchestration(IRobotProvider robot, IEventSender eventSender, IPhysicalProvider physicalProvider, StorageBay storageBay, RobotPartArm arm = RobotPartArm.All)
+            : base(robot, nameof(PickUpToolOrchestration))
+        {
+            m_EventSender = eventSender;
+            m_PhysicalProvider = physicalProvider;
+            m_StorageBay = storageBay;
+            m_Arm = arm;
+        }
+
         /// <summary>
         /// Set only on the simulation path; after a real pick-up it keeps whatever value it had
         /// before.

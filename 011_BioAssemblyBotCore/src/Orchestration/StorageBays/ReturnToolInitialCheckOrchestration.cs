@@ -19,6 +19,16 @@ namespace BioAssemblyBot.Core.Orchestration.StorageBays
         private readonly ILog m_Log;
         private readonly StorageBay m_StorageBay;
 
+        public ReturnToolInitialCheckOrchestration(IRobotProvider robot, IEventSender eventSender, IPhysicalProvider physicalProvider, StorageBay storageBay)
+            : base(nameof(ReturnToolInitialCheckOrchestration))
+        {
+            m_Log = LogManager.GetLogger(typeof(ReturnToolInitialCheckOrchestration));
+            m_robot = robot;
+            m_EventSender = eventSender;
+            m_PhysicalProvider = physicalProvider;
+            m_StorageBay = storageBay;
+        }
+
         /// <inheritdoc />
         public override void Execute()
         {

@@ -5,6 +5,7 @@ using BioAssemblyBot.Core.Orchestration.Components;
 using BioAssemblyBot.Core.Orchestration.Movement;
 using BioAssemblyBot.Core.Physical;
 using log4net;
+using BioAssemblyBot.Core.Provider;
 
 namespace BioAssemblyBot.Core.Orchestration.StorageBays
 {
@@ -18,6 +19,14 @@ namespace BioAssemblyBot.Core.Orchestration.StorageBays
         private readonly IEventSender m_EventSender;
         private readonly StorageBay m_StorageBay;
         private readonly RobotPartArm m_Arm;
+
+        public ReturnToolOrchestration(IRobotProvider robot, IEventSender eventSender, IPhysicalProvider physicalProvider, StorageBay storageBay, RobotPartArm arm = RobotPartArm.All)
+            : base(robot, physicalProvider, nameof(ReturnToolOrchestration))
+        {
+            m_EventSender = eventSender;
+            m_StorageBay = storageBay;
+            m_Arm = arm;
+        }
 
         /// <inheritdoc />
         public override void Execute()
