@@ -86,9 +86,9 @@ namespace BioAssemblyBot.Core
 
         #region Software-Config
         /// <summary>
-        /// %ProgramData%\CALBETOR\Ascent\MicroplateStationData.json
+        /// %ProgramData%\CALBETOR\Ascent\MicroplateData.json
         /// </summary>
-        public static string MicroplateData => Path.Combine(Root, @"MicroplateStationData.json");
+        public static string MicroplateData => Path.Combine(Root, @"MicroplateData.json");
 
         /// <summary>
         /// %ProgramData%\CALBETOR\Ascent\MicroplateStationData.json

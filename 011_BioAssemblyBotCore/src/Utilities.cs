@@ -31,7 +31,7 @@ namespace BioAssemblyBot.Core
             }
         }
 
-        public static void HandleBeginInvoke<T>(EventHandler<T> eventHandler, T args)
+        public static void HandleBeginInvoke<T>(this EventHandler<T> eventHandler, T args)
         {
             HandleBeginInvoke<T>(null, eventHandler, args);
         }

@@ -197,6 +197,13 @@ namespace BioAssemblyBot.Core.Calibration
         public MicroscopeControllerCalibration MicroscopeController { get; set; }
         public BioStorageBotControllerCalibration BioStorageBotController { get; set; }
 
+        /// <summary>
+        /// The message a start-up sanity check fails with; the robot stays stopped until the
+        /// calibration is corrected.
+        /// </summary>
+        [XmlIgnore]
+        public string EstopString => "The calibration failed a sanity check, so the robot stays stopped. Correct the calibration file and restart.";
+
         [XmlAttribute()]
         public string Version
         {
@@ -718,7 +725,7 @@ namespace BioAssemblyBot.Core.Calibration
 
                 // Exactly one analog channel on device "UL_A" is required for this step to
                 // continue.
-                List<InputAnalogChannel> ambientBayAnalogChannels = Channels.InputAnalogChannels.Where(e => e.Device == "UL_A").ToList();
+                List<InputAnalogChannel> ambientBayAnalogChannels = Channels.InputAnalogChannels.Where(e => e.DeviceIdentifier == "UL_A").ToList();
 
                 if (ambientBayAnalogChannels.Count == 0)
                 {
@@ -979,7 +986,7 @@ namespace BioAssemblyBot.Core.Calibration
                 _log.Info("Removing Legacy IO from the input calibration file.  The file is pre-digitalIO");
 
                 // Inputs on the "MTD" device are removed entirely.
-                Channels.InputDigitalChannels.RemoveAll(x => x.Device == "MTD");
+                Channels.InputDigitalChannels.RemoveAll(x => x.DeviceIdentifier == "MTD");
 
 
                 _log.Info("Renaming the output calibration file for pre-difitalIO");
@@ -1008,7 +1015,7 @@ namespace BioAssemblyBot.Core.Calibration
 
                 // Sorting by device and then bit value keeps the saved file in a stable order.
                 Channels.InputDigitalChannels = Channels.InputDigitalChannels
-                        .OrderBy(e => e.Device)
+                        .OrderBy(e => e.DeviceIdentifier)
                         .ThenBy(e => e.BitFieldValue)
                         .ToList();
 
@@ -1046,7 +1053,7 @@ namespace BioAssemblyBot.Core.Calibration
 
 
                 Channels.OutputDigitalChannels = Channels.OutputDigitalChannels
-                                .OrderBy(e => e.Device)
+                                .OrderBy(e => e.DeviceIdentifier)
                                 .ThenBy(e => e.Channel)
                                 .ToList();
                 calibrationVersionActual = new Version(AppVersions.MigrateMissingIOs);

@@ -284,7 +284,7 @@ namespace BioAssemblyBot.Core.Calibration
         /// <summary>
         /// Add temperature configurations for the robot tool
         /// </summary>
-        public static void AddTemperatureConfigurations(this CalibrationValues calibration, PhysicalObject physicalobject, ref List<TemperatureChannelMode> temperaturechannelmodes)
+        public static void AddTemperatureConfigurations(this CalibrationValues calibration, Physical.PhysicalObject physicalobject, ref List<TemperatureChannelMode> temperaturechannelmodes)
         {
 
             // The robot tool head has a single fixed channel set, so no number check is needed.

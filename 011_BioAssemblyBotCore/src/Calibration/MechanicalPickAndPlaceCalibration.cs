@@ -1,6 +1,5 @@
 namespace BioAssemblyBot.Core.Calibration
 {
-    using BioAssemblyBot.Core.Geometry;
 
     using log4net;
 

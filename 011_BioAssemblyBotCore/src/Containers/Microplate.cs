@@ -228,7 +228,7 @@ namespace BioAssemblyBot.Core.Containers
                 return false;
             }
 
-            var microplatePlacement = WellPlacements?.FirstOrDefault(x => x.LabwareWell == wellLabel);
+            var microplatePlacement = WellPlacements?.FirstOrDefault(x => x.Label == wellLabel);
             if (microplatePlacement != null)
             {
                 origin = new Point3d(microplatePlacement.Placement.XYZ.X, microplatePlacement.Placement.XYZ.Y, 0);

@@ -161,6 +161,14 @@ namespace BioAssemblyBot.Core.Containers
         #region Public Methods
 
         /// <summary>
+        /// True when the stack holds a microplate with this identifier.
+        /// </summary>
+        public bool HasMicroplate(string identifier)
+        {
+            return MicroplateInstances.Contains(identifier);
+        }
+
+        /// <summary>
         /// Refills the stack. An Input station gets ResetMicroplateCount fresh numeric identifiers,
         /// and any other type is left empty. firstIdentifier is advanced past the numbers used, so
         /// calling this on several stations in turn gives identifiers that never repeat.

@@ -11,7 +11,7 @@ namespace BioAssemblyBot.Core.Containers
     {
         public WasteStation Station;
 
-        public WasteStationPhysical() : base() { }
+        public WasteStationPhysical() : base(null) { }
 
         /// <summary>
         /// Dimensions are narrowed from double to float for Point3d.

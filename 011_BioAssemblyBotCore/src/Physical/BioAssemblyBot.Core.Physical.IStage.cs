@@ -45,6 +45,16 @@ namespace BioAssemblyBot.Core.Physical
         /// </summary>
         bool Contains2D(Point3d point);
 
+        /// <summary>
+        /// The stage's box in robot space.
+        /// </summary>
+        BoundingBox BoundingBox { get; }
+
+        /// <summary>
+        /// True for the stage named as the primary (default-named) stage.
+        /// </summary>
+        bool PrimaryStage { get; }
+
         Point3d Center { get; }
 
         /// <summary>

@@ -22,5 +22,11 @@ namespace BioAssemblyBot.Core.Physical
 
         [EnumMember]
         Modular, // = 4
+
+        /// <summary>
+        /// A stage of an earlier layout placed by approximate position; the MigrateForPBR upgrade names it.
+        /// </summary>
+        [EnumMember]
+        OtherApproximate, // = 5
     }
 }

@@ -1,4 +1,5 @@
 using CALBETOR.Core.Geometry;
+using BioAssemblyBot.Core.Extensions;
 
 namespace BioAssemblyBot.Core.Physical
 {

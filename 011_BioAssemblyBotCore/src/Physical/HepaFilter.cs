@@ -23,5 +23,9 @@ namespace BioAssemblyBot.Core.Physical
         [DataMember]
         [XmlAttribute]
         public bool Enabled { get; set; }
+
+        [DataMember]
+        [XmlAttribute]
+        public HepaFilterControlType ControlType { get; set; }
     }
 }

@@ -10,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.Xml.Serialization;
+using RobotCalibration = BioAssemblyBot.Core.Calibration.RobotCalibration;
 
 namespace BioAssemblyBot.Core.Physical
 {

@@ -26,7 +26,7 @@ namespace BioAssemblyBot.Core.Physical
             Log.Info("TurnOffAllTemperatureOutputChannels");
 
             // An empty bay list makes Any false, so no cooling bay outputs are touched.
-            if (_calibrationValues.StorageBays.Bays.Any(x => x.TemperatureToolHolder is CoolingBay))
+            if (_calibrationValues.StorageBays.Bays.Any(x => x.Type == StorageBayType.Cooling))
             {
                 _io?.SetDigitalOutput(OutputDigitalEnum.CoolingBaySignal, false);
                 _io?.SetDigitalOutput(OutputDigitalEnum.CoolingBayFanSignal, false);
@@ -34,7 +34,7 @@ namespace BioAssemblyBot.Core.Physical
             }
             // Heating bay outputs are written only when a HeatingBay holder is configured. The fan
             // is switched off together with the heater.
-            if (_calibrationValues.StorageBays.Bays.Any(x => x.TemperatureToolHolder is HeatingBay))
+            if (_calibrationValues.StorageBays.Bays.Any(x => x.Type == StorageBayType.Heating))
             {
                 _io?.SetDigitalOutput(OutputDigitalEnum.HeatingBaySignal, false);
                 _io?.SetDigitalOutput(OutputDigitalEnum.HeatingBayFanSignal, false);
@@ -69,7 +69,7 @@ namespace BioAssemblyBot.Core.Physical
 
             // All 24 cooling, heating and fan channels are cleared, whatever the number of
             // universal bays actually configured.
-            if (_calibrationValues.StorageBays.Bays.Any(x => x.TemperatureToolHolder is UniversalBay))
+            if (_calibrationValues.StorageBays.Bays.Any(x => x.Type == StorageBayType.Universal))
             {
                 _io?.SetDigitalOutput(OutputDigitalEnum.UniversalBayCoolingSignal1, false);
                 _io?.SetDigitalOutput(OutputDigitalEnum.UniversalBayCoolingSignal2, false);
@@ -149,7 +149,7 @@ namespace BioAssemblyBot.Core.Physical
 
             // All 24 channels of each kind are cleared for Voltron bays as well, regardless of how
             // many bays use that holder.
-            if (_calibrationValues.StorageBays.Bays.Any(x => x.TemperatureToolHolder is VoltronBay))
+            if (_calibrationValues.StorageBays.Bays.Any(x => x.Type == StorageBayType.Voltron))
             {
                 _io?.SetDigitalOutput(OutputDigitalEnum.VoltronBayCoolingSignal1, false);
                 _io?.SetDigitalOutput(OutputDigitalEnum.VoltronBayCoolingSignal2, false);

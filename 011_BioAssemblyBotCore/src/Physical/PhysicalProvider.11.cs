@@ -176,7 +176,7 @@ namespace BioAssemblyBot.Core.Physical {
       var boundary = CalibrationValues.RestrictionBoundaries.BABCageRestrictionBoundary.CalibrationBoundingBox;
       // Shielding is adequate only when no stage's bounding box collides with the cage restriction
       // boundary.
-      return !this.Stages.Any((s) => CVUtility.CollidingWithBoundingBox(s.BoundingBox, boundary));
+      return !this.Stages.Any((s) => s.BoundingBox.Intersects(boundary.BoundingBox));
     }
 
     /// <summary>
@@ -252,9 +252,9 @@ namespace BioAssemblyBot.Core.Physical {
                 continue;
 
               // Temperature control is never stopped while a print is in any state other than
-              // NotPrinting; the shutoff is only held back, and it fires on the first pass after
+              // Ready; the shutoff is only held back, and it fires on the first pass after
               // printing ends.
-              if (_robotProvider.PrintState != PrintState.NotPrinting)
+              if (_robotProvider.PrintState != PrintStates.Ready)
                 continue;
 
               if (_temperatureControlShutoffTime > DateTime.Now)
@@ -289,11 +289,11 @@ namespace BioAssemblyBot.Core.Physical {
     }
 
     /// <summary>
-    /// CanFullyUpdate is true only when no existing station shares a name with any entry in the
+    /// canUpdate is true only when no existing station shares a name with any entry in the
     /// updated list, since stations that can be updated in place are added to the list as well. The
     /// returned list holds the in-place updates first, then the stations that need a reset.
     /// </summary>
-    public (bool CanFullyUpdate, List<MicroplateStation> microplateStationUpdateList) CanUpdateMicroplateStationsWithoutReset(List<MicroplateStation> updatedMicroplateStationList) {
+    public (bool canUpdate, List<MicroplateStation> microplateStations) CanUpdateMicroplateStationsWithoutReset(List<MicroplateStation> updatedMicroplateStationList) {
 
       // find existing microplate stations that are in the updated microplate station list
       // AND dont require reset for Destination and Supply container part definitions

@@ -191,7 +191,7 @@ namespace BioAssemblyBot.Core.Physical {
         public MediaStationPhysical MediaStation(string mediaStationName) {
             // Uses an exact, case-sensitive match and returns the first station with that name, or
             // null.
-            return MediaStations.FirstOrDefault(x => x.Name == mediaStationName);
+            return MediaStations.FirstOrDefault(x => x.Station.Name == mediaStationName);
         }
 
         public IList<IMediaContainer> MediaContainers {
@@ -266,7 +266,7 @@ namespace BioAssemblyBot.Core.Physical {
         /// repeat, the first matching bay wins.
         /// </summary>
         public ILightController LightControllerForBayNumber(int bayNumber) {
-            var bay = StorageBays.FirstOrDefault(b => b.BayNumber == bayNumber);
+            var bay = StorageBays.FirstOrDefault(b => b.Number == bayNumber);
             if (bay == null) {
                 return null;
             }

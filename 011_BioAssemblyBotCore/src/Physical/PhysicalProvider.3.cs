@@ -41,7 +41,7 @@ namespace BioAssemblyBot.Core.Physical
             // lookup does not resolve to a channel are reported. A description that appears once
             // is never reported here, whether or not it resolves.
             var missingInputs = _calibrationValues.Channels.InputDigitalChannels
-                .GroupBy(t => t.IoElement.Description)
+                .GroupBy(t => t.InputDigitalEnum)
                 .Where(g => g.Count() > 1)
                 .Select(t => t.Key)
                 .Where(t => !_calibrationValues.Channels.InputDigital(t, false).HasValue)
@@ -78,7 +78,7 @@ namespace BioAssemblyBot.Core.Physical
             // This applies the same duplicate-description rule as for digital inputs, here to
             // analog inputs. The key is cast to InputAnalogEnum in the loop.
             var missingInputsAnalog = _calibrationValues.Channels.InputAnalogChannels
-                .GroupBy(t => t.IoElement.Description)
+                .GroupBy(t => t.InputAnalogEnum)
                 .Where(g => g.Count() > 1)
                 .Select(t => t.Key)
                 .Where(t => !_calibrationValues.Channels.InputAnalog(t, false).HasValue)
@@ -98,7 +98,7 @@ namespace BioAssemblyBot.Core.Physical
             // This applies the same duplicate-description rule to digital outputs. The loop uses
             // var, so the key is formatted with whatever type the description has.
             var missingOutputs = _calibrationValues.Channels.OutputDigitalChannels
-                .GroupBy(t => t.IoElement.Description)
+                .GroupBy(t => t.OutputDigitalEnum)
                 .Where(g => g.Count() > 1)
                 .Select(t => t.Key)
                 .Where(t => !_calibrationValues.Channels.OutputDigital(t, false).HasValue)

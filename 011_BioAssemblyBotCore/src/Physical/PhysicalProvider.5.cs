@@ -22,7 +22,7 @@ namespace BioAssemblyBot.Core.Physical
             // Groups the input channels by the purpose they are assigned. Any purpose that appears
             // on more than one entry is collected as a duplicate. For example, two entries that
             // both carry the same input enum form a group of count 2.
-            var duplicateGpioInputs = _calibrationValues.Channels.InputDigitalChannels.GroupBy(x => x.DigitalInputEnum)
+            var duplicateGpioInputs = _calibrationValues.Channels.InputDigitalChannels.GroupBy(x => x.InputDigitalEnum)
                 .Where(x => x.Count() > 1).Select(x => x.Key).ToList();
             if (duplicateGpioInputs.Any())
             {
@@ -39,7 +39,7 @@ namespace BioAssemblyBot.Core.Physical
             // Applies the same duplicate rule to output channels, checked separately from the
             // inputs.
             var duplicateGpioOutputs = _calibrationValues.Channels.OutputDigitalChannels
-                .GroupBy(x => x.DigitalOutputEnum).Where(x => x.Count() > 1)
+                .GroupBy(x => x.OutputDigitalEnum).Where(x => x.Count() > 1)
                 .Select(x => x.Key).ToList();
             if (duplicateGpioOutputs.Any())
             {
@@ -56,9 +56,9 @@ namespace BioAssemblyBot.Core.Physical
             // The gripper needs both an engage and a disengage output. If either lookup returns no
             // value, the configuration is rejected.
             if (!_calibrationValues.Channels.OutputDigital(OutputDigitalEnum.EngageSchunk,
-                    throwExceptions: true).HasValue ||
+                    produceWarning: true).HasValue ||
                 !_calibrationValues.Channels.OutputDigital(OutputDigitalEnum.DisengageSchunk,
-                    throwExceptions: true).HasValue)
+                    produceWarning: true).HasValue)
             {
                 errorMessage =
                     $"Robot Calibration Values must have {RobotOutputDigitalEnum.EngageSchunk} and {RobotOutputDigitalEnum.DisengageSchunk} defined for the same channel";
@@ -71,7 +71,7 @@ namespace BioAssemblyBot.Core.Physical
             if (_calibrationValues.PhysicalObjects.Tools.Any(t => t.ToolType == ToolType.DisplacementSensor))
             {
                 if (!_calibrationValues.Channels.InputDigital(InputDigitalEnum.DisplacementQ2,
-                        throwExceptions: true).HasValue)
+                        produceWarning: true).HasValue)
                 {
                     errorMessage =
                         $"Robot Calibration Values must define {InputDigitalEnum.DisplacementQ2} if {ToolType.DisplacementSensor} is present";
@@ -84,7 +84,7 @@ namespace BioAssemblyBot.Core.Physical
             if (_calibrationValues.Dispenser != null)
             {
                 if (!_calibrationValues.Channels.OutputDigital(OutputDigitalEnum.DispenserPrimary,
-                        throwExceptions: true).HasValue)
+                        produceWarning: true).HasValue)
                 {
                     errorMessage =
                         $"Robot Calibration Values must define {RobotOutputDigitalEnum.DispenserPrimary} if Dispenser Contact Closure is set.";
@@ -97,7 +97,7 @@ namespace BioAssemblyBot.Core.Physical
                 if (_calibrationValues.Dispenser.Type == PhysicalDispenserType.SINGLE_CHANNEL)
                 {
                     if (!_calibrationValues.Channels.OutputDigital(OutputDigitalEnum.DispenserSecondary,
-                        throwExceptions: true).HasValue)
+                        produceWarning: true).HasValue)
                     {
                         errorMessage =
                             $"Robot Calibration Values must define {RobotOutputDigitalEnum.DispenserSecondary} if Dispenser Contact Closure is set.";
@@ -118,7 +118,7 @@ namespace BioAssemblyBot.Core.Physical
                 _calibrationValues.PhysicalObjects.Tools.Any(t => t.ToolType == ToolType.TrueAlignNozzleHolder))
             {
                 if (!_calibrationValues.Channels.OutputDigital(OutputDigitalEnum.RobotToolHeatingCoolingSignal,
-                        throwExceptions: true).HasValue)
+                        produceWarning: true).HasValue)
                 {
                     errorMessage = $"Must define {OutputDigitalEnum.RobotToolHeatingCoolingSignal} " +
                                    $"for Camera Nozzle Heating Cooling Signal " +
@@ -137,7 +137,7 @@ namespace BioAssemblyBot.Core.Physical
                 _calibrationValues.PhysicalObjects.Tools.Any(t => t.ToolType == ToolType.NozzleCalibration) ||
                 _calibrationValues.PhysicalObjects.Tools.Any(t => t.ToolType == ToolType.NozzleDepthProfiler))
             {
-                if (!_calibrationValues.Channels.OutputDigital(OutputDigitalEnum.LightControllerPower, throwExceptions: true).HasValue)
+                if (!_calibrationValues.Channels.OutputDigital(OutputDigitalEnum.LightControllerPower, produceWarning: true).HasValue)
                 {
                     errorMessage = $"Must define {OutputDigitalEnum.LightControllerPower} for Nozzle calibration" +
                                    "(Tools: DualBore , TrueAlignerNozzleHolder, NozzleCalibration)";
@@ -153,7 +153,7 @@ namespace BioAssemblyBot.Core.Physical
                 if (_calibrationValues.PhysicalObjects.HepaFilters.Any(x => x.ControlType == HepaFilterControlType.Gpio))
                 {
                     if (!_calibrationValues.Channels.OutputDigital(
-                        OutputDigitalEnum.HEPAPower, throwExceptions: true).HasValue)
+                        OutputDigitalEnum.HEPAPower, produceWarning: true).HasValue)
                     {
                         errorMessage = "Configurations Error: " +
                                       $"Must define {OutputDigitalEnum.HEPAPower} for Control Type: Gpio" +

@@ -218,6 +218,30 @@ namespace BioAssemblyBot.Core.Physical
         }
 
         /// <summary>
+        /// Fails startup when a ring light tool is fitted without a ring light measuring position
+        /// for its tool type; ring light calibration moves the tool to that position.
+        /// </summary>
+        private void SanityCheckRingLightCalibrationValues()
+        {
+            var ringLightToolTypes = _calibrationValues.PhysicalObjects.Tools
+                .Select(tool => tool.ToolType)
+                .Where(ToolTypeExtensions.IsRingLightTool)
+                .Distinct()
+                .ToList();
+
+            var missing = ringLightToolTypes
+                .Where(toolType => _calibrationValues.RingLightMeasurement?.RingLightPosition(toolType) == null)
+                .ToList();
+
+            if (missing.Any())
+            {
+                var error = $"Ring light tool(s) {string.Join(", ", missing)} have no RingLightPosition in the RingLightMeasurement calibration.";
+                Log.Error(error);
+                throw new Exception(error);
+            }
+        }
+
+        /// <summary>
         /// Results are concatenated with no separator, so several failures appear as one joined
         /// message in both the log and the exception.
         /// </summary>

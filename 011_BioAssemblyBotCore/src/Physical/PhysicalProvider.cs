@@ -71,9 +71,9 @@ namespace BioAssemblyBot.Core.Physical
 
 		private StorageBay GetStorageBayByNumber(int number, StorageBayType bayType)
 		{
-			// Bays are keyed by Position.Y plus bay type, so two bay types can share a number. The
-			// first match wins, and the result is null when none matches.
-			return StorageBays.FirstOrDefault(bay => bay.Position.Y == number && bay.StorageBayType == bayType);
+			// Bays are keyed by their one-based number plus bay type, so two bay types can share a
+			// number. The first match wins, and the result is null when none matches.
+			return StorageBays.FirstOrDefault(bay => bay.Number + 1 == number && bay.Type == bayType);
 		}
 
 		public bool IsAnyTemperatureToolHolderActive()
@@ -415,10 +415,10 @@ namespace BioAssemblyBot.Core.Physical
 					var heightDoesNotMatterWidth = stations[0].Width; //all silpuits are the same X width, so just pick one
 					// Stations are grouped into rows by Y and ordered by X within each row. The
 					// numbering therefore runs row by row, left to right in X.
-					var clusters = Cluster<double, string>.Cluster1D(stations.Select<MicroplateStation, (double, string)>(station => (station.Position.Y, station.Name)).ToList(), heightDoesNotMatterWidth);
+					var clusters = Cluster<double, string>.Cluster1D(stations.Select<MicroplateStation, (double, string)>(station => (station.FirstMicroplateGripperLocation.XYZ.Y, station.Name)).ToList(), heightDoesNotMatterWidth);
 					foreach (var cluster in clusters)
 					{
-						foreach (var (_, name) in cluster.OrderBy(t => stations.First(stn => stn.Name == t.Item2).Position.X).ToList())
+						foreach (var (_, name) in cluster.OrderBy(t => stations.First(stn => stn.Name == t.Item2).FirstMicroplateGripperLocation.XYZ.X).ToList())
 						{
 							stations.FirstOrDefault(stn => stn.Name == name)?.ResetMicroplateInstances(ref id);
 						}
@@ -459,7 +459,7 @@ namespace BioAssemblyBot.Core.Physical
 
 		public WashStationPhysical WashStation(string washStationName)
 		{
-			return WashStations.FirstOrDefault(ws => ws.Name == washStationName);
+			return WashStations.FirstOrDefault(ws => ws.Station.Name == washStationName);
 		}
 
 		public IEnumerable<WasteStationPhysical> WasteStations
@@ -479,7 +479,7 @@ namespace BioAssemblyBot.Core.Physical
 
 		public WasteStationPhysical WasteStation(string wasteStationName)
 		{
-			return WasteStations.FirstOrDefault(ws => ws.Name == wasteStationName);
+			return WasteStations.FirstOrDefault(ws => ws.Station.Name == wasteStationName);
 		}
 
 		public LightTower LightTower

@@ -8,6 +8,7 @@ using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.Physical.Robots;
 
 using log4net;
+using RobotCalibration = BioAssemblyBot.Core.Calibration.RobotCalibration;
 
 namespace BioAssemblyBot.Core.Physical
 {

@@ -61,6 +61,10 @@ namespace BioAssemblyBot.Core.Physical
         /// <summary> Gets or sets friendly name of Stage </summary>
         public string Name { get; set; }
 
+        BoundingBox IStage.BoundingBox => BoundingBox;
+
+        public bool PrimaryStage => Name == Calibration.PhysicalObject.StageV2.DefaultName;
+
         /// <summary> Gets or sets type of Stage. If the Stage were to be temperature controlled, this field would provide more information. </summary>
         [XmlAttribute]
         public StageType StageType { get; set; }
@@ -237,7 +241,7 @@ namespace BioAssemblyBot.Core.Physical
         /// </summary>
         public RectangularStageWarp CalculateStageWarpOneSpace(IRobotProvider robotProvider)
         {
-            if (Name != StageConstants.PrimaryStage)
+            if (Name != Calibration.PhysicalObject.StageV2.DefaultName)
             {
                 Log.Info("IGNORING stage " + Name + " (not a `PrimaryStage`)");
                 return null;
@@ -284,7 +288,7 @@ namespace BioAssemblyBot.Core.Physical
         /// </summary>
         public RectangularStageWarp CalculateStageWarpLocalCoordinateSystem(IRobotProvider robotProvider, StagePositionCalibration stagePositionCalibration)
         {
-            if (Name != StageConstants.PrimaryStage)
+            if (Name != Calibration.PhysicalObject.StageV2.DefaultName)
             {
                 Log.Info("IGNORING stage " + Name + " (not a `PrimaryStage`)");
                 return null;

@@ -711,6 +711,11 @@ namespace BioAssemblyBot.Core.Physical
             ToolHolder?.RemoveTool(tool);
         }
 
+        public void RemoveTool()
+        {
+            ToolHolder?.RemoveTool();
+        }
+
         public Tool CurrentTool(bool delay = true)
         {
             return ToolHolder?.CurrentTool(delay);
@@ -943,5 +948,36 @@ namespace BioAssemblyBot.Core.Physical
         {
             return $"Bay #{Number} ({Type})";
         }
+
+        /// <summary>
+        /// Calibrated bay position in micrometres (Series500 bay island check).
+        /// </summary>
+        [DataMember]
+        public float XPositionMicrometers { get; set; }
+
+        [DataMember]
+        public float YPositionMicrometers { get; set; }
+
+        /// <summary>
+        /// The one tool type this bay is set up for, where the calibration names one.
+        /// </summary>
+        [DataMember]
+        public ToolType? CompatibleTool { get; set; }
+
+        public bool IsAmbientBay() => Type == StorageBayType.Ambient;
+
+        public bool IsVoltron => Type == StorageBayType.Voltron;
+
+        public bool IsTemperatureControlled => Type == StorageBayType.Heating || Type == StorageBayType.Cooling || Type == StorageBayType.Universal || Type == StorageBayType.Voltron;
+
+        /// <summary>
+        /// Where a tool is loaded from: ambient bays apart from the temperature-controlled ones.
+        /// </summary>
+        public StorageBayLoadLocationDirection LoadLocationDirection => IsTemperatureControlled ? StorageBayLoadLocationDirection.TemperatureControlled : StorageBayLoadLocationDirection.Ambient;
+
+        /// <summary>
+        /// True once the holder has reported a known tool in this bay.
+        /// </summary>
+        public bool ToolIdentified => HadToolIdentifier != null && HadToolIdentifier.Type != ToolType.Unknown;
     }
 }

@@ -16,12 +16,12 @@ namespace BioAssemblyBot.Core.Physical
             // The floor is the cage's minimum Z rather than any bay's, so the box reaches the cage
             // base. The top is the highest bay MaxZ.
             if (PhysicalProvider.ModelSeries == ModelSeries.Series500 && calibrationValues?.StorageBays?.Bays.Length > 0)
-                BoundingBox = new BoundingBox(calibrationValues.StorageBays.Bays.Min(o => o.MinX),
-                                              calibrationValues.StorageBays.Bays.Min(o => o.MinY),
+                BoundingBox = new BoundingBox(calibrationValues.StorageBays.Bays.Min(o => o.Min.X),
+                                              calibrationValues.StorageBays.Bays.Min(o => o.Min.Y),
                                               PhysicalProvider.Cage.Min.Z,
-                                              calibrationValues.StorageBays.Bays.Max(o => o.MaxX),
-                                              calibrationValues.StorageBays.Bays.Max(o => o.MaxY),
-                                              calibrationValues.StorageBays.Bays.Max(o => o.MaxZ));
+                                              calibrationValues.StorageBays.Bays.Max(o => o.Max.X),
+                                              calibrationValues.StorageBays.Bays.Max(o => o.Max.Y),
+                                              calibrationValues.StorageBays.Bays.Max(o => o.Max.Z));
             else
                 BoundingBox = null;
         }

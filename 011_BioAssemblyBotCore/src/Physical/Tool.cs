@@ -124,6 +124,20 @@ namespace BioAssemblyBot.Core.Physical
 
         [DataMember]
         public string DisallowedStorageBayNumbers { get; set; }
+
+        /// <summary>
+        /// A tool that works from its storage bay and is never powered through the robot tool output.
+        /// </summary>
+        [DataMember]
+        [XmlAttribute]
+        public bool IsBayTool { get; set; }
+
+        /// <summary>
+        /// A tool the vision tip detector can find, whether or not it dispenses.
+        /// </summary>
+        [DataMember]
+        [XmlAttribute]
+        public bool VisionDetectable { get; set; }
         #endregion Public Properties
 
         #region Public Methods

@@ -35,7 +35,7 @@ namespace BioAssemblyBot.Core.Physical
         {
             if (!ToolTypesFromUvWavelength(wavelength).Contains(toolType))
                 return false;
-            if (lightType == MaterialProperty.UvLightSourceTypes.AmbientLight
+            if (lightType == MaterialProperty.UvLightSourceTypes.OmniCure
                 && IsAmbientLightHeadTool(toolType))
                 return true;
             if (lightType == MaterialProperty.UvLightSourceTypes.RingLight

@@ -4,7 +4,6 @@ namespace BioAssemblyBot.Core.SingleCell
 {
     using CALBETOR.Core.Geometry;
     using CALBETOR.PickAndPlace;
-    using CALBETOR.SingleCellDispense.Core.Devicecontractv2;
     using CALBETOR.SingleCellDispense.Core.Models;
     using CALBETOR.SingleCellDispense.Core.Models.Requests;
     using CALBETOR.SingleCellDispense.Core.Models.Responses;

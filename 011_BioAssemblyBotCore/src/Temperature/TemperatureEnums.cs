@@ -17,7 +17,12 @@ namespace BioAssemblyBot.Core.Temperature
         [EnumMember]
         Cooling,
         [EnumMember]
-        Heating
+        Heating,
+        /// <summary>
+        /// The controller is switched off (neither heating nor cooling).
+        /// </summary>
+        [EnumMember]
+        Off
     }
 
 

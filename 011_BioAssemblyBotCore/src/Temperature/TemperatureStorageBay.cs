@@ -253,6 +253,13 @@ namespace BioAssemblyBot.Core.Temperature
         }
 
         /// <summary>
+        /// The bay's target temperature; NaN when it has no temperature tool holder or no suitable tool.
+        /// </summary>
+        public float TemperatureCelsius => TemperatureToolHolder?.TargetTemperature ?? float.NaN;
+
+        public bool IsActive() => TemperatureToolHolder?.IsActive() == true;
+
+        /// <summary>
         /// The reading is forwarded to the tool holder; it is silently dropped when there is no
         /// temperature tool holder.
         /// </summary>

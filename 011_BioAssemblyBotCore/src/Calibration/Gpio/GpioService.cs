@@ -16,6 +16,12 @@ namespace BioAssemblyBot.Core.Calibration.Gpio
         [XmlAttribute]
         public string ServiceAddress;
 
+        /// <summary>
+        /// A service listed but switched off is not connected to.
+        /// </summary>
+        [XmlAttribute]
+        public bool Enabled { get; set; } = true;
+
         private static readonly log4net.ILog logger = log4net.LogManager.GetLogger(typeof(GpioService));
     }
 }

@@ -135,6 +135,24 @@ namespace BioAssemblyBot.Core.Calibration.Gpio
         VoltronBayToolTemperatureValue24 = -1123,
         MediaContainerTemperatureValue = -1124,
 
+        // Channels of earlier layouts, read and renamed by the calibration upgrade steps.
+        AlsCurrent = -1200,
+        AlsGainControl = -1201,
+        SingleCellStageCurrent = -1202,
+        SingleCellGainControl = -1203,
+        SingleCellCameraFocus = -1204,
+        SingleCellBarcodeCameraFocus = -1205,
+        SingleCellMicroscopeFocus = -1206,
+        SingleCellMicroscopeCamera = -1207,
+        SingleCellMicroscopeIllumination = -1208,
+        SingleCellInnoculationApproxTop = -1209,
+        SingleCellInnoculationApproxLeft = -1210,
+        SingleCellInnoculationApproxBack = -1211,
+        SingleCellInnoculationApproxRight = -1212,
+        UltrasonicTools = -1213,
+        ToolSensorOtherOne = -1214,
+        ToolSensorOtherTwo = -1215,
+
         /// <summary>
         /// These two values lie far outside the -1001 to -1124 range so that they can never collide
         /// with a real channel.

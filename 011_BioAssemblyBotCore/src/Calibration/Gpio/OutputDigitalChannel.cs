@@ -48,5 +48,20 @@ namespace BioAssemblyBot.Core.Calibration.Gpio
             get => deviceIdentifier;
             set => deviceIdentifier = value;
         }
+
+        /// <summary>
+        /// What a dispenser uses the output for: the dispense valve, the tracking pulse, or the
+        /// trigger of an active move.
+        /// </summary>
+        public enum CommandType
+        {
+            None,
+            Dispense,
+            TrackingPulse,
+            ActiveMoveTrigger,
+        }
+
+        [XmlAttribute]
+        public CommandType Type { get; set; }
     }
 }

@@ -29,5 +29,16 @@ namespace BioAssemblyBot.Core.Calibration.LightHead
         /// GetFirstHead by wavelength reads this without a null check.
         /// </summary>
         public LightHead LightHead { get; set; }
+
+        /// <summary>
+        /// The irradiance mode (wavelength) this assembly is calibrated for.
+        /// </summary>
+        [XmlAttribute]
+        public BioAssemblyBot.Core.LightController.LightIrradianceOperationMode LightControllerOperationMode { get; set; }
+
+        /// <summary>
+        /// One entry per calibrated working distance.
+        /// </summary>
+        public System.Collections.Generic.List<LightIrradianceCalibration> LightIrradianceCalibration { get; set; }
     }
 }

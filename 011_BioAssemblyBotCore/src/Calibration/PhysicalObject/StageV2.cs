@@ -38,6 +38,30 @@ namespace BioAssemblyBot.Core.Calibration.PhysicalObject
         
         [XmlAttribute]
         public StageType StageType { get; set; }
+
+        /// <summary>
+        /// The modular stage insert set this stage sits on; Guid.Empty when it has none.
+        /// </summary>
+        [XmlAttribute]
+        public Guid ModularStageInsertSetId { get; set; }
+
+        /// <summary>
+        /// The unique name the server logs this stage under.
+        /// </summary>
+        [XmlAttribute]
+        public string LoggerString { get; set; }
+
+        /// <summary>
+        /// Marks the system ground plane stage.
+        /// </summary>
+        [XmlAttribute]
+        public bool IsGround { get; set; }
+
+        /// <summary>
+        /// A fitted modular stage, powered through the modular stage power output.
+        /// </summary>
+        [XmlAttribute]
+        public bool Enabled { get; set; }
         
         /// <summary>
         /// All four corners default to accessible, so a file that omits these attributes allows

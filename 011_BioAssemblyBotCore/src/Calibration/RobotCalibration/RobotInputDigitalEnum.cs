@@ -17,5 +17,10 @@ namespace BioAssemblyBot.Core.Calibration.RobotCalibration
         /// Indicates the y-axis of the tip sensor.
         /// </summary>
         TipDetect = -1002,
+
+        /// <summary>
+        /// A channel whose name the file does not know; the MigrateMissingIOs upgrade removes it.
+        /// </summary>
+        Unknown = -9998,
     }
 }

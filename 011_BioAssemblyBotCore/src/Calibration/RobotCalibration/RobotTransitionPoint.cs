@@ -23,5 +23,10 @@ namespace BioAssemblyBot.Core.Calibration.RobotCalibration
         public RobotMovementTypeEnum MovementType { get; set; }
 
         public SixAxisPoint SixAxisPoint { get; set; }
+
+        /// <summary>
+        /// On a modular stage, the insert location this point belongs to.
+        /// </summary>
+        public Physical.ModularStage.ModularStageLocation ModularStageLocation { get; set; }
     }
 }

@@ -1,7 +1,6 @@
 namespace BioAssemblyBot.Core.Orchestration.Movement
 {
     using BioAssemblyBot.Core.Calibration;
-    using BioAssemblyBot.Core.Orchestration.Provider;
 
     using System;
     using CALBETOR.Core.Geometry;

@@ -5,7 +5,6 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
 
     using System;
     using CALBETOR.Core.Geometry;
-    using Pipette.Util;
     using BioAssemblyBot.Core.Calibration;
 
     /// <summary>

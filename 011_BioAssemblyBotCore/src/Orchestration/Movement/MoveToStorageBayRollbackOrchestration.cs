@@ -6,7 +6,6 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
     using System;
     using System.Collections.Generic;
     using BioAssemblyBot.Core.Orchestration.Components;
-    using BioAssemblyBot.Core.Orchestration.Provider;
     using BioAssemblyBot.Core.Calibration;
 
     /// <summary>

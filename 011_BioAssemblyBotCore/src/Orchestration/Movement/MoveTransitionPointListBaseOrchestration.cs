@@ -1,8 +1,8 @@
 namespace BioAssemblyBot.Core.Orchestration.Movement
 {
     using BioAssemblyBot.Core.Calibration;
+    using RobotCalibration = BioAssemblyBot.Core.Calibration.RobotCalibration;
     using BioAssemblyBot.Core.Orchestration.Components;
-    using BioAssemblyBot.Core.Orchestration.Provider;
     using System.Collections.Generic;
 
     using CALBETOR.Core.Geometry;

@@ -529,7 +529,7 @@ namespace BioAssemblyBot.Core.Physical.Dispenser
       await Task.Run(
         () => {
 
-          this.Clients[dispenserIndex].SetPressure(pressure, new System.Threading.CancellationToken(false));
+          this.Clients[dispenserIndex].SetPressure(pressure);
         }
       );
       // The cached setting is updated only after the client call finishes without throwing.
@@ -708,11 +708,11 @@ namespace BioAssemblyBot.Core.Physical.Dispenser
       // array is shared live rather than copied.
       return new DispenserEventArgs(
         pressureSettings: this.PressureSettings,
-        targetPressureSettings: this.PressureSettings,
-        maximumPressure: this.MaximumPressure,
-        minimumPressure: this.MinimumPressure,
-        dispenserState: this.DispenserState,
-        outputChannels: this.OutputChannels);
+        pressures: this.PressureSettings,
+        maxPressure: this.MaximumPressure,
+        minPressure: this.MinimumPressure,
+        state: this.DispenserState,
+        channels: this.OutputChannels);
     }
       public void SetNextDispenseDuration(double dispenseDurationMilliseconds)
       {

@@ -487,6 +487,28 @@ namespace BioAssemblyBot.Core.Physical.Dispenser
     }
 
     /// <summary>
+    /// Runs an IDEA command that has no return value.
+    /// </summary>
+    /// <param name="cmd">Command to run.</param>
+    private void RunCommand(IdeaCommand cmd) => RunCommand<IdeaVoidResponse>(cmd);
+
+    /// <summary>
+    /// Stores the dispense program for the given lengths (steps) and rates (steps per second) on the
+    /// drive, in the pages from DispenseProgramStartLocation on.
+    /// </summary>
+    private void SetMechanicalDispensingParameters(double extendLength, double extendRate, double dispenseRate, double retractLength, double retractRate)
+    {
+      var program = BuildDispenseProgram(
+        extendDistance: (long)extendLength,
+        extendRate: (int)extendRate,
+        retractRate: (int)dispenseRate,
+        retractDistance: (long)retractLength,
+        returnRate: (int)retractRate);
+      var pages = (byte)Math.Max(1, (program.Sum(command => command.Length) + Acm4826X.PageLength - 1) / Acm4826X.PageLength);
+      RunCommand(new IdeaCommandProgram(config.DispenseProgramName, program, config.DispenseProgramStartLocation, pages));
+    }
+
+    /// <summary>
     /// Runs an IDEA program.
     /// </summary>
     /// <param name="programName">Program name.</param>

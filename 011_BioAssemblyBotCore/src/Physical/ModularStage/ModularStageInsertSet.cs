@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml.Serialization;
 using BioAssemblyBot.Core.Physical.ModularStage.Insert;
 using CALBETOR;
@@ -29,5 +30,13 @@ namespace BioAssemblyBot.Core.Physical.ModularStage
 
         [XmlElement]
         public List<ModularStageInsertBase> Inserts { get => _inserts; set => _inserts = value; }
+
+        /// <summary>
+        /// Valid when the set names at least one stage and every stage it names is one of the given stages.
+        /// </summary>
+        public bool IsStageCollectionValid(List<Guid> stageIds)
+        {
+            return Stages != null && Stages.Count > 0 && Stages.All(stageIds.Contains);
+        }
     }
 }

@@ -412,7 +412,7 @@ namespace BioAssemblyBot.Core.Physical.Robots
 				bool flag = false;
 				try
 				{
-					flag = _robotProvider.GoRelative(Direction.down, value, true);
+					flag = _robotProvider.GoRelative(Direction.Down, value, true);
 				}
 				catch (Exception ex)
 				{

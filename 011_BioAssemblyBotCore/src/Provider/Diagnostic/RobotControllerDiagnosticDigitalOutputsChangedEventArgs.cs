@@ -6,6 +6,7 @@ namespace BioAssemblyBot.Core.Provider.Diagnostic
 
    using BioAssemblyBot.Core.Calibration;
    using BioAssemblyBot.Core.Calibration.Gpio;
+   using RobotCalibration = BioAssemblyBot.Core.Calibration.RobotCalibration;
 
    /// <summary>
    /// Carries the diagnostic output states; each output's Value becomes one bit of ValuesAsULong.

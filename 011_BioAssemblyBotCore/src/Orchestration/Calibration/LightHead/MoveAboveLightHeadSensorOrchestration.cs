@@ -1,6 +1,7 @@
 using BioAssemblyBot.Core.Orchestration.Components;
 using log4net;
 using System;
+using BioAssemblyBot.Core.Provider;
 
 namespace BioAssemblyBot.Core.Orchestration.Calibration.LightHead
 {
@@ -11,6 +12,12 @@ namespace BioAssemblyBot.Core.Orchestration.Calibration.LightHead
     {
         private readonly ILog log = LogManager.GetLogger(typeof(MoveAboveLightHeadSensorOrchestration));
         private readonly IEventSender eventsender;
+
+        public MoveAboveLightHeadSensorOrchestration(IRobotProvider robot, IEventSender eventSender)
+            : base(robot, nameof(MoveAboveLightHeadSensorOrchestration))
+        {
+            eventsender = eventSender;
+        }
 
         public override void Execute()
         {

@@ -14,6 +14,13 @@ public sealed class MoveLightHeadSensorOrchestration : MoveLightHeadSensorBaseOr
     private readonly ILog _log;
     private readonly IEventSender _event;
 
+    public MoveLightHeadSensorOrchestration(IRobotProvider robot, IEventSender eventSender)
+        : base(robot, nameof(MoveLightHeadSensorOrchestration))
+    {
+        _log = LogManager.GetLogger(typeof(MoveLightHeadSensorOrchestration));
+        _event = eventSender;
+    }
+
     public override void Execute()
     {
         Status = OrchestratalStatus.Executing;

@@ -1,0 +1,8 @@
+namespace BioAssemblyBot.Core.Physical
+{
+    public enum StorageBayLoadLocationDirection
+    {
+        Ambient,
+        TemperatureControlled,
+    }
+}
