@@ -1,6 +1,7 @@
 namespace BioAssemblyBot.Core.Orchestration.Movement
 {
     using BioAssemblyBot.Core.Calibration;
+    using RobotCalibration = BioAssemblyBot.Core.Calibration.RobotCalibration;
     using System.Collections.Generic;
 
     using CALBETOR.Core.Geometry;
@@ -17,6 +18,17 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
         private readonly List<RobotCalibration.RobotTransitionPoint> transitionPointList;
 
         #endregion Private Fields
+
+        #region Public Constructors
+
+        public MoveTransitionPointListOrchestration(BioAssemblyBot.Core.Provider.IRobotProvider robot, IEventSender eventSender, List<RobotCalibration.RobotTransitionPoint> transitionPointList)
+            : base(robot, nameof(MoveTransitionPointListOrchestration))
+        {
+            this.eventSender = eventSender;
+            this.transitionPointList = transitionPointList;
+        }
+
+        #endregion Public Constructors
 
         #region Public Methods
 

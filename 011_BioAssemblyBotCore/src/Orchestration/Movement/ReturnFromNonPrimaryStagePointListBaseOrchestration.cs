@@ -20,6 +20,14 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
         readonly IEventSender sender;
         readonly IPhysicalProvider physicalProvider;
 
+        public ReturnFromNonPrimaryStagePointListBaseOrchestration(BioAssemblyBot.Core.Provider.IRobotProvider robot, IEventSender eventSender, IPhysicalProvider physicalProvider)
+            : base(robot, nameof(ReturnFromNonPrimaryStagePointListBaseOrchestration))
+        {
+            logger = LogManager.GetLogger(typeof(ReturnFromNonPrimaryStagePointListBaseOrchestration));
+            sender = eventSender;
+            this.physicalProvider = physicalProvider;
+        }
+
         /// <summary>
         /// Every stage whose 2D footprint contains the starting position has its transition points
         /// followed in reverse. The position is read once, before any motion.

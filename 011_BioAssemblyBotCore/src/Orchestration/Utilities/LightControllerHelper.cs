@@ -37,7 +37,7 @@ namespace BioAssemblyBot.Core.Orchestration.Utilities
             // cage-shielding check. The caller must handle a false result.
             return lightController.RequestPowerOn( 
                 physicalProvider.IsToolIrradianceCageShieldingAdequate(),
-                new List<Calibration.LightHead.ILightHead>() { lightHead },
+                new List<global::BioAssemblyBot.Core.Calibration.LightHead.ILightHead>() { lightHead },
                 currentToolTypeOnRobotArm,
                 currentToolIdentifierOnRobotArm
                 );

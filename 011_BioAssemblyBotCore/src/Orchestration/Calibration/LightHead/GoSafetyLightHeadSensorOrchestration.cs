@@ -1,6 +1,7 @@
 using BioAssemblyBot.Core.Orchestration.Components;
 using log4net;
 using System;
+using BioAssemblyBot.Core.Provider;
 
 namespace BioAssemblyBot.Core.Orchestration.Calibration.LightHead
 {
@@ -12,6 +13,12 @@ namespace BioAssemblyBot.Core.Orchestration.Calibration.LightHead
     {
         private readonly ILog log = LogManager.GetLogger(typeof(GoSafetyLightHeadSensorOrchestration));
         private readonly IEventSender eventsender;
+
+        public GoSafetyLightHeadSensorOrchestration(IRobotProvider robot, IEventSender eventSender)
+            : base(robot, nameof(GoSafetyLightHeadSensorOrchestration))
+        {
+            eventsender = eventSender;
+        }
 
         public override void Execute()
         {

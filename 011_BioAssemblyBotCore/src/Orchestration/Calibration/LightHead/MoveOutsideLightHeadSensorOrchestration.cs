@@ -15,6 +15,13 @@ public sealed class MoveOutsideLightHeadSensorOrchestration : MoveLightHeadSenso
     private readonly ILog _log;
     private readonly IEventSender _event;
 
+    public MoveOutsideLightHeadSensorOrchestration(IRobotProvider robot, IEventSender eventSender)
+        : base(robot, nameof(MoveOutsideLightHeadSensorOrchestration))
+    {
+        _log = LogManager.GetLogger(typeof(MoveOutsideLightHeadSensorOrchestration));
+        _event = eventSender;
+    }
+
     public override void Execute()
     {
         Status = OrchestratalStatus.Executing;

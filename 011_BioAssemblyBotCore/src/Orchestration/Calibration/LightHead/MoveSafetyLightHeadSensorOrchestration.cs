@@ -15,6 +15,13 @@ public sealed class MoveSafetyLightHeadSensorOrchestration : MoveLightHeadSensor
     private readonly ILog _log;
     private readonly IEventSender _event;
 
+    public MoveSafetyLightHeadSensorOrchestration(IRobotProvider robot, IEventSender eventSender)
+        : base(robot, nameof(MoveSafetyLightHeadSensorOrchestration))
+    {
+        _log = LogManager.GetLogger(typeof(MoveSafetyLightHeadSensorOrchestration));
+        _event = eventSender;
+    }
+
     public override void Execute()
     {
         Status = OrchestratalStatus.Executing;
