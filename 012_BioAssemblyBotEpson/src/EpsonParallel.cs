@@ -596,9 +596,9 @@ namespace BioAssemblyBot.Epson
 			get
 			{
 				var trqResponse = SpelClient.SendSpelCommand("CU 7, 2, 0, 7", false);
-				// Strips the echoed command text and treats only exactly "(1)" as on; the error
-				// response is not checked here.
-				var clean = trqResponse.Replace("CU 7, 2, 0, 7", String.Empty);
+				// Strips the echoed command text and the line end, and treats only exactly "(1)" as
+				// on; the error response is not checked here.
+				var clean = trqResponse.Replace("CU 7, 2, 0, 7", String.Empty).Trim();
 				var set = clean == "(1)";
 				return set;
 			}
