@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
+using JetBrains.Annotations;
 
 using log4net;
 
