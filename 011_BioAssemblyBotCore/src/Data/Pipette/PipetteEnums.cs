@@ -42,10 +42,30 @@ namespace Calbetor.Data.Pipette
         PipetteInspectTipPickUpConditional,
         PipetteInspectTipPickUpConditionalTipFixing,
         PipetteDiscardTip,
+
+        // Tissue-assembly path steps.
+        PathTo,
+        Call,
+        CallExternal,
+        AdvanceWayPoint,
+        SlowDown,
+        Stop,
+        Dump,
+        Mix,
+        SetStock,
+        AspirateFromStock,
+        SetTipWell,
+        PickTip,
+        PlaceTip,
+        SingleCellPickUp,
+        SingleCellDropOff,
+        SingleCellPickUpFromWetwareCard,
+        SingleCellDropOffFromWetwareCard,
+        SingleCellDropOffFromWetwareWell,
     }
 
     /// <summary>
-    /// The robot speed preset used to reach a way point; SlowTip takes the way point's own speed and acceleration.
+    /// The robot speed preset used to reach a way point; SlowTip and Custom take the way point's own speed.
     /// </summary>
     public enum PipetteToolSpeed
     {
@@ -53,5 +73,6 @@ namespace Calbetor.Data.Pipette
         Slow,
         Fast,
         SlowTip,
+        Custom,
     }
 }
