@@ -37,7 +37,9 @@ namespace BioAssemblyBot.Core.Orchestration
             IPhysicalProvider physicalProvider, IBioStorageBotController bioStorageBotController,
             IGantryController gantryController, IImagerController imagerController,
             IIncubatorController incubatorController, IMicroscopeController microscopeController,
-            IPipetteController pipette8ChannelController, StorageBay bay, bool doFinalMoveToSafetyPosition = true)
+            IPipetteController pipette8ChannelController, StorageBay bay, bool doFinalMoveToSafetyPosition = true,
+            // Named by some callers; what they should change is not known: accepted, no effect.
+            bool isAllowingDormancyUpdates = false, bool homeTransitionNeeded = false)
         {
             switch (physicalProvider.ModelSeries)
             {

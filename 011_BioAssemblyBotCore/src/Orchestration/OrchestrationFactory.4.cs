@@ -39,7 +39,9 @@ namespace BioAssemblyBot.Core.Orchestration
             IMicroscopeController microscopeController,
             IPipetteController pipette8ChannelController,
             StorageBay bay,
-            bool doFinalMoveToSafetyPosition = true)
+            bool doFinalMoveToSafetyPosition = true,
+            // Named by some callers; what it should change is not known: accepted, no effect.
+            bool isAllowingDormancyUpdates = false)
         {
             switch (physicalProvider.ModelSeries)
             {

@@ -24,6 +24,7 @@ using BioAssemblyBot.Core.Pipette;
 using BioAssemblyBot.Core.Provider;
 using log4net;
 using Microsoft.Extensions.Options;
+using BioAssemblyBot.Core.Properties;
 
 namespace BioAssemblyBot.Core.Orchestration
 {
@@ -271,7 +272,7 @@ namespace BioAssemblyBot.Core.Orchestration
             IMicroscopeController microscopeController, IPipetteController pipette8ChannelController,
             StorageBay storageBay, ILightController lightController, IGpioManager io, EventHandler<EventArgs> outputHandler)
         {
-            eyl.Debug(Strings.Orchestration__Create_Ring_Light_Calibration_Orchestration);
+            log.Debug(Strings.Orchestration__Create_Ring_Light_Calibration_Orchestration);
 
             var lightWasOn = io.Lights;
 
@@ -282,7 +283,7 @@ namespace BioAssemblyBot.Core.Orchestration
             // If no tool, nothing to measure
             if (tool == null)
             {
-                eyl.Debug(string.Format(Strings.OrchestrationFactory_There_Is_No_Tool_to_measure, storageBay.Number));
+                log.Debug(string.Format(Strings.OrchestrationFactory_There_Is_No_Tool_to_measure, storageBay.Number));
                 // Callers receive null instead of a token when the bay holds no tool, so they must
                 // check for null before running.
                 return null;

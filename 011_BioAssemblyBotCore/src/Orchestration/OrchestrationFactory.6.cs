@@ -41,7 +41,7 @@ namespace BioAssemblyBot.Core.Orchestration
         /// </summary>
         public static OrchestratalToken CreateRingLightBeamProfileDeterminationOrchestration(IRobotProvider robot, IMicrocontroller microcontroller, IEventSender eventSender, IPhysicalProvider physicalProvider, IBioStorageBotController bioStorageBotController, IGantryController gantryController, IImagerController imagerController, IIncubatorController incubatorController, IMicroscopeController microscopeController, IPipetteController pipette8ChannelController, StorageBay storageBay, IGpioManager io, EventHandler<EventArgs> outputHandler)
         {
-            Log.Debug("Create a ring light beam profile determination orchestration.");
+            log.Debug("Create a ring light beam profile determination orchestration.");
 
             // The light state is captured before any step runs, so the final step restores it as
             // it was when the orchestration was created, not when it executes.
@@ -51,7 +51,7 @@ namespace BioAssemblyBot.Core.Orchestration
             // built. Callers must handle a null token.
             if (currentTool == null)
             {
-                Log.Debug($"Ring light beam profile determination orchestration was requested for bay {storageBay.Number} but the bay does not have a tool.");
+                log.Debug($"Ring light beam profile determination orchestration was requested for bay {storageBay.Number} but the bay does not have a tool.");
                 return null;
             }
 
@@ -198,7 +198,7 @@ namespace BioAssemblyBot.Core.Orchestration
             // An empty bay list gives no orchestration, and nothing else in this method runs.
             if (!orchestrations.Any())
             {
-                Log.Info("There are no unfixed, uncalibrated temperature bays.");
+                log.Info("There are no unfixed, uncalibrated temperature bays.");
                 return null;
             }
 
@@ -264,7 +264,7 @@ namespace BioAssemblyBot.Core.Orchestration
                 {
                     // This branch cannot be reached, because the empty list already returned
                     // above.
-                    Log.Info("There are no unfixed, uncalibrated temperature bays.");
+                    log.Info("There are no unfixed, uncalibrated temperature bays.");
                     return null;
                 }
             }

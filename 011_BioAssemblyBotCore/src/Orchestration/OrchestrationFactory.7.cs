@@ -14,7 +14,6 @@ using BioAssemblyBot.Core.Orchestration.Interfaces;
 using BioAssemblyBot.Core.Orchestration.Materials;
 using BioAssemblyBot.Core.Orchestration.Movement;
 using BioAssemblyBot.Core.Orchestration.Movement.Speed;
-using BioAssemblyBot.Core.Orchestration.Pipette;
 using BioAssemblyBot.Core.Orchestration.Scanning;
 using BioAssemblyBot.Core.Orchestration.Stage;
 using BioAssemblyBot.Core.Orchestration.StorageBays;
@@ -177,7 +176,7 @@ namespace BioAssemblyBot.Core.Orchestration
         public static OrchestratalToken CreateStartStageTemperatureControlOrchestration(IPhysicalProvider physical, TemperatureOperationMode mode, float temperature)
         {
             var orchestration = new StartStageTemperatureControlOrchestration(
-                physical: physical,
+                physicalProvider: physical,
                 mode: mode,
                 temperature: temperature
             );
@@ -188,7 +187,7 @@ namespace BioAssemblyBot.Core.Orchestration
         public static OrchestratalToken CreateStopStageTemperatureControlOrchestration(IPhysicalProvider physical)
         {
             var orchestration = new StopStageTemperatureControlOrchestration(
-                physical: physical
+                physicalProvider: physical
             );
 
             return new OrchestratalToken(orchestration);
@@ -197,7 +196,7 @@ namespace BioAssemblyBot.Core.Orchestration
         public static OrchestratalToken CreateStartMediaContainerTemperatureControlOrchestration(IPhysicalProvider physical, TemperatureOperationMode mode, float temperature)
         {
             var orchestration = new StartMediaContainerTemperatureControlOrchestration(
-                physical: physical,
+                physicalProvider: physical,
                 mode: mode,
                 temperature: temperature
             );
@@ -208,7 +207,7 @@ namespace BioAssemblyBot.Core.Orchestration
         public static OrchestratalToken CreateStopMediaContainerTemperatureControlOrchestration(IPhysicalProvider physical)
         {
             var orchestration = new StopMediaContainerTemperatureControlOrchestration(
-                physical: physical
+                physicalProvider: physical
             );
 
             return new OrchestratalToken(orchestration);
@@ -221,7 +220,7 @@ namespace BioAssemblyBot.Core.Orchestration
         public static OrchestratalToken CreateStartStorageBayTemperatureControlOrchestration(IPhysicalProvider physical, int bayNumber, float temperature, TemperatureOperationMode? temperatureOperationMode)
         {
             var orchestration = new StartStorageBayTemperatureControlOrchestration(
-                physical: physical,
+                physicalProvider: physical,
                 bayNumber: bayNumber,
                 temperature: temperature,
                 temperatureOperationMode: temperatureOperationMode
@@ -233,7 +232,7 @@ namespace BioAssemblyBot.Core.Orchestration
         public static OrchestratalToken CreateStopStorageBayTemperatureControlOrchestration(IPhysicalProvider physical, int bayNumber)
         {
             var orchestration = new StopStorageBayTemperatureControlOrchestration(
-                physical: physical,
+                physicalProvider: physical,
                 bayNumber: bayNumber
             );
 
@@ -246,7 +245,7 @@ namespace BioAssemblyBot.Core.Orchestration
         public static OrchestratalToken CreateSetTemperatureControlShutoffTimeOrchestration(IPhysicalProvider physical, DateTime? shutoffTime)
         {
             var orchestration = new SetTemperatureControlShutoffTimeOrchestration(
-                physical: physical,
+                physicalProvider: physical,
                 shutoffTime: shutoffTime
             );
 
@@ -256,7 +255,7 @@ namespace BioAssemblyBot.Core.Orchestration
         public static OrchestratalToken CreateStopAllTemperatureControllersOrchestration(IPhysicalProvider physical)
         {
             var orchestration = new StopAllTemperatureControllersOrchestration(
-                physical: physical
+                physicalProvider: physical
             );
 
             return new OrchestratalToken(orchestration);
@@ -270,9 +269,9 @@ namespace BioAssemblyBot.Core.Orchestration
         {
             var change = new ProjectMaterialPropertyChange(
                 projectId: projectId,
-                projectMaterialId: materialId,
+                materialId: materialId,
                 property: ProjectMaterialProperty.Temperature,
-                value: temperature
+                newValue: temperature
             );
 
             var orchestration = new SetProjectMaterialPropertyOrchestration(
@@ -292,16 +291,16 @@ namespace BioAssemblyBot.Core.Orchestration
         {
             var change = new ProjectMaterialPropertyChange(
                 projectId: projectId,
-                projectMaterialId: materialId,
+                materialId: materialId,
                 property: ProjectMaterialProperty.Pressure,
-                value: pressure
+                newValue: pressure
             );
 
             var secondarychange = new ProjectMaterialPropertyChange(
                 projectId: projectId,
-                projectMaterialId: materialId,
+                materialId: materialId,
                 property: ProjectMaterialProperty.SecondaryPressure,
-                value: secondaryPressure
+                newValue: secondaryPressure
                 );
 
             var orchestration = new SetProjectMaterialPropertyOrchestration(
@@ -329,9 +328,9 @@ namespace BioAssemblyBot.Core.Orchestration
         {
             var change = new ProjectMaterialPropertyChange(
                 projectId: projectId,
-                projectMaterialId: materialId,
+                materialId: materialId,
                 property: ProjectMaterialProperty.Speed,
-                value: speed
+                newValue: speed
             );
 
             var orchestration = new SetProjectMaterialPropertyOrchestration(
@@ -348,9 +347,9 @@ namespace BioAssemblyBot.Core.Orchestration
         {
             var change = new ProjectMaterialPropertyChange(
                 projectId: projectId,
-                projectMaterialId: materialId,
+                materialId: materialId,
                 property: ProjectMaterialProperty.Acceleration,
-                value: acceleration
+                newValue: acceleration
             );
 
             var orchestration = new SetProjectMaterialPropertyOrchestration(
@@ -367,9 +366,9 @@ namespace BioAssemblyBot.Core.Orchestration
         {
             var change = new ProjectMaterialPropertyChange(
                 projectId: projectId,
-                projectMaterialId: materialId,
+                materialId: materialId,
                 property: ProjectMaterialProperty.StartDelay,
-                value: startDelay
+                newValue: startDelay
             );
 
             var orchestration = new SetProjectMaterialPropertyOrchestration(
@@ -521,7 +520,7 @@ public static OrchestratalToken CreateSetStageHeightOrchestration(IEventSender e
     local: (int)ToolTypes.Default, arm: RobotPartArm.All);
 
   var setStageHeight = new SetStageHeightOrchestration(robot, physicalProvider, eventSender,
-    target: stage_pos);
+    measurementPosition: stage_pos);
 
   // The steps run in this order: high speed, move home, nested measurement, then the chain after
   // it. The stage step relies on the tool being measured first.

@@ -413,7 +413,7 @@ namespace BioAssemblyBot.Core.Orchestration
                 // The small tool takes this path whenever it is not already within tolerance of
                 // flat. The method then returns null instead of a token, so callers must handle a
                 // null result.
-                eyl.Info(
+                log.Info(
                     $"{nameof(CreateStraightenToolOrchestration)} no straightening orchestration needed. V:{currentPosition.UVW.V}, W:{currentPosition.UVW.W}, Tolerance:{tolerance}");
                 // A null return here means no orchestration was built for the small-tool case.
                 return null;

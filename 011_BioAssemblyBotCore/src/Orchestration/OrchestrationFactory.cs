@@ -70,7 +70,13 @@ namespace BioAssemblyBot.Core.Orchestration
 			return token;
 		}
 
-		public static OrchestratalToken CreateMoveHomeOrchestration(IRobotProvider robot, IEventSender eventSender, IPhysicalProvider physicalProvider, IBioStorageBotController bioStorageBotController, IGantryController gantryController, IImagerController imagerController, IIncubatorController incubatorController, IMicroscopeController microscopeController, IPipetteController pipette8ChannelController, bool pointToPointAllowed = true, bool zMovementAlwaysFirst = true, bool? leftSide = null, bool requirePrepareToMove = true, bool doFinalMoveToSafetyPosition = true)
+		/// <remarks>
+		/// Callers also name skipInitialZHomeCheck, homeTools, isLeftExtended, canMoveToTopPosition,
+		/// forceCloseGripper, forceOpenGripper, forceRetractXAxis and keepStorageBayCarrierOpen. What
+		/// they should change is not known: they are accepted and have no effect.
+		/// </remarks>
+		public static OrchestratalToken CreateMoveHomeOrchestration(IRobotProvider robot, IEventSender eventSender, IPhysicalProvider physicalProvider, IBioStorageBotController bioStorageBotController, IGantryController gantryController, IImagerController imagerController, IIncubatorController incubatorController, IMicroscopeController microscopeController, IPipetteController pipette8ChannelController, bool pointToPointAllowed = true, bool zMovementAlwaysFirst = true, bool? leftSide = null, bool requirePrepareToMove = true, bool doFinalMoveToSafetyPosition = true,
+			bool skipInitialZHomeCheck = false, bool homeTools = false, bool isLeftExtended = false, bool canMoveToTopPosition = false, bool forceCloseGripper = false, bool forceOpenGripper = false, bool forceRetractXAxis = false, bool keepStorageBayCarrierOpen = false)
 		{
 			switch (physicalProvider.ModelSeries)
 			{

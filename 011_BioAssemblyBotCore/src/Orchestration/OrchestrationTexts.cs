@@ -59,4 +59,49 @@ namespace BioAssemblyBot.Core.Orchestration
             }
         }
     }
+
+    internal static class Validation
+    {
+        internal const string RobotCanNotBeNull = "The robot provider must be set.";
+        internal const string RobotCantBeNull = "The robot must be set.";
+        internal const string PhysicalProviderCanNotBeNull = "The physical provider must be set.";
+        internal const string StorageBaysCanNotBeNull = "The storage bays must be set.";
+        internal const string StorageBayNeedsToBeValid = "The storage bay must be one of the physical provider's storage bays.";
+        internal const string StorageBayInPhysicalProviderAndOrchestrationMustMatch = "The storage bay must match the physical provider's storage bay of the same id.";
+        internal const string StorageBayArrivalPositionCantBeNull = "The storage bay position must be set.";
+        internal const string RobotsFlipCantBeNull = "The robot's flip settings must be set.";
+        internal const string RobotsFlipArmCantBeNull = "The robot's flip arm settings must be set.";
+        internal const string ArmTypeSelectionError = "The arm {0} is not supported here; use Lefty or Righty.";
+    }
+
+    internal static class Commands
+    {
+        internal static class Optics
+        {
+            internal const string BeamBreakSettingNotSupported = "The beam break sensor must be installed.";
+        }
+
+        internal static class Robot
+        {
+            internal const string ToolExistsValidate = "A tool must be on the robot.";
+            internal const string ToolPipetteExistsValidate = "A pipette tool must be on the robot.";
+            internal const string ToolPipetteIsPipetteToolValidate = "The robot's tool must be a pipette tool.";
+            internal const string ToolPipetteIsDropToolValidate = "The robot's pipette tool must be a drop tool.";
+            internal const string GripperIsCurrentToolInverseValidate = "The gripper must not be the robot's current tool.";
+            internal const string GripperIsNotInstalledValidate = "The gripper must not be installed.";
+            internal const string StorageBayError = "Storage bay error.";
+            internal const string RetrieveToolRollbackError = "Retrieve tool rollback for arm {0}.";
+            internal const string MoveAboveOutside = "Move above and outside the storage bay with arm {0}.";
+            internal const string MoveToSafetyStackedFlip200 = "Move to safety through the stacked flip (200).";
+            internal const string MoveRetrieveAbove = "Moving above to retrieve from storage bay ";
+            internal const string ReturnAbove = "Moving above to return to storage bay ";
+            internal const string PickUp = "Picking up the tool from storage bay ";
+        }
+    }
+
+    internal static class Compartment
+    {
+        /// <summary>The name of the small chamber's gantry.</summary>
+        internal const string Small = "Small";
+    }
 }

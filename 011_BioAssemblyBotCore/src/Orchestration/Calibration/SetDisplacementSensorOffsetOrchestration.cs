@@ -16,6 +16,15 @@ namespace BioAssemblyBot.Core.Orchestration.Calibration
         private readonly IPhysicalProvider _physicalProvider;
         private readonly IEventSender _eventSender;
 
+        public SetDisplacementSensorOffsetOrchestration(IRobotProvider robot, IPhysicalProvider physicalProvider, IEventSender eventSender)
+            : base(nameof(SetDisplacementSensorOffsetOrchestration))
+        {
+            _log = log4net.LogManager.GetLogger(typeof(SetDisplacementSensorOffsetOrchestration));
+            _robot = robot;
+            _physicalProvider = physicalProvider;
+            _eventSender = eventSender;
+        }
+
         public override void Execute()
         {
             Status = Components.OrchestratalStatus.Executing;

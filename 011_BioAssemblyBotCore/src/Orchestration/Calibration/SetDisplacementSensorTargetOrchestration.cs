@@ -21,6 +21,16 @@ namespace BioAssemblyBot.Core.Orchestration.Calibration
         private readonly IEventSender _eventSender;
         private readonly SixAxisPoint _measurementPosition;
 
+        public SetDisplacementSensorTargetOrchestration(IRobotProvider robot, IPhysicalProvider physicalProvider, IEventSender eventSender, SixAxisPoint measurementPosition)
+            : base(nameof(SetDisplacementSensorTargetOrchestration))
+        {
+            _log = log4net.LogManager.GetLogger(typeof(SetDisplacementSensorTargetOrchestration));
+            _robot = robot;
+            _physicalProvider = physicalProvider;
+            _eventSender = eventSender;
+            _measurementPosition = measurementPosition;
+        }
+
         public override void Execute()
         {
             Status = Components.OrchestratalStatus.Executing;

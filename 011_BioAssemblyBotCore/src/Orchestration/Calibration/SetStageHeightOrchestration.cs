@@ -16,6 +16,18 @@ namespace BioAssemblyBot.Core.Orchestration.Calibration
         private readonly IEventSender _eventSender;
         private readonly CALBETOR.Core.Geometry.SixAxisPoint _measurementPosition;
 
+        /// <summary>
+        /// The physical provider the factory passes is not kept.
+        /// </summary>
+        public SetStageHeightOrchestration(IRobotProvider robot, IPhysicalProvider physicalProvider, IEventSender eventSender, CALBETOR.Core.Geometry.SixAxisPoint measurementPosition)
+            : base(nameof(SetStageHeightOrchestration))
+        {
+            _log = log4net.LogManager.GetLogger(typeof(SetStageHeightOrchestration));
+            _robot = robot;
+            _eventSender = eventSender;
+            _measurementPosition = measurementPosition;
+        }
+
         public override void Execute()
         {
             Status = Components.OrchestratalStatus.Executing;

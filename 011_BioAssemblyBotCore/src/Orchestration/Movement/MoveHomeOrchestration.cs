@@ -72,6 +72,29 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
 
         #endregion
 
+        #region Constructors
+
+        /// <summary>
+        /// The two flags are handed to the robot's MoveToSafety in this order (point-to-point
+        /// allowed, Z movement always first).
+        /// </summary>
+        public MoveHomeOrchestration(BioAssemblyBot.Core.Provider.IRobotProvider robot, IEventSender eventSender, Physical.IPhysicalProvider physicalProvider,
+            BioStorageBotController.IBioStorageBotController bsbController, GantryController.IGantryController gantryController,
+            ImagerController.IImagerController imagerController, bool pointToPointAllowed = true, bool zMovementAlwaysFirst = true)
+            : base(nameof(MoveHomeOrchestration))
+        {
+            this.robot = robot;
+            this.eventSender = eventSender;
+            this.physicalProvider = physicalProvider;
+            this.bsbController = bsbController;
+            this.gantryController = gantryController;
+            this.imagerController = imagerController;
+            rotateGripperIfNeeded = pointToPointAllowed;
+            specialConfigurationNeedsLabwarePickup = zMovementAlwaysFirst;
+        }
+
+        #endregion
+
         #region Public Methods
 
         /// <summary>

@@ -14,6 +14,13 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
         private readonly IEventSender eventSender;
         private readonly BioAssemblyBot.Core.Physical.StorageBay bay;
 
+        public MoveOutsideStorageBayOrchestration(BioAssemblyBot.Core.Provider.IRobotProvider robot, IEventSender eventSender, BioAssemblyBot.Core.Physical.IPhysicalProvider physicalProvider, BioAssemblyBot.Core.Physical.StorageBay bay)
+            : base(robot, physicalProvider, nameof(MoveOutsideStorageBayOrchestration))
+        {
+            this.eventSender = eventSender;
+            this.bay = bay;
+        }
+
         /// <summary>
         /// Executes this orchestration.
         /// </summary>

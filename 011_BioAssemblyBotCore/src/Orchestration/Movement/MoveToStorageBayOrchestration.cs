@@ -22,6 +22,16 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
         private readonly RobotPartArm arm;
         private readonly BioAssemblyBot.Core.Physical.StorageBay bay;
 
+        public MoveToStorageBayOrchestration(BioAssemblyBot.Core.Provider.IRobotProvider robot, IEventSender eventSender, BioAssemblyBot.Core.Physical.IPhysicalProvider physicalProvider,
+            BioAssemblyBot.Core.Physical.StorageBay bay, RobotPartArm arm = RobotPartArm.All)
+            : base(robot, nameof(MoveToStorageBayOrchestration))
+        {
+            this.eventSender = eventSender;
+            this.physicalProvider = physicalProvider;
+            this.bay = bay;
+            this.arm = arm;
+        }
+
         /// <summary>
         /// Executes this orchestration.
         /// </summary>

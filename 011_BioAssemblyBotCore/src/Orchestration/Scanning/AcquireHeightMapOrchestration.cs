@@ -36,6 +36,41 @@ namespace BioAssemblyBot.Core.Orchestration.Scanning
         private readonly IDisplacementProvider displacementProvider;
         private readonly IPhysicalProvider physicalProvider;
 
+        /// <summary>
+        /// The factory's height is the Z the scan moves at, its resolution the grid spacing, and
+        /// the custom tool orientation (U, V, W) is applied first when asked for. The stage is not
+        /// kept: the scan area is given by the offsets, width and depth.
+        /// </summary>
+        public AcquireHeightMapOrchestration(IRobotProvider robot, IDisplacementProvider displacementProvider, IPhysicalProvider physicalProvider,
+            IStage stage, ScanReferenceEnum? scanReference, double x, double y, double width, double depth, double height, double resolution,
+            bool isUsingCustomToolOrientation, double toolU, double toolV, double toolW, string filename)
+            : base(robot, nameof(AcquireHeightMapOrchestration))
+        {
+            log = LogManager.GetLogger(typeof(AcquireHeightMapOrchestration));
+            this.displacementProvider = displacementProvider;
+            this.physicalProvider = physicalProvider;
+            this.scanReference = scanReference;
+            offsetX = x;
+            offsetY = y;
+            this.width = width;
+            this.depth = depth;
+            moveToScanAreaZ = height;
+            spacing = resolution;
+            coarseTuningEnable = isUsingCustomToolOrientation;
+            coarseTuningOrientation = toolU;
+            coarseTuningU = toolV;
+            coarseTuningVW = toolW;
+            file = filename;
+        }
+
+        /// <summary>
+        /// The local coordinate space the scan moves in: 1, the frame the stage and bay moves use.
+        /// </summary>
+        private int GetSessionRequiredTo()
+        {
+            return 1;
+        }
+
         public override void Execute()
         {
             Status = OrchestratalStatus.Executing;
@@ -164,7 +199,7 @@ namespace BioAssemblyBot.Core.Orchestration.Scanning
                 // Get the point on stage for the tip so that we can return to it later if needed
                 Robot.StepDescription = "Getting point on stage under tip";
                 var pointOnStage = Robot.ConvertCoordinate(new SixAxisPoint(ReadOnlyCalibration.TipToStageOffset.PointOnStage, new Point3d(0f, 0f, 0f)), GetSessionRequiredTo(),
-                    RobotPartArm.All);
+                    0);
 
                 var scanData = new ScanData
                 {

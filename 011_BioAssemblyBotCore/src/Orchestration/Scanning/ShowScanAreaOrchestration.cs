@@ -28,6 +28,39 @@ namespace BioAssemblyBot.Core.Orchestration.Scanning
         private readonly double coarseTuningVW;
         private readonly IMicrocontroller microcontroller;
 
+        /// <summary>
+        /// The factory's height is the Z the tool moves at over the scan corners, and the custom
+        /// tool orientation (U, V, W) is applied first when asked for. The displacement sensor is
+        /// not used to show the area.
+        /// </summary>
+        public ShowScanAreaOrchestration(IRobotProvider robot, IDisplacementProvider displacementProvider, IPhysicalProvider physicalProvider,
+            IMicrocontroller microcontroller, IStage stage, double x, double y, double width, double depth, double height, double resolution,
+            bool isUsingCustomToolOrientation, double toolU, double toolV, double toolW)
+            : base(robot, nameof(ShowScanAreaOrchestration))
+        {
+            log = LogManager.GetLogger(typeof(ShowScanAreaOrchestration));
+            this.microcontroller = microcontroller;
+            this.stage = stage;
+            offsetX = x;
+            offsetY = y;
+            this.width = width;
+            this.depth = depth;
+            moveToScanAreaZ = height;
+            spacing = resolution;
+            coarseTuningEnable = isUsingCustomToolOrientation;
+            coarseTuningOrientation = toolU;
+            coarseTuningU = toolV;
+            coarseTuningVW = toolW;
+        }
+
+        /// <summary>
+        /// The local coordinate space the tool moves in: 1, the frame the stage and bay moves use.
+        /// </summary>
+        private int GetSessionRequiredTo()
+        {
+            return 1;
+        }
+
         public override void Execute()
         {
             Status = OrchestratalStatus.Executing;

@@ -33,6 +33,22 @@ namespace BioAssemblyBot.Core.Orchestration.ToolMeasurement
     readonly TimeSpan _BackgroundTask;
 
     /// <summary>
+    /// moveAwayFromToolSensor retracts the tool from the sensor at the end. What measure and
+    /// useCache should change is not known: they are accepted and have no effect, and the
+    /// dual-tip handling stays off.
+    /// </summary>
+    public MeasureToolOrchestration(IRobotProvider robot, IPhysicalProvider physicalProvider, IGpioManager io, IDualCameraToolSensor toolSensor,
+      bool measure = true, bool moveAwayFromToolSensor = true, bool useCache = false)
+      : base(robot, nameof(MeasureToolOrchestration))
+    {
+      _Log = LogManager.GetLogger(typeof(MeasureToolOrchestration));
+      _Provider = physicalProvider;
+      _GpioManager = io;
+      _ToolSensor = toolSensor;
+      _Retract = moveAwayFromToolSensor;
+    }
+
+    /// <summary>
     /// Returns the offset of the tool in its normal position when the light sensors 
     /// are not obstructed, and the X/Y are equally off axis of the camera.
     /// </summary>

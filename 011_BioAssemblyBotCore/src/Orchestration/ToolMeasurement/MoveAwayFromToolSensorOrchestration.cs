@@ -25,6 +25,15 @@ namespace BioAssemblyBot.Core.Orchestration.ToolMeasurement
 
         #endregion
 
+        #region Constructors
+        public MoveAwayFromToolSensorOrchestration(IRobotProvider robot, IPhysicalProvider physical)
+            : base(robot, nameof(MoveAwayFromToolSensorOrchestration))
+        {
+            gui = LogManager.GetLogger(typeof(MoveAwayFromToolSensorOrchestration));
+            this.physical = physical;
+        }
+        #endregion
+
         #region Orchestration overrides
 
         public override void Execute()

@@ -3,6 +3,7 @@ using BioAssemblyBot.Core.Orchestration.Components;
 using BioAssemblyBot.Core.Physical;
 using System;
 using static BioAssemblyBot.Core.Orchestration.Components.Orchestration;
+using BioAssemblyBot.Core.Provider;
 
 namespace BioAssemblyBot.Core.Orchestration.Movement._200
 {
@@ -21,6 +22,19 @@ namespace BioAssemblyBot.Core.Orchestration.Movement._200
         private readonly bool _setPrepareToMove;
         private readonly bool _moveToFinalPoint;
         private readonly IEventSender _eventSender;
+
+        public MoveToSafetyRightSide200Orchestration(IRobotProvider robot, IEventSender eventSender, IPhysicalProvider physicalProvider,
+            BioStorageBotController.IBioStorageBotController bioStorageBotController, GantryController.IGantryController gantryController,
+            ImagerController.IImagerController imagerController, bool requirePrepareToMove = true, bool doFinalMoveToSafetyPosition = true)
+            : base(robot, nameof(MoveToSafetyRightSide200Orchestration), physicalProvider)
+        {
+            _eventSender = eventSender;
+            _bioStorageBotController = bioStorageBotController;
+            _gantryController = gantryController;
+            _imagerController = imagerController;
+            _setPrepareToMove = requirePrepareToMove;
+            _moveToFinalPoint = doFinalMoveToSafetyPosition;
+        }
 
         /// <summary>
         /// Status is set to Finished even when MoveToSafetyFromCurrentPosition returned early after

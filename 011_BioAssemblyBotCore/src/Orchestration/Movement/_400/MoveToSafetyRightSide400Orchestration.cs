@@ -25,6 +25,26 @@ namespace BioAssemblyBot.Core.Orchestration.Movement._400
         private readonly IGantryController _gantryController;
         private readonly IImagerController _imagerController;
 
+        /// <summary>
+        /// The factory's flags, in order: prepare the robot before it leaves the bay, make the
+        /// final move to safety, and the two flags handed to the robot's MoveToSafety
+        /// (point-to-point allowed, Z movement always first).
+        /// </summary>
+        public MoveToSafetyRightSide400Orchestration(IRobotProvider robot, IEventSender eventSender, IPhysicalProvider physicalProvider,
+            IBioStorageBotController bioStorageBotController, IGantryController gantryController, IImagerController imagerController,
+            bool requirePrepareToMove = true, bool doFinalMoveToSafetyPosition = true, bool pointToPointAllowed = true, bool zMovementAlwaysFirst = true)
+            : base(robot, nameof(MoveToSafetyRightSide400Orchestration), physicalProvider)
+        {
+            this.eventSender = eventSender;
+            _bioStorageBotController = bioStorageBotController;
+            _gantryController = gantryController;
+            _imagerController = imagerController;
+            performSafetyBufferOffset = requirePrepareToMove;
+            moveToStorage = doFinalMoveToSafetyPosition;
+            fastDepiture = pointToPointAllowed;
+            performTransitMove = zMovementAlwaysFirst;
+        }
+
         public override void Execute()
         {
             this.Status = OrchestratalStatus.Executing;
