@@ -75,6 +75,22 @@ namespace BioAssemblyBot.Core.Orchestration
 
 
         /// <summary>
+        /// Like the microscope space, the imager controller and name are not used here.
+        /// </summary>
+        private static Components.Orchestration CreateQuaviDexLinkLayoutBMoveHomeFromImagerSpace(IRobotProvider robotProvider, IEventSender eventSender, IImagerController imagerController, string imagerName)
+        {
+            return CreateLayout_A_MoveHome(robotProvider, eventSender);
+        }
+
+        /// <summary>
+        /// On the right arm with no shelf in the way, the same three-move plan back to safety.
+        /// </summary>
+        private static Components.Orchestration CreateQuaviDexLinkLayoutBMoveHomeOnRightSideInAShelflessGantryArea(IRobotProvider robotProvider, IEventSender eventSender)
+        {
+            return CreateLayout_A_MoveHome(robotProvider, eventSender);
+        }
+
+        /// <summary>
         /// The orchestration is safe to run.
         /// </summary>
         public static OrchestratalToken CreateResetControllerOrchestration(IRobotProvider robot, IDispenserProvider dispenser, IEventSender eventSender)

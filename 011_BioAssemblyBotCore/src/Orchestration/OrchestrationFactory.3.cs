@@ -130,7 +130,7 @@ namespace BioAssemblyBot.Core.Orchestration
                             .Then(CreateMoveHomeOrchestration(robot, eventSender, physicalProvider,
                                     bioStorageBotController, gantryController, imagerController, incubatorController,
                                     microscopeController, pipette8ChannelController, skipInitialZHomeCheck: false,
-                                    homeTools: true, isLeftExtended: false, canMoveToTopPosition: false, doFinalMoveToSafetyPosition)
+                                    homeTools: true, isLeftExtended: false, canMoveToTopPosition: false, doFinalMoveToSafetyPosition: doFinalMoveToSafetyPosition)
                                 .Orchestration);
                     // The torque read is appended after the final home move. The peak it reports
                     // therefore covers everything from the clear at the start through the pick-up
@@ -192,7 +192,7 @@ namespace BioAssemblyBot.Core.Orchestration
                         CreateMoveHomeOrchestration(robot, eventSender, physicalProvider,
                                 bioStorageBotController, gantryController, imagerController, incubatorController,
                                 microscopeController, pipette8ChannelController, skipInitialZHomeCheck: false,
-                                homeTools: true, isLeftExtended: null, canMoveToTopPosition: true, doFinalMoveToSafetyPosition)
+                                homeTools: true, isLeftExtended: null, canMoveToTopPosition: true, doFinalMoveToSafetyPosition: doFinalMoveToSafetyPosition)
                             .Orchestration;
                     retrieveAndRequestedAtMeasuredSpeed200ClickWellWithFlip.Add(moveHome200ClickWell);
 
@@ -260,7 +260,7 @@ namespace BioAssemblyBot.Core.Orchestration
                                     bioStorageBotController, gantryController, imagerController, incubatorController,
                                     microscopeController, pipette8ChannelController, skipInitialZHomeCheck: false,
                                     homeTools: true, isLeftExtended: bayIsFixed400, canMoveToTopPosition: true,
-                                    doFinalMoveToSafetyPosition)
+                                    doFinalMoveToSafetyPosition: doFinalMoveToSafetyPosition)
                                 .Orchestration);
 
                     var firstMeasuredRetrieveAndRequested400 =
@@ -309,7 +309,7 @@ namespace BioAssemblyBot.Core.Orchestration
                             .Then(CreateMoveHomeOrchestration(robot, eventSender, physicalProvider,
                                     bioStorageBotController, gantryController, imagerController, incubatorController,
                                     microscopeController, pipette8ChannelController, skipInitialZHomeCheck: false,
-                                    homeTools: true, isLeftExtended: null, canMoveToTopPosition: true, doFinalMoveToSafetyPosition)
+                                    homeTools: true, isLeftExtended: null, canMoveToTopPosition: true, doFinalMoveToSafetyPosition: doFinalMoveToSafetyPosition)
                                 .Orchestration);
 
                     // The bay number goes into the step name so that torque readings from

@@ -76,7 +76,7 @@ namespace BioAssemblyBot.Core.Orchestration
 		/// they should change is not known: they are accepted and have no effect.
 		/// </remarks>
 		public static OrchestratalToken CreateMoveHomeOrchestration(IRobotProvider robot, IEventSender eventSender, IPhysicalProvider physicalProvider, IBioStorageBotController bioStorageBotController, IGantryController gantryController, IImagerController imagerController, IIncubatorController incubatorController, IMicroscopeController microscopeController, IPipetteController pipette8ChannelController, bool pointToPointAllowed = true, bool zMovementAlwaysFirst = true, bool? leftSide = null, bool requirePrepareToMove = true, bool doFinalMoveToSafetyPosition = true,
-			bool skipInitialZHomeCheck = false, bool homeTools = false, bool isLeftExtended = false, bool canMoveToTopPosition = false, bool forceCloseGripper = false, bool forceOpenGripper = false, bool forceRetractXAxis = false, bool keepStorageBayCarrierOpen = false)
+			bool skipInitialZHomeCheck = false, bool homeTools = false, bool? isLeftExtended = null, bool canMoveToTopPosition = false, bool forceCloseGripper = false, bool forceOpenGripper = false, bool forceRetractXAxis = false, bool keepStorageBayCarrierOpen = false)
 		{
 			switch (physicalProvider.ModelSeries)
 			{
