@@ -19,13 +19,13 @@ internal static partial class BayGpioCalibration
         ref TemperatureStageOutputType stageTemperatureOutputType)
     {
 
-        GetStageHardwareTuning(calibration, stageType, out var minVoltage, out var maxVoltage);
+        BioAssemblyBot.Core._TemporaryCodeToReorganize._CalculateTemperatureRange(calibration, stageType, out var minVoltage, out var maxVoltage);
         // With no settings for this stage type, a heating mode and a cooling mode are used as
         // defaults.
         var pidModes = calibration.TemperatureSettings.TemperatureStageTypeSettings.FirstOrDefault(tool => tool.StageType == stageType)?.TemperaturePidModes ?? new System.Collections.Generic.List<TemperaturePidMode>
         {
-            new TemperaturePidMode(TemperatureOperationMode.Heating, 100, 0.5, 1),
-            new TemperaturePidMode(TemperatureOperationMode.Cooling, 100, 0, 0),
+            new TemperaturePidMode(TemperatureOperationMode.Heating, 100, 0.5, 1, new TemperatureThrottle()),
+            new TemperaturePidMode(TemperatureOperationMode.Cooling, 100, 0, 0, new TemperatureThrottle()),
         };
         // Modal wiring is tested first. A calibration that also defines the separate heating and
         // cooling signals is still treated as Modal.
@@ -66,11 +66,11 @@ internal static partial class BayGpioCalibration
         ref System.Collections.Generic.List<TemperatureChannelMode> channelModes,
         ref TemperatureMediaContainerOutputType mediaContainerTemperatureOutputType)
     {
-        GetMediaContainerHardwareTuning(calibration, mediaContainerType, out var minVoltage, out var maxVoltage);
+        BioAssemblyBot.Core._TemporaryCodeToReorganize._CalculateTemperatureRange(calibration, mediaContainerType, out var minVoltage, out var maxVoltage);
         // With no settings for this container type, a single cooling mode is used as the default.
         var pidModes = calibration.TemperatureSettings.TemperatureMediaContainerTypeSettings.FirstOrDefault(tool => tool.MediaContainerType == mediaContainerType)?.TemperaturePidModes ?? new System.Collections.Generic.List<TemperaturePidMode>
         {
-            new TemperaturePidMode(TemperatureOperationMode.Cooling, 100, 0, 0),
+            new TemperaturePidMode(TemperatureOperationMode.Cooling, 100, 0, 0, new TemperatureThrottle()),
         };
         if (calibration.Channels.OutputDigital(OutputDigitalEnum.MediaContainerCoolingSignal1, true).HasValue)
         {

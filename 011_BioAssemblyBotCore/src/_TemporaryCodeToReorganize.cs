@@ -14,7 +14,7 @@ namespace BioAssemblyBot.Core
 
         // Calculate the temperature range based on the calibration values, the gpio input pin provided, and the ToolType requested.
 
-        private static void _CalculateTemperatureRange(CalibrationValues cal, ToolType toolTypeTarget, Calibration.Gpio.InputAnalogEnum? gpioInput, out float? finalMinimum, out float? finalMaximum)
+        internal static void _CalculateTemperatureRange(CalibrationValues cal, ToolType toolTypeTarget, Calibration.Gpio.InputAnalogEnum? gpioInput, out float? finalMinimum, out float? finalMaximum)
         {
             // Outputs are cleared first because out parameters must be assigned before any path
             // can throw.
@@ -110,7 +110,7 @@ namespace BioAssemblyBot.Core
 
         // Calculate the temperature range based on the calibration values and the stage type provided.
 
-        private static void _CalculateTemperatureRange(CalibrationValues cal, StageType stageType, out float? finalMinimum, out float? finalMaximum)
+        internal static void _CalculateTemperatureRange(CalibrationValues cal, StageType stageType, out float? finalMinimum, out float? finalMaximum)
         {
             finalMinimum = null;
             finalMaximum = null;
@@ -139,7 +139,7 @@ namespace BioAssemblyBot.Core
 
         // Calculate the temperature range based on the calibration values and the media container type provided.
 
-        private static void _CalculateTemperatureRange(CalibrationValues cal, MediaContainerType mediaContainerType, out float? finalMinimum, out float? finalMaximum)
+        internal static void _CalculateTemperatureRange(CalibrationValues cal, MediaContainerType mediaContainerType, out float? finalMinimum, out float? finalMaximum)
         {
             finalMinimum = null;
             finalMaximum = null;
@@ -173,7 +173,7 @@ namespace BioAssemblyBot.Core
         /// </summary>
         public static void SetupTemperatureChannelMode(CalibrationValues calibration, PhysicalObject item, ref List<Temperature.TemperatureChannelMode> channels)
         {
-            _CalculateTemperatureRange(calibration, item,
+            calibration.AddTemperatureConfigurations(item,
                 Calibration.Gpio.InputAnalogEnum.RobotToolIdentification,
                 Calibration.Gpio.InputAnalogEnum.RobotToolTemperatureValue,
                 Calibration.Gpio.OutputDigitalEnum.RobotToolHeatingCoolingSignal, Calibration.Gpio.OutputDigitalEnum.RobotToolFanSignal,

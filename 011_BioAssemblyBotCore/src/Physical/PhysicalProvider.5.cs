@@ -94,7 +94,7 @@ namespace BioAssemblyBot.Core.Physical
 
                 // Beyond the primary output, the SINGLE_CHANNEL type must also define the
                 // secondary output.
-                if (_calibrationValues.Dispenser.Type == PhysicalDispenserType.SINGLE_CHANNEL)
+                if (_calibrationValues.Dispenser.Type == DispenserType.SINGLE_CHANNEL)
                 {
                     if (!_calibrationValues.Channels.OutputDigital(OutputDigitalEnum.DispenserSecondary,
                         produceWarning: true).HasValue)

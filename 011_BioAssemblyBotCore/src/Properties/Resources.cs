@@ -41,5 +41,33 @@ namespace BioAssemblyBot.Core.Properties
         internal static string OrchestrationFactory_CreateRetrieveToolOrchestration_Bio_Link_Not_Supported => "Retrieving a tool is not supported on this model series";
         internal static string OrchestrationFactory_CreateRetrieveOrchestration_Not_Implemented => "Retrieving a tool is not implemented for this model series.";
         internal static string OrchestrationFactory_CreateRetrievedOrchestration_Not_Supported => "Returning a tool is not supported on this model series";
+
+        // Ring light controller (CalbetorDigitalLightController, RingLightIrradianceValues)
+        internal static string Light_Digital_Initialized => "Ring light controller initialized.";
+        internal static string Error_Null_Tool_Identifier => "No tool identifier was given.";
+        internal static string Error_Null_Tool_Type => "No tool type was given.";
+        internal static string Error_Light_Digital_Calibration_System_Expired => "The ring light calibration has expired.";
+        internal static string Error_Shilding_Not_Adequate => "The cage shielding is not adequate for the ring light irradiance.";
+        internal static string Light_Digital_On_In_Progress => "Ring light power on in progress.";
+        internal static string LightController_Turning_Off_Light => "Turning off the light.";
+        internal static string Light_Digital_Off_Power_Off_In_Progress => "Ring light power off in progress.";
+        internal static string Error_Turn_Lights_On_But_No_Irradiance => "The light cannot be turned on: no irradiance is set.";
+        internal static string Error_Light_Digital_Turn_On_On_Failed => "Turning on the light failed on ";
+        internal static string Error_Light_Digital_Turn_On_Failed_Exception => ": ";
+        internal static string Error_Light_Digital_Turn_Off_Off_Failed => "Turning off the light failed on ";
+        internal static string Error_Light_Digital_Turn_Off_Failed_Exception => ": ";
+        internal static string AddonLogRead => " See the log for details.";
+        internal static string Lights_Off => "Lights off.";
+        internal static string Error_Not_Supporteed_Tool_Type => "Tool type {0} is not supported by the ring light controller.";
+        internal static string Error_Light_Digital_Retrieving_Irradiance_Values_Failed => "Retrieving the ring light irradiance values failed.";
+        internal static string Error_Light_Digital_Retrieving_Irradiance_Values_Failed_User_Message => "The ring light irradiance values could not be read. Check the irradiance calibration file.";
+        internal static string Error_Invalid_Light_Head_Usage => "No light head usage is set for this tool.";
+        internal static string Light_Digital_Warning_Multiple_Light_Head_Usages => "More than one light head usage is set for this tool; the first is used.";
+        internal static string Error_Light_Digital_Calibration_Not_Supported => "Calibration is not supported by the ring light controller.";
+        internal static string ApplicationCalbetorCompany => "CALBETOR";
+        internal static string ApplicationName => "Ascent";
+        internal static string RingLightIrradianceValuesFilename => "RingLightIrradianceValues.json";
+        internal static string Error_Light_Ring_Irradiance_Values_Empty => "No ring light irradiance values for tool {0}.";
+        internal static string Error_Invaid_Tool_Not_Found => "Tool {0} was not found in the ring light irradiance values (tool {1}).";
     }
 }

@@ -104,5 +104,14 @@ namespace BioAssemblyBot.Core.Temperature
         /// The physical object.
         /// </summary>
         public PhysicalObject ControllingPhysicalObject => controllingPhysicalObject;
+
+        public bool SupportsCooling => operationMode == TemperatureOperationMode.Cooling;
+
+        public bool SupportsHeating => operationMode == TemperatureOperationMode.Heating;
+
+        /// <summary>
+        /// A channel whose mode output switches one element between heating and cooling.
+        /// </summary>
+        public bool SupportsHeatingRing => outputDigitalModeEnum.HasValue;
     }
 }

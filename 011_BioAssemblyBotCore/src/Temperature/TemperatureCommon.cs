@@ -20,7 +20,7 @@ namespace BioAssemblyBot.Core.Temperature
             // The robot tool has one identification input, one temperature input, one
             // heating/cooling output and one fan output. These are the four lines the overload
             // takes, in that order: identification, temperature value, control signal, fan signal.
-            SeqModes(
+            ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
               calibrationValues,
               physicalObject,
               InputAnalogEnum.RobotToolIdentification,
@@ -48,7 +48,7 @@ namespace BioAssemblyBot.Core.Temperature
                 // and the heating-bay line set are passed to the overload, whichever of the two
                 // types the bay has. The cooling set always goes first. Any code that depends on
                 // the order of entries in tac relies on this call order.
-                SeqModes(
+                ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                   calibrationValues,
                   bay,
                   InputAnalogEnum.CoolingBayToolIdentification,
@@ -58,7 +58,7 @@ namespace BioAssemblyBot.Core.Temperature
                   ref tac);
                 // Like the call above, this runs for both bay types. The heating-bay lines are
                 // therefore offered even for a bay whose Type is Cooling.
-                SeqModes(
+                ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                   calibrationValues,
                   bay,
                   InputAnalogEnum.HeatingBayToolIdentification,
@@ -86,7 +86,7 @@ namespace BioAssemblyBot.Core.Temperature
                         // must keep both calls, in this order, with matching numbers on all four
                         // lines. A mismatch would read one slot's sensor while driving another
                         // slot's output.
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification1,
@@ -96,7 +96,7 @@ namespace BioAssemblyBot.Core.Temperature
                             ref tac);
                         // This is the heating counterpart of the call above for the same slot. It
                         // reuses the slot 1 identification, temperature and fan lines.
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification1,
@@ -110,7 +110,7 @@ namespace BioAssemblyBot.Core.Temperature
 
                     // This case is slot 2, reached when bay.Number is 1.
                     case 2:
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification2,
@@ -118,7 +118,7 @@ namespace BioAssemblyBot.Core.Temperature
                             OutputDigitalEnum.VoltronBayCoolingSignal2,
                             OutputDigitalEnum.VoltronBayFanSignal2,
                             ref tac);
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification2,
@@ -130,7 +130,7 @@ namespace BioAssemblyBot.Core.Temperature
 
                     // This case is slot 3, reached when bay.Number is 2.
                     case 3:
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification3,
@@ -138,7 +138,7 @@ namespace BioAssemblyBot.Core.Temperature
                             OutputDigitalEnum.VoltronBayCoolingSignal3,
                             OutputDigitalEnum.VoltronBayFanSignal3,
                             ref tac);
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification3,
@@ -149,7 +149,7 @@ namespace BioAssemblyBot.Core.Temperature
                         break;
 
                     case 4:
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification4,
@@ -157,7 +157,7 @@ namespace BioAssemblyBot.Core.Temperature
                             OutputDigitalEnum.VoltronBayCoolingSignal4,
                             OutputDigitalEnum.VoltronBayFanSignal4,
                             ref tac);
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification4,
@@ -168,7 +168,7 @@ namespace BioAssemblyBot.Core.Temperature
                         break;
 
                     case 5:
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification5,
@@ -176,7 +176,7 @@ namespace BioAssemblyBot.Core.Temperature
                             OutputDigitalEnum.VoltronBayCoolingSignal5,
                             OutputDigitalEnum.VoltronBayFanSignal5,
                             ref tac);
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification5,
@@ -187,7 +187,7 @@ namespace BioAssemblyBot.Core.Temperature
                         break;
 
                     case 6:
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification6,
@@ -195,7 +195,7 @@ namespace BioAssemblyBot.Core.Temperature
                             OutputDigitalEnum.VoltronBayCoolingSignal6,
                             OutputDigitalEnum.VoltronBayFanSignal6,
                             ref tac);
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification6,
@@ -206,7 +206,7 @@ namespace BioAssemblyBot.Core.Temperature
                         break;
 
                     case 7:
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification7,
@@ -214,7 +214,7 @@ namespace BioAssemblyBot.Core.Temperature
                             OutputDigitalEnum.VoltronBayCoolingSignal7,
                             OutputDigitalEnum.VoltronBayFanSignal7,
                             ref tac);
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification7,
@@ -225,7 +225,7 @@ namespace BioAssemblyBot.Core.Temperature
                         break;
 
                     case 8:
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification8,
@@ -233,7 +233,7 @@ namespace BioAssemblyBot.Core.Temperature
                             OutputDigitalEnum.VoltronBayCoolingSignal8,
                             OutputDigitalEnum.VoltronBayFanSignal8,
                             ref tac);
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification8,
@@ -244,7 +244,7 @@ namespace BioAssemblyBot.Core.Temperature
                         break;
 
                     case 9:
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification9,
@@ -252,7 +252,7 @@ namespace BioAssemblyBot.Core.Temperature
                             OutputDigitalEnum.VoltronBayCoolingSignal9,
                             OutputDigitalEnum.VoltronBayFanSignal9,
                             ref tac);
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification9,
@@ -263,7 +263,7 @@ namespace BioAssemblyBot.Core.Temperature
                         break;
 
                     case 10:
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification10,
@@ -271,7 +271,7 @@ namespace BioAssemblyBot.Core.Temperature
                             OutputDigitalEnum.VoltronBayCoolingSignal10,
                             OutputDigitalEnum.VoltronBayFanSignal10,
                             ref tac);
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification10,
@@ -282,7 +282,7 @@ namespace BioAssemblyBot.Core.Temperature
                         break;
 
                     case 11:
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification11,
@@ -290,7 +290,7 @@ namespace BioAssemblyBot.Core.Temperature
                             OutputDigitalEnum.VoltronBayCoolingSignal11,
                             OutputDigitalEnum.VoltronBayFanSignal11,
                             ref tac);
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification11,
@@ -301,7 +301,7 @@ namespace BioAssemblyBot.Core.Temperature
                         break;
 
                     case 12:
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification12,
@@ -309,7 +309,7 @@ namespace BioAssemblyBot.Core.Temperature
                             OutputDigitalEnum.VoltronBayCoolingSignal12,
                             OutputDigitalEnum.VoltronBayFanSignal12,
                             ref tac);
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification12,
@@ -320,7 +320,7 @@ namespace BioAssemblyBot.Core.Temperature
                         break;
 
                     case 13:
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification13,
@@ -328,7 +328,7 @@ namespace BioAssemblyBot.Core.Temperature
                             OutputDigitalEnum.VoltronBayCoolingSignal13,
                             OutputDigitalEnum.VoltronBayFanSignal13,
                             ref tac);
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification13,
@@ -339,7 +339,7 @@ namespace BioAssemblyBot.Core.Temperature
                         break;
 
                     case 14:
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification14,
@@ -347,7 +347,7 @@ namespace BioAssemblyBot.Core.Temperature
                             OutputDigitalEnum.VoltronBayCoolingSignal14,
                             OutputDigitalEnum.VoltronBayFanSignal14,
                             ref tac);
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification14,
@@ -358,7 +358,7 @@ namespace BioAssemblyBot.Core.Temperature
                         break;
 
                     case 15:
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification15,
@@ -366,7 +366,7 @@ namespace BioAssemblyBot.Core.Temperature
                             OutputDigitalEnum.VoltronBayCoolingSignal15,
                             OutputDigitalEnum.VoltronBayFanSignal15,
                             ref tac);
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification15,
@@ -377,7 +377,7 @@ namespace BioAssemblyBot.Core.Temperature
                         break;
 
                     case 16:
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification16,
@@ -385,7 +385,7 @@ namespace BioAssemblyBot.Core.Temperature
                             OutputDigitalEnum.VoltronBayCoolingSignal16,
                             OutputDigitalEnum.VoltronBayFanSignal16,
                             ref tac);
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification16,
@@ -396,7 +396,7 @@ namespace BioAssemblyBot.Core.Temperature
                         break;
 
                     case 17:
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification17,
@@ -404,7 +404,7 @@ namespace BioAssemblyBot.Core.Temperature
                             OutputDigitalEnum.VoltronBayCoolingSignal17,
                             OutputDigitalEnum.VoltronBayFanSignal17,
                             ref tac);
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification17,
@@ -415,7 +415,7 @@ namespace BioAssemblyBot.Core.Temperature
                         break;
 
                     case 18:
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification18,
@@ -423,7 +423,7 @@ namespace BioAssemblyBot.Core.Temperature
                             OutputDigitalEnum.VoltronBayCoolingSignal18,
                             OutputDigitalEnum.VoltronBayFanSignal18,
                             ref tac);
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification18,
@@ -434,7 +434,7 @@ namespace BioAssemblyBot.Core.Temperature
                         break;
 
                     case 19:
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification19,
@@ -442,7 +442,7 @@ namespace BioAssemblyBot.Core.Temperature
                             OutputDigitalEnum.VoltronBayCoolingSignal19,
                             OutputDigitalEnum.VoltronBayFanSignal19,
                             ref tac);
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification19,
@@ -453,7 +453,7 @@ namespace BioAssemblyBot.Core.Temperature
                         break;
 
                     case 20:
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification20,
@@ -461,7 +461,7 @@ namespace BioAssemblyBot.Core.Temperature
                             OutputDigitalEnum.VoltronBayCoolingSignal20,
                             OutputDigitalEnum.VoltronBayFanSignal20,
                             ref tac);
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification20,
@@ -472,7 +472,7 @@ namespace BioAssemblyBot.Core.Temperature
                         break;
 
                     case 21:
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification21,
@@ -480,7 +480,7 @@ namespace BioAssemblyBot.Core.Temperature
                             OutputDigitalEnum.VoltronBayCoolingSignal21,
                             OutputDigitalEnum.VoltronBayFanSignal21,
                             ref tac);
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification21,
@@ -491,7 +491,7 @@ namespace BioAssemblyBot.Core.Temperature
                         break;
 
                     case 22:
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification22,
@@ -499,7 +499,7 @@ namespace BioAssemblyBot.Core.Temperature
                             OutputDigitalEnum.VoltronBayCoolingSignal22,
                             OutputDigitalEnum.VoltronBayFanSignal22,
                             ref tac);
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification22,
@@ -510,7 +510,7 @@ namespace BioAssemblyBot.Core.Temperature
                         break;
 
                     case 23:
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification23,
@@ -518,7 +518,7 @@ namespace BioAssemblyBot.Core.Temperature
                             OutputDigitalEnum.VoltronBayCoolingSignal23,
                             OutputDigitalEnum.VoltronBayFanSignal23,
                             ref tac);
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification23,
@@ -531,7 +531,7 @@ namespace BioAssemblyBot.Core.Temperature
                     // This case is slot 24, reached when bay.Number is 23. It is the highest slot
                     // with its own signal lines; any higher number goes to the default and throws.
                     case 24:
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification24,
@@ -539,7 +539,7 @@ namespace BioAssemblyBot.Core.Temperature
                             OutputDigitalEnum.VoltronBayCoolingSignal24,
                             OutputDigitalEnum.VoltronBayFanSignal24,
                             ref tac);
-                        SeqModes(
+                        ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(
                             calibrationValues,
                             bay,
                             InputAnalogEnum.VoltronBayToolIdentification24,

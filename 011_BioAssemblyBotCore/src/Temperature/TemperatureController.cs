@@ -70,7 +70,7 @@ namespace BioAssemblyBot.Core.Temperature
             // Each operation mode may appear only once per analog input. All duplicates are
             // collected into one NotSupportedException message.
             var misconfigured = channelModes
-                .GroupBy(x => new { x.OperationMode, x.InputAnalogSignalEnum })
+                .GroupBy(x => new { x.OperationMode, x.InputAnalogEnum })
                 .Where(g => g.Count() > 1)
                 .Select(g => g.Key)
                 .ToList();
@@ -80,7 +80,7 @@ namespace BioAssemblyBot.Core.Temperature
             foreach (var group in misconfigured)
             {
                 misconfiguredString += $"{nameof(TemperatureChannelMode)} with {nameof(group.OperationMode)} {group.OperationMode} " +
-                                       $"destined for {nameof(group.InputAnalogSignalEnum)} {group.InputAnalogSignalEnum} was configured more than once{Environment.NewLine}";
+                                       $"destined for {nameof(group.InputAnalogEnum)} {group.InputAnalogEnum} was configured more than once{Environment.NewLine}";
             }
 
             if (misconfiguredString != string.Empty)
@@ -189,14 +189,20 @@ namespace BioAssemblyBot.Core.Temperature
             set => _targetTemperature = value;
         }
 
+        public bool SupportsCooling => _temperatureChannelModes.Any(x => x.SupportsCooling);
+
+        public bool SupportsHeating => _temperatureChannelModes.Any(x => x.SupportsHeating);
+
+        public bool SupportsHeatingRing => _temperatureChannelModes.Any(x => x.SupportsHeatingRing);
+
         public float? TemperatureMaximumAllowed
         {
-            get => ChannelModes?.Max(x => x.TemperatureAtPLCOutputMax);
+            get => ChannelModes?.Max(x => x.MaximumTemperature);
         }
 
         public float? TemperatureMinimumAllowed
         {
-            get => ChannelModes?.Min(x => x.TemperatureAtPLCOutputMin);
+            get => ChannelModes?.Min(x => x.MinimumTemperature);
         }
 
         /// <summary>

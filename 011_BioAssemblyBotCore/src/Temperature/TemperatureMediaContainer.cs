@@ -15,7 +15,7 @@ namespace BioAssemblyBot.Core.Temperature
     public class TemperatureMediaContainer : MediaContainer
     {
         private static readonly ILog Log = LogManager.GetLogger(typeof(TemperatureMediaContainer));
-        private readonly IThermalController _temperatureController;
+        private readonly TemperatureController _temperatureController;
         private bool _isInUse;
         private readonly object _lockObject = new object();
 

@@ -18,7 +18,7 @@ namespace BioAssemblyBot.Core.Temperature
     {
         private static readonly ILog Log = LogManager.GetLogger(typeof(TemperatureStage));
 
-        private readonly IThermalController _temperatureController;
+        private readonly TemperatureController _temperatureController;
         private bool _isInUse;
         private readonly object _lockObject = new object();
         private readonly List<TemperatureChannelMode> _temperatureChannelModes;

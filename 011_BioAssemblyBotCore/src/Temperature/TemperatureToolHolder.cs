@@ -23,12 +23,12 @@ namespace BioAssemblyBot.Core.Temperature
         /// One controller per distinct measurement hardware. Each controller gets only the channel
         /// modes that use that hardware.
         /// </summary>
-        private readonly TemperatureCheckController[] _temperatureControllers;
+        private readonly TemperatureController[] _temperatureControllers;
         /// <summary>
         /// Set by AddTool according to the mounted tool type. It is null when no controller fits or
         /// the tool type is unknown.
         /// </summary>
-        private TemperatureCheckController _currentTemperatureController;
+        private TemperatureController _currentTemperatureController;
         private bool _isInUse;
         private ToolType _lastAddedToolType;
 
@@ -44,13 +44,13 @@ namespace BioAssemblyBot.Core.Temperature
         {
             _temperatureChannelModes = temperatureChannelModes;
 
-            TemperatureMeasurementHardware[] temperatureMeasurementHardwares = _temperatureChannelModes.Select(channel => channel.TemperatureMeasurementHardware).Distinct().ToArray();
+            TemperatureMeasurementHardware[] temperatureMeasurementHardwares = _temperatureChannelModes.Select(channel => channel.TemperatureMeasurementEnum).Distinct().ToArray();
 
-            _temperatureControllers = new TemperatureCheckController[temperatureMeasurementHardwares.Length];
+            _temperatureControllers = new TemperatureController[temperatureMeasurementHardwares.Length];
             for (int i = 0; i < temperatureMeasurementHardwares.Length; i++)
             {
                 TemperatureMeasurementHardware temperatureMeasurementHardware = temperatureMeasurementHardwares[i];
-                TemperatureChannelMode[] temperatureChannelModesForHardware = _temperatureChannelModes.Where(channel => channel.TemperatureMeasurementHardware == temperatureMeasurementHardware).ToArray();
+                TemperatureChannelMode[] temperatureChannelModesForHardware = _temperatureChannelModes.Where(channel => channel.TemperatureMeasurementEnum == temperatureMeasurementHardware).ToArray();
                 // ToolIdentificationChannel comes from the base constructor, so it is already set
                 // when the controllers are created here.
                 _temperatureControllers[i] = new TemperatureController(physicalProvider, io, this, temperatureChannelModesForHardware, calibrationValues.TemperatureHardware.DiagnosticsEnabled, ToolIdentificationChannel.ToString());

@@ -10,6 +10,7 @@ using BioAssemblyBot.Core.Calibration.LightHead;
 using BioAssemblyBot.Core.Calibration.RingLight;
 using BioAssemblyBot.Core.Physical;
 using log4net;
+using BioAssemblyBot.Core.Properties;
 
 namespace BioAssemblyBot.Core.LightController.CALBETOR
 {
@@ -283,13 +284,13 @@ namespace BioAssemblyBot.Core.LightController.CALBETOR
 
             switch (toolType)
             {
-                case ToolType.Pipette50:
-                case ToolType.Pipette200:
+                case ToolType.AmbientRingLight365:
+                case ToolType.HeatingRingLight365:
                     nominalWavelengthNm = 365;
                     break;
 
-                case ToolType.SingleCell:
-                case ToolType.CageCuttingTool:
+                case ToolType.AmbientRingLight405:
+                case ToolType.HeatingRingLight405:
                     nominalWavelengthNm = 405;
                     break;
 

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using Newtonsoft.Json;
 using log4net;
+using BioAssemblyBot.Core.Properties;
 
 namespace BioAssemblyBot.Core.LightController.CALBETOR
 {

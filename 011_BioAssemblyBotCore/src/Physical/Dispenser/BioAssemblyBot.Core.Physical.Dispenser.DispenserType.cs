@@ -26,5 +26,10 @@ namespace BioAssemblyBot.Core.Physical.Dispenser
         CordisAllMotionPuredyneKitB,
 
         NoDispenser,
+
+        /// <summary>
+        /// A contact-closure dispenser switched through the primary and secondary dispenser outputs.
+        /// </summary>
+        SINGLE_CHANNEL,
     }
 }
