@@ -16,6 +16,8 @@ namespace BioAssemblyBot.Core.Orchestration.Calibration;
 /// </summary>
 public sealed class MoveNearStageOrchestration : PrintStateOrchestration
 {
+    private const string ErrorMoveNearStageErrorMessage = "Failed to move near the stage.";
+
     private readonly IPhysicalProvider _physical;
     private readonly IToolOffsetProvider _tipOffsetProvider;
     private readonly ILog _log = LogManager.GetLogger(typeof(MoveNearStageOrchestration));

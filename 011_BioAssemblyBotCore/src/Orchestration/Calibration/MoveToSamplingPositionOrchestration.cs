@@ -18,6 +18,14 @@ public sealed class MoveToSamplingPositionOrchestration : PrintStateOrchestratio
 
     private readonly StageSamplingPosition _sample;
 
+    public MoveToSamplingPositionOrchestration(IRobotProvider robot, IEventSender eventSender, StageSamplingPosition sample)
+        : base(robot, nameof(MoveToSamplingPositionOrchestration))
+    {
+        _log = LogManager.GetLogger(typeof(MoveToSamplingPositionOrchestration));
+        _event = eventSender;
+        _sample = sample;
+    }
+
     public override void Execute()
     {
         Status = OrchestratalStatus.Executing;

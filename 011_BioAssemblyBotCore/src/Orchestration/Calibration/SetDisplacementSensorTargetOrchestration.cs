@@ -41,7 +41,7 @@ namespace BioAssemblyBot.Core.Orchestration.Calibration
                 var measuredTool = GetPreviousOrchestration<ToolMeasurement.MeasureToolOrchestration>();
 
                 //transform from tool sensor position to the center of the 384 well plate
-                Vector<double> measureToolTranslation = Vector<double>.Build.Dense(new[]
+                Vector<double> measureToolTranslation = Vector<double>.Build.Dense(new double[]
                     {_measurementPosition.XYZ.X, _measurementPosition.XYZ.Y, _measurementPosition.XYZ.Z});
                 // U, V and W are treated as rotations about Z, Y and X in degrees.
                 Matrix<double> rotZ = Matrix3D.RotationAroundZAxis(MathNet.Spatial.Units.Angle.FromDegrees(_measurementPosition.UVW.U));
@@ -50,7 +50,7 @@ namespace BioAssemblyBot.Core.Orchestration.Calibration
                 // Composed as Z*Y*X, so X is applied to the offset first; changing this order
                 // changes the result for any non-zero angles.
                 Matrix<double> toolRotationMatrix = rotZ * rotY * rotX;
-                Vector<double> toolTipTransform = Vector<double>.Build.Dense(new[]
+                Vector<double> toolTipTransform = Vector<double>.Build.Dense(new double[]
                     {measuredTool.Offset.X, measuredTool.Offset.Y, measuredTool.Offset.Z});
                 // The rotated tip offset is added to the measurement position's translation, which
                 // gives the tip location in robot coordinates.

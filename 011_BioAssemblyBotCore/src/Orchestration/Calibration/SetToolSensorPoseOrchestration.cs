@@ -911,5 +911,46 @@ namespace BioAssemblyBot.Core.Orchestration.Calibration
             double pixels = position2.XAxis.DistanceTo(CenterPointOfReference);
             return pixels;
         }
+    
+
+        // Texts of the log lines, requirement messages and errors above.
+        private const string Log_BaysAreClearForDualTip2 = "";
+        private const string Log_BaysAreNotClearForDualTip = "These bays must be empty for the dual tip: ";
+        private const string Log_CANT_CONECT_WITH_TOOLSENSOR = "Cannot connect with the tool sensor.";
+        private const string Log_CANT_FIND_TIP_ON_PICTURE = "The tool tip cannot be found in the picture.";
+        private const string Log_EMERGENCY_STOP_ON = "The emergency stop is on.";
+        private const string Log_ENVIROMENT_TYPE_NOT_SUPPORTED = "The environment manipulation type is not supported";
+        private const string Log_EXECUTING_CORRECTIVE_DISTANCE_1 = "Executing corrective distance X";
+        private const string Log_EventSenderCantBeNull = "The event sender must be set.";
+        private const string Log_Exception_Orchestratal_State = "Exception in the orchestration state: ";
+        private const string Log_FAILED_TO_SAVE_CALIBRATION_FILE = "Failed to save the calibration file.";
+        private const string Log_FIND_CURRENT_TOOL = "The current tool could not be found.";
+        private const string Log_INVALID_POSITION = "Invalid position:";
+        private const string Log_IoManagerCantBeNull = "The IO manager must be set.";
+        private const string Log_MOVING_TAKING_MEASURE = "Moving and taking a measurement";
+        private const string Log_NON_MATCHING_FRAME_HEIGHT = "The tool sensor frame height must be at least 480 pixels.";
+        private const string Log_NON_MATCHING_FRAME_WIDTH = "The tool sensor frame width must be at least 640 pixels.";
+        private const string Log_NO_TOOL_APPLIED = "No tool is on the robot.";
+        private const string Log_OUTSIDE_THE_TOOLSENSOR_RANGE_EXCEPTION_1 = "The correction of";
+        private const string Log_OUTSIDE_THE_TOOLSENSOR_RANGE_EXCEPTION_2 = "is outside the tool sensor range.";
+        private const string Log_OffsetNull = "The dual-tip offset to the second tip is not set.";
+        private const string Log_PhysicalCantBeNull = "The physical provider must be set.";
+        private const string Log_ROI_HEIGHT_LESS_OR_EQUAL_0 = "The tool sensor region of interest height must be greater than 0.";
+        private const string Log_ROI_HEIGHT_TOO_BIG = "The tool sensor region of interest is taller than the frame.";
+        private const string Log_ROI_WIDTH_LESS_OR_EQUAL_0 = "The tool sensor region of interest width must be greater than 0.";
+        private const string Log_ROI_WIDTH_TOO_BIG = "The tool sensor region of interest is wider than the frame.";
+        private const string Log_RequiredEmptyBayNull = "The bays that must be empty for the dual tip are not set.";
+        private const string Log_SAFETY_PROTECTION_ON = "The safety protection is on.";
+        private const string Log_SETTINGS_CANT_BE_NULL = "The calibration settings must be loaded.";
+        private const string Log_SecondPoseNull = "The dual-tip offset for the second pose is not set.";
+        private const string Log_TOOLSENSOR_DISTANCE_ABOVE_1 = "The tool sensor distance above to start";
+        private const string Log_TOOLSENSOR_DISTANCE_ABOVE_2 = "must be greater than 0.";
+        private const string Log_TOOLTIP_IN_EXTREME_CORNER = "The tool tip is in an extreme corner of the sensor.";
+        private const string Log_TOOLTIP_OUTSIDE_SENSOR_POSITION = "The tool tip is outside the sensor position.";
+        private const string Log_TOOLTIP_OUT_OF_BOUNDS_BETWEEN_0_AND_100_ON_X_AXIS = "The tool tip is out of bounds (between 0 and 100) on the X axis.";
+        private const string Log_TOOL_SENSOR_DISABLED = "The tool sensor is disabled in the calibration.";
+        private const string Log_ThirdPoseNull = "The dual-tip offset for the third pose is not set.";
+        private const string Log_ToolSensorCantBeNull = "The tool sensor must be set.";
+        private const string Log_VALUES_OUT_OF_ROI = "The values are outside the region of interest.";
     }
 }

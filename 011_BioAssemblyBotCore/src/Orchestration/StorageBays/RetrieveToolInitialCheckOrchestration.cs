@@ -6,6 +6,7 @@ using BioAssemblyBot.Core.Orchestration.Utilities;
 using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.Provider;
 using log4net;
+using BioAssemblyBot.Core.Calibration;
 
 namespace BioAssemblyBot.Core.Orchestration.StorageBays
 {
@@ -39,8 +40,8 @@ namespace BioAssemblyBot.Core.Orchestration.StorageBays
 
                 new OrchestrationValidation(() =>  m_PhysicalProvider != null, $"Provider of type { typeof(IPhysicalProvider)} required."),
                 new OrchestrationValidation(() =>  m_StorageBay?.Number >= 0, $"Bay of type {typeof(StorageBay)} required."),
-                new OrchestrationValidation(() =>  ReadOnlyCalibration != null, $"Provider of type { typeof(ReadOnlyCalibration)} required."),
-                new OrchestrationValidation(() => ReadOnlyCalibration.StorageBays.IsCalibrated, $"Storage bay of type { typeof(ReadwriteStorageBayCalibration)} required."),
+                new OrchestrationValidation(() =>  ReadOnlyCalibration != null, $"Provider of type { typeof(CalibrationValues)} required."),
+                new OrchestrationValidation(() => ReadOnlyCalibration.StorageBays.IsCalibrated, $"Storage bay of type { typeof(StorageBayCalibration)} required."),
 
                 #endregion
 

@@ -58,7 +58,7 @@ namespace BioAssemblyBot.Core.Orchestration.StorageBays
                 new OrchestrationValidation(()=> returnBay != retrieveBay, $"{nameof(returnBay)} {returnBay?.Number} should not be the same as {nameof(retrieveBay)} {retrieveBay?.Number}."),
                 new OrchestrationValidation(()=> returnBay.Number != retrieveBay.Number, $"{nameof(returnBay)}.Number {returnBay?.Number} should not be the same as {nameof(retrieveBay)}.Number {retrieveBay?.Number}."),
                 new OrchestrationValidation(()=> retrieveBay?.Number >= 0, $"{nameof(retrieveBay)}.{nameof(StorageBay.Number)} should not be an empty bay number (-1)."),
-                new OrchestrationValidation(()=> physicalProvider.Robot.HasTool(false), $"{nameof(physicalProvider.Robot)}.{nameof(Core.Robot.HasTool)}"),
+                new OrchestrationValidation(()=> physicalProvider.Robot.HasTool(false), $"{nameof(physicalProvider.Robot)}.{nameof(Physical.Robot.HasTool)}"),
             };
             Requirements = requirements.AsReadOnly();
         }
