@@ -558,7 +558,7 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
 			}
 		}
 
-		protected (Point3d, Point3d) GetOutsideStorageBayWithOrientationPoint(StorageBay bay)
+		protected (Point3d outsideStorageBayWithZHeightPoint, Point3d orientation) GetOutsideStorageBayWithOrientationPoint(StorageBay bay)
 		{
 			var outside = this.getBayOutsideVector(bay);
 			Point3d position = bay.Position.XYZ + outside;

@@ -4,6 +4,7 @@ using System;
 using BioAssemblyBot.Core.Orchestration.Components;
 using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.Provider;
+using CALBETOR.Core.Geometry;
 
 #endregion
 

@@ -17,6 +17,10 @@ namespace BioAssemblyBot.Core.Orchestration.Movement._200
         private readonly GantryController.IGantryController _gantryController;
         private readonly ImagerController.IImagerController _imagerController;
 
+        protected BioStorageBotController.IBioStorageBotController BioStorageBotController => _bioStorageBotController;
+        protected GantryController.IGantryController GantryController => _gantryController;
+        protected ImagerController.IImagerController ImagerController => _imagerController;
+
         private bool ShouldStopMoveToHome { get; set; } = false;
         private bool TraceFailedMoveToHome { get; set; } = false;
         private readonly bool _setPrepareToMove;
