@@ -45,8 +45,8 @@ namespace BioAssemblyBot.Core.ImagerController
                 var initializeResponse = client.SendQueryAsync<dynamic>(new GraphQLRequest { Query = initializeMutation }).Result;
                 // A null result means the service gave no answer for this imager, which counts as
                 // failure rather than an exception.
-                if (initializeResponse.Data.imagerService._initialize == null) return false;
-                isInitialized = (bool)initializeResponse.Data.imagerService._initialize.success;
+                if (initializeResponse.Data.imagerService.imagers[CALBETORIdentifier]._initialize == null) return false;
+                isInitialized = (bool)initializeResponse.Data.imagerService.imagers[CALBETORIdentifier]._initialize.success;
             }
             catch (Exception e)
             {
@@ -65,9 +65,9 @@ namespace BioAssemblyBot.Core.ImagerController
                 var getIsRunningResponse = client.SendQueryAsync<dynamic>(new GraphQLRequest { Query = getIsRunningMutation }).Result;
                 // The whole chain must be non-null before the cast below, since casting a null
                 // dynamic to bool would throw.
-                if (getIsRunningResponse.Data.imagerService._getIsRunning == null
-                    || getIsRunningResponse.Data.imagerService._getIsRunning?.response == null) return false;
-                getIsRunning = (bool)getIsRunningResponse.Data.imagerService._getIsRunning.response.success;
+                if (getIsRunningResponse.Data.imagerService.imagers[CALBETORIdentifier]._getIsRunning == null
+                    || getIsRunningResponse.Data.imagerService.imagers[CALBETORIdentifier]._getIsRunning?.response == null) return false;
+                getIsRunning = (bool)getIsRunningResponse.Data.imagerService.imagers[CALBETORIdentifier]._getIsRunning.response.success;
             }
             catch (Exception e)
             {
@@ -98,9 +98,9 @@ namespace BioAssemblyBot.Core.ImagerController
                 var openDoorResponse = client.SendQueryAsync<dynamic>(new GraphQLRequest { Query = openDoorMutation }).Result;
                 // Any failure returns false and is logged rather than thrown, so callers must
                 // check the returned value.
-                if (openDoorResponse.Data.imagerService.openDoor == null
-                    || openDoorResponse.Data.imagerService.openDoor?.response == null) return false;
-                return (bool)openDoorResponse.Data.imagerService.openDoor.response.success;
+                if (openDoorResponse.Data.imagerService.imagers[CALBETORIdentifier].openDoor == null
+                    || openDoorResponse.Data.imagerService.imagers[CALBETORIdentifier].openDoor?.response == null) return false;
+                return (bool)openDoorResponse.Data.imagerService.imagers[CALBETORIdentifier].openDoor.response.success;
             }
             catch (Exception e)
             {
@@ -124,8 +124,8 @@ namespace BioAssemblyBot.Core.ImagerController
                 var closeDoorResponse = client.SendQueryAsync<dynamic>(new GraphQLRequest { Query = closeDoorMutation }).Result;
                 // The null-conditional covers both a missing closeDoor and a missing response,
                 // matching the two-part check in OpenDoor.
-                if (closeDoorResponse.Data.imagerService.closeDoor?.response == null) return false;
-                var isClosed = (bool)closeDoorResponse.Data.imagerService.closeDoor.response.success;
+                if (closeDoorResponse.Data.imagerService.imagers[CALBETORIdentifier].closeDoor?.response == null) return false;
+                var isClosed = (bool)closeDoorResponse.Data.imagerService.imagers[CALBETORIdentifier].closeDoor.response.success;
                 return isClosed;
             }
             catch (Exception e)

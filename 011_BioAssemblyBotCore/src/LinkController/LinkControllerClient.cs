@@ -201,19 +201,9 @@ namespace BioAssemblyBot.Core.LinkController
                 subscription {
                     linkController {
                         currentLinkStatus {
-                        name,
-                        guid,
-                        rigLocation,
-                        gantryFailed,
-                        gantryFailedReason,
-                        pipetteTipLoaded,
-                        port1Loaded,
-                        port2Loaded,
-                        port3Loaded,
-                        port4Loaded,
-                        gantryPosition,
-                        gantryState,
-                        pipetteAspirated
+                        stepDescription,
+                        systemState,
+                        safetyStatus
                         }
                     }
                 }
@@ -239,44 +229,8 @@ namespace BioAssemblyBot.Core.LinkController
                 subscription {
                     linkController {
                       currentGamepadStatus {
-                        dpadDown,
-                        dpadDownHeld,
-                        dpadLeft,
-                        dpadLeftHeld,
-                        dpadRight,
-                        dpadRightHeld,
-                        dpadUp,
-                        dpadUpHeld,
-                        start,
-                        startHeld,
-                        back,
-                        backHeld,
-                        leftStick,
-                        leftStickHeld,
-                        rightStick,
-                        rightStickHeld,
-                        leftShoulder,
-                        leftShoulderHeld,
-                        rightShoulder,
-                        rightShoulderHeld,
-                        bigButton,
-                        bigButtonHeld,
-                        A,
-                        AHeld,
-                        B,
-                        BHeld,
-                        X,
-                        XHeld,
-                        Y,
-                        YHeld,
-                        leftStickX,
-                        leftStickY,
-                        rightStickX,
-                        rightStickY,
-                        leftTrigger,
-                        leftTriggerHeld,
-                        rightTrigger,
-                        rightTriggerHeld
+                        isEnabled,
+                        isConnected
                       }
                     }
                 }
@@ -390,17 +344,17 @@ namespace BioAssemblyBot.Core.LinkController
 
                 // The comparison ignores case, so a success value of "True" or "true" both count
                 // as success.
-                var success = string.Compare(responseObject.Data
-                    .shuttleBay_A
-                    .pipeTop
+                var pipe = responseObject.Data
+                    ?["shuttleBay_" + name.ToUpper()]
+                    ?["pipe" + position.ToString().ToUpper()];
+
+                var success = string.Compare((string)pipe
                     .newGantryPosition
                     .success, "true", true) == 0;
 
                 // The null-conditional chain falls back to "none" for the log message when no
                 // errors object is present.
-                var commandErrors = responseObject.Data
-                    ?.shuttleBay_A
-                    ?.pipeTop
+                var commandErrors = (string)pipe
                     ?.commandErrors
                     ?.success ?? "none";
 
