@@ -727,6 +727,17 @@ namespace BioAssemblyBot.Core.Physical
             return ToolHolder != null && ToolHolder.HasTool(delay).Result;
         }
 
+        /// <summary>
+        /// The bay's zero-based index, the same value as Number.
+        /// </summary>
+        [XmlIgnore]
+        public int Index => Number;
+
+        public bool IsEmpty()
+        {
+            return !HasTool();
+        }
+
         private ToolIdentifier _hadToolIdentifier;
 
         [DataMember]

@@ -111,9 +111,9 @@ namespace BioAssemblyBot.Core.Provider
         /// <summary>
         /// Returns positions for the given coordinate space index.
         /// </summary>
-        Point3d[] GetFullPosition(int coordinateSpace);
+        Point3d[] GetFullPosition(int coordinateSpace = 0);
 
-        SixAxisPoint GetFullPositionAsSixAxisPoint(int coordinateSpace);
+        SixAxisPoint GetFullPositionAsSixAxisPoint(int coordinateSpace = 0);
 
         /// <summary>
         /// Most recent full position, read without querying the controller.
@@ -245,35 +245,35 @@ namespace BioAssemblyBot.Core.Provider
         /// </summary>
         bool MoveToPoint(SixAxisPoint point, int coordinateSpace = 0, RobotPartArm arm = RobotPartArm.All);
 
-        bool GoToPoint(SixAxisPoint point, int coordinateSpace, RobotPartArm arm = RobotPartArm.All, bool? pathToPointIsSafe = false);
+        bool GoToPoint(SixAxisPoint point, int coordinateSpace = 0, RobotPartArm arm = RobotPartArm.All, bool? pathToPointIsSafe = false);
 
         /// <summary>
         /// Continuous path variants blend into the next motion instead of stopping at the point.
         /// </summary>
         bool MoveToPointContinuousPath(SixAxisPoint point, int coordinateSpace = 0, RobotPartArm arm = RobotPartArm.All);
 
-        bool GoToPointContinuousPath(SixAxisPoint point, int coordinateSpace, bool? pathToPointIsSafe = default(bool?));
+        bool GoToPointContinuousPath(SixAxisPoint point, int coordinateSpace = 0, bool? pathToPointIsSafe = default(bool?));
 
-        bool MoveInLocal(Point3d pt, Point3d uvw, int coordinateSpace,
+        bool MoveInLocal(Point3d pt, Point3d uvw, int coordinateSpace = 0,
                          double? rx = default(double?), double? ry = default(double?), double? rz = default(double?),
                          double? tlu = default(double?), RobotPartArm arm = RobotPartArm.All);
 
-        bool GoInLocal(Point3d pt, Point3d uvw, int coordinateSpace,
+        bool GoInLocal(Point3d pt, Point3d uvw, int coordinateSpace = 0,
             double? rx = default(double?), double? ry = default(double?), double? rz = default(double?),
             double? tlu = default(double?), RobotPartArm arm = RobotPartArm.All, bool? pathToPointIsSafe = default(bool?));
 
         /// <summary>
         /// Has no arm or path-safety parameters, unlike GoInLocal.
         /// </summary>
-        bool UnsafeGoInLocal(Point3d pt, Point3d uvw, int coordinateSpace,
+        bool UnsafeGoInLocal(Point3d pt, Point3d uvw, int coordinateSpace = 0,
             double? rx = default(double?), double? ry = default(double?), double? rz = default(double?),
             double? tlu = default(double?));
 
-        bool MoveInLocalContinuousPath(Point3d pt, Point3d uvw, int coordinateSpace,
+        bool MoveInLocalContinuousPath(Point3d pt, Point3d uvw, int coordinateSpace = 0,
                                        double? rx = default(double?), double? ry = default(double?),
                                        double? rz = default(double?), double? tlu = default(double?));
 
-        bool GoInLocalContinuousPath(Point3d pt, Point3d uvw, int coordinateSpace,
+        bool GoInLocalContinuousPath(Point3d pt, Point3d uvw, int coordinateSpace = 0,
             double? rx = default(double?), double? ry = default(double?), double? rz = default(double?),
             double? tlu = default(double?), RobotPartArm arm = RobotPartArm.All, bool? pathToPointIsSafe = default(bool?));
 
@@ -281,10 +281,10 @@ namespace BioAssemblyBot.Core.Provider
         /// Moves while driving the given output channels to the given state after waitDelay.
         /// </summary>
         bool MoveXY(double x, double y, double z, double u, double v, double w, float waitDelay, bool state,
-                    IEnumerable<OutputDigitalChannel> channels, int coordinateSpace);
+                    IEnumerable<OutputDigitalChannel> channels, int coordinateSpace = 0);
 
         bool MoveXYContinuousPath(double x, double y, double z, double u, double v, double w, float waitDelay, bool state,
-                                  IEnumerable<OutputDigitalChannel> channels, int coordinateSpace);
+                                  IEnumerable<OutputDigitalChannel> channels, int coordinateSpace = 0);
 
         bool MoveAuto(string label);
         /// <summary>
@@ -308,7 +308,7 @@ namespace BioAssemblyBot.Core.Provider
         /// <param name="z">The Z.</param>
         /// <param name="coordinateSpace">The local coordinate space used to address the point.</param>
         /// <returns>Whether the GO HERE command successfully moved the arm to the new position.</returns>
-        bool LinearMoveInLocal(double x, double y, double z, int coordinateSpace, RobotPartArm arm = RobotPartArm.All);
+        bool LinearMoveInLocal(double x, double y, double z, int coordinateSpace = 0, RobotPartArm arm = RobotPartArm.All);
 
         /// <summary>
         /// The arm (named PART_NO_4 in the IAI software) moves parallel to the table top. The extension and orientation (rotation) stays the same.
@@ -321,7 +321,7 @@ namespace BioAssemblyBot.Core.Provider
         /// <param name="w">The w.</param>
         /// <param name="coordinateSpace">The local coordinate space used to address the point.</param>
         /// <returns>Whether the GO HERE command successfully moved the arm to the new position.</returns>
-        bool LinearMoveInLocal(double x, double y, double z, double u, double v, double w, int coordinateSpace, RobotPartArm arm = RobotPartArm.All);
+        bool LinearMoveInLocal(double x, double y, double z, double u, double v, double w, int coordinateSpace = 0, RobotPartArm arm = RobotPartArm.All);
 
         /// <summary>
         /// The arm (named PART_NO_4 in the IAI software) moves parallel to the table top. The extension and orientation (rotation) stays the same.
@@ -329,12 +329,12 @@ namespace BioAssemblyBot.Core.Provider
         /// <param name="pt">The point.</param>
         /// <param name="coordinateSpace">The local coordinate space used to address the point.</param>
         /// <returns>Whether the GO HERE command successfully moved the arm to the new position.</returns>
-        bool LinearMoveInLocal(Point3d pt, int coordinateSpace, RobotPartArm arm = RobotPartArm.All);
+        bool LinearMoveInLocal(Point3d pt, int coordinateSpace = 0, RobotPartArm arm = RobotPartArm.All);
 
         /// <summary>
         /// Six-axis overload. It also applies u, v and w.
         /// </summary>
-        bool LinearMoveInLocal(SixAxisPoint pt, int coordinateSpace, RobotPartArm arm = RobotPartArm.All);
+        bool LinearMoveInLocal(SixAxisPoint pt, int coordinateSpace = 0, RobotPartArm arm = RobotPartArm.All);
 
         /// <summary>
         /// Stops when input bit reaches the given state.
@@ -355,7 +355,7 @@ namespace BioAssemblyBot.Core.Provider
         /// <param name="ry">Amount to rotate about Y axis.</param>
         /// <param name="rz">Amount to rotate about Z axis.</param>
         /// <returns>Whether the operation succeeded or not.</returns>
-        bool LinearRelativeMoveInLocal(int coordinateSpace, double x = 0.0, double y = 0.0, double z = 0.0,
+        bool LinearRelativeMoveInLocal(int coordinateSpace = 0, double x = 0.0, double y = 0.0, double z = 0.0,
                                        double u = 0.0, double v = 0.0, double w = 0.0, double rx = 0.0,
                                        double ry = 0.0, double rz = 0.0);
 
@@ -367,7 +367,7 @@ namespace BioAssemblyBot.Core.Provider
         /// <summary>
         /// The coordinate space here is required, with no default.
         /// </summary>
-        bool SetAbsoluteOrientation(double u, double v, double w, int coordinateSpace);
+        bool SetAbsoluteOrientation(double u, double v, double w, int coordinateSpace = 0);
 
         /// <summary>
         /// Looks up a labelled point, in coordinate space 0 by default.
@@ -519,6 +519,14 @@ namespace BioAssemblyBot.Core.Provider
         Estop, [System.Runtime.Serialization.EnumMember]
         Error, [System.Runtime.Serialization.EnumMember]
         Function, [System.Runtime.Serialization.EnumMember]
-        Finishing,
+        Finishing, [System.Runtime.Serialization.EnumMember]
+        None, [System.Runtime.Serialization.EnumMember]
+        SystemFault, [System.Runtime.Serialization.EnumMember]
+        Busy, [System.Runtime.Serialization.EnumMember]
+        Idle, [System.Runtime.Serialization.EnumMember]
+        Dispensing, [System.Runtime.Serialization.EnumMember]
+        Running, [System.Runtime.Serialization.EnumMember]
+        Off, [System.Runtime.Serialization.EnumMember]
+        Unknown,
     }
 }
