@@ -12,6 +12,24 @@ public class LogFileCleanup
     }
 
     /// <summary>
+    /// Removes the old files of every log4net file appender that writes fileName, from that
+    /// appender's folder. Nothing happens when no appender writes that file.
+    /// </summary>
+    public void CleanUp(string fileName, DateTime dtCutoff)
+    {
+        foreach (ILoggerRepository repository in log4net.LogManager.GetAllRepositories())
+        {
+            foreach (FileAppender appender in repository.GetAppenders().OfType<FileAppender>())
+            {
+                if (string.Equals(Path.GetFileName(appender.File), fileName, StringComparison.OrdinalIgnoreCase))
+                {
+                    RemoveOldFiles(Path.GetDirectoryName(appender.File), fileName, dtCutoff);
+                }
+            }
+        }
+    }
+
+    /// <summary>
     /// The pattern matches files named fileName followed by any extension, for example "app.log.1".
     /// Only files last written before dtCutoff are deleted. A missing folder or no matches returns
     /// without doing anything.

@@ -259,8 +259,8 @@ namespace BioAssemblyBot.Core.Gamepad
                                     (newState.GamepadState.Buttons & (int) XInputButtons.ShoulderRight) ==
                                     (int) XInputButtons.ShoulderRight;
                                 IsUpPressed =
-                                    (newState.GamepadState.Buttons & (int) XInputButtons.DUp) ==
-                                    (int) XInputButtons.DUp;
+                                    (newState.GamepadState.Buttons & (int) XInputButtons.DigitalPadUp) ==
+                                    (int) XInputButtons.DigitalPadUp;
 
                                 // Cache this packet
                                 currentState = newState;

@@ -157,7 +157,7 @@ namespace BioAssemblyBot.Core.GantryController
         /// <returns>The Gantry or null.</returns>
         private Gantry GetGantryByGantryShuttleBayName(string gantryShuttleBayName)
         {
-            var gantry = Gantries.FirstOrDefault(g => g.GantryShuttleBayName == gantryShuttleBayName);
+            var gantry = Gantries.FirstOrDefault(g => g.Name == gantryShuttleBayName);
             return gantry;
         }
 
@@ -546,7 +546,7 @@ namespace BioAssemblyBot.Core.GantryController
             // ArgumentNullException.
             var crossoverPoint = _physical.Gantry
                         .FirstOrDefault(g => g.ToolType == toolType)
-                        .CrossoverPoints.FirstOrDefault(p => p.PointType == pointTypeRequested).Position;
+                        .CrossoverPoints.FirstOrDefault(p => p.Type == pointTypeRequested).Position;
             return crossoverPoint;
         }
 

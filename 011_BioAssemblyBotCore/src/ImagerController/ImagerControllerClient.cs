@@ -74,7 +74,7 @@ namespace BioAssemblyBot.Core.ImagerController
         /// </summary>
         private Imager getImagerByIdentifier(string identifier)
         {
-            return Imagers.FirstOrDefault(i => i.Identifier == identifier);
+            return Imagers.FirstOrDefault(i => i.CALBETORIdentifier == identifier);
         }
 
         /// <summary>
@@ -176,7 +176,7 @@ namespace BioAssemblyBot.Core.ImagerController
             {
                 return false;
             }
-            var bound = _physical.Imager.FirstOrDefault(b => b.ImagerCALBETORIdentifier == imager.Identifier);
+            var bound = _physical.Imager.FirstOrDefault(b => b.ImagerCALBETORIdentifier == imager.CALBETORIdentifier);
             if(bound == null)
             {
                 return false;
