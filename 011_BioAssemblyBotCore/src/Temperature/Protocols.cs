@@ -10,7 +10,7 @@ namespace BioAssemblyBot.Core.Temperature {
 		/// tool's identification, temperature, heating/cooling and fan signals; results go into l.
 		/// </summary>
 		public static void RobotToolCalibrate(CalibrationValues calibrationValues, Physical.PhysicalObject device, ref List<TemperatureChannelMode> l) {
-			CalibrateTemperature(calibrationValues, device, InputAnalogEnum.RobotToolIdentification, InputAnalogEnum.RobotToolTemperatureValue, OutputDigitalEnum.RobotToolHeatingCoolingSignal, OutputDigitalEnum.RobotToolFanSignal, ref l);
+			ExecuteableValidationCaseExtensions.AddTemperatureConfigurations(calibrationValues, device, InputAnalogEnum.RobotToolIdentification, InputAnalogEnum.RobotToolTemperatureValue, OutputDigitalEnum.RobotToolHeatingCoolingSignal, OutputDigitalEnum.RobotToolFanSignal, ref l);
 		}
 	}
 }

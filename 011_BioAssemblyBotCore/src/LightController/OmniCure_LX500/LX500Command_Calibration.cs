@@ -214,8 +214,8 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
 
             // An expired sensor calibration date only produces an info log, and other errors only
             // produce an error log; neither makes the reply fail.
-            if (ErrorStatusLightController == LX500CalibrationErrorEnum.NoError &&
-                (ErrorStatusLightSensor == LS100CalibrationErrorEnum.NoError || ErrorStatusLightSensor == LS100CalibrationErrorEnum.CalibrationDueDateExpired))
+            if (ErrorStatusLightController == LX500CalibrationErrorEnum.Success &&
+                (ErrorStatusLightSensor == LS100CalibrationErrorEnum.Success || ErrorStatusLightSensor == LS100CalibrationErrorEnum.CalibrationDueDateExpired))
             {
                 if (ErrorStatusLightSensor == LS100CalibrationErrorEnum.CalibrationDueDateExpired)
                 {

@@ -162,19 +162,19 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
 		}
 
 		/// <summary>
-		/// This reports true for communication errors and lamp failures.
+		/// This reports true when any head has a critical error (memory, temperature, circuit, disconnection).
 		/// </summary>
 		public bool AnyHeadHasACriticalError()
 		{
-			return (this.HeadStatus.Any(s => s == LX500HeadStatus.CommunicationError || s == LX500HeadStatus.LampFail));
+			return (this.HeadStatus.Any(s => s.HasCriticalError()));
 		}
 
 		/// <summary>
-		/// This reports true for a missing lamp or a lamp that is not installed properly.
+		/// This reports true when any head has a non-critical error (over temperature).
 		/// </summary>
 		public bool AnyHeadHasAnNonCriticalError()
 		{
-			return (this.HeadStatus.Any(s => s == LX500HeadStatus.NoLamp || s == LX500HeadStatus.LampInstallationError));
+			return (this.HeadStatus.Any(s => s.HasNonCriticalError()));
 		}
 
 		#endregion

@@ -977,7 +977,7 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
             }
 
             // Only the selected head's time is set; the other slots are passed as null.
-            var commandTime = new LX500Command_SetExposureTime(time1: SetTime1, time2: SetTime2, time3: SetTime3, time4: SetTime4);
+            var commandTime = new LX500Command_SetExposureTime(head1ExposureTime: SetTime1, head2ExposureTime: SetTime2, head3ExposureTime: SetTime3, head4ExposureTime: SetTime4);
             if (!Connect(commandTime))
             {
                 return false;
@@ -1530,10 +1530,10 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
         public Lens GetLens(ToolType toolType, double focusingLensDiameter)
         {
             var lightHead = (from a in mCalibrationValues.LightEmitterHardware.LightHeadArmAssemblies
-                             from l in a.Lenses
+                             from l in a.LightHead.Lenses
                              where
                                 a.ToolType == toolType &&
-                                 l.Diameter == focusingLensDiameter
+                                 l.FocusingLensDiameter == focusingLensDiameter
                              select l).FirstOrDefault();
             return lightHead;
         }

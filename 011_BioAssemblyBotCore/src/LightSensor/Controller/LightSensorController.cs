@@ -28,7 +28,7 @@ namespace BioAssemblyBot.Core.LightSensor.Controller
             _calibrationValues = CalibrationValues.GetReadOnly();
             // The identifier must match a calibration entry; if none matches, this yields null and
             // the next line throws, so no controller is created.
-            var lightSensorHardwareCalibration = _calibrationValues.LightSensor.LightSensors.FirstOrDefault(x => x.Identifier == sensorIdentifier);
+            var lightSensorHardwareCalibration = _calibrationValues.LightSensor.LightSensors.FirstOrDefault(x => x.LightSensorId == sensorIdentifier);
             _serviceAddress = lightSensorHardwareCalibration.ServiceAddress;
             _servicePort = lightSensorHardwareCalibration.ServicePort;
             _identifier = sensorIdentifier;
@@ -67,7 +67,7 @@ namespace BioAssemblyBot.Core.LightSensor.Controller
             {
                 var request = new GraphQLRequest { Query = query };
                 var result = await _client.SendQueryAsync<dynamic>(request, default);
-                return result.Data.sensor.results[0].Value;
+                return result.Data["sensor_" + Id].results[0].Value;
             }
             catch (Exception ex)
             {
@@ -92,8 +92,8 @@ namespace BioAssemblyBot.Core.LightSensor.Controller
             {
                 var request = new GraphQLRequest { Query = query };
                 var result = await _client.SendQueryAsync<dynamic>(request, default);
-                dynamic x = result.Data.sensor.results[0].parameter.items[0].values.Min;
-                dynamic y = result.Data.sensor.results[0].parameter.items[0].values.Max;
+                dynamic x = result.Data["sensor_" + Id].results[0].parameter.items[0].values.Min;
+                dynamic y = result.Data["sensor_" + Id].results[0].parameter.items[0].values.Max;
                 LightSensorParameters parameters = new LightSensorParameters
                 {
                     RemainingHours = 100,
