@@ -1,0 +1,86 @@
+using System;
+using System.Net;
+using System.Threading.Tasks;
+using BioAssemblyBot.Core.Calibration;
+using BioAssemblyBot.Core.Calibration.AllMotionMechanicalDispenser;
+using BioAssemblyBot.Core.Calibration.Gpio;
+using BioAssemblyBot.Core.Physical;
+using BioAssemblyBot.Core.Physical.Dispenser;
+using DispenserStandIns;
+using Xunit;
+
+namespace BioAssemblyBot.Core.Tests.Tools
+{
+    public class DispenserTests
+    {
+        private static readonly IPEndPoint AnyLocalPort = new IPEndPoint(IPAddress.Loopback, 0);
+
+        private static OutputDigitalChannel[] DispenseChannels() => new[]
+        {
+            new OutputDigitalChannel { Channel = 5, Type = OutputDigitalChannel.CommandType.Dispense },
+            new OutputDigitalChannel { Channel = 6, Type = OutputDigitalChannel.CommandType.Dispense },
+        };
+
+        private static FestoRegulatorController Festo(FestoStandIn festo, ToolRig rig) =>
+            new FestoRegulatorController(new IPEndPoint(IPAddress.Loopback, festo.Port), 0, 50, rig.Provider.Object, DispenseChannels(), false, false, null);
+
+        [Fact]
+        public async Task ThePressureRegulatorReachesTheSetPressureAndTheDispenseOutputSwitches()
+        {
+            using (var festo = new FestoStandIn(AnyLocalPort))
+            {
+                var rig = new ToolRig(ToolType.Ambient);
+                var dispenser = Festo(festo, rig);
+                dispenser.StartCommunicationThread(rig.Physical.Object);
+
+                Assert.True(await dispenser.SetPressureAsync(12.5, 0));
+                Assert.Equal(125, festo.Setpoint(1));
+                Assert.Equal(12.5, await dispenser.GetPressureAsync(0));
+                await dispenser.DispenseAsync(0);
+                Assert.True(rig.Outputs[5]);
+                await dispenser.StopDispensingAsync(0);
+                Assert.False(rig.Outputs[5]);
+            }
+        }
+
+        [Fact]
+        public async Task TheSyringeDispenserIsProgrammedOnceItsToolIsIdentified()
+        {
+            using (var festo = new FestoStandIn(AnyLocalPort))
+            using (var allMotion = new AllMotionDispenserStandIn(AnyLocalPort))
+            {
+                var rig = new ToolRig(ToolType.AmbientMechanicalDispense);
+                var channels = DispenseChannels();
+                var syringe = new AllMotionMechanicalDispenser(new AllMotionMechanicalDispenseCalibration { Port = allMotion.Port }, 0, 50, rig.Provider.Object, channels[0]);
+                var dispenser = new FestoAllMotionMechanicalDispenser(Festo(festo, rig), syringe);
+                dispenser.StartCommunicationThread(rig.Physical.Object);
+                Assert.False(await dispenser.SetPressureAsync(12.5, 0));
+
+                rig.ToolChanged();
+                var set = false;
+                for (int i = 0; i < 100 && !set; i++)
+                {
+                    await Task.Delay(100);
+                    set = await dispenser.SetPressureAsync(12.5, 0);
+                }
+                Assert.True(set);
+                Assert.Equal(2, allMotion.Programs.Count);
+                Assert.Equal(12.5, await dispenser.GetPressureAsync(0));
+                Assert.Equal(0, festo.Setpoint(1));
+            }
+        }
+
+        [Fact]
+        public async Task TheViproHeadIsProgrammedAndRefusesRatesAboveItsLimit()
+        {
+            using (var vipro = new ViproStandIn(AnyLocalPort))
+            {
+                var dispenser = new ViscotecViproDispenser(new AmbientViproHead500Calibration { Port = vipro.Port });
+                dispenser.PhysicalProvider = new ToolRig(ToolType.AmbientViproHead500).Physical.Object;
+                await dispenser.SetMechanicalDispensingParametersAsync(0.1, 1, 0.5, 0.05, 1);
+                Assert.StartsWith("/1g", vipro.Program);
+                await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => dispenser.SetMechanicalDispensingParametersAsync(0.1, 1e9, 0.5, 0, 0));
+            }
+        }
+    }
+}
