@@ -38,7 +38,7 @@ namespace BioAssemblyBot.Core.Calibration
     /// is held.
     /// </summary>
     [Serializable]
-    public class CalibrationValues
+    public partial class CalibrationValues
     {
         /// <summary>
         /// Used for saving/load current calibration values

@@ -86,8 +86,7 @@ namespace BioAssemblyBot.Core.SingleCellStageProvider
             {
                 try
                 {
-                    // Need to strip leading '/' so it URL joins correctly
-                    string endpoint = $"{nameof(ISingleCellStageProvider.CaptureSnapshotAsync).Substring(1, 26)}";
+                    string endpoint = nameof(ISingleCellStageProvider.CaptureSnapshotAsync);
 
                     UriBuilder uri = new UriBuilder(_cameraHttpClient.BaseAddress + endpoint);
 
@@ -201,9 +200,9 @@ namespace BioAssemblyBot.Core.SingleCellStageProvider
 
             // The samples are split by confidence level. The level with the most samples wins, and
             // only that level's samples are averaged.
-            List<FocusXZScore> highConfidence = focus.Where(f => f.Confidence == TipAlignmentConfidence.High).ToList();
-            List<FocusXZScore> mediumConfidence = focus.Where(f => f.Confidence == TipAlignmentConfidence.Medium).ToList();
-            List<FocusXZScore> lowConfidence = focus.Where(f => f.Confidence == TipAlignmentConfidence.Low).ToList();
+            List<FocusXZScore> highConfidence = focus.Where(f => f.Confidence == TipAlignmentConfidence.HIGH).ToList();
+            List<FocusXZScore> mediumConfidence = focus.Where(f => f.Confidence == TipAlignmentConfidence.LOW).ToList();
+            List<FocusXZScore> lowConfidence = focus.Where(f => f.Confidence == TipAlignmentConfidence.NONE).ToList();
 
 
             int highCount = highConfidence.Count();
@@ -216,28 +215,28 @@ namespace BioAssemblyBot.Core.SingleCellStageProvider
                 focus = highConfidence;
                 // The cast truncates the mean toward zero. For example, pixels 3 and 4 average to
                 // 3.5 and give 3, while -3 and -4 give -3.
-                var filteredHighX = (int)focus.Where(f => f.Confidence == TipAlignmentConfidence.High).Select(h => h.XPixel).Average();
-                var filteredHighZ = (int)focus.Where(f => f.Confidence == TipAlignmentConfidence.High).Select(h => h.ZPixel).Average();
+                var filteredHighX = (int)focus.Where(f => f.Confidence == TipAlignmentConfidence.HIGH).Select(h => h.XPixel).Average();
+                var filteredHighZ = (int)focus.Where(f => f.Confidence == TipAlignmentConfidence.HIGH).Select(h => h.ZPixel).Average();
 
                 //filtered results
-                return new FocusXZScore(filteredHighX, filteredHighZ, TipAlignmentConfidence.High);
+                return new FocusXZScore(filteredHighX, filteredHighZ, TipAlignmentConfidence.HIGH);
             }
             //Medium has the next highest
             else if (mediumCount >= lowCount)
             {
                 focus = mediumConfidence;
-                var filteredMediumX = (int)focus.Where(f => f.Confidence == TipAlignmentConfidence.Medium).Select(h => h.XPixel).Average();
-                var filteredMediumZ = (int)focus.Where(f => f.Confidence == TipAlignmentConfidence.Medium).Select(h => h.ZPixel).Average();
+                var filteredMediumX = (int)focus.Where(f => f.Confidence == TipAlignmentConfidence.LOW).Select(h => h.XPixel).Average();
+                var filteredMediumZ = (int)focus.Where(f => f.Confidence == TipAlignmentConfidence.LOW).Select(h => h.ZPixel).Average();
 
                 //filtered results
-                return new FocusXZScore(filteredMediumX, filteredMediumZ, TipAlignmentConfidence.Medium);
+                return new FocusXZScore(filteredMediumX, filteredMediumZ, TipAlignmentConfidence.LOW);
             }
             //Low must have the highest
             else
             {
                 // A Low majority returns no pixel offsets at all. Callers must handle null X and
                 // Z.
-                return new FocusXZScore(null, null, TipAlignmentConfidence.Low);
+                return new FocusXZScore(null, null, TipAlignmentConfidence.NONE);
             }
         }
 

@@ -71,21 +71,21 @@ namespace BioAssemblyBot.Core.SingleCellStageProvider.Mock
 
         private List<FocusXZScore> _focusXZScores = new List<FocusXZScore>(500)
         {
-            new FocusXZScore(-28,157),
-            new FocusXZScore(-11,131),
-            new FocusXZScore(-13,131),
-            new FocusXZScore(-90,100),
-            new FocusXZScore(-13,131),
-            new FocusXZScore(-18,50),
-            new FocusXZScore(-1,0),
-            new FocusXZScore(-3,100),
-            new FocusXZScore(-80,50),
-            new FocusXZScore(-3,51),
-            new FocusXZScore(15,-3),
-            new FocusXZScore(3,0),
-            new FocusXZScore(-10,0),
-            new FocusXZScore(2,30),
-            new FocusXZScore(5,15)
+            new FocusXZScore(-28,157,TipAlignmentConfidence.HIGH),
+            new FocusXZScore(-11,131,TipAlignmentConfidence.HIGH),
+            new FocusXZScore(-13,131,TipAlignmentConfidence.HIGH),
+            new FocusXZScore(-90,100,TipAlignmentConfidence.HIGH),
+            new FocusXZScore(-13,131,TipAlignmentConfidence.HIGH),
+            new FocusXZScore(-18,50,TipAlignmentConfidence.HIGH),
+            new FocusXZScore(-1,0,TipAlignmentConfidence.HIGH),
+            new FocusXZScore(-3,100,TipAlignmentConfidence.HIGH),
+            new FocusXZScore(-80,50,TipAlignmentConfidence.HIGH),
+            new FocusXZScore(-3,51,TipAlignmentConfidence.HIGH),
+            new FocusXZScore(15,-3,TipAlignmentConfidence.HIGH),
+            new FocusXZScore(3,0,TipAlignmentConfidence.HIGH),
+            new FocusXZScore(-10,0,TipAlignmentConfidence.HIGH),
+            new FocusXZScore(2,30,TipAlignmentConfidence.HIGH),
+            new FocusXZScore(5,15,TipAlignmentConfidence.HIGH)
         };
 
         private int _timedCycleMS = 100;
@@ -174,9 +174,9 @@ namespace BioAssemblyBot.Core.SingleCellStageProvider.Mock
                 scores.Add(reading);
             }
 
-            var confident = scores.Where(x => x.Confidence == TipAlignmentConfidence.Confident).ToList();
-            var reasonable = scores.Where(x => x.Confidence == TipAlignmentConfidence.Reasonable).ToList();
-            var unsure = scores.Where(x => x.Confidence == TipAlignmentConfidence.NotEnough).ToList();
+            var confident = scores.Where(x => x.Confidence == TipAlignmentConfidence.HIGH).ToList();
+            var reasonable = scores.Where(x => x.Confidence == TipAlignmentConfidence.LOW).ToList();
+            var unsure = scores.Where(x => x.Confidence == TipAlignmentConfidence.NONE).ToList();
             var countConfident = confident.Count();
             var countReasonable = reasonable.Count();
             var countUnsure = unsure.Count();
@@ -189,9 +189,9 @@ namespace BioAssemblyBot.Core.SingleCellStageProvider.Mock
                 // Averages the nullable TipX values and truncates toward zero, e.g. -1 and -3
                 // average to -2, and -1 and 0 average to -0.5, which becomes 0. Value throws if
                 // every TipX in the group is null.
-                var x = (int)scores.Select(y => y.TipX).Average().Value;
-                var z = (int)scores.Select(y => y.TipZ).Average().Value;
-                return new FocusXZScore(x, z, TipAlignmentConfidence.NotEnough);
+                var x = (int)scores.Select(y => y.XPixel).Average().Value;
+                var z = (int)scores.Select(y => y.ZPixel).Average().Value;
+                return new FocusXZScore(x, z, TipAlignmentConfidence.NONE);
 
             }
             // Reached only when unsure readings are strictly fewer than one of the other groups; a
@@ -199,12 +199,12 @@ namespace BioAssemblyBot.Core.SingleCellStageProvider.Mock
             if (countReasonable >= countConfident)
             {
                 scores = reasonable;
-                var x = (int)scores.Select(y => y.TipX).Average().Value;
-                var z = (int)scores.Select(y => y.TipZ).Average().Value;
-                return new FocusXZScore(x, z, TipAlignmentConfidence.Reasonable);
+                var x = (int)scores.Select(y => y.XPixel).Average().Value;
+                var z = (int)scores.Select(y => y.ZPixel).Average().Value;
+                return new FocusXZScore(x, z, TipAlignmentConfidence.LOW);
             }
             // return not enough confidence default
-            return new FocusXZScore(null, null, TipAlignmentConfidence.None);
+            return new FocusXZScore(null, null, TipAlignmentConfidence.NONE);
             
         }
 
@@ -237,7 +237,7 @@ namespace BioAssemblyBot.Core.SingleCellStageProvider.Mock
                 scores.Add(reading);
             }
             // Throws on an empty sequence, so numSamples must be at least one.
-            var averageReading = scores.Select(x => x.Focus).Average();
+            var averageReading = scores.Select(x => x.YFocus).Average();
             var filteredReading = new FocusYScore(averageReading);
             return filteredReading;
         }
