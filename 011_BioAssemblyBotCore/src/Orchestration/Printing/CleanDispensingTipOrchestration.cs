@@ -6,6 +6,7 @@ namespace BioAssemblyBot.Core.Orchestration.Printing
     using BioAssemblyBot.Core.Physical.Dispenser;
     using BioAssemblyBot.Core.Physical.Robots;
     using BioAssemblyBot.Core.Print.CleanDispensingTip;
+    using BioAssemblyBot.Core.Provider;
     using log4net;
     using System;
     using System.Linq;
@@ -33,6 +34,21 @@ namespace BioAssemblyBot.Core.Orchestration.Printing
         private readonly int lastStep;
 
         private readonly int firstStep;
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="CleanDispensingTipOrchestration"/> class.
+        /// </summary>
+        /// <param name="lastStep">The waypoint number the path ends on (-1: the whole path).</param>
+        /// <param name="firstStep">The cleaning cycle count the skip-dispense intervals count from.</param>
+        public CleanDispensingTipOrchestration(IRobotProvider robot, IEventSender eventSender, RobotPowerLevel level, Point3d inkTipOriginOffset, int lastStep, int firstStep = 0)
+            : base(robot, "Clean Dispensing Tip")
+        {
+            this.eventSender = eventSender;
+            this.level = level;
+            this.inkTipOriginOffset = inkTipOriginOffset;
+            this.lastStep = lastStep;
+            this.firstStep = firstStep;
+        }
 
         /// <summary>
         /// Executes the orchestration.
@@ -197,7 +213,7 @@ namespace BioAssemblyBot.Core.Orchestration.Printing
                                         this.log.Info("No XYZ randomization will be applied.");
                                     }
 
-                                    this.Robot.MoveToPoint(adjustedPoint, 1, RobotPartArm.Undefined);
+                                    this.Robot.MoveToPoint(adjustedPoint, 1, RobotPartArm.All);
                                 }
 
                                 break;

@@ -66,7 +66,7 @@ namespace BioAssemblyBot.Core.Orchestration.RockerStages
                         {
                             try
                             {
-                                p.Left();
+                                p.MoveLeft().GetAwaiter().GetResult();
                             }
                             catch (Exception e)
                             {

@@ -66,7 +66,7 @@ namespace BioAssemblyBot.Core.Orchestration.RockerStages
                         {
                             try
                             {
-                                p.Level();
+                                p.MoveLevel().GetAwaiter().GetResult();
                             }
                             catch (Exception e)
                             {

@@ -66,7 +66,7 @@ namespace BioAssemblyBot.Core.Orchestration.RockerStages
                         {
                             try
                             {
-                                p.Right();
+                                p.MoveRight().GetAwaiter().GetResult();
                             }
                             catch (Exception e)
                             {

@@ -61,8 +61,8 @@ namespace BioAssemblyBot.Core.Orchestration.RockerStages
 
 						foreach ((string calbetorDeviceId, int index, int level) in this.rockerStageLevels)
 						{
-							var stage = this.physical.RockerStages.FirstOrDefault((s) => s.MotorControllerCalbetorDeviceIdentifier == calbetorDeviceId && s.IndexPositionInMotorController == index);
-							var stageCal = values.PhysicalObjects.StagesV2.FirstOrDefault((s) => s.MotorControllerCalbetorDeviceIdentifier == calbetorDeviceId && s.IndexPositionInMotorController == index);
+							var stage = this.physical.RockerStages.FirstOrDefault((s) => s.MotorControllerCalbetorDeviceIdentifier == calbetorDeviceId && s.MotorIdentifier == index);
+							var stageCal = values.PhysicalObjects.StagesV2.FirstOrDefault((s) => s.MotorControllerCalbetorIdentifier == calbetorDeviceId && s.MotorIdentifier == index);
 
 							if (stage == null)
 							{

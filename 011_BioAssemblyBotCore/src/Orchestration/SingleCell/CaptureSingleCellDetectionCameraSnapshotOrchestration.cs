@@ -22,7 +22,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
         #endregion
 
         public CaptureSingleCellDetectionCameraSnapshotOrchestration(ISingleCellStageProvider singleCellStageProvider)
-            : base(name: "Capture Single Cell Detection Camera Snapshot", estimatedSecondsToProcess: 10)
+            : base(name: "Capture Single Cell Detection Camera Snapshot", timeout: 10)
         {
             _singleCellStageProvider = singleCellStageProvider;
 
@@ -31,8 +31,8 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
             Requirements = new List<OrchestrationValidation>
                                {
                                    new OrchestrationValidation(
-                                       predicate: SingleCellStageProviderPreCondition,
-                                       message: "Can not capture snapshot as the SingleCellStageProvider is not connected to SingleCellStageService.")
+                                       validation: SingleCellStageProviderPreCondition,
+                                       logMessage: "Can not capture snapshot as the SingleCellStageProvider is not connected to SingleCellStageService.")
                                }.AsReadOnly();
         }
 

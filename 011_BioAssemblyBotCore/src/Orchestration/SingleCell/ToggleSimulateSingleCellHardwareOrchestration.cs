@@ -28,7 +28,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
             ISingleCellProvider singleCellProvider,
             ISingleCellStageProvider singleCellStageProvider
         )
-            : base(name: "ToggleSimulateSHWOrch", priority: OrchestratalPriorityLevel.Background)
+            : base(name: "ToggleSimulateSHWOrch", priorityLevel: OrchestratalPriorityLevel.Background)
         {
             _singleCell = singleCellProvider;
             _singleCellStageProvider = singleCellStageProvider;

@@ -79,7 +79,7 @@ namespace BioAssemblyBot.Core.Orchestration.UnderwritersLaboratories
 
                     log.Info("Shift Robot");
                     // Move -X
-                    robot.LinearRelativeMoveInLocal(RobotEnvironmentManipulationType.SixAxisArm, -25, 0, 0, 0, 0, 0, 0, 0, 0);
+                    robot.LinearRelativeMoveInLocal((int)RobotEnvironmentManipulationType.SixAxisArm, -25, 0, 0, 0, 0, 0, 0, 0, 0);
                     robot.WaitForStop();
 
                     log.Info("Let in some air");
@@ -88,7 +88,7 @@ namespace BioAssemblyBot.Core.Orchestration.UnderwritersLaboratories
 
                     log.Info("Shift Robot");
                     // Move back
-                    robot.LinearRelativeMoveInLocal(RobotEnvironmentManipulationType.SixAxisArm, 25, 0, 0, 0, 0, 0, 0, 0, 0);
+                    robot.LinearRelativeMoveInLocal((int)RobotEnvironmentManipulationType.SixAxisArm, 25, 0, 0, 0, 0, 0, 0, 0, 0);
                     robot.WaitForStop();
 
                     log.Info($"Beginning pulse");
@@ -97,7 +97,7 @@ namespace BioAssemblyBot.Core.Orchestration.UnderwritersLaboratories
 
                     log.Info("Shift Robot");
                     // Move +X again
-                    robot.LinearRelativeMoveInLocal(RobotEnvironmentManipulationType.SixAxisArm, 25, 0, 0, 0, 0, 0, 0, 0, 0);
+                    robot.LinearRelativeMoveInLocal((int)RobotEnvironmentManipulationType.SixAxisArm, 25, 0, 0, 0, 0, 0, 0, 0, 0);
                     robot.WaitForStop();
 
                     log.Info("Let in some air");
@@ -106,7 +106,7 @@ namespace BioAssemblyBot.Core.Orchestration.UnderwritersLaboratories
 
                     log.Info("Shift Robot");
                     // Move back
-                    robot.LinearRelativeMoveInLocal(RobotEnvironmentManipulationType.SixAxisArm, -25, 0, 0, 0, 0, 0, 0, 0, 0);
+                    robot.LinearRelativeMoveInLocal((int)RobotEnvironmentManipulationType.SixAxisArm, -25, 0, 0, 0, 0, 0, 0, 0, 0);
                     robot.WaitForStop();
                 }
 
