@@ -68,5 +68,29 @@ namespace CALBETOR.SingleCellDispense.Core.Models.Responses
         /// </summary>
         [Description("Single Cell tool call timed out, likely during a dispense.")]
         SingleCellServiceEndpointTimedOut = 9,
+
+        /// <summary>
+        /// The dispense was cancelled before it finished.
+        /// </summary>
+        [Description("Single Cell tool dispense was cancelled")]
+        Cancelled = 10,
+
+        /// <summary>
+        /// The tool reported a fault and cannot dispense until it is cleared.
+        /// </summary>
+        [Description("Single Cell tool is in a faulted state")]
+        FaultedState = 11,
+
+        /// <summary>
+        /// The tilted nozzle was not found where it was expected.
+        /// </summary>
+        [Description("Single Cell tool tilted nozzle was not detected")]
+        TiltedNozzleNotDetected = 12,
+
+        /// <summary>
+        /// Another process holds the nozzle.
+        /// </summary>
+        [Description("Single Cell tool nozzle is in use by another process")]
+        NozzleInUseByAnotherProcess = 13,
     }
 }
