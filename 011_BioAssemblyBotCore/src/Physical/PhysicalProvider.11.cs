@@ -310,7 +310,7 @@ namespace BioAssemblyBot.Core.Physical {
       totalListUpdates.AddRange(microplateStationsToBeUpdated);
       totalListUpdates.AddRange(microplateStationsToBeReset);
       // Return whether all microplate stations are updateable as well as a list of microplate stations that require updates
-      return (canFullyUpdate: totalListUpdates.Count == 0, microplateStationUpdateList: totalListUpdates);
+      return (canUpdate: totalListUpdates.Count == 0, microplateStations: totalListUpdates);
     }
 
     private void MicroplateStationDataChanged(object sender, EventArgs e) {

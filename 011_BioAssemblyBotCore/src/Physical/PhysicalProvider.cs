@@ -47,6 +47,155 @@ namespace BioAssemblyBot.Core.Physical
 		public ushort LastToolIdentificationSignalRobotArm { get; private set; }
 		private List<DateTime> _lastToolIdentificationReceivedBays;
 
+		/// <summary>
+		/// Builds the physical model from the calibration: tools, the robot, storage bays, stages,
+		/// media containers, HEPA filters, the vision tip detector, the cage and the bay island.
+		/// Then runs the calibration sanity checks, listens to the robot, the microcontroller, the
+		/// light controllers and the single-cell tool, loads the microplate stations and starts
+		/// the temperature shut-off monitor. The devices are handed in by whoever starts the
+		/// program; a null device is simply absent.
+		/// </summary>
+		public PhysicalProvider(IRobotProvider robotProvider, IMicrocontroller microcontroller, IGpioManager io, CalibrationValues calibrationValues,
+			IDispenserProvider dispenser = null, IDualCameraToolSensor toolSensor = null, ILightController lightHeadController = null,
+			ILightController ringLightController = null, IMotorController motorController = null, ISingleCellProvider singleCellProvider = null)
+		{
+			_robotProvider = robotProvider;
+			_microcontroller = microcontroller;
+			_io = io;
+			_calibrationValues = calibrationValues ?? throw new ArgumentNullException(nameof(calibrationValues));
+			ModelSeries = _calibrationValues.Default.ModelSeries;
+			Dispenser = dispenser;
+			ToolSensor = toolSensor;
+			LightHeadController = lightHeadController;
+			RingLightController = ringLightController;
+			MotorController = motorController;
+			SingleCellProvider = singleCellProvider;
+			_physicalObjects = new List<PhysicalObject>();
+
+			var physicalObjectsCalibration = _calibrationValues.PhysicalObjects;
+
+			// Tools come first: the robot reads them to build its tool holder channels.
+			foreach (var tool in physicalObjectsCalibration?.Tools ?? new Tool[0])
+			{
+				_physicalObjects.Add(new Tool(this, tool.ToolType, tool.Identifier)
+				{
+					DisallowedStorageBayNumbers = tool.DisallowedStorageBayNumbers,
+					IsBayTool = tool.IsBayTool,
+					VisionDetectable = tool.VisionDetectable,
+				});
+			}
+
+			var robot = physicalObjectsCalibration?.Robots?.FirstOrDefault();
+			if (robot != null)
+			{
+				_physicalObjects.Add(Robots.RobotFactory.CreateRobot(this, _robotProvider, robot.RobotType, robot.ControllerType, _microcontroller, _io, robot.ToolInputIdentification,
+					robot.ToolDigitalOutputChannel1, robot.ToolDigitalOutputChannel2, robot.ToolDigitalOutputChannel3, robot.ToolDigitalOutputChannel4, robot.ToolDigitalOutputChannel5,
+					robot.HeatingCoolingToolPlcUpdateApplied, robot.MountingBase, robot.Flip, _calibrationValues));
+			}
+
+			// A bay's order is its one-based place among the bays of its type, which picks its
+			// identification channel.
+			var bays = _calibrationValues.StorageBays?.Bays ?? new StorageBay[0];
+			foreach (var bay in bays)
+			{
+				var order = bays.TakeWhile(b => !ReferenceEquals(b, bay)).Count(b => b.Type == bay.Type) + 1;
+				if (bay.IsTemperatureControlled)
+				{
+					_physicalObjects.Add(new TemperatureStorageBay(this, bay.Id, bay.Number, bay.Type, bay.Position, bay.IsCalibrated, _io, bay.DistanceOutsideVector, _calibrationValues, order));
+				}
+				else
+				{
+					_physicalObjects.Add(new StorageBay(this, bay.Id, bay.Number, bay.Type, bay.Position, bay.IsCalibrated, bay.DistanceOutsideVector, _calibrationValues, order));
+				}
+			}
+			var bayCount = bays.Length == 0 ? 0 : bays.Max(b => b.Number) + 1;
+			_lockAddRemoveToolsBays.AddRange(Enumerable.Range(0, bayCount).Select(_ => new object()));
+			_lastToolIdentificationReceivedBays = Enumerable.Repeat(DateTime.MinValue, bayCount).ToList();
+
+			foreach (var stage in physicalObjectsCalibration?.StagesV2 ?? new Calibration.PhysicalObject.StageV2[0])
+			{
+				switch (stage.StageType)
+				{
+					case StageType.HeatingCooling:
+						_physicalObjects.Add(new TemperatureStage(stage.Id, stage.Name, stage.Bounds, stage.TransitionPoints, _calibrationValues, this, _io,
+							stage.FrontLeftCornerAccessible, stage.FrontRightCornerAccessible, stage.BackLeftCornerAccessible, stage.BackRightCornerAccessible) { StageType = stage.StageType });
+						break;
+					case StageType.Rocker:
+						_physicalObjects.Add(new RockerStage(stage.Id, stage.Name, stage.MotorControllerCalbetorIdentifier, stage.MotorIdentifier, stage.StageLevel, stage.MinimumTiltDuration,
+							stage.Bounds, stage.TransitionPoints, _calibrationValues, this, MotorController,
+							stage.FrontLeftCornerAccessible, stage.FrontRightCornerAccessible, stage.BackLeftCornerAccessible, stage.BackRightCornerAccessible) { StageType = stage.StageType });
+						break;
+					default:
+						_physicalObjects.Add(new Stage(stage.Id, stage.Name, stage.Bounds, stage.TransitionPoints, this,
+							stage.FrontLeftCornerAccessible, stage.FrontRightCornerAccessible, stage.BackLeftCornerAccessible, stage.BackRightCornerAccessible) { StageType = stage.StageType });
+						break;
+				}
+			}
+
+			// A media container is temperature controlled when its cooling output is wired.
+			var mediaContainerCooled = _calibrationValues.Channels?.OutputDigital(OutputDigitalEnum.MediaContainerCoolingSignal1, false).HasValue == true;
+			foreach (var mediaContainer in physicalObjectsCalibration?.MediaContainers ?? new MediaContainer[0])
+			{
+				_physicalObjects.Add(mediaContainerCooled
+					? new TemperatureMediaContainer(mediaContainer.Id, mediaContainer.Name, mediaContainer.MediaContainerType, this, _calibrationValues, _io)
+					: new MediaContainer(mediaContainer.Id, mediaContainer.Name, mediaContainer.MediaContainerType, this));
+			}
+
+			foreach (var hepaFilter in physicalObjectsCalibration?.HepaFilters ?? new HepaFilter[0])
+			{
+				_physicalObjects.Add(new HepaFilter(this, hepaFilter.Enabled) { ControlType = hepaFilter.ControlType });
+			}
+
+			foreach (var detector in physicalObjectsCalibration?.VisionTipDetectors ?? new VisionTipDetector[0])
+			{
+				_physicalObjects.Add(new VisionTipDetector(detector.Id, detector.Position, detector.Size, detector.DistanceOutsideVector, this));
+			}
+
+			_physicalObjects.Add(new Cage(this, _calibrationValues));
+			_physicalObjects.Add(new StorageBayIsland(this, _calibrationValues));
+
+			SanityCheckCalibrationValues();
+
+			if (_robotProvider != null)
+			{
+				_robotProvider.OnError += RobotErrorOccurred;
+			}
+
+			if (_microcontroller != null)
+			{
+				_microcontroller.OnRobotToolIdentificationChangedEvent += _Microcontroller_OnRobotToolIdentificationChangedEvent;
+				_microcontroller.OnRobotToolValueChangedEvent += _Microcontroller_OnRobotToolAnalogSignalChangedEvent;
+				_microcontroller.OnRobotToolTemperatureValueChangedEvent += _Microcontroller_OnRobotToolTemperatureAnalogSignalChangedEvent;
+				_microcontroller.OnStorageBayTemperatureValueChangedEvent += _Microcontroller_OnStorageBayToolTemperatureAnalogSignalChangedEvent;
+				_microcontroller.OnStorageBayToolIdentificationChangedEvent += _Microcontroller_OnStorageBayToolIdentificationChangedEvent;
+				_microcontroller.OnStageTemperatureValueChangedEvent += _Microcontroller_OnStageTemperatureValueChangedEvent;
+				_microcontroller.OnMediaContainerTemperatureValueChangedEvent += _Microcontroller_OnMediaContainerTemperatureValueChangedEvent;
+			}
+
+			if (RingLightController != null)
+			{
+				RingLightController.PowerOnComplete += RingLightController_PowerOnComplete;
+				RingLightController.PowerOffComplete += RingLightController_PowerOffComplete;
+			}
+
+			if (LightHeadController != null)
+			{
+				LightHeadController.PowerOnComplete += LightHeadController_PowerOnComplete;
+				LightHeadController.PowerOffComplete += LightHeadController_PowerOffComplete;
+			}
+
+			if (SingleCellProvider != null)
+			{
+				SingleCellProvider.PowerOnComplete += SingleCellProvider_PowerOnComplete;
+				SingleCellProvider.PowerOffComplete += SingleCellProvider_PowerOffComplete;
+			}
+
+			MicroplateStationData.Instance.MicroplateStationDataChanged += MicroplateStationDataChanged;
+			ResetMicroplateStations();
+
+			new System.Threading.Thread(TemperatureControlShutoffTimer) { IsBackground = true, Name = nameof(TemperatureControlShutoffTimer) }.Start();
+		}
+
 		public IEnumerable<PhysicalObject> PhysicalObjects
 		{
 			get

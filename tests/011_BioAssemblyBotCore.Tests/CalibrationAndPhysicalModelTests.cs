@@ -1,0 +1,149 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using BioAssemblyBot.Core.Calibration;
+using BioAssemblyBot.Core.Calibration.Gpio;
+using BioAssemblyBot.Core.Containers;
+using BioAssemblyBot.Core.Physical;
+using MicrocontrollerStandIn;
+using Xunit;
+
+namespace BioAssemblyBot.Core.Tests
+{
+    // The calibration is a process-wide file beside BioAssemblyBot.Core.dll (no CalibrationSuffixBot
+    // setting here, so calibration_.xml), so these tests share one collection and run in turn.
+    [Collection("Calibration file")]
+    public class CalibrationAndPhysicalModelTests : IDisposable
+    {
+        private static readonly string BinFolder = Path.GetDirectoryName(typeof(CalibrationValues).Assembly.Location);
+        private static readonly string CalibrationFile = Path.Combine(BinFolder, "calibration_.xml");
+        private static readonly string Shipped = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "calibration_Default.xml"));
+
+        public CalibrationAndPhysicalModelTests()
+        {
+            File.WriteAllText(CalibrationFile, Shipped);
+            // A commit stamps the in-process cache, so the next read-only call reads the file again.
+            var writable = CalibrationValues.GetWritableLock();
+            try { CalibrationValues.CommitWritableLock(writable); }
+            finally { CalibrationValues.ReleaseWritableLock(); }
+        }
+
+        public void Dispose()
+        {
+            foreach (var file in Directory.GetFiles(BinFolder, "calibration__Version-*.xml"))
+                File.Delete(file);
+        }
+
+        [Fact]
+        public void ShippedCalibrationBuildsToolsBaysAndStages()
+        {
+            var calibration = CalibrationValues.GetReadOnly();
+            var provider = new PhysicalProvider(null, new MicrocontrollerBoard(calibration.Channels), null, calibration);
+
+            Assert.Equal(ModelSeries.Series400, provider.ModelSeries);
+            Assert.Equal(ToolType.Ambient, Assert.Single(provider.Tools).ToolType);
+            Assert.Equal(new[] { 0, 1 }, provider.StorageBays.Select(b => b.Number).OrderBy(n => n));
+            Assert.Equal(StageV2DefaultName, provider.PrimaryStage.Name);
+        }
+
+        private const string StageV2DefaultName = BioAssemblyBot.Core.Calibration.PhysicalObject.StageV2.DefaultName;
+
+        [Fact]
+        public void ToolReportedOnSecondAmbientInputLandsInBayTwo()
+        {
+            var calibration = CalibrationValues.GetReadOnly();
+            var board = new MicrocontrollerBoard(calibration.Channels);
+            var provider = new PhysicalProvider(null, board, null, calibration);
+            StorageBayToolIdentifiedEventArgs raised = null;
+            var done = new ManualResetEventSlim();
+            provider.StorageBayToolChanged += (s, e) => { raised = e; done.Set(); };
+
+            // 2 V on the bay-2 identification input (channel 2) is the calibrated ambient tool.
+            board.SetAnalogInputStateFloat(2, 200);
+
+            Assert.True(done.Wait(5000));
+            var bay = provider.StorageBays.Single(b => b.Number == 1);
+            Assert.Equal(ToolType.Ambient, bay.CurrentTool(false).ToolType);
+            Assert.Null(provider.StorageBays.Single(b => b.Number == 0).CurrentTool(false));
+        }
+
+        [Fact]
+        public void OlderCalibrationIsUpgradedAndItsBackupKept()
+        {
+            File.WriteAllText(CalibrationFile, Shipped.Replace("Version=\"1.9.0.0\"", "Version=\"1.0.0.0\""));
+
+            var writable = CalibrationValues.GetWritableLock();
+            CalibrationValues.ReleaseWritableLock();
+
+            Assert.Equal(typeof(CalibrationValues).Assembly.GetName().Version.ToString(), writable.Version);
+            Assert.Contains("Version=\"1.9.0.0\"", File.ReadAllText(CalibrationFile));
+            Assert.True(File.Exists(Path.Combine(BinFolder, "calibration__Version-1.0.0.0.xml")));
+        }
+
+        [Fact]
+        public void SavedValuesSurviveAReload()
+        {
+            var writable = CalibrationValues.GetWritableLock();
+            try
+            {
+                writable.Default.Speed = 123;
+                CalibrationValues.CommitWritableLock(writable);
+                Assert.Throws<NotSupportedException>(() => CalibrationValues.CommitWritableLock(writable));
+            }
+            finally { CalibrationValues.ReleaseWritableLock(); }
+
+            Assert.Equal(123.0, CalibrationValues.GetReadOnly().Default.Speed);
+        }
+
+        [Fact]
+        public void CalibrationWithoutEmergencyStopInputIsRefused()
+        {
+            var calibration = CalibrationValues.GetReadOnly();
+            calibration.Channels.InputDigitalChannels.RemoveAll(c => c.InputDigitalEnum == InputDigitalEnum.EmergencyPushButton);
+
+            var error = Assert.Throws<Exception>(() => new PhysicalProvider(null, new MicrocontrollerBoard(calibration.Channels), null, calibration));
+            Assert.Contains("emergency stop", error.Message);
+        }
+
+        [Fact]
+        public void RingLightToolWithoutMeasuringPositionIsRefused()
+        {
+            var calibration = CalibrationValues.GetReadOnly();
+            calibration.PhysicalObjects.Tools = calibration.PhysicalObjects.Tools.Concat(new[] { new Tool(null, ToolType.AmbientRingLight365, Guid.NewGuid()) { IsBayTool = true } }).ToArray();
+
+            var error = Assert.Throws<Exception>(() => new PhysicalProvider(null, new MicrocontrollerBoard(calibration.Channels), null, calibration));
+            Assert.Contains("RingLightPosition", error.Message);
+        }
+
+        [Fact]
+        public void StoringMicroplatesLeavesTheStationFileAlone()
+        {
+            Directory.CreateDirectory(Paths.Backups);
+            var savedPlates = File.Exists(Paths.MicroplateData) ? File.ReadAllText(Paths.MicroplateData) : null;
+            var savedStations = File.Exists(Paths.MicroplateStationData) ? File.ReadAllText(Paths.MicroplateStationData) : null;
+            try
+            {
+                File.WriteAllText(Paths.MicroplateStationData, "[]");
+
+                MicroplateData.StoreMicroplates(new List<Microplate> { new Microplate { Name = "Plate96", RowCount = 8, ColumnCount = 12 } });
+
+                Assert.Equal("Plate96", Assert.Single(MicroplateData.GetMicroplates()).Name);
+                Assert.Equal("[]", File.ReadAllText(Paths.MicroplateStationData));
+            }
+            finally
+            {
+                Restore(Paths.MicroplateData, savedPlates);
+                Restore(Paths.MicroplateStationData, savedStations);
+            }
+        }
+
+        private static void Restore(string path, string content)
+        {
+            if (content == null) File.Delete(path);
+            else File.WriteAllText(path, content);
+        }
+    }
+}
