@@ -130,6 +130,12 @@ namespace Calbetor.Data.TissueAssembly
         public double TissueGripperPlacePumpDurationSeconds { get; set; } = 10;
 
         /// <summary>
+        /// Specifies how far (in Z) the tip moves into the assembly surface while the component is
+        /// pumped off; 0 leaves the tip where it is.
+        /// </summary>
+        public double MillimetersToPushTheTipIntoTheAssemblySurface { get; set; }
+
+        /// <summary>
         /// Specifies the 6-axis point used to place the tissue gripper in an ideal location prior
         /// to initiating an assembly operation. For example, near the center of the working volume.
         /// </summary>

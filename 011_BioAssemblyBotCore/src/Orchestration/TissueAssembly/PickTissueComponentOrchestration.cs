@@ -233,7 +233,7 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
                     SetSuccess(false);
                     return;
                 }
-                else if (results.ResponseType == BoreAlignmentResponseType.CenterNotDetected)
+                else if (results.ResponseType == BoreAlignmentResponseType.NoRingDetected)
                 {
                     log.Error("Center not detected.");
                     SetSuccess(false);
@@ -297,7 +297,7 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
 
                         // The pump starts before the tip lowers, so suction is already present
                         // when it reaches the component.
-                        await tipGripperSubsystemClient.StartPumpAsync(PumpRotationalDirection.Forward, configuration.TissueGripperPickPumpDutyCycle, configuration.TissueGripperPumpPwmFrequency).ConfigureAwait(false);
+                        await tipGripperSubsystemClient.StartPumpAsync(PumpRotationalDirection.COUNTERCLOCKWISE, configuration.TissueGripperPickPumpDutyCycle, configuration.TissueGripperPumpPwmFrequency).ConfigureAwait(false);
 
                         robot.LinearRelativeMoveInLocal(1, 0, 0, -componentSource.LowerToPickDistance, 0, 0, 0, 0, 0, 0);
                         robot.WaitForStop();

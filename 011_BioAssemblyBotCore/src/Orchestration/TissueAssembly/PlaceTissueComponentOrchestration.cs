@@ -30,6 +30,11 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
         private readonly string assemblySiteName;
 
         /// <summary>
+        /// The robot's tool coordinate space, as picking uses it.
+        /// </summary>
+        private const int TOOL_NUM = 1;
+
+        /// <summary>
         /// The default empty site name only matches a site configured with an empty name.
         /// </summary>
         public PlaceTissueComponentOrchestration(IRobotProvider robot, string assemblySiteName = "")
@@ -105,7 +110,7 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
                 throw new KeyNotFoundException("Assembly site " + assemblySiteName + " not found in configuration.");
             }
 
-            SixAxisPoint placementPointBefore = site.ToolPlacementBeforePlacing;
+            SixAxisPoint placementPointBefore = site.ToolPlacementBeforeAssembly;
 
             ValidateBeforePlacingPlacementPoint(nameof(placementPointBefore), placementPointBefore.UVW);
 
@@ -173,7 +178,7 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
 
             // The configured distance is negated, so a positive value moves the tool down. Zero
             // skips the drop.
-            double dropDistance = -site.LowerToDetectDistance;
+            double dropDistance = -site.LowerToPlaceDistance;
 
             if (Math.Abs(dropDistance) > double.Epsilon)
             {
@@ -209,7 +214,7 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
                 {
                     throw new Exception("Error detecting colony: " + results.ErrorMessage);
                 }
-                else if (results.ResponseType == BoreAlignmentResponseType.CenterNotDetected)
+                else if (results.ResponseType == BoreAlignmentResponseType.NoMandrelDetected)
                 {
                     log.Warn("Center not detected.");
                     break;
@@ -262,8 +267,8 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
                     {
                         log.Info($"Placement position is close enough - Distance={distanceFromTargetPoint}; Tolerance={configuration.TissueGripperPositionTolerance}");
 
-                        // Reverse rotation pushes the component out of the tip.
-                        await tissueGripperClient.StartPumpAsync(PumpRotationalDirection.Reverse, configuration.TissueGripperPlacePumpDutyCycle, configuration.TissueGripperPumpPwmFrequency).ConfigureAwait(false);
+                        // Clockwise (push) rotation pushes the component out of the tip.
+                        await tissueGripperClient.StartPumpAsync(PumpRotationalDirection.CLOCKWISE, configuration.TissueGripperPlacePumpDutyCycle, configuration.TissueGripperPumpPwmFrequency).ConfigureAwait(false);
 
                         // This Z change is applied as given, with no negation. Its sign in
                         // configuration decides the direction of the move.
@@ -273,9 +278,8 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
 
                         log.Info($"Pumping component off...");
 
-                        // The wait uses the site's detach time in milliseconds, while picking uses
-                        // a duration in seconds from configuration.
-                        await Task.Delay(site.ComponentDetachDurationInMilliseconds).ConfigureAwait(false);
+                        // The wait uses the placing pump duration in seconds from configuration.
+                        await Task.Delay(TimeSpan.FromSeconds(configuration.TissueGripperPlacePumpDurationSeconds)).ConfigureAwait(false);
 
                         break;
                     }

@@ -147,8 +147,8 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
             this.robot.MoveInLocal(
                 intermediatePosition.XYZ,
                 intermediatePosition.UVW.ToPoint3d(),
-                fixturePlateIndex: 1,
-                robotPart: RobotPartArm.Default);
+                coordinateSpace: 1,
+                arm: RobotPartArm.All);
             this.robot.WaitForStop();
 
             this.log.Info("Moving to the waste opening...");
@@ -164,8 +164,8 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
             this.robot.MoveInLocal(
                 targetPosition.XYZ,
                 targetPosition.UVW.ToPoint3d(),
-                fixturePlateIndex: 1,
-                robotPart: RobotPartArm.Default);
+                coordinateSpace: 1,
+                arm: RobotPartArm.All);
             this.robot.WaitForStop();
 
             this.log.Info("Lowering to priming placement...");
@@ -177,12 +177,12 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
             this.robot.MoveInLocal(
                 primingPlacement.XYZ,
                 primingPlacement.UVW.ToPoint3d(),
-                fixturePlateIndex: 1,
-                robotPart: RobotPartArm.Default);
+                coordinateSpace: 1,
+                arm: RobotPartArm.All);
             this.robot.WaitForStop();
 
             var tissueGripperClient = new TissueGripperClient(new Uri(config.TissueGripperServiceBaseUri));
-            await tissueGripperClient.StartPumpAsync(PumpRotationalDirection.Clockwise, config.TissueGripperPumpPrimingDutyCycle, config.TissueGripperPumpPwmFrequency, cancellationToken);
+            await tissueGripperClient.StartPumpAsync(PumpRotationalDirection.CLOCKWISE, config.TissueGripperPumpPrimingDutyCycle, config.TissueGripperPumpPwmFrequency, cancellationToken);
 
             // show the remaining priming time in ten steps while the pump runs
             var outterPrimingIncrement = config.TissueGripperPumpPrimingDurationSeconds / 10d;
@@ -209,8 +209,8 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
             this.robot.MoveInLocal(
                 targetPosition.XYZ,
                 targetPosition.UVW.ToPoint3d(),
-                fixturePlateIndex: 1,
-                robotPart: RobotPartArm.Default);
+                coordinateSpace: 1,
+                arm: RobotPartArm.All);
             this.robot.WaitForStop();
         }
 

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 
 using Calbetor.Hardware.TissueGripper.Core.Models;
 using Calbetor.Hardware.TissueGripper.Core.Models.Requests;
+using Calbetor.Hardware.TissueGripper.Core.Models.Responses;
 
 using log4net;
 
@@ -101,7 +102,7 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
             // IncludeImage is false, so the request asks for alignment results only.
             var request = JsonConvert.SerializeObject(new GetBoreAlignmentRequest()
             {
-                Action = BoreAlignmentContext.PickUp,
+                Action = BoreAlignmentContext.PICKUP,
                 IncludeImage = false
             });
 
@@ -116,13 +117,13 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
         /// <summary>
         /// Returns the state of a computer vision algorithm used to steady the tip gripper over the bore to place a component.
         /// </summary>
-        public async Task<BoreAlignmentResults> GetDropOffBoreAlignmentResultsAsync(CancellationToken cancelToken = default)
+        public async Task<BoreAlignmentResults> GetPlacementBoreAlignmentResultsAsync(CancellationToken cancelToken = default)
         {
             this.log.Info("Sending request to get bore alignment results.");
 
             var request = JsonConvert.SerializeObject(new GetBoreAlignmentRequest()
             {
-                Action = BoreAlignmentContext.DropOff,
+                Action = BoreAlignmentContext.DROPOFF,
                 IncludeImage = false
             });
 
@@ -136,6 +137,29 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
             var results = JsonConvert.DeserializeObject<BoreAlignmentResults>(responseContent);
 
             return results;
+        }
+
+        /// <summary>
+        /// Returns the processed image of the drop-off bore analysis (colony detection), for the
+        /// diagnostic files written while placing.
+        /// </summary>
+        public async Task<byte[]> GetColonyDetectionDiagnosticImageAsync(CancellationToken cancelToken = default)
+        {
+            this.log.Info("Sending request to get the bore alignment diagnostic image.");
+
+            // IncludeImage is true, so the reply carries the processed image beside the results.
+            var request = JsonConvert.SerializeObject(new GetBoreAlignmentRequest()
+            {
+                Action = BoreAlignmentContext.DROPOFF,
+                IncludeImage = true
+            });
+
+            var response = await this.httpClient.PostAsync(this.alignPickUpBoreUri, new StringContent(request, Encoding.UTF8, "application/json"), cancelToken);
+            response.EnsureSuccessStatusCode();
+            var responseContent = await response.Content.ReadAsStringAsync();
+            var results = JsonConvert.DeserializeObject<GetBoreAlignmentResponse>(responseContent);
+
+            return results?.ImageData;
         }
 
         #endregion

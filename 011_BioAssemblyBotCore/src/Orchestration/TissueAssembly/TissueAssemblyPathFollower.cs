@@ -57,11 +57,11 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
             if (path == null)
                 throw new KeyNotFoundException("No path found named " + pathName);
 
-            // Waypoints are matched to a path by name and ordered by their Index, so the array
-            // position used below is not the stored Index value.
+            // Waypoints are matched to a path by name and ordered by their Order, so the array
+            // position used below is not the stored Order value.
             PipetteWayPoint[] wayPoints = pipettePathData.WayPoints
                 .Where(wp => wp.PathName == pathName)
-                .OrderBy(wp => wp.Index)
+                .OrderBy(wp => wp.Order)
                 .ToArray();
 
             // Empty path, nothing to do here.
@@ -117,7 +117,7 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
 
                         wayPoints = pipettePathData.WayPoints
                             .Where(wp => wp.PathName == path.Name)
-                            .OrderBy(wp => wp.Index)
+                            .OrderBy(wp => wp.Order)
                             .ToArray();
 
                         // Skips the index increment at the bottom so the called path starts at its
@@ -253,7 +253,7 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
                 // run and the next caller is popped.
                 wayPoints = pipettePathData.WayPoints
                     .Where(wp => wp.PathName == path.Name)
-                    .OrderBy(wp => wp.Index)
+                    .OrderBy(wp => wp.Order)
                     .ToArray();
 
 
@@ -283,7 +283,7 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
 
                             wayPoints = pipettePathData.WayPoints
                                 .Where(wp => wp.PathName == path.Name)
-                                .OrderBy(wp => wp.Index)
+                                .OrderBy(wp => wp.Order)
                                 .ToArray();
 
                             // Restarts at waypoint 0 of the called path without incrementing the

@@ -70,16 +70,16 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
                     case TissueGripperPumpOperation.Pull:
                         // The value shown with % is the raw fraction, so 0.5 appears as 0.5 %.
                         robot.StepDescription = $"Pulling {this.dutyCycle} %.";
-                        log.Info($"Pulling with direction = {PumpRotationalDirection.Counterclockwise}, dutyCycle={this.dutyCycle} %, frequency={assemblyConfig.TissueGripperPumpPwmFrequency} Hz");
+                        log.Info($"Pulling with direction = {PumpRotationalDirection.COUNTERCLOCKWISE}, dutyCycle={this.dutyCycle} %, frequency={assemblyConfig.TissueGripperPumpPwmFrequency} Hz");
 
-                        client.StartPumpAsync(PumpRotationalDirection.Counterclockwise, this.dutyCycle, assemblyConfig.TissueGripperPumpPwmFrequency).Wait();
+                        client.StartPumpAsync(PumpRotationalDirection.COUNTERCLOCKWISE, this.dutyCycle, assemblyConfig.TissueGripperPumpPwmFrequency).Wait();
 
                         break;
                     case TissueGripperPumpOperation.Push:
                         robot.StepDescription = $"Pushing {this.dutyCycle} %.";
-                        log.Info($"Pushing with direction = {PumpRotationalDirection.Clockwise}, dutyCycle={this.dutyCycle} %, frequency={assemblyConfig.TissueGripperPumpPwmFrequency} Hz");
+                        log.Info($"Pushing with direction = {PumpRotationalDirection.CLOCKWISE}, dutyCycle={this.dutyCycle} %, frequency={assemblyConfig.TissueGripperPumpPwmFrequency} Hz");
 
-                        client.StartPumpAsync(PumpRotationalDirection.Clockwise, this.dutyCycle, assemblyConfig.TissueGripperPumpPwmFrequency).Wait();
+                        client.StartPumpAsync(PumpRotationalDirection.CLOCKWISE, this.dutyCycle, assemblyConfig.TissueGripperPumpPwmFrequency).Wait();
 
                         break;
                     default:
