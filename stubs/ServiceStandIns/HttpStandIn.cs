@@ -67,11 +67,18 @@ namespace ServiceStandIns
                 reply = e.Message;
             }
             var bytes = Encoding.UTF8.GetBytes(reply ?? string.Empty);
-            context.Response.StatusCode = status;
-            context.Response.ContentType = contentType;
-            context.Response.ContentLength64 = bytes.Length;
-            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            context.Response.Close();
+            try
+            {
+                context.Response.StatusCode = status;
+                context.Response.ContentType = contentType;
+                context.Response.ContentLength64 = bytes.Length;
+                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                context.Response.Close();
+            }
+            catch (Exception)
+            {
+                // the listener already answered (e.g. 411 for a POST without a length) or the client went away
+            }
         }
 
         protected abstract string Handle(HttpListenerRequest request, string body, out int status, ref string contentType);
