@@ -1,0 +1,134 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using BioAssemblyBot.Core.Calibration;
+using BioAssemblyBot.Core.MotorController;
+using BioAssemblyBot.Core.Orchestration.Components;
+using BioAssemblyBot.Core.Orchestration.Interfaces;
+using BioAssemblyBot.Core.Orchestration.RockerStages;
+using BioAssemblyBot.Core.Orchestration.TissueAssembly;
+using BioAssemblyBot.Core.Physical;
+using BioAssemblyBot.Core.Provider;
+using BioAssemblyBot.Core.Tests.Tools;
+using Calbetor.Data.TissueAssembly;
+using Calbetor.Hardware.TissueGripper.Core.Models;
+using ServiceStandIns;
+using TissueGripperServer;
+using Xunit;
+
+namespace BioAssemblyBot.Core.Tests
+{
+    /// <summary>
+    /// The process orchestrations run through a Conductor against the stand-ins: the tissue gripper
+    /// and inference services (stubs/TissueGripperServer) and the motor REST service behind the
+    /// rocker stages (stubs/ServiceStandIns).
+    /// </summary>
+    public sealed class ProcessTests : IClassFixture<OrchestrationCalibrationFile>, IDisposable
+    {
+        private readonly TissueGripper _gripper = new TissueGripper();
+        private readonly string _savedConfiguration;
+        private readonly InterfaceFake<IRobotProvider> _robot = new InterfaceFake<IRobotProvider>();
+        private readonly InterfaceFake<IEventSender> _events = new InterfaceFake<IEventSender>();
+
+        public ProcessTests()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Paths.TissueAssembly));
+            _savedConfiguration = File.Exists(Paths.TissueAssembly) ? File.ReadAllText(Paths.TissueAssembly) : null;
+            new AutomatedTissueAssemblyConfiguration
+            {
+                TissueGripperServiceBaseUri = _gripper.BaseUri.ToString(),
+                TissueAssemblyInferenceServiceBaseUri = _gripper.BaseUri.ToString(),
+            }.SaveAsync(Paths.TissueAssembly).Wait();
+        }
+
+        public void Dispose()
+        {
+            if (_savedConfiguration == null) File.Delete(Paths.TissueAssembly);
+            else File.WriteAllText(Paths.TissueAssembly, _savedConfiguration);
+            _gripper.Dispose();
+        }
+
+        private static OrchestratalToken Run(IOrchestration orchestration)
+        {
+            var token = new OrchestratalToken(orchestration);
+            new Conductor().Process(token);
+            return token;
+        }
+
+        [Fact]
+        public void GripperPumpPullsAtTheGivenDutyCycleThenStops()
+        {
+            var pull = Run(new TissueGripperPumpOrchestration(_robot.Object, _events.Object, TissueGripperPumpOperation.Pull, 0.4));
+
+            Assert.Equal(OrchestratalStatus.Finished, pull.Result);
+            Assert.True(_gripper.PumpRunning);
+            Assert.Equal(PumpRotationalDirection.COUNTERCLOCKWISE, _gripper.PumpDirection);
+            Assert.Equal(0.4, _gripper.PumpDutyCycle);
+            Assert.Equal(10_000, _gripper.PumpFrequency);
+
+            Assert.Equal(OrchestratalStatus.Finished, Run(new TissueGripperPumpOrchestration(_robot.Object, _events.Object, TissueGripperPumpOperation.Stop)).Result);
+            Assert.False(_gripper.PumpRunning);
+        }
+
+        [Fact]
+        public void GripperPumpOutsideTheDutyCycleRangeIsRefusedBeforeTheServiceIsCalled()
+        {
+            var push = Run(new TissueGripperPumpOrchestration(_robot.Object, _events.Object, TissueGripperPumpOperation.Push, 1.5));
+
+            Assert.Equal(OrchestratalStatus.Faulted, push.Result);
+            Assert.Equal("Duty cycle must be between [0,1].", push.FailureReasons.Single().Message);
+            Assert.Equal(0, _gripper.PumpRuns);
+        }
+
+        [Fact]
+        public async Task InferenceClientReportsTheBoreOffsetsAndMissingPartsPerContext()
+        {
+            var client = new TissueAssemblyInferenceClient(_gripper.BaseUri);
+            _gripper.DropOffOffset = new[] { 1.5f, -2f };
+            _gripper.RingAtPickUp = false;
+
+            var placement = await client.GetPlacementBoreAlignmentResultsAsync();
+            var pickUp = await client.GetPickUpBoreAlignmentResultsAsync();
+            var image = await client.GetColonyDetectionDiagnosticImageAsync();
+
+            Assert.Equal(BoreAlignmentResponseType.Success, placement.ResponseType);
+            Assert.Equal(BoreAlignmentContext.DROPOFF, placement.Context);
+            Assert.Equal(1.5f, placement.XOffset);
+            Assert.Equal(-2f, placement.YOffset);
+            Assert.Equal(BoreAlignmentResponseType.NoRingDetected, pickUp.ResponseType);
+            Assert.Equal((byte)'B', image[0]);
+            Assert.Equal((byte)'M', image[1]);
+        }
+
+        [Fact]
+        public async Task RockerStagesTiltLeftLevelAndRightOnTheirMotor()
+        {
+            using (var service = new MotorServiceStandIn(0, new[] { "M1" }))
+            {
+                var motor = new MotorControllerClient("127.0.0.1", service.Port);
+                var stage = new RockerStage(Guid.NewGuid(), "Rocker", "M1", 1, 1000, 0, null, null, null, null, motor, true, true, true, true);
+                var physical = new InterfaceFake<IPhysicalProvider>().Set(nameof(IPhysicalProvider.RockerStages), new List<RockerStage> { stage });
+                var positions = new List<double>();
+
+                foreach (var move in new IOrchestration[]
+                {
+                    new MoveLeftRockerStagesOrchestration(physical.Object, _events.Object),
+                    new MoveLevelRockerStagesOrchestration(physical.Object, _events.Object),
+                    new MoveRightRockerStagesOrchestration(physical.Object, _events.Object),
+                })
+                {
+                    Assert.Equal(OrchestratalStatus.Finished, Run(move).Result);
+                    while (await motor.GetIsBusyAsync("M1", 1))
+                        await Task.Delay(20);
+                    positions.Add(await motor.GetAbsolutePositionAsync("M1", 1));
+                }
+
+                Assert.Equal(4000 - 4 * 8 * 17.8, positions[0], 1);
+                Assert.Equal(4000, positions[1], 1);
+                Assert.Equal(4000 + 4 * 8 * 17.8, positions[2], 1);
+            }
+        }
+    }
+}
