@@ -74,6 +74,59 @@ namespace BioAssemblyBot.Core.Orchestration.Pick_And_Place
         private RobotPartArm LastKnownToolOrientationPointArm;
 
         /// <summary>
+        /// Follows the pick and place path named <paramref name="pathName"/>, downloaded from the
+        /// pick and place service the calibration names; the gripper is the motor the calibration
+        /// names on the motor controller service.
+        /// </summary>
+        public FollowPickAndPlacePathOrchestration(
+            IRobotProvider robot,
+            IPhysicalProvider physical,
+            IBioStorageBotController bioStorageBotController,
+            IGantryController gantryController,
+            IImagerController imagerController,
+            IIncubatorController incubatorController,
+            IMicroscopeController microscopeController,
+            IEventSender eventSender,
+            string pathName,
+            bool useHighPower,
+            string microplateIdentifier = null,
+            int? startSequenceIndex = null,
+            int? endSequenceIndex = null)
+            : base(robot, "Follow Pick And Place Path")
+        {
+            var calibration = ReadOnlyCalibration.MechanicalPickAndPlace;
+            Logger = LogManager.GetLogger(typeof(FollowPickAndPlacePathOrchestration));
+            PhysicalProvider = physical;
+            BioStorageBot = bioStorageBotController;
+            Gantry = gantryController;
+            Imager = imagerController;
+            Incubator = incubatorController;
+            Microscope = microscopeController;
+            EventProcessor = eventSender;
+            PathName = pathName;
+            EnabledPowerHigh = useHighPower;
+            MicroplateName = microplateIdentifier;
+            StartSequenceIndex = startSequenceIndex;
+            EndSequenceIndex = endSequenceIndex;
+
+            RobotName = calibration.PickAndPlaceServiceAddress;
+            GripperControllerAddress = calibration.PickAndPlaceDeviceIdentifier;
+            GripperControllerTimeout = calibration.PickAndPlaceAxisNumber;
+            if (BioAssemblyBot.Core.Converters.ServiceAddress.TryParse(calibration.MotorControllerServiceAddress, out string motorHost, out int motorPort))
+            {
+                GripperController = new MotorController.MotorControllerClient(motorHost, motorPort);
+            }
+
+            MotorEnablingDelay = calibration.CheckGripperPositionFrequency;
+            GripperMoveTimeout = calibration.GripperStallTimeout;
+            ForceDetectionTolerance = calibration.GripperPositionTolerance;
+            GripperRunCurrent = calibration.MotorRunCurrent;
+            ForceDetectionRunCurrent = calibration.MotorRunCurrentAutoSensing;
+            ForceDetectionPosition = calibration.MaximumGripPosition;
+            source = new CancellationTokenSource();
+        }
+
+        /// <summary>
         /// <inheritdoc />
         /// </summary>
         public override void Execute()
@@ -496,6 +549,8 @@ namespace BioAssemblyBot.Core.Orchestration.Pick_And_Place
                             var currentPoint = Robot.GetFullPositionAsSixAxisPoint(1);
                             OrchestratalToken flipToken = OrchestrationFactory.CreateMoveToAndFlipArmOrchestration(Robot, EventProcessor, PhysicalProvider, currentPoint.Arm);
                             new Conductor().Process(flipToken);
+                            if (flipToken.Result != OrchestratalStatus.Finished)
+                                throw new Exception($"Flipping the arm failed: {string.Join(" ", flipToken.FailureReasons.Select(r => r.Message))}");
 
                             // The point after the flip is read back from the robot, because the
                             // flip orchestration decides the final pose.
@@ -1344,6 +1399,36 @@ namespace BioAssemblyBot.Core.Orchestration.Pick_And_Place
             }
 
             throw new InvalidOperationException($"Failed to download paths after #{attempts} attempts");
+        }
+
+        /// <summary>
+        /// Moves the microplates stacked above the wanted one (topmost first) onto other stations
+        /// with room in the station's group; false when the station is in no group or a plate has
+        /// nowhere to go.
+        /// </summary>
+        private async Task<bool> TryMoveMicroplatesAboveAsync(List<string> microplatesAbove, MicroplateStation station, PickAndPlaceWayPoint wayPoint, bool continuousPath)
+        {
+            if (microplatesAbove == null || microplatesAbove.Count == 0)
+                return true;
+
+            var group = PhysicalProvider.MicroplateStationGroups.FirstOrDefault(g => g.MicroplateStationNames.Contains(station.Name));
+            if (group == null)
+                return false;
+
+            foreach (string microplateIdentifier in microplatesAbove)
+            {
+                var destination = PhysicalProvider.GetMicroplateStationWithRoom(group, station);
+                if (destination == null)
+                    return false;
+
+                Logger.Info($"Moving microplate {microplateIdentifier} from station {station.Name} to station {destination.Name}.");
+                var moveWayPoint = wayPoint.Clone();
+                moveWayPoint.MicroplateIdentifier = microplateIdentifier;
+                await PopMicroplateAsync(moveWayPoint, station, continuousPath);
+                await PushMicroplateAsync(moveWayPoint, destination, continuousPath);
+            }
+
+            return true;
         }
 
         private void SetPickAndPlaceToolDisconnected()
