@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -132,7 +133,9 @@ namespace BioAssemblyBot.Core.Tests.Tools
                 calibration.ProxiedTools.Add(new TcpProxyTool { ToolType = ToolType.AmbientPipette, ListenPort = listenPort });
                 var rig = new ToolRig(ToolType.AmbientPipette);
                 new ToolTcpProxy(calibration, new InterfaceFake<IMicrocontroller>().Object, rig.Physical.Object);
-                await Task.Delay(1000); // the proxy reads the robot's tool (half a second) before it listens
+                // The proxy reads the robot's tool (half a second) before it listens.
+                for (int i = 0; i < 100 && !System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == listenPort); i++)
+                    await Task.Delay(100);
 
                 var pipette = Pipette(listenPort, rig.Provider.Object);
                 Assert.False((await pipette.InitializeAndHomePipetteAsync()).IsError);
