@@ -15,8 +15,6 @@ using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.SingleCell;
 using log4net;
 using Newtonsoft.Json;
-using static BioAssemblyBot.ComputerVision.CameraTools;
-using Robot = BioAssemblyBot.Core.Robots.Robot;
 
 #endregion
 
@@ -62,7 +60,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         if (cancellationToken.IsCancellationRequested)
                         {
                             const string msg = "FollowPath Canceled in SELROVO";
-                            fqe.Info(msg);
+                            _logger.Info(msg);
                             throw new TaskCanceledException(msg);
                         }
 
@@ -77,7 +75,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         if (cancellationToken.IsCancellationRequested)
                         {
                             const string msg = "FollowPath Canceled in SELROVO";
-                            fqe.Info(msg);
+                            _logger.Info(msg);
                             throw new TaskCanceledException(msg);
                         }
 
@@ -94,7 +92,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         if (cancellationToken.IsCancellationRequested)
                         {
                             const string msg = "FollowPath Canceled in SELROVO";
-                            fqe.Info(msg);
+                            _logger.Info(msg);
                             throw new TaskCanceledException(msg);
                         }
 
@@ -107,7 +105,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         if (cancellationToken.IsCancellationRequested)
                         {
                             const string msg = "FollowPath Canceled in SELROVO";
-                            fqe.Info(msg);
+                            _logger.Info(msg);
                             throw new TaskCanceledException(msg);
                         }
 
@@ -216,7 +214,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                     if (cancellationToken.IsCancellationRequested)
                     {
                         const string msg = "FollowPath Canceled in SELROVO";
-                        fqe.Info(msg);
+                        _logger.Info(msg);
                         throw new TaskCanceledException(msg);
                     }
                 }
@@ -240,14 +238,14 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
         {
             if (!ReadOnlyCalibration.SingleCell.ClogBurstAllowed)
             {
-                fqe.Info("Clog burst is not allowed by the calibration");
+                _logger.Info("Clog burst is not allowed by the calibration");
                 return false;
             }
 
             if (!GoToWashStationSprayNozzle(washStationName, out SixAxisPoint transitionPt, out SixAxisPoint northWestPt,
                                             out SixAxisPoint sprayNotLoc, out SixAxisPoint sprayLoc))
             {
-                fqe.Error("Clog burst: wash station " + washStationName + " could not be located");
+                _logger.Error("Clog burst: wash station " + washStationName + " could not be located");
                 return false;
             }
 
@@ -262,7 +260,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                 raised.XYZ.Z = transitionPt.XYZ.Z;
                 if (!Robot.MoveToPoint(raised))
                 {
-                    fqe.Error($"ERROR: raised: {raised.XYZ.X}, {raised.XYZ.Y}, {raised.XYZ.Z}, " +
+                    _logger.Error($"ERROR: raised: {raised.XYZ.X}, {raised.XYZ.Y}, {raised.XYZ.Z}, " +
                               $"{raised.UVW.U}, {raised.UVW.V}, {raised.UVW.W}");
                     return false;
                 }
@@ -287,7 +285,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
             // goes directly to original.
             if (returnHeight != 0 && !Robot.MoveToPoint(raised))
             {
-                fqe.Error($"ERROR: raised: {raised.XYZ.X}, {raised.XYZ.Y}, {raised.XYZ.Z}, " +
+                _logger.Error($"ERROR: raised: {raised.XYZ.X}, {raised.XYZ.Y}, {raised.XYZ.Z}, " +
                           $"{raised.UVW.U}, {raised.UVW.V}, {raised.UVW.W}");
                 return false;
             }
@@ -296,7 +294,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
             // because the burst itself has already been done.
             if (!Robot.MoveToPoint(original))
             {
-                fqe.Error($"ERROR: original: {original.XYZ.X}, {original.XYZ.Y}, {original.XYZ.Z}, " +
+                _logger.Error($"ERROR: original: {original.XYZ.X}, {original.XYZ.Y}, {original.XYZ.Z}, " +
                           $"{original.UVW.U}, {original.UVW.V}, {original.UVW.W}");
             }
 
@@ -323,11 +321,11 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
             {
                 microplate.GetApproximateWellSize(1.5f, out _, out _, out float approximateWellDiameter);
                 returnDiameter = Math.Min(approximateWellDiameter / 2, returnDiameter);
-                fqe.Info($@"{Name} Dispense Into Container Using Sweep: sweepDiameter Was Reduced To {returnDiameter}");
+                _logger.Info($@"{Name} Dispense Into Container Using Sweep: sweepDiameter Was Reduced To {returnDiameter}");
             }
             catch (Exception e)
             {
-                fqe.Info($@"{Name} Error Calculating True SweepDiameter From Container: {e.Message}. Using {returnDiameter} for SweepDiameter");
+                _logger.Info($@"{Name} Error Calculating True SweepDiameter From Container: {e.Message}. Using {returnDiameter} for SweepDiameter");
             }
             return returnDiameter;
         }

@@ -19,7 +19,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
     {
         #region Public Methods
 
-        public override async Task StartOrchestration(
+        public async Task StartOrchestration(
             Guid autoSaveId,
             Guid mainCorrelationId,
             string sliceId,
@@ -32,7 +32,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
             Status = OrchestratalStatus.Executing;
             // The run uses the token of the instance's own source, and the finally block cancels
             // that source after every run.
-            _cancellationToken = _cancellationTokenSource.Token;
+            _orchestrationCancellationTokenToUse = _orchestrationCancellationTokenSourceUsed.Token;
 
             _singleCellPaths = GetSingleCellPaths();
             _singleCellPath = _singleCellPaths.Paths.FirstOrDefault(path =>
@@ -61,11 +61,11 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                     _singleCellPaths,
                     _signleCellOrchestrationManager,
                     _pipettingToolManager,
-                    _cancellationToken);
+                    _orchestrationCancellationTokenToUse);
 
                 // A cancellation during tip loading ends the run before calibration is checked.
                 // The finally block then sets Status to Faulted.
-                if (_cancellationToken.IsCancellationRequested)
+                if (_orchestrationCancellationTokenToUse.IsCancellationRequested)
                 {
                     var message = "Cancellation";
                     Log.Error(message);
@@ -97,7 +97,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                 Robot.SetCollisionDetection(true);
 
                 Robot.StepDescription = "Beginning calibration";
-                await _signleCellOrchestrationManager.TryWaitForIdleAsync(_cancellationToken);
+                await _signleCellOrchestrationManager.TryWaitForIdleAsync(_orchestrationCancellationTokenToUse);
 
                 // follow the selected path
                 await RunSingleCellPathAsync(
@@ -107,7 +107,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                     _singleCellPaths,
                     microplates,
                     tipStations,
-                    _cancellationToken);
+                    _orchestrationCancellationTokenToUse);
 
                 Robot.SetCollisionDetection(false);
                 Robot.StepDescription = "";
@@ -148,9 +148,9 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                 Robot.PropertyChanged -= OnRobotPropertyChanged;
                 Robot.StepDescription = string.Empty;
                 // Cancelling the source at the end stops any work still tied to this run's token.
-                if (!_cancellationToken.IsCancellationRequested)
+                if (!_orchestrationCancellationTokenToUse.IsCancellationRequested)
                 {
-                    _cancellationTokenSource.Cancel();
+                    _orchestrationCancellationTokenSourceUsed.Cancel();
                 }
 
                 // Any active print state is put back to Ready, so a failed or cancelled run does
@@ -166,7 +166,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                 // recorded as Faulted and a calibration failure as Finished.
                 if (Status == OrchestratalStatus.Executing)
                 {
-                    Status = _cancellationToken.IsCancellationRequested
+                    Status = _orchestrationCancellationTokenToUse.IsCancellationRequested
                         ? OrchestratalStatus.Faulted
                         : OrchestratalStatus.Finished;
                 }

@@ -30,7 +30,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
             if (token.IsCancellationRequested)
             {
                 var cancelMessage = o.aff(-86245488);
-                _log.Info(cancelMessage);
+                _logger.Info(cancelMessage);
                 throw new TaskCanceledException(cancelMessage);
             }
 
@@ -72,7 +72,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
             // The start pose seeds lastPosition and lastOrientation. MoveToPosition compares its
             // target against these to skip moves that would not change anything.
             var startPosition = Robot.GetFullPositionAsSixAxisPoint();
-            _log.Info(string.Format(o.aff(-86245406), pathToFollow.Name, startPosition));
+            _logger.Info(string.Format(o.aff(-86245406), pathToFollow.Name, startPosition));
             var lastPosition = new Point3d(startPosition.XYZ.X, startPosition.XYZ.Y, startPosition.XYZ.Z);
             var lastOrientation = new Point3d(startPosition.UVW.U, startPosition.UVW.V, startPosition.UVW.W);
 
@@ -83,7 +83,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                 if (token.IsCancellationRequested)
                 {
                     var stepCancelMessage = string.Format(o.aff(-86245572), index);
-                    _log.Info(stepCancelMessage);
+                    _logger.Info(stepCancelMessage);
                     throw new TaskCanceledException(stepCancelMessage);
                 }
                 // PrintState is set again on every step because nested FollowPathAsync calls and
@@ -105,7 +105,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                     }
                 }
 
-                _log.Info(string.Format(o.aff(-86245729), pathToFollow.Name, wayPoint.Name, wayPoint.Action));
+                _logger.Info(string.Format(o.aff(-86245729), pathToFollow.Name, wayPoint.Name, wayPoint.Action));
                 Robot.StepDescription = o.aff(-86245680) + pathToFollow.Name + o.aff(-86270359) + wayPoint.Name;
                 switch (wayPoint.Action)
                 {
@@ -124,11 +124,11 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                                 if (token.IsCancellationRequested)
                                 {
                                     var canceledMessage = o.aff(-86245636);
-                                    _log.Info(canceledMessage);
+                                    _logger.Info(canceledMessage);
                                     throw new TaskCanceledException(canceledMessage);
                                 }
                                 var notReadyMessage = o.aff(-86245817);
-                                _log.Error(notReadyMessage);
+                                _logger.Error(notReadyMessage);
                                 throw new Exception(notReadyMessage);
                             }
 
@@ -140,38 +140,38 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             var numberOfEvents = wayPoint.NumberOfEvents;
                             if (_numberOfEventsOverride.HasValue)
                             {
-                                _log.Info(string.Format(o.aff(-86245999), wayPoint.NumberOfEvents) + string.Format(o.aff(-86245918), _numberOfEventsOverride));
+                                _logger.Info(string.Format(o.aff(-86245999), wayPoint.NumberOfEvents) + string.Format(o.aff(-86245918), _numberOfEventsOverride));
                                 numberOfEvents = _numberOfEventsOverride.Value;
                             }
 
                             var lowerEventThreshold = wayPoint.LowerEventThreshold;
                             if (_lowerEventThresholdOverride.HasValue)
                             {
-                                _log.Info(string.Format(o.aff(-86246135), wayPoint.LowerEventThreshold) + string.Format(o.aff(-86245918), _lowerEventThresholdOverride));
+                                _logger.Info(string.Format(o.aff(-86246135), wayPoint.LowerEventThreshold) + string.Format(o.aff(-86245918), _lowerEventThresholdOverride));
                                 lowerEventThreshold = _lowerEventThresholdOverride.Value;
                             }
 
                             var upperEventThreshold = wayPoint.UpperEventThreshold;
                             if (_upperEventThresholdOverride.HasValue)
                             {
-                                _log.Info(string.Format(o.aff(-86246057), wayPoint.UpperEventThreshold) + string.Format(o.aff(-86245918), _upperEventThresholdOverride));
+                                _logger.Info(string.Format(o.aff(-86246057), wayPoint.UpperEventThreshold) + string.Format(o.aff(-86245918), _upperEventThresholdOverride));
                                 upperEventThreshold = _upperEventThresholdOverride.Value;
                             }
 
                             var hasTipExtension = wayPoint.HasTipExtension;
                             if (_hasTipExtensionOverride.HasValue)
                             {
-                                _log.Info(string.Format(o.aff(-86246235), wayPoint.HasTipExtension) + string.Format(o.aff(-86245918), _hasTipExtensionOverride));
+                                _logger.Info(string.Format(o.aff(-86246235), wayPoint.HasTipExtension) + string.Format(o.aff(-86245918), _hasTipExtensionOverride));
                                 hasTipExtension = _hasTipExtensionOverride.Value;
                             }
 
                             await _dispenser.SetInitializationRequest(token, numberOfEvents, lowerEventThreshold, upperEventThreshold, hasTipExtension, wayPoint.HoldingPressureMbar);
-                            _log.Info(string.Format(o.aff(-86246387), numberOfEvents) + string.Format(o.aff(-86246322), lowerEventThreshold, upperEventThreshold));
+                            _logger.Info(string.Format(o.aff(-86246387), numberOfEvents) + string.Format(o.aff(-86246322), lowerEventThreshold, upperEventThreshold));
                         }
                         catch (TaskCanceledException TaskCanceledException) when (!(TaskCanceledException.InnerException is TimeoutException))
                         {
                             var message = o.aff(-86246315);
-                            _log.Error(message);
+                            _logger.Error(message);
                             EventLog.AddEvent(message);
                             StopMotion();
                             // Returning here ends this FollowPathAsync call without running the
@@ -191,7 +191,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             // The new Exception keeps only the message text. The original stack
                             // trace and type are lost to callers.
                             var message = o.aff(-86248500) + Exception.Message + o.aff(-86364880);
-                            _log.Error(message);
+                            _logger.Error(message);
                             throw new Exception(message);
                         }
                         break;
@@ -207,16 +207,16 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             if (_durationOverride.HasValue)
                             {
                                 aspirationDuration = _durationOverride.Value;
-                                _log.Info(string.Format(o.aff(-86248480), wayPoint.Duration) + string.Format(o.aff(-86248667), aspirationDuration));
+                                _logger.Info(string.Format(o.aff(-86248480), wayPoint.Duration) + string.Format(o.aff(-86248667), aspirationDuration));
                             }
 
                             await AspirateFromMediaStationAsync(token, runId, wayPoint.MediaStationName, aspirationDuration, wayPoint.AspirationMustContainEvents, false);
-                            _log.Info(string.Format(o.aff(-86248631), aspirationDuration));
+                            _logger.Info(string.Format(o.aff(-86248631), aspirationDuration));
                         }
                         catch (TaskCanceledException TaskCanceledException) when (!(TaskCanceledException.InnerException is TimeoutException))
                         {
                             var message = o.aff(-86248603);
-                            _log.Error(message);
+                            _logger.Error(message);
                             EventLog.AddEvent(message);
                             StopMotion();
                             return;
@@ -228,7 +228,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         catch (Exception Exception)
                         {
                             var message = o.aff(-86248757) + Exception.Message + o.aff(-86364880);
-                            _log.Error(message);
+                            _logger.Error(message);
                             throw new Exception(message);
                         }
                         break;
@@ -245,31 +245,31 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             if (_pressureOverride.HasValue)
                             {
                                 dispensePressure = (float)_pressureOverride.Value;
-                                _log.Info(string.Format(o.aff(-86248732), wayPoint.PressureMbar) + string.Format(o.aff(-86248918), dispensePressure));
+                                _logger.Info(string.Format(o.aff(-86248732), wayPoint.PressureMbar) + string.Format(o.aff(-86248918), dispensePressure));
                             }
 
                             // Only the pressure is overridden here. The event count and thresholds
                             // come from the waypoint even when init-time overrides are set.
                             dispenseResponse = await DispenseEventsAsync(token, wayPoint, wayPoint.NumberOfEvents, wayPoint.MicroplateName, wayPoint.WasteStationName, wayPoint.WashStationName, wayPoint.Duration, wayPoint.SingleCellApproachDistance, dispensePressure, runId);
-                            _log.Info(string.Format(o.aff(-86248886), dispensePressure, dispenseResponse));
+                            _logger.Info(string.Format(o.aff(-86248886), dispensePressure, dispenseResponse));
                         }
                         catch (System.ArgumentException ArgumentException)
                         {
                             var message = o.aff(-86248842) + ArgumentException.Message;
-                            _log.Error(message);
+                            _logger.Error(message);
                             throw;
                         }
                         catch (TaskCanceledException TaskCanceledException) when (!(TaskCanceledException.InnerException is TimeoutException))
                         {
                             var message = o.aff(-86249069);
-                            _log.Error(message);
+                            _logger.Error(message);
                             EventLog.AddEvent(message);
                             throw;
                         }
                         catch (Exception Exception)
                         {
                             var message = string.Format(o.aff(-86248992), wayPoint.NumberOfEvents) + string.Format(o.aff(-86249180), wayPoint.LowerEventThreshold, wayPoint.UpperEventThreshold) + o.aff(-86249143) + Exception.Message;
-                            _log.Error(message);
+                            _logger.Error(message);
                             throw new Exception(message);
                         }
 
@@ -286,7 +286,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         catch (TaskCanceledException TaskCanceledException) when (!(TaskCanceledException.InnerException is TimeoutException))
                         {
                             var message = o.aff(-86249127);
-                            _log.Error(message);
+                            _logger.Error(message);
                             EventLog.AddEvent(message);
                             StopMotion();
                             return;
@@ -298,7 +298,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         catch (Exception Exception)
                         {
                             var message = o.aff(-86249278) + Exception.Message + o.aff(-86364880);
-                            _log.Error(message);
+                            _logger.Error(message);
                             throw new Exception(message);
                         }
                         break;
@@ -312,7 +312,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             if (_pressureOverride.HasValue)
                             {
                                 purgePressure = (float)_pressureOverride.Value;
-                                _log.Info(string.Format(o.aff(-86249217), wayPoint.PressureMbar) + string.Format(o.aff(-86248918), purgePressure));
+                                _logger.Info(string.Format(o.aff(-86249217), wayPoint.PressureMbar) + string.Format(o.aff(-86248918), purgePressure));
                             }
 
                             var purgeDuration = wayPoint.Duration;
@@ -322,32 +322,32 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             if (purgeDuration <= 0)
                             {
                                 var durationMessage = string.Format(o.aff(-86249417), purgeDuration);
-                                _log.Error(durationMessage);
+                                _logger.Error(durationMessage);
                                 throw new Exception(durationMessage);
                             }
 
                             // Every purge gets a fresh id and an Unknown location, so these
                             // records are not tied to the run id.
                             var purgeResult = await DispenseForDurationAsync(token, purgeDuration, purgePressure, wayPoint.MicroplateName, Guid.NewGuid(), AspirateOrDispenseLocation.Unknown);
-                            _log.Info(string.Format(o.aff(-86247532), purgePressure, purgeDuration, purgeResult));
+                            _logger.Info(string.Format(o.aff(-86247532), purgePressure, purgeDuration, purgeResult));
                         }
                         catch (System.ArgumentException ArgumentException)
                         {
                             var message = o.aff(-86247442) + ArgumentException.Message;
-                            _log.Error(message);
+                            _logger.Error(message);
                             throw;
                         }
                         catch (TaskCanceledException TaskCanceledException) when (!(TaskCanceledException.InnerException is TimeoutException))
                         {
                             var message = o.aff(-86247675);
-                            _log.Error(message);
+                            _logger.Error(message);
                             EventLog.AddEvent(message);
                             throw;
                         }
                         catch (Exception Exception)
                         {
                             var message = string.Format(o.aff(-86247598), wayPoint.PressureMbar) + string.Format(o.aff(-86247781), wayPoint.Duration) + o.aff(-86249143) + Exception.Message;
-                            _log.Error(message);
+                            _logger.Error(message);
                             throw new Exception(message);
                         }
                         break;
@@ -366,13 +366,13 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                                 throw new KeyNotFoundException(o.aff(-86261967) + wayPoint.MicroplateName + o.aff(-86365291));
                             }
 
-                            _log.Info(o.aff(-86261905) + wayPoint.MicroplateName + o.aff(-86247773));
-                            _log.Info(string.Format(o.aff(-86247699), microplate.ColumnCount, microplate.RowCount));
-                            _log.Info(string.Format(o.aff(-86247926), microplate.SingleCellApproachDistance, microplate.HeightDelta));
-                            _log.Info(string.Format(o.aff(-86247859), microplate.FirstWellLocation.XYZ));
-                            _log.Info(string.Format(o.aff(-86247829), microplate.FirstRowLastWellLocation));
-                            _log.Info(string.Format(o.aff(-86248033), microplate.LastWellLocation));
-                            _log.Info(string.Format(o.aff(-86248004), microplate.TipUsageShape));
+                            _logger.Info(o.aff(-86261905) + wayPoint.MicroplateName + o.aff(-86247773));
+                            _logger.Info(string.Format(o.aff(-86247699), microplate.ColumnCount, microplate.RowCount));
+                            _logger.Info(string.Format(o.aff(-86247926), microplate.SingleCellApproachDistance, microplate.HeightDelta));
+                            _logger.Info(string.Format(o.aff(-86247859), microplate.FirstWellLocation.XYZ));
+                            _logger.Info(string.Format(o.aff(-86247829), microplate.FirstRowLastWellLocation));
+                            _logger.Info(string.Format(o.aff(-86248033), microplate.LastWellLocation));
+                            _logger.Info(string.Format(o.aff(-86248004), microplate.TipUsageShape));
 
                             if (microplate.Wells.Count == 0)
                             {
@@ -410,13 +410,13 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             {
                                 if (_dispenser.HasTipExtension && !(await _cameraLighting.TurnLightTowerOffAsync(token)))
                                 {
-                                    _log.Error(o.aff(-86247970));
+                                    _logger.Error(o.aff(-86247970));
                                 }
                             }
                             catch (Exception lightTowerException)
                             {
                                 var lightTowerMessage = o.aff(-86248145) + string.Format(o.aff(-86248065), lightTowerException.Message, lightTowerException.InnerException, lightTowerException.StackTrace) + o.aff(-86248261);
-                                _log.Error(lightTowerMessage);
+                                _logger.Error(lightTowerMessage);
                             }
 
                             // With a tip extension, the robot first goes to the sensor approach
@@ -425,7 +425,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             if (_dispenser.HasTipExtension && !Robot.IsNear(samplingPoint) && !Robot.IsNear(sensorApproachPoint))
                             {
                                 StopMotion();
-                                _log.Info(o.aff(-86248252));
+                                _logger.Info(o.aff(-86248252));
                                 Robot.MoveToPointContinuousPath(sensorApproachPoint);
                             }
 
@@ -470,7 +470,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                                 if (token.IsCancellationRequested)
                                 {
                                     var wellCancelMessage = o.aff(-86250534);
-                                    _log.Info(wellCancelMessage);
+                                    _logger.Info(wellCancelMessage);
                                     throw new TaskCanceledException(wellCancelMessage);
                                 }
 
@@ -480,7 +480,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                                 var plateWellCount = microplate.RowCount * microplate.ColumnCount;
                                 if (wellIndex >= plateWellCount)
                                 {
-                                    _log.Warn(string.Format(o.aff(-86262735), wellIndex, microplate.Name, plateWellCount));
+                                    _logger.Warn(string.Format(o.aff(-86262735), wellIndex, microplate.Name, plateWellCount));
                                     continue;
                                 }
 
@@ -490,7 +490,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                                 var column = Math.Floor(wellIndex - row * microplate.ColumnCount);
 
                                 var wellName = microplate.GetWellName(wellIndex);
-                                _log.Info(string.Format(o.aff(-86250715), wellName, imageCaptureColor, wayPoint.NumberOfEvents));
+                                _logger.Info(string.Format(o.aff(-86250715), wellName, imageCaptureColor, wayPoint.NumberOfEvents));
 
                                 Robot.StepDescription = o.aff(-86245680) + pathToFollow.Name + o.aff(-86247766) + Environment.NewLine + wayPoint.Name + o.aff(-86332658) + wayPoint.MicroplateName + o.aff(-86250664) + wellName;
 
@@ -524,10 +524,10 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                                 var wellApproachPoint = new SixAxisPoint(new Point3d(wellLocation.X, wellLocation.Y, wellLocation.Z + microplate.SingleCellApproachDistance), microplate.FirstWellLocation.UVW);
                                 var wellPoint = new SixAxisPoint(wellLocation, microplate.FirstWellLocation.UVW);
 
-                                _log.Info(string.Format(o.aff(-86250646), sensorApproachPoint));
-                                _log.Info(string.Format(o.aff(-86250856), samplingPoint));
-                                _log.Info(string.Format(o.aff(-86250824), wellName, wellApproachPoint));
-                                _log.Info(string.Format(o.aff(-86250780), wellName, imageCaptureColor, wellPoint));
+                                _logger.Info(string.Format(o.aff(-86250646), sensorApproachPoint));
+                                _logger.Info(string.Format(o.aff(-86250856), samplingPoint));
+                                _logger.Info(string.Format(o.aff(-86250824), wellName, wellApproachPoint));
+                                _logger.Info(string.Format(o.aff(-86250780), wellName, imageCaptureColor, wellPoint));
 
                                 if (_dispenser.HasTipExtension)
                                 {
@@ -543,7 +543,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                                     if (impedanceResult.DoesAppearToBeAGoodDispense == false)
                                     {
                                         failureCount++;
-                                        _log.Info(o.aff(-86250978) + wellName + o.aff(-86250956) + string.Format(o.aff(-86250934), microplate.Name, failureCount));
+                                        _logger.Info(o.aff(-86250978) + wellName + o.aff(-86250956) + string.Format(o.aff(-86250934), microplate.Name, failureCount));
                                     }
                                     // The check is strictly greater than, so a limit of 2 allows
                                     // two bad wells and stops on the third.
@@ -552,7 +552,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                                         EventLog.AddEvent(new BabEvent(string.Format(o.aff(-86251110), microplate.Name, failureCount), BabEvent.SeverityLevel.Normal, DateTime.Now));
 
                                         var failureMessage = string.Format(o.aff(-86251052), microplate.Name, failureCount) + string.Format(o.aff(-86251258), wayPoint.NumberOfFailuresBeforeStopping) + o.aff(-86251188);
-                                        _log.Info(failureMessage);
+                                        _logger.Info(failureMessage);
                                         throw new Exception(failureMessage);
                                     }
                                 }
@@ -591,7 +591,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         {
                             var message = o.aff(-86251308);
                             EventLog.AddEvent(message);
-                            _log.Info(message);
+                            _logger.Info(message);
                             StopMotion();
                             return;
                         }
@@ -602,7 +602,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         catch (Exception Exception)
                         {
                             var message = o.aff(-86251430) + Exception.Message + o.aff(-86364880);
-                            _log.Error(message);
+                            _logger.Error(message);
                             // Unlike the other actions, a plate failure also stops motion before
                             // rethrowing, because it can happen part way through a well.
                             StopMotion();
@@ -619,14 +619,14 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             if (!WashTipWithWashingStation(token, wayPoint, default(int?), default(int?), wayPoint.WashStationName, _dispenser.HasTipExtension, wayPoint.WashIterations))
                             {
                                 var washMessage = o.aff(-86249593);
-                                _log.Error(washMessage);
+                                _logger.Error(washMessage);
                                 throw new Exception(washMessage);
                             }
                         }
                         catch (TaskCanceledException TaskCanceledException) when (!(TaskCanceledException.InnerException is TimeoutException))
                         {
                             var message = o.aff(-86249527);
-                            _log.Error(message);
+                            _logger.Error(message);
                             EventLog.AddEvent(message);
                             StopMotion();
                             return;
@@ -638,7 +638,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         catch (Exception Exception)
                         {
                             var message = string.Format(o.aff(-86249705), Exception.Message, Exception.InnerException, Exception.StackTrace, Exception.Source);
-                            _log.Error(message);
+                            _logger.Error(message);
                             throw new Exception(message);
                         }
                         break;
@@ -650,14 +650,14 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             if (!EjectTipIntoWasteStation(token, wayPoint.WasteStationName, runId, _dispenser.HasTipExtension))
                             {
                                 var ejectMessage = o.aff(-86249613);
-                                _log.Error(ejectMessage);
+                                _logger.Error(ejectMessage);
                                 throw new Exception(ejectMessage);
                             }
                         }
                         catch (TaskCanceledException TaskCanceledException) when (!(TaskCanceledException.InnerException is TimeoutException))
                         {
                             var message = o.aff(-86249801);
-                            _log.Error(message);
+                            _logger.Error(message);
                             EventLog.AddEvent(message);
                             StopMotion();
                             return;
@@ -669,7 +669,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         catch (Exception Exception)
                         {
                             var message = o.aff(-86249965) + Exception.Message + o.aff(-86364880);
-                            _log.Error(message);
+                            _logger.Error(message);
                             throw new Exception(message);
                         }
                         break;
@@ -706,7 +706,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             // columns, tip 10 is at row 1, column 2.
                             var tipRow = Math.Floor(tipIndex / (double)tipStation.ColumnCount);
                             var tipColumn = Math.Floor(tipIndex - tipRow * tipStation.ColumnCount);
-                            _log.Info(string.Format(o.aff(-86249879), tipStation.Name, (int)tipRow, (int)tipColumn));
+                            _logger.Info(string.Format(o.aff(-86249879), tipStation.Name, (int)tipRow, (int)tipColumn));
                             Point3d tipLocation;
                             if (tipStation.RowCount == 1 && tipStation.ColumnCount == 1)
                             {
@@ -724,15 +724,15 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                                 tipLocation = Point3d.PointOnPlane(tipStation.FirstTipLocation.XYZ, tipStation.FirstRowLastTipLocation.XYZ, tipStation.LastTipLocation.XYZ, tipStation.RowCount, tipStation.ColumnCount, tipRow, tipColumn);
                             }
                             var tipApproachPoint = new SixAxisPoint(new Point3d(tipLocation.X, tipLocation.Y, tipLocation.Z + tipStation.SingleCellApproachDistance), tipStation.FirstTipLocation.UVW);
-                            _log.Info(string.Format(o.aff(-86264640), tipApproachPoint));
+                            _logger.Info(string.Format(o.aff(-86264640), tipApproachPoint));
 
                             var tipPoint = new SixAxisPoint(tipLocation, tipStation.FirstTipLocation.UVW);
-                            _log.Info(string.Format(o.aff(-86264607), tipPoint));
+                            _logger.Info(string.Format(o.aff(-86264607), tipPoint));
 
                             // The retract point is higher than the approach point by the tip
                             // length, so the seated tip clears the station.
                             var tipRetractPoint = new SixAxisPoint(new Point3d(tipLocation.X, tipLocation.Y, tipLocation.Z + tipStation.SingleCellApproachDistance + tipStation.TipLength), tipStation.FirstTipLocation.UVW);
-                            _log.Info(string.Format(o.aff(-86264831), tipRetractPoint));
+                            _logger.Info(string.Format(o.aff(-86264831), tipRetractPoint));
 
                             Robot.PowerHigh = _powerHigh;
                             SetToolSpeed(wayPoint);
@@ -772,7 +772,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         catch (TaskCanceledException TaskCanceledException) when (!(TaskCanceledException.InnerException is TimeoutException))
                         {
                             var message = o.aff(-86250068);
-                            _log.Error(message);
+                            _logger.Error(message);
                             EventLog.AddEvent(message);
                             StopMotion();
                             return;
@@ -784,7 +784,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         catch (Exception Exception)
                         {
                             var message = o.aff(-86250229) + Exception.Message + o.aff(-86364880);
-                            _log.Error(message);
+                            _logger.Error(message);
                             throw new Exception(message);
                         }
                         break;
@@ -815,7 +815,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             }
                             var extensionRow = Math.Floor(extensionIndex / (double)extensionStation.ColumnCount);
                             var extensionColumn = Math.Floor(extensionIndex - extensionRow * extensionStation.ColumnCount);
-                            _log.Info(string.Format(o.aff(-86249879), extensionStation.Name, (int)extensionRow, (int)extensionColumn));
+                            _logger.Info(string.Format(o.aff(-86249879), extensionStation.Name, (int)extensionRow, (int)extensionColumn));
                             Point3d extensionLocation;
                             if (extensionStation.RowCount == 1 && extensionStation.ColumnCount == 1)
                             {
@@ -833,11 +833,11 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                                 extensionLocation = Point3d.PointOnPlane(extensionStation.FirstTipLocation.XYZ, extensionStation.FirstRowLastTipLocation.XYZ, extensionStation.LastTipLocation.XYZ, extensionStation.RowCount, extensionStation.ColumnCount, extensionRow, extensionColumn);
                             }
                             var extensionApproachPoint = new SixAxisPoint(new Point3d(extensionLocation.X, extensionLocation.Y, extensionLocation.Z + extensionStation.SingleCellApproachDistance), extensionStation.FirstTipLocation.UVW);
-                            _log.Info(string.Format(o.aff(-86250324), extensionApproachPoint));
+                            _logger.Info(string.Format(o.aff(-86250324), extensionApproachPoint));
                             var extensionPoint = new SixAxisPoint(extensionLocation, extensionStation.FirstTipLocation.UVW);
-                            _log.Info(string.Format(o.aff(-86250301), extensionPoint));
+                            _logger.Info(string.Format(o.aff(-86250301), extensionPoint));
                             var extensionRetractPoint = new SixAxisPoint(new Point3d(extensionLocation.X, extensionLocation.Y, extensionLocation.Z + extensionStation.SingleCellApproachDistance + extensionStation.TipLength), extensionStation.FirstTipLocation.UVW);
-                            _log.Info(string.Format(o.aff(-86250244), extensionRetractPoint));
+                            _logger.Info(string.Format(o.aff(-86250244), extensionRetractPoint));
 
                             Robot.PowerHigh = _powerHigh;
                             SetToolSpeed(wayPoint);
@@ -869,7 +869,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         catch (TaskCanceledException TaskCanceledException) when (!(TaskCanceledException.InnerException is TimeoutException))
                         {
                             var message = o.aff(-86250456);
-                            _log.Error(message);
+                            _logger.Error(message);
                             EventLog.AddEvent(message);
                             StopMotion();
                             return;
@@ -881,7 +881,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         catch (Exception Exception)
                         {
                             var message = o.aff(-86252653) + Exception.Message + o.aff(-86364880);
-                            _log.Error(message);
+                            _logger.Error(message);
                             throw new Exception(message);
                         }
                         break;
@@ -896,7 +896,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             if (wasteStation == null)
                             {
                                 var missingMessage = o.aff(-86266445) + wayPoint.TipExtensionWasteStationName + o.aff(-86252578);
-                                _log.Error(missingMessage);
+                                _logger.Error(missingMessage);
                                 throw new InvalidOperationException(missingMessage);
                             }
                             // Only a waste station set aside for tip extensions may receive them.
@@ -904,7 +904,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             if (wasteStation.Station.WasteType != WasteType.SingleCellTipExtensionsOnly)
                             {
                                 var wasteTypeMessage = o.aff(-86266445) + wayPoint.TipExtensionWasteStationName + o.aff(-86252709) + wayPoint.TipExtensionWasteStationName + o.aff(-86266673);
-                                _log.Error(wasteTypeMessage);
+                                _logger.Error(wasteTypeMessage);
                                 throw new InvalidOperationException(wasteTypeMessage);
                             }
                             var forkLocation = wasteStation.Station.RemovalForkLocation;
@@ -913,7 +913,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             if (forkLocation == null || float.IsNaN(forkLocation.XYZ.X) || float.IsNaN(forkLocation.XYZ.Y) || float.IsNaN(forkLocation.XYZ.Z) || float.IsNaN(forkLocation.UVW.U) || float.IsNaN(forkLocation.UVW.V) || float.IsNaN(forkLocation.UVW.W))
                             {
                                 var forkMessage = o.aff(-86252840) + wayPoint.TipExtensionWasteStationName + o.aff(-86269088) + wayPoint.TipExtensionWasteStationName + o.aff(-86269248);
-                                _log.Error(forkMessage);
+                                _logger.Error(forkMessage);
                                 throw new InvalidOperationException(forkMessage);
                             }
                             // The approach distance must be more than 5. A value of exactly 5 is
@@ -921,7 +921,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             if (wasteStation.Station.SingleCellApproachDistance <= 5)
                             {
                                 var approachMessage = string.Format(o.aff(-86253027), wayPoint.TipExtensionWasteStationName, 5f) + o.aff(-86253175);
-                                _log.Error(approachMessage);
+                                _logger.Error(approachMessage);
                                 throw new InvalidOperationException(approachMessage);
                             }
 
@@ -939,19 +939,19 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             if (!Robot.MoveToPoint(forkApproachPoint))
                             {
                                 var approachMoveMessage = string.Format(o.aff(-86253084), forkApproachPoint);
-                                _log.Error(approachMoveMessage);
+                                _logger.Error(approachMoveMessage);
                                 throw new Exception(approachMoveMessage);
                             }
                             if (!Robot.MoveToPoint(forkEntryPoint))
                             {
                                 var entryMoveMessage = string.Format(o.aff(-86253280), forkEntryPoint);
-                                _log.Error(entryMoveMessage);
+                                _logger.Error(entryMoveMessage);
                                 throw new Exception(entryMoveMessage);
                             }
                             if (!Robot.MoveToPoint(forkLocation))
                             {
                                 var forkMoveMessage = string.Format(o.aff(-86253215), forkLocation);
-                                _log.Error(forkMoveMessage);
+                                _logger.Error(forkMoveMessage);
                                 throw new Exception(forkMoveMessage);
                             }
                             Robot.WaitForStop();
@@ -962,14 +962,14 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             if (!Robot.MoveToPoint(forkRetractPoint))
                             {
                                 var retractMoveMessage = string.Format(o.aff(-86253399), forkRetractPoint);
-                                _log.Error(retractMoveMessage);
+                                _logger.Error(retractMoveMessage);
                                 throw new Exception(retractMoveMessage);
                             }
                         }
                         catch (TaskCanceledException TaskCanceledException) when (!(TaskCanceledException.InnerException is TimeoutException))
                         {
                             var message = o.aff(-86253342);
-                            _log.Error(message);
+                            _logger.Error(message);
                             EventLog.AddEvent(message);
                             StopMotion();
                             return;
@@ -981,7 +981,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         catch (Exception Exception)
                         {
                             var message = o.aff(-86269773) + Exception.Message + o.aff(-86364880);
-                            _log.Error(message);
+                            _logger.Error(message);
                             throw new Exception(message);
                         }
                         break;
@@ -995,7 +995,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             if (!(await _cameraLighting.SetDefaultLightTowerColorAndIntensityAsync(token)) || !(await _cameraLighting.TurnLightTowerOnAsync(token)))
                             {
                                 var lightTowerMessage = o.aff(-86253457);
-                                _log.Error(lightTowerMessage);
+                                _logger.Error(lightTowerMessage);
                                 throw new Exception(lightTowerMessage);
                             }
 
@@ -1011,21 +1011,21 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                                 var autofocusResult = _dispenser.TryMoveToStageCameraAndAutofocusAsync(token).Result;
                                 if (!autofocusResult.Success)
                                 {
-                                    _log.Error(autofocusResult.Details);
+                                    _logger.Error(autofocusResult.Details);
                                     throw new Exception(autofocusResult.Details);
                                 }
                             }
                             else
                             {
                                 var autobalanceMessage = o.aff(-86251564);
-                                _log.Error(autobalanceMessage);
+                                _logger.Error(autobalanceMessage);
                                 throw new Exception(autobalanceMessage);
                             }
                         }
                         catch (TaskCanceledException TaskCanceledException) when (!(TaskCanceledException.InnerException is TimeoutException))
                         {
                             var message = o.aff(-86251551);
-                            _log.Error(message);
+                            _logger.Error(message);
                             EventLog.AddEvent(message);
                             StopMotion();
                             return;
@@ -1037,7 +1037,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         catch (Exception Exception)
                         {
                             var message = o.aff(-86251665) + Exception.Message + o.aff(-86364880);
-                            _log.Error(message);
+                            _logger.Error(message);
                             throw new Exception(message);
                         }
                         break;
@@ -1054,18 +1054,18 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                                 if (token.IsCancellationRequested)
                                 {
                                     var canceledMessage = o.aff(-86251876);
-                                    _log.Info(canceledMessage);
+                                    _logger.Info(canceledMessage);
                                     throw new TaskCanceledException(canceledMessage);
                                 }
                                 var notReadyMessage = o.aff(-86251796);
-                                _log.Error(notReadyMessage);
+                                _logger.Error(notReadyMessage);
                                 throw new Exception(notReadyMessage);
                             }
                         }
                         catch (TaskCanceledException TaskCanceledException) when (!(TaskCanceledException.InnerException is TimeoutException))
                         {
                             var message = o.aff(-86251972);
-                            _log.Error(message);
+                            _logger.Error(message);
                             EventLog.AddEvent(message);
                             StopMotion();
                             return;
@@ -1077,7 +1077,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         catch (Exception Exception)
                         {
                             var message = o.aff(-86252098) + Exception.Message + o.aff(-86364880);
-                            _log.Error(message);
+                            _logger.Error(message);
                             throw new Exception(message);
                         }
                         break;
@@ -1104,7 +1104,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         catch (TaskCanceledException TaskCanceledException) when (!(TaskCanceledException.InnerException is TimeoutException))
                         {
                             var message = o.aff(-86252063);
-                            _log.Error(message);
+                            _logger.Error(message);
                             EventLog.AddEvent(message);
                             StopMotion();
                             return;
@@ -1116,7 +1116,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         catch (Exception Exception)
                         {
                             var message = o.aff(-86252223) + Exception.Message + o.aff(-86364880);
-                            _log.Error(message);
+                            _logger.Error(message);
                             throw new Exception(message);
                         }
                         break;
@@ -1148,7 +1148,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             // place.
                             if (isPositionChanged)
                             {
-                                _log.Info(string.Format(o.aff(-86261777), wayPoint.Placement.X, wayPoint.Placement.Y, wayPoint.Placement.Z, wayPoint.Placement.U, wayPoint.Placement.V, wayPoint.Placement.W));
+                                _logger.Info(string.Format(o.aff(-86261777), wayPoint.Placement.X, wayPoint.Placement.Y, wayPoint.Placement.Z, wayPoint.Placement.U, wayPoint.Placement.V, wayPoint.Placement.W));
                                 // A blended move is used only when the next waypoint is also a
                                 // MoveToPosition, so the robot does not stop between the two.
                                 if (isContinuousPath)
@@ -1170,7 +1170,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             }
                             else if (isOrientationChanged)
                             {
-                                _log.Info(string.Format(o.aff(-86276832), wayPoint.Placement.U, wayPoint.Placement.V, wayPoint.Placement.W));
+                                _logger.Info(string.Format(o.aff(-86276832), wayPoint.Placement.U, wayPoint.Placement.V, wayPoint.Placement.W));
                                 Robot.SetAbsoluteOrientation(targetOrientation.X, targetOrientation.Y, targetOrientation.Z);
 
                                 lastOrientation = targetOrientation;
@@ -1179,7 +1179,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         catch (TaskCanceledException TaskCanceledException) when (!(TaskCanceledException.InnerException is TimeoutException))
                         {
                             var message = o.aff(-86252167);
-                            _log.Error(message);
+                            _logger.Error(message);
                             EventLog.AddEvent(message);
                             StopMotion();
                             return;
@@ -1191,7 +1191,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         catch (Exception Exception)
                         {
                             var message = o.aff(-86252323) + Exception.Message + o.aff(-86364880);
-                            _log.Error(message);
+                            _logger.Error(message);
                             throw new Exception(message);
                         }
                         break;
@@ -1204,14 +1204,14 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             if (_cameraLighting.RunColorPositionCombinationsAsync(token).Result == false)
                             {
                                 var autobalanceMessage = o.aff(-86252297);
-                                _log.Error(autobalanceMessage);
+                                _logger.Error(autobalanceMessage);
                                 throw new Exception(autobalanceMessage);
                             }
                         }
                         catch (TaskCanceledException TaskCanceledException) when (!(TaskCanceledException.InnerException is TimeoutException))
                         {
                             var message = o.aff(-86252487);
-                            _log.Error(message);
+                            _logger.Error(message);
                             EventLog.AddEvent(message);
                             StopMotion();
                             return;
@@ -1223,7 +1223,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         catch (Exception Exception)
                         {
                             var message = o.aff(-86500416) + Exception.Message + o.aff(-86364880);
-                            _log.Error(message);
+                            _logger.Error(message);
                             throw new Exception(message);
                         }
 
@@ -1239,7 +1239,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
 
                             if (_pressureOverride.HasValue)
                             {
-                                _log.Info(o.aff(-86500605) + string.Format(o.aff(-86248918), _pressureOverride));
+                                _logger.Info(o.aff(-86500605) + string.Format(o.aff(-86248918), _pressureOverride));
                             }
                             // The calibration uses the waypoint duration, the pressure override if
                             // any, and a fixed 50. The same 50 is recorded in the calibration
@@ -1252,7 +1252,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             if (!isCalibrated)
                             {
                                 var calibrationFailedMessage = o.aff(-86500488);
-                                _log.Error(calibrationFailedMessage);
+                                _logger.Error(calibrationFailedMessage);
                                 throw new Exception(calibrationFailedMessage);
                             }
                             // lower and upper stay 0 when no bin saw any events, and the event
@@ -1301,13 +1301,13 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             var calibrateEventResponse = new WrappedDispenseCalibrateEventResponse(calibrationId, calibrationStart, calibrationEnd, (float)wayPoint.Duration, 50, calibrationResponse.Results.AverageTimeBetweenEvents, rangeResponses, lowerValue, upperValue);
                             FireOnUpdate(new DispenseCalibrateStatusEventArgs(Status, calibrateEventResponse));
 
-                            _log.Info(calibrationSummary);
+                            _logger.Info(calibrationSummary);
                             EventLog.AddEvent(calibrationSummary);
                         }
                         catch (TaskCanceledException TaskCanceledException) when (!(TaskCanceledException.InnerException is TimeoutException))
                         {
                             var message = o.aff(-86501062);
-                            _log.Error(message);
+                            _logger.Error(message);
                             EventLog.AddEvent(message);
                             StopMotion();
                             return;
@@ -1319,7 +1319,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         catch (Exception Exception)
                         {
                             var message = o.aff(-86501208) + Exception.Message + o.aff(-86364880);
-                            _log.Error(message);
+                            _logger.Error(message);
                             throw new Exception(message);
                         }
                         break;
@@ -1341,14 +1341,14 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                                     runId))
                             {
                                 var washMessage = o.aff(-86260129);
-                                _log.Error(washMessage);
+                                _logger.Error(washMessage);
                                 throw new Exception(washMessage);
                             }
                         }
                         catch (TaskCanceledException TaskCanceledException) when (!(TaskCanceledException.InnerException is TimeoutException))
                         {
                             var message = o.aff(-86501159);
-                            _log.Error(message);
+                            _logger.Error(message);
                             EventLog.AddEvent(message);
                             StopMotion();
                             return;
@@ -1360,7 +1360,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         catch (Exception Exception)
                         {
                             var message = o.aff(-86501315) + Exception.Message + o.aff(-86364880);
-                            _log.Error(message);
+                            _logger.Error(message);
                             throw new Exception(message);
                         }
                         break;
@@ -1376,14 +1376,14 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             if (!Robot.MoveToSafety(false))
                             {
                                 var safetyMessage = o.aff(-86277718);
-                                _log.Error(safetyMessage);
+                                _logger.Error(safetyMessage);
                                 throw new Exception(safetyMessage);
                             }
                         }
                         catch (TaskCanceledException TaskCanceledException) when (!(TaskCanceledException.InnerException is TimeoutException))
                         {
                             var message = o.aff(-86501289);
-                            _log.Error(message);
+                            _logger.Error(message);
                             EventLog.AddEvent(message);
                             StopMotion();
                             return;
@@ -1395,7 +1395,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         catch (Exception Exception)
                         {
                             var message = o.aff(-86499404) + Exception.Message + o.aff(-86364880);
-                            _log.Error(message);
+                            _logger.Error(message);
                             throw new Exception(message);
                         }
 
@@ -1412,25 +1412,25 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             {
                                 await Task.Delay((int)(wayPoint.Duration * 1000), token);
                             }
-                            _log.Info(string.Format(o.aff(-86499349), wayPoint.Duration));
+                            _logger.Info(string.Format(o.aff(-86499349), wayPoint.Duration));
                         }
                         catch (System.ArgumentException ArgumentException)
                         {
                             var message = o.aff(-86499576) + ArgumentException.Message;
-                            _log.Error(message);
+                            _logger.Error(message);
                             throw;
                         }
                         catch (TaskCanceledException TaskCanceledException) when (!(TaskCanceledException.InnerException is TimeoutException))
                         {
                             var message = o.aff(-86499546);
-                            _log.Error(message);
+                            _logger.Error(message);
                             EventLog.AddEvent(message);
                             throw;
                         }
                         catch (Exception Exception)
                         {
                             var message = string.Format(o.aff(-86499458), wayPoint.Duration) + o.aff(-86249143) + Exception.Message;
-                            _log.Error(message);
+                            _logger.Error(message);
                             throw new Exception(message);
                         }
 
@@ -1446,7 +1446,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         catch (Exception Exception)
                         {
                             var message = string.Format(o.aff(-86499684), wayPoint.Duration) + o.aff(-86249143) + Exception.Message;
-                            _log.Error(message);
+                            _logger.Error(message);
                             throw new Exception(message);
                         }
                         break;

@@ -15,14 +15,14 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
         /// </summary>
         private async Task<bool> WaitForTacanTemperatureIfFulfilledAsync(CancellationToken token)
         {
-            _log.Debug("[TACAN] Entering TacanWaitTemperature...");
+            _logger.Debug("[TACAN] Entering TacanWaitTemperature...");
 
             bool temper = await _tacanProvider.TryWaitForIdleAsync(token);
 
             if (temper)
-                _log.Debug("[TACAN] Exiting TacanWaitTemperature... Temperature is fulfilled");
+                _logger.Debug("[TACAN] Exiting TacanWaitTemperature... Temperature is fulfilled");
             else
-                _log.Debug("[TACAN] Exiting TacanWaitTemperature... Temperature is not fulfilled");
+                _logger.Debug("[TACAN] Exiting TacanWaitTemperature... Temperature is not fulfilled");
 
             return temper;
         }
