@@ -41,6 +41,43 @@ namespace BioAssemblyBot.Core.Orchestration.Pipette
         public readonly ToolType InitialToolType;
 
         /// <summary>
+        /// Follows the pipette path named <paramref name="pathName"/> of the protocol file; the tool
+        /// the path starts with (<see cref="InitialToolType"/>) is that of its first enabled way point.
+        /// </summary>
+        public FollowPipettePathOrchestration(
+            IRobotProvider robot,
+            IPhysicalProvider physical,
+            IEventSender eventSender,
+            IPipetteController ambientPipetteController,
+            IPipetteController ambientPipetteController8Channel,
+            TipStationData tipStationData,
+            string pathName,
+            bool enablePipettesToMoveAtHighPower,
+            int? wayPointsFrom = null,
+            int? wayPointsStopAt = null)
+            : base(robot, "Follow Pipette Path")
+        {
+            _logger = LogManager.GetLogger(typeof(FollowPipettePathOrchestration));
+            _physicalProvider = physical;
+            _eventSender = eventSender;
+            _ambientPipetteController = ambientPipetteController;
+            _ambientPipetteController8Channel = ambientPipetteController8Channel;
+            _tipStationData = tipStationData;
+            _pathName = pathName;
+            _enablePipettesToMoveAtHighPower = enablePipettesToMoveAtHighPower;
+            _wayPointsFrom = wayPointsFrom;
+            _wayPointsStopAt = wayPointsStopAt;
+
+            var firstWayPoint = GetPipettePathData().WayPoints
+                .Where(_ => _.IsNotDisabled && _.PathName == pathName)
+                .OrderBy(_ => _.Order)
+                .FirstOrDefault();
+            InitialToolType = firstWayPoint?.PipetteToolType == PipetteToolType.AmbientPipette8Channel
+                ? ToolType.AmbientPipette8Channel
+                : ToolType.AmbientPipette;
+        }
+
+        /// <summary>
         /// Gets <see cref="PipettePathData"/> contained in the <see cref="Paths.PipettePathData"/> file.
         /// </summary>
         /// <returns>Instance of <see cref="PipettePathData"/>.</returns>
@@ -128,7 +165,7 @@ namespace BioAssemblyBot.Core.Orchestration.Pipette
                 Status = OrchestratalStatus.Faulted;
                 if(exc is AggregateException ae)
                 {
-                    var message = string.Join(CALBETORConfiguration.Environment.NewLine, ae.InnerExceptions.Select(_ => _.Message));
+                    var message = string.Join(Environment.NewLine, ae.InnerExceptions.Select(_ => _.Message));
                     _eventSender.SendEvent(message,
                         BabEvent.SeverityLevel.Error);
                 }
@@ -1414,7 +1451,7 @@ namespace BioAssemblyBot.Core.Orchestration.Pipette
                             ApplySpeedSettings(wayPoint);
 
                             // Waste stations are matched by exact name and must be tip-only.
-                            var wasteStation = _physicalProvider.WasteStations.FirstOrDefault(_ => _.Name == wayPoint.TipWasteStationName);
+                            var wasteStation = _physicalProvider.WasteStations.FirstOrDefault(_ => _.Station.Name == wayPoint.TipWasteStationName);
                             if (wasteStation == null)
                             {
                                 var message = $"{wayPoint.TipWasteStationName} is not a known waste station.";

@@ -187,7 +187,7 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
             this.robot.StepDescription = string.Empty;
 
             // just before we move down, disengage
-            QuickConnectorHelper.DisengageQuickConnector(this.robot, this.physical, blowOff: false);
+            QuickConnectorHelper.DisengageQuickConnector(this.robot, this.physical);
         }
 
         /// <summary>
@@ -205,7 +205,7 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
             this.robot.WaitForStop();
 
             // try to engage - we are not blowing off or doing a double sequence here...
-            QuickConnectorHelper.EngageQuickConnector(this.robot, this.physical, blowOff: false);
+            QuickConnectorHelper.EngageQuickConnector(this.robot, this.physical);
 
             // check if we attached a tool - either the bead dispense or tissue gripper - this tells us what to do
             var toolProfile = this.robot.Robot.CurrentTool(true);
@@ -221,7 +221,7 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
                 this.robot.StepDescription = "No tool found, disengaging axis.";
 
                 // just before we move down, disengage
-                QuickConnectorHelper.DisengageQuickConnector(this.robot, this.physical, blowOff: false);
+                QuickConnectorHelper.DisengageQuickConnector(this.robot, this.physical);
             }
 
             // Success requires exactly the ambient tissue gripper; a different tool is released
@@ -237,7 +237,7 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
                 this.robot.StepDescription = "No tool found, disengaging axis.";
 
                 // just before we move down, disengage
-                QuickConnectorHelper.DisengageQuickConnector(this.robot, this.physical, blowOff: false);
+                QuickConnectorHelper.DisengageQuickConnector(this.robot, this.physical);
             }
 
             this.robot.StepDescription = string.Empty;

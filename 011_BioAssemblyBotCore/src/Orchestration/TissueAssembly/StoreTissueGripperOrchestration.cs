@@ -46,14 +46,23 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
             // be the ambient tissue gripper.
             Requirements = new List<OrchestrationValidation>
             {
-                new OrchestrationValidation(HasTool, Orchestration.HasToolOrchestrationValidationMessage),
-                new OrchestrationValidation(HasCorrectTool, Orchestration.HasCorrectToolOrchestrationValidationMessage)
+                new OrchestrationValidation(HasTool, HasToolOrchestrationValidationMessage),
+                new OrchestrationValidation(HasCorrectTool, HasCorrectToolOrchestrationValidationMessage)
             }.AsReadOnly();
         }
 
         #endregion
 
         #region Methods
+
+        private const string HasToolOrchestrationValidationMessage = "The robot holds no tool.";
+        private const string HasCorrectToolOrchestrationValidationMessage = "The robot does not hold the ambient tissue gripper.";
+
+        /// <summary>
+        /// The robot's tool coordinate space, as retrieving the gripper uses it.
+        /// </summary>
+        private const int RobotArmSingle = 1;
+
         /// <inheritdoc />
         public override void Execute()
         {
@@ -174,7 +183,7 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
             this.robot.Speed = ReadOnlyCalibration.Default.Speed;
             this.robot.Acceleration = ReadOnlyCalibration.Default.Acceleration;
 
-            var position = this.robot.GetFullPositionAsSixAxisPoint(RobotArms.Single);
+            var position = this.robot.GetFullPositionAsSixAxisPoint(RobotArmSingle);
             // Z is 2 below the working-area max Z, so with a max Z of 100 the target is 100 - 2 =
             // 98. X, Y and U are kept; V and W are forced to 0 and 180.
             var target = new SixAxisPoint(new Point3d(position.XYZ.X, position.XYZ.Y, safePosition.Z - 2), new PointUVW(position.UVW.U, 0, 180));
@@ -202,7 +211,7 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
             this.robot.Speed = ReadOnlyCalibration.Default.Speed;
             this.robot.Acceleration = ReadOnlyCalibration.Default.Acceleration;
 
-            var position = this.robot.GetFullPositionAsSixAxisPoint(RobotArms.Single);
+            var position = this.robot.GetFullPositionAsSixAxisPoint(RobotArmSingle);
             // Only X and Y come from the bay placement; Z stays at the current height so this
             // travel happens at the safe height reached just before.
             var target = new Point3d(point.XYZ.X, point.XYZ.Y, position.XYZ.Z);
@@ -233,7 +242,7 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
             QuickConnectorHelper.DisengageQuickConnector(this.robot, this.physicalProvider);
 
             // Lifts 3 along local Z after release to pull the arm away from the now-stored tool.
-            this.robot.LinearRelativeMoveInLocal(RobotArms.Single, 0, 0, 3);
+            this.robot.LinearRelativeMoveInLocal(RobotArmSingle, 0, 0, 3);
             this.robot.WaitForStop();
 
             // Wait until confident the harware is in the new position as expected
