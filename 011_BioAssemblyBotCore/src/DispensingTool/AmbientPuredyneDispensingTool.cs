@@ -420,10 +420,10 @@ namespace BioAssemblyBot.Core.DispensingTool {
                     Commands.WriteDesignateTargetAxis(axisDesignation, tw, _motorAxisNumber);
                     Commands.WriteSettingAUnitAcceleration(tw, convertAccelerationToSteps);
                     switch (direction) {
-                        case DispensingToolDirection.Forward:
+                        case DispensingToolDirection.Dispense:
                             Commands.WriteMoveTargetAxisToPositionSingleSection(tw, totalSteps);
                             break;
-                        case DispensingToolDirection.Reverse:
+                        case DispensingToolDirection.Withdraw:
                             Commands.WriteMoveTargetAxisToDistanceSingleSection(tw, 0 - totalSteps);
                             break;
                         default:

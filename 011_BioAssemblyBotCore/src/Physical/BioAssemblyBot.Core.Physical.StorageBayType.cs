@@ -24,5 +24,17 @@ namespace BioAssemblyBot.Core.Physical
 
         [EnumMember]
         Universal, // = 5
+
+        /// <summary>
+        /// A bay shared by tools that is not offered as a dispensing destination.
+        /// </summary>
+        [EnumMember]
+        Common, // = 6
+
+        /// <summary>
+        /// Holds the Delrin block that stage leveling measures against.
+        /// </summary>
+        [EnumMember]
+        DelrinHolder, // = 7
     }
 }

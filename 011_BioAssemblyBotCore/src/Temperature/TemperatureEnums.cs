@@ -22,7 +22,17 @@ namespace BioAssemblyBot.Core.Temperature
         /// The controller is switched off (neither heating nor cooling).
         /// </summary>
         [EnumMember]
-        Off
+        Off,
+        /// <summary>
+        /// The hardware is not temperature controlled at all; nothing may be started in this mode.
+        /// </summary>
+        [EnumMember]
+        Disengaged,
+        /// <summary>
+        /// Every temperature controller is switched off before a print starts.
+        /// </summary>
+        [EnumMember]
+        OffBeforeStart
     }
 
 
