@@ -22,8 +22,8 @@ namespace BioAssemblyBot.Core.SingleCell
 		{
 			try
 			{
-				HttpResponseMessage response = await httpClientProxy.GetAsync(Uris.LogMessageMetric);
-				Log.Info($"{Uris.LogMessageMetric}: Success: {response.IsSuccessStatusCode}, Status: {response.StatusCode}");
+				HttpResponseMessage response = await _httpClient.GetAsync(ApiEndPoints.LogMessageMetric);
+				_log.Info($"{ApiEndPoints.LogMessageMetric}: Success: {response.IsSuccessStatusCode}, Status: {response.StatusCode}");
 				if (response.IsSuccessStatusCode)
 				{
 					string jsonString = await response.Content.ReadAsStringAsync();
@@ -33,13 +33,13 @@ namespace BioAssemblyBot.Core.SingleCell
 				else
 				{
 					// This logs the HttpContent object itself rather than the body text.
-					Log.Error($"Server Response: {response.Content}");
+					_log.Error($"Server Response: {response.Content}");
 					return null;
 				}
 			}
 			catch (Exception e)
 			{
-				Log.Error($"{e.Message}\r\n{e.InnerException}\r\n{e.StackTrace}");
+				_log.Error($"{e.Message}\r\n{e.InnerException}\r\n{e.StackTrace}");
 			}
 			return null;
 		}
@@ -55,7 +55,7 @@ namespace BioAssemblyBot.Core.SingleCell
 			if (!okToProceed)
 				return toolStatusResponse;
 
-			if (simulated)
+			if (_IsSimulated)
 			{
 				// The simulated status is built from fixed values and sent without an HTTP call.
 				toolStatusResponse = new ToolStatusResponse(new ToolStatus(true, true, false));
@@ -67,7 +67,7 @@ namespace BioAssemblyBot.Core.SingleCell
 			{
 				try
 				{
-					HttpResponseMessage response = await httpClientProxy.GetAsync(Uris.GetToolStatus);
+					HttpResponseMessage response = await _httpClient.GetAsync(ApiEndPoints.GetToolStatus());
 
 					if (response.IsSuccessStatusCode)
 					{
@@ -78,22 +78,22 @@ namespace BioAssemblyBot.Core.SingleCell
 				}
 				catch (Exception ex)
 				{
-					Log.Error(($"{ex.Message}\r\n{ex.InnerException}\r\n{ex.StackTrace}"));
+					_log.Error(($"{ex.Message}\r\n{ex.InnerException}\r\n{ex.StackTrace}"));
 				}
 			}
 			return toolStatusResponse;
 		}
 
-		public async Task<bool> WaitForIdle(CancellationToken cancellationToken)
+		public async Task<bool> TryWaitForIdleAsync(CancellationToken cancellationToken)
 		{
 			bool okToProceed = await WaitForServerReady(cancellationToken);
 
 			if (!okToProceed)
 				return false;
 
-			if (simulated)
+			if (_IsSimulated)
 			{
-				return await stageSimulator.WaitForIdle();
+				return await _mock.WaitForIdle();
 			}
 
 			try
@@ -114,7 +114,7 @@ namespace BioAssemblyBot.Core.SingleCell
 					if (cancellationToken.IsCancellationRequested)
 					{
 						string message = $"Cancellation requested.";
-						Log.Info(message);
+						_log.Info(message);
 						throw new TaskCanceledException(message);
 					}
 				} while (status == true);
@@ -123,7 +123,7 @@ namespace BioAssemblyBot.Core.SingleCell
 			}
 			catch (Exception ex)
 			{
-				Log.Error($"{ex.Message}\r\n{ex.InnerException}\r\n{ex.StackTrace}");
+				_log.Error($"{ex.Message}\r\n{ex.InnerException}\r\n{ex.StackTrace}");
 				return false;
 			}
 		}
@@ -142,7 +142,7 @@ namespace BioAssemblyBot.Core.SingleCell
 				}
 				catch (Exception ex)
 				{
-					Log.Error($"{ex.Message} Inner: {ex.InnerException}, Src: {ex.Source}, {scopeImageInterval.TotalSeconds}");
+					_log.Error($"{ex.Message} Inner: {ex.InnerException}, Src: {ex.Source}, {scopeImageInterval.TotalSeconds}");
 				}
 
 				await Task.Delay(scopeImageInterval);
@@ -161,18 +161,18 @@ namespace BioAssemblyBot.Core.SingleCell
 			FocusYScore centerScore;
 			try
 			{
-				Log.Info("AutoFocus Y: capturing focus score at start position.");
-				centerScore = await singleCellStageProvider.CaptureFocusYScoreFilteredAsync(cancellationToken, focusScoreFilter);
+				_log.Info("AutoFocus Y: capturing focus score at start position.");
+				centerScore = await _singleCellStageProvider.CaptureFocusYScoreFilteredAsync(cancellationToken, focusScoreFilter);
 			}
 			catch (Exception ex)
 			{
-				Log.Error(ex);
+				_log.Error(ex);
 				throw new Exception("AutoFocus Y: failed to capture focus score at start position.");
 			}
 
 			if (centerScore == null)
 			{
-				Log.Error("AutoFocus Y: no focus score at start position.");
+				_log.Error("AutoFocus Y: no focus score at start position.");
 				return new AutoFocusResult(false);
 			}
 
@@ -183,76 +183,76 @@ namespace BioAssemblyBot.Core.SingleCell
 			// Each probe follows the same order: move, wait for the arm to stop, then wait for a
 			// fresh camera frame. Skipping the buffer wait would score an image taken before the
 			// move.
-			if (!robot.MoveToPoint(upPoint, 1, default(RobotPartArm)))
+			if (!_robotProvider.MoveToPoint(upPoint, 1, default(RobotPartArm)))
 			{
-				Log.Error($"AutoFocus Y: failed to move to {upPoint}");
+				_log.Error($"AutoFocus Y: failed to move to {upPoint}");
 				return new AutoFocusResult(false);
 			}
-			robot.WaitForStop();
-			if (!await singleCellStageProvider.WaitForCameraBufferToUpdate(cancellationToken))
+			_robotProvider.WaitForStop();
+			if (!await _singleCellStageProvider.WaitForCameraBufferToUpdate(cancellationToken))
 			{
 				string message = "AutoFocus Y: camera buffer did not update.";
-				Log.Error(message);
+				_log.Error(message);
 				throw new Exception(message);
 			}
 
 			FocusYScore upScore;
 			try
 			{
-				Log.Info("AutoFocus Y: capturing focus score above start position.");
-				upScore = await singleCellStageProvider.CaptureFocusYScoreFilteredAsync(cancellationToken, focusScoreFilter);
+				_log.Info("AutoFocus Y: capturing focus score above start position.");
+				upScore = await _singleCellStageProvider.CaptureFocusYScoreFilteredAsync(cancellationToken, focusScoreFilter);
 			}
 			catch (Exception ex)
 			{
-				Log.Error(ex);
+				_log.Error(ex);
 				throw new Exception("AutoFocus Y: failed to capture focus score above start position.");
 			}
 
 			var up = new SingleCellAutoFocusYPosition(upPoint, upScore);
 			if (up.Score == null)
 			{
-				Log.Error("AutoFocus Y: no focus score above start position.");
+				_log.Error("AutoFocus Y: no focus score above start position.");
 				return new AutoFocusResult(false);
 			}
 
 			var downPoint = new SixAxisPoint(startPoint);
 			downPoint.XYZ.Y -= 0.5f;
-			if (!robot.MoveToPoint(downPoint, 1, default(RobotPartArm)))
+			if (!_robotProvider.MoveToPoint(downPoint, 1, default(RobotPartArm)))
 			{
-				Log.Error($"AutoFocus Y: failed to move to {downPoint}");
+				_log.Error($"AutoFocus Y: failed to move to {downPoint}");
 				return new AutoFocusResult(false);
 			}
-			robot.WaitForStop();
-			if (!await singleCellStageProvider.WaitForCameraBufferToUpdate(cancellationToken))
+			_robotProvider.WaitForStop();
+			if (!await _singleCellStageProvider.WaitForCameraBufferToUpdate(cancellationToken))
 			{
 				string message = "AutoFocus Y: camera buffer did not update.";
-				Log.Error(message);
+				_log.Error(message);
 				throw new Exception(message);
 			}
 
 			FocusYScore downScore;
 			try
 			{
-				Log.Info("AutoFocus Y: capturing focus score below start position.");
-				downScore = await singleCellStageProvider.CaptureFocusYScoreFilteredAsync(cancellationToken, focusScoreFilter);
+				_log.Info("AutoFocus Y: capturing focus score below start position.");
+				downScore = await _singleCellStageProvider.CaptureFocusYScoreFilteredAsync(cancellationToken, focusScoreFilter);
 			}
 			catch (Exception ex)
 			{
-				Log.Error(ex);
+				_log.Error(ex);
 				throw new Exception("AutoFocus Y: failed to capture focus score.");
 			}
 
 			var down = new SingleCellAutoFocusYPosition(downPoint, downScore);
 			if (downScore == null)
 			{
-				Log.Error("AutoFocus Y: no focus score below start position.");
+				_log.Error("AutoFocus Y: no focus score below start position.");
 				return new AutoFocusResult(false);
 			}
 
-			Log.Info("AutoFocus Y: initial positions");
-			Log.Info($"Up: {up.Position}");
-			Log.Info($"Center: {center.Position}");
-			Log.Info($"Down: {down.Position}");
+			_log.Info("AutoFocus Y: initial positions");
+			_log.Info($"Up: {up.Position}");
+			_log.Info($"Center: {center.Position}");
+			_log.Info($"Down: {down.Position}");
 
 			var positions = new List<SingleCellAutoFocusYPosition> { up, center, down };
 			// The scores are sorted high to low, so positions[0] and positions[1] seed best and
@@ -262,8 +262,8 @@ namespace BioAssemblyBot.Core.SingleCell
 			SingleCellAutoFocusYPosition best = positions[0];
 			SingleCellAutoFocusYPosition second = positions[1];
 
-			Log.Info("Best: " + $"Score: {best.Score}, Position: {best.Position}");
-			Log.Info("Second: " + $"Score: {second.Score}, Position: {second.Position}");
+			_log.Info("Best: " + $"Score: {best.Score}, Position: {best.Position}");
+			_log.Info("Second: " + $"Score: {second.Score}, Position: {second.Position}");
 
 			while (true)
 			{
@@ -280,41 +280,41 @@ namespace BioAssemblyBot.Core.SingleCell
 				}
 
 				double scoreDifference = Math.Abs((double)best.Score.YFocus - second.Score.YFocus);
-				Log.Info($"AutoFocus Y: step {step}, score difference {scoreDifference}");
+				_log.Info($"AutoFocus Y: step {step}, score difference {scoreDifference}");
 
 				var nextPoint = new SixAxisPoint(second.Position);
 				nextPoint.XYZ.Y += step;
-				Log.Info($"AutoFocus Y: moving to {nextPoint}");
+				_log.Info($"AutoFocus Y: moving to {nextPoint}");
 
-				if (!robot.MoveToPoint(nextPoint, 1, default(RobotPartArm)))
+				if (!_robotProvider.MoveToPoint(nextPoint, 1, default(RobotPartArm)))
 				{
-					Log.Error($"AutoFocus Y: failed to move to {nextPoint}");
+					_log.Error($"AutoFocus Y: failed to move to {nextPoint}");
 					return new AutoFocusResult(false);
 				}
-				robot.WaitForStop();
-				if (!await singleCellStageProvider.WaitForCameraBufferToUpdate(cancellationToken))
+				_robotProvider.WaitForStop();
+				if (!await _singleCellStageProvider.WaitForCameraBufferToUpdate(cancellationToken))
 				{
 					string message = "AutoFocus Y: camera buffer did not update.";
-					Log.Error(message);
+					_log.Error(message);
 					throw new Exception(message);
 				}
 
 				FocusYScore nextScore;
 				try
 				{
-					Log.Info($"AutoFocus Y: capturing focus score at {nextPoint}");
-					nextScore = await singleCellStageProvider.CaptureFocusYScoreFilteredAsync(cancellationToken, focusScoreFilter);
+					_log.Info($"AutoFocus Y: capturing focus score at {nextPoint}");
+					nextScore = await _singleCellStageProvider.CaptureFocusYScoreFilteredAsync(cancellationToken, focusScoreFilter);
 				}
 				catch (Exception ex)
 				{
-					Log.Error(ex);
+					_log.Error(ex);
 					throw new Exception("AutoFocus Y: failed to capture focus score.");
 				}
 
 				var next = new SingleCellAutoFocusYPosition(nextPoint, nextScore);
 				if (next.Score == null)
 				{
-					Log.Error($"AutoFocus Y: no focus score at {next.Position}" + ", aborting.");
+					_log.Error($"AutoFocus Y: no focus score at {next.Position}" + ", aborting.");
 					return new AutoFocusResult(false);
 				}
 
@@ -322,7 +322,7 @@ namespace BioAssemblyBot.Core.SingleCell
 				// to lie between best and second.
 				if (best.Score.YFocus > next.Score.YFocus && second.Score.YFocus > next.Score.YFocus)
 				{
-					Log.Info($"AutoFocus Y: score {next.Score} is lower" + $" than best {best.Score} and second {second.Score}");
+					_log.Info($"AutoFocus Y: score {next.Score} is lower" + $" than best {best.Score} and second {second.Score}");
 					break;
 				}
 
@@ -352,21 +352,21 @@ namespace BioAssemblyBot.Core.SingleCell
 				// It changes best.Position in place, so the later log line reports the offset
 				// position.
 				best.Position.XYZ.Y += 0.445f;
-				if (!robot.MoveToPoint(best.Position, 1, default(RobotPartArm)))
+				if (!_robotProvider.MoveToPoint(best.Position, 1, default(RobotPartArm)))
 				{
-					Log.Error($"AutoFocus Y: failed to move to {best.Position}");
+					_log.Error($"AutoFocus Y: failed to move to {best.Position}");
 					return new AutoFocusResult(false);
 				}
-				Log.Info($"AutoFocus Y: focused at {best.Position} with score {best.Score}");
+				_log.Info($"AutoFocus Y: focused at {best.Position} with score {best.Score}");
 			}
 			else
 			{
-				if (!robot.MoveToPoint(startPoint, 1, default(RobotPartArm)))
+				if (!_robotProvider.MoveToPoint(startPoint, 1, default(RobotPartArm)))
 				{
-					Log.Error($"AutoFocus Y: failed to move back to {startPoint}");
+					_log.Error($"AutoFocus Y: failed to move back to {startPoint}");
 					return new AutoFocusResult(false);
 				}
-				Log.Info($"AutoFocus Y: returned to start position {startPoint}");
+				_log.Info($"AutoFocus Y: returned to start position {startPoint}");
 			}
 
 			return new AutoFocusResult(true);

@@ -31,43 +31,43 @@ namespace BioAssemblyBot.Core.SingleCell
         {
             if (softHomeInProgress)
             {
-                Logger.Info("SoftHome Redirect - Overriding Tool");
-                Logger.Info($"Called by {nameof(OverrideTool)}");
+                _log.Info("SoftHome Redirect - Overriding Tool");
+                _log.Info($"Called by {nameof(OverrideTool)}");
                 // A null tool means the robot cannot report readiness, so the redirect fails with
                 // an exception rather than initialising blindly.
                 var tool = prov.Robot.CurrentTool(false);
                 if (tool == null)
                 {
-                    Logger.Error("Tool errors");
+                    _log.Error("Tool errors");
                     throw new Exception("Tool errors");
                 }
                 if (ct.IsCancellationRequested)
                 {
                     var msg = $"redirect call to soft home stage was cancelled!";
-                    Logger.Info(msg);
+                    _log.Info(msg);
                     throw new TaskCanceledException(msg);
                 }
                 // Blocks on the readiness task synchronously. A false result, as opposed to an
                 // exception, is turned into an exception here.
                 if (!tool.BlockTaskUntilReady(ct).Result)
                 {
-                    Logger.Error("Soft home stage redirect tool errors");
+                    _log.Error("Soft home stage redirect tool errors");
                     throw new Exception("Soft home stage redirect tool errors");
                 }
-                Logger.Info("SoftHome Redirect - Resolved Tool");
+                _log.Info("SoftHome Redirect - Resolved Tool");
             }
             // The flag is set before initialising and cleared in finally, so a failed or cancelled
             // Initialize never leaves later calls waiting on a stale flag.
             try
             {
                 softHomeInProgress = true;
-                Logger.Info("InitBMC Redirect - SoftHomeStage");
+                _log.Info("InitBMC Redirect - SoftHomeStage");
 
-                if (isSimulated)
+                if (_IsSimulated)
                 {
-                    await simulatedDevice.Initialize();
+                    await _mock.Initialize();
 
-                    Logger.Info("InitBMC Redirect - SoftHomeStageResolved");
+                    _log.Info("InitBMC Redirect - SoftHomeStageResolved");
                 }
             }
             finally
@@ -85,13 +85,13 @@ namespace BioAssemblyBot.Core.SingleCell
             if (ct.IsCancellationRequested)
             {
                 string msg = $"Check if single cell dispense is not ranning was cancelled!";
-                Logger.Info(msg);
+                _log.Info(msg);
                 throw new TaskCanceledException(msg);
             }
 
-            if (IsSingleCellDispenseRanning(ct).Result)
+            if (IsBusyAsync(ct).Result == true)
             {
-                Logger.Error("Tool is already running something else, cannot home now");
+                _log.Error("Tool is already running something else, cannot home now");
                 return false;
             }
             return true;
@@ -102,14 +102,14 @@ namespace BioAssemblyBot.Core.SingleCell
         /// Busy-device and transport failures come back as a response with zero events and success
         /// false, not as exceptions. Only cancellation before the busy check throws.
         /// </summary>
-        public async Task<AspirateEventResponse> AspirateAsync(double seconds, bool captureImpedanceLogs, DateTime logEndTime, CancellationToken ct)
+        public async Task<AspirateEventResponse> TryAspirateAsync(CancellationToken ct, double seconds, bool captureImpedanceLogs, DateTime logEndTime)
         {
             string errorMessage = string.Empty;
 
             if (ct.IsCancellationRequested)
             {
                 string msg = $"aspirate call was cancelled before issuing the aspirate command!";
-                Logger.Info(msg);
+                _log.Info(msg);
                 throw new TaskCanceledException(msg);
             }
 
@@ -120,11 +120,11 @@ namespace BioAssemblyBot.Core.SingleCell
                 if (captureImpedanceLogs)
                 {
                     errorMessage = $"Tool is already running something else, cannot aspirate with impedance logs (for {seconds} seconds)";
-                    Logger.Error(errorMessage);
+                    _log.Error(errorMessage);
                     return new AspirateEventResponse(0, false, errorMessage, string.Empty, default(DateTime), string.Empty, default(DateTime), string.Empty, default(DateTime));
                 }
                 errorMessage = $"Tool is already running something else, cannot aspirate (for {seconds} seconds)";
-                Logger.Error(errorMessage);
+                _log.Error(errorMessage);
                 return new AspirateEventResponse(0, false, errorMessage, string.Empty, default(DateTime), string.Empty, default(DateTime), string.Empty, default(DateTime));
             }
 
@@ -132,9 +132,9 @@ namespace BioAssemblyBot.Core.SingleCell
             // origin for the simulated events.
             DateTime dt = DateTime.UtcNow;
 
-            if (isSimulated)
+            if (_IsSimulated)
             {
-                var evResponse = await simulatedDevice.TryAspirate(seconds);
+                var evResponse = await _mock.TryAspirate(seconds);
 
                 var events = new List<DispenseEvent>();
                 var random = new Random();
@@ -145,7 +145,7 @@ namespace BioAssemblyBot.Core.SingleCell
                 long timeTicker = SingleCellProvider.ConvertUTCToEpoch(dt);
                 for (int evCntr = 0; evCntr < fakeImpedances; evCntr++)
                 {
-                    events.Add(new DispenseEvent(CellState.Cell_NotChecked, new ImpedanceEvent(timeTicker, random.Next(65530)), fakeDispenseStartTime));
+                    events.Add(new DispenseEvent(CellState.UNKNOWN, new ImpedanceEvent(timeTicker, random.Next(65530)), fakeDispenseStartTime));
                     // Timestamps advance by 1 or 2 epoch units per event. With 3 events starting
                     // at T, the stamps are T, then T+1 or T+2, and so on, always strictly
                     // increasing.
@@ -154,7 +154,7 @@ namespace BioAssemblyBot.Core.SingleCell
 
                 // Simulated events are passed in directly with the last argument false. The device
                 // path passes null and true, so the logs are fetched from the device instead.
-                var log = await AddAspirateLogAsync(ct, Guid.NewGuid(), AspirateOrDispenseLocation.Unknown, 0, 0, dt, logEndTime, events, false);
+                var log = await RecordLogsAndMetrics(ct, Guid.NewGuid(), AspirateOrDispenseLocation.Unknown, 0, 0, dt, logEndTime, events, false);
                 evResponse.ImpedanceUrl = log.ImpedanceUrl;
                 evResponse.ImpedanceUrlExpirationDate = log.ImpedanceUrlExpirationDate;
                 evResponse.PumpPressureUrl = log.PumpPressureUrl;
@@ -165,7 +165,7 @@ namespace BioAssemblyBot.Core.SingleCell
                 // still returned, possibly with empty URLs.
                 if (!log.SuccessfullyRetrievedAndCommittedToDisk)
                 {
-                    Logger.Info("Failed to obtain or commit one or more logs, continuing anyway");
+                    _log.Info("Failed to obtain or commit one or more logs, continuing anyway");
                 }
                 return evResponse;
             }
@@ -175,30 +175,30 @@ namespace BioAssemblyBot.Core.SingleCell
                 try
                 {
                     var content = new StringContent(JsonConvert.SerializeObject(new AspirateRequest { Seconds = seconds }), System.Text.Encoding.UTF8, "application/json");
-                    returnMessage = await deviceClient.PostAsync("/start/aspirateWithAllLogs", content, ct);
+                    returnMessage = await _httpClient.PostAsync("/start/aspirateWithAllLogs", content, ct);
                 }
                 catch (HttpRequestException he)
                 {
                     errorMessage = "requested aspirate failed due to an underlying issue on SingleCellProvider";
-                    Logger.Error($"Error message {he.Message}, inner exception {he.InnerException}, stacktrace {he.StackTrace}");
+                    _log.Error($"Error message {he.Message}, inner exception {he.InnerException}, stacktrace {he.StackTrace}");
                     return new AspirateEventResponse(0, false, errorMessage, string.Empty, default(DateTime), string.Empty, default(DateTime), string.Empty, default(DateTime));
                 }
                 catch (TaskCanceledException te) when (te.InnerException is TimeoutException)
                 {
                     errorMessage = "requested aspirate was cancelled by the user!";
-                    Logger.Error($"Error message {te.Message}, inner exception {te.InnerException}, stacktrace {te.StackTrace}");
+                    _log.Error($"Error message {te.Message}, inner exception {te.InnerException}, stacktrace {te.StackTrace}");
                     return new AspirateEventResponse(0, false, errorMessage, string.Empty, default(DateTime), string.Empty, default(DateTime), string.Empty, default(DateTime));
                 }
                 catch (TaskCanceledException ce)
                 {
                     errorMessage = "Requested aspirate was cancelled by the user!";
-                    Logger.Error($"Error message {ce.Message}, inner exception {ce.InnerException}, stacktrace {ce.StackTrace}");
+                    _log.Error($"Error message {ce.Message}, inner exception {ce.InnerException}, stacktrace {ce.StackTrace}");
                     return new AspirateEventResponse(0, false, errorMessage, string.Empty, default(DateTime), string.Empty, default(DateTime), string.Empty, default(DateTime));
                 }
                 catch (Exception e)
                 {
                     errorMessage = $"Requested aspirate failed due to an underlying issue on the device. Error message {e.Message}, inner exception {e.InnerException}, stacktrace {e.StackTrace}";
-                    Logger.Error(errorMessage);
+                    _log.Error(errorMessage);
                     return new AspirateEventResponse(0, false, errorMessage, string.Empty, default(DateTime), string.Empty, default(DateTime), string.Empty, default(DateTime));
                 }
 
@@ -214,7 +214,7 @@ namespace BioAssemblyBot.Core.SingleCell
                         errorMessage += $"ReasonPhrase {returnMessage.ReasonPhrase} and aspirate with ";
                         // This appends the HttpContent object itself, not the body text.
                         errorMessage += $"Content {returnMessage.Content}";
-                        Logger.Error(errorMessage);
+                        _log.Error(errorMessage);
                         return new AspirateEventResponse(0, false, errorMessage, string.Empty, default(DateTime), string.Empty, default(DateTime), string.Empty, default(DateTime));
                     }
                     string responseString = await returnMessage.Content.ReadAsStringAsync();
@@ -249,12 +249,12 @@ namespace BioAssemblyBot.Core.SingleCell
                     // Runs inside the try, so an exception while fetching logs discards the
                     // aspirate result and returns a generic failure response, even though the
                     // device did aspirate.
-                    log = await AddAspirateLogAsync(ct, Guid.NewGuid(), AspirateOrDispenseLocation.Unknown, 0, 0, dt, logEndTime, null, true);
+                    log = await RecordLogsAndMetrics(ct, Guid.NewGuid(), AspirateOrDispenseLocation.Unknown, 0, 0, dt, logEndTime, null, true);
                 }
                 catch (Exception e)
                 {
                     errorMessage = $"Requested aspirate for {seconds} seconds failed while handling the device response. Error message {e.Message}, inner exception {e.InnerException}, stacktrace {e.StackTrace}";
-                    Logger.Error(errorMessage);
+                    _log.Error(errorMessage);
                     return new AspirateEventResponse(0, false, errorMessage, string.Empty, default(DateTime), string.Empty, default(DateTime), string.Empty, default(DateTime));
                 }
 
@@ -268,7 +268,7 @@ namespace BioAssemblyBot.Core.SingleCell
                 evResponse.LogMessageUrlExpirationDate = log.LogMessageUrlExpirationDate;
                 if (!log.SuccessfullyRetrievedAndCommittedToDisk)
                 {
-                    Logger.Info("Failed to obtain or commit one or more logs, continuing anyway");
+                    _log.Info("Failed to obtain or commit one or more logs, continuing anyway");
                 }
                 return evResponse;
             }

@@ -28,12 +28,12 @@ namespace BioAssemblyBot.Core.SingleCell
             // confidence returns (false, false) before the final capture; capture failures and
             // oversized corrections throw instead.
             _log.Info($"Attempting to find fluid boundary wall. Moving to {myPoint}");
-            if (_BPProvider.MoveToPoint(myPoint, CALBETOR.Core.Geometry.RobotPart.PipetteArm))
+            if (_robotProvider.MoveToPoint(myPoint, 1))
             {
                 // Waiting for the arm to stop and then for a fresh camera frame keeps the score
                 // tied to the new position rather than to a frame taken mid-move.
-                _BPProvider.WaitForStop();
-                if (!await _SingleCellStageProvider.WaitForCameraBufferToUpdate(cancellationToken))
+                _robotProvider.WaitForStop();
+                if (!await _singleCellStageProvider.WaitForCameraBufferToUpdate(cancellationToken))
                 {
                     string errorMessage = "Camera buffer failed to update after moving the pipette arm";
                     _log.Error(errorMessage);
@@ -53,7 +53,7 @@ namespace BioAssemblyBot.Core.SingleCell
             {
                 // Any capture failure is rethrown as a plain Exception, with the original
                 // exception text folded into the message.
-                startResult = await _SingleCellStageProvider.CaptureFocusXZScoreFilteredAsync(cancellationToken, slotModel: _currentCoLabware);
+                startResult = await _singleCellStageProvider.CaptureFocusXZScoreFilteredAsync(cancellationToken, focusScoreFilter);
             }
             catch (Exception ex)
             {
@@ -67,7 +67,7 @@ namespace BioAssemblyBot.Core.SingleCell
             var startMetricResult = startResult;
 
             // Early exit -> already great vision start
-            if (startMetricResult.Confidence == TipAlignmentConfidence.Great && Math.Abs(startMetricResult.XPixel.Value) < XMAXPIXELERROR && Math.Abs(startMetricResult.ZPixel.Value) < XMAXPIXELERROR)
+            if (startMetricResult.Confidence == TipAlignmentConfidence.HIGH && Math.Abs(startMetricResult.XPixel.Value) < XMAXPIXELERROR && Math.Abs(startMetricResult.ZPixel.Value) < XMAXPIXELERROR)
             {
                 _log.Info($"Found great metric score prior to any focus procedure {startMetricResult.XPixel}, {startMetricResult.ZPixel} -- Early exit on < {XMAXPIXELERROR} pixel error in both X and Z");
                 return (lastPoint, true, true);
@@ -77,12 +77,12 @@ namespace BioAssemblyBot.Core.SingleCell
 
             // Bad confidence triggers autofocus with larger steps (0.13, 0.8) than the later retry
             // (0.065, 0.2). Autofocus replaces both the metric and lastPoint.
-            if (startMetricResult.Confidence == TipAlignmentConfidence.Bad)
+            if (startMetricResult.Confidence == TipAlignmentConfidence.LOW)
             {
                 // For now, we don't have a good vision metric to move with. So, we try to autofocus to find the tip
-                (startMetricResult, lastPoint) = await AutoFocusInXZ(cancellationToken, startMetricResult, 0.13f, 0.8f);
+                (startMetricResult, lastPoint) = await FindTipCenter(startMetricResult, 0.13f, 0.8f, cancellationToken);
             }
-            else if (startMetricResult.Confidence == TipAlignmentConfidence.None)
+            else if (startMetricResult.Confidence == TipAlignmentConfidence.NONE)
             {
                 string errorMessage = $"No initial tip-to-stage result found -- failed to find FindFluidBoxWall at point requested {lastPoint} from original location {myPoint}";
                 _log.Error(errorMessage);
@@ -141,10 +141,10 @@ namespace BioAssemblyBot.Core.SingleCell
             }
 
             _log.Info($"Starting pumpAndMeasurePoint: {myPoint}");
-            if (_BPProvider.MoveToPoint(myPoint, CALBETOR.Core.Geometry.RobotPart.PipetteArm))
+            if (_robotProvider.MoveToPoint(myPoint, 1))
             {
-                _BPProvider.WaitForStop();
-                if (!await _SingleCellStageProvider.WaitForCameraBufferToUpdate(cancellationToken))
+                _robotProvider.WaitForStop();
+                if (!await _singleCellStageProvider.WaitForCameraBufferToUpdate(cancellationToken))
                 {
                     string errorMessage = "Camera buffer failed to update after moving the pipette arm";
                     _log.Error(errorMessage);
@@ -165,7 +165,7 @@ namespace BioAssemblyBot.Core.SingleCell
 
             try
             {
-                nextXResult = await _SingleCellStageProvider.CaptureFocusXZScoreFilteredAsync(cancellationToken, slotModel: _currentCoLabware);
+                nextXResult = await _singleCellStageProvider.CaptureFocusXZScoreFilteredAsync(cancellationToken, focusScoreFilter);
             }
             catch (Exception ex)
             {
@@ -174,17 +174,17 @@ namespace BioAssemblyBot.Core.SingleCell
             }
 
             // Early exit -> Just did the fine tuned dance and we got a great metric
-            if (nextXResult.Confidence == TipAlignmentConfidence.Great && Math.Abs(nextXResult.XPixel.Value) < XMAXPIXELERROR && Math.Abs(nextXResult.ZPixel.Value) < XMAXPIXELERROR)
+            if (nextXResult.Confidence == TipAlignmentConfidence.HIGH && Math.Abs(nextXResult.XPixel.Value) < XMAXPIXELERROR && Math.Abs(nextXResult.ZPixel.Value) < XMAXPIXELERROR)
             {
                 _log.Info("Found great metric score following pumpAndMeasurePoint" + $" {nextXResult.XPixel}, {nextXResult.ZPixel}"
                     + $" -- Early exit on < {XMAXPIXELERROR}, {XMAXPIXELERROR} pixel error" + " in both X and Z");
                 return (myPoint, true, true);
             }
-            else if (nextXResult.Confidence == TipAlignmentConfidence.Bad)
+            else if (nextXResult.Confidence == TipAlignmentConfidence.LOW)
             {
-                (nextXResult, myPoint) = await AutoFocusInXZ(cancellationToken, nextXResult, 0.065f, 0.2f);
+                (nextXResult, myPoint) = await FindTipCenter(nextXResult, 0.065f, 0.2f, cancellationToken);
             }
-            else if (nextXResult.Confidence == TipAlignmentConfidence.None)
+            else if (nextXResult.Confidence == TipAlignmentConfidence.NONE)
             {
                 string errorMessage = $"No post-pump tip-to-stage result found -- failed to find FindFluidBoxWall at point requested {myPoint} from original location {lastPoint}";
                 _log.Error(errorMessage);
@@ -259,10 +259,10 @@ namespace BioAssemblyBot.Core.SingleCell
             _log.Info($"Calculated point to move to for second try at metric score is {finalPumpAdjustedPoint}");
 
             // Moving to third location
-            if (_BPProvider.MoveToPoint(finalPumpAdjustedPoint, CALBETOR.Core.Geometry.RobotPart.PipetteArm))
+            if (_robotProvider.MoveToPoint(finalPumpAdjustedPoint, 1))
             {
-                _BPProvider.WaitForStop();
-                if (!await _SingleCellStageProvider.WaitForCameraBufferToUpdate(cancellationToken))
+                _robotProvider.WaitForStop();
+                if (!await _singleCellStageProvider.WaitForCameraBufferToUpdate(cancellationToken))
                 {
                     string errorMessage = "Camera buffer failed to update after moving the pipette arm";
                     _log.Error(errorMessage);
@@ -277,7 +277,7 @@ namespace BioAssemblyBot.Core.SingleCell
             FocusXZScore postCalculatedMetric;
             try
             {
-                postCalculatedMetric = await _SingleCellStageProvider.CaptureFocusXZScoreFilteredAsync(cancellationToken, slotModel: _currentCoLabware);
+                postCalculatedMetric = await _singleCellStageProvider.CaptureFocusXZScoreFilteredAsync(cancellationToken, focusScoreFilter);
 
             }
             catch (Exception ex)
@@ -312,7 +312,7 @@ namespace BioAssemblyBot.Core.SingleCell
 
             // Both axes within the pixel limit is not enough on its own; only Great confidence
             // counts as found.
-            if (visibleConfidence != TipAlignmentConfidence.Great)
+            if (visibleConfidence != TipAlignmentConfidence.HIGH)
             {
                 _log.Error($"Tip XZ metric score of {XPixel},{ZPixel} does not meet Great score from CaptureConfidence of {visibleConfidence}" + " -- tip position is not trusted");
                 return (finalPumpAdjustedPoint, false, false);
@@ -330,7 +330,7 @@ namespace BioAssemblyBot.Core.SingleCell
         {
             try
             {
-                HttpResponseMessage response = await httpClient.GetAsync($"api/v1/pump_pressure");
+                HttpResponseMessage response = await _httpClient.GetAsync($"api/v1/pump_pressure");
                 _log.Info(string.Format("Response from {0}. Success: {1} StatusCode: {2}", $"api/v1/pump_pressure", response.IsSuccessStatusCode, response.StatusCode));
 
                 PumpPressureMetricResponse Results;
@@ -365,7 +365,7 @@ namespace BioAssemblyBot.Core.SingleCell
         {
             try
             {
-                HttpResponseMessage response = await httpClient.GetAsync($"api/v1/sensor_charge");
+                HttpResponseMessage response = await _httpClient.GetAsync($"api/v1/sensor_charge");
                 _log.Info(string.Format("Response from {0}. Success: {1} StatusCode: {2}", $"api/v1/sensor_charge", response.IsSuccessStatusCode, response.StatusCode));
 
                 ImpedanceMetricResponse Results;
@@ -390,12 +390,12 @@ namespace BioAssemblyBot.Core.SingleCell
 
         }
 
-        public async Task<bool> TryPing(CancellationToken cancellationToken)
+        public async Task<bool> TryPingAsync(CancellationToken cancellationToken)
         {
             // On the ping-provider path the cancellation token is not passed on.
-            if (_usePingProvider)
+            if (_IsSimulated)
             {
-                return await _pingProvider.TryPing();
+                return await _mock.TryPing();
             }
             else
             {
@@ -405,7 +405,7 @@ namespace BioAssemblyBot.Core.SingleCell
                     // changing the shared httpClient. It reuses the same base address.
                     var longerPingClient = new HttpClient()
                     {
-                        BaseAddress = httpClient.BaseAddress,
+                        BaseAddress = _httpClient.BaseAddress,
                         Timeout = TimeSpan.FromMilliseconds(500)
                     };
                     // A timeout or a cancellation surfaces as an exception and is reported as

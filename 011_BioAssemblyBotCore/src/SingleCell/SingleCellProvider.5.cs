@@ -66,11 +66,11 @@ namespace BioAssemblyBot.Core.SingleCell
                 LogMessageMetricResponse returnResult;
                 if (_IsSimulated)
                 {
-                    returnResult = await client.GetProtocolLogDataAsync(cancellationToken, eventLogFilterStartDatetimeUtc, latestCellDispenses, includeProtocolLogData);
+                    returnResult = await _mock.GetProtocolLogDataAsync(cancellationToken, eventLogFilterStartDatetimeUtc, latestCellDispenses, includeProtocolLogData);
                 }
                 else
                 {
-                    returnResult = await GetFakeLogMessageMetricResponseAsync();
+                    returnResult = await simulatedLogMessageMetricResponseAsync();
                 }
                 return returnResult;
             }
@@ -80,17 +80,17 @@ namespace BioAssemblyBot.Core.SingleCell
         /// <summary>
         /// Turns on the robot's tool power output, then waits a fixed 65 s for boot and confirms
         /// with a ping. Every exit except the cancelled boot wait throws on failure. Every exit
-        /// also reports to _EnableRetries: true after a confirmed ping, false on every failure.
+        /// also reports to PowerOnComplete: true after a confirmed ping, false on every failure.
         /// </summary>
         public async Task PowerOnAsync(CancellationToken cancellationToken)
         {
-            Logger.Info("[PowerTool] Powering on tool...");
+            _log.Info("[PowerTool] Powering on tool...");
 
             // This block only runs when the power output was already set when this method was
             // entered.
-            if (_GpioController.GetDigitalOutput(OutputDigitalEnum.RobotToolPowerSignal) == true)
+            if (_gpio.GetDigitalOutput(OutputDigitalEnum.RobotToolPowerSignal) == true)
             {
-                Logger.Info("[PowerTool] Power signal was previously on, cycling power.");
+                _log.Info("[PowerTool] Power signal was previously on, cycling power.");
 
                 var now = DateTime.UtcNow;
 
@@ -109,7 +109,7 @@ namespace BioAssemblyBot.Core.SingleCell
                         if (cancellationToken.IsCancellationRequested)
                         {
                             var errStr = "[PowerTool] Tool appears online after power cycle request, and cancellation was requested!";
-                            Logger.Info(errStr);
+                            _log.Info(errStr);
                             throw new TaskCanceledException(errStr);
                         }
 
@@ -125,15 +125,15 @@ namespace BioAssemblyBot.Core.SingleCell
                     if (cancellationToken.IsCancellationRequested)
                     {
                         var errStr = "[PowerTool] Tool still appears to be online after waiting, and cancellation was requested!";
-                        Logger.Error(errStr);
-                        _EnableRetries?.Invoke(this, false);
+                        _log.Error(errStr);
+                        PowerOnComplete?.Invoke(this, false);
 
                         throw new TaskCanceledException(errStr);
                     }
 
                     var errMsg = $"[PowerTool] Tool still appears to be online after waiting {65}s while trying to power cycle it -- exiting!";
-                    Logger.Error(errMsg);
-                    _EnableRetries?.Invoke(this, false);
+                    _log.Error(errMsg);
+                    PowerOnComplete?.Invoke(this, false);
 
                     throw new Exception(errMsg);
                 }
@@ -142,61 +142,61 @@ namespace BioAssemblyBot.Core.SingleCell
                 // SetDigitalOutput then clears it back to false.
                 lock (this._Mutex)
                 {
-                    Logger.Info("[PowerTool] Tool signalled as off!");
+                    _log.Info("[PowerTool] Tool signalled as off!");
                     this._IsPoweredOn = true;
                 }
 
-                _EnableRetries?.Invoke(this, true);
+                PowerOnComplete?.Invoke(this, true);
             }
 
             // A false return from the GPIO write is treated as fatal. The flag is cleared so
             // EnsurePoweredOnAsync will try again on the next call.
-            if (!_GpioController.SetDigitalOutput(OutputDigitalEnum.RobotToolPowerSignal, true))
+            if (!_gpio.SetDigitalOutput(OutputDigitalEnum.RobotToolPowerSignal, true))
             {
                 var errMsg = "[PowerTool] Robot PLC signal failed, couldn't power tool!";
-                Logger.Error(errMsg);
+                _log.Error(errMsg);
 
                 lock (this._Mutex)
                 {
                     this._IsPoweredOn = false;
                 }
 
-                _EnableRetries?.Invoke(this, false);
+                PowerOnComplete?.Invoke(this, false);
 
                 throw new Exception(errMsg);
             }
 
             try
             {
-                // This delay uses _PowerOnCancellationToken, not the method's token, so the boot
+                // This delay uses _aspirateCancellationToken, not the method's token, so the boot
                 // wait is cancelled independently of the caller. A full cycle through the block
                 // above can take about 65 s of polling plus 65 s of boot.
-                await Task.Delay(65000, _PowerOnCancellationToken); // 65 seconds for robot to start up
+                await Task.Delay(65000, _aspirateCancellationToken); // 65 seconds for robot to start up
             }
             catch (TaskCanceledException)
             {
-                Logger.Info("[PowerTool] Waiting for the tool to boot was cancelled.");
+                _log.Info("[PowerTool] Waiting for the tool to boot was cancelled.");
                 lock (_Mutex)
                 {
                     this._IsPoweredOn = false;
                 }
-                _EnableRetries?.Invoke(this, false);
+                PowerOnComplete?.Invoke(this, false);
                 return;
             }
 
-            Logger.Info("[PowerTool] Waited for the tool to boot, checking if connected now");
+            _log.Info("[PowerTool] Waited for the tool to boot, checking if connected now");
 
             // A single ping after the boot wait; there is no retry here.
             if (await TryPingAsync(cancellationToken))
             {
-                Logger.Info("[PowerTool] Tool is now connected after waiting for it to boot!");
+                _log.Info("[PowerTool] Tool is now connected after waiting for it to boot!");
             }
             else
             {
                 var errStr = $"[PowerTool] Tool failed to connect after waiting for it to boot {65}s!";
-                Logger.Error(errStr);
+                _log.Error(errStr);
 
-                _EnableRetries?.Invoke(this, false);
+                PowerOnComplete?.Invoke(this, false);
 
                 throw new Exception(errStr);
             }
@@ -205,7 +205,7 @@ namespace BioAssemblyBot.Core.SingleCell
                 this._IsPoweredOn = true;
             }
 
-            _EnableRetries?.Invoke(this, true);
+            PowerOnComplete?.Invoke(this, true);
         }
         /// <summary>
         /// Checks the event and threshold settings and makes sure the tool is on, then dispenses
@@ -235,13 +235,13 @@ namespace BioAssemblyBot.Core.SingleCell
                 var failMsg =
                     $"Call to GRPC TryDispenseWithEventsAsync failed due to incomplete event & threshold settings";
 
-                Logger.Error(string.Format("NumberOfEvents: {0}, LowerEventThreshold: {1}, UpperEventThreshold: {2}",
+                _log.Error(string.Format("NumberOfEvents: {0}, LowerEventThreshold: {1}, UpperEventThreshold: {2}",
                     NumberOfEvents,
                     LowerEventThreshold,
                     UpperEventThreshold));
 
                 return new WrappedDispenseEventResponse(dispenseEventId, failMsg,
-                    DispenseFailureType.MissingGrpcParameters);
+                    DispenseFailureType.DispenseParametersNotSet);
             }
 
             // An exception thrown inside PowerOnAsync propagates out of this method; only a false
@@ -251,10 +251,10 @@ namespace BioAssemblyBot.Core.SingleCell
                 var powerFailMsg =
                 $"Powering on tool failed, this should NEVER happen! (aka this is a grpc + C# bug)";
 
-                Logger.Error("Unable to power on the single cell tool before dispensing.");
+                _log.Error("Unable to power on the single cell tool before dispensing.");
 
                 return new WrappedDispenseEventResponse(dispenseEventId, powerFailMsg,
-                DispenseFailureType.PowerOnToolFailure);
+                DispenseFailureType.SingleCellHardwareNotReady);
             }
 
             // This is a timestamp, not a stopwatch. It marks the dispense start that is passed to
@@ -267,7 +267,7 @@ namespace BioAssemblyBot.Core.SingleCell
             if (_IsSimulated)
             {
                 // getting the latest cell dispenses does not require configure await since we are not dealing with a user interface task
-                var dispenseResponse = await client.TryDispenseWithEventsAsync(cancellationToken, dispenseEventId, shouldAspirate, aspirateOrDispenseLocation, standardDispenseThresholdA, lowerThresholdA, projectAndRunId);
+                var dispenseResponse = await _mock.TryDispenseWithEventsAsync(cancellationToken, dispenseEventId, shouldAspirate, aspirateOrDispenseLocation, standardDispenseThresholdA, lowerThresholdA, projectAndRunId);
 
                 dispenseEventResponse = dispenseResponse;
 
@@ -299,14 +299,14 @@ namespace BioAssemblyBot.Core.SingleCell
                 // then classified as Timeout below.
                 if (!dispenseSucceeded && !response.DispenseFailureIsTimeout)
                 {
-                    Logger.Error(string.Format("Dispense {0} at {1} from {2} to {3} failed!",
+                    _log.Error(string.Format("Dispense {0} at {1} from {2} to {3} failed!",
                         dispenseEventId, aspirateOrDispenseLocation, standardDispenseThresholdA, lowerThresholdA));
 
                     return new WrappedDispenseEventResponse(dispenseEventId, "Call to GRPC TryDispenseWithEventsAsync failed",
-                        DispenseFailureType.GrpcCallFailed);
+                        DispenseFailureType.SingleCellServiceEndpointFailed);
                 }
 
-                Logger.Info(string.Format("Dispense {0} at {1} from {2} to {3} finished, committing tool logs...",
+                _log.Info(string.Format("Dispense {0} at {1} from {2} to {3} finished, committing tool logs...",
                     dispenseEventId, aspirateOrDispenseLocation, standardDispenseThresholdA, lowerThresholdA));
 
                 mostRecentLogs =
@@ -323,7 +323,7 @@ namespace BioAssemblyBot.Core.SingleCell
 
             if (!mostRecentLogs.SuccessfullyRetrievedAndCommittedToDisk)
             {
-                Logger.Info("Third and final attempt to retrieve logs");
+                _log.Info("Third and final attempt to retrieve logs");
             }
 
             DispenseFailureType? reason = null;
@@ -334,28 +334,28 @@ namespace BioAssemblyBot.Core.SingleCell
             // classified as NotGoodEvents.
             if (dispenseEventResponse.DispenseIsGood)
             {
-                Logger.Info($"Dispensed {dispenseEventId} at {aspirateOrDispenseLocation} from  {standardDispenseThresholdA:F3} to {lowerThresholdA:F3}...");
+                _log.Info($"Dispensed {dispenseEventId} at {aspirateOrDispenseLocation} from  {standardDispenseThresholdA:F3} to {lowerThresholdA:F3}...");
                 
             }
             else if (dispenseEventResponse.DispenseFailureIsTimeout)
             {
-                reason = DispenseFailureType.Timeout;
+                reason = DispenseFailureType.SingleCellServiceEndpointTimedOut;
 
-                Logger.Info(string.Format("Failed to complete dispense {0} at {1} from {2} to {3}! We need {4} events. ", dispenseEventId, aspirateOrDispenseLocation, standardDispenseThresholdA, lowerThresholdA, NumberOfEvents) +
+                _log.Info(string.Format("Failed to complete dispense {0} at {1} from {2} to {3}! We need {4} events. ", dispenseEventId, aspirateOrDispenseLocation, standardDispenseThresholdA, lowerThresholdA, NumberOfEvents) +
                         string.Format("Number of Events: {0}; Failure Reason: {1}", dispenseEventResponse.LatestCellDispenses.Count(), reason));
             }
             else if (dispenseEventResponse.LatestCellDispenses.Count() != NumberOfEvents)
             {
-                reason = DispenseFailureType.NotEnoughEvents;
+                reason = DispenseFailureType.WrongNumberOfCellsDispensed;
 
-                Logger.Info(string.Format("Failed to complete dispense {0} at {1} from {2} to {3}! We need {4} events. ", dispenseEventId, aspirateOrDispenseLocation, standardDispenseThresholdA, lowerThresholdA, NumberOfEvents) +
+                _log.Info(string.Format("Failed to complete dispense {0} at {1} from {2} to {3}! We need {4} events. ", dispenseEventId, aspirateOrDispenseLocation, standardDispenseThresholdA, lowerThresholdA, NumberOfEvents) +
                         string.Format("Number of Events: {0}; Failure Reason: {1}", dispenseEventResponse.LatestCellDispenses.Count(), reason));
             }
             else
             {
-                reason = DispenseFailureType.NotGoodEvents;
+                reason = DispenseFailureType.ImpedanceValuesOutOfRange;
 
-                Logger.Info(string.Format("Failed to complete dispense {0} at {1} from {2} to {3}! We need {4} events. ", dispenseEventId, aspirateOrDispenseLocation, standardDispenseThresholdA, lowerThresholdA, NumberOfEvents) +
+                _log.Info(string.Format("Failed to complete dispense {0} at {1} from {2} to {3}! We need {4} events. ", dispenseEventId, aspirateOrDispenseLocation, standardDispenseThresholdA, lowerThresholdA, NumberOfEvents) +
                         string.Format("Number of Events: {0}; Failure Reason: {1} (bad events)", dispenseEventResponse.LatestCellDispenses.Count(), reason));
             }
 
@@ -363,31 +363,31 @@ namespace BioAssemblyBot.Core.SingleCell
             int i = 1;
             foreach (var item in dispenseEventResponse.LatestCellDispenses)
             {
-                Logger.Info(
+                _log.Info(
                     $"dispense#__: {i} range.start__: {LowerEventThreshold}" +
                     string.Format("range.end__: {0} Impedance Volume:  {1} impedance_ckt_event:  {2}",
                         UpperEventThreshold, item.Event.ImpedanceValue, item.Event.ImpedanceEventTimestamp));
 
                 var itemSerializedObject = JsonConvert.SerializeObject(item);
 
-                Logger.Info(itemSerializedObject);
+                _log.Info(itemSerializedObject);
                 i++;
             }
 
             // LowerEventThreshold and UpperEventThreshold are non-null here because of the guard
             // at the top of the method.
             return new WrappedDispenseEventResponse(
-                dispenseEventId: dispenseEventId,
+                dispenseEventId,
                 dispenseEventResponse,
                 LowerEventThreshold.Value,
                 UpperEventThreshold.Value,
-                HasTipExtension: HasTipExtension,
-                ImpedanceUrl: mostRecentLogs.ImpedanceUrl, ImpedanceUrlExpirationDate: mostRecentLogs.ImpedanceUrlExpirationDate,
-                PumpPressureUrl: mostRecentLogs.PumpPressureUrl, PumpPressureUrlExpirationDate: mostRecentLogs.PumpPressureUrlExpirationDate,
-                LogMessageUrl: mostRecentLogs.LogMessageUrl, LogMessageUrlExpirationDate: mostRecentLogs.LogMessageUrlExpirationDate,
-                wasGoodDispenseOutcome: dispenseEventResponse.DispenseIsGood,
-                LogMessageMetrics: string.Empty,
-                DispenseFailureType: reason
+                hasTipExtension: HasTipExtension,
+                impedanceMetricUrl: mostRecentLogs.ImpedanceUrl, impedanceMetricExpirationDate: mostRecentLogs.ImpedanceUrlExpirationDate,
+                pumpPressureMetricUrl: mostRecentLogs.PumpPressureUrl, pumpPressureMetricExpirationDate: mostRecentLogs.PumpPressureUrlExpirationDate,
+                logMessageMetricUrl: mostRecentLogs.LogMessageUrl, logMessageMetricExpirationDate: mostRecentLogs.LogMessageUrlExpirationDate,
+                dispenseSuccess: dispenseEventResponse.DispenseIsGood,
+                humanReadableError: string.Empty,
+                dispenseFailureType: reason
                 );
         }
         /// <summary>
@@ -400,14 +400,14 @@ namespace BioAssemblyBot.Core.SingleCell
             if (_IsSimulated)
             {
                 // no pipette tool, no camera to use, use default demo settings
-                var calibrationValues = CalibrationValues.GetFromFile(this.CalibrationPath);
+                var calibrationValues = CalibrationValues.GetReadOnly();
 
-                var w = calibrationValues.POINTS_CALIBRATION_WIDTH_PIXELS;
-                var h = calibrationValues.POINTS_CALIBRATION_HEIGHT_PIXELS;
+                var w = calibrationValues.SingleCell.CameraImageWidth;
+                var h = calibrationValues.SingleCell.CameraImageHeight;
 
                 // The stream only wraps the returned byte array; ToArray returns a copy of it as
                 // the snapshot data.
-                using (var ms = new MemoryStream(await client.TakeCameraImageSimulatedGetBytesAsync()))
+                using (var ms = new MemoryStream(File.ReadAllBytes(_mock.GetMockedSingleCellDetectionCameraImagePath())))
                 {
                     return new CameraSnapshot(w, h, ms.ToArray(), "image/png");
                 }
@@ -416,13 +416,14 @@ namespace BioAssemblyBot.Core.SingleCell
             {
                 // latestCameraImage is read after this await, so it reflects the image taken by
                 // this call.
-                var bytes = await client.TakeCameraImageAsync();
+                var picture = await TakePictureAsync();
+                var bytes = picture.MemoryStream.ToArray();
 
                 // no support yet for non-PNG images in Pipette tool
                 var imageFormat = "image/png";
 
                 return new CameraSnapshot
-                    (client.latestCameraImage.width, client.latestCameraImage.height, bytes, imageFormat);
+                    (picture.Width, picture.Height, bytes, imageFormat);
             }
         }
 
@@ -434,7 +435,7 @@ namespace BioAssemblyBot.Core.SingleCell
         {
             if (_IsSimulated)
             {
-                await client.Shutdown();
+                await _mock.Shutdown();
             }
         }
     }

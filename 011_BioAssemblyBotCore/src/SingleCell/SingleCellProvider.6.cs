@@ -55,7 +55,7 @@ public sealed partial class SingleCellProvider : ISingleCellProvider
 			}
 			catch (Exception ex)
 			{
-				_ = Logger.Error($"{nameof(TakePictureAsync)} attempt #{tryCount}/{numRetries} FAILED",ex);
+				_log.Error($"{nameof(TakePictureAsync)} attempt #{tryCount}/{numRetries} FAILED",ex);
 				tryCount++;
 			}
 		}
@@ -64,7 +64,7 @@ public sealed partial class SingleCellProvider : ISingleCellProvider
 		if (tryCount == numRetries)
 		{
 			string msg = $"Unable to take a picture after {numRetries} attempts";
-			Logger.Error(msg);
+			_log.Error(msg);
 			throw new Exception(msg);
 		}
 		CameraSnapshot camSnapshot = new()
@@ -83,7 +83,7 @@ public sealed partial class SingleCellProvider : ISingleCellProvider
 	/// </summary>
 	public async Task<bool?> IsBusyAsync(CancellationToken cancellationToken)
 	{
-		if (!await WaitCritLock(cancellationToken)) return null;
+		if (!await WaitForServerReady(cancellationToken)) return null;
 		if (!IsCommLinkReady) return false;
 		try
 		{
@@ -97,17 +97,17 @@ public sealed partial class SingleCellProvider : ISingleCellProvider
 		}
 		catch (Exception e)
 		{
-			_ = Logger.Error($"IsBusy failed: {e.Message} - {e.InnerException}\n{e.StackTrace}");
+			_log.Error($"IsBusy failed: {e.Message} - {e.InnerException}\n{e.StackTrace}");
 			return null;
 		}
 		return null;
 	}
 	#endregion State checks
 	#region Pipette
-	public async Task<bool> TryDispense(double seconds, float pressure, CancellationToken cancellationToken)
+	public async Task<bool> TryDispenseAsync(CancellationToken cancellationToken, double seconds, float pressure)
 	{
 		// if we don't have a comm link, then don't even bother sending the dispense
-		if (!await WaitCritLock(cancellationToken)) return false;
+		if (!await WaitForServerReady(cancellationToken)) return false;
 		// Without a link, false is returned and nothing is sent.
 		if (IsCommLinkReady)
 		{
@@ -124,22 +124,22 @@ public sealed partial class SingleCellProvider : ISingleCellProvider
 			}
 			catch (HttpRequestException ex)
 			{
-				_ = Logger.Error($"Error in api/dispense: seconds={seconds}, pressure={pressure}, exception={ex.Message} - {ex.InnerException}\n{ex.StackTrace}");
+				_log.Error($"Error in api/dispense: seconds={seconds}, pressure={pressure}, exception={ex.Message} - {ex.InnerException}\n{ex.StackTrace}");
 				return false;
 			}
 			catch (TaskCanceledException taskCanceledEx) when (taskCanceledEx.InnerException is TimeoutException)
 			{
-				_ = Logger.Error($"Could not contact the API api/dispense, exception={taskCanceledEx.Message} - {taskCanceledEx.InnerException}\n{taskCanceledEx.StackTrace}");
+				_log.Error($"Could not contact the API api/dispense, exception={taskCanceledEx.Message} - {taskCanceledEx.InnerException}\n{taskCanceledEx.StackTrace}");
 				return false;
 			}
 			catch (TaskCanceledException taskCanceledEx)
 			{
-				_ = Logger.Error($"Request for the API api/dispense could not be completed possibly because the tool couldn't load - {taskCanceledEx.Message} - {taskCanceledEx.InnerException}\n{taskCanceledEx.StackTrace}");
+				_log.Error($"Request for the API api/dispense could not be completed possibly because the tool couldn't load - {taskCanceledEx.Message} - {taskCanceledEx.InnerException}\n{taskCanceledEx.StackTrace}");
 				return false;
 			}
 			catch (Exception ex)
 			{
-				_ = Logger.Error($"Error in api/dispense: seconds={seconds}, pressure={pressure}, exception={ex.Message} - {ex.InnerException}\n{ex.StackTrace}");
+				_log.Error($"Error in api/dispense: seconds={seconds}, pressure={pressure}, exception={ex.Message} - {ex.InnerException}\n{ex.StackTrace}");
 				return false;
 			}
 		}
@@ -152,16 +152,15 @@ public sealed partial class SingleCellProvider : ISingleCellProvider
 	/// </summary>
 	public async Task<ImpedanceMetricResponse?> GetImpedanceDataAsync(DateTime firstImpedanceTime, List<DispenseEvent> dispenseEvents, bool isSurfaceApproach, CancellationToken cancellationToken)
 	{
-		if (!await WaitCritLock(cancellationToken)) return null;
+		if (!await WaitForServerReady(cancellationToken)) return null;
 		ImpedanceMetricResponse? resp;
 		if (IsCommLinkReady)
 		{
-			resp = await _graphQLClient
-				.GetImpedanceDataAsync(cancellationToken, firstImpedanceTime, dispenseEvents, isSurfaceApproach);
+			resp = await GetImpedanceDataAsync(cancellationToken, firstImpedanceTime, dispenseEvents, isSurfaceApproach);
 		}
 		else
 		{
-			resp = await _pipetteApiClient.Impedance();
+			resp = await _mock.GetImpedanceDataAsync(cancellationToken, firstImpedanceTime, dispenseEvents, isSurfaceApproach);
 		}
 		return resp;
 	}
@@ -172,23 +171,19 @@ public sealed partial class SingleCellProvider : ISingleCellProvider
 		// A 3 second limit covers both the lock wait and the query; a timeout returns an empty
 		// response, not null.
 		CancellationToken cancellationToken = new CancellationTokenSource(TimeSpan.FromSeconds(3)).Token;
-		if (!await WaitCritLock(cancellationToken) || !IsCommLinkReady) return new PumpPressureMetricResponse();
-		result = await _graphQLClient.GetPumpPressureDataAsync(cancellationToken, timeoffset, firstImpedanceTime, impedanceReadTime);
+		if (!await WaitForServerReady(cancellationToken) || !IsCommLinkReady) return new PumpPressureMetricResponse();
+		result = await GetPumpPressureDataAsync(cancellationToken, firstImpedanceTime);
 		
 		if(result == null)
 		{
-			_ = Logger.Error($"Null response when calling {nameof(GetPumpPressureDataAsync)}");
+			_log.Error($"Null response when calling {nameof(GetPumpPressureDataAsync)}");
 			return new PumpPressureMetricResponse();
 		}
 
 		// backwards compatible changes to API
-		if (result.PumpPressure == null)
+		if (result.Entries == null)
 		{
-			result.PumpPressure = new List<TimeValue<double>>();
-
-			if(result.Profile != null)
-				foreach(TimeValue<double> f in result.Profile.PressureProfile)
-					result.PumpPressure.Add(f);
+			result.Entries = new List<CALBETOR.SingleCellDispense.Core.Models.Metrics.PumpPressureEntry>();
 		}
 		return result;
 	}
@@ -199,8 +194,8 @@ public sealed partial class SingleCellProvider : ISingleCellProvider
 	public async Task<LogMessageMetricResponse?> GetLogMessagesAsync(DateTime firstImpedanceTime, DateTime impedanceReadTime, CancellationToken cancellationToken)
 	{
 		// Null means either a lock timeout or a down link; callers cannot tell which.
-		if (!await WaitCritLock(cancellationToken) || IsCommLinkReady == false) return null;
-		LogMessageMetricResponse results = await _graphQLClient.GetLogMessagesAsync(cancellationToken, firstImpedanceTime, impedanceReadTime);
+		if (!await WaitForServerReady(cancellationToken) || IsCommLinkReady == false) return null;
+		LogMessageMetricResponse results = await GetProtocolLogDataAsync(cancellationToken, firstImpedanceTime);
 		return results;
 	}
 
@@ -215,7 +210,7 @@ public sealed partial class SingleCellProvider : ISingleCellProvider
 	public async Task<bool> SetColor(float? red, float? green, float? blue)
 	{
 		CancellationToken cancellationToken = new CancellationTokenSource(TimeSpan.FromSeconds(3)).Token;
-		if (!await WaitCritLock(cancellationToken))
+		if (!await WaitForServerReady(cancellationToken))
 			return false;
 		StringContent stringContent = new(JsonConvert.SerializeObject(new SetColorRequest
 		{
@@ -236,13 +231,13 @@ public sealed partial class SingleCellProvider : ISingleCellProvider
 	public async Task<(FocusXZScore, SixAxisPoint)> FindTipCenter(FocusXZScore seed, float horizDist, float vertDist, CancellationToken cancellationToken)
 	{
 		// Only a Medium seed is accepted; any other confidence throws before the robot moves.
-		if (seed.Confidence != TipAlignmentConfidence.Medium)
-			throw new NotSupportedException("Seed confidence level must be TipAlignmentConfidence.Medium");
+		if (seed.Confidence != TipAlignmentConfidence.LOW)
+			throw new NotSupportedException("Seed confidence level must be TipAlignmentConfidence.LOW");
 
 		// The start pose is the reference for the 1.3 X and 4 Z travel limits checked below.
-		SixAxisPoint originalPos = new(_robotTransportLayer.GetFullPositionAsSixAxisPoint(1));
+		SixAxisPoint originalPos = new(_robotProvider.GetFullPositionAsSixAxisPoint(1));
 
-		_ = Logger.Info($"original horiz={horizDist} vert={vertDist}");
+		_log.Info($"original horiz={horizDist} vert={vertDist}");
 		FocusXZScore? last = null;
 		SixAxisPoint candidate = new(originalPos);
 		int itCount = 1;
@@ -254,87 +249,87 @@ public sealed partial class SingleCellProvider : ISingleCellProvider
 			if (focusXZ.XPixel > 0)
 			{
 				candidate.XYZ.X -= horizDist; // move LEFT
-				_ = Logger.Info("Tip-center scan: " + $"move left dx={horizDist}");
+				_log.Info("Tip-center scan: " + $"move left dx={horizDist}");
 			}
 			else if (focusXZ.XPixel == 0)
 			{
-				_ = Logger.Info("focus-x = 0 - not moving x");
+				_log.Info("focus-x = 0 - not moving x");
 				// keep x the same
 			}
 			else
 			{
 				candidate.XYZ.X += horizDist; // move RIGHT
-				_ = Logger.Info("Tip-center scan: " + $"move right dx={horizDist}");
+				_log.Info("Tip-center scan: " + $"move right dx={horizDist}");
 			}
 
 			if (focusXZ.ZPixel > 0)
 			{
 				candidate.XYZ.Z -= vertDist; // move DOWN
-				_ = Logger.Info("Tip-center scan: " + $"move down dz={vertDist}");
+				_log.Info("Tip-center scan: " + $"move down dz={vertDist}");
 			}
 			else if (focusXZ.ZPixel == 0)
 			{
-				_ = Logger.Info("focus-z = 0 - not moving z");
+				_log.Info("focus-z = 0 - not moving z");
 				// keep z the same
 			}
 			else
 			{
 				candidate.XYZ.Z += vertDist; // move UP
-				_ = Logger.Info("Tip-center scan: " + $"move up dz={vertDist}");
+				_log.Info("Tip-center scan: " + $"move up dz={vertDist}");
 			}
 
-			if (!_robotTransportLayer.MoveToPoint(candidate, 1, RobotPartArm.Lefty))
+			if (!_robotProvider.MoveToPoint(candidate, 1, RobotPartArm.Lefty))
 			{
 				string msg = $"Unable to move to the selected compressed tip XZ scan point={candidate}" + $", iteration {itCount} out of 20";
-				_ = Logger.Error(msg);
+				_log.Error(msg);
 				throw new Exception(msg);
 			}
-			_robotTransportLayer.WaitForStop();
+			_robotProvider.WaitForStop();
 			// The capture must come from a frame taken after the move, or the score would describe
 			// the previous pose.
-			if (!await _cameraTransportLayer.WaitForCameraBufferToUpdate(cancellationToken))
+			if (!await _singleCellStageProvider.WaitForCameraBufferToUpdate(cancellationToken))
 			{
 				string msg = "Unable to get reasonably fresh camera image for performing XZ scan";
-				_ = Logger.Error(msg);
+				_log.Error(msg);
 				throw new Exception(msg);
 			}
 			try
 			{
 				// perform an xz scan
 				last = focusXZ;
-				focusXZ = await _cameraTransportLayer.CaptureFocusXZScoreFilteredAsync(cancellationToken, _focusXZExpMinScore);
+				focusXZ = await _singleCellStageProvider.CaptureFocusXZScoreFilteredAsync(cancellationToken, focusScoreFilter);
 			}
 			catch (Exception ex)
 			{
-				_ = Logger.Error(ex);
+				_log.Error(ex);
 				throw new Exception("Could not perform XZ scan on tip - " + $"iteration {itCount} out of 20");
 			}
 			// A sign flip means the last step overshot the centre. Halving narrows it, e.g. 0.4
 			// becomes 0.2, then 0.1 after the next flip.
 			if ((last.XPixel > 0 && focusXZ.XPixel < 0) || (last.XPixel < 0 && focusXZ.XPixel > 0))
 			{
-				_ = Logger.Info($"x-axis switched from pixel {last.XPixel} to {focusXZ.XPixel}"); ;
+				_log.Info($"x-axis switched from pixel {last.XPixel} to {focusXZ.XPixel}"); ;
 				horizDist /= 2.0f; // split the difference between scans and try again
-				_ = Logger.Info($"Setting x-axis distance={horizDist}");
+				_log.Info($"Setting x-axis distance={horizDist}");
 				// Steps below the robot's repeatability cannot be told apart from positioning
 				// noise, so further halving would never converge.
-				if (horizDist < _robotTransportLayer.Robot.RepeatabilityPrecision)
+				if (horizDist < _robotProvider.Robot.RepeatabilityPrecision)
 				{
-					throw new Exception($"Unable to converge on tip-center, horizontal distance was split below " + $"the robot's repeatability precision of {horizDist}, but repeatability is " + $"given as {_robotTransportLayer.Robot.RepeatabilityPrecision}");
+					throw new Exception($"Unable to converge on tip-center, horizontal distance was split below " + $"the robot's repeatability precision of {horizDist}, but repeatability is " + $"given as {_robotProvider.Robot.RepeatabilityPrecision}");
 				}
 			}
 			if ((last.ZPixel > 0 && focusXZ.ZPixel < 0) || (last.ZPixel < 0 && focusXZ.ZPixel > 0))
 			{
-				_ = Logger.Info($"z-axis switched from pixel {last.ZPixel} to {focusXZ.ZPixel}"); ;
+				_log.Info($"z-axis switched from pixel {last.ZPixel} to {focusXZ.ZPixel}"); ;
 				vertDist /= 2.0f; // split the difference between scans and try again
-				_ = Logger.Info($"Setting z-axis distance={vertDist}");
-				if (vertDist < _robotTransportLayer.Robot.RepeatabilityPrecision)
+				_log.Info($"Setting z-axis distance={vertDist}");
+				if (vertDist < _robotProvider.Robot.RepeatabilityPrecision)
 				{
-					throw new Exception($"Unable to converge on tip-center, vertical distance was split below " + $"the robot's repeatability precision of {vertDist}, but repeatability is " + $"given as {_robotTransportLayer.Robot.RepeatabilityPrecision}");
+					throw new Exception($"Unable to converge on tip-center, vertical distance was split below " + $"the robot's repeatability precision of {vertDist}, but repeatability is " + $"given as {_robotProvider.Robot.RepeatabilityPrecision}");
 				}
 			}
 			itCount++;
-		} while (((focusXZ.Confidence == TipAlignmentConfidence.Medium) || (focusXZ.Confidence == TipAlignmentConfidence.High)) && itCount <= 20 && (Math.Abs(candidate.XYZ.X-originalPos.XYZ.X)<= 1.3f && Math.Abs(candidate.XYZ.Z - originalPos.XYZ.Z) <= 4f));
+		} while (((focusXZ.Confidence == TipAlignmentConfidence.LOW) || (focusXZ.Confidence == TipAlignmentConfidence.HIGH)) && itCount <= 20 && (Math.Abs(candidate.XYZ.X-originalPos.XYZ.X)<= 1.3f && Math.Abs(candidate.XYZ.Z - originalPos.XYZ.Z) <= 4f));
 		if (itCount > 20)
 		{
 			throw new Exception($"Unable to translate tip to the center of the compression point even " + $"after {20} attempts");
@@ -347,7 +342,7 @@ public sealed partial class SingleCellProvider : ISingleCellProvider
 		{
 			throw new Exception($"Unable to translate tip to the center of the compression point in {itCount} of 20 iterations, " + $"deltaX={Math.Abs(candidate.XYZ.Z - originalPos.XYZ.Z)}, maxDeltaZ=4");
 		}
-		_ = Logger.Info("Setting tip-center: " + $"score={focusXZ.XPixel}, focusZ={focusXZ.ZPixel}, confidence={focusXZ.Confidence}, tip={candidate}");
+		_log.Info("Setting tip-center: " + $"score={focusXZ.XPixel}, focusZ={focusXZ.ZPixel}, confidence={focusXZ.Confidence}, tip={candidate}");
 		return (focusXZ, candidate);
 	}
 
@@ -362,10 +357,10 @@ public sealed partial class SingleCellProvider : ISingleCellProvider
 	public async Task<bool> SetTransform()
 	{
 		CancellationToken cancellationToken = new CancellationTokenSource(TimeSpan.FromSeconds(3)).Token;
-		if (!await WaitCritLock(cancellationToken)) return false;
+		if (!await WaitForServerReady(cancellationToken)) return false;
 		StringContent stringContent = new(JsonConvert.SerializeObject(new SetTransformRequest
 		{
-			Transform = _calibrationValues.SingleCell.StageTransform
+			Transform = CalibrationValues.GetReadOnly().SingleCell.StageTransform
 		}), Encoding.UTF8, "application/json");
 		HttpResponseMessage results = await _httpClient.PostAsync("api/transform", stringContent, cancellationToken);
 		return results.IsSuccessStatusCode;

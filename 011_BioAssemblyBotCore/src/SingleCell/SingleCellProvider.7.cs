@@ -33,10 +33,10 @@ namespace BioAssemblyBot.Core.SingleCell
         /// measured centre. Early movement, camera or speed failures return a null offset. An
         /// offset outside the limits returns a zero point instead.
         /// </summary>
-        private async Task<(bool testResult, string message, Point3d offsetOfSuccessfulWell)> CanPerformExecution(
+        public async Task<(bool, string, Point3d)> TryMoveToStageCameraAndAutofocusAsync(
             CancellationToken cancellationToken)
         {
-            _logger.Info(R.S("JV8wtuwNDJJd3/syecIJu3QqLGORkWOZWW8DGfe/dkY6zg=="));
+            _log.Info(R.S("JV8wtuwNDJJd3/syecIJu3QqLGORkWOZWW8DGfe/dkY6zg=="));
             var calibration = CalibrationValues.GetReadOnly();
             SetRobotSpeed(SingleCellToolSpeed.P75);
 
@@ -46,15 +46,15 @@ namespace BioAssemblyBot.Core.SingleCell
             // The buffer-top point sits above the sampling point by the approach distance. For
             // example, a sampling Z of 100 with an approach distance of 15 gives 115.
             requiredBufferTopZ.XYZ.Z = requiredBufferTopZ.XYZ.Z + calibration.SingleCell.CellSensorApproachDistance;
-            _logger.Info(String.Format(R.S("mWUVPNkSjQsrWZFhhxCArqNQI9WmfuRNcEZVytj+NTU="), requiredBufferTopZ));
-            _logger.Info(String.Format(R.S("mWUVPNkSjQsrWZFhhxCArqNQI9WmfuRNcEZVytj+NTU="), samplingPoint));
+            _log.Info(String.Format(R.S("mWUVPNkSjQsrWZFhhxCArqNQI9WmfuRNcEZVytj+NTU="), requiredBufferTopZ));
+            _log.Info(String.Format(R.S("mWUVPNkSjQsrWZFhhxCArqNQI9WmfuRNcEZVytj+NTU="), samplingPoint));
             //Check if robot is in approach Z position
 
             if (!_robotProvider.IsNear(samplingPoint))
             {
                 if (!_robotProvider.IsNear(requiredBufferTopZ))
                 {
-                    _logger.Info(R.S("Sd2w0smxOjTDbNMdcWvQrCqxIWVQDvvGhuqmIkw9ig2INn+vuwDDEc3WJtY3vN92"));
+                    _log.Info(R.S("Sd2w0smxOjTDbNMdcWvQrCqxIWVQDvvGhuqmIkw9ig2INn+vuwDDEc3WJtY3vN92"));
                     var safeApproachPos =
                         _robotProvider.GetFullPositionAsSixAxisPoint(1);
                     // Only Z is replaced, so the first move keeps the current X and Y. The head is
@@ -64,50 +64,50 @@ namespace BioAssemblyBot.Core.SingleCell
                     if (!_robotProvider.MoveToPointContinuousPath(safeApproachPos))
                     {
                         var errorMessage = R.S("YZO8qOTMucp/75nBhEsDMsq2QDvAiRL2OSSqsbPa0EWPc/Fb4UPpWhpBhGkj/cF/GC5ebxgJrEeuNiwQSTy0Ug==");
-                        _logger.Error(errorMessage);
+                        _log.Error(errorMessage);
                         return (false, errorMessage, null);
                     }
 
-                    _logger.Info(R.S("RldDh6CcL6IDzmxsW8rWhlaaYyyqjr8h13LA2NRhRso6kBk4KoA2hnAoav9SGAd7G5L4UTfNxlV2DmjwareGYfROYviqhSDHYa2f61OUEVQ="));
+                    _log.Info(R.S("RldDh6CcL6IDzmxsW8rWhlaaYyyqjr8h13LA2NRhRso6kBk4KoA2hnAoav9SGAd7G5L4UTfNxlV2DmjwareGYfROYviqhSDHYa2f61OUEVQ="));
 
                     // This is the second leg, from buffer height over to the buffer-top point. The
                     // straight move down to the sampling point follows.
                     if (!_robotProvider.MoveToPointContinuousPath(requiredBufferTopZ))
                     {
                         var errorMessage = R.S("Zl7TtMqL7K1DvM/wz5V/9GZ/TJbpCFQ/PS7eJY1n5iiJ/6ysM2cnOBHm7GF5LTPz+MHrVPrbX1Twh/AFa6MwqA==");
-                        _logger.Error(errorMessage);
+                        _log.Error(errorMessage);
                         return (false, errorMessage, null);
                     }
                 }
                 else
                 {
-                    _logger.Info(R.S("WB32bE9Hk7dAOJKLQBDb3utJbEIpjyXKhvnQXpkWy1ooiIJ5IjD4qNnSiSRdvhKU+IracSCBYR5yipytogpAhQ=="));
+                    _log.Info(R.S("WB32bE9Hk7dAOJKLQBDb3utJbEIpjyXKhvnQXpkWy1ooiIJ5IjD4qNnSiSRdvhKU+IracSCBYR5yipytogpAhQ=="));
                 }
-                _logger.Info(R.S("2QwcG7e7lMypJUZfI+Xl2UHUUkpdI5vSBwCiTjbYIOMs3MkkJzlpeH1aZ3jzixR/yvbE10lbVOmadEGL6IM23HxhxWLFif0kCOcwUYwSwy0="));
+                _log.Info(R.S("2QwcG7e7lMypJUZfI+Xl2UHUUkpdI5vSBwCiTjbYIOMs3MkkJzlpeH1aZ3jzixR/yvbE10lbVOmadEGL6IM23HxhxWLFif0kCOcwUYwSwy0="));
                 // Every path in this branch reaches this move from the buffer-top point, either
                 // just travelled to or already there.
                 if (!_robotProvider.MoveToPoint(samplingPoint))
                 {
                     var errorMessage = R.S("DLlImPHb5FyvVYfVPVRRwPmjYVxVtd/ccylWk2yqKUHud0P+9snnQUQfIytmHDtfMeXFPoHJXINRvbceY6qomp6oDBK5fQ1DgomDGyUDWIo=");
-                    _logger.Error(errorMessage);
+                    _log.Error(errorMessage);
                     return (false, errorMessage, null);
                 }
                 //Wait for robot to stop moving
                 _robotProvider.WaitForStop();
                 // The robot has stopped before this point, so the next camera frame shows the
                 // sampling position. A stale buffer fails the check.
-                bool updatedSampleImage = await _imageCaptureTransformOne.WaitForCameraBufferToUpdate(cancellationToken);
+                bool updatedSampleImage = await _singleCellStageProvider.WaitForCameraBufferToUpdate(cancellationToken);
                 if (!updatedSampleImage)
                 {
                     var errorMessage = R.S("DLlImPHb5FyvVYfVPVRRwOBF5gSn3oWLjCb7KsKLlusmildJt9E6W1tQatRxo4Fc");
-                    _logger.Error(errorMessage);
+                    _log.Error(errorMessage);
                     return (false, errorMessage, null);
                 }
-                _logger.Info(R.S("jE8vF5S1LX56+FyyJxcshAW2oJezLhj7av/if+HLusTgalHCLAC8swRHnghzvgxW"));
+                _log.Info(R.S("jE8vF5S1LX56+FyyJxcshAW2oJezLhj7av/if+HLusTgalHCLAC8swRHnghzvgxW"));
             }
             else
             {
-                _logger.Info(R.S("E2of4RO9acjVzssAiUZcWX6vODD2rWau41AQH5Yk+ftZfx0CAxcB6FW7Mjdmexpd"));
+                _log.Info(R.S("E2of4RO9acjVzssAiUZcWX6vODD2rWau41AQH5Yk+ftZfx0CAxcB6FW7Mjdmexpd"));
             }
 
             
@@ -123,7 +123,7 @@ namespace BioAssemblyBot.Core.SingleCell
             if (calibration.SingleCell.CellSensorXZAutoFocusAllowed == false &&
                     calibration.SingleCell.CellSensorYAutoFocusAllowed == false)//No auto focus required
             {
-                _logger.Info(R.S("YM2b08O8h9n2e578AFwP9DN34ZIDwJlJlyZ2oTmO6XFoVwhCyr9lEWNKVC8kcWvT0/QIQM3wh5Fms2t/zfSfsw=="));
+                _log.Info(R.S("YM2b08O8h9n2e578AFwP9DN34ZIDwJlJlyZ2oTmO6XFoVwhCyr9lEWNKVC8kcWvT0/QIQM3wh5Fms2t/zfSfsw=="));
                 return (true, string.Empty, deltaForFindingCenterXZ);
             }
             else
@@ -137,7 +137,7 @@ namespace BioAssemblyBot.Core.SingleCell
                 while (true)
                 {
                     string _loopMessage = $"Autofocus attempt {autofocusAttempts+1} out of {_autofocusMaxAttempts}";
-                    _logger.Info(_loopMessage);
+                    _log.Info(_loopMessage);
                     ++autofocusAttempts;
 
                     SixAxisPoint initialPositionForFindingCenter = null;
@@ -148,7 +148,7 @@ namespace BioAssemblyBot.Core.SingleCell
                     if (primaryThreadSetRobotSpeed == null)
                     {
                         var errorMessage = R.S("VtX8oDa+bCjgDkg+7Qb3KLoESr2iWbTM85i2SHqEhm/6ep95iLBxWvY9ypOM882Tu2JfpBrcCxke4fkHK/1PB4sKvqf1WPDVh6E25DTvH4KkgqU/vWwzJQ==");
-                        _logger.Error(errorMessage);
+                        _log.Error(errorMessage);
                         return (false,errorMessage,null);
                     }
                     else
@@ -177,17 +177,17 @@ namespace BioAssemblyBot.Core.SingleCell
                                 // here the sensor has been moved to the center of the well in the horizontal direction, need to measure the Y
                                 deltaForFindingCenterXZ.X = samplingPoint.XYZ.X - initialPositionForFindingCenter.XYZ.X;
                                 deltaForFindingCenterXZ.Z = samplingPoint.XYZ.Z - initialPositionForFindingCenter.XYZ.Z;
-                                _logger.Info(String.Format(R.S("dodGMC3y76LMsi9Z8LHCx7jFydmEt9dE00eKzdKON9dcqIlO9jdAwuuzcmY6NcmN6q8P4sO2QC1W3RvlQi6/LQ=="), samplingPoint.XYZ.X, samplingPoint.XYZ.Z));
-                                _logger.Info(String.Format(R.S("HgfBY33C/nW7IQYkqMCUm2w9Hzj6pMimLc3lviYhYugNOlhg31EYlszJohBsU3H+Nro10TnvqV35nFf0T2r52Q=="), initialPositionForFindingCenter.XYZ.X, initialPositionForFindingCenter.XYZ.Z));
-                                _logger.Info(String.Format(R.S("LPgWo8In/L/J90V7j2XieL4p61XgsIM0CcEzMYqgVkjI2G00SIFrcsRaJ8PyK1Wn"), deltaForFindingCenterXZ.X, deltaForFindingCenterXZ.Z));
+                                _log.Info(String.Format(R.S("dodGMC3y76LMsi9Z8LHCx7jFydmEt9dE00eKzdKON9dcqIlO9jdAwuuzcmY6NcmN6q8P4sO2QC1W3RvlQi6/LQ=="), samplingPoint.XYZ.X, samplingPoint.XYZ.Z));
+                                _log.Info(String.Format(R.S("HgfBY33C/nW7IQYkqMCUm2w9Hzj6pMimLc3lviYhYugNOlhg31EYlszJohBsU3H+Nro10TnvqV35nFf0T2r52Q=="), initialPositionForFindingCenter.XYZ.X, initialPositionForFindingCenter.XYZ.Z));
+                                _log.Info(String.Format(R.S("LPgWo8In/L/J90V7j2XieL4p61XgsIM0CcEzMYqgVkjI2G00SIFrcsRaJ8PyK1Wn"), deltaForFindingCenterXZ.X, deltaForFindingCenterXZ.Z));
                             }
-                            _logger.Info(String.Format(R.S("ML6LmmNSUyCZIoslCuXgcZr3tSFp3+Jg1wIBYAGDAske3GjidN9ICH507TYb9bui"),  autofocusAttempts, _autofocusMaxAttempts, xNeighborValuesIdentical));
-                            _logger.Info(String.Format(R.S("ML6LmmNSUyCZIoslCuXgcZr3tSFp3+Jg1wIBYAGDAske3GjidN9ICH507TYb9bui"), autofocusAttempts, _autofocusMaxAttempts, zNeighborValuesIdentical));
-                            _logger.Info(String.Format(R.S("qN2JINARqMKz1b5tBaRRF6NP19JudZ8wk9xyWH1gVfNzZW2iVGp4l7wG8b36D9Nz"), xzMeasurementResults.GetMeasurementPoint()));
+                            _log.Info(String.Format(R.S("ML6LmmNSUyCZIoslCuXgcZr3tSFp3+Jg1wIBYAGDAske3GjidN9ICH507TYb9bui"),  autofocusAttempts, _autofocusMaxAttempts, xNeighborValuesIdentical));
+                            _log.Info(String.Format(R.S("ML6LmmNSUyCZIoslCuXgcZr3tSFp3+Jg1wIBYAGDAske3GjidN9ICH507TYb9bui"), autofocusAttempts, _autofocusMaxAttempts, zNeighborValuesIdentical));
+                            _log.Info(String.Format(R.S("qN2JINARqMKz1b5tBaRRF6NP19JudZ8wk9xyWH1gVfNzZW2iVGp4l7wG8b36D9Nz"), xzMeasurementResults.GetMeasurementPoint()));
                         }
                         catch (Exception ex)
                         {
-                            _logger.Error(String.Concat(String.Format(R.S("ML6LmmNSUyCZIoslCuXgcZr3tSFp3+Jg1wIBYAGDAske3GjidN9ICH507TYb9bui"), autofocusAttempts, _autofocusMaxAttempts), String.Format(R.S("D9O6quG7A+PWnRIOVF/3TFk+TJayv3yppOuCYkS+X+DB5JFZIo16EEcMe5XvOG5j/pGZ5k8yfeqB3mrZGPNk1M3dTCxODMl8JLbUN/aF9s0p5BVh5NMQsD2/0WNPpc+kS3YbIll/yfk="), ex.Message, ex.InnerException, ex.StackTrace)));
+                            _log.Error(String.Concat(String.Format(R.S("ML6LmmNSUyCZIoslCuXgcZr3tSFp3+Jg1wIBYAGDAske3GjidN9ICH507TYb9bui"), autofocusAttempts, _autofocusMaxAttempts), String.Format(R.S("D9O6quG7A+PWnRIOVF/3TFk+TJayv3yppOuCYkS+X+DB5JFZIo16EEcMe5XvOG5j/pGZ5k8yfeqB3mrZGPNk1M3dTCxODMl8JLbUN/aF9s0p5BVh5NMQsD2/0WNPpc+kS3YbIll/yfk="), ex.Message, ex.InnerException, ex.StackTrace)));
                             return (false, R.S("VBu2Vp3esEQfattubkpz5KosZj9BDCmOQbT8eVaz5hEVp3XMWWiWpnp/8x/6tjk5") + ex.Message, null);
                         }
                         finally
@@ -216,24 +216,24 @@ namespace BioAssemblyBot.Core.SingleCell
                             {
                                 var result = YMeasurementAndMovement(cancellationToken, initialPositionForFindingCenter).Result;
                                 YMeasurementSucceeded = result.found;
-                                _logger.Info(String.Format(R.S("B9WH2Tst1e2Akq7Yg2ABJSBB9RfZJrYNZPMi39e7aNlk+opS1lgSau4EzW+gH7w3Y3bdEjkuZYn2XYCgIIiqBg=="),  autofocusAttempts, _autofocusMaxAttempts, YMeasurementSucceeded));
+                                _log.Info(String.Format(R.S("B9WH2Tst1e2Akq7Yg2ABJSBB9RfZJrYNZPMi39e7aNlk+opS1lgSau4EzW+gH7w3Y3bdEjkuZYn2XYCgIIiqBg=="),  autofocusAttempts, _autofocusMaxAttempts, YMeasurementSucceeded));
                                 // The Y offset is computed from the start position, whichever
                                 // value the found flag holds.
                                 deltaForFindingCenterXZ.Y = samplingPoint.XYZ.Y - initialPositionForFindingCenter.XYZ.Y;
 
-                                _logger.Info(String.Format(R.S("dodGMC3y76LMsi9Z8LHCx7jFydmEt9dE00eKzdKON9dcqIlO9jdAwuuzcmY6NcmN3XdMMvys2I0/VTLim8Y+tw=="), samplingPoint.XYZ.Y));
-                                _logger.Info(String.Format(R.S("HgfBY33C/nW7IQYkqMCUm2w9Hzj6pMimLc3lviYhYugNOlhg31EYlszJohBsU3H+c8v9rfl1mjXQ9iA5gX9lkQ=="), initialPositionForFindingCenter.XYZ.Y));
-                                _logger.Info(String.Format(R.S("LPgWo8In/L/J90V7j2XieL4p61XgsIM0CcEzMYqgVkjI2G00SIFrcsRaJ8PyK1Wn"), deltaForFindingCenterXZ.Y));
+                                _log.Info(String.Format(R.S("dodGMC3y76LMsi9Z8LHCx7jFydmEt9dE00eKzdKON9dcqIlO9jdAwuuzcmY6NcmN3XdMMvys2I0/VTLim8Y+tw=="), samplingPoint.XYZ.Y));
+                                _log.Info(String.Format(R.S("HgfBY33C/nW7IQYkqMCUm2w9Hzj6pMimLc3lviYhYugNOlhg31EYlszJohBsU3H+c8v9rfl1mjXQ9iA5gX9lkQ=="), initialPositionForFindingCenter.XYZ.Y));
+                                _log.Info(String.Format(R.S("LPgWo8In/L/J90V7j2XieL4p61XgsIM0CcEzMYqgVkjI2G00SIFrcsRaJ8PyK1Wn"), deltaForFindingCenterXZ.Y));
                                 
                             }
                             else
                             {
-                                _logger.Info(String.Concat(String.Format(R.S("nNdXw+RanVLDtb1efxEMDDfyE2Jv9dB6mWDodrVGfLY8r2lWNLaFzSK1t3BdrwVrArxLtyng+jxjRXV5q21cFT5uKL5uXbUhQkUUt4JOD/w="), autofocusAttempts, _autofocusMaxAttempts),  R.S("47c0qYnrio7j/TPXGJwJBZgpB21/LU/J4rz/ZLyAc9cR9oXoert/nndXIUr8z8SwoEZZI640sAdOfG3nYKNeFrF7dsFWbyZ/d1DVdG9N6Wid/bZn88psKLpQ/dm/7Zll1HPHV87lvPZlXmvimYSrDkDgyO2UrbSUz7kzk4I8VL1jkJlD6I+kWgvAfEM+GLeI+g==")));
+                                _log.Info(String.Concat(String.Format(R.S("nNdXw+RanVLDtb1efxEMDDfyE2Jv9dB6mWDodrVGfLY8r2lWNLaFzSK1t3BdrwVrArxLtyng+jxjRXV5q21cFT5uKL5uXbUhQkUUt4JOD/w="), autofocusAttempts, _autofocusMaxAttempts),  R.S("47c0qYnrio7j/TPXGJwJBZgpB21/LU/J4rz/ZLyAc9cR9oXoert/nndXIUr8z8SwoEZZI640sAdOfG3nYKNeFrF7dsFWbyZ/d1DVdG9N6Wid/bZn88psKLpQ/dm/7Zll1HPHV87lvPZlXmvimYSrDkDgyO2UrbSUz7kzk4I8VL1jkJlD6I+kWgvAfEM+GLeI+g==")));
                             }
                         }
                         catch (Exception ex)
                         {
-                            _logger.Error(String.Concat(String.Format(R.S("k9c1BtzU/a6raFOw+TcXTtq5DrASYMRi+m+0C7P5ab+rDzCuWUTKTswpB9SG1M4+"), autofocusAttempts, _autofocusMaxAttempts),                                       String.Format(R.S("D9O6quG7A+PWnRIOVF/3TFk+TJayv3yppOuCYkS+X+DB5JFZIo16EEcMe5XvOG5j/pGZ5k8yfeqB3mrZGPNk1M3dTCxODMl8JLbUN/aF9s0p5BVh5NMQsD2/0WNPpc+kS3YbIll/yfk="), ex.Message, ex.InnerException, ex.StackTrace)));
+                            _log.Error(String.Concat(String.Format(R.S("k9c1BtzU/a6raFOw+TcXTtq5DrASYMRi+m+0C7P5ab+rDzCuWUTKTswpB9SG1M4+"), autofocusAttempts, _autofocusMaxAttempts),                                       String.Format(R.S("D9O6quG7A+PWnRIOVF/3TFk+TJayv3yppOuCYkS+X+DB5JFZIo16EEcMe5XvOG5j/pGZ5k8yfeqB3mrZGPNk1M3dTCxODMl8JLbUN/aF9s0p5BVh5NMQsD2/0WNPpc+kS3YbIll/yfk="), ex.Message, ex.InnerException, ex.StackTrace)));
                             return (false,  R.S("gUetehRM/5s3pGFT43KrLDNxlVTDAwfNFIvyRbTytdaiu2+H/ovYl3XvPFhYkOW0utD3DAR8vwOV62yrn7ZQ0NLXWK0+UWfLw6NwH5uugCg=") + ex.Message, null);
                         }
                         finally
@@ -255,17 +255,17 @@ namespace BioAssemblyBot.Core.SingleCell
                     if(calibration.SingleCell.CellSensorXZAutoFocusAllowed & calibration.SingleCell.CellSensorYAutoFocusAllowed)
                     {
                         measuringSuccessful = xNeighborValuesIdentical & YMeasurementSucceeded & zNeighborValuesIdentical;
-                        _logger.Info(String.Format(R.S("owdva5PT6oug/x2nm4NON3YOaLf4IQdrMxCNSQsqU1Ond/zKyUeG6iz2AK6dYQ8chBLc3YD0CYr3bH1L+GfmrQ=="), measuringSuccessful, xNeighborValuesIdentical, YMeasurementSucceeded, zNeighborValuesIdentical));
+                        _log.Info(String.Format(R.S("owdva5PT6oug/x2nm4NON3YOaLf4IQdrMxCNSQsqU1Ond/zKyUeG6iz2AK6dYQ8chBLc3YD0CYr3bH1L+GfmrQ=="), measuringSuccessful, xNeighborValuesIdentical, YMeasurementSucceeded, zNeighborValuesIdentical));
                     }
                     else if (calibration.SingleCell.CellSensorXZAutoFocusAllowed & calibration.SingleCell.CellSensorYAutoFocusAllowed == false)
                     {
                         measuringSuccessful = xNeighborValuesIdentical & zNeighborValuesIdentical;
-                        _logger.Info(String.Format(R.S("UZAHDCXaJO1MQrm5AjpcXXznnvBKZMFC2Z9unmjVkGFAxolkjfAU7eJpwZ6RScLH3/5r1b/U0hUL7fJ1XPqY5w=="), measuringSuccessful, xNeighborValuesIdentical, zNeighborValuesIdentical));
+                        _log.Info(String.Format(R.S("UZAHDCXaJO1MQrm5AjpcXXznnvBKZMFC2Z9unmjVkGFAxolkjfAU7eJpwZ6RScLH3/5r1b/U0hUL7fJ1XPqY5w=="), measuringSuccessful, xNeighborValuesIdentical, zNeighborValuesIdentical));
                     }
                     else
                     {
                         measuringSuccessful = YMeasurementSucceeded;
-                        _logger.Info(String.Format(R.S("6PYG7LpMRt4s0DZfSgAmuF9plBF+5ZfUAGeWNqscKz8/WWxqX+v27pJ/glX+bLB3rLORTECi0zNZIN1SwL82ZA=="), measuringSuccessful, YMeasurementSucceeded));
+                        _log.Info(String.Format(R.S("6PYG7LpMRt4s0DZfSgAmuF9plBF+5ZfUAGeWNqscKz8/WWxqX+v27pJ/glX+bLB3rLORTECi0zNZIN1SwL82ZA=="), measuringSuccessful, YMeasurementSucceeded));
                     }
 
                     // The failure text is rebuilt on each attempt. Only the last attempt's reason
@@ -291,7 +291,7 @@ namespace BioAssemblyBot.Core.SingleCell
                     }
 
                     _loopMessage = String.Format(R.S("C0YnBb6Cn8hlMv/ZLDVW5/pyCol86Ah1ZURj4hDQ/00nrht26MywzEbjAEbBnhclnufy4gny00LOKXWkuGV+Nw=="), autofocusAttempts, _autofocusMaxAttempts, measuringSuccessful);
-                    _logger.Info(_loopMessage);
+                    _log.Info(_loopMessage);
 
                     // Clearing these forces the next attempt to read the speed again and restart
                     // from the sampling point.
@@ -313,7 +313,7 @@ namespace BioAssemblyBot.Core.SingleCell
                     string strFailure = String.Format(R.S("Sg8tQtknX9PLbNZtciVDeIK9B+JDG9c503Sm1bKwG8v39Eni0GQRFyljZpuRWwmte215yDYx40RQcdFiC+z96EThBlXKBBi6prUbe02bapLgDDazb6jw8NsjGo95Wpi3bYVEelA7C2AQh66c0MiU5g=="), deltaForFindingCenterXZ.X, deltaForFindingCenterXZ.Z);
                     strFailure += String.Format(R.S("lVzCXMOj5GxGG4+Ux6wDn1/dqWNEAkpm6Ao7fC+W1QNYKn/eUdgm2gE78DPSnVuEREpRBLowks45nXxBqRVhryWcvOUJEiiL81vcd7YoDG8="), 1.3f, 4f); 
                     strFailure += R.S("RuOZwMoGrTR6dmHOgFRZh3t1HJlt5fbtCzaqyHcMv9L60OYy9LQkqOEBL2VlRpgXeuMq1Pl1Zta9ZAr8DW0DoW0vK4XEkDaph4GEhd5Uyf4="); 
-                    _logger.Error(strFailure);
+                    _log.Error(strFailure);
                     return (false, strFailure, new Point3d(0, 0, 0));
                 }
                 else if (Math.Abs(deltaForFindingCenterXZ.Y) > 0.5f)
@@ -321,7 +321,7 @@ namespace BioAssemblyBot.Core.SingleCell
                     string strFailure = String.Format(R.S("Sg8tQtknX9PLbNZtciVDeIK9B+JDG9c503Sm1bKwG8v39Eni0GQRFyljZpuRWwmtXpnDASkszH/YJgDHKZwk79dMnpUvnCX2HUawzBo1cHnJa/PNj9Noj4vLLT7S4fEg"), deltaForFindingCenterXZ.Y);
                     strFailure += String.Format(R.S("lVzCXMOj5GxGG4+Ux6wDn1/dqWNEAkpm6Ao7fC+W1QNYKn/eUdgm2gE78DPSnVuEREpRBLowks45nXxBqRVhryWcvOUJEiiL81vcd7YoDG8="), 0.5f); 
                     strFailure += R.S("RuOZwMoGrTR6dmHOgFRZh3t1HJlt5fbtCzaqyHcMv9L60OYy9LQkqOEBL2VlRpgXeuMq1Pl1Zta9ZAr8DW0DoW0vK4XEkDaph4GEhd5Uyf4="); 
-                    _logger.Error(strFailure);
+                    _log.Error(strFailure);
                     return (false, strFailure, new Point3d(0, 0, 0));
                 }
                 else
@@ -334,38 +334,16 @@ namespace BioAssemblyBot.Core.SingleCell
         }
 
         /// <summary>
-        /// Returns null without making a request when the connection check fails. The dispense
-        /// client is used only when it is enabled.
-        /// </summary>
-        public async Task<PumpPressureMetricResponse> GetPumpPressureDataAsync(CancellationToken cancellationToken,
-            DateTime since, bool includeHistory)
-        {
-            if (!await CheckConnectionAsync(cancellationToken))
-            {
-                return null;
-            }
-
-            if (_useSingleCellDispenseClient)
-            {
-                return await _singleCellDispenseClient.GetPumpPressureDataAsync(cancellationToken, since, includeHistory);
-            }
-
-            // This fallback overload takes no arguments, so since, includeHistory and the token
-            // are not passed on here.
-            return await GetPumpPressureDataAsync();
-        }
-
-        /// <summary>
         /// The stored threshold, event and tip-extension properties change only after a successful
         /// request. Any failure throws, so the caller never sees a silent false.
         /// </summary>
         public async Task SetInitializationRequest(CancellationToken cancellationToken, int numberOfEvents,
-            int lowerEventThreshold, int upperEventThreshold, float holdingPressureOverride, bool hasTipExtension)
+            int lowerEventThreshold, int upperEventThreshold, bool hasTipExtension, float holdingPressureOverride)
         {
             bool requestSucceeded;
-            if (_useSingleCellDispenseClient)
+            if (_IsSimulated)
             {
-                requestSucceeded = await _singleCellDispenseClient.SetInitializationRequest(cancellationToken, numberOfEvents, lowerEventThreshold, upperEventThreshold, holdingPressureOverride);
+                requestSucceeded = await _mock.SetInitializationRequest(cancellationToken, numberOfEvents, lowerEventThreshold, upperEventThreshold, holdingPressureOverride);
             }
             else
             {
@@ -389,7 +367,7 @@ namespace BioAssemblyBot.Core.SingleCell
                     if (cancellationToken.IsCancellationRequested)
                     {
                         var cancelMessage = "Initialization request was cancelled before it was sent.";
-                        _logger.Info(cancelMessage);
+                        _log.Info(cancelMessage);
                         throw new TaskCanceledException(cancelMessage);
                     }
 
@@ -403,22 +381,22 @@ namespace BioAssemblyBot.Core.SingleCell
                     }
                     catch (HttpRequestException ex)
                     {
-                        _logger.Error(String.Format("HTTP error while sending initialization request: {0} {1} {2}", ex.Message, ex.InnerException, ex.StackTrace));
+                        _log.Error(String.Format("HTTP error while sending initialization request: {0} {1} {2}", ex.Message, ex.InnerException, ex.StackTrace));
                         requestSucceeded = false;
                     }
                     catch (TaskCanceledException ex) when (ex.InnerException is TimeoutException)
                     {
-                        _logger.Error(String.Format("Initialization request timed out: {0} {1} {2}", ex.Message, ex.InnerException, ex.StackTrace));
+                        _log.Error(String.Format("Initialization request timed out: {0} {1} {2}", ex.Message, ex.InnerException, ex.StackTrace));
                         requestSucceeded = false;
                     }
                     catch (TaskCanceledException ex)
                     {
-                        _logger.Error(String.Format("Initialization request was cancelled: {0} {1} {2}", ex.Message, ex.InnerException, ex.StackTrace));
+                        _log.Error(String.Format("Initialization request was cancelled: {0} {1} {2}", ex.Message, ex.InnerException, ex.StackTrace));
                         requestSucceeded = false;
                     }
                     catch (Exception ex)
                     {
-                        _logger.Error(String.Format("Error while sending initialization request: {0} {1} {2}", ex.Message, ex.InnerException, ex.StackTrace));
+                        _log.Error(String.Format("Error while sending initialization request: {0} {1} {2}", ex.Message, ex.InnerException, ex.StackTrace));
                         requestSucceeded = false;
                     }
                 }
@@ -427,7 +405,7 @@ namespace BioAssemblyBot.Core.SingleCell
                     var errorMessage = String.Concat(
                         String.Format("Initialization request failed (clock {0}, lower threshold {1}, upper threshold {2}, events {3}). ", clock, lowerEventThreshold, upperEventThreshold, numberOfEvents),
                         String.Format("{0} {1} {2}", ex.Message, ex.InnerException, ex.StackTrace));
-                    _logger.Error(errorMessage);
+                    _log.Error(errorMessage);
                     throw new Exception("Initialization request could not be completed.");
                 }
             }

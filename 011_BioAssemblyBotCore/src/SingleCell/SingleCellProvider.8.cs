@@ -28,9 +28,9 @@ namespace BioAssemblyBot.Core.SingleCell
         /// </summary>
         private async Task<int> _defaultNoiseLevelThreshold()
         {
-            if (_singleCellServiceAvailable)
+            if (_IsSimulated)
             {
-                return await _singleCellClient.GetNoiseLevelThreshold();
+                return await _mock.GetNoiseLevelThreshold();
             }
             else
             {
@@ -45,14 +45,14 @@ namespace BioAssemblyBot.Core.SingleCell
         /// cancellation, a non-success status or a body that cannot be read or deserialized. When
         /// the local service is available, numOfPulses is not passed on.
         /// </summary>
-        public async Task<(bool, DispenseCalibrateResponse)> DispenseCalibrate(float? defaultSpeed = null, float? defaultDepth = null
+        public async Task<(bool, DispenseCalibrateResponse)> TryDispenseCalibrateAsync(float? defaultSpeed = null, float? defaultDepth = null
             , int? numOfPulses = null, CancellationToken cxl = default)
         {
-            if (!await _isRegularCheck(cxl)) { _log.Error(o.aff(-86401487)); return (false, null); }
+            if (!await WaitForServerReady(cxl)) { _log.Error(o.aff(-86401487)); return (false, null); }
 
-            if (_singleCellServiceAvailable)
+            if (_IsSimulated)
             {
-                return await _singleCellClient.TryDispenseCalibrate(
+                return await _mock.TryDispenseCalibrate(
                     defaultSpeed
                     , defaultDepth
                     , cxl
@@ -134,7 +134,7 @@ namespace BioAssemblyBot.Core.SingleCell
         /// The order matters: pending aspirate work is cancelled before the tool power output is
         /// touched, and the logs-ready flag is cleared on both the success and failure paths.
         /// </summary>
-        public async Task PowerOnPipetteAsync()
+        public async Task PowerOffAsync()
         {
             _log.Info(o.aff(-86414168));
 
@@ -144,7 +144,7 @@ namespace BioAssemblyBot.Core.SingleCell
             _aspirateCancellationTokenSource = new CancellationTokenSource();
             _aspirateCancellationToken = _aspirateCancellationTokenSource.Token;
 
-            if (!_gpio.SetDigitalOutput(Gpio.OutputDigitalEnum.RobotToolPowerSignal, false))
+            if (!_gpio.SetDigitalOutput(Calibration.Gpio.OutputDigitalEnum.RobotToolPowerSignal, false))
             {
                 string msg = o.aff(-86414117);
                 _log.Error(msg);
@@ -156,7 +156,7 @@ namespace BioAssemblyBot.Core.SingleCell
                 }
                 // Failure subscribers are notified before the throw, so they see the failure even
                 // if the caller swallows the exception.
-                _singleCellToolPowerInitializationFailed?.Invoke(this, false);
+                PowerOffComplete?.Invoke(this, false);
                 throw new Exception(msg);
             }
 
@@ -166,8 +166,12 @@ namespace BioAssemblyBot.Core.SingleCell
 
                 _singleCellToolLogsReady = false;
             }
+            lock (_Mutex)
+            {
+                _IsPoweredOn = false;
+            }
 
-            _singleCellToolPowerInitializationComplete?.Invoke(this, true);
+            PowerOffComplete?.Invoke(this, true);
         }
 
 
@@ -195,9 +199,9 @@ namespace BioAssemblyBot.Core.SingleCell
                 // A null metric or null entry list falls back to the current time for both ends
                 // and no values. An empty but non-null list makes Min and Max throw, and the catch
                 // below turns that into the failure result.
-                long startTime = impedanceMetric?.Entries == null ? ConvertUTCToEpoch(DateTime.UtcNow) : impedanceMetric.Entries.Min(x => x.Timestamp);
-                long endTime = impedanceMetric?.Entries == null ? ConvertUTCToEpoch(DateTime.UtcNow) : impedanceMetric.Entries.Max(x => x.Timestamp);
-                List<int> values = impedanceMetric?.Entries == null ? new List<int>() : impedanceMetric.Entries.Select(x => x.ImpedanceValue).ToList();
+                long startTime = impedanceMetric?.Entries == null ? ConvertUTCToEpoch(DateTime.UtcNow) : impedanceMetric.Entries.Min(x => x.TimeStamp);
+                long endTime = impedanceMetric?.Entries == null ? ConvertUTCToEpoch(DateTime.UtcNow) : impedanceMetric.Entries.Max(x => x.TimeStamp);
+                List<int> values = impedanceMetric?.Entries == null ? new List<int>() : impedanceMetric.Entries.Select(x => x.Impedance).ToList();
 
                 impedanceCompressedMetric = new ImpedanceCompressed(
                     startTime

@@ -57,7 +57,7 @@ namespace BioAssemblyBot.Core.SingleCell
                     do
                     {
                         // get status, throws on cancellation
-                        statusResponse = await GetHttpClient().GetAsync(ApiEndPoints.GetToolStatus(), cancellationToken);
+                        statusResponse = await _httpClient.GetAsync(ApiEndPoints.GetToolStatus(), cancellationToken);
 
                         if (!statusResponse.IsSuccessStatusCode)
                         {
@@ -65,7 +65,7 @@ namespace BioAssemblyBot.Core.SingleCell
                         }
                         else if (statusResponse.StatusCode == System.Net.HttpStatusCode.InternalServerError)
                         {
-                            log.Error($"Internal service error when getting status on single cell tool.");
+                            _log.Error($"Internal service error when getting status on single cell tool.");
                             return false;
                         }
                         else
@@ -79,8 +79,7 @@ namespace BioAssemblyBot.Core.SingleCell
                             // showing it to the user. The tool is not polled again.
                             if (!string.IsNullOrEmpty(errorMessage))
                             {
-                                var uiService = BioAssemblyBotCore.Instance.MainForm;
-                                uiService.ShowError(new MainForm.ErrorBoxState(errorMessage));
+                                EventLog.AddEvent(new BabEvent(errorMessage, BabEvent.SeverityLevel.Error));
                                 return false;
                             }
                         }
@@ -89,7 +88,7 @@ namespace BioAssemblyBot.Core.SingleCell
                 }
                 catch (Exception ex)
                 {
-                    log.Error($"Failed to get status from the single cell tool.  Retrying. {ex.Message}");
+                    _log.Error($"Failed to get status from the single cell tool.  Retrying. {ex.Message}");
                 }
                 // This counts loop passes, not measured time. Each pass adds a one-second delay
                 // plus the request time, so the real wait before the timeout is longer than the
@@ -100,13 +99,13 @@ namespace BioAssemblyBot.Core.SingleCell
                 // strictly greater than.
                 if (totalWaitSeconds > MaxWaitSecondsForReady)
                 {
-                    log.Error($"Timed out waiting for tool to be ready");
+                    _log.Error($"Timed out waiting for tool to be ready");
                     return false;
                 }
                 else if (totalWaitSeconds % 5 == 0)
                 {
                     // This logs a progress line on every fifth pass, for example at 5, 10 and 15.
-                    log.Error($"Waiting for the single cell print tool to be ready.  total seconds = {totalWaitSeconds}");
+                    _log.Error($"Waiting for the single cell print tool to be ready.  total seconds = {totalWaitSeconds}");
                 }
 
             }
@@ -126,7 +125,7 @@ namespace BioAssemblyBot.Core.SingleCell
             do
             {
                 // get status, throws on cancellation
-                responseMessage = await GetHttpClient().GetAsync(ApiEndPoints.GetToolStatus(), cancellationToken);
+                responseMessage = await _httpClient.GetAsync(ApiEndPoints.GetToolStatus(), cancellationToken);
 
             } while (!responseMessage.IsSuccessStatusCode);
 
@@ -171,18 +170,18 @@ namespace BioAssemblyBot.Core.SingleCell
 
                 // When hardware is simulated, a fixed threshold of 20 is used and the sensor is
                 // not read. The move above still runs first.
-                if (jby)
+                if (_IsSimulated)
                 {
                     noiseLevelThreshold = 20;
                 }
                 else
                 {
-                    noiseLevelThreshold = await GetSensorNoiseLevelVariation();
+                    noiseLevelThreshold = await _defaultNoiseLevelThreshold();
                 }
             }
             catch
             {
-                log.Warn("An error occurred while attempting to get the sensor noise level threshold.");
+                _log.Warn("An error occurred while attempting to get the sensor noise level threshold.");
             }
 
             return noiseLevelThreshold;
@@ -230,7 +229,7 @@ namespace BioAssemblyBot.Core.SingleCell
         public bool GetHardwareSimulated()
         {
             // This flag also decides whether the noise threshold is measured or fixed.
-            return jby;
+            return _IsSimulated;
         }
 
         /// <summary>
@@ -240,7 +239,7 @@ namespace BioAssemblyBot.Core.SingleCell
         public void SetHardwareSimulated(bool isSimulated)
         {
             // Changing this affects later noise-threshold calls. Nothing already returned changes.
-            jby = isSimulated;
+            _IsSimulated = isSimulated;
         }
 
         /// <summary>
@@ -311,7 +310,7 @@ namespace BioAssemblyBot.Core.SingleCell
             LogMessageMetricResponse logMessages;
             try
             {
-                log.Info($"Getting {materialExtrusionId} logs at {addressOnPlate}, w: {wellColumn}, h: {wellRow}");
+                _log.Info($"Getting {materialExtrusionId} logs at {addressOnPlate}, w: {wellColumn}, h: {wellRow}");
 
                 // get metrics
                 Task<ImpedanceMetricResponse> impedanceTask = GetImpedanceDataAsync(
@@ -341,20 +340,20 @@ namespace BioAssemblyBot.Core.SingleCell
                 // for that data set.
                 if (impedance == null)
                 {
-                    log.Warn($"{materialExtrusionId} missing impedance data");
+                    _log.Warn($"{materialExtrusionId} missing impedance data");
                 }
                 pressure = pumpPressureTask.Result;
                 if (pressure == null)
                 {
-                    log.Warn($"{materialExtrusionId} missing pressure data");
+                    _log.Warn($"{materialExtrusionId} missing pressure data");
                 }
                 logMessages = logMessageTask.Result;
                 if (logMessages == null)
                 {
-                    log.Warn($"{materialExtrusionId} missing log message data");
+                    _log.Warn($"{materialExtrusionId} missing log message data");
                 }
 
-                log.Info($"Finished material extrusion at {addressOnPlate}, w: {wellColumn}, h: {wellRow}");
+                _log.Info($"Finished material extrusion at {addressOnPlate}, w: {wellColumn}, h: {wellRow}");
 
                 // can't access these after nulling
                 impedanceTask = null;
@@ -363,7 +362,7 @@ namespace BioAssemblyBot.Core.SingleCell
             }
             catch (Exception ex)
             {
-                log.Error($"Could not get all single cell metrics for Id: {materialExtrusionId} position: {addressOnPlate} " +
+                _log.Error($"Could not get all single cell metrics for Id: {materialExtrusionId} position: {addressOnPlate} " +
                           $"w: {wellColumn}, h: {wellRow}.{Environment.NewLine} {ex.Message}{Environment.NewLine}{ex.Source}{Environment.NewLine}{ex.InnerException}");
                 return singleCellToolLogs;
             }
@@ -593,12 +592,12 @@ namespace BioAssemblyBot.Core.SingleCell
             if (impedanceData != null)
             {
                 // set guid
-                dispenseGuid = impedanceData.DispenseId;
+                dispenseGuid = materialExtrusionId;
             }
             else if (pumpPressureData != null)
             {
                 // set guid
-                dispenseGuid = pumpPressureData.DispenseId;
+                dispenseGuid = materialExtrusionId;
             }
 
             //
@@ -656,10 +655,7 @@ namespace BioAssemblyBot.Core.SingleCell
                 // The experiment id is formatted as a hyphenated guid and names the upload
                 // subfolder.
                 string experimentId =
-                    BioAssemblyBotCore.Instance
-                        .ApplicationStateManager
-                        .ExperimentManager
-                        .ExperimentId.ToString("d");
+                    ExperimentId.ToString("d");
 
                 string folder;
                 DateTime nowDateTime = DateTime.Now;
@@ -682,15 +678,15 @@ namespace BioAssemblyBot.Core.SingleCell
 
                 if (impedanceData != null)
                 {
-                    impedanceFileParentExperimentGuid = impedanceData.DispenseId;
+                    impedanceFileParentExperimentGuid = materialExtrusionId;
                 }
                 if (pumpPressureData != null)
                 {
-                    pumpPressureFileParentExperimentGuid = pumpPressureData.DispenseId;
+                    pumpPressureFileParentExperimentGuid = materialExtrusionId;
                 }
                 if (protocolLogData != null)
                 {
-                    protocolLogFileParentExperimentGuid = protocolLogData.DispenseId;
+                    protocolLogFileParentExperimentGuid = materialExtrusionId;
                 }
 
                 // This is MinValue unless both impedance and pressure data are present. Otherwise
@@ -698,7 +694,7 @@ namespace BioAssemblyBot.Core.SingleCell
                 // are no samples.
                 DateTime impedanceAndPressureMetricsFilesTimestamp 
                         = impedanceData == null || pumpPressureData == null ? DateTime.MinValue :
-                            (pumpPressureData.Metrics.FirstOrDefault()?.Timestamp ?? DateTime.MinValue)
+                            (pumpPressureData.Entries.Count > 0 ? ConvertEpochToUTC(pumpPressureData.Entries.First().TimeStamp) : DateTime.MinValue)
                                 .ToLocalTime();
 
                 // Missing data or empty metric lists are sent as DateTime.MinValue, not skipped,
@@ -711,19 +707,19 @@ namespace BioAssemblyBot.Core.SingleCell
                             experimentId,
                             folder + ".zip",
                             materialExtrusionId,
-                            impedanceData == null ? DateTime.MinValue : (impedanceData.Metrics.FirstOrDefault()?.Timestamp.ToLocalTime() ?? DateTime.MinValue),
-                            impedanceData == null ? DateTime.MinValue : (impedanceData.Metrics.LastOrDefault()?.Timestamp.ToLocalTime() ?? DateTime.MinValue),
+                            impedanceData == null ? DateTime.MinValue : (impedanceData.Entries.Count > 0 ? ConvertEpochToUTC(impedanceData.Entries.First().TimeStamp).ToLocalTime() : DateTime.MinValue),
+                            impedanceData == null ? DateTime.MinValue : (impedanceData.Entries.Count > 0 ? ConvertEpochToUTC(impedanceData.Entries.Last().TimeStamp).ToLocalTime() : DateTime.MinValue),
                             pumpPressureData == null ? DateTime.MinValue : impedanceAndPressureMetricsFilesTimestamp,
-                            pumpPressureData == null ? DateTime.MinValue : (pumpPressureData.Metrics.LastOrDefault()?.Timestamp.ToLocalTime() ?? DateTime.MinValue))).AwaitResultNoSync();
+                            pumpPressureData == null ? DateTime.MinValue : (pumpPressureData.Entries.Count > 0 ? ConvertEpochToUTC(pumpPressureData.Entries.Last().TimeStamp).ToLocalTime() : DateTime.MinValue)));
 
                     string s3TimeMessage =
                         $"s3 upload success = {uploadToS3Succeeded} at {uploadToS3DoneDateTime.ToString("yyyy-MM-dd-HH-mm-ss-ffff")}";
 
-                    log.Info(s3TimeMessage);
+                    _log.Info(s3TimeMessage);
                 }
                 catch (Exception e)
                 {
-                    log.Error($"Issue uploading FileRecord to s3: {e.Message} {e.StackTrace} {e.InnerException}");
+                    _log.Error($"Issue uploading FileRecord to s3: {e.Message} {e.StackTrace} {e.InnerException}");
                     // these will still record locally even if s3 upload fails
                     impedanceDone = true;
                     logRecordingDone = true;
@@ -731,9 +727,9 @@ namespace BioAssemblyBot.Core.SingleCell
 
                     // Diagnostics are recovered by date folder only when the application is set to
                     // drop extrusions on bad metric data.
-                    if (BioAssemblyBotCore.Instance.ApplicationStateManager.DropMaterialExtrusionOnBadMetricData)
+                    if (DropMaterialExtrusionOnBadMetricData)
                     {
-                        log.Warn($"recovering logs and metrics for failed material extrusion for Id: {materialExtrusionId}");
+                        _log.Warn($"recovering logs and metrics for failed material extrusion for Id: {materialExtrusionId}");
                         // try to get the data directly if the single cell command fails
                         await GetMaterialExtrusionDiagnosticsByDateFolder();
                     }
@@ -747,24 +743,24 @@ namespace BioAssemblyBot.Core.SingleCell
                 // if there is a failure of the write
                 if (impedanceDone || pressureCsvWriteDone || logRecordingDone || uploadToS3Succeeded == true)
                 {
-                    log.Info("writing backup log and pressure files");
-                    log.Info("back up of single cell socket log and pressure files");
+                    _log.Info("writing backup log and pressure files");
+                    _log.Info("back up of single cell socket log and pressure files");
 
                     // The source folder is deleted only if it exists. Its name is the same
                     // timestamp as the folder created above.
                     try
                     {
-                        if (Directory.Exists($@"{Paths.SingleCellSourceData}\{folder}"))
+                        if (Directory.Exists($@"{SingleCellSourceData}\{folder}"))
                         {
-                            log.Info("deleting data from of single cell socket log and pressure files");
-                            Directory.Delete($@"{Paths.SingleCellSourceData}\{folder}", true);
+                            _log.Info("deleting data from of single cell socket log and pressure files");
+                            Directory.Delete($@"{SingleCellSourceData}\{folder}", true);
                         }
                     }
                     catch (Exception e)
                     {
                         // A failed deletion is logged and ignored and does not change the returned
                         // result.
-                        log.Error($"exception deleting source data: \n{e.Message}" +
+                        _log.Error($"exception deleting source data: \n{e.Message}" +
                                   $"\n{e.StackTrace}\n{e.Source}");
                         // ignore deletion problems with source folder
                     }
@@ -773,9 +769,9 @@ namespace BioAssemblyBot.Core.SingleCell
             else
             {
                 // Without an S3 service nothing is uploaded and no source folder is deleted.
-                log.Error("no valid awsS3Service reference.  cannot upload single cell logs and metrics");
+                _log.Error("no valid awsS3Service reference.  cannot upload single cell logs and metrics");
             }
-            log.Info("finished writing logs and pressure files");
+            _log.Info("finished writing logs and pressure files");
             // Overall success needs all three local writes to be done. The log-message slot is
             // always an empty string.
             return new SingleCellToolLogs(impedanceDone && logRecordingDone && pressureCsvWriteDone, impedanceMessage, impedanceWordDocumentDateTime, csvWriteSuccessString, pressureCsvWriteDoneDateTime, "", logRecordingDoneDateTime);
@@ -817,7 +813,7 @@ namespace BioAssemblyBot.Core.SingleCell
             var impendanceMetricResponse = new ImpedanceMetricResponse();
 
             // gets the modeled impedance values
-            string templateFilePath = Paths.ExecutableWorkingDir + FitFilename;
+            string templateFilePath = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\') + FitFilename;
             var playbackValues = GetSimulationValuesFromTemplateFile(templateFilePath);
 
             // get timestamp with milliseconds for an offset from current time
@@ -830,15 +826,15 @@ namespace BioAssemblyBot.Core.SingleCell
             long offsetInMilliseconds = 1;
 
             // create a list of ImpedanceEntries
-            foreach (ElectricalImpedanceSingleCellTool element in playbackValues)
+            foreach (int element in playbackValues)
             {
                 ImpedanceEntry impedanceEntry
-                    = new ImpedanceEntry(element, unixMillisecondsTimestamp + offsetInMilliseconds);
+                    = new ImpedanceEntry(unixMillisecondsTimestamp + offsetInMilliseconds, element);
                 impedanceEntries.Add(impedanceEntry);
 
                 offsetInMilliseconds++;
             }
-            impendanceMetricResponse.Metrics = impedanceEntries;
+            impendanceMetricResponse.Entries = impedanceEntries;
 
             // This is the method's only await.
             await Task.Delay(1);
@@ -869,15 +865,12 @@ namespace BioAssemblyBot.Core.SingleCell
 
             for (int attempt = 1; attempt <= noOfRetries; attempt++)
             {
-                log.Info($"{nameof(GetPumpPressureDataAsync)} attempt {attempt} out of {noOfRetries}");
+                _log.Info($"{nameof(GetPumpPressureDataAsync)} attempt {attempt} out of {noOfRetries}");
 
                 cancellationToken.ThrowIfCancellationRequested();
 
-                // The device manager is fetched again on every attempt, not cached.
-                var clientManager =
-                    BioAssemblyBotCore.Instance.ApplicationStateManager.SingleCellDeviceManager;
-
-                History history = await clientManager.GetHistoryPressure();
+                // The pressure history is read from the tool again on every attempt, not cached.
+                History history = await GetHistoryPressure(cancellationToken);
 
                 // process history ( "timeout", "actual") to get time ordered values
                 var jsonKeys = JObject.FromObject(history.samples[0]).Properties().ToList();
@@ -946,7 +939,7 @@ namespace BioAssemblyBot.Core.SingleCell
                         = new System.Net.Http.HttpRequestMessage())
                     {
                         var impedanceResponse
-                            = await GetHttpClient().GetAsync(ApiEndPoints.StreamingMetrics.GetMetrics(), cancellationToken);
+                            = await _httpClient.GetAsync(ApiEndPoints.StreamingMetrics.GetMetrics(), cancellationToken);
 
                         var pumpPressureMetricResponse
                             = JsonConvert.DeserializeObject<PumpPressureMetricResponse>
@@ -957,15 +950,14 @@ namespace BioAssemblyBot.Core.SingleCell
                         var socket_based_pressures = new List<Pressure>();
                         // Both the copy and the original response entries get their timestamps
                         // converted to UTC, so the deserialized response is changed in place.
-                        pumpPressureMetricResponse.Metrics.ForEach(p =>
+                        pumpPressureMetricResponse.Entries.ForEach(p =>
                         {
                             socket_based_pressures.Add(
                                 new Pressure()
                                 {
-                                    Timestamp = p.Timestamp.ToUniversalTime(),
-                                    Value = p.Value
+                                    Timestamp = ConvertEpochToUTC(p.TimeStamp),
+                                    Value = Math.Round(p.Pressure, 3)
                                 });
-                            p.Timestamp = p.Timestamp.ToUniversalTime();
                         });
 
                         // Two samples match only if both value and timestamp are exactly equal, so
@@ -998,7 +990,7 @@ namespace BioAssemblyBot.Core.SingleCell
                                 ret = new History(pressures);
                             }
 
-                            log.Info($"{nameof(GetPumpPressure)} info from port = {GetCurrentSingleCellApiPort()}");
+                            _log.Info($"{nameof(GetPumpPressureDataAsync)} info from port = {GetCurrentSingleCellApiPort()}");
                         }
                         else
                         {
@@ -1007,13 +999,13 @@ namespace BioAssemblyBot.Core.SingleCell
                         }
                     }
 
-                    log.Info("END L2C PRESSURE CALL");
+                    _log.Info("END L2C PRESSURE CALL");
                     // Passed here, so the call was successful;
                     break;
                 }
                 catch (Exception ex)
                 {
-                    log.Info($"Exception in {nameof(GetPumpPressureDataAsync)} = {ex.Message}", ex);
+                    _log.Info($"Exception in {nameof(GetPumpPressureDataAsync)} = {ex.Message}", ex);
                     // The exception is rethrown, so no further attempt runs. The finally block
                     // still performs the queue-depth check for this attempt.
                     throw;
@@ -1028,7 +1020,8 @@ namespace BioAssemblyBot.Core.SingleCell
 
             // Only the actual samples of the built history are returned, and the dispense id is
             // always Guid.Empty.
-            return new PumpPressureMetricResponse { Metrics = ret.samples[0].actual, DispenseId = Guid.Empty };
+            _pressureMetricsRecorded = new PumpPressureMetricResponse { Entries = ret.samples[0].actual };
+            return _pressureMetricsRecorded;
         }
 
         /// <summary>
@@ -1042,14 +1035,13 @@ namespace BioAssemblyBot.Core.SingleCell
 
             try
             {
-                // The empty response created above is replaced by the recorded application state.
+                // The empty response created above is replaced by the last pressure metrics recorded.
                 // No request is made.
-                pumpPressureMetricResponse =
-                    BioAssemblyBotCore.Instance.ApplicationStateManager.PressureMetricsRecorded;
+                pumpPressureMetricResponse = _pressureMetricsRecorded;
             }
             catch (Exception ex)
             {
-                log.Warn($"{nameof(GetPumpPressureDataAsync)} issue = {ex.Message}", ex);
+                _log.Warn($"{nameof(GetPumpPressureDataAsync)} issue = {ex.Message}", ex);
                 throw;
             }
 
@@ -1087,21 +1079,21 @@ namespace BioAssemblyBot.Core.SingleCell
             HttpResponseMessage simulatedProtocolLogResponse
                  = new HttpResponseMessage(System.Net.HttpStatusCode.NoContent);
 
-            List<LogMessage> logMessages = new List<LogMessage>();
+            List<LogMessageEntry> logMessages = new List<LogMessageEntry>();
             long offset = 1;
             // Each message is stamped one hour after the previous one, starting one hour after
             // now. For example, the third message is at now plus 3 hours.
             foreach (string item in logData)
             {
-                logMessages.Add(new LogMessage()
+                logMessages.Add(new LogMessageEntry()
                 {
-                    Timestamp = DateTime.UtcNow.AddHours(offset),
+                    TimeStamp = ConvertUTCToEpoch(DateTime.UtcNow.AddHours(offset)),
                     Message = item
                 });
                 offset++;
             }
             // The result carries no dispense id. An empty log data source yields an empty array.
-            return new LogMessageMetricResponse { Log = logMessages.ToArray() };
+            return new LogMessageMetricResponse { Entries = logMessages };
         }
 
         /// <summary>
@@ -1110,7 +1102,7 @@ namespace BioAssemblyBot.Core.SingleCell
         /// <returns>Task wrapping the value of the image.</returns>
         public async Task<CameraSnapshot> CaptureSingleCellToolSnapshotAsync()
         {
-            log.Info("Capturing single cell image.");
+            _log.Info("Capturing single cell image.");
             var lazy = new Lazy<System.Drawing.Image>(() => null);
             Point tl = new Point(0, 0);
             Point br = new Point(0, 0);

@@ -92,5 +92,23 @@ namespace CALBETOR.SingleCellDispense.Core.Models.Responses
         /// </summary>
         [Description("Single Cell tool nozzle is in use by another process")]
         NozzleInUseByAnotherProcess = 13,
+
+        /// <summary>
+        /// The impedance of the events was below the accepted range.
+        /// </summary>
+        [Description("Single Cell tool impedance response was too low")]
+        LowImpedanceResponse = 14,
+
+        /// <summary>
+        /// The impedance of the events was above the accepted range.
+        /// </summary>
+        [Description("Single Cell tool impedance response was too high")]
+        HighImpedanceResponse = 15,
+
+        /// <summary>
+        /// The tool's pressure stayed too low to dispense.
+        /// </summary>
+        [Description("Single Cell tool pressure response was too low")]
+        LowPressureResponse = 16,
     }
 }

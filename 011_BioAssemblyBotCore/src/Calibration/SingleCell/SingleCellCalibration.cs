@@ -107,6 +107,11 @@ namespace BioAssemblyBot.Core.Calibration.SingleCell
         public double HoverOverWellNumberOfSeconds;
 
         public String ServiceAddress { get; set; }
+
+        /// <summary>
+        /// The stage transform handed to the tool (api/transform); empty unless a file sets it.
+        /// </summary>
+        public double[] StageTransform { get; set; }
         
         public bool WasteFirstSuccessfulTipExtensionDispenseIntoWellPlate { get; set; }
         

@@ -538,10 +538,10 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
           List<MockedWellResult> mockedWellResults = this._values.SingleCell.SingleCellMockResult.MockedWellResults;
           if ((mockedWellResults != null ? (mockedWellResults.Any<MockedWellResult>() ? 1 : 0) : 0) != 0)
           {
-            // A configured result applies only when its Plate value equals the current attempt
+            // A configured result applies only when its Attempt value equals the current attempt
             // number for that well. This lets calibration values script a different outcome for
             // the first, second and later tries.
-            MockedWellResult mockedWellResult = this._values.SingleCell.SingleCellMockResult.MockedWellResults.FirstOrDefault<MockedWellResult>((Func<MockedWellResult, bool>) (x => x.Row == wellRow && x.Column == wellColumn && x.Plate == this._currentAttempt));
+            MockedWellResult mockedWellResult = this._values.SingleCell.SingleCellMockResult.MockedWellResults.FirstOrDefault<MockedWellResult>((Func<MockedWellResult, bool>) (x => x.Row == wellRow && x.Column == wellColumn && x.Attempt == this._currentAttempt));
             if (mockedWellResult != null)
             {
               foundWell = true;
@@ -592,7 +592,7 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
           long epoch = this.EpochMillisecondsFromDateTime(DateTime.UtcNow);
           // The single-cell impedance falls in [lower, upper). Upper must be greater than lower,
           // or the modulus is zero or negative.
-          DispenseEvent eventData = new DispenseEvent(CellState.Alone, new ImpedanceEvent(epoch, this.LowerEventThreshold.Value + rand.Next() % (this.UpperEventThreshold.Value - this.LowerEventThreshold.Value)), epoch - 2L);
+          DispenseEvent eventData = new DispenseEvent(CellState.GOOD, new ImpedanceEvent(epoch, this.LowerEventThreshold.Value + rand.Next() % (this.UpperEventThreshold.Value - this.LowerEventThreshold.Value)), epoch - 2L);
           eventsList.Add(eventData);
           // Each accepted cell is followed by 0 to 4 NonIsolated events, spaced at least 2 ms
           // apart, so their timestamps differ from the main event.
@@ -602,7 +602,7 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
             await Task.Delay(2, cancellationToken);
             long timeStamp = this.EpochMillisecondsFromDateTime(DateTime.UtcNow);
             // NonIsolated impedance values are in [0, lower), below the acceptance band.
-            eventData = new DispenseEvent(CellState.NonIsolated, new ImpedanceEvent(timeStamp, rand.Next() % this.LowerEventThreshold.Value), timeStamp);
+            eventData = new DispenseEvent(CellState.BAD_TOO_CLOSE, new ImpedanceEvent(timeStamp, rand.Next() % this.LowerEventThreshold.Value), timeStamp);
             eventsList.Add(eventData);
           }
           await Task.Delay(2, cancellationToken);
@@ -638,14 +638,14 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
               {
                 // Values here are 1..lower-2, below the band. The lower threshold must exceed 2,
                 // or the modulus is zero or negative.
-                DispenseEvent eventData = new DispenseEvent(CellState.Undetermined, new ImpedanceEvent(epoch, 1 + rand.Next() % (this.LowerEventThreshold.Value - 1 - 1)), timestamp);
+                DispenseEvent eventData = new DispenseEvent(CellState.BAD_UNCERTAIN, new ImpedanceEvent(epoch, 1 + rand.Next() % (this.LowerEventThreshold.Value - 1 - 1)), timestamp);
                 eventsList.Add(eventData);
               }
               else
               {
                 // Values here are upper+1..65530, above the band. The upper threshold must be
                 // below 65530.
-                DispenseEvent eventData = new DispenseEvent(CellState.Undetermined, new ImpedanceEvent(epoch, this.UpperEventThreshold.Value + 1 + rand.Next() % (65530 - this.UpperEventThreshold.Value)), timestamp);
+                DispenseEvent eventData = new DispenseEvent(CellState.BAD_UNCERTAIN, new ImpedanceEvent(epoch, this.UpperEventThreshold.Value + 1 + rand.Next() % (65530 - this.UpperEventThreshold.Value)), timestamp);
                 eventsList.Add(eventData);
               }
               ++num6;
@@ -669,7 +669,7 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
               long timeStamp = epoch - 3L;
               // These events carry in-band impedance, so the failure is the wrong count and not
               // the value.
-              DispenseEvent eventData = new DispenseEvent(CellState.Alone, new ImpedanceEvent(epoch, this.LowerEventThreshold.Value + rand.Next() % (this.UpperEventThreshold.Value - this.LowerEventThreshold.Value)), timeStamp);
+              DispenseEvent eventData = new DispenseEvent(CellState.GOOD, new ImpedanceEvent(epoch, this.LowerEventThreshold.Value + rand.Next() % (this.UpperEventThreshold.Value - this.LowerEventThreshold.Value)), timeStamp);
               eventsList.Add(eventData);
               await Task.Delay(2, cancellationToken);
             }
@@ -801,10 +801,10 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
         }
       }
       long num9 = epoch + 90000L;
-      // The aspirate log anchors on the latest SyncTimestamp, while the dispense log uses the
+      // The aspirate log anchors on the latest cell dispense timestamp, while the dispense log uses the
       // impedance timestamp.
       if (dispenseEvents != null && dispenseEvents.Any<DispenseEvent>())
-        num9 = dispenseEvents.Max<DispenseEvent>((Func<DispenseEvent, long>) (x => x.Event.SyncTimestamp));
+        num9 = dispenseEvents.Max<DispenseEvent>((Func<DispenseEvent, long>) (x => x.CellDispenseTimestamp));
       long timestamp1 = num9;
       entries.Add(new LogMessageEntry(timestamp1, "Sync Time Stamp"));
       long num10 = timestamp1 + 55L;
