@@ -2,17 +2,25 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Threading.Tasks;
 using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.MotorController;
 using BioAssemblyBot.Core.Orchestration.Components;
 using BioAssemblyBot.Core.Orchestration.Interfaces;
+using BioAssemblyBot.Core.Orchestration.Pipette;
 using BioAssemblyBot.Core.Orchestration.RockerStages;
 using BioAssemblyBot.Core.Orchestration.TissueAssembly;
+using BioAssemblyBot.Core.Orchestration.UnderwritersLaboratories;
+using BioAssemblyBot.Core.Pipette.TriContinent.Premier;
 using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.Provider;
 using BioAssemblyBot.Core.Tests.Tools;
+using Calbetor.Data.Pipette;
+using Calbetor.Data.Pipette.ToolPath;
 using Calbetor.Data.TissueAssembly;
+using CALBETOR.Core.Geometry;
+using DeviceStandIns;
 using Calbetor.Hardware.TissueGripper.Core.Models;
 using ServiceStandIns;
 using TissueGripperServer;
@@ -129,6 +137,50 @@ namespace BioAssemblyBot.Core.Tests
                 Assert.Equal(4000, positions[1], 1);
                 Assert.Equal(4000 + 4 * 8 * 17.8, positions[2], 1);
             }
+        }
+
+        [Fact]
+        public async Task PipettePathAspiratesThenDispensesWithTheMountedPipette()
+        {
+            string saved = File.Exists(Paths.PipettePathData) ? File.ReadAllText(Paths.PipettePathData) : null;
+            try
+            {
+                var data = new PipettePathData { Paths = { new PipettePath { Name = "Transfer" } } };
+                data.WayPoints.Add(new PipetteWayPoint { Name = "draw", PathName = "Transfer", Order = 1, Action = PipetteAction.Aspirate, Volume = 0.1, Rate = 2 });
+                data.WayPoints.Add(new PipetteWayPoint { Name = "give", PathName = "Transfer", Order = 2, Action = PipetteAction.Dispense, Volume = 0.04, Rate = 2 });
+                File.WriteAllText(Paths.PipettePathData, Newtonsoft.Json.JsonConvert.SerializeObject(data));
+                using (var pump = new PipetteStandIn(new IPEndPoint(IPAddress.Loopback, 0)))
+                {
+                    var rig = new ToolRig(ToolType.AmbientPipette);
+                    rig.Provider.On["GetFullPositionAsSixAxisPoint"] = a => new SixAxisPoint(new Point3d(0, 0, 0), new PointUVW(0, 0, 0));
+                    var pipette = new PipetteTriContinentPremierController(new PipetteCalibration { EnablePressureStreaming = true, VolumePerStepIncrement = 0.025 }, rig.Provider.Object, pump.Port);
+                    Assert.False((await pipette.InitializeAndHomePipetteAsync()).IsError);
+
+                    var follow = new FollowPipettePathOrchestration(rig.Provider.Object, rig.Physical.Object, _events.Object, pipette, null, null, "Transfer", false);
+                    var token = Run(follow);
+
+                    Assert.Equal(ToolType.AmbientPipette, follow.InitialToolType);
+                    Assert.Equal(OrchestratalStatus.Finished, token.Result);
+                    Assert.Equal(2400, await pipette.GetPipettePositionAsync());
+                }
+            }
+            finally
+            {
+                if (saved == null) File.Delete(Paths.PipettePathData);
+                else File.WriteAllText(Paths.PipettePathData, saved);
+            }
+        }
+
+        [Fact]
+        public void EnduranceLoopsOfNoMinutesAreRefused()
+        {
+            var ul = Run(new UlTestLoopOrchestration(_robot.Object, null, 0));
+            var pxl = Run(new Pxl_TestLoopOrchestration(_robot.Object, null, null, 0));
+
+            Assert.Equal(OrchestratalStatus.Faulted, ul.Result);
+            Assert.Equal("durationMinutes is required to be greater than 0", ul.FailureReasons.Single().Message);
+            Assert.Equal(OrchestratalStatus.Faulted, pxl.Result);
+            Assert.Equal("durationMinutes is required to be greater than 0", pxl.FailureReasons.Single().Message);
         }
     }
 }
