@@ -489,7 +489,7 @@ namespace EpsonController
                 }
                 return MoveTo(ToWorld(cs, target));
             }
-            if ((m = Regex.Match(u, @"^CVMOVE (\w+)(?:,FINE 0,0)?,NONE$")).Success)
+            if ((m = Regex.Match(u, @"^CVMOVE ([^,\s]+)(?:,FINE 0,0)?,NONE$")).Success)
             {
                 if (!_curves.TryGetValue(m.Groups[1].Value, out var curve)) return Error(7003);
                 foreach (var p in curve)
