@@ -21,6 +21,7 @@ using Calbetor.Data.Pipette.ToolPath;
 using Calbetor.Data.TissueAssembly;
 using CALBETOR.Core.Geometry;
 using DeviceStandIns;
+using WorkstationServer;
 using Calbetor.Hardware.TissueGripper.Core.Models;
 using ServiceStandIns;
 using TissueGripperServer;
@@ -181,6 +182,49 @@ namespace BioAssemblyBot.Core.Tests
             Assert.Equal("durationMinutes is required to be greater than 0", ul.FailureReasons.Single().Message);
             Assert.Equal(OrchestratalStatus.Faulted, pxl.Result);
             Assert.Equal("durationMinutes is required to be greater than 0", pxl.FailureReasons.Single().Message);
+        }
+
+        [Fact]
+        public void TissueComponentIsPickedFromTheBoatAndPlacedOnTheMandrel()
+        {
+            using (var workstation = new Workstation(TissueGripper.FreePort()) { BoatState = "TipSoaked", BoatPosition = "Picking" })
+            {
+                workstation.Start();
+                var above = new SixAxisPoint(new Point3d(10, 10, 50), new PointUVW(90, 0, 180));
+                new AutomatedTissueAssemblyConfiguration
+                {
+                    TissueGripperServiceBaseUri = _gripper.BaseUri.ToString(),
+                    TissueAssemblyInferenceServiceBaseUri = _gripper.BaseUri.ToString(),
+                    TissueAssemblyWorkstationServiceUri = workstation.Uri.ToString(),
+                    WorkingAreaMinPoint = new Point3d(-500, -500, -500),
+                    WorkingAreaMaxPoint = new Point3d(500, 500, 500),
+                    TissueGripperPickPumpDurationSeconds = 0.3,
+                    TissueGripperPlacePumpDurationSeconds = 0.1,
+                    ComponentSources = { new TissueComponentSource { Name = "boat", ToolPlacementBeforePicking = above, LowerToPickDistance = 1 } },
+                    AssemblySites = { new TissueAssemblySite { Name = string.Empty, ToolPlacementBeforeAssembly = above } },
+                }.SaveAsync(Paths.TissueAssembly).Wait();
+                _gripper.PickUpOffset = new[] { 0.1f, 0.1f };
+                _gripper.DropOffOffset = new[] { -0.1f, 0.1f };
+                var rig = new ToolRig(ToolType.AmbientTissueGripper);
+                rig.Provider.On["GetFullPositionAsSixAxisPoint"] = a => above;
+                // The workstation retracts the boat once the gripper holds the component.
+                var retract = Task.Run(async () =>
+                {
+                    while (!_gripper.HoldsComponent) await Task.Delay(10);
+                    workstation.BoatPosition = "Retracted";
+                });
+
+                var pick = new PickTissueComponentOrchestration(rig.Provider.Object, _events.Object, "boat");
+                pick.Then(new PlaceTissueComponentOrchestration(rig.Provider.Object, string.Empty));
+                var token = Run(pick);
+
+                Assert.Equal(OrchestratalStatus.Finished, token.Result);
+                Assert.True(pick.IsTissueComponentPickSuccess);
+                Assert.True(retract.IsCompleted);
+                Assert.False(_gripper.HoldsComponent);
+                Assert.Equal(2, _gripper.PumpRuns);
+                Assert.Equal(PumpRotationalDirection.CLOCKWISE, _gripper.PumpDirection);
+            }
         }
     }
 }
