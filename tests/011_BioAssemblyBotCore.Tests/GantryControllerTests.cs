@@ -18,27 +18,6 @@ namespace BioAssemblyBot.Core.Tests
 
         public void Dispose() => _gantry.Dispose();
 
-        /// <summary>Interface fake answering the named members; events are accepted, everything else throws.</summary>
-        private sealed class Fake<T> : RealProxy
-        {
-            private readonly Dictionary<string, object> _answers;
-
-            public Fake(Dictionary<string, object> answers) : base(typeof(T)) => _answers = answers;
-
-            public T Object => (T)GetTransparentProxy();
-
-            public override IMessage Invoke(IMessage msg)
-            {
-                var call = (IMethodCallMessage)msg;
-                string name = call.MethodName.StartsWith("get_") ? call.MethodName.Substring(4) : call.MethodName;
-                if (name.StartsWith("add_") || name.StartsWith("remove_"))
-                    return new ReturnMessage(null, null, 0, call.LogicalCallContext, call);
-                if (!_answers.TryGetValue(name, out var value))
-                    return new ReturnMessage(new NotSupportedException(name), call);
-                return new ReturnMessage(value, null, 0, call.LogicalCallContext, call);
-            }
-        }
-
         [Fact]
         public async Task ShuttleMovesAfterResetAndHomeAndUnknownBayIsRefused()
         {
@@ -57,6 +36,27 @@ namespace BioAssemblyBot.Core.Tests
 
             Assert.False(client.CanMoveGantryShuttleBay("shuttle_bay_1"));
             Assert.False(await client.MoveGantryShuttleBay("shuttle_bay_1", IngressEgressPosition.RETRACTED));
+        }
+    }
+
+    /// <summary>Interface fake answering the named members; events are accepted, everything else throws.</summary>
+    internal sealed class Fake<T> : RealProxy
+    {
+        private readonly Dictionary<string, object> _answers;
+
+        public Fake(Dictionary<string, object> answers) : base(typeof(T)) => _answers = answers;
+
+        public T Object => (T)GetTransparentProxy();
+
+        public override IMessage Invoke(IMessage msg)
+        {
+            var call = (IMethodCallMessage)msg;
+            string name = call.MethodName.StartsWith("get_") ? call.MethodName.Substring(4) : call.MethodName;
+            if (name.StartsWith("add_") || name.StartsWith("remove_"))
+                return new ReturnMessage(null, null, 0, call.LogicalCallContext, call);
+            if (!_answers.TryGetValue(name, out var value))
+                return new ReturnMessage(new NotSupportedException(name), call);
+            return new ReturnMessage(value, null, 0, call.LogicalCallContext, call);
         }
     }
 }

@@ -100,7 +100,7 @@ namespace BioAssemblyBot.Core.ReportsResource
                     {
                         return new MemoryStream();
                     }
-                    var fileStream = File.OpenRead(path + filename);
+                    var fileStream = File.OpenRead(path + @"\" + filename);
                     WebOperationContext.Current.OutgoingResponse.ContentType = "image/bmp";
                     return fileStream;
                 }
