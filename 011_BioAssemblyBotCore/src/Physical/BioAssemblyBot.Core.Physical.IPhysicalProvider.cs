@@ -307,6 +307,12 @@ namespace BioAssemblyBot.Core.Physical
         /// </summary>
         bool IsToolTemperatureModePossible(TemperatureOperationMode mode, TemperatureStorageBay temperatureStorageBay, bool requireUpdate = true);
 
+        /// <summary>
+        /// Starts the temperature controller of the holder that controls a print tool: the given
+        /// storage bay's, or the robot's when no bay is given.
+        /// </summary>
+        TemperatureStartResult SetToolTemperature(int tipIndex, TemperatureOperationMode mode, float temperature, TemperatureStorageBay temperatureStorageBay, float temperatureOffset, float temperatureTolerance, TemperatureMonitorMode monitorMode);
+
         bool IsAnyTemperatureToolHolderActive();
 
         /// <summary>

@@ -284,6 +284,16 @@ namespace BioAssemblyBot.Core.Physical
         }
 
         /// <summary>
+        /// The tip index, offset, tolerance and monitor mode are not used by the holders here: the
+        /// holder's own calibration decides them.
+        /// </summary>
+        public TemperatureStartResult SetToolTemperature(int tipIndex, TemperatureOperationMode mode, float temperature, TemperatureStorageBay temperatureStorageBay, float temperatureOffset, float temperatureTolerance, TemperatureMonitorMode monitorMode)
+        {
+            var toolHolder = temperatureStorageBay != null ? temperatureStorageBay.TemperatureToolHolder : Robot.TemperatureToolHolder;
+            return toolHolder.Start(mode, temperature);
+        }
+
+        /// <summary>
         /// note: requireUpdate=true is only safe when called from InstrumentSwitch, because the switch to the tool bay has already been finished
         /// </summary>
         public bool IsToolTemperatureModePossible(TemperatureOperationMode mode, TemperatureStorageBay temperatureStorageBay, bool requireUpdate = true)
