@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -14,7 +15,7 @@ namespace BioAssemblyBot.Core.Tests
     /// Irradiance through LightSensorHelper → ILT → LightSensorController, with the sensor's address
     /// in the calibration, against the light-sensor service stand-in on 127.0.0.1.
     /// </summary>
-    public sealed class LightSensorTests : System.IDisposable
+    public sealed class LightSensorTests : IDisposable
     {
         private readonly LightSensorStandIn _server = new LightSensorStandIn();
 
@@ -28,13 +29,7 @@ namespace BioAssemblyBot.Core.Tests
             _server.Start(port);
 
             // The controller reads the sensor's address from the read-only calibration beside the core assembly.
-            var folder = Path.GetDirectoryName(typeof(CalibrationValues).Assembly.Location);
-            var path = Path.Combine(folder, "calibration_.xml");
-            if (!File.Exists(path) && !File.Exists(Path.Combine(folder, "calibration.xml")))
-            {
-                using (var writer = new StreamWriter(path))
-                    new XmlSerializer(typeof(CalibrationValues)).Serialize(writer, new CalibrationValues());
-            }
+            CoreCalibrationFile.Ensure();
             var calibration = CalibrationValues.GetWritableLock();
             try
             {
@@ -75,5 +70,29 @@ namespace BioAssemblyBot.Core.Tests
         }
 
         public void Dispose() => _server.Dispose();
+    }
+
+    /// <summary>The read-only calibration is read from beside the core assembly: one with the default values is written there when missing.</summary>
+    internal static class CoreCalibrationFile
+    {
+        public static void Ensure()
+        {
+            var folder = Path.GetDirectoryName(typeof(CalibrationValues).Assembly.Location);
+            var path = Path.Combine(folder, "calibration_.xml");
+            if (File.Exists(path) || File.Exists(Path.Combine(folder, "calibration.xml")))
+                return;
+            // Written aside and moved in, since other test classes may write it at the same time.
+            var temporary = Path.Combine(folder, Guid.NewGuid() + ".xml");
+            using (var writer = new StreamWriter(temporary))
+                new XmlSerializer(typeof(CalibrationValues)).Serialize(writer, new CalibrationValues());
+            try
+            {
+                File.Move(temporary, path);
+            }
+            catch (IOException)
+            {
+                File.Delete(temporary);
+            }
+        }
     }
 }
