@@ -268,7 +268,7 @@ namespace BioAssemblyBot.Core.Orchestration.Temperature
 
                     // Check for off temperatures
                     bool allTemperaturesWithinRange = temperatureTools == null;
-                    if (temperatureTools != null && temperatureTools.Any() && temperatureTools.ToList().TrueForAll(x => x.TemperatureStorageBay.TemperatureToolHolder.IsWithinTemperatureRange(x.Temperature)))
+                    if (temperatureTools != null && temperatureTools.Any() && temperatureTools.ToList().TrueForAll(x => x.TemperatureStorageBay.TemperatureToolHolder.IsWithinTemperatureRange(x.TemperatureValueSet)))
                         allTemperaturesWithinRange = true;
 
                     bool chamberTemperatureWithinRange = !chamberTemperature.HasValue;
@@ -430,7 +430,7 @@ namespace BioAssemblyBot.Core.Orchestration.Temperature
 
                 string toolName = toolHolder.CurrentTool()?.ToolType.FriendlyName();
                 string toolLocation = $"{tToolholder.TemperatureStorageBay.Type} Bay {tToolholder.TemperatureStorageBay.Number + 1}";
-                message += FormatTemperatureMessage(toolHolder.AverageTemperature.Value, tToolholder.Temperature, toolName, toolLocation);
+                message += FormatTemperatureMessage(toolHolder.AverageTemperature.Value, tToolholder.TemperatureValueSet, toolName, toolLocation);
             }
 
             if (chamberTemperatureControl?.AverageTemperature != null && chamberTemperature.HasValue)
