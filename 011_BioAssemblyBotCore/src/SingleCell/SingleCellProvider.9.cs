@@ -320,7 +320,7 @@ namespace BioAssemblyBot.Core.SingleCell
             HttpResponseMessage response = await _httpClient.GetAsync(ServiceEndpointReferences.GetPumpData, cancellationToken);
             response.EnsureSuccessStatusCode();
             var data = JsonConvert.DeserializeObject<PumpPressureMetricResponse>(await response.Content.ReadAsStringAsync());
-            var sample = new JObject();
+            var sample = new PressureSample();
             int index = 0;
             foreach (var entry in data.Entries)
             {
@@ -369,21 +369,25 @@ namespace BioAssemblyBot.Core.SingleCell
         /// </summary>
         private sealed class History
         {
-            public History(JObject sample)
+            public History(PressureSample sample)
             {
-                samples = new List<dynamic> { sample };
+                samples = new List<PressureSample> { sample };
             }
 
             public History(List<Pressure> pressures)
             {
                 var actual = pressures.Select(p => new PumpPressureEntry(ConvertUTCToEpoch(p.Timestamp), (float)p.Value)).ToList();
-                samples = new List<dynamic> { new PressureSample { actual = actual } };
+                samples = new List<PressureSample> { new PressureSample { actual = actual } };
             }
 
-            public List<dynamic> samples { get; }
+            public List<PressureSample> samples { get; }
         }
 
-        public sealed class PressureSample
+        /// <summary>
+        /// One pressure sample: the pump events by key (each with event, time and value), and the
+        /// measured pressures once culled.
+        /// </summary>
+        private sealed class PressureSample : Dictionary<string, JObject>
         {
             public List<PumpPressureEntry> actual { get; set; }
         }
