@@ -9,11 +9,17 @@ using BioAssemblyBot.Core.MotorController;
 using BioAssemblyBot.Core.Orchestration.Components;
 using BioAssemblyBot.Core.Orchestration.Interfaces;
 using BioAssemblyBot.Core.Orchestration.Pipette;
+using BioAssemblyBot.Core.Orchestration.Printing;
 using BioAssemblyBot.Core.Orchestration.RockerStages;
 using BioAssemblyBot.Core.Orchestration.TissueAssembly;
 using BioAssemblyBot.Core.Orchestration.UnderwritersLaboratories;
 using BioAssemblyBot.Core.Pipette.TriContinent.Premier;
+using BioAssemblyBot.Core.Calibration.Gpio;
 using BioAssemblyBot.Core.Physical;
+using BioAssemblyBot.Core.Physical.Dispenser;
+using BioAssemblyBot.Core.Physical.Robots;
+using BioAssemblyBot.Core.Print.CleanDispensingTip;
+using DispenserStandIns;
 using BioAssemblyBot.Core.Provider;
 using BioAssemblyBot.Core.Tests.Tools;
 using Calbetor.Data.Pipette;
@@ -224,6 +230,52 @@ namespace BioAssemblyBot.Core.Tests
                 Assert.False(_gripper.HoldsComponent);
                 Assert.Equal(2, _gripper.PumpRuns);
                 Assert.Equal(PumpRotationalDirection.CLOCKWISE, _gripper.PumpDirection);
+            }
+        }
+
+        [Fact]
+        public void CleaningTheTipFollowsItsWayPointsAndBlowsAirAtTheDispenseStep()
+        {
+            string saved = File.Exists(Paths.CleanDispensingTip) ? File.ReadAllText(Paths.CleanDispensingTip) : null;
+            try
+            {
+                var brush = new SixAxisPoint(new Point3d(100, 20, 30), new PointUVW(0, 0, 0));
+                var configuration = new CleanDispensingTipConfiguration();
+                configuration.WayPoints.Add(new CleanDispensingTipWayPoint { PathSequenceNumber = 2, Action = CleanDispensingTipAction.Dispense, DurationSeconds = 0.2, PrimaryPressure = 12.5 });
+                configuration.WayPoints.Add(new CleanDispensingTipWayPoint { PathSequenceNumber = 1, Action = CleanDispensingTipAction.Move, Speed = CleanDispensingTipSpeed.Low, PositionAndOrientation = brush });
+                configuration.WayPoints.Add(new CleanDispensingTipWayPoint { PathSequenceNumber = 3, Action = CleanDispensingTipAction.Move, Speed = CleanDispensingTipSpeed.High, PositionAndOrientation = brush });
+                File.WriteAllText(Paths.CleanDispensingTip, Newtonsoft.Json.JsonConvert.SerializeObject(configuration));
+                using (var festo = new FestoStandIn(new IPEndPoint(IPAddress.Loopback, 0)))
+                {
+                    var rig = new ToolRig(ToolType.Ambient);
+                    var dispenser = new FestoRegulatorController(new IPEndPoint(IPAddress.Loopback, festo.Port), 0, 50, rig.Provider.Object,
+                        new List<OutputDigitalChannel> { new OutputDigitalChannel { Channel = 5, Type = OutputDigitalChannel.CommandType.Dispense }, new OutputDigitalChannel { Channel = 6, Type = OutputDigitalChannel.CommandType.Dispense } }, false, false, null);
+                    dispenser.StartCommunicationThread(rig.Physical.Object);
+                    rig.Physical.Set("Dispenser", dispenser);
+                    var moves = new List<SixAxisPoint>();
+                    var line5 = new List<bool>();
+                    foreach (var output in new[] { "SetDigitalOutput", "SetOutputAsync", "SetDigitalOutputRetryAsync" })
+                    {
+                        var set = rig.Provider.On[output];
+                        rig.Provider.On[output] = a => { if ((int)a[0] == 5) line5.Add((bool)a[1]); return set(a); };
+                    }
+                    rig.Provider.On["GetFullPositionAsSixAxisPoint"] = a => new SixAxisPoint(new Point3d(0, 0, 80), new PointUVW(5, 6, 7));
+                    rig.Provider.On["MoveToPoint"] = a => { moves.Add((SixAxisPoint)a[0]); return true; };
+
+                    var token = Run(new CleanDispensingTipOrchestration(rig.Provider.Object, _events.Object, RobotPowerLevel.Low, new Point3d(0, 0, 10), -1));
+
+                    Assert.Equal(OrchestratalStatus.Finished, token.Result);
+                    Assert.Equal(2, moves.Count);
+                    Assert.All(moves, m => Assert.Equal(new[] { 100.0, 20, 30, 5, 6, 7 }, new double[] { m.XYZ.X, m.XYZ.Y, m.XYZ.Z, m.UVW.U, m.UVW.V, m.UVW.W }));
+                    Assert.Equal(125, festo.Setpoint(1));
+                    Assert.Contains(true, line5);
+                    Assert.False(line5.Last());
+                }
+            }
+            finally
+            {
+                if (saved == null) File.Delete(Paths.CleanDispensingTip);
+                else File.WriteAllText(Paths.CleanDispensingTip, saved);
             }
         }
     }
