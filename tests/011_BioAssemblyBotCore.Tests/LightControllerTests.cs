@@ -4,13 +4,17 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using BioAssemblyBot.Core.Calibration.Gpio;
 using BioAssemblyBot.Core.Gpio;
 using BioAssemblyBot.Core.LightController;
 using BioAssemblyBot.Core.LightController.CALBETOR;
+using BioAssemblyBot.Core.LightController.OmniCure_LX500;
 using BioAssemblyBot.Core.Physical;
 using MicrocontrollerStandIn;
+using OmniCureStandIn;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -95,6 +99,82 @@ namespace BioAssemblyBot.Core.Tests
             Assert.False(_light.LightOn(ToolType.AmbientRingLight365, Guid.NewGuid()));
             Assert.False((bool)Pwm()["enabled"]);
             Assert.False(_light.RequestPowerOn(false, null, ToolType.AmbientRingLight365, ToolId));
+        }
+    }
+
+    /// <summary>
+    /// The OmniCure LX500's commands, as the controller's LX500Command classes write and parse them, against the
+    /// LX500 stand-in. The stand-in serves its CR-terminated lines over TCP: Mono cannot open a pseudo-terminal
+    /// as the serial port the controller itself opens.
+    /// </summary>
+    public sealed class OmniCureTests : IDisposable
+    {
+        private readonly Lx500StandIn _device = new Lx500StandIn(heads: 1, maximumIrradiance: 10);
+        private readonly TcpClient _client = new TcpClient();
+
+        public OmniCureTests()
+        {
+            _device.Start();
+            _client.Connect(IPAddress.Loopback, _device.Port);
+        }
+
+        /// <summary>Writes the command as a CR-terminated line and hands the CR-terminated reply to the command.</summary>
+        private bool Send(LX500Command command)
+        {
+            var stream = _client.GetStream();
+            var bytes = Encoding.ASCII.GetBytes(command.CommandString + "\r");
+            stream.Write(bytes, 0, bytes.Length);
+            var reply = new StringBuilder();
+            int b;
+            while ((b = stream.ReadByte()) >= 0)
+            {
+                reply.Append((char)b);
+                if (b == '\r')
+                    break;
+            }
+            return command.HandleResponse(null, new LX500ReturnValueEventArgs(command, reply.ToString()));
+        }
+
+        [Fact]
+        public void HeadLightsAtItsIrradianceForTheExposureTimeThenGoesOff()
+        {
+            Assert.True(Send(new LX500Command_SetIrradiance(0, 0, 0, 0, 10, 10, 10, 10, 2.5f)));
+            Assert.Equal(2.5f, _device.Irradiance(1));
+            Send(new LX500Command_SetExposureTime(head1ExposureTime: 5));
+            Assert.True(Send(new LX500Command_SetRunExposure(true)));
+            Assert.True(_device.IsOn(1));
+
+            var status = new LX500Command_GetUnitStatus();
+            Assert.True(Send(status));
+            Assert.True(status.HeadStatus[0].HeadIsOn);
+            Assert.False(status.AnyHeadHasACriticalError());
+
+            Thread.Sleep(800);
+            var running = new LX500Command_GetRunExposure();
+            Assert.True(Send(running));
+            Assert.False(running.Head1RunExposure);
+        }
+
+        [Fact]
+        public void LampFaultIsReportedAsACriticalErrorAndOverTemperatureAsANonCriticalOne()
+        {
+            _device.SetHeadFault(1, Lx500StandIn.OpenCircuit);
+            var status = new LX500Command_GetUnitStatus();
+            Assert.True(Send(status));
+            Assert.True(status.AnyHeadHasACriticalError());
+            Assert.False(Send(new LX500Command_SetRunExposure(true)));
+
+            _device.SetHeadFault(1, Lx500StandIn.OverTemperature);
+            var warm = new LX500Command_GetUnitStatus();
+            Assert.True(Send(warm));
+            Assert.False(warm.AnyHeadHasACriticalError());
+            Assert.True(warm.AnyHeadHasAnNonCriticalError());
+        }
+
+        public void Dispose()
+        {
+            _client.Close();
+            _device.Dispose();
         }
     }
 }
