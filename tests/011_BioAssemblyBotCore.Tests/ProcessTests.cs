@@ -278,5 +278,20 @@ namespace BioAssemblyBot.Core.Tests
                 else File.WriteAllText(Paths.CleanDispensingTip, saved);
             }
         }
+
+        [Fact]
+        public void GripperIsNotRetrievedOverAMountedToolNorStoredWhenAnotherToolIsMounted()
+        {
+            var gripperMounted = new ToolRig(ToolType.AmbientTissueGripper);
+            var otherToolMounted = new ToolRig(ToolType.Ambient);
+
+            var retrieve = Run(new RetrieveTissueGripperOrchestration(gripperMounted.Provider.Object, gripperMounted.Physical.Object));
+            var store = Run(new StoreTissueGripperOrchestration(otherToolMounted.Provider.Object, otherToolMounted.Physical.Object));
+
+            Assert.Equal(OrchestratalStatus.Faulted, retrieve.Result);
+            Assert.Equal("No ambient tissue gripper detached.", retrieve.FailureReasons.Single().Message);
+            Assert.Equal(OrchestratalStatus.Faulted, store.Result);
+            Assert.Equal("The robot does not hold the ambient tissue gripper.", store.FailureReasons.Single().Message);
+        }
     }
 }
