@@ -69,5 +69,7 @@ namespace BioAssemblyBot.Core.Properties
         internal static string RingLightIrradianceValuesFilename => "RingLightIrradianceValues.json";
         internal static string Error_Light_Ring_Irradiance_Values_Empty => "No ring light irradiance values for tool {0}.";
         internal static string Error_Invaid_Tool_Not_Found => "Tool {0} was not found in the ring light irradiance values (tool {1}).";
+        internal static string RingLightBeamProfileDirectoryName => "RingLightBeamProfiles";
+        internal static string RingLightBeamProfileZFilename => "RingLightBeamProfile_Z{0}.json";
     }
 }

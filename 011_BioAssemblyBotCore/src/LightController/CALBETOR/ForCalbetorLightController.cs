@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using Newtonsoft.Json;
 using log4net;
+using BioAssemblyBot.Core.Properties;
 
 namespace BioAssemblyBot.Core.LightController.CALBETOR
 {
