@@ -2,13 +2,20 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Xml.Serialization;
 using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.Calibration.SingleCellStageProvider;
+using BioAssemblyBot.Core.Gpio;
+using BioAssemblyBot.Core.Provider;
+using BioAssemblyBot.Core.SingleCell;
 using BioAssemblyBot.Core.SingleCellStageProvider;
+using BioAssemblyBot.Core.Tests.Tools;
+using Calbetor.Data.SingleCell.ToolPath;
+using CALBETOR.Core.Geometry;
 using CALBETOR.SingleCellDispense.Core.Models;
 using CALBETOR.SingleCellDispense.Core.Models.Requests.Color;
 using SingleCellStage;
@@ -47,6 +54,8 @@ namespace BioAssemblyBot.Core.Tests
                 calibration.SingleCellStageProvider.Camera = new Camera { ServiceAddress = $"127.0.0.1:{port}/", SendTimeout = 5000, CameraNumberRetries = 2 };
                 calibration.SingleCellStageProvider.Detection = new Detection { ServiceAddress = $"127.0.0.1:{port}/", CaptureSnapshotTimeout = 5000 };
                 calibration.SingleCellStageProvider.LightColor = new LightColor { R = 10, G = 20, B = 30 };
+                calibration.SingleCellStageProvider.SamplingPoint = new SixAxisPoint(100, 200, 50, 0, 0, 0);
+                calibration.SingleCell.ServiceAddress = calibration.SingleCell.ServiceAddress ?? "127.0.0.1:9/";
                 CalibrationValues.CommitWritableLock(calibration);
             }
             finally
@@ -55,8 +64,8 @@ namespace BioAssemblyBot.Core.Tests
             }
         }
 
-        /// <summary>A white 40 x 30 frame with a dark tip 8 px right of and 5 px above its centre.</summary>
-        private string WriteFrame()
+        /// <summary>A white 40 x 30 frame with a dark tip, by default 8 px right of and 5 px above its centre.</summary>
+        private string WriteFrame(int tipLeft = 27, int tipTop = 9)
         {
             var file = Path.Combine(_images, "frame0.png");
             using (var bitmap = new Bitmap(40, 30))
@@ -64,8 +73,8 @@ namespace BioAssemblyBot.Core.Tests
                 for (int y = 0; y < 30; y++)
                     for (int x = 0; x < 40; x++)
                         bitmap.SetPixel(x, y, Color.FromArgb(200 + x, 220, 150 + y * 3));
-                for (int y = 9; y < 12; y++)
-                    for (int x = 27; x < 30; x++)
+                for (int y = tipTop; y < tipTop + 3; y++)
+                    for (int x = tipLeft; x < tipLeft + 3; x++)
                         bitmap.SetPixel(x, y, Color.Black);
                 bitmap.Save(file, ImageFormat.Png);
             }
@@ -99,6 +108,28 @@ namespace BioAssemblyBot.Core.Tests
             Assert.False(stage.SetLightTowerColorAndIntensityAsync(ct, new ColorRange(300, 0, 0, 0, 4)).Result);
             Assert.True(stage.TurnLightTowerOffAsync(ct).Result);
             Assert.False(_server.LightOn);
+        }
+
+        [Fact]
+        public void ToolTipAutofocusAgainstTheStageCamera()
+        {
+            WriteFrame(19, 14); // tip at the centre
+            var robot = new InterfaceFake<IRobotProvider>();
+            var moves = new System.Collections.Generic.List<SixAxisPoint>();
+            robot.On["IsNear"] = a => true;
+            robot.On["MoveToPoint"] = a => { moves.Add(new SixAxisPoint((SixAxisPoint)a[0])); return true; };
+            robot.On["WaitForStop"] = a => true;
+            var stage = new SingleCellStageProvider.SingleCellStageProvider();
+            var tool = new SingleCellProvider(robot.Object, new InterfaceFake<IGpioManager>().Object, stage);
+
+            var (found, message, delta) = tool.TryMoveToStageCameraAndAutofocusAsync(CancellationToken.None).Result;
+            Assert.True(found, message);
+            Assert.Equal(new double[] { 0, 0, 0 }, new double[] { delta.X, delta.Y, delta.Z });
+            // X and Z are centred at once; Y is tried half a millimetre up and down, then halfway to the
+            // best (all equal here: the search stops) and left at that point plus 0.445.
+            Assert.Equal(new[] { 200.5, 199.5, 200.25, 200.695 }, moves.Select(m => Math.Round((double)m.XYZ.Y, 3)).Skip(moves.Count - 4));
+            // The autofocus speed is put back to the one it started with.
+            Assert.Equal(SingleCellToolSpeed.P75, tool.GetRobotSpeed);
         }
 
         [Fact]
