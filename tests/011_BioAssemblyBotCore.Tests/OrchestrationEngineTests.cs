@@ -13,6 +13,7 @@ namespace BioAssemblyBot.Core.Tests
     /// The orchestration engine's own test chains (TestFactory and the Test_Orchestration steps)
     /// run through a Conductor, as a caller runs any factory token.
     /// </summary>
+    [Collection("Calibration file")]
     public class OrchestrationEngineTests : IClassFixture<OrchestrationCalibrationFile>
     {
         [Fact]
