@@ -40,7 +40,9 @@ namespace BioAssemblyBot.Core.Tests
         [Fact]
         public async Task SimulatedCameraImageAndWorkflowLogAreStreamedAndMissingFilesAreEmpty()
         {
-            // The provider joins folder and file with '\' (its own convention), so the files are named so here.
+            // The provider joins folder and file with '\' (its own convention), so the files are named so here
+            // (with MONO_IOMAP=all the '\' is a folder separator, hence the real folder too).
+            Directory.CreateDirectory(Path.Combine(_folder, "wf-1"));
             File.WriteAllText(_folder + @"\stage.bmp", "BM-image");
             File.WriteAllText(_folder + @"\wf-1\run.log", "dispense 1");
             var singleCell = new Fake<ISingleCellProvider>(new Dictionary<string, object>
