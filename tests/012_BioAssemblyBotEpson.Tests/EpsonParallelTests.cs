@@ -82,6 +82,23 @@ namespace BioAssemblyBot.Epson.Tests
         }
 
         [Fact]
+        public void EmergencyStopStopsTheClientsAndItsReleaseIsResetAutomatically()
+        {
+            _controller.SetEmergencyStop(true);
+            Assert.True(WaitFor(() => _robot.IsEmergencyStopped && _robot.PrintState == PrintStates.Estop), $"estop {_robot.IsEmergencyStopped}, state {_robot.PrintState}");
+            Assert.Null(_robot.GetHealth());
+            // with SPEL down, inputs are read over remote ethernet
+            _controller.SetInput(2, true);
+            Assert.True(_robot.GetDigitalInput(2));
+
+            var ready = new ManualResetEventSlim();
+            _robot.ReadyForCommands += (s, e) => ready.Set();
+            _controller.SetEmergencyStop(false);
+            Assert.True(ready.Wait(20000), "clients not restarted");
+            Assert.True(WaitFor(() => !_robot.IsEmergencyStopped && _robot.PrintState == PrintStates.Ready));
+        }
+
+        [Fact]
         public void MovesAndTheReportedPositionFollows()
         {
             _robot.PrepareToMove();

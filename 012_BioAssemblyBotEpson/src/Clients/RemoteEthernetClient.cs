@@ -390,9 +390,12 @@ namespace BioAssemblyBot.Epson.Clients
 
                         var stream = _remoteClient.GetStream();
 
+                        // The status the events were last raised from; a change first seen by a
+                        // later poll in the loop is still raised on the next pass.
+                        var oldStatus = Status;
+
                         while (!_stop)
                         {
-                            var oldStatus = Status;
 
                             try
                             {
@@ -563,6 +566,8 @@ namespace BioAssemblyBot.Epson.Clients
                                     }
                                 }
                             }
+
+                            oldStatus = status;
 
                             try
                             {
