@@ -8,7 +8,11 @@ using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.Calibration.Gpio;
 using BioAssemblyBot.Core.Containers;
 using BioAssemblyBot.Core.Physical;
+using BioAssemblyBot.Core.Physical.Robots;
+using BioAssemblyBot.Epson;
+using EpsonController;
 using MicrocontrollerStandIn;
+using System.Net;
 using Xunit;
 
 namespace BioAssemblyBot.Core.Tests
@@ -68,6 +72,36 @@ namespace BioAssemblyBot.Core.Tests
             var bay = provider.StorageBays.Single(b => b.Number == 1);
             Assert.Equal(ToolType.Ambient, bay.CurrentTool(false).ToolType);
             Assert.Null(provider.StorageBays.Single(b => b.Number == 0).CurrentTool(false));
+        }
+
+        [Fact]
+        public void ToolReportedOnTheRobotInputLandsOnTheArm()
+        {
+            var calibration = CalibrationValues.GetReadOnly();
+            calibration.Channels.InputAnalogChannels.Add(new InputAnalogChannel { InputAnalogEnum = InputAnalogEnum.RobotToolIdentification, Channel = 3 });
+            calibration.PhysicalObjects.Robots = new[]
+            {
+                new Robot
+                {
+                    RobotType = RobotType.C4, ToolInputIdentification = InputAnalogEnum.RobotToolIdentification, ToolDigitalOutputChannel1 = OutputDigitalEnum.RobotToolPowerSignal,
+                    ToolDigitalOutputChannel2 = OutputDigitalEnum.EngageSchunk, ToolDigitalOutputChannel3 = OutputDigitalEnum.DisengageSchunk,
+                },
+            };
+            using (var controller = new EpsonControllerStandIn("secret"))
+            {
+                IPEndPoint Local(int port) => new IPEndPoint(IPAddress.Loopback, port);
+                var robotProvider = new EpsonParallel(Local(controller.RemotePort), "secret", Local(controller.SpelPort), Local(controller.StatusPort),
+                    Local(controller.PointsPort), Local(controller.HealthPort), calibration);
+                var board = new MicrocontrollerBoard(calibration.Channels);
+                var provider = new PhysicalProvider(robotProvider, board, null, calibration);
+                var done = new ManualResetEventSlim();
+                provider.RobotToolChanged += (s, e) => done.Set();
+
+                board.SetAnalogInputStateFloat(3, 200);
+
+                Assert.True(done.Wait(5000));
+                Assert.Equal(ToolType.Ambient, provider.Robot.CurrentTool(false).ToolType);
+            }
         }
 
         [Fact]
