@@ -97,7 +97,7 @@ namespace BioAssemblyBot.Epson
 		private readonly Regex _digitalIoPattern = new Regex(@"\((0|1)\)", RegexOptions.Compiled);
 		private readonly Regex _collisionDetectPattern = new Regex(@"CU 1,\((0|1)\), CU 2,\((0|1)\), CU 3,\((0|1)\), CU 4,\((0|1)\), CU 5,\((0|1)\), CU 6,\((0|1)\)", RegexOptions.Compiled);
 		private readonly Regex _versionPattern = new Regex(@"(\d+)", RegexOptions.Compiled);
-		private readonly Regex _trqPattern = new Regex(@"\((0|1)\)");
+		private readonly Regex _trqPattern = new Regex(@"\((-?\d+)\)");
 		private readonly Regex _lcsPattern = new Regex(@"\(([-0-9\.]+),\s*([-0-9\.]+),\s*([-0-9\.]+)\)\s+\(([-0-9\.]+),\s*([-0-9\.]+),\s*([-0-9\.]+)\)", RegexOptions.Compiled);
 		private readonly Regex _digitalInputsRegex = new Regex("(?<=^|,)\\s*?[^,]+?(?=,|$)");
 

@@ -130,6 +130,8 @@ namespace BioAssemblyBot.Epson.Tests
             _robot.TorqueControlMode = true;
             Assert.True(_robot.TorqueControlMode);
             Assert.True(_robot.SetTorqueLimits(true, new List<int> { 10, 20, 30, 40, 50, 60 }));
+            Assert.True(_robot.GetTorqueLimits(true, out var limits));
+            Assert.Equal(new[] { 10, 20, 30, 40, 50, 60 }, limits);
 
             Assert.True(_robot.DefineTool(1, new Point3d(0, 0, -50), new PointUVW(0, 0, 0)));
             _robot.SetTool(1);
