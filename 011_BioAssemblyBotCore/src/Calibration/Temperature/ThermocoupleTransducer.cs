@@ -139,7 +139,7 @@ namespace BioAssemblyBot.Core.Calibration.Temperature
             }
             // Two points define a straight line.
             if (cnt == 2) {                
-                var k = MathNet.Numerics.Fit.LineFunc(y,x);
+                var k = MathNet.Numerics.Fit.LineFunc(x,y);
                 result = (float)k(unitlessValue);
             }
             else {                
@@ -149,8 +149,8 @@ namespace BioAssemblyBot.Core.Calibration.Temperature
                 var n = DataPoints.Count - 1;
 
                 var k = MathNet.Numerics.Fit.PolynomialFunc(
-                    y,
                     x,
+                    y,
                     n,
                     MathNet.Numerics.LinearRegression.DirectRegressionMethod.QR);
 

@@ -118,7 +118,7 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
         {
             // Each head group is optional, so a reply with no head data still matches. The
             // exposure fields stay unset until a handler fills them.
-            ResponseRegex = new Regex(Command + "(H1=(TN=(?<head1>\\d+)|OFF))?(,H2=(TN=(?<head2>\\d+)|OFF))?(,H3=(TN=(?<head3>\\d+)|OFF))?(,H4=(TN=(?<head4>\\d+)|OFF))?", RegexOptions.Compiled);
+            ResponseRegex = new Regex(Command + "(H1=(TN=(?<Head1>\\d+)|OFF))?(,H2=(TN=(?<Head2>\\d+)|OFF))?(,H3=(TN=(?<Head3>\\d+)|OFF))?(,H4=(TN=(?<Head4>\\d+)|OFF))?", RegexOptions.Compiled);
         }
 
         #endregion Public Constructors
