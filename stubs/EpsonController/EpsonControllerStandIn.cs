@@ -35,6 +35,7 @@ namespace EpsonController
 
         private readonly object _lock = new object();
         private readonly List<TcpListener> _listeners = new List<TcpListener>();
+        private readonly List<TcpClient> _clients = new List<TcpClient>();
         private readonly string _password;
         private volatile bool _stopped;
 
@@ -84,6 +85,7 @@ namespace EpsonController
         {
             _stopped = true;
             foreach (var l in _listeners) l.Stop();
+            lock (_clients) foreach (var c in _clients) c.Close();
         }
 
         private int Listen(int port, Action<NetworkStream> serve)
@@ -98,6 +100,7 @@ namespace EpsonController
                     while (!_stopped)
                     {
                         var client = listener.AcceptTcpClient();
+                        lock (_clients) _clients.Add(client);
                         new Thread(() =>
                         {
                             try { using (client) serve(client.GetStream()); }
