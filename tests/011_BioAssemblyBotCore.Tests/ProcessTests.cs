@@ -293,5 +293,36 @@ namespace BioAssemblyBot.Core.Tests
             Assert.Equal(OrchestratalStatus.Faulted, store.Result);
             Assert.Equal("The robot does not hold the ambient tissue gripper.", store.FailureReasons.Single().Message);
         }
+
+        [Fact]
+        public void EnduranceLoopsShiftTheToolUnderPressureUntilTheRobotFails()
+        {
+            foreach (var loop in new Func<IRobotProvider, IDispenserProvider, IOrchestration>[]
+            {
+                (robot, dispenser) => new UlTestLoopOrchestration(robot, dispenser, 1),
+                (robot, dispenser) => new Pxl_TestLoopOrchestration(robot, dispenser, null, 1),
+            })
+            using (var festo = new FestoStandIn(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                var rig = new ToolRig(ToolType.Ambient);
+                var dispenser = new FestoRegulatorController(new IPEndPoint(IPAddress.Loopback, festo.Port), 0, 50, rig.Provider.Object,
+                    new List<OutputDigitalChannel> { new OutputDigitalChannel { Channel = 5, Type = OutputDigitalChannel.CommandType.Dispense }, new OutputDigitalChannel { Channel = 6, Type = OutputDigitalChannel.CommandType.Dispense } }, false, false, null);
+                dispenser.StartCommunicationThread(rig.Physical.Object);
+                var shifts = new List<double>();
+                // The robot stops answering after two cycles (eight shifts).
+                rig.Provider.On["LinearRelativeMoveInLocal"] = a =>
+                {
+                    shifts.Add((double)a[1]);
+                    if (shifts.Count == 8) throw new InvalidOperationException("robot stopped");
+                    return true;
+                };
+
+                var token = Run(loop(rig.Provider.Object, dispenser));
+
+                Assert.Equal(OrchestratalStatus.Faulted, token.Result);
+                Assert.Equal(new double[] { -25, 25, 25, -25, -25, 25, 25, -25 }, shifts);
+                Assert.Equal(500, festo.Setpoint(2));
+            }
+        }
     }
 }
