@@ -20,6 +20,7 @@ using BioAssemblyBot.Core.Provider;
 using BioAssemblyBot.Core.SingleCell;
 using BioAssemblyBot.Core.SingleCell.Enums;
 using BioAssemblyBot.Core.SingleCellStageProvider;
+using BioAssemblyBot.Core.SingleCellStageProvider.Exceptions;
 using log4net;
 using Microsoft.Extensions.Logging;
 
