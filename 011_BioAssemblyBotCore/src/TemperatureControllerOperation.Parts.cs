@@ -24,8 +24,8 @@ internal static partial class BayGpioCalibration
         // defaults.
         var pidModes = calibration.TemperatureSettings.TemperatureStageTypeSettings.FirstOrDefault(tool => tool.StageType == stageType)?.TemperaturePidModes ?? new System.Collections.Generic.List<TemperaturePidMode>
         {
-            new TemperaturePidMode(TemperatureOperationMode.Heating, 100, 0.5, 1, new TemperatureThrottle()),
-            new TemperaturePidMode(TemperatureOperationMode.Cooling, 100, 0, 0, new TemperatureThrottle()),
+            new TemperaturePidMode(TemperatureOperationMode.Heating, 100, 0.5, 1, new TemperatureThrottle(new TemperatureThrottleSetting[0])),
+            new TemperaturePidMode(TemperatureOperationMode.Cooling, 100, 0, 0, new TemperatureThrottle(new TemperatureThrottleSetting[0])),
         };
         // Modal wiring is tested first. A calibration that also defines the separate heating and
         // cooling signals is still treated as Modal.
@@ -70,7 +70,7 @@ internal static partial class BayGpioCalibration
         // With no settings for this container type, a single cooling mode is used as the default.
         var pidModes = calibration.TemperatureSettings.TemperatureMediaContainerTypeSettings.FirstOrDefault(tool => tool.MediaContainerType == mediaContainerType)?.TemperaturePidModes ?? new System.Collections.Generic.List<TemperaturePidMode>
         {
-            new TemperaturePidMode(TemperatureOperationMode.Cooling, 100, 0, 0, new TemperatureThrottle()),
+            new TemperaturePidMode(TemperatureOperationMode.Cooling, 100, 0, 0, new TemperatureThrottle(new TemperatureThrottleSetting[0])),
         };
         if (calibration.Channels.OutputDigital(OutputDigitalEnum.MediaContainerCoolingSignal1, true).HasValue)
         {
