@@ -982,9 +982,12 @@ namespace BioAssemblyBot.Core.Physical
         public bool IsTemperatureControlled => Type == StorageBayType.Heating || Type == StorageBayType.Cooling || Type == StorageBayType.Universal || Type == StorageBayType.Voltron;
 
         /// <summary>
-        /// Where a tool is loaded from: ambient bays apart from the temperature-controlled ones.
+        /// Where a tool is loaded from: an ambient bay, a temperature-controlled bay, or another
+        /// kind of bay (displacement sensor, common, Delrin holder).
         /// </summary>
-        public StorageBayLoadLocationDirection LoadLocationDirection => IsTemperatureControlled ? StorageBayLoadLocationDirection.TemperatureControlled : StorageBayLoadLocationDirection.Ambient;
+        public StorageBayLoadLocationDirection LoadLocationDirection => Type == StorageBayType.Ambient
+            ? StorageBayLoadLocationDirection.Ambient
+            : IsTemperatureControlled ? StorageBayLoadLocationDirection.TemperatureControlled : StorageBayLoadLocationDirection.Other;
 
         /// <summary>
         /// True once the holder has reported a known tool in this bay.

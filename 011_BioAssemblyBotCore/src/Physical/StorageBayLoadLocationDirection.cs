@@ -4,5 +4,6 @@ namespace BioAssemblyBot.Core.Physical
     {
         Ambient,
         TemperatureControlled,
+        Other,
     }
 }
