@@ -17,5 +17,15 @@ namespace BioAssemblyBot.Core.Extensions
         {
             return source != null && source.Any();
         }
+
+        public static bool IsNotEmpty<T>(this IEnumerable<T> source)
+        {
+            return source != null && source.Any();
+        }
+
+        public static bool IsNullOrEmpty<T>(this IEnumerable<T> source)
+        {
+            return source == null || !source.Any();
+        }
     }
 }

@@ -49,7 +49,7 @@ namespace BioAssemblyBot.Core.Orchestration
             ImagerController.IImagerController imagerController,
             IncubatorController.IIncubatorController incubatorController,
             MicroscopeController.IMicroscopeController microscopeController,
-            Pipette.IPipetteController pipette8ChannelController,
+            global::BioAssemblyBot.Core.Pipette.IPipetteController pipette8ChannelController,
             Gpio.IGpioManager io,
             ToolSensor.IDualCameraToolSensor toolSensor)
         {
@@ -558,7 +558,7 @@ namespace BioAssemblyBot.Core.Orchestration
             ImagerController.IImagerController imagerController,
             IncubatorController.IIncubatorController incubatorController,
             MicroscopeController.IMicroscopeController microscopeController,
-            Pipette.IPipetteController pipette8ChannelController,
+            global::BioAssemblyBot.Core.Pipette.IPipetteController pipette8ChannelController,
             Gpio.IGpioManager io,
             ToolSensor.IDualCameraToolSensor toolSensor,
             IDispenserProvider dispenserProvider,
@@ -641,7 +641,7 @@ namespace BioAssemblyBot.Core.Orchestration
             ImagerController.IImagerController imagerController,
             IncubatorController.IIncubatorController incubatorController,
             MicroscopeController.IMicroscopeController microscopeController,
-            Pipette.IPipetteController pipette8ChannelController,
+            global::BioAssemblyBot.Core.Pipette.IPipetteController pipette8ChannelController,
             Gpio.IGpioManager io,
             ToolSensor.IDualCameraToolSensor toolSensor,
             IOrchestrationToken fromToken,
@@ -816,7 +816,7 @@ namespace BioAssemblyBot.Core.Orchestration
             ImagerController.IImagerController imagerController,
             IncubatorController.IIncubatorController incubatorController,
             MicroscopeController.IMicroscopeController microscopeController,
-            Pipette.IPipetteController pipette8ChannelController,
+            global::BioAssemblyBot.Core.Pipette.IPipetteController pipette8ChannelController,
             IEventSender eventSender,
             out StorageBay toolBay)
         {

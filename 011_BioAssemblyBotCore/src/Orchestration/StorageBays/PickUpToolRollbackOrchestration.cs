@@ -8,6 +8,7 @@ using BioAssemblyBot.Core.Orchestration.Utilities;
 using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.Provider;
 using log4net;
+using BioAssemblyBot.Core.Calibration;
 
 namespace BioAssemblyBot.Core.Orchestration.StorageBays
 {
@@ -40,8 +41,8 @@ namespace BioAssemblyBot.Core.Orchestration.StorageBays
                 new OrchestrationValidation(() =>  robot != null, $"Engine of type {typeof(IRobotProvider)} required."),
                 new OrchestrationValidation(() =>  physicalProvider != null, $"Provider of type { typeof(IPhysicalProvider)} required."),
                 new OrchestrationValidation(() =>  physicalProvider.StorageBays.Any(a => a.Number == bay.Number), $"Bay of type {typeof(StorageBay)} required."),
-                new OrchestrationValidation(() =>  ReadOnlyCalibration != null, $"Provider of type { typeof(ReadOnlyCalibration)} required."),
-                new OrchestrationValidation(() => ReadOnlyCalibration.StorageBays.IsCalibrated, $"Storage bay of type { typeof(ReadwriteStorageBayCalibration)} required."),
+                new OrchestrationValidation(() =>  ReadOnlyCalibration != null, $"Provider of type { typeof(CalibrationValues)} required."),
+                new OrchestrationValidation(() => ReadOnlyCalibration.StorageBays.IsCalibrated, $"Storage bay of type { typeof(StorageBayCalibration)} required."),
 
                 #endregion
 

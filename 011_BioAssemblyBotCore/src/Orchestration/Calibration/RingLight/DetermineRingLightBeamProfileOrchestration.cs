@@ -13,6 +13,7 @@ using BioAssemblyBot.Core.Orchestration.Components;
 using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.Provider;
 using log4net;
+using BioAssemblyBot.Core.Extensions;
 
 namespace BioAssemblyBot.Core.Orchestration.Calibration.RingLight;
 

@@ -70,7 +70,7 @@ namespace BioAssemblyBot.Core.Orchestration.Movement._200
                 {
                     // Picks the bay whose outside point is closest to the current position; ties
                     // keep the first in list order.
-                    result = bays.OrderBy(_ => Distance(_.DistanceOutsidePoint, current)).FirstOrDefault();
+                    result = bays.OrderBy(_ => _.DistanceOutsidePoint.Distance(current)).FirstOrDefault();
                 }
 
                 // Safety is fetched again here, so a safety point lost since construction stops
