@@ -140,7 +140,7 @@ namespace BioAssemblyBot.Core.Action
 
                         // A resume seen after an Estop drops back to Paused once, so the user must
                         // resume a second time after clearing the stop.
-                        if (robot.PrintState == PrintStates.Ready || robot.PrintState == PrintStates.Printing) {
+                        if (robot.PrintState == PrintStates.Off || robot.PrintState == PrintStates.Printing) {
                             //If Printer_Print_State has been updated by the user exit the loop to allow printing to resume on next step
                             if (!allowPauseToResume) {
                                 break;
