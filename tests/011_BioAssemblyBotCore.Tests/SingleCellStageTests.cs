@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using System.Xml.Serialization;
 using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.Calibration.SingleCellStageProvider;
 using BioAssemblyBot.Core.Gpio;
@@ -27,6 +26,7 @@ namespace BioAssemblyBot.Core.Tests
     /// Stage camera snapshot, focus scores and light tower through SingleCellStageProvider, with the
     /// camera and detection addresses in the calibration, against the stage stand-in on 127.0.0.1.
     /// </summary>
+    [Collection("Calibration file")]
     public sealed class SingleCellStageTests : IDisposable
     {
         private readonly string _images = Path.Combine(Path.GetTempPath(), "scstage-" + Guid.NewGuid().ToString("N"));
@@ -41,13 +41,7 @@ namespace BioAssemblyBot.Core.Tests
             probe.Stop();
             _server = new StageServer($"http://127.0.0.1:{port}/", _images);
 
-            var folder = Path.GetDirectoryName(typeof(CalibrationValues).Assembly.Location);
-            var path = Path.Combine(folder, "calibration_.xml");
-            if (!File.Exists(path) && !File.Exists(Path.Combine(folder, "calibration.xml")))
-            {
-                using (var writer = new StreamWriter(path))
-                    new XmlSerializer(typeof(CalibrationValues)).Serialize(writer, new CalibrationValues());
-            }
+            CoreCalibrationFile.Ensure();
             var calibration = CalibrationValues.GetWritableLock();
             try
             {

@@ -6,7 +6,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Xml.Serialization;
 using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.Gpio;
 using BioAssemblyBot.Core.Physical;
@@ -23,6 +22,7 @@ namespace BioAssemblyBot.Core.Tests
     /// The single-cell tool through SingleCellProvider, with the tool's address in the calibration,
     /// against the tool stand-in on 127.0.0.1; the tool's power signal (GPIO) switches the stand-in.
     /// </summary>
+    [Collection("Calibration file")]
     public sealed class SingleCellToolTests : IDisposable
     {
         private readonly ToolServer _tool;
@@ -39,13 +39,7 @@ namespace BioAssemblyBot.Core.Tests
             _gpio.On["GetDigitalOutput"] = a => (bool?)_tool.Powered;
             _gpio.On["SetDigitalOutput"] = a => { _tool.Powered = (bool)a[1]; return true; };
 
-            var folder = Path.GetDirectoryName(typeof(CalibrationValues).Assembly.Location);
-            var path = Path.Combine(folder, "calibration_.xml");
-            if (!File.Exists(path) && !File.Exists(Path.Combine(folder, "calibration.xml")))
-            {
-                using (var writer = new StreamWriter(path))
-                    new XmlSerializer(typeof(CalibrationValues)).Serialize(writer, new CalibrationValues());
-            }
+            CoreCalibrationFile.Ensure();
             var calibration = CalibrationValues.GetWritableLock();
             try
             {
