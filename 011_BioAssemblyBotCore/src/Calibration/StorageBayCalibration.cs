@@ -78,5 +78,11 @@ namespace BioAssemblyBot.Core.Calibration
         /// as a nested element.
         /// </summary>
         public StorageBay[] Bays { get; set; }
+
+        /// <summary>
+        /// Storage bays may be used for tool moves; a file without the attribute keeps them enabled.
+        /// </summary>
+        [XmlAttribute]
+        public bool IsEnabled { get; set; } = true;
     }
 }
