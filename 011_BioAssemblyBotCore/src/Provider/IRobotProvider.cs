@@ -438,7 +438,7 @@ namespace BioAssemblyBot.Core.Provider
         /// </summary>
         string PrintCurrentPosition(int worldSpace);
 
-        void SetTool(int tool);
+        void SetTool(int tool = 0);
 
         /// <summary>
         /// Defines the tool with this index from an offset and orientation. Select it afterwards

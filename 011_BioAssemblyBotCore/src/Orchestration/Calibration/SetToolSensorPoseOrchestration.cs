@@ -873,7 +873,7 @@ namespace BioAssemblyBot.Core.Orchestration.Calibration
                 {
                     case RobotEnvironmentManipulationType.SixAxisArm:
 
-                        if (!Robot.LinearRelativeMoveInLocal(tool: 1, dx: dx, dy: dy, dz: dz))
+                        if (!Robot.LinearRelativeMoveInLocal(coordinateSpace: 1, x: dx, y: dy, z: dz))
                         {
                             throw new RobotException($"{Log_CANT_CONECT_WITH_TOOLSENSOR}");
                         }
@@ -883,7 +883,7 @@ namespace BioAssemblyBot.Core.Orchestration.Calibration
 
                         // On the four-axis arm the tool frame's Y runs opposite to the sensor's Y
                         // camera, so dy is negated here and nowhere else.
-                        if (!Robot.LinearRelativeMoveInLocal(tool: 1, dx: dx, dy: -dy, dz: dz))
+                        if (!Robot.LinearRelativeMoveInLocal(coordinateSpace: 1, x: dx, y: -dy, z: dz))
                         {
                             throw new RobotException($"{Log_CANT_CONECT_WITH_TOOLSENSOR}");
                         }
