@@ -1,5 +1,6 @@
 using BioAssemblyBot.Core.Gpio;
 using System;
+using System.ComponentModel;
 using System.Xml.Serialization;
 
 namespace BioAssemblyBot.Core.Calibration.Gpio
@@ -48,6 +49,20 @@ namespace BioAssemblyBot.Core.Calibration.Gpio
             get => deviceIdentifier;
             set => deviceIdentifier = value;
         }
+
+        /// <summary>
+        /// Name of the output on its device (e.g. "toolsensor.cameraA.power"); the tool-sensor camera matches on it.
+        /// </summary>
+        [XmlAttribute]
+        [DefaultValue("")]
+        public string Name { get; set; } = string.Empty;
+
+        /// <summary>
+        /// Label shown for the output (e.g. "Tool Sensor Device Reset"); the camera service matches on it.
+        /// </summary>
+        [XmlAttribute]
+        [DefaultValue("")]
+        public string Label { get; set; } = string.Empty;
 
         /// <summary>
         /// What a dispenser uses the output for: the dispense valve, the tracking pulse, or the
