@@ -8,6 +8,7 @@ using BioAssemblyBot.Core.Gpio;
 using BioAssemblyBot.Core.Orchestration.Calibration;
 using BioAssemblyBot.Core.Orchestration.Components;
 using BioAssemblyBot.Core.Orchestration.Lights;
+using BioAssemblyBot.Core.Orchestration.Temperature;
 using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.Pressure;
 using MicrocontrollerStandIn;
@@ -105,6 +106,19 @@ namespace BioAssemblyBot.Core.Tests
 
             Assert.Equal(OrchestratalStatus.Finished, orchestration.Status);
             Assert.Equal(new[] { 0, 1 }, orchestration.Bays.Select(b => b.Number));
+        }
+
+        [Fact]
+        public void TemperatureShutoffTimeIsSetOnTheBackgroundLane()
+        {
+            var shutoff = new DateTime(2030, 1, 2, 3, 4, 5);
+            var token = new OrchestratalToken(new SetTemperatureControlShutoffTimeOrchestration(_physical, shutoff));
+
+            _conductor.Process(token);
+
+            Assert.Equal(OrchestratalPriorityLevel.Background, token.Orchestration.PriorityLevel);
+            Assert.Equal(OrchestratalStatus.Finished, token.Result);
+            Assert.Equal(shutoff, _physical.TemperatureControlShutoffTime);
         }
 
         private sealed class RecordingEventSender : IEventSender
