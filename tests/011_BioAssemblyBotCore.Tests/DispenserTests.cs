@@ -71,6 +71,27 @@ namespace BioAssemblyBot.Core.Tests.Tools
         }
 
         [Fact]
+        public async Task TheCordisControllersTakeThePressureOfTheirAirLine()
+        {
+            using (var line1 = new CordisStandIn(AnyLocalPort))
+            using (var line2 = new CordisStandIn(AnyLocalPort, "000002"))
+            {
+                var rig = new ToolRig(ToolType.Ambient);
+                var calibration = new DispenserCalibration { Host = "127.0.0.1", Port = line1.Port, Port2 = line2.Port };
+                var dispenser = new ClippardCordisDispenser(rig.Provider.Object, calibration, DispenseChannels(), new OutputDigitalChannel[0]);
+
+                Assert.True(await dispenser.SetPressureAsync(12.5, 1));
+                Assert.Equal(12.5, line2.SetPercent);
+                Assert.Equal(0, line1.SetPercent);
+                Assert.Equal(12.5, await dispenser.GetPressureAsync(1));
+                await dispenser.DispenseAsync(1);
+                Assert.True(rig.Outputs[6]);
+                await dispenser.StopDispensingAsync(1);
+                Assert.False(rig.Outputs[6]);
+            }
+        }
+
+        [Fact]
         public async Task TheViproHeadIsProgrammedAndRefusesRatesAboveItsLimit()
         {
             using (var vipro = new ViproStandIn(AnyLocalPort))
