@@ -92,6 +92,74 @@ namespace BioAssemblyBot.Core.Tests.Tools
         }
 
         [Fact]
+        public async Task TheIdeaDriveInTestModeClampsThePressureForAnAspirateTool()
+        {
+            var rig = new ToolRig(ToolType.AmbientAspirateHighResolution);
+            var dispenser = new IdeaDriveMechanicalDispenser(new AmbientMechanicalDispenseCustomCalibration(), 5, 40, rig.Provider.Object, DispenseChannels()[0])
+            {
+                IsTestModeEnabled = true,
+            };
+            dispenser.StartCommunicationThread(rig.Physical.Object);
+
+            Assert.True(await dispenser.SetPressureAsync(50, 0));
+            Assert.Equal(40, await dispenser.GetPressureAsync(0));
+            Assert.Equal(DispenserState.Good, dispenser.DispenserState);
+            await dispenser.DispenseAsync(0);
+            Assert.True(rig.Outputs[5]);
+            await dispenser.StopDispensingAsync(0);
+            Assert.False(rig.Outputs[5]);
+        }
+
+        [Fact]
+        public async Task CordisAndAllMotionTakeThePressureByTool()
+        {
+            using (var line1 = new CordisStandIn(AnyLocalPort))
+            using (var line2 = new CordisStandIn(AnyLocalPort, "000002"))
+            using (var allMotion = new AllMotionDispenserStandIn(AnyLocalPort))
+            {
+                var rig = new ToolRig(ToolType.Ambient);
+                var channels = DispenseChannels();
+                var cordis = new ClippardCordisDispenser(rig.Provider.Object, new DispenserCalibration { Host = "127.0.0.1", Port = line1.Port, Port2 = line2.Port },
+                    channels, new OutputDigitalChannel[0]);
+                var syringe = new AllMotionMechanicalDispenser(new AllMotionMechanicalDispenseCalibration { Port = allMotion.Port }, 0, 50, rig.Provider.Object, channels[0]);
+                var dispenser = new CordisAllMotionMechanicalDispenser(cordis, syringe);
+                dispenser.StartCommunicationThread(rig.Physical.Object);
+
+                Assert.True(await dispenser.SetPressureAsync(20, 0));
+                Assert.Equal(20, line1.SetPercent);
+                Assert.Equal(86.0, dispenser.MaximumPressure);
+                Assert.Empty(allMotion.Programs);
+            }
+        }
+
+        [Fact]
+        public async Task TheViproHeadIsFedByTheSecondCordisLine()
+        {
+            using (var line1 = new CordisStandIn(AnyLocalPort))
+            using (var line2 = new CordisStandIn(AnyLocalPort, "000002"))
+            using (var vipro = new ViproStandIn(AnyLocalPort))
+            {
+                var rig = new ToolRig(ToolType.AmbientViproHead500);
+                var channels = new[] { new OutputDigitalChannel { Channel = 98 }, new OutputDigitalChannel { Channel = 99 } };
+                var head = new AmbientViproHead500Calibration { Port = vipro.Port, FirstCommandDelaySeconds = 0, ToolControllerStartUpTimeoutSeconds = 5 };
+                var cordis = new ClippardCordisDispenser(rig.Provider.Object, new DispenserCalibration { Host = "127.0.0.1", Port = line1.Port, Port2 = line2.Port },
+                    channels, new OutputDigitalChannel[0]);
+                var dispenser = new CordisViproDispenser(head, cordis, new ViscotecViproDispenser(head), channels, rig.Provider.Object);
+                dispenser.StartCommunicationThread(rig.Physical.Object);
+
+                await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => dispenser.StartMaterialFeedAsync(5));
+                await dispenser.StartMaterialFeedAsync(20);
+                Assert.True(rig.Outputs[98]);
+                Assert.Equal(20, line2.SetPercent);
+                await dispenser.SetMechanicalDispensingParametersAsync(0.1, 1, 0.5, 0.05, 1);
+                Assert.StartsWith("/1g", vipro.Program);
+                await dispenser.StopMaterialFeedAsync();
+                Assert.Equal(0, line2.SetPercent);
+                Assert.False(rig.Outputs[99]);
+            }
+        }
+
+        [Fact]
         public async Task TheViproHeadIsProgrammedAndRefusesRatesAboveItsLimit()
         {
             using (var vipro = new ViproStandIn(AnyLocalPort))

@@ -158,5 +158,6 @@ namespace BioAssemblyBot.Core.Physical
         ImagingV4,
 
         ThermoplasticExtruder, PneumaticDispenser, // tools the Epson provider (012) raises before moving to safety
+        AmbientAspirateHighResolution, AmbientAspirateLowResolution, // aspirate tools on the IDEA drive, which re-runs its program on a new pressure
     }
 }
