@@ -3,11 +3,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using System.Threading.Tasks;
 using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.MotorController;
 using BioAssemblyBot.Core.Orchestration.Components;
 using BioAssemblyBot.Core.Orchestration.Interfaces;
+using BioAssemblyBot.Core.Orchestration.MechanicalDispenser;
 using BioAssemblyBot.Core.Orchestration.Pipette;
 using BioAssemblyBot.Core.Orchestration.Printing;
 using BioAssemblyBot.Core.Orchestration.RockerStages;
@@ -15,6 +17,7 @@ using BioAssemblyBot.Core.Orchestration.TissueAssembly;
 using BioAssemblyBot.Core.Orchestration.UnderwritersLaboratories;
 using BioAssemblyBot.Core.Pipette.TriContinent.Premier;
 using BioAssemblyBot.Core.Calibration.Gpio;
+using BioAssemblyBot.Core.Calibration.Microcontroller;
 using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.Physical.Dispenser;
 using BioAssemblyBot.Core.Physical.Robots;
@@ -40,6 +43,7 @@ namespace BioAssemblyBot.Core.Tests
     /// and inference services (stubs/TissueGripperServer) and the motor REST service behind the
     /// rocker stages (stubs/ServiceStandIns).
     /// </summary>
+    [Collection("Calibration file")]
     public sealed class ProcessTests : IClassFixture<OrchestrationCalibrationFile>, IDisposable
     {
         private readonly TissueGripper _gripper = new TissueGripper();
@@ -322,6 +326,64 @@ namespace BioAssemblyBot.Core.Tests
                 Assert.Equal(OrchestratalStatus.Faulted, token.Result);
                 Assert.Equal(new double[] { -25, 25, 25, -25, -25, 25, 25, -25 }, shifts);
                 Assert.Equal(500, festo.Setpoint(2));
+            }
+        }
+
+        [Fact]
+        public void ViproHeadDispensesWithTheMaterialFedByTheSecondCordisLine()
+        {
+            using (var line1 = new CordisStandIn(new IPEndPoint(IPAddress.Loopback, 0)))
+            using (var line2 = new CordisStandIn(new IPEndPoint(IPAddress.Loopback, 0), "000002"))
+            using (var vipro = new ViproStandIn(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                var dispenserCalibration = new DispenserCalibration { Host = "127.0.0.1", Port = line1.Port, Port2 = line2.Port, MaximumPressure = 86 };
+                var saved = EditCalibration(c => (c.Dispenser, c.Channels), c => { c.Dispenser = dispenserCalibration; c.Channels = c.Channels ?? new MicrocontrollerChannelCalibration(); });
+                try
+                {
+                    var rig = new ToolRig(ToolType.AmbientViproHead500);
+                    rig.Provider.Set("StatusOk", true).Set("PrintState", PrintStates.Calibration);
+                    var channels = new[] { new OutputDigitalChannel { Channel = 98 }, new OutputDigitalChannel { Channel = 99 } };
+                    var head = new AmbientViproHead500Calibration { Port = vipro.Port, FirstCommandDelaySeconds = 0, ToolControllerStartUpTimeoutSeconds = 5 };
+                    var cordis = new ClippardCordisDispenser(rig.Provider.Object, dispenserCalibration, channels, new OutputDigitalChannel[0]);
+                    var dispenser = new CordisViproDispenser(head, cordis, new ViscotecViproDispenser(head), channels, rig.Provider.Object);
+                    dispenser.StartCommunicationThread(rig.Physical.Object);
+                    for (int i = 0; i < 100 && dispenser.DispenserState != DispenserState.Good; i++)
+                        Thread.Sleep(50);
+                    var feed = new List<bool>();
+                    foreach (var output in new[] { "SetDigitalOutput", "SetOutputAsync", "SetDigitalOutputRetryAsync" })
+                    {
+                        var set = rig.Provider.On[output];
+                        rig.Provider.On[output] = a => { if ((int)a[0] == 98) feed.Add((bool)a[1]); return set(a); };
+                    }
+
+                    var token = Run(new ViproDispenseOrchestration(_events.Object, rig.Provider.Object, dispenser, 20, 0, 0.5, 0.1, 1, 0.05));
+
+                    Assert.Equal(OrchestratalStatus.Finished, token.Result);
+                    Assert.StartsWith("/1g", vipro.Program);
+                    Assert.Contains(true, feed);
+                    Assert.Equal(0, line2.SetPercent);
+                    Assert.Equal(PrintStates.Ready, rig.Provider.Object.PrintState);
+                }
+                finally
+                {
+                    EditCalibration(c => 0, c => { c.Dispenser = saved.Dispenser; c.Channels = saved.Channels; });
+                }
+            }
+        }
+
+        private static T EditCalibration<T>(Func<CalibrationValues, T> read, Action<CalibrationValues> edit)
+        {
+            var calibration = CalibrationValues.GetWritableLock();
+            try
+            {
+                var before = read(calibration);
+                edit(calibration);
+                CalibrationValues.CommitWritableLock(calibration);
+                return before;
+            }
+            finally
+            {
+                CalibrationValues.ReleaseWritableLock();
             }
         }
     }
