@@ -1,7 +1,27 @@
 using System;
 using System.Configuration;
+using System.IO;
+using System.Net;
 using System.Threading;
+using BioAssemblyBot.Core;
+using BioAssemblyBot.Core.AirKnife;
+using BioAssemblyBot.Core.Calibration;
+using BioAssemblyBot.Core.EnvironmentalMeasurement;
+using BioAssemblyBot.Core.EnvironmentalMeasurement.Devices;
+using BioAssemblyBot.Core.GantryController;
+using BioAssemblyBot.Core.Gpio;
+using BioAssemblyBot.Core.LightController.CALBETOR;
+using BioAssemblyBot.Core.LightController.OmniCure_LX500;
+using BioAssemblyBot.Core.LinkController;
+using BioAssemblyBot.Core.MotorController;
+using BioAssemblyBot.Core.Orchestration.Components;
+using BioAssemblyBot.Core.Physical;
+using BioAssemblyBot.Core.SingleCell;
+using BioAssemblyBot.Core.SingleCellStageProvider;
+using BioAssemblyBot.Epson;
+using Calbetor.Hardware.Ethernet;
 using IxneMex.Wrapper;
+using MicrocontrollerStandIn;
 using QuaviDex.Basic;
 using QuaviDex.Basic.Automation;
 
@@ -23,6 +43,38 @@ namespace ZENSAZA
             }
 
             // The other parts are created and started here, after the licence gate, as each comes in.
+
+            // The robot core (011) on calibration_<CalibrationSuffixBot>.xml: the Epson controller (012) as the robot
+            // provider, the microcontroller board (the stand-in here) and the GPIO services, the light controllers,
+            // the single-cell tool, the motor service, then the physical model built from the calibration and the
+            // conductor that runs the orchestrations.
+            var calibration = CalibrationValues.GetReadOnly();
+            IPEndPoint EndPoint(string key) => IPHelper.ParseIpEndPoint(settings[key]);
+            var robotProvider = new EpsonParallel(EndPoint("EpsonRemoteEthernetEndPoint"), settings["EpsonRemoteEthernetPassword"],
+                EndPoint("EpsonSpelEndPoint"), EndPoint("EpsonStatusEndPoint"), EndPoint("EpsonPointsEndPoint"), EndPoint("EpsonHealthEndPoint"), calibration);
+            var microcontroller = new MicrocontrollerBoard(calibration.Channels);
+            microcontroller.Connect();
+            var io = new GpioManager(robotProvider, microcontroller, calibration);
+            io.Run();
+            robotProvider.SetGpioManager(io);
+            var motorEndPoint = EndPoint("MotorControlEndPoint");
+            var physical = new PhysicalProvider(robotProvider, microcontroller, io, calibration,
+                lightHeadController: new OmniCureDigitalLightController(robotProvider, calibration),
+                ringLightController: new CalbetorDigitalLightController(io),
+                motorController: new MotorControllerClient(motorEndPoint.Address.ToString(), motorEndPoint.Port),
+                singleCellProvider: new SingleCellProvider(robotProvider, io, new SingleCellStageProvider()));
+            robotProvider.Robot = (Robot)physical.Robot;
+            var conductor = new Conductor();
+            var toolProxy = new ToolTcpProxy(calibration.ToolTcpProxy, microcontroller, physical);
+
+            // The services used directly by the orchestrations: gantry, link, air knife, environment sensors.
+            var gantryEndPoint = EndPoint("GantryEndPoint");
+            var gantry = new GantryControllerClient(settings["GantryId"], gantryEndPoint.Address.ToString(), gantryEndPoint.Port.ToString(), robotProvider, physical);
+            var linkEndPoint = EndPoint("LinkEndPoint");
+            var link = new LinkControllerClient(settings["LinkName"], settings["LinkId"], linkEndPoint.Address.ToString(), linkEndPoint.Port.ToString());
+            var airKnife = new AirKnifeProvider();
+            var environment = ExplorIrNetwork.Start(calibration.EnvironmentalMeasurement.ExplorIrNetwork,
+                new EnvironmentalMeasurementLogger(Path.Combine(Path.GetTempPath(), "ZENSAZA", "EnvironmentalMeasurements")));
 
             // QuaviDex Basic on the board its settings name (the stand-in board here: discovery needs WMI),
             // served to automation clients until stopped.

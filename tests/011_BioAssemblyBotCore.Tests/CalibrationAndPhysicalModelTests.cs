@@ -45,6 +45,7 @@ namespace BioAssemblyBot.Core.Tests
         public void ShippedCalibrationBuildsToolsBaysAndStages()
         {
             var calibration = CalibrationValues.GetReadOnly();
+            calibration.PhysicalObjects.Robots = new Robot[0]; // the model without its robot (it needs a robot provider)
             var provider = new PhysicalProvider(null, new MicrocontrollerBoard(calibration.Channels), null, calibration);
 
             Assert.Equal(ModelSeries.Series400, provider.ModelSeries);
@@ -59,6 +60,7 @@ namespace BioAssemblyBot.Core.Tests
         public void ToolReportedOnSecondAmbientInputLandsInBayTwo()
         {
             var calibration = CalibrationValues.GetReadOnly();
+            calibration.PhysicalObjects.Robots = new Robot[0]; // the model without its robot (it needs a robot provider)
             var board = new MicrocontrollerBoard(calibration.Channels);
             var provider = new PhysicalProvider(null, board, null, calibration);
             StorageBayToolIdentifiedEventArgs raised = null;
@@ -136,6 +138,7 @@ namespace BioAssemblyBot.Core.Tests
         public void CalibrationWithoutEmergencyStopInputIsRefused()
         {
             var calibration = CalibrationValues.GetReadOnly();
+            calibration.PhysicalObjects.Robots = new Robot[0]; // the model without its robot (it needs a robot provider)
             calibration.Channels.InputDigitalChannels.RemoveAll(c => c.InputDigitalEnum == InputDigitalEnum.EmergencyPushButton);
 
             var error = Assert.Throws<Exception>(() => new PhysicalProvider(null, new MicrocontrollerBoard(calibration.Channels), null, calibration));
@@ -146,6 +149,7 @@ namespace BioAssemblyBot.Core.Tests
         public void RingLightToolWithoutMeasuringPositionIsRefused()
         {
             var calibration = CalibrationValues.GetReadOnly();
+            calibration.PhysicalObjects.Robots = new Robot[0]; // the model without its robot (it needs a robot provider)
             calibration.PhysicalObjects.Tools = calibration.PhysicalObjects.Tools.Concat(new[] { new Tool(null, ToolType.AmbientRingLight365, Guid.NewGuid()) { IsBayTool = true } }).ToArray();
 
             var error = Assert.Throws<Exception>(() => new PhysicalProvider(null, new MicrocontrollerBoard(calibration.Channels), null, calibration));

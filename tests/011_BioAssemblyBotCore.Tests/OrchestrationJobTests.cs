@@ -40,6 +40,7 @@ namespace BioAssemblyBot.Core.Tests
             finally { CalibrationValues.ReleaseWritableLock(); }
 
             _calibration = CalibrationValues.GetReadOnly();
+            _calibration.PhysicalObjects.Robots = new BioAssemblyBot.Core.Physical.Robot[0]; // the model without its robot (it needs a robot provider)
             _calibration.Channels.InputDigitalChannels.Add(new InputDigitalChannel { InputDigitalEnum = InputDigitalEnum.Lights, BitFieldValue = 4 });
             _calibration.Channels.OutputDigitalChannels.Add(new OutputDigitalChannel { OutputDigitalEnum = OutputDigitalEnum.Lights, Channel = 0 });
             _board = new MicrocontrollerBoard(_calibration.Channels);
