@@ -684,6 +684,11 @@ namespace BioAssemblyBot.Epson
 		}
 
 		/// <summary>
+		/// The right arm: this provider's moves default to it, and GetArm sends it for All.
+		/// </summary>
+		public RobotPartArm DefaultArm => RobotPartArm.Righty;
+
+		/// <summary>
 		/// Correct Shoulder Sign.
 		/// </summary>
 		/// <param name="value">the string to convert to an arm</param>
@@ -2105,7 +2110,7 @@ namespace BioAssemblyBot.Epson
 		/// <summary>
 		/// Move to the safety point, raising tall tools first on platforms that need it.
 		/// </summary>
-		public bool MoveToSafety(bool pointToPointAllowed = true, bool zMovementAlwaysFirst = true)
+		public bool MoveToSafety(bool pointToPointAllowed = true, bool zMovementAlwaysFirst = true, bool shouldPowerDown = false)
 		{
 			// Nothing is done when the robot is already at the local safety point within 0.01 in
 			// each axis.
@@ -2421,7 +2426,7 @@ namespace BioAssemblyBot.Epson
 		/// <remarks>
 		/// Ensure MotionMode (SPEED, ACCEL, ARM Factors, CONTROL,CP Factors, MOTOR) is specific before call this. <br />
 		/// </remarks>
-		public bool GoInLocal(Point3d pt, Point3d uvw, int coordinateSpace, double? rx = null, double? ry = null, double? rz = null, double? tlu = null, RobotPartArm arm = RobotPartArm.Righty, bool? pathToPointIsSafe = null)
+		public bool GoInLocal(Point3d pt, Point3d uvw, int coordinateSpace, double? rx = null, double? ry = null, double? rz = null, double? tlu = null, RobotPartArm arm = RobotPartArm.Righty, bool? pathToPointIsSafe = null, bool assumeLocal = false, bool power = false)
 		{
 			if (!this.IsWarmReady())
 			{

@@ -157,6 +157,11 @@ namespace BioAssemblyBot.Core.Provider
         /// </summary>
         bool PowerHigh { get; set; }
 
+        /// <summary>
+        /// The arm moves use when the caller names none.
+        /// </summary>
+        RobotPartArm DefaultArm { get; }
+
         bool TorqueControlMode { get; set; }
 
         /// <summary>
@@ -230,8 +235,9 @@ namespace BioAssemblyBot.Core.Provider
 
         /// <summary>
         /// By default Z moves first and point-to-point motion is allowed.
+        /// shouldPowerDown: accepted from the tool measurement's call; its effect is unknown, it has none.
         /// </summary>
-        bool MoveToSafety(bool pointToPointAllowed = true, bool zMovementAlwaysFirst = true);
+        bool MoveToSafety(bool pointToPointAllowed = true, bool zMovementAlwaysFirst = true, bool shouldPowerDown = false);
 
         /// <summary>
         /// This method is here for operational convenience. Each point is assigned a label by the operator so that there
@@ -258,9 +264,13 @@ namespace BioAssemblyBot.Core.Provider
                          double? rx = default(double?), double? ry = default(double?), double? rz = default(double?),
                          double? tlu = default(double?), RobotPartArm arm = RobotPartArm.All);
 
+        /// <summary>
+        /// assumeLocal and power: accepted from the series-200 moves' calls; their effect is unknown, they have none.
+        /// </summary>
         bool GoInLocal(Point3d pt, Point3d uvw, int coordinateSpace = 0,
             double? rx = default(double?), double? ry = default(double?), double? rz = default(double?),
-            double? tlu = default(double?), RobotPartArm arm = RobotPartArm.All, bool? pathToPointIsSafe = default(bool?));
+            double? tlu = default(double?), RobotPartArm arm = RobotPartArm.All, bool? pathToPointIsSafe = default(bool?),
+            bool assumeLocal = false, bool power = false);
 
         /// <summary>
         /// Has no arm or path-safety parameters, unlike GoInLocal.

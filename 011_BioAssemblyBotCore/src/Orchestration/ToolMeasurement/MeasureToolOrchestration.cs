@@ -157,7 +157,7 @@ namespace BioAssemblyBot.Core.Orchestration.ToolMeasurement
           throw new Exception(error);
         }
 
-        var toolType = (_Provider.Robot.CurrentTool(throwFault: true) ?? throw new InvalidOperationException("Can't execute measurement with a null tool selected.")).ToolType;
+        var toolType = (_Provider.Robot.CurrentTool() ?? throw new InvalidOperationException("Can't execute measurement with a null tool selected.")).ToolType;
 
         // The tip must not be visible while still above the sensor. If it is visible at both
         // reads, something else blocks the cameras and the background is unusable.
@@ -1203,7 +1203,7 @@ namespace BioAssemblyBot.Core.Orchestration.ToolMeasurement
     {
       var sampledTool = sampleSet.ToolType;
       // With no tool mounted, currentTool is null, so no sampling point matches.
-      var currentTool = _Provider.Robot.CurrentTool(throwFault: false)?.ToolType;
+      var currentTool = _Provider.Robot.CurrentTool()?.ToolType;
       return sampledTool == currentTool;
     }
   }

@@ -68,7 +68,7 @@ namespace BioAssemblyBot.Core.Orchestration.Movement._400
 
         private void MoveToSafety()
         {
-            var position = new SixAxisPoint(this.Robot.GetFullPosition(Robot.DefaultArm));
+            var position = new SixAxisPoint(this.Robot.GetFullPosition());
 
             // All of these checks use the position at the start of the move. Any hit aborts before
             // motion, because the arm cannot back out of these spaces automatically.
@@ -225,7 +225,7 @@ namespace BioAssemblyBot.Core.Orchestration.Movement._400
                     var robotPos = Robot.Position;
                     if (robotPos.Z < outsideStorageBayWithHeightPoints.outsideStorageBayWithZHeightPoint.Z)
                     {
-                        if (!Robot.LinearMoveInLocal(robotPos.X, robotPos.Y, outsideStorageBayWithHeightPoints.outsideStorageBayWithZHeightPoint.Z, Robot.DefaultArm))
+                        if (!Robot.LinearMoveInLocal(robotPos.X, robotPos.Y, outsideStorageBayWithHeightPoints.outsideStorageBayWithZHeightPoint.Z, arm: Robot.DefaultArm))
                         {
                             throw new Exception("Failed to move up before tip detector");
                         }
@@ -235,7 +235,7 @@ namespace BioAssemblyBot.Core.Orchestration.Movement._400
                 // move outside the bay linearly in the ZAxis
                 if (Robot.Position.X >= nearestBay.DistanceOutsidePoint.X)
                 {
-                    if (!Robot.LinearMoveInLocal(nearestBay.DistanceOutsidePoint.X, nearestBay.DistanceOutsidePoint.Y, outsideStorageBayWithHeightPoints.outsideStorageBayWithZHeightPoint.Z, Robot.DefaultArm))
+                    if (!Robot.LinearMoveInLocal(nearestBay.DistanceOutsidePoint.X, nearestBay.DistanceOutsidePoint.Y, outsideStorageBayWithHeightPoints.outsideStorageBayWithZHeightPoint.Z, arm: Robot.DefaultArm))
                     {
                         throw new Exception("failed to linear move outside the bay instead of moving to safety");
                     }
@@ -251,7 +251,7 @@ namespace BioAssemblyBot.Core.Orchestration.Movement._400
                     // the safety move.
                     case 3:
                     case 4:
-                        if (!Robot.LinearMoveInLocal(ThirdBay.DistanceOutsidePoint.X, ThirdBay.DistanceOutsidePoint.Y, outsideStorageBayWithHeightPoints.outsideStorageBayWithZHeightPoint.Z, Robot.DefaultArm))
+                        if (!Robot.LinearMoveInLocal(ThirdBay.DistanceOutsidePoint.X, ThirdBay.DistanceOutsidePoint.Y, outsideStorageBayWithHeightPoints.outsideStorageBayWithZHeightPoint.Z, arm: Robot.DefaultArm))
                         {
                             throw new Exception("Failed to linear move outside the bay instead of moving to safety for storage bays 3 and 4");
                         }
