@@ -16,6 +16,7 @@ using BioAssemblyBot.Core.Orchestration.RockerStages;
 using BioAssemblyBot.Core.Orchestration.TissueAssembly;
 using BioAssemblyBot.Core.Orchestration.UnderwritersLaboratories;
 using BioAssemblyBot.Core.Pipette.TriContinent.Premier;
+using BioAssemblyBot.Core.Calibration.AllMotionMechanicalDispenser;
 using BioAssemblyBot.Core.Calibration.Gpio;
 using BioAssemblyBot.Core.Calibration.Microcontroller;
 using BioAssemblyBot.Core.Physical;
@@ -208,7 +209,7 @@ namespace BioAssemblyBot.Core.Tests
                     TissueAssemblyWorkstationServiceUri = workstation.Uri.ToString(),
                     WorkingAreaMinPoint = new Point3d(-500, -500, -500),
                     WorkingAreaMaxPoint = new Point3d(500, 500, 500),
-                    TissueGripperPickPumpDurationSeconds = 0.3,
+                    TissueGripperPickPumpDurationSeconds = 1,
                     TissueGripperPlacePumpDurationSeconds = 0.1,
                     ComponentSources = { new TissueComponentSource { Name = "boat", ToolPlacementBeforePicking = above, LowerToPickDistance = 1 } },
                     AssemblySites = { new TissueAssemblySite { Name = string.Empty, ToolPlacementBeforeAssembly = above } },
@@ -218,11 +219,12 @@ namespace BioAssemblyBot.Core.Tests
                 var rig = new ToolRig(ToolType.AmbientTissueGripper);
                 rig.Provider.On["GetFullPositionAsSixAxisPoint"] = a => above;
                 // The workstation retracts the boat once the gripper holds the component.
-                var retract = Task.Run(async () =>
+                var retract = new Thread(() =>
                 {
-                    while (!_gripper.HoldsComponent) await Task.Delay(10);
+                    while (!_gripper.HoldsComponent) Thread.Sleep(5);
                     workstation.BoatPosition = "Retracted";
-                });
+                }) { IsBackground = true };
+                retract.Start();
 
                 var pick = new PickTissueComponentOrchestration(rig.Provider.Object, _events.Object, "boat");
                 pick.Then(new PlaceTissueComponentOrchestration(rig.Provider.Object, string.Empty));
@@ -230,7 +232,7 @@ namespace BioAssemblyBot.Core.Tests
 
                 Assert.Equal(OrchestratalStatus.Finished, token.Result);
                 Assert.True(pick.IsTissueComponentPickSuccess);
-                Assert.True(retract.IsCompleted);
+                Assert.False(retract.IsAlive);
                 Assert.False(_gripper.HoldsComponent);
                 Assert.Equal(2, _gripper.PumpRuns);
                 Assert.Equal(PumpRotationalDirection.CLOCKWISE, _gripper.PumpDirection);
@@ -363,6 +365,43 @@ namespace BioAssemblyBot.Core.Tests
                     Assert.Contains(true, feed);
                     Assert.Equal(0, line2.SetPercent);
                     Assert.Equal(PrintStates.Ready, rig.Provider.Object.PrintState);
+                }
+                finally
+                {
+                    EditCalibration(c => 0, c => { c.Dispenser = saved.Dispenser; c.Channels = saved.Channels; });
+                }
+            }
+        }
+
+        [Fact]
+        public void PlungerJogsOnTheSyringeDispenserAndReturnToTopWantsAnIdeaDrive()
+        {
+            using (var festo = new FestoStandIn(new IPEndPoint(IPAddress.Loopback, 0)))
+            using (var allMotion = new AllMotionDispenserStandIn(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                var saved = EditCalibration(c => (c.Dispenser, c.Channels), c => { c.Dispenser = new DispenserCalibration { Type = DispenserType.FestoAllMotion, MaximumPressure = 50 }; c.Channels = c.Channels ?? new MicrocontrollerChannelCalibration(); });
+                try
+                {
+                    var rig = new ToolRig(ToolType.AmbientMechanicalDispense);
+                    var channels = new List<OutputDigitalChannel> { new OutputDigitalChannel { Channel = 5, Type = OutputDigitalChannel.CommandType.Dispense }, new OutputDigitalChannel { Channel = 6, Type = OutputDigitalChannel.CommandType.Dispense } };
+                    var syringe = new AllMotionMechanicalDispenser(new AllMotionMechanicalDispenseCalibration { Port = allMotion.Port }, 0, 50, rig.Provider.Object, channels[0]);
+                    var dispenser = new FestoAllMotionMechanicalDispenser(new FestoRegulatorController(new IPEndPoint(IPAddress.Loopback, festo.Port), 0, 50, rig.Provider.Object, channels, false, false, null), syringe);
+                    dispenser.StartCommunicationThread(rig.Physical.Object);
+                    rig.ToolChanged();
+                    for (int i = 0; i < 100 && !dispenser.SetPressureAsync(10, 0).Result; i++)
+                        Thread.Sleep(100);
+
+                    var down = Run(new PlungerDownOrchestration(rig.Provider.Object, _events.Object, dispenser, 400));
+                    var up = Run(new PlungerUpOrchestration(rig.Provider.Object, _events.Object, dispenser, 100));
+                    var top = Run(new ReturnToTopOrchestration(rig.Provider.Object, _events.Object, dispenser));
+
+                    Assert.Equal(OrchestratalStatus.Finished, down.Result);
+                    Assert.Equal(OrchestratalStatus.Finished, up.Result);
+                    for (int i = 0; i < 100 && allMotion.Position != 300; i++)
+                        Thread.Sleep(50);
+                    Assert.Equal(300, allMotion.Position);
+                    Assert.Equal(OrchestratalStatus.Faulted, top.Result);
+                    Assert.Equal("Must have an IdeaDrive mechanical dispenser", top.FailureReasons.Single().Message);
                 }
                 finally
                 {
