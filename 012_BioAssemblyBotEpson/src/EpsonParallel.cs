@@ -2319,7 +2319,7 @@ namespace BioAssemblyBot.Epson
 		/// <summary>
 		/// Safeguarded move to a point.
 		/// </summary>
-		public bool GoToPoint(SixAxisPoint point, int coordinateSpace, RobotPartArm arm, bool? pathToPointIsSafe)
+		public bool GoToPoint(SixAxisPoint point, int coordinateSpace, RobotPartArm arm, bool? pathToPointIsSafe, bool locationCorrection = false)
 		{
 			if (!this.IsWarmReady() && pathToPointIsSafe != true)
 			{

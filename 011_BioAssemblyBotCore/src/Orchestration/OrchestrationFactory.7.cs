@@ -466,7 +466,7 @@ public static OrchestratalToken CreateSetStageHeightOrchestration(IEventSender e
   // when more stages are commissioned than the bot can support. For this reason we'll get here via StageCrud which
   // uses currentPosition to determine the current stage
   var stages = physicalProvider.Stages
-    .Where(x => x.ContainsXY((decimal)currentPosition.X, (decimal)currentPosition.Y))
+    .Where(x => x.Contains2D(currentPosition))
     .ToList();
 
   // Exactly one stage must contain the current XY. With zero stages, or with overlapping stages

@@ -251,7 +251,10 @@ namespace BioAssemblyBot.Core.Provider
         /// </summary>
         bool MoveToPoint(SixAxisPoint point, int coordinateSpace = 0, RobotPartArm arm = RobotPartArm.All);
 
-        bool GoToPoint(SixAxisPoint point, int coordinateSpace = 0, RobotPartArm arm = RobotPartArm.All, bool? pathToPointIsSafe = false);
+        /// <summary>
+        /// locationCorrection: accepted from the clickwell flip rollback's call; its effect is unknown, it has none.
+        /// </summary>
+        bool GoToPoint(SixAxisPoint point, int coordinateSpace = 0, RobotPartArm arm = RobotPartArm.All, bool? pathToPointIsSafe = false, bool locationCorrection = false);
 
         /// <summary>
         /// Continuous path variants blend into the next motion instead of stopping at the point.

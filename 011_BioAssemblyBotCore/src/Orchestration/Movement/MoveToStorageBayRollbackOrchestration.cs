@@ -28,13 +28,13 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
             this.Requirements = new List<OrchestrationValidation>
             {
                     new OrchestrationValidation(() => robot.PowerHigh == false, Localize(-73305826)),
-                    new OrchestrationValidation(() => robot.GetAllowedPowerHighSetting(), Localize(-73305807)),
+                    new OrchestrationValidation(() => robot.Robot.GetAllowedPowerHighSetting(), Localize(-73305807)),
                     new OrchestrationValidation(() => robot.Robot.HasTool(false) == true, Localize(-73305788)),
                     new OrchestrationValidation(() => robot.Speed == ReadOnlyCalibration.StorageBays.HighSpeed, Localize(-73305881)),
                     new OrchestrationValidation(() => robot.Acceleration == ReadOnlyCalibration.StorageBays.HighAcceleration, Localize(-73305826)),
 
-                    new OrchestrationValidation(() => robot.GetFullPosition(0).X < -42, Localize(-73305924)),
-                    new OrchestrationValidation(() => robot.GetFullPosition(0).Y < -42, Localize(-73305959))
+                    new OrchestrationValidation(() => robot.GetFullPosition(0)[0].X < -42, Localize(-73305924)),
+                    new OrchestrationValidation(() => robot.GetFullPosition(0)[0].Y < -42, Localize(-73305959))
             }.AsReadOnly();
         }
 

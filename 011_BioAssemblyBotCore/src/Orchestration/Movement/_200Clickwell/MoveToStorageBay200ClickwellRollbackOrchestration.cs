@@ -64,7 +64,7 @@ public sealed class MoveToStorageBay200ClickwellRollbackOrchestration : Clickwel
             Robot.Acceleration = ReadOnlyCalibration.StorageBays.HighAcceleration;
             // A false return becomes a RobotException, so the orchestration faults and the flip
             // and home step is skipped.
-            if (!Robot.GoInLocal(approachPoint, arrivalPositionUvw, 1, arm))                throw new RobotException("Unable to move the bay points.");
+            if (!Robot.GoInLocal(approachPoint, arrivalPositionUvw, 1, arm: arm))                throw new RobotException("Unable to move the bay points.");
 
 
             MoveToFlipAndHome(arm);
