@@ -1,10 +1,7 @@
 using BioAssemblyBot.Core.MicroscopeController;
 using BioAssemblyBot.Core.Orchestration.Components;
 using BioAssemblyBot.Core.Physical.Dispenser;
-using BioAssemblyBot.Core.Physical.Robots;
 using BioAssemblyBot.Core.Provider;
-using log4net;
-using System;
 using System.Collections.Generic;
 
 namespace BioAssemblyBot.Core.Orchestration.UnderwritersLaboratories
@@ -18,15 +15,12 @@ namespace BioAssemblyBot.Core.Orchestration.UnderwritersLaboratories
     {
         #region Fields
 
-        private readonly ILog log = LogManager.GetLogger(typeof(Pxl_TestLoopOrchestration));
-        private readonly IRobotProvider robot;
-        private readonly IDispenserProvider dispenser;
         private readonly IMicroscopeController microscope;
 
         /// <summary>
-        /// Duration in minutes, checked at the top of each cycle.
+        /// The UL loop that runs the cycle.
         /// </summary>
-        private readonly int duration;
+        private readonly UlTestLoopOrchestration loop;
 
         #endregion
 
@@ -42,10 +36,8 @@ namespace BioAssemblyBot.Core.Orchestration.UnderwritersLaboratories
             IMicroscopeController microscope,
             int durationMinutes)
         {
-            this.robot = robot;
-            this.dispenser = dispenser;
             this.microscope = microscope;
-            this.duration = durationMinutes;
+            this.loop = new UlTestLoopOrchestration(robot, dispenser, durationMinutes);
 
             Requirements = new List<OrchestrationValidation>()
             {
@@ -58,63 +50,8 @@ namespace BioAssemblyBot.Core.Orchestration.UnderwritersLaboratories
 
         public override void Execute()
         {
-            try
-            {
-                robot.PrepareToMove();
-                robot.Speed = ReadOnlyCalibration.Default.Speed;
-                robot.Acceleration = ReadOnlyCalibration.Default.Acceleration;
-
-                var startTime = DateTime.Now;
-
-                log.Info($"Attempting to loop for {duration} minuites...");
-
-                while (DateTime.Now.Subtract(startTime).TotalMinutes < duration)
-                {
-                    // Pressure on for the outward moves, off for the returns; each cycle ends where
-                    // it started.
-                    Pulse(-25);
-                    Release(25);
-                    Pulse(25);
-                    Release(-25);
-                }
-
-                log.Info("Loop complete...");
-                Status = OrchestratalStatus.Finished;
-            }
-            catch (Exception e)
-            {
-                while (e is AggregateException aggregate && aggregate.InnerException != null)
-                {
-                    e = aggregate.InnerException;
-                }
-                log.Error("Got a bad day with this:" + e.Message, e);
-                Status = OrchestratalStatus.Faulted;
-            }
-        }
-
-        #endregion
-
-        #region Private Methods
-
-        private void Pulse(double x)
-        {
-            log.Info($"Beginning pulse");
-            dispenser.SetPressureAsync(50, 1).Wait();
-            Shift(x);
-        }
-
-        private void Release(double x)
-        {
-            log.Info("Let in some air");
-            dispenser.StopAllAsync().Wait();
-            Shift(x);
-        }
-
-        private void Shift(double x)
-        {
-            log.Info("Shift Robot");
-            robot.LinearRelativeMoveInLocal((int)RobotEnvironmentManipulationType.SixAxisArm, x);
-            robot.WaitForStop();
+            loop.Execute();
+            Status = loop.Status;
         }
 
         #endregion
