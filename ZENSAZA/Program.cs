@@ -18,6 +18,8 @@ using BioAssemblyBot.Core.Orchestration.Components;
 using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.SingleCell;
 using BioAssemblyBot.Core.SingleCellStageProvider;
+using BioAssemblyBot.Core.ToolSensor;
+using BioAssemblyBot.Core.ToolSensor.CaptureDevices;
 using BioAssemblyBot.Epson;
 using Calbetor.Hardware.Ethernet;
 using IxneMex.Wrapper;
@@ -57,8 +59,27 @@ namespace ZENSAZA
             var io = new GpioManager(robotProvider, microcontroller, calibration);
             io.Run();
             robotProvider.SetGpioManager(io);
+            // The two-camera tool sensor, when the calibration enables it: the camera service or the USB cameras.
+            var toolSensorCalibration = calibration.ToolSensor;
+            DualCameraToolSensor toolSensor = null;
+            if (toolSensorCalibration.Enabled)
+            {
+                var images = new DctsDiagnosticImageStore(Path.Combine(Path.GetTempPath(), "ZENSAZA", "ToolSensor"), toolSensorCalibration.DiagnosticsEnabled);
+                var timeout = TimeSpan.FromMilliseconds(toolSensorCalibration.CameraTimeout);
+                var resetTimeout = TimeSpan.FromSeconds(toolSensorCalibration.CameraResetTimeoutSeconds);
+                var retryInterval = TimeSpan.FromMilliseconds(toolSensorCalibration.WaitForRetryPeriodLength);
+                IDualCameraToolSensorCaptureDevice cameras = toolSensorCalibration.UseCameraService
+                    ? new DctsCaptureDevicePiHttp(toolSensorCalibration.CameraServiceBaseUri, timeout,
+                        TimeSpan.FromSeconds(toolSensorCalibration.CameraStartUpDelayDurationSeconds), resetTimeout,
+                        TimeSpan.FromSeconds(toolSensorCalibration.CameraControllerResetTimeoutSeconds), images, toolSensorCalibration.FrameWidth,
+                        toolSensorCalibration.FrameHeight, robotProvider, calibration.Channels.OutputDigitalChannels, retryInterval, toolSensorCalibration.MaxCaptureRetries)
+                    : new DctsCaptureDeviceEscapiUsb(toolSensorCalibration.CameraInitFailAllowed, toolSensorCalibration.Exposure, timeout, resetTimeout, images,
+                        toolSensorCalibration.FrameWidth, toolSensorCalibration.FrameHeight, robotProvider, calibration.Channels.OutputDigitalChannels,
+                        retryInterval, toolSensorCalibration.MaxCaptureRetries);
+                toolSensor = new DualCameraToolSensor(cameras, robotProvider, toolSensorCalibration, calibration.Channels, images);
+            }
             var motorEndPoint = EndPoint("MotorControlEndPoint");
-            var physical = new PhysicalProvider(robotProvider, microcontroller, io, calibration,
+            var physical = new PhysicalProvider(robotProvider, microcontroller, io, calibration, toolSensor: toolSensor,
                 lightHeadController: new OmniCureDigitalLightController(robotProvider, calibration),
                 ringLightController: new CalbetorDigitalLightController(io),
                 motorController: new MotorControllerClient(motorEndPoint.Address.ToString(), motorEndPoint.Port),

@@ -8,7 +8,6 @@ using BioAssemblyBot.Core.Temperature;
 using Newtonsoft.Json.Linq;
 using System.Runtime.Serialization.Json;
 using Vectors = CALBETOR.Core.Geometry;
-using static BioAssemblyBot.Nmad.NmadIntegration;
 
 namespace BioAssemblyBot.Core.Orchestration
 {
