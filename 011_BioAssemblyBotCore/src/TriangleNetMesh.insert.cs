@@ -72,7 +72,7 @@ internal static class TriangleMeshBuilder
 
         // Read the triangles and bond each one to its already known neighbors.
         i = 0;
-        foreach (TTriangle item in mesh.Triangles.Values)
+        foreach (TTriangle item in mesh.Triangles)
         {
             tri.Triangle = item;
 
@@ -159,7 +159,7 @@ internal static class TriangleMeshBuilder
             i = 0;
             // Segments are paired with geometry.Segments[i] by position, the same way triangles
             // are.
-            foreach (TriangleNetSegment item in mesh.Segments.Values)
+            foreach (TriangleNetSegment item in mesh.Segments)
             {
                 subseg.Segment = item;
 

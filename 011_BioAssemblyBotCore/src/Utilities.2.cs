@@ -143,7 +143,7 @@ internal sealed class MeshDumpWriter
     private void WriteMeshCore(TriangleNetMesh mesh, bool dedupe)
     {
         // Skip the event when deduplicating and nothing changed
-        if (lastTriangleCount == mesh.lda.Count && dedupe)
+        if (lastTriangleCount == mesh.Triangles.Count && dedupe)
         {
             return;
         }
@@ -155,10 +155,10 @@ internal sealed class MeshDumpWriter
         {
             // We store a snapshot of the original mesh vertices for playback purposes
             StoreVerticesForPlayback(mesh);
-            writer.WriteLine(mesh.ldc.Count);
-            foreach (TriangleNetVertex vertex in mesh.ldc.Values)
+            writer.WriteLine(mesh.Vertices.Count);
+            foreach (TriangleNetVertex vertex in mesh.Vertices)
             {
-                writer.WriteLine("{0} {1} {2} {3}", vertex.kxn, vertex.kyq.ToString(numberFormat), vertex.kyr.ToString(numberFormat), vertex.kys);
+                writer.WriteLine("{0} {1} {2} {3}", vertex.kxn, vertex.X.ToString(numberFormat), vertex.Y.ToString(numberFormat), vertex.kys);
             }
         }
         else
@@ -168,19 +168,19 @@ internal sealed class MeshDumpWriter
         }
 
         //  Segments...
-        writer.WriteLine(mesh.ldb.Count);
+        writer.WriteLine(mesh.Segments.Count);
         {
             TriangleNetVertex origin, destination;
             OrientedSegment walker = new OrientedSegment();
-            walker.adw = 0;
-            foreach (TriangleNetSegment s in mesh.ldb.Values)
+            walker.Orientation = 0;
+            foreach (TriangleNetSegment s in mesh.Segments)
             {
                 if (s.kxi > 0 /*This also skips over half edges since they share the hull key */)
                 {
-                    walker.adv = s;
-                    origin = walker.lfd();
-                    destination = walker.lff();
-                    writer.WriteLine("{0} {1} {2} {3}", walker.adv.kxi, origin.kxn, destination.kxn, walker.adv.kxm);
+                    walker.Segment = s;
+                    origin = walker.Org();
+                    destination = walker.Dest();
+                    writer.WriteLine("{0} {1} {2} {3}", walker.Segment.kxi, origin.kxn, destination.kxn, walker.Segment.Boundary);
                 }
             }
         }
@@ -191,37 +191,37 @@ internal sealed class MeshDumpWriter
 
             OrientedTriangle facer = new OrientedTriangle();
             OrientedTriangle temp = new OrientedTriangle();
-            facer.amc = 0;
+            facer.Orientation = 0;
 
-            writer.WriteLine(mesh.lda.Count);
-            foreach (TTriangle tri in mesh.lda.Values)
+            writer.WriteLine(mesh.Triangles.Count);
+            foreach (TTriangle tri in mesh.Triangles)
             {
-                facer.amb = tri;
-                var v0 = facer.lfx();
-                var v1 = facer.lfz();
-                var v2 = facer.lga();
+                facer.Triangle = tri;
+                var v0 = facer.Org();
+                var v1 = facer.Dest();
+                var v2 = facer.Apex();
 
                 // A missing vertex is written as -1.
                 int kv0 = v0 == null ? -1 : v0.kxn;
                 int kv1 = v1 == null ? -1 : v1.kxn;
                 int kv2 = v2 == null ? -1 : v2.kxn;
 
-                writer.Write("{0} {1} {2} {3}", facer.amb.kxa, kv0, kv1, kv2);
+                writer.Write("{0} {1} {2} {3}", facer.Triangle.kxa, kv0, kv1, kv2);
 
 
                 // Neighbours are read at orientations 1, 2, then 0. Ending at 0 leaves facer at
                 // the orientation used to read the next triangle's vertices.
-                facer.amc = 1;
-                facer.amf(ref temp);
-                n0 = temp.amb.kxa;
-                facer.amc = 2;
-                facer.amf(ref temp);
-                n1 = temp.amb.kxa;
-                facer.amc = 0;
-                facer.amf(ref temp);
-                n2 = temp.amb.kxa;
+                facer.Orientation = 1;
+                facer.Sym(ref temp);
+                n0 = temp.Triangle.kxa;
+                facer.Orientation = 2;
+                facer.Sym(ref temp);
+                n1 = temp.Triangle.kxa;
+                facer.Orientation = 0;
+                facer.Sym(ref temp);
+                n2 = temp.Triangle.kxa;
 
-                writer.WriteLine("{0} {1} {2}", n0, n1, n2);
+                writer.WriteLine(" {0} {1} {2}", n0, n1, n2);
             }
         }
     }
