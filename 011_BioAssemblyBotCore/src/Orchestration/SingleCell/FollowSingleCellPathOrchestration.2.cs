@@ -268,14 +268,14 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
 
             // The tool goes straight to the spray step from the possibly raised pose.
             // SprayAtWashStation is expected to make its own approach moves.
-            if (!SprayAtWashStation(cancellationToken, wayPoint, wellId, magTarget, washStationName, fqj.HasTipExtension, 2))
+            if (!SprayAtWashStation(cancellationToken, wayPoint, wellId, magTarget, washStationName, _singleCellProvider.HasTipExtension, 2))
             {
                 throw new Exception("Clog burst: spraying at the wash station failed");
             }
 
             // A null or empty media station name skips aspiration entirely. Otherwise a failure
             // throws.
-            if (!string.IsNullOrEmpty(mediaStationName) && !AspirateFromMediaStation(cancellationToken, mediaStationName, timeStamp, fqj.HasTipExtension, 150f,
+            if (!string.IsNullOrEmpty(mediaStationName) && !AspirateFromMediaStation(cancellationToken, mediaStationName, timeStamp, _singleCellProvider.HasTipExtension, 150f,
                                                                                     sprayDuration, route, magTarget, wellId, string.Empty))
             {
                 throw new Exception("Clog burst: aspirating from the media station failed");
@@ -351,7 +351,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
         {
             // The current tool speed is saved so that the finally block restores it even if the
             // sweep throws.
-            Calbetor.Data.SingleCell.ToolPath.SingleCellToolSpeed currentToolSpeed = fqj.GetRobotSpeed.Value;
+            Calbetor.Data.SingleCell.ToolPath.SingleCellToolSpeed currentToolSpeed = _singleCellProvider.GetRobotSpeed.Value;
             try
             {
                 ChangeSpeed(SingleCellToolSpeed.DispenseIntoWell);
@@ -367,7 +367,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
 
         void DispenseIntoWasteStationUsingSweep (CancellationToken cancellationToken, SixAxisPoint location)
         {
-            Calbetor.Data.SingleCell.ToolPath.SingleCellToolSpeed currentToolSpeed = fqj.GetRobotSpeed.Value;
+            Calbetor.Data.SingleCell.ToolPath.SingleCellToolSpeed currentToolSpeed = _singleCellProvider.GetRobotSpeed.Value;
             try
             {
                 ChangeSpeed(SingleCellToolSpeed.DispenseIntoWasteStation);
@@ -392,7 +392,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
             sprayNotLoc = null;
             sprayLoc = null;
 
-            WasteStation locationOfInterestRaw = fqh.WasteStation(name)?.Station;
+            WasteStation locationOfInterestRaw = _physicalProvider.WasteStation(name)?.Station;
             if (locationOfInterestRaw == null)
             {
                 return false;
@@ -420,7 +420,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
             sprayNotLoc = null;
             sprayLoc = null;
 
-            WashStation locationOfInterestRaw = fqh.WashStation(name)?.Station;
+            WashStation locationOfInterestRaw = _physicalProvider.WashStation(name)?.Station;
             if (locationOfInterestRaw == null)
             {
                 return false;
@@ -451,7 +451,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
             startLocation = null;
             endLocation = null;
 
-            MediaStation locationOfInterestRaw = fqh.MediaStation(name)?.Station;
+            MediaStation locationOfInterestRaw = _physicalProvider.MediaStation(name)?.Station;
             if (locationOfInterestRaw == null)
             {
                 return false;
@@ -496,7 +496,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
 
         void ChangeSpeed (SingleCellToolSpeed toolSpeed)
         {
-            fqj.SetRobotSpeed(toolSpeed);
+            _singleCellProvider.SetRobotSpeed(toolSpeed);
         }
 
         /// <summary>

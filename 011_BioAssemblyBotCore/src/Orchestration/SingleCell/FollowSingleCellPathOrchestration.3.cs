@@ -40,7 +40,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
             // The arm first reaches the path's start point and only then takes the approach point,
             // so the approach always begins from a known position.
             this.Robot.MoveToPointContinuousPath(followPathStartPoint, (int)RoboticArm.Pipette);
-            SetSpeed(SingleCellToolSpeed.ApproachMediumSpeed);
+            ChangeSpeed(SingleCellToolSpeed.ApproachMediumSpeed);
             var zOffset = SetWellZOffset(microplate, 0.5f);
             var aspirationApproach = new SixAxisPoint(aspirationLocation);
             aspirationApproach.XYZ.X += zOffset;
@@ -87,7 +87,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
             catch (ArgumentException a)
             {
                 var msg = $"Current dispense file mip properties cannot be found, please check the details of CsvDispenseFile.\r\nMessage: {a.Message}),\r\nInner Exception: {a.InnerException}\r\nStack Trace: {a.StackTrace}";
-                this.Log.Error(msg);
+                Log.Error(msg);
                 // A plain throw keeps the original stack trace for the caller.
                 throw;
             }
@@ -98,7 +98,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                 e.Flatten().Handle((inner) =>
                 {
                     var msg1 = $"There was an exception waiting for the dispense, the exception was {inner.Message}, inner exception: {inner.InnerException}";
-                    this.Log.Error(msg1);
+                    Log.Error(msg1);
                     EventLog.AddEvent(msg1);
                     return false;
                 });
@@ -106,7 +106,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
             catch (Exception e)
             {
                 var msg = $"There was an exception dispensing {e.Message}, InnerException: {e.InnerException}";
-                this.Log.Error(msg);
+                Log.Error(msg);
                 throw;
             }
 
@@ -240,7 +240,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                 numberOfTrials);
             // The retract speed is set before the move back to the path start, so the return does
             // not run at the approach speed.
-            SetSpeed(SingleCellToolSpeed.RetractFastSpeed);
+            ChangeSpeed(SingleCellToolSpeed.RetractFastSpeed);
 
             Log.Info($"Futuremaster: Moving to the path's first point {imageCoordFilename}, first point is {followPathStartPoint} ");
             this.Robot.MoveToPointContinuousPath(followPathStartPoint, (int)RoboticArm.Pipette);
@@ -266,7 +266,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
         private async Task DispenseIntoWasteStation(int minimumImpedance, int maximumImpedance, string wasteStationName, WrappedDispenseEventResponse dispenseResponse, int? trialNumber
             , int? numberOfTrials, int numberOfEvents, string microplateName, SingleCellToolSpeed singleCellToolSpeed, CancellationToken cancellationToken, string washStationName)
         {
-            if (!TryGetWasteStationLocations(wasteStationName, out var dispenseStationLocation, out _, out var destination))
+            if (!GoToWasteStationSprayNozzle(wasteStationName, out var dispenseStationLocation, out _, out var destination))
             {
                 var lookupMessage = $"Could not find the locations of the waste station {wasteStationName}.";
                 Log.Error(lookupMessage);
@@ -375,7 +375,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                 EventLog.AddEvent(new BabEvent(failureMessage, BabEvent.SeverityLevel.Anomaly, null));
 
                 // Move up to the retraction height before dispensing into the waste station.
-                SetSpeed(singleCellToolSpeed);
+                ChangeSpeed(singleCellToolSpeed);
                 var retractHeight = new SixAxisPoint(Robot.GetFullPositionAsSixAxisPoint((int)RoboticArm.Pipette));
                 // The same rule as above applies: the arm is lifted only when it is below the
                 // station height, before it travels sideways.
@@ -398,10 +398,10 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                     throw new Exception(message2);
                 }
                 // Align over the device outlet.
-                SetSpeed(SingleCellToolSpeed.WasteNozzleApproachSpeed);
+                ChangeSpeed(SingleCellToolSpeed.WasteNozzleApproachSpeed);
                 // The waste nozzle offset is added to X on the destination retrieved by
                 // TryGetWasteStationLocations.
-                var wellApproachX = GetWasteNozzleApproachOffset();
+                var wellApproachX = GetWasteStationXOffset();
                 destination.XYZ.X += wellApproachX;
                 if (!Robot.MoveToPointContinuousPath(destination, (int)RoboticArm.Pipette))
                 {
@@ -414,7 +414,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                 // entirely. Only a positive duration is attempted, and a failed attempt throws.
                 if (ReadOnlyCalibration.SingleCell.TipExtensionWorkflowDispenseIntoWasteStationNumberOfSeconds > 0d)
                 {
-                    var pressureDispenseSucceeded = await PressureDispenseAsync(cancellationToken,
+                    var pressureDispenseSucceeded = await DispenseForDurationAsync(cancellationToken,
                         ReadOnlyCalibration.SingleCell.TipExtensionWorkflowDispenseIntoWasteStationNumberOfSeconds,
                         ReadOnlyCalibration.SingleCell.TipExtensionWorkflowDispenseIntoWasteStationPressureInMillibar,
                         microplateName,
@@ -450,7 +450,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
 
 
                 // Lift the pipette above the device outlet and move back down to the dispense approach height.
-                SetSpeed(SingleCellToolSpeed.WasteNozzleRetractSpeedToMip);
+                ChangeSpeed(SingleCellToolSpeed.WasteNozzleRetractSpeedToMip);
                 // The arm returns to the station approach location before the method ends, so the
                 // next move starts clear of the nozzle.
                 if (!Robot.MoveToPointContinuousPath(dispenseStationLocation, (int)RoboticArm.Pipette))
@@ -473,7 +473,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
         private async Task<(bool, DispenseCalibrateResponse)> TryDispenseCalibrateAsync(float
             impedance, float? dispenseVolumeUl, int dispenseLocationNumber, CancellationToken cancellationToken)
         {
-            var responseTuple = await this.DispenseCalibrationHelpers.TryDispenseCalibrateAsync(impedance, dispenseVolumeUl, dispenseLocationNumber, cancellationToken);
+            var responseTuple = await _singleCellProvider.TryDispenseCalibrateAsync(impedance, dispenseVolumeUl, dispenseLocationNumber, cancellationToken);
             // When the wait fails, cancellation is reported as TaskCanceledException. Any other
             // failure becomes a general exception, so callers can tell the two apart.
             if (!await this.WaitForPipetteArmToStopAsync(cancellationToken))

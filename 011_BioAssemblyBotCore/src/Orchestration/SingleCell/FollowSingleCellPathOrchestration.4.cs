@@ -34,8 +34,8 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
             // that source after every run.
             _orchestrationCancellationTokenToUse = _orchestrationCancellationTokenSourceUsed.Token;
 
-            _singleCellPaths = GetSingleCellPaths();
-            _singleCellPath = _singleCellPaths.Paths.FirstOrDefault(path =>
+            _singleCellSource = GetToolPathData();
+            _singleCellPath = _singleCellSource.Paths.FirstOrDefault(path =>
                 path.Name == PathName &&
                 path.SubRegionName == SubRegionName);
 
@@ -50,7 +50,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
 
             // The handler is unsubscribed in finally, so every exit path removes it, including the
             // early returns.
-            Robot.PropertyChanged += OnRobotPropertyChanged;
+            Robot.PropertyChanged += OnRobotPropertyChangedHandler;
             Robot.PrintState = PrintStates.Calibration;
             Robot.StepDescription = "Calibrating Robot";
 
@@ -58,8 +58,8 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
             {
                 // load tips from tip box or tip rack
                 var calibrationTipLocations = await LoadPipettingTipAsync(
-                    _singleCellPaths,
-                    _signleCellOrchestrationManager,
+                    _singleCellSource,
+                    _singleCellProvider,
                     _pipettingToolManager,
                     _orchestrationCancellationTokenToUse);
 
@@ -97,14 +97,14 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                 Robot.SetCollisionDetection(true);
 
                 Robot.StepDescription = "Beginning calibration";
-                await _signleCellOrchestrationManager.TryWaitForIdleAsync(_orchestrationCancellationTokenToUse);
+                await _singleCellProvider.TryWaitForIdleAsync(_orchestrationCancellationTokenToUse);
 
                 // follow the selected path
-                await RunSingleCellPathAsync(
+                await ExecuteWorkflowAsync(
                     _singleCellPath,
                     DateTime.UtcNow,
                     null,
-                    _singleCellPaths,
+                    _singleCellSource,
                     microplates,
                     tipStations,
                     _orchestrationCancellationTokenToUse);
@@ -133,11 +133,11 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                     // For an AggregateException, only the first inner message is reported to the
                     // user.
                     var output = multiException.InnerException?.Message ?? "<unknown>";
-                    _exceptionCallback.SendEvent(output, BabEvent.SeverityLevel.Error);
+                    _eventSender.SendEvent(output, BabEvent.SeverityLevel.Error);
                 }
                 else
                 {
-                    _exceptionCallback.SendEvent(ex.Message, BabEvent.SeverityLevel.Error);
+                    _eventSender.SendEvent(ex.Message, BabEvent.SeverityLevel.Error);
                 }
 
                 Status = OrchestratalStatus.Faulted;
@@ -145,7 +145,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
             finally
             {
                 // return robot to ready state
-                Robot.PropertyChanged -= OnRobotPropertyChanged;
+                Robot.PropertyChanged -= OnRobotPropertyChangedHandler;
                 Robot.StepDescription = string.Empty;
                 // Cancelling the source at the end stops any work still tied to this run's token.
                 if (!_orchestrationCancellationTokenToUse.IsCancellationRequested)
@@ -224,7 +224,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                     bedName,
                     trackedDuration,
                     currentTime,
-                    _signleCellOrchestrationManager.HasTipExtension,
+                    _singleCellProvider.HasTipExtension,
                     location,
                     row,
                     column,
@@ -362,7 +362,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                 {
                     var message =
                         $"Dispense attempt {extrusionFailureCounter} out of the defined" +
-                        $" {_signleCellOrchestrationManager.GetMaxAllowedMaterialExtrusionFailures()} failures allowed has failed.";
+                        $" {_singleCellProvider.GetMaxAllowedMaterialExtrusionFailures()} failures allowed has failed.";
                     Log.Info(message);
                     EventLog.AddEvent(new BabEvent(
                         message, 
@@ -374,7 +374,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                 {
                     var message = 
                         $"Dispense attempt {extrusionFailureCounter} out of the defined " +
-                        $"{_signleCellOrchestrationManager.GetMaxAllowedMaterialExtrusionFailures()} failures allowed has failed. " +
+                        $"{_singleCellProvider.GetMaxAllowedMaterialExtrusionFailures()} failures allowed has failed. " +
                         "Retrying dispense operation.";
                     Log.Info(message);
                     EventLog.AddEvent(new BabEvent(
@@ -402,7 +402,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                     // where a response came back but no material was extruded are counted here; a
                     // null response skips this branch.
                     if ((numberOfMaterialExtrusionFailures %
-                        _signleCellOrchestrationManager.GetNumberOfFailedMaterialExtrusionsPerClog()) == 0)
+                        _singleCellProvider.GetNumberOfFailedMaterialExtrusionsPerClog()) == 0)
                     {
                         EventLog.AddEvent(new BabEvent(
                             "Terminating current path to wash nozzle.", 
@@ -410,7 +410,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             DateTime.Now));
                         Log.Info(string.Concat(nameof(FollowSingleCellPathOrchestration)
                             ,"  - There have been ",
-                            _signleCellOrchestrationManager.GetNumberOfFailedMaterialExtrusionsPerClog(),
+                            _singleCellProvider.GetNumberOfFailedMaterialExtrusionsPerClog(),
                             " failed material extrusions. Performing nozzle Wash process."));
                         numberOfMaterialExtrusionFailures = 0;
                         // This rewinds the attempt counter so that a full clog cycle uses up only
@@ -418,7 +418,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         // counter of 3 drops to 1 and the increment below makes it 2, so up to the
                         // max (say 5) the loop keeps retrying across several washes.
                         extrusionFailureCounter -=
-                            (_signleCellOrchestrationManager.GetNumberOfFailedMaterialExtrusionsPerClog() - 1);
+                            (_singleCellProvider.GetNumberOfFailedMaterialExtrusionsPerClog() - 1);
                         // go to the wash station and wash the nozzle
                         if (cancellationToken.IsCancellationRequested)
                         {
@@ -466,7 +466,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                 }
             } while ((dispenseResponse?.DispenseEventResponse == null ||
                       !dispenseResponse.DispenseEventResponse.MaterialExtruded) &&
-                     extrusionFailureCounter <= _signleCellOrchestrationManager.GetMaxAllowedMaterialExtrusionFailures());
+                     extrusionFailureCounter <= _singleCellProvider.GetMaxAllowedMaterialExtrusionFailures());
 
             AddDispenseAndTrackerEvents(
                 sliceIndex,
@@ -482,10 +482,10 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
             // A counter above max is also reached when the final allowed attempt succeeds, because
             // the counter is incremented before the loop test. In that case this throws even
             // though material came out.
-            if (extrusionFailureCounter > _signleCellOrchestrationManager.GetMaxAllowedMaterialExtrusionFailures())
+            if (extrusionFailureCounter > _singleCellProvider.GetMaxAllowedMaterialExtrusionFailures())
             {
                 var msg = "Max extrusion failures exceed. " +
-                          $"{_signleCellOrchestrationManager.GetMaxAllowedMaterialExtrusionFailures()}";
+                          $"{_singleCellProvider.GetMaxAllowedMaterialExtrusionFailures()}";
                 Log.Info(msg);
                 throw new Exception(msg);
             }
@@ -511,13 +511,13 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
             var startTime = DateTime.UtcNow;
             // When the manager has no events, a FaultedState response is made up locally. That
             // sends the caller down its throw path without touching hardware.
-            rtnVal = _signleCellOrchestrationManager.NumberOfEvents <= 0
+            rtnVal = _singleCellProvider.NumberOfEvents <= 0
                 ? new WrappedDispenseEventResponse(
                     correlationId, 
-                    string.Format("Number of events are zero for slice: {0}.", _signleCellOrchestrationManager.NumberOfEvents) +
+                    string.Format("Number of events are zero for slice: {0}.", _singleCellProvider.NumberOfEvents) +
                     " Skipping dispense operations.", 
                     DispenseFailureType.FaultedState)
-                : _signleCellOrchestrationManager.TryDispenseMaterialAsync(
+                : _singleCellProvider.TryDispenseMaterialAsync(
                     cancellationToken,
                     correlationId,
                     trackedDuration,
@@ -539,7 +539,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
 
             // The robot has to go idle after each dispense. If it does not, cancellation turns
             // into TaskCanceledException and anything else is treated as a movement fault.
-            var success = await TryWaitForIdle(cancellationToken);
+            var success = await _singleCellProvider.TryWaitForIdleAsync(cancellationToken);
 
             if (!success)
             {
@@ -569,7 +569,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
             var startTime = DateTime.UtcNow;
             // This is a timed dispense driven by current and duration. It has no extrusion check,
             // unlike TryDispenseMaterialAsync.
-            var status = await _signleCellOrchestrationManager.TryDispenseAsync(
+            var status = await _singleCellProvider.TryDispenseAsync(
                 cancellationToken,
                 positiveCurrent,
                 trackedDuration);
@@ -587,7 +587,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                 DateTime.UtcNow - startTime));
 
 
-            var success = await TryWaitForIdle(cancellationToken);
+            var success = await _singleCellProvider.TryWaitForIdleAsync(cancellationToken);
 
             if (!success)
             {

@@ -109,7 +109,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
             var timestamp = DateTime.UtcNow;
 
             // aspirate media
-            var aspirateResponse = await SingleCellProvider.TryAspirateAsync(cancellationToken, volumeInMicroliters, expectAspirateEvent, aspirateDuration);
+            var aspirateResponse = await _singleCellProvider.TryAspirateAsync(cancellationToken, volumeInMicroliters, expectAspirateEvent, aspirateDuration);
 
             // The update is fired before the result is checked, so a failed aspirate is still
             // reported together with its log URLs.
@@ -175,7 +175,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
 
                 var clogBurstPulseDelay = 20;
 
-                if (!await SingleCellProvider.TryDispenseAsync(cancellationToken, dispenseRate, clogBurstPulseDelay))
+                if (!await _singleCellProvider.TryDispenseAsync(cancellationToken, dispenseRate, clogBurstPulseDelay))
                 {
                     throw new Exception($"Failed to successfully burst during ejection with rate of {dispenseRate} and pulse delay {clogBurstPulseDelay}.");
                 }

@@ -1,6 +1,7 @@
 using CALBETOR.Core.Geometry;
 using CALBETOR.SingleCellDispense.Core.Models;
 using BioAssemblyBot.Core.Containers;
+using BioAssemblyBot.Core.Containers.SingleCell;
 using BioAssemblyBot.Core.Orchestration.Components;
 using BioAssemblyBot.Core.Orchestration.SingleCell.EventArgs;
 using BioAssemblyBot.Core.Provider;
@@ -114,8 +115,8 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         {
                             // The dispenser must report ready after initialization before any
                             // request parameters are sent to it.
-                            await _dispenser.InitializeAsync(_deck, token);
-                            if (!await WaitForDispenserReadyAsync(token))
+                            await _singleCellProvider.InitializeAsync(_physicalProvider, token);
+                            if (!await _singleCellProvider.TryWaitForIdleAsync(token))
                             {
                                 // A false result is treated as a cancellation when the token is
                                 // set and as a hardware fault otherwise. This lets a cancel during
@@ -165,7 +166,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                                 hasTipExtension = _hasTipExtensionOverride.Value;
                             }
 
-                            await _dispenser.SetInitializationRequest(token, numberOfEvents, lowerEventThreshold, upperEventThreshold, hasTipExtension, wayPoint.HoldingPressureMbar);
+                            await _singleCellProvider.SetInitializationRequest(token, numberOfEvents, lowerEventThreshold, upperEventThreshold, hasTipExtension, wayPoint.HoldingPressureMbar);
                             _logger.Info(string.Format(o.aff(-86246387), numberOfEvents) + string.Format(o.aff(-86246322), lowerEventThreshold, upperEventThreshold));
                         }
                         catch (TaskCanceledException TaskCanceledException) when (!(TaskCanceledException.InnerException is TimeoutException))
@@ -184,7 +185,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             // An AggregateException goes to HandleAggregateException, and
                             // execution continues to the next waypoint if that method does not
                             // throw. The same applies to every other action that has this handler.
-                            HandleAggregateException(AggregateException, o.aff(-86248538));
+                            HandleAggregateExceptionForExecution(AggregateException, o.aff(-86248538));
                         }
                         catch (Exception Exception)
                         {
@@ -223,7 +224,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         }
                         catch (AggregateException AggregateException)
                         {
-                            HandleAggregateException(AggregateException, o.aff(-86248776));
+                            HandleAggregateExceptionForExecution(AggregateException, o.aff(-86248776));
                         }
                         catch (Exception Exception)
                         {
@@ -278,9 +279,9 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             // The tip-extension check reads the live dispenser state, not the
                             // waypoint or the init override. The completion step runs only when an
                             // extension is fitted at this moment.
-                            if (_dispenser.HasTipExtension)
+                            if (_singleCellProvider.HasTipExtension)
                             {
-                                await CompleteTipExtensionDispenseAsync(dispenseResponse, wayPoint.NumberOfEvents, wayPoint.LowerEventThreshold, wayPoint.UpperEventThreshold, wayPoint.MicroplateName, wayPoint.WasteStationName, wayPoint.WashStationName, wayPoint.ToolSpeed, default(int?), default(int?), token);
+                                await DispenseIntoWasteStation(wayPoint.LowerEventThreshold, wayPoint.UpperEventThreshold, wayPoint.WasteStationName, dispenseResponse, default(int?), default(int?), wayPoint.NumberOfEvents, wayPoint.MicroplateName, wayPoint.ToolSpeed, token, wayPoint.WashStationName);
                             }
                         }
                         catch (TaskCanceledException TaskCanceledException) when (!(TaskCanceledException.InnerException is TimeoutException))
@@ -293,7 +294,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         }
                         catch (AggregateException AggregateException)
                         {
-                            HandleAggregateException(AggregateException, o.aff(-86249293));
+                            HandleAggregateExceptionForExecution(AggregateException, o.aff(-86249293));
                         }
                         catch (Exception Exception)
                         {
@@ -392,7 +393,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                                 throw new ArgumentOutOfRangeException(o.aff(-86262032), string.Format(o.aff(-86262267), wayPoint.Action));
                             }
 
-                            FireOnUpdate(new WellPlateIdentifierStatusEventArgs(Status, microplate.Name, microplate.ColumnCount, microplate.RowCount, _wellPlateIdentifierMode));
+                            FireOnUpdate(new WellPlateIdentifierStatusEventArgs(Status, microplate.Name, microplate.ColumnCount, microplate.RowCount, _barcode));
                             // samplingPoint and sensorApproachPoint are built as separate copies
                             // of the same calibration point. Only the approach point is raised by
                             // the sensor approach distance.
@@ -402,13 +403,13 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
 
                             Robot.PowerHigh = _powerHigh;
 
-                            SetToolSpeed(wayPoint);
+                            ChangeSpeed(wayPoint);
 
                             // A failure to switch the light tower off is logged and then ignored,
                             // so dispensing goes on with the light in whatever state it was left.
                             try
                             {
-                                if (_dispenser.HasTipExtension && !(await _cameraLighting.TurnLightTowerOffAsync(token)))
+                                if (_singleCellProvider.HasTipExtension && !(await _singleCellStageProvider.TurnLightTowerOffAsync(token)))
                                 {
                                     _logger.Error(o.aff(-86247970));
                                 }
@@ -422,7 +423,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             // With a tip extension, the robot first goes to the sensor approach
                             // point unless it is already at the sensor or above it. This keeps the
                             // first well move starting from a known pose.
-                            if (_dispenser.HasTipExtension && !Robot.IsNear(samplingPoint) && !Robot.IsNear(sensorApproachPoint))
+                            if (_singleCellProvider.HasTipExtension && !Robot.IsNear(samplingPoint) && !Robot.IsNear(sensorApproachPoint))
                             {
                                 StopMotion();
                                 _logger.Info(o.aff(-86248252));
@@ -456,7 +457,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                                     throw new NotImplementedException(string.Format(o.aff(-86248203), wayPoint.MicroplateWellTraversalPathType) + o.aff(-86248397));
                             }
 
-                            if (_dispenser.HasTipExtension)
+                            if (_singleCellProvider.HasTipExtension)
                             {
                                 EventLog.AddEvent(o.aff(-86248352) + microplate.Name + o.aff(-86250600));
                             }
@@ -506,7 +507,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                                     // A single row or column is interpolated along a line from the
                                     // first to the last well. The number of steps is the longer
                                     // side, and the flat index is the position along that line.
-                                    VerifyOrientations(microplate.FirstWellLocation.UVW, microplate.LastWellLocation.UVW);
+                                    CheckTipangle(microplate.FirstWellLocation.UVW, microplate.LastWellLocation.UVW);
                                     var lineWellCount = microplate.RowCount > microplate.ColumnCount ? microplate.RowCount : microplate.ColumnCount;
                                     wellLocation = Point3d.PointOnLine(microplate.FirstWellLocation.XYZ, microplate.LastWellLocation.XYZ, lineWellCount, wellIndex);
                                 }
@@ -515,7 +516,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                                     // A full grid is interpolated from three corner wells: the
                                     // first well, the last well of the first row, and the last
                                     // well. Their orientations must agree.
-                                    VerifyOrientations(microplate.FirstWellLocation.UVW, microplate.FirstRowLastWellLocation.UVW, microplate.LastWellLocation.UVW);
+                                    CheckTipangle(microplate.FirstWellLocation.UVW, microplate.FirstRowLastWellLocation.UVW, microplate.LastWellLocation.UVW);
                                     wellLocation = Point3d.PointOnPlane(microplate.FirstWellLocation.XYZ, microplate.FirstRowLastWellLocation.XYZ, microplate.LastWellLocation.XYZ, microplate.RowCount, microplate.ColumnCount, row, column);
                                 }
 
@@ -529,18 +530,18 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                                 _logger.Info(string.Format(o.aff(-86250824), wellName, wellApproachPoint));
                                 _logger.Info(string.Format(o.aff(-86250780), wellName, imageCaptureColor, wellPoint));
 
-                                if (_dispenser.HasTipExtension)
+                                if (_singleCellProvider.HasTipExtension)
                                 {
                                     await PerformWellDispenseCALBETORTipExtensionWorkflowAsync(token, wellName, wayPoint, wellIndex, (int)column, (int)row, wellApproachPoint, wellPoint, microplate, runId);
                                 }
                                 else
                                 {
-                                    var impedanceResult = await PerformWellDispenseImpedanceOnlyWorkflowAsync(token, wellName, wayPoint, wellIndex, (int)column, (int)row, wellApproachPoint, wellPoint, microplate, runId);
+                                    var impedanceResult = await PerformWellDispenseImpedanceOnlyWorkflowAsync(token, wellName, wayPoint, wellIndex, (int)column, (int)row, wellApproachPoint, wellPoint, microplate, _runStartTimeUtc);
 
                                     // Impedance failures are counted only without a tip extension.
                                     // The extension workflow is expected to report its own
                                     // failures by throwing.
-                                    if (impedanceResult.DoesAppearToBeAGoodDispense == false)
+                                    if (impedanceResult.Item1 || impedanceResult.Item2 == true)
                                     {
                                         failureCount++;
                                         _logger.Info(o.aff(-86250978) + wellName + o.aff(-86250956) + string.Format(o.aff(-86250934), microplate.Name, failureCount));
@@ -578,7 +579,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             lastPosition = endPosition.XYZ;
                             lastOrientation = endPosition.UVW.ToPoint3d();
 
-                            if (_dispenser.HasTipExtension)
+                            if (_singleCellProvider.HasTipExtension)
                             {
                                 EventLog.AddEvent(o.aff(-86248352) + microplate.Name + o.aff(-86251321));
                             }
@@ -597,7 +598,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         }
                         catch (AggregateException AggregateException)
                         {
-                            HandleAggregateException(AggregateException, o.aff(-86251461));
+                            HandleAggregateExceptionForExecution(AggregateException, o.aff(-86251461));
                         }
                         catch (Exception Exception)
                         {
@@ -616,7 +617,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             Robot.PowerHigh = _powerHigh;
                             // In spite of the action's name, this step washes the tip at the wash
                             // station. A false result counts as a failure.
-                            if (!WashTipWithWashingStation(token, wayPoint, default(int?), default(int?), wayPoint.WashStationName, _dispenser.HasTipExtension, wayPoint.WashIterations))
+                            if (!WashTipWithWashingStation(token, wayPoint, default(int?), default(int?), wayPoint.WashStationName, _singleCellProvider.HasTipExtension, wayPoint.WashIterations))
                             {
                                 var washMessage = o.aff(-86249593);
                                 _logger.Error(washMessage);
@@ -633,7 +634,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         }
                         catch (AggregateException AggregateException)
                         {
-                            HandleAggregateException(AggregateException, o.aff(-86249728));
+                            HandleAggregateExceptionForExecution(AggregateException, o.aff(-86249728));
                         }
                         catch (Exception Exception)
                         {
@@ -647,7 +648,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         try
                         {
                             Robot.PowerHigh = _powerHigh;
-                            if (!EjectTipIntoWasteStation(token, wayPoint.WasteStationName, runId, _dispenser.HasTipExtension))
+                            if (!EjectTipIntoWasteStation(token, wayPoint.WasteStationName, runId, _singleCellProvider.HasTipExtension))
                             {
                                 var ejectMessage = o.aff(-86249613);
                                 _logger.Error(ejectMessage);
@@ -664,7 +665,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         }
                         catch (AggregateException AggregateException)
                         {
-                            HandleAggregateException(AggregateException, o.aff(-86249978));
+                            HandleAggregateExceptionForExecution(AggregateException, o.aff(-86249978));
                         }
                         catch (Exception Exception)
                         {
@@ -714,13 +715,13 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             }
                             else if (tipStation.RowCount == 1 || tipStation.ColumnCount == 1)
                             {
-                                VerifyOrientations(tipStation.FirstTipLocation.UVW, tipStation.LastTipLocation.UVW);
+                                CheckTipangle(tipStation.FirstTipLocation.UVW, tipStation.LastTipLocation.UVW);
                                 var lineTipCount = tipStation.RowCount > tipStation.ColumnCount ? tipStation.RowCount : tipStation.ColumnCount;
                                 tipLocation = Point3d.PointOnLine(tipStation.FirstTipLocation.XYZ, tipStation.LastTipLocation.XYZ, lineTipCount, tipIndex);
                             }
                             else
                             {
-                                VerifyOrientations(tipStation.FirstTipLocation.UVW, tipStation.FirstRowLastTipLocation.UVW, tipStation.LastTipLocation.UVW);
+                                CheckTipangle(tipStation.FirstTipLocation.UVW, tipStation.FirstRowLastTipLocation.UVW, tipStation.LastTipLocation.UVW);
                                 tipLocation = Point3d.PointOnPlane(tipStation.FirstTipLocation.XYZ, tipStation.FirstRowLastTipLocation.XYZ, tipStation.LastTipLocation.XYZ, tipStation.RowCount, tipStation.ColumnCount, tipRow, tipColumn);
                             }
                             var tipApproachPoint = new SixAxisPoint(new Point3d(tipLocation.X, tipLocation.Y, tipLocation.Z + tipStation.SingleCellApproachDistance), tipStation.FirstTipLocation.UVW);
@@ -735,7 +736,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             _logger.Info(string.Format(o.aff(-86264831), tipRetractPoint));
 
                             Robot.PowerHigh = _powerHigh;
-                            SetToolSpeed(wayPoint);
+                            ChangeSpeed(wayPoint);
 
                             // The robot waits at the approach point before descending, so the
                             // vertical pick-up move starts from rest.
@@ -751,7 +752,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
 
                             Robot.MoveToPoint(tipPoint);
                             Robot.WaitForStop();
-                            SetToolSpeed(wayPoint);
+                            ChangeSpeed(wayPoint);
 
                             Robot.MoveToPoint(tipRetractPoint);
 
@@ -761,7 +762,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             tipStation.Tips.Remove(tipIndex);
                             TipStationData.StoreTipStations(tipStations);
 
-                            _containerEvents.OnTipStationsUpdated();
+                            _tipStationData.OnTipStationsUpdated();
 
                             // The pose is read back because MoveToPoint to the retract point is
                             // not followed by WaitForStop here.
@@ -779,7 +780,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         }
                         catch (AggregateException AggregateException)
                         {
-                            HandleAggregateException(AggregateException, o.aff(-86249985));
+                            HandleAggregateExceptionForExecution(AggregateException, o.aff(-86249985));
                         }
                         catch (Exception Exception)
                         {
@@ -823,13 +824,13 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             }
                             else if (extensionStation.RowCount == 1 || extensionStation.ColumnCount == 1)
                             {
-                                VerifyOrientations(extensionStation.FirstTipLocation.UVW, extensionStation.LastTipLocation.UVW);
+                                CheckTipangle(extensionStation.FirstTipLocation.UVW, extensionStation.LastTipLocation.UVW);
                                 var lineExtensionCount = extensionStation.RowCount > extensionStation.ColumnCount ? extensionStation.RowCount : extensionStation.ColumnCount;
                                 extensionLocation = Point3d.PointOnLine(extensionStation.FirstTipLocation.XYZ, extensionStation.LastTipLocation.XYZ, lineExtensionCount, extensionIndex);
                             }
                             else
                             {
-                                VerifyOrientations(extensionStation.FirstTipLocation.UVW, extensionStation.FirstRowLastTipLocation.UVW, extensionStation.LastTipLocation.UVW);
+                                CheckTipangle(extensionStation.FirstTipLocation.UVW, extensionStation.FirstRowLastTipLocation.UVW, extensionStation.LastTipLocation.UVW);
                                 extensionLocation = Point3d.PointOnPlane(extensionStation.FirstTipLocation.XYZ, extensionStation.FirstRowLastTipLocation.XYZ, extensionStation.LastTipLocation.XYZ, extensionStation.RowCount, extensionStation.ColumnCount, extensionRow, extensionColumn);
                             }
                             var extensionApproachPoint = new SixAxisPoint(new Point3d(extensionLocation.X, extensionLocation.Y, extensionLocation.Z + extensionStation.SingleCellApproachDistance), extensionStation.FirstTipLocation.UVW);
@@ -840,7 +841,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             _logger.Info(string.Format(o.aff(-86250244), extensionRetractPoint));
 
                             Robot.PowerHigh = _powerHigh;
-                            SetToolSpeed(wayPoint);
+                            ChangeSpeed(wayPoint);
                             Robot.MoveToPoint(extensionApproachPoint);
                             Robot.WaitForStop();
 
@@ -853,14 +854,14 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
 
                             Robot.MoveToPoint(extensionPoint);
                             Robot.WaitForStop();
-                            SetToolSpeed(wayPoint);
+                            ChangeSpeed(wayPoint);
 
                             Robot.MoveToPoint(extensionRetractPoint);
 
                             extensionStation.Tips.Remove(extensionIndex);
                             TipStationData.StoreTipStations(tipStations);
 
-                            _containerEvents.OnTipStationsUpdated();
+                            _tipStationData.OnTipStationsUpdated();
 
                             var extensionEndPosition = Robot.GetFullPositionAsSixAxisPoint();
                             lastPosition = extensionEndPosition.XYZ;
@@ -876,7 +877,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         }
                         catch (AggregateException AggregateException)
                         {
-                            HandleAggregateException(AggregateException, o.aff(-86250383));
+                            HandleAggregateExceptionForExecution(AggregateException, o.aff(-86250383));
                         }
                         catch (Exception Exception)
                         {
@@ -890,9 +891,9 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         try
                         {
                             Robot.PowerHigh = _powerHigh;
-                            SetToolSpeed(wayPoint);
+                            ChangeSpeed(wayPoint);
 
-                            var wasteStation = _deck.WasteStations.FirstOrDefault(station => station.Name == wayPoint.TipExtensionWasteStationName);
+                            var wasteStation = _physicalProvider.WasteStations.FirstOrDefault(station => station.Station.Name == wayPoint.TipExtensionWasteStationName);
                             if (wasteStation == null)
                             {
                                 var missingMessage = o.aff(-86266445) + wayPoint.TipExtensionWasteStationName + o.aff(-86252578);
@@ -976,7 +977,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         }
                         catch (AggregateException AggregateException)
                         {
-                            HandleAggregateException(AggregateException, o.aff(-86253494));
+                            HandleAggregateExceptionForExecution(AggregateException, o.aff(-86253494));
                         }
                         catch (Exception Exception)
                         {
@@ -992,7 +993,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             // Both calls are needed: the default color and intensity must be set,
                             // then the tower switched on. Either failing stops the step. The
                             // second call is skipped if the first fails.
-                            if (!(await _cameraLighting.SetDefaultLightTowerColorAndIntensityAsync(token)) || !(await _cameraLighting.TurnLightTowerOnAsync(token)))
+                            if (!(await _singleCellStageProvider.SetDefaultLightTowerColorAndIntensityAsync(token)) || !(await _singleCellStageProvider.TurnLightTowerOnAsync(token)))
                             {
                                 var lightTowerMessage = o.aff(-86253457);
                                 _logger.Error(lightTowerMessage);
@@ -1001,18 +1002,18 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
 
                             // Autofocus runs only after the camera auto-balance has settled under
                             // the new lighting.
-                            if (await _cameraLighting.WaitForCameraLightingAutobalanceToUpdate(token))
+                            if (await _singleCellStageProvider.WaitForCameraLightingAutobalanceToUpdate(token))
                             {
                                 Robot.PowerHigh = _powerHigh;
 
                                 // .Result blocks this thread until the autofocus finishes, and any
                                 // fault comes back wrapped in an AggregateException for the
                                 // handler below.
-                                var autofocusResult = _dispenser.TryMoveToStageCameraAndAutofocusAsync(token).Result;
-                                if (!autofocusResult.Success)
+                                var autofocusResult = _singleCellProvider.TryMoveToStageCameraAndAutofocusAsync(token).Result;
+                                if (!autofocusResult.Item1)
                                 {
-                                    _logger.Error(autofocusResult.Details);
-                                    throw new Exception(autofocusResult.Details);
+                                    _logger.Error(autofocusResult.Item2);
+                                    throw new Exception(autofocusResult.Item2);
                                 }
                             }
                             else
@@ -1032,7 +1033,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         }
                         catch (AggregateException AggregateException)
                         {
-                            HandleAggregateException(AggregateException, o.aff(-86251704));
+                            HandleAggregateExceptionForExecution(AggregateException, o.aff(-86251704));
                         }
                         catch (Exception Exception)
                         {
@@ -1049,7 +1050,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
 
                             // Same readiness wait as initialization. A false result during
                             // cancellation goes through the quiet cancel path.
-                            if (!(await WaitForDispenserReadyAsync(token)))
+                            if (!(await _singleCellProvider.TryWaitForIdleAsync(token)))
                             {
                                 if (token.IsCancellationRequested)
                                 {
@@ -1072,7 +1073,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         }
                         catch (AggregateException AggregateException)
                         {
-                            HandleAggregateException(AggregateException, o.aff(-86252151));
+                            HandleAggregateExceptionForExecution(AggregateException, o.aff(-86252151));
                         }
                         catch (Exception Exception)
                         {
@@ -1111,7 +1112,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         }
                         catch (AggregateException AggregateException)
                         {
-                            HandleAggregateException(AggregateException, o.aff(-86252237));
+                            HandleAggregateExceptionForExecution(AggregateException, o.aff(-86252237));
                         }
                         catch (Exception Exception)
                         {
@@ -1141,7 +1142,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
 
                             var isOrientationChanged = !lastOrientation.NearEqual(targetOrientation);
                             Robot.PowerHigh = _powerHigh;
-                            SetToolSpeed(wayPoint);
+                            ChangeSpeed(wayPoint);
 
                             // When the position changes, one six-axis move also applies the new
                             // orientation. When only the orientation changes, the robot rotates in
@@ -1186,7 +1187,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         }
                         catch (AggregateException AggregateException)
                         {
-                            HandleAggregateException(AggregateException, o.aff(-86252339));
+                            HandleAggregateExceptionForExecution(AggregateException, o.aff(-86252339));
                         }
                         catch (Exception Exception)
                         {
@@ -1201,7 +1202,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         {
                             // .Result blocks until all color and position combinations have run.
                             // Faults arrive as AggregateException.
-                            if (_cameraLighting.RunColorPositionCombinationsAsync(token).Result == false)
+                            if (_singleCellStageProvider.RunColorPositionCombinationsAsync(token).Result == false)
                             {
                                 var autobalanceMessage = o.aff(-86252297);
                                 _logger.Error(autobalanceMessage);
@@ -1218,7 +1219,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         }
                         catch (AggregateException AggregateException)
                         {
-                            HandleAggregateException(AggregateException, o.aff(-86500437));
+                            HandleAggregateExceptionForExecution(AggregateException, o.aff(-86500437));
                         }
                         catch (Exception Exception)
                         {
@@ -1244,7 +1245,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             // The calibration uses the waypoint duration, the pressure override if
                             // any, and a fixed 50. The same 50 is recorded in the calibration
                             // event below.
-                            var calibration = await RunDispenseCalibrationAsync((float)wayPoint.Duration, _pressureOverride, 50, token);
+                            var calibration = await _singleCellProvider.TryDispenseCalibrateAsync((float)wayPoint.Duration, _pressureOverride, 50, token);
                             var isCalibrated = calibration.Item1;
                             var calibrationResponse = calibration.Item2;
                             var calibrationEnd = DateTime.UtcNow;
@@ -1262,7 +1263,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             // Only bins with at least one event define the range. The range runs
                             // from the lowest LowerValue to the highest UpperValue among them. For
                             // bins 100-200 and 300-400 with events, the range is 100 to 400.
-                            var binsWithEvents = calibrationResponse != null ? calibrationResponse.Results.Bins.Where(bin => bin.Events > 0).ToList() : default(List<ImpedanceRangeBin>);
+                            var binsWithEvents = calibrationResponse != null ? calibrationResponse.Results.Bins.Where(bin => bin.Count > 0).ToList() : default(List<ImpedanceRangeBin>);
                             var calibrationSummary = default(string);
                             if (calibrationResponse?.Results?.Bins == null || !binsWithEvents.Any())
                             {
@@ -1314,7 +1315,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         }
                         catch (AggregateException AggregateException)
                         {
-                            HandleAggregateException(AggregateException, o.aff(-86501243));
+                            HandleAggregateExceptionForExecution(AggregateException, o.aff(-86501243));
                         }
                         catch (Exception Exception)
                         {
@@ -1355,7 +1356,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         }
                         catch (AggregateException AggregateException)
                         {
-                            HandleAggregateException(AggregateException, o.aff(-86501331));
+                            HandleAggregateExceptionForExecution(AggregateException, o.aff(-86501331));
                         }
                         catch (Exception Exception)
                         {
@@ -1368,7 +1369,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                     case Calbetor.Data.SingleCell.ToolPath.SingleCellAction.MoveToSafetyHeight:
                         try
                         {
-                            SetToolSpeed(wayPoint);
+                            ChangeSpeed(wayPoint);
                             Robot.PowerHigh = _powerHigh;
 
                             // The false flag is passed to MoveToSafety as is. A false return stops
@@ -1390,7 +1391,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         }
                         catch (AggregateException AggregateException)
                         {
-                            HandleAggregateException(AggregateException, o.aff(-86499413));
+                            HandleAggregateExceptionForExecution(AggregateException, o.aff(-86499413));
                         }
                         catch (Exception Exception)
                         {

@@ -12,6 +12,7 @@ using CALBETOR.SingleCellDispense.Core.Models.Responses;
 using Calbetor.Data.SingleCell;
 using Calbetor.Data.SingleCell.ToolPath;
 using BioAssemblyBot.Core.Containers;
+using BioAssemblyBot.Core.Containers.SingleCell;
 using BioAssemblyBot.Core.Orchestration.Components;
 using BioAssemblyBot.Core.Orchestration.SingleCell.EventArgs;
 using BioAssemblyBot.Core.Orchestration.StorageBays;
@@ -88,7 +89,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
             {
                 // Blocks the calling thread until the whole path run ends; any fault surfaces here
                 // wrapped in an AggregateException.
-                ExecuteAsync().Wait();
+                ExecuteAsync(_orchestrationCancellationTokenToUse).Wait();
             }
             catch (Exception exc)
             {
@@ -150,14 +151,14 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                 throw new TaskCanceledException(message);
             }
 
-            TipStation tipStation = _singleCellProvider.TipStation;
+            TipStation tipStation = GetSingleCellTipStation();
 
             // Stops before anything moves if a stored tool overlaps the tip station; the user gets
             // an error event telling them which bay to clear.
             if (TryCheckTipStationIntersectsStoredTool(tipStation, out string intersectingStoredToolMessage))
             {
                 _logger.Error(intersectingStoredToolMessage);
-                _eventSender.SendEvent(intersectingStoredToolMessage, Events.Event.SeverityLevel.Error, null, _ => { });
+                _eventSender.SendEvent(intersectingStoredToolMessage, BabEvent.SeverityLevel.Error, null, _ => { });
                 return false;
             }
 
@@ -267,7 +268,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
 
                             // This stored image is cleared in the finally block on every path,
                             // cancelled or not.
-                            _singleCellStageProvider.LastGeneratedStageGridImage = image;
+                            LastGeneratedStageGridImage = image;
                         }
                         catch (StageGridImageCaptureFailedException e)
                         {
@@ -281,13 +282,13 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                         {
                             _logger.Warn($"Capture stage grid image was cancelled for path for some unexpected reason. Still proceeding with path orchestration normally but it's important this is resolved. {e.Message}/{e.StackTrace}");
                         }
-                        finally
+
                         {
                             // On cancellation the stage is homed and the run returns false;
                             // otherwise the stage is homed and the method goes on to return true.
                             if (orchestrationCancellationTokenSource.IsCancellationRequested)
                             {
-                                _singleCellStageProvider.LastGeneratedStageGridImage = null;
+                                LastGeneratedStageGridImage = null;
 
                                 if (await shouldTryAndHomeAsync().ConfigureAwait(false))
                                 {
@@ -296,7 +297,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                             }
                             else
                             {
-                                _singleCellStageProvider.LastGeneratedStageGridImage = null;
+                                LastGeneratedStageGridImage = null;
 
                                 await shouldTryAndHomeAsync().ConfigureAwait(false);
                             }
@@ -416,7 +417,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                 // The tip wash layout depends on the prepared microplates, so plates must be ready
                 // first.
                 List<TipStation> tipWashConfiguration =
-                    await _tipStationProvider.GetTipWashConfigurationAsync(microplates).ConfigureAwait(false);
+                    await GetTipWashConfigurationAsync(microplates).ConfigureAwait(false);
 
                 await ExecuteWorkflowAsync(_singleCellPath,
                     orchestrationStartTimeUtc,
@@ -522,10 +523,10 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
             // microplate without a null check.
             if (null != microplate && microplate.Wells.Count > 0)
             {
-                microplate.MicroplateStatus = MicroplateStatus.InUse;
+                _microplatesInUse.Add(microplate.Name);
             }
 
-            bool? result = await _singleCellProvider.NextTipRecDone().ConfigureAwait(false);
+            bool? result = await NextTipRecDone().ConfigureAwait(false);
             if (result.HasValue)
             {
                 // A true from the provider means the tip recommends marking this well bad. The
@@ -545,7 +546,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
 
                     // When the callback is set, it runs and the caller gets (false, true) instead
                     // of the plain skip result.
-                    if (_beforeFinalCallOfNextTipAsyncIsInvoked.HasValue)
+                    if (_beforeFinalCallOfNextTipAsyncIsInvoked != null)
                     {
                         _beforeFinalCallOfNextTipAsyncIsInvoked(this, new EventArgs.BeforeCallOfNextTipAsyncEventArgs());
                         return (false, true);
@@ -561,7 +562,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
 
             try
             {
-                bool? analysisCanBeDone = await _dataProvider.GetWouldTipChangeNeedDelayForAnalysisAsync(cancellationToken, microplate, wellUUID).ConfigureAwait(false);
+                bool? analysisCanBeDone = await GetWouldTipChangeNeedDelayForAnalysisAsync(cancellationToken, microplate, wellUUID).ConfigureAwait(false);
 
                 // A null answer counts as no tip change needed.
                 tipChangeNeeded = analysisCanBeDone.HasValue && analysisCanBeDone.Value;
@@ -574,7 +575,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                     return (false, null);
                 }
 
-                float forceSensingFactor = (float)_singleCellProvider.DispenseForceSensingFactor;
+                float forceSensingFactor = (float)DispenseForceSensingFactor;
 
                 _logger.Info($"Performing PerformDispenseForceSensingLogicFromRequiredVolume() with volume {_analyzingWellVolumeUL}uL and FSF {forceSensingFactor}, at well matching uuid {wellUUID} row,colun {wellRow}/{wellColumn}, index {wellIndex}");
 
@@ -583,7 +584,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                     // The analysing volume is cast from a nullable float, so a null volume throws
                     // InvalidOperationException here and the exception is rethrown by the outer
                     // catch.
-                    await _dataProvider.PerformDispenseForceSensingLogicFromRequiredVolume(
+                    await PerformDispenseForceSensingLogicFromRequiredVolume(
                             requiredVolume: (float)_analyzingWellVolumeUL,
                             wellUUID: wellUUID,
                             cancellationToken: cancellationToken,
@@ -680,7 +681,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
         {
             if (!string.IsNullOrEmpty(wasteStationName))
             {
-                if (!GetLastKnownWasteStationPositions(wasteStationName, out SixAxisPoint wasteStationApproachPos, out _, out SixAxisPoint wasteStationActionReferencePos))
+                if (!GoToWasteStationSprayNozzle(wasteStationName, out SixAxisPoint wasteStationApproachPos, out _, out SixAxisPoint wasteStationActionReferencePos))
                 {
                     _logger.Error("Couldn't get last known positions for waste station named: " + wasteStationName + ".");
                     return false;
@@ -710,7 +711,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
 
                 // Slower speed for the descent into the station; the speed is raised again after
                 // the dispense, before the retreat.
-                SetRobotSpeed(SingleCellToolSpeed.Level10);
+                ChangeSpeed(SingleCellToolSpeed.Level10);
 
                 SixAxisPoint wasteStationActionPos = new SixAxisPoint(wasteStationActionReferencePos);
                 float wasteStationXOffset = GetWasteStationXOffset();
@@ -752,7 +753,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
 
                 PerformPostDispenseMotion(cancellationToken, wasteStationActionPos);
 
-                SetRobotSpeed(SingleCellToolSpeed.Level11);
+                ChangeSpeed(SingleCellToolSpeed.Level11);
 
                 if (!Robot.MoveToPoint(wasteStationApproachPos, 1))
                 {
@@ -895,7 +896,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
 
                 if (previousRobotSpeed.HasValue)
                 {
-                    SetRobotSpeed(previousRobotSpeed.Value);
+                    ChangeSpeed(previousRobotSpeed.Value);
                 }
             }
 
@@ -928,9 +929,9 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
 
                 // The whole tip station approach runs at Level2; the earlier speed, or Level3 when
                 // unknown, is restored in the finally block.
-                SetRobotSpeed(SingleCellToolSpeed.Level2);
+                ChangeSpeed(SingleCellToolSpeed.Level2);
 
-                if (!GetLastKnownTipStationPositions(wellName,
+                if (!GoToWashStationSprayNozzle(wellName,
                     out SixAxisPoint tipStationAbovePosition,
                     out _,
                     out SixAxisPoint tipStationMountApproachPosition,
@@ -1018,7 +1019,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                 {
                     // Runs even when the wash throws, so the tool goes back to safety and power
                     // and speed are restored before the exception leaves.
-                    SetRobotSpeed(SingleCellToolSpeed.Level2);
+                    ChangeSpeed(SingleCellToolSpeed.Level2);
 
                     if (!Robot.MoveToSafety(false, false))
                     {
@@ -1039,7 +1040,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
 
                     if (previousRobotSpeed.HasValue)
                     {
-                        SetRobotSpeed(previousRobotSpeed.Value);
+                        ChangeSpeed(previousRobotSpeed.Value);
                     }
                 }
 
@@ -1099,7 +1100,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                     break;
 
                 case SingleCellToolWashSequenceType.SlowMotion:
-                    SetRobotSpeed(SingleCellToolSpeed.SlowMotion);
+                    ChangeSpeed(SingleCellToolSpeed.SlowMotion);
 
                     PerformTipStationToolSlowMotionWorkflow(
                         cancellationToken,

@@ -95,8 +95,8 @@ namespace Calbetor.Data.SingleCell.ToolPath
     /// </summary>
     public sealed class SingleCellReadinessStatus
     {
-        public SingleCellReadinessStatus(bool hardwareStatusRetrieved, bool dispenseHeadFunctional, bool ttpVentusFunctional,
-            bool cameraSettledAndUpdated, bool fineFocusOk, bool lowerLeftIdNeedsInitialization)
+        public SingleCellReadinessStatus(bool? hardwareStatusRetrieved, bool dispenseHeadFunctional, bool ttpVentusFunctional,
+            bool? cameraSettledAndUpdated, bool? fineFocusOk, bool lowerLeftIdNeedsInitialization)
         {
             HardwareStatusRetrieved = hardwareStatusRetrieved;
             DispenseHeadFunctional = dispenseHeadFunctional;
@@ -106,11 +106,11 @@ namespace Calbetor.Data.SingleCell.ToolPath
             LowerLeftIdNeedsInitialization = lowerLeftIdNeedsInitialization;
         }
 
-        public bool HardwareStatusRetrieved { get; }
+        public bool? HardwareStatusRetrieved { get; }
         public bool DispenseHeadFunctional { get; }
         public bool TTPVentusFunctional { get; }
-        public bool CameraSettledAndUpdated { get; }
-        public bool FineFocusOk { get; }
+        public bool? CameraSettledAndUpdated { get; }
+        public bool? FineFocusOk { get; }
         public bool LowerLeftIdNeedsInitialization { get; }
     }
 }

@@ -110,5 +110,10 @@ namespace Calbetor.Data.SingleCell.ToolPath
         public string TipStationName { get; set; }
         public string TipExtensionStationName { get; set; }
         public string TipExtensionWasteStationName { get; set; }
+
+        /// <summary>The way point at the lower left of the stage, whose micrometer offset the readiness check looks at.</summary>
+        public bool IsLowerLeft { get; set; }
+
+        public string CurrentMicrometerAzimuthAndDistanceFromOffsetId { get; set; }
     }
 }

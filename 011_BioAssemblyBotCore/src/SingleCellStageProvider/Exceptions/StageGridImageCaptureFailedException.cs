@@ -1,0 +1,9 @@
+using System;
+
+namespace BioAssemblyBot.Core.SingleCellStageProvider.Exceptions
+{
+    public class StageGridImageCaptureFailedException : Exception
+    {
+        public StageGridImageCaptureFailedException(string message) : base(message) { }
+    }
+}
