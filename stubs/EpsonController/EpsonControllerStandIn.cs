@@ -79,6 +79,13 @@ namespace EpsonController
         public void SetInput(int bit, bool on) { lock (_lock) _inputs = on ? _inputs | (1u << bit) : _inputs & ~(1u << bit); }
         public bool GetOutput(int bit) { lock (_lock) return (_outputs & (1u << bit)) != 0; }
         public int ErrorCode { get { lock (_lock) return _errorCode; } }
+        // What the operator sees on the controller: the tool centre point in world, the shoulder, brakes, joint ranges.
+        public double[] Pose { get { lock (_lock) return Tcp(); } }
+        public bool Lefty { get { lock (_lock) return !_righty; } }
+        public bool Brake(int joint) { lock (_lock) return _brakes[joint - 1]; }
+        public double JointRange(int joint) { lock (_lock) return _jointRange[joint - 1]; }
+        // The teach pendant: stores a labelled point (world pose).
+        public void TeachPoint(string label, params double[] world) { lock (_lock) _labels[label] = world; }
         public bool Running { get { lock (_lock) return _running; } }
 
         public void Dispose()
@@ -418,7 +425,7 @@ namespace EpsonController
             if ((m = Regex.Match(u, @"^WHERE\((.+)\)$")).Success)
             {
                 var arg = m.Groups[1].Value;
-                var label = Regex.Match(arg, @"^(\w+),(\d+)$");
+                var label = Regex.Match(arg, @"^(.+),(\d+)$");
                 double[] p;
                 if (label.Success)
                 {
@@ -509,7 +516,7 @@ namespace EpsonController
         {
             var zHere = arg.Contains(",,,Z=HERE");
             arg = arg.Replace(",,,Z=HERE", string.Empty).Replace(",FINE 0,0", string.Empty);
-            var label = Regex.Match(arg, @"^(\w+)!0!$");
+            var label = Regex.Match(arg, @"^(.+)!0!$");
             if (label.Success)
                 return _labels.TryGetValue(label.Groups[1].Value, out var world) ? MoveTo(world) : Error(7004);
 

@@ -1,0 +1,167 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using BioAssemblyBot.Core.Calibration;
+using BioAssemblyBot.Core.Calibration.Gpio;
+using BioAssemblyBot.Core.Gpio;
+using BioAssemblyBot.Core.Orchestration.Brakes;
+using BioAssemblyBot.Core.Orchestration.Components;
+using BioAssemblyBot.Core.Orchestration.Demo._400;
+using BioAssemblyBot.Core.Orchestration.General;
+using BioAssemblyBot.Core.Orchestration.HepaFan;
+using BioAssemblyBot.Core.Orchestration.Interfaces;
+using BioAssemblyBot.Core.Orchestration.Movement;
+using BioAssemblyBot.Core.Orchestration.ToolDetectTests;
+using BioAssemblyBot.Core.Physical;
+using BioAssemblyBot.Core.Physical.Robots;
+using BioAssemblyBot.Core.Provider;
+using BioAssemblyBot.Epson;
+using CALBETOR.Core.Geometry;
+using EpsonController;
+using MicrocontrollerStandIn;
+using Xunit;
+
+namespace BioAssemblyBot.Core.Tests
+{
+    /// <summary>
+    /// Robot jobs built as OrchestrationFactory.Create… builds them (the factory is not in the build yet), run through a
+    /// Conductor on the shipped calibration: the Epson controller stand-in behind EpsonParallel, the microcontroller board.
+    /// </summary>
+    [Collection("Calibration file")]
+    public sealed class RobotJobTests : IDisposable
+    {
+        private const int HepaOutput = 5;
+        private static readonly string BinFolder = Path.GetDirectoryName(typeof(CalibrationValues).Assembly.Location);
+        private readonly EpsonControllerStandIn _controller = new EpsonControllerStandIn("secret");
+        private readonly Events _events = new Events();
+        private readonly Conductor _conductor = new Conductor();
+        private CalibrationValues _calibration;
+        private MicrocontrollerBoard _board;
+        private EpsonParallel _robot;
+        private PhysicalProvider _physical;
+        private GpioManager _io;
+
+        public RobotJobTests()
+        {
+            File.WriteAllText(Path.Combine(BinFolder, "calibration_.xml"),
+                File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "calibration_Default.xml")));
+            var writable = CalibrationValues.GetWritableLock();
+            try { CalibrationValues.CommitWritableLock(writable); }
+            finally { CalibrationValues.ReleaseWritableLock(); }
+            _calibration = CalibrationValues.GetReadOnly();
+            _calibration.Channels.OutputDigitalChannels.Add(new OutputDigitalChannel { OutputDigitalEnum = OutputDigitalEnum.HEPAPower, Channel = HepaOutput });
+            _calibration.Channels.InputDigitalChannels.Add(new InputDigitalChannel { InputDigitalEnum = InputDigitalEnum.Lights, BitFieldValue = 4 });
+            _calibration.Channels.OutputDigitalChannels.Add(new OutputDigitalChannel { OutputDigitalEnum = OutputDigitalEnum.Lights, Channel = 0 });
+            _calibration.Channels.OutputDigitalChannels.Add(new OutputDigitalChannel { OutputDigitalEnum = OutputDigitalEnum.ResetRobotController, Channel = 6 });
+        }
+
+        /// <summary>Joined as the start joins them: EpsonParallel, GPIO, physical model (the series read from the calibration).</summary>
+        private void Start(ModelSeries series = ModelSeries.Series400)
+        {
+            _calibration.Default.ModelSeries = series;
+            IPEndPoint Local(int port) => new IPEndPoint(IPAddress.Loopback, port);
+            _robot = new EpsonParallel(Local(_controller.RemotePort), "secret", Local(_controller.SpelPort), Local(_controller.StatusPort),
+                Local(_controller.PointsPort), Local(_controller.HealthPort), _calibration);
+            var ready = new ManualResetEventSlim();
+            _robot.ReadyForCommands += (s, e) => ready.Set();
+            _board = new MicrocontrollerBoard(_calibration.Channels);
+            _board.Connect();
+            _io = new GpioManager(_robot, _board, _calibration);
+            _physical = new PhysicalProvider(_robot, _board, _io, _calibration);
+            _robot.Robot = (Robot)_physical.Robot;
+            _robot.SetGpioManager(_io);
+            Assert.True(ready.Wait(20000), "clients not started");
+            Assert.True(WaitFor(() => _robot.StatusOk && _robot.PrintState == PrintStates.Ready));
+        }
+
+        public void Dispose() => _controller.Dispose();
+
+        private OrchestratalToken Run(IOrchestration orchestration)
+        {
+            var token = new OrchestratalToken(orchestration);
+            _conductor.Process(token);
+            return token;
+        }
+
+        private static bool WaitFor(Func<bool> condition, int ms = 10000)
+        {
+            var until = DateTime.Now.AddMilliseconds(ms);
+            while (!condition()) { if (DateTime.Now > until) return false; Thread.Sleep(50); }
+            return true;
+        }
+
+        [Fact]
+        public void HepaFanSwitchesTheFanOutputOnTheController()
+        {
+            Start();
+            var token = Run(new HepaFanOrchestration(_robot)); // CreateHepaFanOrchestration(robotProvider)
+
+            Assert.Equal(OrchestratalStatus.Finished, token.Result);
+            Assert.True(_controller.GetOutput(HepaOutput));
+        }
+
+        [Fact]
+        public void JointBrakeReleasesOneJointWithTheMotorOff()
+        {
+            Start();
+            // CreateJointBrakeOrchestration(robot, eventSender, jointIndex, status)
+            var token = Run(new SetJointBrakeOrchestration(_robot, _events, 1, false));
+
+            Assert.Equal(OrchestratalStatus.Finished, token.Result);
+            Assert.Empty(token.FailureReasons);
+            Assert.False(_controller.Brake(2));
+            Assert.True(_controller.Brake(1));
+        }
+
+        [Fact]
+        public void JointBrakeIsRefusedWhileEmergencyStopped()
+        {
+            Start();
+            _controller.SetEmergencyStop(true);
+            Assert.True(WaitFor(() => !_robot.StatusOk));
+
+            var token = Run(new SetJointBrakeOrchestration(_robot, _events, 1, false));
+
+            Assert.Equal(OrchestratalStatus.Faulted, token.Result);
+            Assert.Equal("Robot is not ok", token.FailureReasons.Single().Message);
+            Assert.True(_controller.Brake(2));
+        }
+
+        /// <summary>The four jogs: a relative move (LMODIFY), a linear move to a point (LMOVE), a joint rotation (JRANGE), a tool rotation (LMODIFY U).</summary>
+        [Theory]
+        [InlineData("relative", 10, 0, -20, 0)]
+        [InlineData("linear", 0, 30, 15, 0)]
+        [InlineData("joint", 0, 0, 0, 0)]
+        [InlineData("tool", 0, 0, 0, 15)]
+        public void JogMovesTheArm(string jog, double dx, double dy, double dz, double du)
+        {
+            Start();
+            var start = _controller.Pose;
+            IOrchestration job;
+            switch (jog)
+            {
+                case "relative": job = new RelativeMoveOrchestration(_robot, _events, _physical, new Point3d(10, 0, -20)); break; // CreateRelativeMovementOrchestration
+                case "linear": job = new LinearMoveOrchestration(_robot, _events, new Point3d(start[0], start[1] + 30, start[2] + 15)); break; // CreateLinearMovementOrchestration
+                case "joint": job = new RotateJointOrchestration(_robot, _events, 4, 30); break; // CreateRotateJointOrchestration
+                default: job = new RelativeToolRotationOrchestration(_robot, _events, 0, 0, 15); break; // CreateRelativeToolRotationOrchestration
+            }
+
+            var token = Run(job);
+
+            Assert.Equal(OrchestratalStatus.Finished, token.Result);
+            var end = _controller.Pose;
+            Assert.Equal(new[] { dx, dy, dz, du }, new[] { end[0] - start[0], end[1] - start[1], end[2] - start[2], end[3] - start[3] }.Select(d => Math.Round(d, 3)));
+            Assert.Equal(jog == "joint" ? 30 : 0, _controller.JointRange(4));
+        }
+    }
+
+    internal sealed class Events : IEventSender
+    {
+        public readonly List<string> Sent = new List<string>();
+        public void SendEvent(string description, BabEvent.SeverityLevel level = BabEvent.SeverityLevel.Normal, string[] responseOptions = null, Action<string> callback = null) => Sent.Add(description);
+        public void SendEvent(BabEvent babEvent, string[] responseOptions = null, Action<string> callback = null) => Sent.Add(babEvent.ToString());
+    }
+}
