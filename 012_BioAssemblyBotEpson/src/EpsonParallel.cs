@@ -71,6 +71,7 @@ namespace BioAssemblyBot.Epson
 		private PrintStates _pausePreviousPrinterState;
 		private readonly bool _isSimulation;
 		private bool _terminateOnUserRequest;
+		private bool _isHomed;
 		private Robot _machine;
 
 		private readonly ILog log = LogManager.GetLogger(typeof(EpsonParallel));
@@ -246,6 +247,56 @@ namespace BioAssemblyBot.Epson
 			}
 		}
 
+		/// <inheritdoc cref="IRobotProvider.Status"/>
+		public GeneralHardwareStatus Status
+		{
+			get
+			{
+				if (!IsConnected)
+					return GeneralHardwareStatus.Disabled;
+				if (IsEmergencyStopped || PrintState == PrintStates.Error || PrintState == PrintStates.Estop)
+					return GeneralHardwareStatus.Faulted;
+				return StatusOk && IsHomed ? GeneralHardwareStatus.Idle : GeneralHardwareStatus.NotReady;
+			}
+		}
+
+		/// <inheritdoc cref="IRobotProvider.IsHomed"/>
+		public bool IsHomed => this._isHomed;
+
+		/// <inheritdoc cref="IRobotProvider.IsClientRequestedPause"/>
+		public bool IsClientRequestedPause() => PrintState == PrintStates.Paused || PrintState == PrintStates.WaitingToPause;
+
+		/// <inheritdoc cref="IRobotProvider.IsClientRequestedResuming"/>
+		public bool IsClientRequestedResuming() => !IsClientRequestedPause();
+
+		/// <inheritdoc cref="IRobotProvider.IsClientRequestedMove"/>
+		public bool IsClientRequestedMove() => !TerminatedByUser;
+
+		/// <inheritdoc cref="IRobotProvider.ToolPipetteExists"/>
+		public bool ToolPipetteExists => this.Robot?.CurrentTool(false) != null;
+
+		/// <inheritdoc cref="IRobotProvider.ToolPipetteIsPipetteTool"/>
+		public bool ToolPipetteIsPipetteTool => this.Robot?.CurrentTool(false)?.ToolType is ToolType.AmbientPipette or ToolType.AmbientPipette8Channel;
+
+		/// <inheritdoc cref="IRobotProvider.ToolPipetteIsDropTool"/>
+		public bool ToolPipetteIsDropTool
+		{
+			get
+			{
+				var tool = this.Robot?.CurrentTool(false);
+				return tool != null && this.Robot.PhysicalProvider.StorageBays.Any(b => tool.IsAppropriateStorageBay(b.Number) && !b.DisallowedToolTypes.Contains(tool.ToolType));
+			}
+		}
+
+		/// <inheritdoc cref="IRobotProvider.GripperIsCurrentTool"/>
+		public bool GripperIsCurrentTool => this.Robot?.CurrentTool(false)?.ToolType is ToolType.PipetteGripper or ToolType.AmbientTissueGripper;
+
+		/// <inheritdoc cref="IRobotProvider.GripperIsNotInstalled"/>
+		public bool GripperIsNotInstalled => this.Robot?.PhysicalProvider?.Tools.Any(t => t.ToolType is ToolType.PipetteGripper or ToolType.AmbientTissueGripper) != true;
+
+		/// <inheritdoc cref="IRobotProvider.DataAccessor"/>
+		public DataAccessor DataAccessor { get; } = new DataAccessor();
+
 		/// <inheritdoc cref="IRobotProvider.IsSimulation"/>
 		public bool IsSimulation => this._isSimulation;
 
@@ -262,6 +313,7 @@ namespace BioAssemblyBot.Epson
 				// controller may have reset while the link was down.
 				LogSoftReset();
 				this._isConnected = value;
+				this._isHomed = false;
 				// ConsistencyCheck runs on the thread pool, so PrintState is updated after this
 				// setter returns and may be seen after ConnectionStateChanged.
 				_ = Task.Run(new Action(ConsistencyCheck));
@@ -2108,16 +2160,28 @@ namespace BioAssemblyBot.Epson
 		}
 
 		/// <summary>
-		/// Move to the safety point, raising tall tools first on platforms that need it.
+		/// Move to the safety point (the home move); once it succeeds the robot counts as homed until the connection changes.
 		/// </summary>
-		public bool MoveToSafety(bool pointToPointAllowed = true, bool zMovementAlwaysFirst = true, bool shouldPowerDown = false)
+		public bool MoveToSafety(bool pointToPointAllowed = true, bool zMovementAlwaysFirst = true, bool shouldPowerDown = false,
+			bool ignoreTool = false, bool safeHeight = false, bool isRelative = false)
+		{
+			var moved = MoveToSafetyPoint(pointToPointAllowed, zMovementAlwaysFirst, ignoreTool);
+			if (moved)
+				this._isHomed = true;
+			return moved;
+		}
+
+		/// <summary>
+		/// Move to the safety point, raising tall tools first on platforms that need it (unless the tool is ignored).
+		/// </summary>
+		private bool MoveToSafetyPoint(bool pointToPointAllowed, bool zMovementAlwaysFirst, bool ignoreTool)
 		{
 			// Nothing is done when the robot is already at the local safety point within 0.01 in
 			// each axis.
 			if (IsNear(GetSafety(1)))
 				return true;
 
-			var tool = this.Robot.CurrentTool(false);
+			var tool = ignoreTool ? null : this.Robot.CurrentTool(false);
 			if (this.Robot.PhysicalProvider.ModelSeries == ModelSeries.Series400 && tool != null)
 			{
 				if (tool.ToolType == ToolType.ThermoplasticExtruder || tool.ToolType == ToolType.PneumaticDispenser)

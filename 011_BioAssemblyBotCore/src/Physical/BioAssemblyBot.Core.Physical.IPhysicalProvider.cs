@@ -246,6 +246,13 @@ namespace BioAssemblyBot.Core.Physical
 
         VisionTipDetector VisionTipDetector { get; }
 
+        PhysicalSettings Settings { get; }
+
+        /// <summary>
+        /// The first well plate of the calibration, null when it holds none.
+        /// </summary>
+        WellPlate Plate { get; }
+
         IRobot Robot { get; }
 
         IDispenserProvider Dispenser { get; }

@@ -27,5 +27,8 @@ namespace BioAssemblyBot.Core.Physical
 
         [EnumMember]
         T6, // = 5
+
+        [EnumMember]
+        KR6, // = 6, a robot the storage-bay rollback above the outside point requires; no robot class builds one
     }
 }

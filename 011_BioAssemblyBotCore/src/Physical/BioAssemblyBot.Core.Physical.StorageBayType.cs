@@ -36,5 +36,11 @@ namespace BioAssemblyBot.Core.Physical
         /// </summary>
         [EnumMember]
         DelrinHolder, // = 7
+
+        /// <summary>
+        /// No bay type; the move-away rollback refuses such a bay.
+        /// </summary>
+        [EnumMember]
+        None, // = 8
     }
 }

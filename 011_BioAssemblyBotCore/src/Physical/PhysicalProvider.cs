@@ -631,6 +631,10 @@ namespace BioAssemblyBot.Core.Physical
 			return WasteStations.FirstOrDefault(ws => ws.Station.Name == wasteStationName);
 		}
 
+		public PhysicalSettings Settings { get; } = new PhysicalSettings();
+
+		public WellPlate Plate => _calibrationValues?.PhysicalObjects?.WellPlates?.FirstOrDefault(p => p != null);
+
 		public LightTower LightTower
 		{
 			get

@@ -180,6 +180,17 @@ namespace BioAssemblyBot.Core.Physical
             return !bayNos.Contains(storageBayNumber.ToString());
         }
 
+        /// <summary>
+        /// Whether the given position equals this tool's position in each of the six fields, within the tolerance.
+        /// </summary>
+        public bool PositionMatches(SixAxisPoint position, double tolerance = 0.01)
+        {
+            if (Position == null || position == null) { return Position == position; }
+            var xyz = Position.XYZ - position.XYZ;
+            var uvw = Position.UVW - position.UVW;
+            return new[] { xyz.X, xyz.Y, xyz.Z, uvw.U, uvw.V, uvw.W }.All(d => Math.Abs(d) <= tolerance);
+        }
+
         #endregion Public Methods
     }
 }

@@ -85,6 +85,35 @@ namespace BioAssemblyBot.Core.Provider
             get;
         }
 
+        /// <summary>
+        /// Disabled while not connected, Faulted on an error or emergency stop, Idle once homed and ready.
+        /// </summary>
+        GeneralHardwareStatus Status { get; }
+
+        /// <summary>
+        /// Whether a move to safety (the home move) has succeeded since the connection was made.
+        /// </summary>
+        bool IsHomed { get; }
+
+        /// <summary>
+        /// A client's pause holds the robot; resuming is the opposite, a move is allowed unless the user terminated.
+        /// </summary>
+        bool IsClientRequestedPause();
+        bool IsClientRequestedResuming();
+        bool IsClientRequestedMove();
+
+        /// <summary>
+        /// Tool checks of the rollbacks: a tool is on the robot, it is a pipette, it can be dropped in a bay;
+        /// the gripper is the current tool; no gripper is among the machine's tools.
+        /// </summary>
+        bool ToolPipetteExists { get; }
+        bool ToolPipetteIsPipetteTool { get; }
+        bool ToolPipetteIsDropTool { get; }
+        bool GripperIsCurrentTool { get; }
+        bool GripperIsNotInstalled { get; }
+
+        DataAccessor DataAccessor { get; }
+
         bool IsSimulation
         {
             get;
@@ -236,8 +265,11 @@ namespace BioAssemblyBot.Core.Provider
         /// <summary>
         /// By default Z moves first and point-to-point motion is allowed.
         /// shouldPowerDown: accepted from the tool measurement's call; its effect is unknown, it has none.
+        /// ignoreTool: the current tool is not taken into account (no tall-tool raise first).
+        /// safeHeight and isRelative: accepted from the return-tool rollback's call; their effect is unknown, they have none.
         /// </summary>
-        bool MoveToSafety(bool pointToPointAllowed = true, bool zMovementAlwaysFirst = true, bool shouldPowerDown = false);
+        bool MoveToSafety(bool pointToPointAllowed = true, bool zMovementAlwaysFirst = true, bool shouldPowerDown = false,
+            bool ignoreTool = false, bool safeHeight = false, bool isRelative = false);
 
         /// <summary>
         /// This method is here for operational convenience. Each point is assigned a label by the operator so that there

@@ -39,8 +39,8 @@ namespace BioAssemblyBot.Core.Orchestration.Calibration
 				new OrchestrationValidation(() => !(robot == null), "Robot provider is null"),
 				new OrchestrationValidation(() => !(physical == null), "Physical provider is null"),
 				new OrchestrationValidation(() => !(eventSender == null), "Event sender is null"),
-				new OrchestrationValidation(() => !(robot.CalibrationSettings == null), "CalibrationSettings are null"),
-				new OrchestrationValidation(() => !(robot.CalibrationSettings.StagePosition == null), "StagePosition is null"),
+				new OrchestrationValidation(() => !(ReadOnlyCalibration == null), "CalibrationSettings are null"),
+				new OrchestrationValidation(() => !(ReadOnlyCalibration.StagePosition == null), "StagePosition is null"),
 				new OrchestrationValidation(() => !((int)corner > 11), "StagePositionCorner is out of range"),
 			};
 

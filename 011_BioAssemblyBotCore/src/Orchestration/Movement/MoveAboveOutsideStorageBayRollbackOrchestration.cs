@@ -32,7 +32,7 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
             {
                 new OrchestrationValidation(()=> ReadOnlyCalibration.StorageBays.IsEnabled, "Storage bays are not enabled."),
                 new OrchestrationValidation(() => robot.IsHomed, "The robot has not been homed."),
-                new OrchestrationValidation(() => robot.IsPrepared, "The robot has not been prepared."),
+                new OrchestrationValidation(() => robot.IsReadyToMove, "The robot has not been prepared."),
                 new OrchestrationValidation(() => !robot.DataAccessor.ForceNoMovementInWell, "No movement into bay is allowed."),
                 new OrchestrationValidation(() => robot.Robot.RobotType == RobotType.KR6, "This requires a KR6.")
             }.AsReadOnly();

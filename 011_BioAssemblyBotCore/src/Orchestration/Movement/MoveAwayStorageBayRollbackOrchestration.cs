@@ -38,7 +38,7 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
                 new OrchestrationValidation(() => PhysicalProvider != null, "Physical Provider Instance is null"),
                 // Doesn't have to be referenced or present but good to check we've not called with wrong signature
                 new OrchestrationValidation(() => _storageBay != null, "Storage Bay reference is null"),
-                new OrchestrationValidation(() => _storageBay.Type != BabylonBayType.None, "Storage Bay Type is Invalid (None)"),
+                new OrchestrationValidation(() => _storageBay.Type != StorageBayType.None, "Storage Bay Type is Invalid (None)"),
                 new OrchestrationValidation(() => PhysicalProvider.Robot.CurrentTool() !=null, "No Tool Found on Robot"),
                 new OrchestrationValidation(() => _storageBay.Position!=null, $"Bay Lacks Position - is this a plate in a bay?"),
                 new OrchestrationValidation(() => PhysicalProvider.Plate != null, $"Physical Provider Lacks Plate - is this a plate in a bay?"),

@@ -80,16 +80,16 @@ namespace BioAssemblyBot.Core.Orchestration.ToolMeasurement
                 if (currentPosition.Z < safetyPlaneZ)
                 {
                     if (!Robot.LinearRelativeMoveInLocal(
-                            RobotEnvironmentManipulationType.SixAxisArm, 
-                            distanceMillimetersInX: 0, 
-                            distanceMillimetersInY: 0, 
-                            distanceMillimetersInZ: safetyPlaneZ - currentPosition.Z, 
-                            distanceDegreesInRx: 0, 
-                            distanceDegreesInRy: 0, 
-                            distanceDegreesInRz: 0, 
-                            distanceDegreesInE1: 0, 
-                            distanceDegreesInE2: 0, 
-                            distanceDegreesInE3: 0
+                            1, 
+                            x: 0, 
+                            y: 0, 
+                            z: safetyPlaneZ - currentPosition.Z, 
+                            rx: 0, 
+                            ry: 0, 
+                            rz: 0, 
+                            u: 0, 
+                            v: 0, 
+                            w: 0
                         ))
                     {
                         throw new RobotException(Strings.MoveAwayFromToolSensorOrchestration_FailedToMoveUp);
@@ -99,9 +99,9 @@ namespace BioAssemblyBot.Core.Orchestration.ToolMeasurement
                 // Goes to the sampling point's XY and orientation at the safety-plane height, so
                 // the next move starts from a known pose.
                 if (!Robot.GoInLocal(
-                    position: new Point3d(exactlyOneValidPoint.XYZ.X, exactlyOneValidPoint.XYZ.Y, exactlyOneValidPoint.XYZ.Z + ReadOnlyCalibration.ToolSensor.DistanceAboveToStart),
-                    angle: new Point3d(exactlyOneValidPoint.UVW.U, exactlyOneValidPoint.UVW.V, exactlyOneValidPoint.UVW.W),
-                    manipulationType: RobotEnvironmentManipulationType.SixAxisArm
+                    pt: new Point3d(exactlyOneValidPoint.XYZ.X, exactlyOneValidPoint.XYZ.Y, exactlyOneValidPoint.XYZ.Z + ReadOnlyCalibration.ToolSensor.DistanceAboveToStart),
+                    uvw: new Point3d(exactlyOneValidPoint.UVW.U, exactlyOneValidPoint.UVW.V, exactlyOneValidPoint.UVW.W),
+                    coordinateSpace: 0
                 ))
                 {
                     throw new RobotException(Strings.MoveAwayFromToolSensorOrchestration_FailedToMoveToXyz);
@@ -115,7 +115,7 @@ namespace BioAssemblyBot.Core.Orchestration.ToolMeasurement
                 // Math.Abs means the sign of DistanceAwayAtEnd is ignored, so the direction comes
                 // only from DistanceOutsideVector.
                 var translatedXYZ = physical.VisionTipDetector.DistanceOutsideVector * Math.Abs(ReadOnlyCalibration.ToolSensor.DistanceAwayAtEnd);
-                if (!Robot.LinearRelativeMoveInLocal(RobotEnvironmentManipulationType.SixAxisArm,
+                if (!Robot.LinearRelativeMoveInLocal(1,
                         translatedXYZ.X, translatedXYZ.Y, translatedXYZ.Z,
                         0, 0, 0, 0, 0, 0))
                 {

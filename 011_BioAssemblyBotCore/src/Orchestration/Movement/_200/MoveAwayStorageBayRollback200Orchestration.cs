@@ -36,7 +36,7 @@ namespace BioAssemblyBot.Core.Orchestration.Movement._200
                 new OrchestrationValidation(() => BioStorageBotController != null, "BioStorageBotController provider is not set."),
                 new OrchestrationValidation(() => GantryController != null, "GantryController provider is not set."),
                 new OrchestrationValidation(() => ImagerController != null, "ImagerController provider is not set."),
-                new OrchestrationValidation(() => HasCalibration(), $"Component (current arm '{_arm}') does not have calibration.")
+                new OrchestrationValidation(() => ReadOnlyCalibration.StorageBays.IsCalibrated, $"Component (current arm '{_arm}') does not have calibration.")
             };
             Requirements = requirements.AsReadOnly();
         }
