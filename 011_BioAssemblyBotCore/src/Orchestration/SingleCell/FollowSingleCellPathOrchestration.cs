@@ -88,8 +88,10 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
             try
             {
                 // Blocks the calling thread until the whole path run ends; any fault surfaces here
-                // wrapped in an AggregateException.
-                ExecuteAsync(_orchestrationCancellationTokenToUse).Wait();
+                // wrapped in an AggregateException. A run refused or stopped early ends Faulted.
+                Status = ExecuteAsync(_orchestrationCancellationTokenToUse).Result
+                    ? OrchestratalStatus.Finished
+                    : OrchestratalStatus.Faulted;
             }
             catch (Exception exc)
             {
