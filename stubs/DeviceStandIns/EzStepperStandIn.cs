@@ -2,7 +2,9 @@
 // protocol over TCP: request STX, address ('0'+n), sequence, command text, ETX, XOR checksum; reply STX,
 // '0', status (0x40 | 0x20 when ready | error code), data, ETX, checksum. Frames with a bad checksum get
 // no answer, as on the device. Each address keeps its axes (position, target, velocity, settings),
-// digital outputs and input thresholds; a command string runs only when it ends in R, and a run sent
+// digital outputs and input thresholds, and the dispensing-cycle settings aSR/aRR (extend/retract length)
+// and aRV/aFV/aBV (extend/dispense/retract velocity) of 006 Commands, which are stored at once (with the aM before them);
+// any other command string runs only when it ends in R, and a run sent
 // while an axis still moves fails with error 15. Program loops and stored programs (g G H S e s) are
 // not modelled and answer error 2 (bad command).
 using System;
@@ -21,7 +23,8 @@ namespace DeviceStandIns
         private const byte Stx = 0x02, Etx = 0x03;
         private const int BadCommand = 2, BadOperand = 3, Busy = 15;
         private const int InputLevel = 16383; // unconnected inputs are pulled high (full ADC scale)
-        private static readonly Regex Token = new Regex(@"\G(aM|aE|at|\?a8|\?aA|\?aa|\?4|[A-Za-z&?])([-0-9,]*)");
+        private static readonly Regex Token = new Regex(@"\G(aSR|aRR|aRV|aFV|aBV|aM|aE|at|\?a8|\?aA|\?aa|\?4|[A-Za-z&?])([-0-9,]*)");
+        private static readonly string[] CycleSettings = { "aSR", "aRR", "aRV", "aFV", "aBV" };
         private readonly int _axisCount;
         private readonly Dictionary<int, Device> _devices = new Dictionary<int, Device>();
 
@@ -38,6 +41,12 @@ namespace DeviceStandIns
         public EzStepperStandIn(IPEndPoint endPoint, int axisCount = 1) : base(endPoint)
         {
             _axisCount = axisCount;
+        }
+
+        /// <summary>A stored setting (e.g. "V", "aFV") of an axis (1-based), null when never set.</summary>
+        public int? Setting(int address, int axis, string name)
+        {
+            lock (Sync) return GetDevice(address).Settings[axis - 1].TryGetValue(name, out var value) ? value : (int?)null;
         }
 
         protected override void Serve(NetworkStream stream)
@@ -87,6 +96,7 @@ namespace DeviceStandIns
             var data = "";
             var run = tokens.Last().Groups[1].Value == "R";
             if (run && device.IsBusy) return Status(device, Busy);
+            var settingsOnly = tokens.Any(t => CycleSettings.Contains(t.Groups[1].Value)); // stored at once, no R
             foreach (var token in tokens)
             {
                 var name = token.Groups[1].Value;
@@ -113,7 +123,7 @@ namespace DeviceStandIns
                         break;
                     case "R": break;
                     default:
-                        if (!run) break; // a command string without R is not executed
+                        if (!run && !settingsOnly) break; // a command string without R is not executed
                         var error = Apply(device, name, token.Groups[2].Value, operands);
                         if (error != 0) return Status(device, error);
                         break;
@@ -192,7 +202,7 @@ namespace DeviceStandIns
                     return 0;
                 case "F": case "f": case "n": case "aE": case "L": case "h": case "j":
                 default:
-                    if (!"F f n aE L h m j".Split(' ').Contains(name)) return BadCommand;
+                    if (!"F f n aE L h m j aSR aRR aRV aFV aBV".Split(' ').Contains(name)) return BadCommand;
                     if (single == null || operands.Length != 1) return BadOperand;
                     settings[name] = single.Value;
                     return 0;

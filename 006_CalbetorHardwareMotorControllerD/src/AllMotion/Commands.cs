@@ -567,6 +567,62 @@ namespace Calbetor.Hardware.MotorController.Devices.AllMotion {
             writer.Write((int)mode);
         }
 
+        /// <summary>
+        /// Relative move of the designated axis as one section of a longer command string: a positive
+        /// distance writes "P", a negative one "D" with its size, and zero writes a lone "P" (no
+        /// distance), as WriteMovePositive does.
+        /// </summary>
+        public static void WriteMoveTargetAxisToDistanceMultipleSections(TextWriter writer, int distance) {
+            if (distance < 0) {
+                WriteMoveNegative(writer, -distance);
+            } else {
+                WriteMovePositive(writer, distance);
+            }
+        }
+
+        /// <summary>
+        /// Ends a command string of several sections: when it is the final one, "R" runs it; otherwise
+        /// nothing is written and more sections may follow.
+        /// </summary>
+        public static void WriteMoveTargetAxisToPositionMultipleSectionsAndMore(bool consecutivelyFinalCommandString, TextWriter textWriter) {
+            if (textWriter == null) {
+                throw new ArgumentNullException(nameof(textWriter));
+            }
+
+            if (consecutivelyFinalCommandString) {
+                WriteRun(textWriter);
+            }
+        }
+
+        /// <summary>
+        /// Stored dispensing-cycle settings of the designated axis (extend length "aSR", retract length
+        /// "aRR", extend velocity "aRV", dispense velocity "aFV", retract velocity "aBV"). They are kept
+        /// by the controller and take effect in its dispensing cycle, not in the following moves.
+        /// </summary>
+        public static void WriteSettingSRLimitRangePosition(TextWriter writer, int steps) => WriteSetting(writer, "aSR", steps, 0);
+
+        public static void WriteSettingRRLimitRangePosition(TextWriter writer, int steps) => WriteSetting(writer, "aRR", steps, 0);
+
+        public static void WriteSettingRUnitVelocity(TextWriter writer, int velocity) => WriteSetting(writer, "aRV", velocity, 1);
+
+        public static void WriteSettingFUnitVelocity(TextWriter writer, int velocity) => WriteSetting(writer, "aFV", velocity, 1);
+
+        public static void WriteSettingBUnitVelocity(TextWriter writer, int velocity) => WriteSetting(writer, "aBV", velocity, 1);
+
+        private static void WriteSetting(TextWriter writer, string command, int value, int minimum) {
+            if (writer == null) {
+                throw new ArgumentNullException(nameof(writer));
+            }
+
+            // Same upper bound as WriteSetVelocity: at most eight digits.
+            if (value < minimum || value > 99999999) {
+                throw new ArgumentOutOfRangeException(nameof(value));
+            }
+
+            writer.Write(command);
+            writer.Write(value);
+        }
+
         public static void WriteReportFirmwareVersion(TextWriter writer) {
             if (writer == null) {
                 throw new ArgumentNullException(nameof(writer));

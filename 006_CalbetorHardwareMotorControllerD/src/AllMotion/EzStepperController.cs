@@ -325,7 +325,7 @@ public sealed class EzStepperController
     /// before returning, since the lock is released right after.
     /// </summary>
     public async Task SendCustomCommand(int address, Action<TextWriter> writeCommand,
-        Action<Response, byte[], int, int> parseResponse, int numRetries,
+        Action<Response, byte[], int, int> parseResponse, int numRetries = Commands.NumRetriesDefault,
         CancellationToken cancelToken = default(CancellationToken))
     {
         if (!await _ioLock.WaitAsync(TimeSpan.FromSeconds(_options.CommunicationTimeout), cancelToken))

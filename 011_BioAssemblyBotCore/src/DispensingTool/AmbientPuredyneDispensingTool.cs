@@ -12,6 +12,7 @@ using BioAssemblyBot.Core.Physical.Dispenser;
 using BioAssemblyBot.Core.Provider;
 using log4net;
 using Microsoft.Extensions.Options;
+using AllMotionMechanicalDispenser = BioAssemblyBot.Core.Calibration.AllMotionMechanicalDispenser;
 
 namespace BioAssemblyBot.Core.DispensingTool {
     public class AmbientPuredyneDispensingTool {
@@ -74,8 +75,8 @@ namespace BioAssemblyBot.Core.DispensingTool {
                 _ => throw new NotImplementedException(),
             };
             axisSettings.MicrostepResolution = calibration.MicrostepLength switch {
-                2 => StepsToMicrosteps.TwoSteps,
-                16 => StepsToMicrosteps.SixteenSteps,
+                2 => StepsToMicrosteps.OneTo2,
+                16 => StepsToMicrosteps.OneTo16,
                 _ => throw new ArgumentException(message: "Unsupported/invalid value", paramName: nameof(calibration.MicrostepLength))
             };
             axisSettings.HoldCurrent = calibration.HoldCurrent;
@@ -239,10 +240,10 @@ namespace BioAssemblyBot.Core.DispensingTool {
                 var firmwareInfo = await _motorController.ReadFirmwareInfo(_motorControllerAddress, cancelToken);
                 var position = await _motorController.ReadPositions(_motorControllerAddress, cancelToken);
 
-                status.DigitalInput1 = (digitalInputs.Inputs & AxisInputState.DigitalInput1On) == AxisInputState.DigitalInput1On;
-                status.DigitalInput2 = (digitalInputs.Inputs & AxisInputState.DigitalInput2On) == AxisInputState.DigitalInput2On;
-                status.DigitalInput3 = (digitalInputs.Inputs & AxisInputState.DigitalInput3On) == AxisInputState.DigitalInput3On;
-                status.DigitalInput4 = (digitalInputs.Inputs & AxisInputState.DigitalInput4On) == AxisInputState.DigitalInput4On;
+                status.DigitalInput1 = (digitalInputs.Inputs & DigitalInputs.Switch1) == DigitalInputs.Switch1;
+                status.DigitalInput2 = (digitalInputs.Inputs & DigitalInputs.Switch2) == DigitalInputs.Switch2;
+                status.DigitalInput3 = (digitalInputs.Inputs & DigitalInputs.Home) == DigitalInputs.Home;
+                status.DigitalInput4 = (digitalInputs.Inputs & DigitalInputs.UpperLimit) == DigitalInputs.UpperLimit;
                 status.AnalogInput1 = analogInputs.Input1;
                 status.AnalogInput2 = analogInputs.Input2;
                 status.FirmwareInfo = firmwareInfo;
@@ -354,7 +355,7 @@ namespace BioAssemblyBot.Core.DispensingTool {
             if (_physicalProvider.Robot.CurrentTool()?.ToolType != ToolType.AmbientPuredyneKitB) {
                 throw new InvalidOperationException("The dispensing tool is not connected");
             }
-            await _pneumaticDispenser.StopDispensingAsync();
+            await _pneumaticDispenser.StopAllAsync();
             if (_mechanicalDispensingParameters.IsMatch(
                     extendLength,
                     extendRate,
@@ -418,21 +419,21 @@ namespace BioAssemblyBot.Core.DispensingTool {
                         _ => throw new NotImplementedException($"Axis '{_motorAxisNumber}' is not implemented"),
                     };
                     Commands.WriteDesignateTargetAxis(axisDesignation, tw, _motorAxisNumber);
-                    Commands.WriteSettingAUnitAcceleration(tw, convertAccelerationToSteps);
+                    Commands.WriteSetAcceleration(tw, convertAccelerationToSteps);
                     switch (direction) {
                         case DispensingToolDirection.Dispense:
-                            Commands.WriteMoveTargetAxisToPositionSingleSection(tw, totalSteps);
+                            Commands.WriteMovePositive(tw, totalSteps);
                             break;
                         case DispensingToolDirection.Withdraw:
-                            Commands.WriteMoveTargetAxisToDistanceSingleSection(tw, 0 - totalSteps);
+                            Commands.WriteMoveNegative(tw, totalSteps);
                             break;
                         default:
                             throw new NotImplementedException($"Direction '{direction}' is not implemented");
                     }
-                    Commands.WriteSettingAUnitVelocity(tw, convertRateToSteps);
+                    Commands.WriteSetVelocity(tw, convertRateToSteps);
                     var motorController = _physicalProvider.CurrentPuredyneKitBMotorController;
                     switch (start) {
-                        case DispensingToolStart.Begin:
+                        case DispensingToolStart.Immediately:
 
                             if ((motorController.SyringeMode, motorController.NozzlePurging) == (true, true)) {
                                 Commands.WriteMoveTargetAxisToPositionMultipleSectionsAndMore(consecutivelyFinalCommandString: true, textWriter: tw);
@@ -441,7 +442,7 @@ namespace BioAssemblyBot.Core.DispensingTool {
                             }
                             motorController.NozzlePurging = false;
                             break;
-                        case DispensingToolStart.Continue:
+                        case DispensingToolStart.WaitForInput:
                             Commands.WriteMoveTargetAxisToDistanceMultipleSections(tw, 0);
                             Commands.WriteRun(tw);
                             break;

@@ -83,6 +83,8 @@ namespace BioAssemblyBot.Core.Physical
 
         IEnumerable<Tool> AmbientPuredyneKitBTools { get; }
 
+        DispensingTool.Puredyne.PuredyneKitBMotorController CurrentPuredyneKitBMotorController { get; }
+
         IEnumerable<Tool> AmbientRingLight365Tools { get; }
 
         IEnumerable<Tool> AmbientRingLight405Tools { get; }

@@ -71,6 +71,7 @@ namespace BioAssemblyBot.Core.Physical {
         public IEnumerable<Tool> AmbientRingLight405Tools => Tools.Where(t => t.ToolType == ToolType.AmbientRingLight405);
         public IEnumerable<Tool> AmbientSingleCellTools => Tools.Where(t => t.ToolType == ToolType.AmbientSingleCell);
         public IEnumerable<Tool> AmbientPuredyneKitBTools => Tools.Where(t => t.ToolType == ToolType.AmbientPuredyneKitB);
+        public DispensingTool.Puredyne.PuredyneKitBMotorController CurrentPuredyneKitBMotorController { get; } = new DispensingTool.Puredyne.PuredyneKitBMotorController();
 
         public IEnumerable<Tool> CoolingTools => Tools.Where(t => t.ToolType == ToolType.Cooling);
         public IEnumerable<Tool> CoolingV2Tools => Tools.Where(t => t.ToolType == ToolType.CoolingV2);
