@@ -140,7 +140,10 @@ namespace BioAssemblyBot.Core.Tests
             File.WriteAllText(Paths.SingleCellPathData, JsonConvert.SerializeObject(new SingleCellPathData
             {
                 Name = "wells",
-                WayPoints = { new SingleCellWayPoint { Name = "dispense", SequenceNumber = 1, Action = SingleCellAction.DispenseSingleEventInNextWellIndex, MicroplateName = "plate", PressureMbar = 12, NumberOfEvents = 2 } }
+                WayPoints = { new SingleCellWayPoint { Name = "dispense", SequenceNumber = 1, Action = SingleCellAction.DispenseSingleEventInNextWellIndex, MicroplateName = "plate", PressureMbar = 12, NumberOfEvents = 2,
+                    // After each well the sub-path takes the tool aside.
+                    IsPathFollowedBetweenWells = true, WellCountBetweenFollowingPath = 1, PathToFollow = new SingleCellPath { Name = "aside", WayPoints = {
+                        new SingleCellWayPoint { Name = "aside", Action = SingleCellAction.MoveToPosition, Placement = new SingleCellPlacement { X = 0, Y = 50, Z = 70, U = 90, W = 180 } } } } } }
             }));
 
             var follow = Follow(tool);
@@ -153,9 +156,9 @@ namespace BioAssemblyBot.Core.Tests
             Assert.Equal(0, _tool.CellsInTip);
             Assert.False(_stage.LightOn);
             Assert.Equal(new[] { "Good", "Good" }, wells.Select(w => w.WellState.ToString()));
-            // Into each well and back to 5 above it.
-            var wellMoves = _moves.Where(m => m.XYZ.X >= 100 && m.XYZ.Y == 0).Select(m => $"{m.XYZ.X},{m.XYZ.Z}");
-            Assert.Equal(new[] { "100,15", "100,10", "100,15", "109,15", "109,10", "109,15" }, wellMoves);
+            // Into each well, back to 5 above it and aside.
+            var wellMoves = _moves.Where(m => m.XYZ.X >= 100 && m.XYZ.Y == 0 || m.XYZ.Y == 50).Select(m => $"{m.XYZ.X},{m.XYZ.Y},{m.XYZ.Z}");
+            Assert.Equal(new[] { "100,0,15", "100,0,10", "100,0,15", "0,50,70", "109,0,15", "109,0,10", "109,0,15", "0,50,70" }, wellMoves);
         }
     }
 }

@@ -19,8 +19,8 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
         /// <summary>
         /// Walks the waypoints of one path in order and performs each action on the robot. A null
         /// pathToFollow marks the top-level call: only DispenseSingleEventInNextWellIndex waypoints
-        /// of workflow run, and rootWorkflow is used for naming. A non-null pathToFollow runs only
-        /// the FollowPath waypoints of workflow. Cancellation seen inside most actions stops motion
+        /// of workflow run, and rootWorkflow is used for naming. A non-null pathToFollow runs all
+        /// the waypoints of that sub-path. Cancellation seen inside most actions stops motion
         /// and returns quietly. Cancellation seen between waypoints or before starting throws
         /// TaskCanceledException instead.
         /// </summary>
@@ -64,10 +64,8 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
             }
             else
             {
-                // Nested calls select from workflow, the same list passed down at every depth, and
-                // not from pathToFollow. The FollowPath entries chosen here therefore do not
-                // depend on which sub-path was requested.
-                wayPoints = workflow.WayPoints.Where(step => step.Action == Calbetor.Data.SingleCell.ToolPath.SingleCellAction.FollowPath).OrderBy(step => step.SequenceNumber).ToArray();
+                // Nested calls run the steps of the requested sub-path, in sequence order.
+                wayPoints = pathToFollow.WayPoints.OrderBy(step => step.SequenceNumber).ToArray();
             }
 
             // The start pose seeds lastPosition and lastOrientation. MoveToPosition compares its
