@@ -310,8 +310,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
         }
 
         /// <summary>
-        /// Moves from the current height to the action point, dispenses for the duration and goes
-        /// back up.
+        /// The waste station sweep from the action point.
         /// </summary>
         private void PerformPostDispenseMotion(CancellationToken cancellationToken, SixAxisPoint actionPosition)
         {
