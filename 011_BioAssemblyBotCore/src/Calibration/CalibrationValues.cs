@@ -136,6 +136,7 @@ namespace BioAssemblyBot.Core.Calibration
             IncubatorController = new IncubatorControllerCalibration();
             MicroscopeController = new MicroscopeControllerCalibration();
             BioStorageBotController = new BioStorageBotControllerCalibration();
+            RobotTemperature = new RobotTemperatureCalibration();
             Default = new DefaultCalibration();
 
             _writer.UnknownAttribute += HandleUnknownAttributeCb;
@@ -196,6 +197,7 @@ namespace BioAssemblyBot.Core.Calibration
         public IncubatorControllerCalibration IncubatorController { get; set; }
         public MicroscopeControllerCalibration MicroscopeController { get; set; }
         public BioStorageBotControllerCalibration BioStorageBotController { get; set; }
+        public RobotTemperatureCalibration RobotTemperature { get; set; }
 
         /// <summary>
         /// The message a start-up sanity check fails with; the robot stays stopped until the

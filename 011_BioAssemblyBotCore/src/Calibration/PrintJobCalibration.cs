@@ -42,5 +42,24 @@ namespace BioAssemblyBot.Core.Calibration
         
         [XmlIgnore]
         public Double MaximumAcceleration { get { return 800; } }
+
+        /// <summary>
+        /// The least speed and acceleration the robot accepts (it refuses values below 0.1).
+        /// </summary>
+        [XmlIgnore]
+        public Double MinimumSpeed { get { return 0.1; } }
+
+        [XmlIgnore]
+        public Double MinimumAcceleration { get { return 0.1; } }
+
+        /// <summary>
+        /// Limits of a material's start delay in ms. A delay is never negative; no upper bound is
+        /// known, so none applies unless the calibration sets one.
+        /// </summary>
+        [XmlAttribute]
+        public double MinimumMaterialStartDelay { get; set; } = 0;
+
+        [XmlAttribute]
+        public double MaximumMaterialStartDelay { get; set; } = double.MaxValue;
     }
 }

@@ -109,6 +109,7 @@ namespace BioAssemblyBot.Core.Physical
             this.CalculateDistanceOutsidePoint(calibrationValues);
             this.CalculateStorageBayLanes(calibrationValues);
             CalculateDisallowedToolTypesInBays(calibrationValues);
+            this.Minimums = calibrationValues.StorageBays.Bays.First(b => b.Number == number).Minimums;
 
             // Only Ambient bays with an order from 1 to 10 get a ToolHolder. Every other bay keeps
             // a null holder, so AddTool and RemoveTool do nothing, CurrentTool returns null, and
@@ -737,6 +738,33 @@ namespace BioAssemblyBot.Core.Physical
         {
             return !HasTool();
         }
+
+        /// <summary>
+        /// What the calibration says this bay stores; Undefined when the entry names nothing.
+        /// </summary>
+        [XmlAttribute]
+        public StorageContainerType ContainerType { get; set; }
+
+        /// <summary>
+        /// The bay's minimum points (calibration, optional): the series-400 moves take the bay
+        /// whose points lie nearest the robot in total.
+        /// </summary>
+        public StorageBayMinimums Minimums { get; set; }
+
+        [XmlIgnore]
+        public bool MinimumsArePointsSet => Minimums?.Points != null && Minimums.Points.Any();
+
+        /// <summary>
+        /// The bay's centre in the plane, from its calibrated position.
+        /// </summary>
+        [XmlIgnore]
+        public (float CenterX, float CenterY) BayPosition => (Position.XYZ.X, Position.XYZ.Y);
+
+        /// <summary>
+        /// The plate stored in this bay; null when it holds none (nothing in this program stores one yet).
+        /// </summary>
+        [XmlIgnore]
+        public Containers.Microplate StoredLabWarePlate { get; set; }
 
         private ToolIdentifier _hadToolIdentifier;
 

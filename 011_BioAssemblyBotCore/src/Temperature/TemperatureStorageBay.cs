@@ -267,5 +267,18 @@ namespace BioAssemblyBot.Core.Temperature
         {
             (ToolHolder as TemperatureToolHolder)?.SetAnalogInputValue(analogInputValue);
         }
+
+        /// <summary>
+        /// Bays the temperature-bias calibration leaves out: a fixed bay, an impounded bay, an
+        /// observation bay. Nothing in this program marks a bay so; each stays false until set.
+        /// </summary>
+        [System.Xml.Serialization.XmlIgnore]
+        public bool IsFixed { get; set; }
+
+        [System.Xml.Serialization.XmlIgnore]
+        public bool IsImpoundedBay { get; set; }
+
+        [System.Xml.Serialization.XmlIgnore]
+        public bool IsObservationBay { get; set; }
     }
 }

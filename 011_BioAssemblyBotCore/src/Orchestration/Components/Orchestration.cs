@@ -102,8 +102,10 @@ namespace BioAssemblyBot.Core.Orchestration.Components
 
         }
 
+        /// <param name="completeHysteresis">Passed (10) by the factory's wrapped sequences; neither the callers nor the
+        /// engine show its effect, so it is accepted and has none.</param>
         public Orchestration(string name, IOrchestration child, int timeout = 10, bool retryOnFault = false, OrchestrationDecision[] decisions = null,
-            OrchestratalPriorityLevel priorityLevel = OrchestratalPriorityLevel.Default, bool isTimer = false) : this(child)
+            OrchestratalPriorityLevel priorityLevel = OrchestratalPriorityLevel.Default, bool isTimer = false, int completeHysteresis = 0) : this(child)
         {
 
             InitializeOrchestration(name, timeout, retryOnFault, decisions, priorityLevel, isTimer);

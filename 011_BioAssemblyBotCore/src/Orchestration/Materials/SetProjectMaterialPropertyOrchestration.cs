@@ -78,8 +78,8 @@ namespace BioAssemblyBot.Core.Orchestration.Materials
                 case ProjectMaterialProperty.Pressure:
                     var pressure = _change.GetNewValue<double>();
 
-                    requirements.Add(new OrchestrationValidation(() => pressure >= ReadOnlyCalibration.Dispenser.PressureMinimum, $"The material pressure '{pressure}'psi must be greater than or equal to {nameof(ReadOnlyCalibration.Dispenser.PressureMinimum)}."));
-                    requirements.Add(new OrchestrationValidation(() => pressure <= ReadOnlyCalibration.Dispenser.PressureMaximum, $"The material pressure '{pressure}'psi must be less than or equal to {nameof(ReadOnlyCalibration.Dispenser.PressureMaximum)}."));
+                    requirements.Add(new OrchestrationValidation(() => pressure >= ReadOnlyCalibration.Dispenser.MinimumPressure, $"The material pressure '{pressure}'psi must be greater than or equal to {nameof(ReadOnlyCalibration.Dispenser.MinimumPressure)}."));
+                    requirements.Add(new OrchestrationValidation(() => pressure <= ReadOnlyCalibration.Dispenser.MaximumPressure, $"The material pressure '{pressure}'psi must be less than or equal to {nameof(ReadOnlyCalibration.Dispenser.MaximumPressure)}."));
                     // A value inside the calibrated range must also fit the 16-bit unsigned
                     // mapping used for the dispenser.
                     requirements.Add(new OrchestrationValidation(() => BigMath.IsMapped(pressure), $"The material pressure '{pressure}'psi must be mappable into a 16-bit unsigned integer."));
@@ -88,8 +88,8 @@ namespace BioAssemblyBot.Core.Orchestration.Materials
                 case ProjectMaterialProperty.SecondaryPressure:
                     var secondaryPressure = _change.GetNewValue<double>();
 
-                    requirements.Add(new OrchestrationValidation(() => secondaryPressure >= ReadOnlyCalibration.Dispenser.PressureMinimum, $"The secondary material pressure '{secondaryPressure}'psi must be greater than or equal to {nameof(ReadOnlyCalibration.Dispenser.PressureMinimum)}."));
-                    requirements.Add(new OrchestrationValidation(() => secondaryPressure <= ReadOnlyCalibration.Dispenser.PressureMaximum, $"The secondary material pressure '{secondaryPressure}'psi must be less than or equal to {nameof(ReadOnlyCalibration.Dispenser.PressureMaximum)}."));
+                    requirements.Add(new OrchestrationValidation(() => secondaryPressure >= ReadOnlyCalibration.Dispenser.MinimumPressure, $"The secondary material pressure '{secondaryPressure}'psi must be greater than or equal to {nameof(ReadOnlyCalibration.Dispenser.MinimumPressure)}."));
+                    requirements.Add(new OrchestrationValidation(() => secondaryPressure <= ReadOnlyCalibration.Dispenser.MaximumPressure, $"The secondary material pressure '{secondaryPressure}'psi must be less than or equal to {nameof(ReadOnlyCalibration.Dispenser.MaximumPressure)}."));
                     requirements.Add(new OrchestrationValidation(() => BigMath.IsMapped(secondaryPressure), $"The secondary material pressure '{secondaryPressure}'psi must be mappable into a 16-bit unsigned integer."));
 
                     break;

@@ -49,11 +49,11 @@ namespace BioAssemblyBot.Core.Orchestration.Movement._400
                 // move.
                 if (tool?.ToolType == ToolType.AmbientMechanicalDispense)
                 {
-                    SixAxisPoint transitSixAxisPoint = new SixAxisPoint(Robot.GetFullPosition(Robot.DefaultArm));
+                    SixAxisPoint transitSixAxisPoint = new SixAxisPoint(Robot.GetFullPosition());
                     transitSixAxisPoint.XYZ.Z = pts.outsideStorageBayWithZHeightPoint.Z;
 
                     if (!Robot.MoveInLocal(transitSixAxisPoint.XYZ, transitSixAxisPoint.UVW.ToPoint3d(),
-                        Robot.DefaultArm))
+                        arm: Robot.DefaultArm))
                     {
                         throw new Exception("Failed to transit out using 400 movement orchestration.");
                     }
@@ -66,7 +66,7 @@ namespace BioAssemblyBot.Core.Orchestration.Movement._400
                     case 2:
                         // Re-orients in place to the bay's UVW before the linear move, so the
                         // following straight-line move does not also turn the wrist.
-                        if (!Robot.GoInLocal(Robot.Position, storageBay.Position.UVW.ToPoint3d(), Robot.DefaultArm))
+                        if (!Robot.GoInLocal(Robot.Position, storageBay.Position.UVW.ToPoint3d(), arm: Robot.DefaultArm))
                         {
                             throw new Exception("Failed to go outside bay between first bay and second bay");
                         }
@@ -74,7 +74,7 @@ namespace BioAssemblyBot.Core.Orchestration.Movement._400
                         // Moves to the bay's outside XY at transit Z while keeping the bay's
                         // orientation.
                         if (!Robot.LinearMoveInLocal(storageBay.DistanceOutsidePoint.X, storageBay.DistanceOutsidePoint.Y, pts.outsideStorageBayWithZHeightPoint.Z, storageBay.Position.UVW.U,
-                            storageBay.Position.UVW.V, storageBay.Position.UVW.W, Robot.DefaultArm))
+                            storageBay.Position.UVW.V, storageBay.Position.UVW.W, arm: Robot.DefaultArm))
                         {
                             throw new Exception("Failed to linear move outside bay between first bay and second bay");
                         }
@@ -83,18 +83,18 @@ namespace BioAssemblyBot.Core.Orchestration.Movement._400
                     case 4:
                         // Bays 3 and 4 first align with the third bay (number 2) and pass its
                         // outside point, then travel along the lane to their own outside point.
-                        if (!Robot.GoInLocal(Robot.Position, ThirdBay.Position.UVW.ToPoint3d(), Robot.DefaultArm))
+                        if (!Robot.GoInLocal(Robot.Position, ThirdBay.Position.UVW.ToPoint3d(), arm: Robot.DefaultArm))
                         {
                             throw new Exception($"Failed to go outside bay between third bay and {storageBay.Number + 1}");
                         }
 
                         if (!Robot.LinearMoveInLocal(ThirdBay.DistanceOutsidePoint.X, ThirdBay.DistanceOutsidePoint.Y, pts.outsideStorageBayWithZHeightPoint.Z, ThirdBay.Position.UVW.U,
-                            ThirdBay.Position.UVW.V, ThirdBay.Position.UVW.W, Robot.DefaultArm))
+                            ThirdBay.Position.UVW.V, ThirdBay.Position.UVW.W, arm: Robot.DefaultArm))
                         {
                             throw new Exception($"Failed to linear move outside bay between third bay and {storageBay.Number + 1}");
                         }
                         if (!Robot.LinearMoveInLocal(storageBay.DistanceOutsidePoint.X, storageBay.DistanceOutsidePoint.Y, pts.outsideStorageBayWithZHeightPoint.Z, storageBay.Position.UVW.U,
-                        storageBay.Position.UVW.V, storageBay.Position.UVW.W, Robot.DefaultArm))
+                        storageBay.Position.UVW.V, storageBay.Position.UVW.W, arm: Robot.DefaultArm))
                         {
                             throw new Exception($"Failed to linear move outside bay between third bay and {storageBay.Number + 1}");
                         }
