@@ -523,7 +523,8 @@ namespace EpsonController
             var p = ParsePoint(arg.Split(':')[0], out var cs);
             if (p == null) return Error(1);
             if (zHere) p[2] = FromWorld(cs, Tcp())[2];
-            if (arg.Contains("/R ") || arg.Contains("/L ")) _righty = arg.Contains("/R ");
+            var shoulder = Regex.Match(arg, @"/([RL])(\s|$)");
+            if (shoulder.Success) _righty = shoulder.Groups[1].Value == "R";
             return MoveTo(ToWorld(cs, p));
         }
 

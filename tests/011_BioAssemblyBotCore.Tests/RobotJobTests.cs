@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
 using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.Calibration.Gpio;
 using BioAssemblyBot.Core.Gpio;
@@ -14,6 +15,7 @@ using BioAssemblyBot.Core.Orchestration.General;
 using BioAssemblyBot.Core.Orchestration.HepaFan;
 using BioAssemblyBot.Core.Orchestration.Interfaces;
 using BioAssemblyBot.Core.Orchestration.Movement;
+using BioAssemblyBot.Core.Orchestration.Movement.Speed;
 using BioAssemblyBot.Core.Orchestration.ToolDetectTests;
 using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.Physical.Robots;
@@ -155,6 +157,98 @@ namespace BioAssemblyBot.Core.Tests
             var end = _controller.Pose;
             Assert.Equal(new[] { dx, dy, dz, du }, new[] { end[0] - start[0], end[1] - start[1], end[2] - start[2], end[3] - start[3] }.Select(d => Math.Round(d, 3)));
             Assert.Equal(jog == "joint" ? 30 : 0, _controller.JointRange(4));
+        }
+
+        [Fact]
+        public void MoveHomeTakesTheArmFromAboveTheStageToSafety()
+        {
+            Start();
+            _robot.PrepareToMove();
+            Assert.True(_robot.MoveToPoint(new SixAxisPoint(-50, 0, 200, 0, 0, 180)));
+            // CreateMoveHomeOrchestration, Series400 without leftSide: the return from a non-primary stage, then the plain
+            // move home (the robot is left of the safety point's X + 10)
+            Assert.True(_robot.Position.X < _robot.GetSafety(1).XYZ.X + 10);
+            var token = new OrchestratalToken(new ReturnFromNonPrimaryStagePointListBaseOrchestration(_robot, _events, _physical) { Name = "Go From Pedestal To Primary Stage" });
+            token.Orchestration.Add(new MoveHomeOrchestration(_robot, _events, _physical, null, null, null, true, true));
+
+            _conductor.Process(token);
+
+            Assert.Equal(OrchestratalStatus.Finished, token.Result);
+            Assert.Equal(new double[] { 0, 400, 300 }, _controller.Pose.Take(3));
+        }
+
+        [Fact]
+        public void ToolDetectionFindsTheAmbientToolOnTheArm()
+        {
+            Start();
+            var identified = new ManualResetEventSlim();
+            _physical.RobotToolChanged += (s, e) => identified.Set();
+            _board.SetAnalogInputStateFloat(3, 200); // 2 V on the robot's tool identification input: the ambient tool
+            Assert.True(identified.Wait(5000));
+
+            // CreateCheckRobotToolTypeOrchestration(robot, eventSender, expectedToolType)
+            var token = Run(new CheckRobotToolTypeOrchestration(_physical.Robot, _events, ToolType.Ambient));
+
+            Assert.Equal(OrchestratalStatus.Finished, token.Result);
+        }
+
+        [Fact]
+        public void ServoSelfTestTravelsTheTaughtPointsUntilPausedThenParks()
+        {
+            Start();
+            _calibration.SelfTest.ServoTestStartDelay = 0;
+            var labels = new[] { "Top Right Picture Position", "Top Middle Picture Position", "Top Left Picture Position", "Top Left Plate Corner", "Top Right Plate Corner",
+                "Bottom Right Plate Corner", "Bottom Left Plate Corner", "Plate Center", "Tube Rack Unpipette Pickup", "Tube Rack Pipette Pickup", "Tube Rack Pickup 20ml",
+                "Tube Rack Pickup Uncap", "Thaw Unpipette Pickup", "Thaw Pickup 20ml", "Thaw Pipette Pickup", "1400 / P03 (R-1, C6) Above Bag 6a", "1402 / P03 (R-1, C5) In Bag 5a",
+                "1401 / P03 (R-1C6) In Bag 6a", "1406 / P03 (R-1, C4) Above Bag 4a", "1405 / P03 (R-1, C4) In Bag 4a", "1408 / P03 (R-1, C3) In Bag 3a", "Trash Zone 1",
+                "Trash Zone 2", "Trash Zone 3", "Trash Zone 4", "Trash Approach" };
+            for (var i = 0; i < labels.Length; i++)
+                _controller.TeachPoint(labels[i], -130 + 10 * i, 300, 200, 0, 0, 180);
+            _controller.TeachPoint("121 (A01)", 0, 350, 250, 0, 0, 180);
+            var start = _controller.Pose;
+
+            // CreateServoSelfTestOrchestration(robot, physicalProvider, io, eventSender): a C4 robot takes the 400 test
+            var run = Task.Run(() => Run(new ServoSelfTest400Orchestration(_robot, _physical, _io, _events)));
+            Assert.True(WaitFor(() => _robot.PrintState == PrintStates.Calibration && _controller.Pose[0] != start[0]));
+            _robot.PrintState = PrintStates.Paused;
+
+            Assert.True(run.Wait(20000));
+            Assert.Equal(OrchestratalStatus.Finished, run.Result.Result);
+            Assert.Equal(new double[] { 0, 350, 250 }, _controller.Pose.Take(3));
+            Assert.Equal(PrintStates.Ready, _robot.PrintState);
+        }
+
+        [Fact]
+        public void ResetControllersPowerCyclesTheRobotControllerThroughTheMicrocontroller()
+        {
+            Start();
+            // CreateResetControllerOrchestration(robot, dispenser, eventSender); no dispenser here
+            var token = Run(new ResetControllerOrchestration(_robot, null, _events));
+
+            Assert.Equal(OrchestratalStatus.Finished, token.Result);
+            Assert.Equal(1, _board.RobotControllerResets);
+        }
+
+        [Fact]
+        public void FlipArmTurnsTheShoulderAtTheFlipPosition()
+        {
+            _calibration.PhysicalObjects.Robots[0].RobotType = RobotType.T3; // the four-axis arm takes its flip position from the calibration
+            _calibration.PhysicalObjects.Robots[0].Flip = new RobotFlip { Arm = new RobotFlipArm { Position = new SixAxisPoint(0, 350, 250, 0, 0, 180) } };
+            Start(ModelSeries.Series200ClickWell);
+            _robot.PrepareToMove(); // the flip makes no motor-on of its own
+            _calibration.StorageBays.HighSpeed = _calibration.StorageBays.HighAcceleration = 50; // what the storage-bay speed step sets afterwards
+            Assert.False(_controller.Lefty);
+
+            // CreateFlipArmOrchestration(robot, eventSender, physicalProvider, RobotPartArm.Righty) on a flippable series:
+            // arm-flip speed, go to the flip position on the opposite arm, storage-bay speed
+            var flip = new SpeedOrchestration(_robot, _events, SpeedType.ArmFlip, SpeedSetting.High);
+            flip.Then(new GoOrchestration(_robot, _events, _robot.Robot.Flip.Arm.Position, 1, RobotPartArm.Lefty, optimize: true))
+                .Then(new SpeedOrchestration(_robot, _events, SpeedType.StorageBay, SpeedSetting.High));
+            var token = Run(flip);
+
+            Assert.Equal(OrchestratalStatus.Finished, token.Result);
+            Assert.True(_controller.Lefty);
+            Assert.Equal(new double[] { 0, 350, 250 }, _controller.Pose.Take(3));
         }
     }
 
