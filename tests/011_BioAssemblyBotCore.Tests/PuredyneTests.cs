@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading;
@@ -10,11 +11,18 @@ using BioAssemblyBot.Core.Calibration.Microcontroller;
 using BioAssemblyBot.Core.DispensingTool;
 using BioAssemblyBot.Core.DispensingTool.Puredyne;
 using BioAssemblyBot.Core.Orchestration.Components;
+using BioAssemblyBot.Core.Orchestration.Inject;
 using BioAssemblyBot.Core.Orchestration.MechanicalDispenser;
 using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.Physical.Dispenser;
 using BioAssemblyBot.Core.Provider;
 using BioAssemblyBot.Core.Tests.Tools;
+using BioAssemblyBot.Epson;
+using Calbetor.Data.Injection.Planar;
+using CALBETOR.Core.Geometry;
+using EpsonController;
+using MicrocontrollerStandIn;
+using Newtonsoft.Json;
 using DeviceStandIns;
 using DispenserStandIns;
 using Xunit;
@@ -146,6 +154,82 @@ namespace BioAssemblyBot.Core.Tests
                 Assert.True(rig.Outputs[5]);
                 await dispenser.StopDispensingAsync(0);
                 Assert.False(rig.Outputs[5]);
+            }
+        }
+    }
+
+    /// <summary>
+    /// One planar injection as the factory builds it (CreatePerformPlanarInjectionsOrchestration with a mode and index),
+    /// EpsonParallel on the controller stand-in and the Puredyne tool on the EZ4AXIS stand-in: the needle goes along the
+    /// approach path, over the port, in and out while the tool dispenses, and leaves by the depart path; the dispense
+    /// is stopped once the needle is out, so the axis has advanced by less than the whole volume.
+    /// </summary>
+    [Collection("Calibration file")]
+    public sealed class PlanarInjectionTests
+    {
+        private static readonly string BinFolder = Path.GetDirectoryName(typeof(CalibrationValues).Assembly.Location);
+
+        [Fact]
+        public void OneInjectionRunsTheNeedleThroughThePortWhileTheToolDispenses()
+        {
+            var saved = new[] { Paths.PlanarInjectionCradle, Paths.PlanarInjectionSet }.Select(f => File.Exists(f) ? File.ReadAllText(f) : null).ToArray();
+            Directory.CreateDirectory(Paths.Root);
+            File.WriteAllText(Paths.PlanarInjectionCradle, JsonConvert.SerializeObject(new PlanarInjectionCradleConfiguration
+            {
+                ToolOrientation = new PointUVW(0, 0, 180),
+                InjectionPortStartPoint = new Point3d(400, 0, 100),
+                InjectionPortEndPoint = new Point3d(400, 60, 100),
+                CradleApproachPath = { new SixAxisPoint(new Point3d(400, 0, 300), new PointUVW(0, 0, 180)), new SixAxisPoint(new Point3d(400, 30, 200), new PointUVW(0, 0, 180)) },
+                CradleDepartPath = { new SixAxisPoint(new Point3d(400, 30, 250), new PointUVW(0, 0, 180)), new SixAxisPoint(new Point3d(350, 0, 300), new PointUVW(0, 0, 180)) },
+            }));
+            File.WriteAllText(Paths.PlanarInjectionSet, JsonConvert.SerializeObject(new PlanarInjectionSet
+            {
+                NeedleTipOffset = new Point3d(0, 0, 0), InsertSpeed = 5, InsertAcceleration = 5, WithdrawAcceleration = 5, InjectionAcceleration = 2,
+                Injections = { new PlanarInjection { InsertionPoint = new PointXZ(30, 20), InsertionAngleDegrees = 0, InsertionDepth = 5, InjectionVolume = 1, InjectionRate = 2 } },
+            }));
+            File.WriteAllText(Path.Combine(BinFolder, "calibration_.xml"),
+                File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "calibration_Default.xml")));
+            var writable = CalibrationValues.GetWritableLock();
+            try { CalibrationValues.CommitWritableLock(writable); }
+            finally { CalibrationValues.ReleaseWritableLock(); }
+            var calibration = CalibrationValues.GetReadOnly();
+            try
+            {
+                using (var controller = new EpsonControllerStandIn("secret"))
+                using (var ez = new EzStepperStandIn(new IPEndPoint(IPAddress.Loopback, 0), 4))
+                {
+                    IPEndPoint Local(int port) => new IPEndPoint(IPAddress.Loopback, port);
+                    var robot = new EpsonParallel(Local(controller.RemotePort), "secret", Local(controller.SpelPort), Local(controller.StatusPort),
+                        Local(controller.PointsPort), Local(controller.HealthPort), calibration);
+                    var ready = new ManualResetEventSlim();
+                    robot.ReadyForCommands += (s, e) => ready.Set();
+                    var physical = new PhysicalProvider(robot, new MicrocontrollerBoard(calibration.Channels), null, calibration);
+                    robot.Robot = (Robot)physical.Robot;
+                    Assert.True(ready.Wait(20000), "clients not started");
+                    var until = DateTime.Now.AddSeconds(10);
+                    while (!(robot.StatusOk && robot.PrintState == PrintStates.Ready) && DateTime.Now < until) Thread.Sleep(50);
+                    Assert.True(robot.MoveToSafety()); // the home move
+                    robot.PrintState = PrintStates.Calibration;
+                    var tool = new AmbientPuredyneDispensingTool(new AmbientPuredyneKitBCalibration { Port = ez.Port, TimeoutSeconds = 2 }, robot, new InterfaceFake<IDispenserProvider>().Object);
+                    tool.StartCommunicationThread(physical);
+
+                    var token = new OrchestratalToken(new PerformPlanarInjectionsOrchestration(tool, InjectionSetMode.InjectOne, 0, new InterfaceFake<IEventSender>().Object, robot));
+                    new Conductor().Process(token);
+
+                    Assert.Equal(OrchestratalStatus.Finished, token.Result);
+                    Assert.Equal(new[] { 350.0, 0, 300 }, controller.Pose.Take(3).Select(v => Math.Round(v, 3)));
+                    tool.WaitForReady().Wait();
+                    var position = tool.GetStatus().Position;
+                    Assert.InRange(position, 1, 6865);
+                    Assert.Equal(13733, ez.Setting(1, 3, "V"));
+                    Assert.Equal(PrintStates.Calibration, robot.PrintState);
+                }
+            }
+            finally
+            {
+                var files = new[] { Paths.PlanarInjectionCradle, Paths.PlanarInjectionSet };
+                for (int i = 0; i < 2; i++)
+                    if (saved[i] == null) File.Delete(files[i]); else File.WriteAllText(files[i], saved[i]);
             }
         }
     }
