@@ -252,9 +252,7 @@ namespace BioAssemblyBot.Core.Orchestration.Temperature
 
                     // Check for if StopPrintMinutesBeforeStart has expired
                     TimeSpan timeSpan = DateTime.Now - startTime;
-                    // This compares elapsed milliseconds with the field's minute count, so with a
-                    // value of 5 the loop sets stopped after about 5 ms.
-                    if (timeSpan.TotalMilliseconds > this.delayStopPrintMinutesBeforeStart)
+                    if (timeSpan.TotalMinutes > this.delayStopPrintMinutesBeforeStart)
                         stopped = true;
 
                     // Check for errors
