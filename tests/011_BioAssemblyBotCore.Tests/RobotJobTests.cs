@@ -16,6 +16,7 @@ using BioAssemblyBot.Core.Orchestration.HepaFan;
 using BioAssemblyBot.Core.Orchestration.Interfaces;
 using BioAssemblyBot.Core.Orchestration.Movement;
 using BioAssemblyBot.Core.Orchestration.Movement.Speed;
+using BioAssemblyBot.Core.Orchestration.Temperature;
 using BioAssemblyBot.Core.Orchestration.ToolDetectTests;
 using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.Physical.Robots;
@@ -249,6 +250,22 @@ namespace BioAssemblyBot.Core.Tests
             Assert.Equal(OrchestratalStatus.Finished, token.Result);
             Assert.True(_controller.Lefty);
             Assert.Equal(new double[] { 0, 350, 250 }, _controller.Pose.Take(3));
+        }
+
+        [Fact]
+        public void PrepareTemperaturesWaitsForTheOperatorToResume()
+        {
+            Start();
+            // CreatePrepareTemperaturesOrchestration(robot, physical, eventSender, stageMode: null, stageTemperature: null, printToolTemperatures: null):
+            // nothing to heat, so the temperatures are reached at once and the job waits, paused, for the operator
+            var run = Task.Run(() => Run(new PrepareTemperaturesOrchestration(_robot, _physical, _events, null, null, null)));
+            Assert.True(WaitFor(() => _robot.PrintState == PrintStates.Paused));
+            Thread.Sleep(2000);
+            _robot.RequestResume();
+
+            Assert.True(run.Wait(10000));
+            Assert.Equal(OrchestratalStatus.Finished, run.Result.Result);
+            Assert.Equal(PrintStates.Ready, _robot.PrintState);
         }
     }
 
