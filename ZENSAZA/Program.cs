@@ -16,6 +16,7 @@ using BioAssemblyBot.Core.LinkController;
 using BioAssemblyBot.Core.MotorController;
 using BioAssemblyBot.Core.Orchestration.Components;
 using BioAssemblyBot.Core.Physical;
+using BioAssemblyBot.Core.Physical.Dispenser;
 using BioAssemblyBot.Core.SingleCell;
 using BioAssemblyBot.Core.SingleCellStageProvider;
 using BioAssemblyBot.Core.ToolSensor;
@@ -78,13 +79,16 @@ namespace ZENSAZA
                         retryInterval, toolSensorCalibration.MaxCaptureRetries);
                 toolSensor = new DualCameraToolSensor(cameras, robotProvider, toolSensorCalibration, calibration.Channels, images);
             }
+            // The dispenser the calibration names (none when it has no dispenser section).
+            var dispenser = DispenserFactory.CreateDispenser(calibration, robotProvider);
             var motorEndPoint = EndPoint("MotorControlEndPoint");
-            var physical = new PhysicalProvider(robotProvider, microcontroller, io, calibration, toolSensor: toolSensor,
+            var physical = new PhysicalProvider(robotProvider, microcontroller, io, calibration, dispenser: dispenser, toolSensor: toolSensor,
                 lightHeadController: new OmniCureDigitalLightController(robotProvider, calibration),
                 ringLightController: new CalbetorDigitalLightController(io),
                 motorController: new MotorControllerClient(motorEndPoint.Address.ToString(), motorEndPoint.Port),
                 singleCellProvider: new SingleCellProvider(robotProvider, io, new SingleCellStageProvider()));
             robotProvider.Robot = (Robot)physical.Robot;
+            dispenser?.StartCommunicationThread(physical);
             var conductor = new Conductor();
             var toolProxy = new ToolTcpProxy(calibration.ToolTcpProxy, microcontroller, physical);
 
