@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.Orchestration.Components;
-using BioAssemblyBot.Core.Orchestration.Materials;
+using BioAssemblyBot.Core.Orchestration;
 using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.Provider;
 using BioAssemblyBot.Core.Tests.Tools;
@@ -44,10 +44,7 @@ namespace BioAssemblyBot.Core.Tests
 
             OrchestratalToken Run(double speed)
             {
-                var change = new ProjectMaterialPropertyChange(projectId: project.Object.Id, materialId: material.Material.Id,
-                    property: ProjectMaterialProperty.Speed, newValue: speed);
-                var token = new OrchestratalToken(new SetProjectMaterialPropertyOrchestration(physical: physical, projects: projects.Object,
-                    printer: printer.Object, change: change));
+                var token = OrchestrationFactory.CreateSetProjectMaterialSpeedOrchestration(physical, printer.Object, projects.Object, project.Object.Id, material.Material.Id, speed);
                 new Conductor().Process(token);
                 return token;
             }

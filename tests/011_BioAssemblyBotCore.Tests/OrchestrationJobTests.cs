@@ -5,10 +5,9 @@ using System.Linq;
 using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.Calibration.Gpio;
 using BioAssemblyBot.Core.Gpio;
+using BioAssemblyBot.Core.Orchestration;
 using BioAssemblyBot.Core.Orchestration.Calibration;
 using BioAssemblyBot.Core.Orchestration.Components;
-using BioAssemblyBot.Core.Orchestration.Lights;
-using BioAssemblyBot.Core.Orchestration.Temperature;
 using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.Pressure;
 using MicrocontrollerStandIn;
@@ -17,7 +16,7 @@ using Xunit;
 namespace BioAssemblyBot.Core.Tests
 {
     /// <summary>
-    /// Jobs run as the factory builds them (one orchestration in a token) through a Conductor,
+    /// Jobs created by the OrchestrationFactory and run through a Conductor,
     /// on the shipped calibration, the physical model and the microcontroller board stand-in.
     /// </summary>
     [Collection("Calibration file")]
@@ -54,11 +53,11 @@ namespace BioAssemblyBot.Core.Tests
             _board.Connect();
             var before = _io.Lights;
 
-            var first = new OrchestratalToken(new ToggleLightOrchestration(_board, _io, _physical));
+            var first = OrchestrationFactory.CreateToggleLightOrchestration(_board, _io, _physical);
             _conductor.Process(first);
             var afterFirst = _io.Lights;
             var boardAfterFirst = _board.Lights;
-            var second = new OrchestratalToken(new ToggleLightOrchestration(_board, _io, _physical));
+            var second = OrchestrationFactory.CreateToggleLightOrchestration(_board, _io, _physical);
             _conductor.Process(second);
 
             Assert.Equal(OrchestratalStatus.Finished, first.Result);
@@ -73,7 +72,7 @@ namespace BioAssemblyBot.Core.Tests
         public void ToggleLightIsRefusedWhileTheMicrocontrollerIsNotReady()
         {
             var before = _board.Lights;
-            var token = new OrchestratalToken(new ToggleLightOrchestration(_board, _io, _physical));
+            var token = OrchestrationFactory.CreateToggleLightOrchestration(_board, _io, _physical);
 
             _conductor.Process(token);
 
@@ -85,10 +84,10 @@ namespace BioAssemblyBot.Core.Tests
         [Fact]
         public void SetAirPressureStoresBothLinesInTheCalibration()
         {
-            var token = new OrchestratalToken(new SetAirPressureOrchestration(new RecordingEventSender(), new List<AirLineSetting>
+            var token = OrchestrationFactory.CreateSetAirPressureOrchestration(new RecordingEventSender(), new List<AirLineSetting>
             {
                 new AirLineSetting(0, true, 21.5), new AirLineSetting(1, true, 7.25)
-            }));
+            });
 
             _conductor.Process(token);
 
@@ -101,9 +100,10 @@ namespace BioAssemblyBot.Core.Tests
         [Fact]
         public void GetStorageBayCalibrationsListsTheBaysByNumber()
         {
-            var orchestration = new GetStorageBayCalibrationsOrchestration(_physical);
+            var token = OrchestrationFactory.CreateGetStorageBayCalibrationOrchestration(_physical);
 
-            _conductor.Process(new OrchestratalToken(orchestration));
+            _conductor.Process(token);
+            var orchestration = (GetStorageBayCalibrationsOrchestration)token.Orchestration;
 
             Assert.Equal(OrchestratalStatus.Finished, orchestration.Status);
             Assert.Equal(new[] { 0, 1 }, orchestration.Bays.Select(b => b.Number));
@@ -113,7 +113,7 @@ namespace BioAssemblyBot.Core.Tests
         public void TemperatureShutoffTimeIsSetOnTheBackgroundLane()
         {
             var shutoff = new DateTime(2030, 1, 2, 3, 4, 5);
-            var token = new OrchestratalToken(new SetTemperatureControlShutoffTimeOrchestration(_physical, shutoff));
+            var token = OrchestrationFactory.CreateSetTemperatureControlShutoffTimeOrchestration(_physical, shutoff);
 
             _conductor.Process(token);
 

@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.MotorController;
+using BioAssemblyBot.Core.Orchestration;
 using BioAssemblyBot.Core.Orchestration.Components;
 using BioAssemblyBot.Core.Orchestration.Interfaces;
 using BioAssemblyBot.Core.Orchestration.MechanicalDispenser;
@@ -70,9 +71,8 @@ namespace BioAssemblyBot.Core.Tests
             _gripper.Dispose();
         }
 
-        private static OrchestratalToken Run(IOrchestration orchestration)
+        private static OrchestratalToken Run(OrchestratalToken token)
         {
-            var token = new OrchestratalToken(orchestration);
             new Conductor().Process(token);
             return token;
         }
@@ -80,7 +80,7 @@ namespace BioAssemblyBot.Core.Tests
         [Fact]
         public void GripperPumpPullsAtTheGivenDutyCycleThenStops()
         {
-            var pull = Run(new TissueGripperPumpOrchestration(_robot.Object, _events.Object, TissueGripperPumpOperation.Pull, 0.4));
+            var pull = Run(OrchestrationFactory.CreateTissueGripperPumpOrchestration(_robot.Object, _events.Object, TissueGripperPumpOperation.Pull, 0.4));
 
             Assert.Equal(OrchestratalStatus.Finished, pull.Result);
             Assert.True(_gripper.PumpRunning);
@@ -88,14 +88,14 @@ namespace BioAssemblyBot.Core.Tests
             Assert.Equal(0.4, _gripper.PumpDutyCycle);
             Assert.Equal(10_000, _gripper.PumpFrequency);
 
-            Assert.Equal(OrchestratalStatus.Finished, Run(new TissueGripperPumpOrchestration(_robot.Object, _events.Object, TissueGripperPumpOperation.Stop)).Result);
+            Assert.Equal(OrchestratalStatus.Finished, Run(OrchestrationFactory.CreateTissueGripperPumpOrchestration(_robot.Object, _events.Object, TissueGripperPumpOperation.Stop)).Result);
             Assert.False(_gripper.PumpRunning);
         }
 
         [Fact]
         public void GripperPumpOutsideTheDutyCycleRangeIsRefusedBeforeTheServiceIsCalled()
         {
-            var push = Run(new TissueGripperPumpOrchestration(_robot.Object, _events.Object, TissueGripperPumpOperation.Push, 1.5));
+            var push = Run(OrchestrationFactory.CreateTissueGripperPumpOrchestration(_robot.Object, _events.Object, TissueGripperPumpOperation.Push, 1.5));
 
             Assert.Equal(OrchestratalStatus.Faulted, push.Result);
             Assert.Equal("Duty cycle must be between [0,1].", push.FailureReasons.Single().Message);
@@ -132,14 +132,12 @@ namespace BioAssemblyBot.Core.Tests
                 var physical = new InterfaceFake<IPhysicalProvider>().Set(nameof(IPhysicalProvider.RockerStages), new List<RockerStage> { stage });
                 var positions = new List<double>();
 
-                foreach (var move in new IOrchestration[]
+                foreach (var move in new Func<IEventSender, IPhysicalProvider, OrchestratalToken>[]
                 {
-                    new MoveLeftRockerStagesOrchestration(physical.Object, _events.Object),
-                    new MoveLevelRockerStagesOrchestration(physical.Object, _events.Object),
-                    new MoveRightRockerStagesOrchestration(physical.Object, _events.Object),
+                    OrchestrationFactory.CreateMoveLeftRockerStagesOrchestration, OrchestrationFactory.CreateMoveLevelRockerStagesOrchestration, OrchestrationFactory.CreateMoveRightRockerStagesOrchestration,
                 })
                 {
-                    Assert.Equal(OrchestratalStatus.Finished, Run(move).Result);
+                    Assert.Equal(OrchestratalStatus.Finished, Run(move(_events.Object, physical.Object)).Result);
                     while (await motor.GetIsBusyAsync("M1", 1))
                         await Task.Delay(20);
                     positions.Add(await motor.GetAbsolutePositionAsync("M1", 1));
@@ -168,10 +166,9 @@ namespace BioAssemblyBot.Core.Tests
                     var pipette = new PipetteTriContinentPremierController(new PipetteCalibration { EnablePressureStreaming = true, VolumePerStepIncrement = 0.025 }, rig.Provider.Object, pump.Port);
                     Assert.False((await pipette.InitializeAndHomePipetteAsync()).IsError);
 
-                    var follow = new FollowPipettePathOrchestration(rig.Provider.Object, rig.Physical.Object, _events.Object, pipette, null, null, "Transfer", false);
-                    var token = Run(follow);
+                    var token = Run(OrchestrationFactory.CreateFollowPipettePathOrchestration(rig.Provider.Object, rig.Physical.Object, null, null, null, null, null, _events.Object, pipette, null, null, "Transfer", false, null, null, false));
 
-                    Assert.Equal(ToolType.AmbientPipette, follow.InitialToolType);
+                    Assert.Equal(ToolType.AmbientPipette, ((FollowPipettePathOrchestration)token.Orchestration.Child).InitialToolType);
                     Assert.Equal(OrchestratalStatus.Finished, token.Result);
                     Assert.Equal(2400, await pipette.GetPipettePositionAsync());
                 }
@@ -186,8 +183,8 @@ namespace BioAssemblyBot.Core.Tests
         [Fact]
         public void EnduranceLoopsOfNoMinutesAreRefused()
         {
-            var ul = Run(new UlTestLoopOrchestration(_robot.Object, null, 0));
-            var pxl = Run(new Pxl_TestLoopOrchestration(_robot.Object, null, null, 0));
+            var ul = Run(new OrchestratalToken(new UlTestLoopOrchestration(_robot.Object, null, 0)));
+            var pxl = Run(new OrchestratalToken(new Pxl_TestLoopOrchestration(_robot.Object, null, null, 0)));
 
             Assert.Equal(OrchestratalStatus.Faulted, ul.Result);
             Assert.Equal("durationMinutes is required to be greater than 0", ul.FailureReasons.Single().Message);
@@ -226,9 +223,8 @@ namespace BioAssemblyBot.Core.Tests
                 }) { IsBackground = true };
                 retract.Start();
 
-                var pick = new PickTissueComponentOrchestration(rig.Provider.Object, _events.Object, "boat");
-                pick.Then(new PlaceTissueComponentOrchestration(rig.Provider.Object, string.Empty));
-                var token = Run(pick);
+                var token = Run(OrchestrationFactory.CreateTissueAssemblyOrchestration(rig.Provider.Object, _events.Object, new List<string> { "boat" }, TissueGripperPrimingEnablement.Disabled));
+                var pick = (PickTissueComponentOrchestration)token.Orchestration.Child;
 
                 Assert.Equal(OrchestratalStatus.Finished, token.Result);
                 Assert.True(pick.IsTissueComponentPickSuccess);
@@ -268,7 +264,7 @@ namespace BioAssemblyBot.Core.Tests
                     rig.Provider.On["GetFullPositionAsSixAxisPoint"] = a => new SixAxisPoint(new Point3d(0, 0, 80), new PointUVW(5, 6, 7));
                     rig.Provider.On["MoveToPoint"] = a => { moves.Add((SixAxisPoint)a[0]); return true; };
 
-                    var token = Run(new CleanDispensingTipOrchestration(rig.Provider.Object, _events.Object, RobotPowerLevel.Low, new Point3d(0, 0, 10), -1));
+                    var token = Run(OrchestrationFactory.CreateCleanDispensingTipOrchestration(rig.Provider.Object, _events.Object, rig.Physical.Object, RobotPowerLevel.Low, new Point3d(0, 0, 10), 0));
 
                     Assert.Equal(OrchestratalStatus.Finished, token.Result);
                     Assert.Equal(2, moves.Count);
@@ -291,8 +287,8 @@ namespace BioAssemblyBot.Core.Tests
             var gripperMounted = new ToolRig(ToolType.AmbientTissueGripper);
             var otherToolMounted = new ToolRig(ToolType.Ambient);
 
-            var retrieve = Run(new RetrieveTissueGripperOrchestration(gripperMounted.Provider.Object, gripperMounted.Physical.Object));
-            var store = Run(new StoreTissueGripperOrchestration(otherToolMounted.Provider.Object, otherToolMounted.Physical.Object));
+            var retrieve = Run(OrchestrationFactory.CreateRetrieveTissueGripperOrchestration(gripperMounted.Provider.Object, gripperMounted.Physical.Object));
+            var store = Run(OrchestrationFactory.CreateStoreTissueGripperOrchestration(otherToolMounted.Provider.Object, otherToolMounted.Physical.Object));
 
             Assert.Equal(OrchestratalStatus.Faulted, retrieve.Result);
             Assert.Equal("No ambient tissue gripper detached.", retrieve.FailureReasons.Single().Message);
@@ -323,7 +319,7 @@ namespace BioAssemblyBot.Core.Tests
                     return true;
                 };
 
-                var token = Run(loop(rig.Provider.Object, dispenser));
+                var token = Run(new OrchestratalToken(loop(rig.Provider.Object, dispenser)));
 
                 Assert.Equal(OrchestratalStatus.Faulted, token.Result);
                 Assert.Equal(new double[] { -25, 25, 25, -25, -25, 25, 25, -25 }, shifts);
@@ -358,7 +354,7 @@ namespace BioAssemblyBot.Core.Tests
                         rig.Provider.On[output] = a => { if ((int)a[0] == 98) feed.Add((bool)a[1]); return set(a); };
                     }
 
-                    var token = Run(new ViproDispenseOrchestration(_events.Object, rig.Provider.Object, dispenser, 20, 0, 0.5, 0.1, 1, 0.05));
+                    var token = Run(OrchestrationFactory.CreateViproDispenseOrchestration(rig.Provider.Object, _events.Object, dispenser, 20, 0, 0.5, 0.1, 1, 0.05));
 
                     Assert.Equal(OrchestratalStatus.Finished, token.Result);
                     Assert.StartsWith("/1g", vipro.Program);
@@ -391,9 +387,9 @@ namespace BioAssemblyBot.Core.Tests
                     for (int i = 0; i < 100 && !dispenser.SetPressureAsync(10, 0).Result; i++)
                         Thread.Sleep(100);
 
-                    var down = Run(new PlungerDownOrchestration(rig.Provider.Object, _events.Object, dispenser, 400));
-                    var up = Run(new PlungerUpOrchestration(rig.Provider.Object, _events.Object, dispenser, 100));
-                    var top = Run(new ReturnToTopOrchestration(rig.Provider.Object, _events.Object, dispenser));
+                    var down = Run(OrchestrationFactory.CreatePlungerDownOrchestration(rig.Provider.Object, _events.Object, dispenser, 400));
+                    var up = Run(OrchestrationFactory.CreatePlungerUpOrchestration(rig.Provider.Object, _events.Object, dispenser, 100));
+                    var top = Run(OrchestrationFactory.CreateReturnToTopOrchestration(rig.Provider.Object, _events.Object, dispenser));
 
                     Assert.Equal(OrchestratalStatus.Finished, down.Result);
                     Assert.Equal(OrchestratalStatus.Finished, up.Result);

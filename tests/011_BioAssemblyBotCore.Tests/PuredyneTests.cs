@@ -10,6 +10,7 @@ using BioAssemblyBot.Core.Calibration.Gpio;
 using BioAssemblyBot.Core.Calibration.Microcontroller;
 using BioAssemblyBot.Core.DispensingTool;
 using BioAssemblyBot.Core.DispensingTool.Puredyne;
+using BioAssemblyBot.Core.Orchestration;
 using BioAssemblyBot.Core.Orchestration.Components;
 using BioAssemblyBot.Core.Orchestration.Inject;
 using BioAssemblyBot.Core.Orchestration.MechanicalDispenser;
@@ -68,8 +69,7 @@ namespace BioAssemblyBot.Core.Tests
 
         private OrchestratalToken Run(AmbientPuredyneDispensingTool tool, ToolRig rig, double volume, double rate, DispensingToolDirection direction)
         {
-            // as OrchestrationFactory.CreatePuredyneDispenseOrWithdrawOrchestration builds it
-            var token = new OrchestratalToken(new PuredyneDispenseOrWithdrawOrchestration(tool, _events.Object, rig.Provider.Object, volume, 2, rate, direction, DispensingToolStart.Immediately));
+            var token = OrchestrationFactory.CreatePuredyneDispenseOrWithdrawOrchestration(tool, _events.Object, rig.Provider.Object, volume, 2, rate, direction, DispensingToolStart.Immediately);
             new Conductor().Process(token);
             return token;
         }
@@ -213,7 +213,7 @@ namespace BioAssemblyBot.Core.Tests
                     var tool = new AmbientPuredyneDispensingTool(new AmbientPuredyneKitBCalibration { Port = ez.Port, TimeoutSeconds = 2 }, robot, new InterfaceFake<IDispenserProvider>().Object);
                     tool.StartCommunicationThread(physical);
 
-                    var token = new OrchestratalToken(new PerformPlanarInjectionsOrchestration(tool, InjectionSetMode.InjectOne, 0, new InterfaceFake<IEventSender>().Object, robot));
+                    var token = OrchestrationFactory.CreatePerformSinglePlanarInjectionOrchestration(tool, 0, new InterfaceFake<IEventSender>().Object, robot);
                     new Conductor().Process(token);
 
                     Assert.Equal(OrchestratalStatus.Finished, token.Result);

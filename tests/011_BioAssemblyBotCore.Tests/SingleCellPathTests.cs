@@ -9,6 +9,7 @@ using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.Calibration.SingleCellStageProvider;
 using BioAssemblyBot.Core.Containers;
 using BioAssemblyBot.Core.Gpio;
+using BioAssemblyBot.Core.Orchestration;
 using BioAssemblyBot.Core.Orchestration.Components;
 using BioAssemblyBot.Core.Orchestration.SingleCell;
 using BioAssemblyBot.Core.Orchestration.SingleCell.EventArgs;
@@ -25,7 +26,7 @@ using Xunit;
 namespace BioAssemblyBot.Core.Tests
 {
     /// <summary>
-    /// The single-cell path through the Conductor, built as the factory builds it, with the
+    /// The single-cell path from the OrchestrationFactory through the Conductor, with the
     /// single-cell tool mounted, against the tool and stage stand-ins on 127.0.0.1; the path, plate
     /// and tip station files are put back afterwards.
     /// </summary>
@@ -108,9 +109,9 @@ namespace BioAssemblyBot.Core.Tests
             _stage.Dispose();
         }
 
-        private FollowSingleCellPathOrchestration Follow(SingleCellProvider tool) =>
-            new FollowSingleCellPathOrchestration(_rig.Provider.Object, _rig.Physical.Object, tool, new SingleCellStageProvider.SingleCellStageProvider(),
-                new TipStationData(), new InterfaceFake<IEventSender>().Object, "wells", false, "barcode");
+        private OrchestratalToken Follow(SingleCellProvider tool) =>
+            OrchestrationFactory.CreateFollowSingleCellPathOrchestration(_rig.Provider.Object, _rig.Physical.Object, null, null, null, null, null, null, tool,
+                new SingleCellStageProvider.SingleCellStageProvider(), new TipStationData(), new InterfaceFake<IEventSender>().Object, "wells", false, "barcode");
 
         [Fact]
         public void PathWithoutItsFileIsRefusedBeforeTheRobotMoves()
@@ -118,7 +119,7 @@ namespace BioAssemblyBot.Core.Tests
             File.Delete(Paths.SingleCellPathData);
             var tool = new SingleCellProvider(_rig.Provider.Object, _gpio.Object, null);
 
-            var token = new OrchestratalToken(Follow(tool));
+            var token = Follow(tool);
             new Conductor().Process(token);
 
             Assert.Equal(OrchestratalStatus.Faulted, token.Result);
@@ -146,10 +147,9 @@ namespace BioAssemblyBot.Core.Tests
                         new SingleCellWayPoint { Name = "aside", Action = SingleCellAction.MoveToPosition, Placement = new SingleCellPlacement { X = 0, Y = 50, Z = 70, U = 90, W = 180 } } } } } }
             }));
 
-            var follow = Follow(tool);
+            var token = Follow(tool);
             var wells = new List<WellStatusEventArgs>();
-            follow.OnUpdate += (s, e) => { if (e is WellStatusEventArgs well) wells.Add(well); };
-            var token = new OrchestratalToken(follow);
+            token.Orchestration.Child.OnUpdate += (s, e) => { if (e is WellStatusEventArgs well) wells.Add(well); };
             new Conductor().Process(token);
 
             Assert.Equal(OrchestratalStatus.Finished, token.Result);
