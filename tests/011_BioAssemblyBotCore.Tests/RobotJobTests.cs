@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using BioAssemblyBot.Core.Calibration;
@@ -51,9 +52,7 @@ namespace BioAssemblyBot.Core.Tests
         {
             File.WriteAllText(Path.Combine(BinFolder, "calibration_.xml"),
                 File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "calibration_Default.xml")));
-            var writable = CalibrationValues.GetWritableLock();
-            try { CalibrationValues.CommitWritableLock(writable); }
-            finally { CalibrationValues.ReleaseWritableLock(); }
+            Reload();
             _calibration = CalibrationValues.GetReadOnly();
             _calibration.Channels.OutputDigitalChannels.Add(new OutputDigitalChannel { OutputDigitalEnum = OutputDigitalEnum.HEPAPower, Channel = HepaOutput });
             _calibration.Channels.InputDigitalChannels.Add(new InputDigitalChannel { InputDigitalEnum = InputDigitalEnum.Lights, BitFieldValue = 4 });
@@ -80,7 +79,18 @@ namespace BioAssemblyBot.Core.Tests
             Assert.True(WaitFor(() => _robot.StatusOk && _robot.PrintState == PrintStates.Ready));
         }
 
-        public void Dispose() => _controller.Dispose();
+        public void Dispose()
+        {
+            _controller.Dispose();
+            Reload(); // the next test reads the file again, not the settings changed here
+        }
+
+        private static void Reload()
+        {
+            var writable = CalibrationValues.GetWritableLock();
+            try { CalibrationValues.CommitWritableLock(writable); }
+            finally { CalibrationValues.ReleaseWritableLock(); }
+        }
 
         private OrchestratalToken Run(IOrchestration orchestration)
         {
@@ -198,18 +208,14 @@ namespace BioAssemblyBot.Core.Tests
         {
             Start();
             _calibration.SelfTest.ServoTestStartDelay = 0;
-            var labels = new[] { "Top Right Picture Position", "Top Middle Picture Position", "Top Left Picture Position", "Top Left Plate Corner", "Top Right Plate Corner",
-                "Bottom Right Plate Corner", "Bottom Left Plate Corner", "Plate Center", "Tube Rack Unpipette Pickup", "Tube Rack Pipette Pickup", "Tube Rack Pickup 20ml",
-                "Tube Rack Pickup Uncap", "Thaw Unpipette Pickup", "Thaw Pickup 20ml", "Thaw Pipette Pickup", "1400 / P03 (R-1, C6) Above Bag 6a", "1402 / P03 (R-1, C5) In Bag 5a",
-                "1401 / P03 (R-1C6) In Bag 6a", "1406 / P03 (R-1, C4) Above Bag 4a", "1405 / P03 (R-1, C4) In Bag 4a", "1408 / P03 (R-1, C3) In Bag 3a", "Trash Zone 1",
-                "Trash Zone 2", "Trash Zone 3", "Trash Zone 4", "Trash Approach" };
-            for (var i = 0; i < labels.Length; i++)
+            var job = new ServoSelfTest400Orchestration(_robot, _physical, _io, _events); // CreateServoSelfTestOrchestration: a C4 takes the 400 test
+            var labels = (List<string>)job.GetType().GetMethod("LoadPointsToCheck", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(job, null);
+            for (var i = 0; i < labels.Count; i++) // taught on the controller: the points the test checks for
                 _controller.TeachPoint(labels[i], -130 + 10 * i, 300, 200, 0, 0, 180);
             _controller.TeachPoint("121 (A01)", 0, 350, 250, 0, 0, 180);
             var start = _controller.Pose;
 
-            // CreateServoSelfTestOrchestration(robot, physicalProvider, io, eventSender): a C4 robot takes the 400 test
-            var run = Task.Run(() => Run(new ServoSelfTest400Orchestration(_robot, _physical, _io, _events)));
+            var run = Task.Run(() => Run(job));
             Assert.True(WaitFor(() => _robot.PrintState == PrintStates.Calibration && _controller.Pose[0] != start[0]));
             _robot.PrintState = PrintStates.Paused;
 
