@@ -1,0 +1,156 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using BioAssemblyBot.Core.Calibration;
+using BioAssemblyBot.Core.Calibration.Gpio;
+using BioAssemblyBot.Core.Gpio;
+using BioAssemblyBot.Core.Orchestration;
+using BioAssemblyBot.Core.Orchestration.Components;
+using BioAssemblyBot.Core.Physical;
+using BioAssemblyBot.Core.Provider;
+using BioAssemblyBot.Core.Tests.Tools;
+using BioAssemblyBot.Epson;
+using CALBETOR.Core.Geometry;
+using EpsonController;
+using MicrocontrollerStandIn;
+using Xunit;
+
+namespace BioAssemblyBot.Core.Tests
+{
+    /// <summary>
+    /// Tool and calibration jobs from OrchestrationFactory.Create… through a Conductor, on the shipped calibration
+    /// (Series400): EpsonParallel on the Epson controller stand-in, the microcontroller board, the physical model.
+    /// </summary>
+    [Collection("Calibration file")]
+    public sealed class FactoryJobTests : IDisposable
+    {
+        private static readonly string BinFolder = Path.GetDirectoryName(typeof(CalibrationValues).Assembly.Location);
+        private readonly EpsonControllerStandIn _controller = new EpsonControllerStandIn("secret");
+        private readonly IEventSender _events = new InterfaceFake<IEventSender>().Object;
+        private readonly CalibrationValues _calibration;
+        private MicrocontrollerBoard _board;
+        private EpsonParallel _robot;
+        private PhysicalProvider _physical;
+
+        public FactoryJobTests()
+        {
+            File.WriteAllText(Path.Combine(BinFolder, "calibration_.xml"),
+                File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "calibration_Default.xml")));
+            Reload();
+            _calibration = CalibrationValues.GetReadOnly();
+            _calibration.StorageBays.HighSpeed = _calibration.StorageBays.HighAcceleration = 50; // the shipped file holds no bay speeds
+            _calibration.StorageBays.LowSpeed = _calibration.StorageBays.LowAcceleration = 10;
+            _calibration.StorageBays.IsCalibrated = _calibration.StorageBays.TSlotConnectors = true;
+            _calibration.StorageBays.AmbientToolApproachDepartVerticalDistance = 30;
+            // the shipped file holds no cage box: the arm's reach
+            _calibration.RestrictionBoundaries.BABCageRestrictionBoundary.CalibrationBoundingBox = new CalibrationBoundary(new Point3d(-600, -600, -100), new Point3d(600, 600, 600));
+        }
+
+        /// <summary>Joined as the start joins them; the series is read from the calibration.</summary>
+        private void Start(ModelSeries series = ModelSeries.Series400)
+        {
+            _calibration.Default.ModelSeries = series;
+            IPEndPoint Local(int port) => new IPEndPoint(IPAddress.Loopback, port);
+            _robot = new EpsonParallel(Local(_controller.RemotePort), "secret", Local(_controller.SpelPort), Local(_controller.StatusPort),
+                Local(_controller.PointsPort), Local(_controller.HealthPort), _calibration);
+            var ready = new ManualResetEventSlim();
+            _robot.ReadyForCommands += (s, e) => ready.Set();
+            _board = new MicrocontrollerBoard(_calibration.Channels);
+            _board.Connect();
+            var io = new GpioManager(_robot, _board, _calibration);
+            _physical = new PhysicalProvider(_robot, _board, io, _calibration);
+            _robot.Robot = (Robot)_physical.Robot;
+            _robot.SetGpioManager(io);
+            Assert.True(ready.Wait(20000), "clients not started");
+            var until = DateTime.Now.AddSeconds(10);
+            while (!(_robot.StatusOk && _robot.PrintState == PrintStates.Ready) && DateTime.Now < until) Thread.Sleep(50);
+        }
+
+        public void Dispose()
+        {
+            _controller.Dispose();
+            Reload();
+        }
+
+        private static void Reload()
+        {
+            var writable = CalibrationValues.GetWritableLock();
+            try { CalibrationValues.CommitWritableLock(writable); }
+            finally { CalibrationValues.ReleaseWritableLock(); }
+        }
+
+        private static OrchestratalToken Run(OrchestratalToken token)
+        {
+            new Conductor().Process(token);
+            return token;
+        }
+
+        /// <summary>The tool goes over to the arm (bay) once the quick connector's engage (disengage) line switches on.</summary>
+        private void HandOverOn(int output, int fromInput, int toInput) => new Thread(() =>
+        {
+            while (!_controller.GetOutput(output)) Thread.Sleep(10);
+            _board.SetAnalogInputStateFloat(fromInput, 0);
+            _board.SetAnalogInputStateFloat(toInput, 200);
+        }) { IsBackground = true }.Start();
+
+        private StorageBay Bay(int number) => _physical.StorageBays.Single(b => b.Number == number);
+
+        [Fact]
+        public void SetStorageBayCalibrationTeachesTheRobotPoseToTheBay()
+        {
+            Start();
+            _robot.PrepareToMove();
+            Assert.True(_robot.MoveToPoint(new SixAxisPoint(120, 380, 150, 0, 0, 180)));
+
+            var token = Run(OrchestrationFactory.CreateSetStorageBayCalibrationOrchestration(_robot, _events, _physical, _calibration.StorageBays.Bays, 1));
+
+            Assert.Equal(OrchestratalStatus.Finished, token.Result);
+            var taught = CalibrationValues.GetReadOnly().StorageBays.Bays.Single(b => b.Number == 1).Position;
+            Assert.Equal(new[] { 120.0, 380, 150 }, new[] { taught.XYZ.X, taught.XYZ.Y, taught.XYZ.Z }.Select(v => Math.Round(v, 3)));
+            Assert.Equal(taught.XYZ.X, Bay(1).Position.XYZ.X);
+        }
+
+        [Fact]
+        public void RetrieveToolPicksTheToolFromItsBay()
+        {
+            Start();
+            _board.SetAnalogInputStateFloat(1, 200); // the ambient tool in bay 1 (number 0)
+            Assert.True(_robot.MoveToSafety());
+            HandOverOn(2, 1, 3);
+
+            var token = Run(OrchestrationFactory.CreateRetrieveToolOrchestration(_robot, _events, _physical, null, null, null, null, null, null, Bay(0)));
+
+            Assert.Equal(OrchestratalStatus.Finished, token.Result);
+            Assert.Empty(token.FailureReasons);
+            Assert.True(_robot.IsNear(_robot.GetSafety(0)));
+            Assert.Equal(ToolType.Ambient, _physical.Robot.CurrentTool(false)?.ToolType);
+            Assert.False(Bay(0).HasTool(false));
+        }
+
+        [Fact]
+        public void ReturnToolLeavesTheToolInAnEmptyBay()
+        {
+            // The Series400 return passes bays 3 and 5 (numbers 2 and 4): the shipped file holds two bays.
+            _calibration.StorageBays.Bays = _calibration.StorageBays.Bays.Concat(Enumerable.Range(2, 3).Select(n => new StorageBay { Id = Guid.NewGuid(), Number = n,
+                Type = StorageBayType.Ambient, ContainerType = StorageContainerType.Tool, IsCalibrated = true, Position = new SixAxisPoint(100 * n - 200, 150, 100, 0, 0, 0) })).ToArray();
+            foreach (var bay in _calibration.StorageBays.Bays) // the points the series-400 moves find the nearest bay by
+                bay.Minimums = new StorageBayMinimums { Points = { bay.Position.XYZ } };
+            foreach (var n in new[] { 3, 4, 5 })
+                _calibration.Channels.InputAnalogChannels.Add(new InputAnalogChannel { InputAnalogEnum = InputAnalogEnum.AmbientBayToolIdentification1 - n + 1, Channel = n + 1 });
+            Start();
+            _board.SetAnalogInputStateFloat(3, 200); // the ambient tool on the arm
+            Assert.True(_robot.MoveToSafety());
+            HandOverOn(3, 3, 2);
+
+            var token = Run(OrchestrationFactory.CreateReturnToolOrchestration(_robot, _events, _physical, null, null, null, null, null, null, Bay(1)));
+
+            Assert.Equal(OrchestratalStatus.Finished, token.Result);
+            Assert.Empty(token.FailureReasons);
+            Assert.True(_robot.IsNear(_robot.GetSafety(0)));
+            Assert.False(_physical.Robot.HasTool(false));
+            Assert.Equal(ToolType.Ambient, Bay(1).CurrentTool(false)?.ToolType);
+        }
+    }
+}
