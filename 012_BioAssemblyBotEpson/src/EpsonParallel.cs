@@ -1448,7 +1448,7 @@ namespace BioAssemblyBot.Epson
 
 				try
 				{
-					response = client.SendSpelCommand($"BIT SW({outputNumber})", false);
+					response = client.SendSpelCommand($"BIT OPORT({outputNumber})", false);
 				}
 				catch (Exception ex)
 				{

@@ -390,6 +390,7 @@ namespace EpsonController
 
             // I/O
             if ((m = Regex.Match(u, @"^BIT SW\((\d+)\)$")).Success) return Bit(Input(int.Parse(m.Groups[1].Value)));
+            if ((m = Regex.Match(u, @"^BIT OPORT\((\d+)\)$")).Success) return Bit(GetOutput(int.Parse(m.Groups[1].Value)));
             if ((m = Regex.Match(u, @"^(ON|OFF) (\d+)$")).Success) return SetOutput(int.Parse(m.Groups[2].Value), m.Groups[1].Value == "ON") ? "OK" : Error(1);
             if ((m = Regex.Match(u, @"^OP\((\d+),(ON|OFF|1|0)\)$")).Success)
                 return SetOutput(int.Parse(m.Groups[1].Value), m.Groups[2].Value == "ON" || m.Groups[2].Value == "1") ? "OK" : Error(1);
