@@ -152,5 +152,19 @@ namespace BioAssemblyBot.Core.Tests
             Assert.False(_physical.Robot.HasTool(false));
             Assert.Equal(ToolType.Ambient, Bay(1).CurrentTool(false)?.ToolType);
         }
+
+        [Fact]
+        public void EnduranceLoopsOfNoMinutesAreRefusedAfterTheHomeMove()
+        {
+            Start();
+            var ul = Run(OrchestrationFactory.CreateUlTestLoopOrchestration(_events, _physical, null, null, null, null, null, null, _robot, null, 0));
+            var pxl = Run(OrchestrationFactory.Create2PxlTestLoopOrchestration(_events, _physical, null, null, null, null, null, null, _robot, null, 0));
+
+            Assert.Equal(OrchestratalStatus.Faulted, ul.Result);
+            Assert.Equal("durationMinutes is required to be greater than 0", ul.FailureReasons.Single().Message);
+            Assert.Equal(OrchestratalStatus.Faulted, pxl.Result);
+            Assert.Equal("durationMinutes is required to be greater than 0", pxl.FailureReasons.Single().Message);
+            Assert.True(_robot.IsNear(_robot.GetSafety(0)));
+        }
     }
 }

@@ -181,18 +181,6 @@ namespace BioAssemblyBot.Core.Tests
         }
 
         [Fact]
-        public void EnduranceLoopsOfNoMinutesAreRefused()
-        {
-            var ul = Run(new OrchestratalToken(new UlTestLoopOrchestration(_robot.Object, null, 0)));
-            var pxl = Run(new OrchestratalToken(new Pxl_TestLoopOrchestration(_robot.Object, null, null, 0)));
-
-            Assert.Equal(OrchestratalStatus.Faulted, ul.Result);
-            Assert.Equal("durationMinutes is required to be greater than 0", ul.FailureReasons.Single().Message);
-            Assert.Equal(OrchestratalStatus.Faulted, pxl.Result);
-            Assert.Equal("durationMinutes is required to be greater than 0", pxl.FailureReasons.Single().Message);
-        }
-
-        [Fact]
         public void TissueComponentIsPickedFromTheBoatAndPlacedOnTheMandrel()
         {
             using (var workstation = new Workstation(TissueGripper.FreePort()) { BoatState = "TipSoaked", BoatPosition = "Picking" })
