@@ -163,9 +163,9 @@ namespace BioAssemblyBot.Core.Orchestration
                         // the run order: check, home, flip, return, retrieve, flip back, home.
                         orchestration.Add(movehome);
 
-                        // The arm is moved and flipped to EndOfArm before the bays are approached;
-                        // the bay steps after it all address Arm1.
-                        var shuffle_to_clickwell = CreateMoveToAndFlipArmOrchestration(robot, eventSender, physicalProvider, RobotPartArm.All).Orchestration;
+                        // The arm is moved on the left arm and flipped before the bays are approached
+                        // (as the retrieve does); the bay steps after it all address the right arm.
+                        var shuffle_to_clickwell = CreateMoveToAndFlipArmOrchestration(robot, eventSender, physicalProvider, RobotPartArm.Lefty).Orchestration;
                         movehome.Add(shuffle_to_clickwell);
 
                         // The escape point takes no rollback of its own; if it is rolled back, the
