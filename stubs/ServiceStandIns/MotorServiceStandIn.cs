@@ -1,5 +1,5 @@
 // Stand-in for the motor control REST service (MotorControllerClient, part 011): /Motor/OEM/<Op>/<device>/<axis>/...
-// Ping, IsBusy, GetPosition (GET); Home, SetVelocity, SetRunCurrent, MoveAbsolute (POST). Each device/axis keeps
+// Ping, IsBusy, GetPosition (GET, in the unit of the axis's last absolute move); Home, SetVelocity, SetRunCurrent, MoveAbsolute (POST). Each device/axis keeps
 // its position, velocity and run current; a move runs at the axis velocity and the axis is busy until it ends.
 // Unknown devices or bad values answer an error body (Message, ExceptionMessage) as the client reads it.
 using System;
@@ -17,6 +17,7 @@ namespace ServiceStandIns
         private sealed class Axis
         {
             public double From, To, Velocity = 10000, RunCurrent;   // steps, steps/s
+            public bool Millimeters;                                  // the unit of the last absolute move, in which the position is read
             public DateTime Start, End;
             public double Position => DateTime.UtcNow >= End ? To : From + (To - From) * (DateTime.UtcNow - Start).TotalSeconds / (End - Start).TotalSeconds;
             public bool Busy => DateTime.UtcNow < End;
@@ -51,7 +52,7 @@ namespace ServiceStandIns
                     case "IsBusy" when !post:
                         return axis.Busy ? "true" : "false";
                     case "GetPosition" when !post:
-                        return Text(axis.Position);
+                        return Text(axis.Millimeters ? axis.Position / StepsPerMillimeter : axis.Position);
                     case "Home" when post:
                         return Move(axis, 0) ? "true" : Error(409, "axis is busy", out status);
                     case "SetVelocity" when post && parts.Length >= 7:
@@ -64,9 +65,10 @@ namespace ServiceStandIns
                         axis.RunCurrent = Number(parts[5]);
                         return string.Empty;
                     case "MoveAbsolute" when post && parts.Length >= 7:
-                        double target = Number(parts[5]) * (parts[6] == "millimeters" ? StepsPerMillimeter : 1);
-                        if (!Move(axis, target))
+                        bool millimeters = parts[6] == "millimeters";
+                        if (!Move(axis, Number(parts[5]) * (millimeters ? StepsPerMillimeter : 1)))
                             return Error(409, "axis is busy", out status);
+                        axis.Millimeters = millimeters;
                         return Text(Number(parts[5]));
                 }
             }

@@ -24,7 +24,7 @@ namespace BioAssemblyBot.Core.Tests
             Assert.True(await motor.GetIsBusyAsync("EZ1", 1));
             while (await motor.GetIsBusyAsync("EZ1", 1))
                 await Task.Delay(50);
-            Assert.Equal(500, await motor.GetAbsolutePositionAsync("EZ1", 1));
+            Assert.Equal(5, await motor.GetAbsolutePositionAsync("EZ1", 1));
             Assert.True(await motor.HomeAsync("EZ1", 1));
         }
 
