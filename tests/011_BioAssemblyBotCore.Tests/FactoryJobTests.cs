@@ -5,16 +5,19 @@ using System.Net;
 using System.Threading;
 using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.Calibration.Gpio;
+using BioAssemblyBot.Core.Calibration.Identification;
 using BioAssemblyBot.Core.Gpio;
 using BioAssemblyBot.Core.Orchestration;
 using BioAssemblyBot.Core.Orchestration.Components;
 using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.Provider;
+using BioAssemblyBot.Core.Scanning;
 using BioAssemblyBot.Core.Tests.Tools;
 using BioAssemblyBot.Epson;
 using CALBETOR.Core.Geometry;
 using EpsonController;
 using MicrocontrollerStandIn;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace BioAssemblyBot.Core.Tests
@@ -87,13 +90,27 @@ namespace BioAssemblyBot.Core.Tests
             return token;
         }
 
-        /// <summary>The tool goes over to the arm (bay) once the quick connector's engage (disengage) line switches on.</summary>
-        private void HandOverOn(int output, int fromInput, int toInput) => new Thread(() =>
+        /// <summary>In turn, the tool goes from one identification input to another once the quick connector's engage (2) or disengage (3) line switches on.</summary>
+        private void HandOver(float volts, params (int Output, int From, int To)[] steps) => new Thread(() =>
         {
-            while (!_controller.GetOutput(output)) Thread.Sleep(10);
-            _board.SetAnalogInputStateFloat(fromInput, 0);
-            _board.SetAnalogInputStateFloat(toInput, 200);
+            foreach (var step in steps)
+            {
+                while (!_controller.GetOutput(step.Output)) Thread.Sleep(10);
+                _board.SetAnalogInputStateFloat(step.From, 0);
+                _board.SetAnalogInputStateFloat(step.To, volts);
+            }
         }) { IsBackground = true }.Start();
+
+        /// <summary>The Series400 return passes bays 3 and 5 (numbers 2 and 4): the shipped file holds two bays.</summary>
+        private void FiveBays()
+        {
+            _calibration.StorageBays.Bays = _calibration.StorageBays.Bays.Concat(Enumerable.Range(2, 3).Select(n => new StorageBay { Id = Guid.NewGuid(), Number = n,
+                Type = StorageBayType.Ambient, ContainerType = StorageContainerType.Tool, IsCalibrated = true, Position = new SixAxisPoint(100 * n - 200, 150, 100, 0, 0, 0) })).ToArray();
+            foreach (var bay in _calibration.StorageBays.Bays) // the points the series-400 moves find the nearest bay by
+                bay.Minimums = new StorageBayMinimums { Points = { bay.Position.XYZ } };
+            foreach (var n in new[] { 3, 4, 5 })
+                _calibration.Channels.InputAnalogChannels.Add(new InputAnalogChannel { InputAnalogEnum = InputAnalogEnum.AmbientBayToolIdentification1 - n + 1, Channel = n + 1 });
+        }
 
         private StorageBay Bay(int number) => _physical.StorageBays.Single(b => b.Number == number);
 
@@ -118,7 +135,7 @@ namespace BioAssemblyBot.Core.Tests
             Start();
             _board.SetAnalogInputStateFloat(1, 200); // the ambient tool in bay 1 (number 0)
             Assert.True(_robot.MoveToSafety());
-            HandOverOn(2, 1, 3);
+            HandOver(200, (2, 1, 3));
 
             var token = Run(OrchestrationFactory.CreateRetrieveToolOrchestration(_robot, _events, _physical, null, null, null, null, null, null, Bay(0)));
 
@@ -132,17 +149,11 @@ namespace BioAssemblyBot.Core.Tests
         [Fact]
         public void ReturnToolLeavesTheToolInAnEmptyBay()
         {
-            // The Series400 return passes bays 3 and 5 (numbers 2 and 4): the shipped file holds two bays.
-            _calibration.StorageBays.Bays = _calibration.StorageBays.Bays.Concat(Enumerable.Range(2, 3).Select(n => new StorageBay { Id = Guid.NewGuid(), Number = n,
-                Type = StorageBayType.Ambient, ContainerType = StorageContainerType.Tool, IsCalibrated = true, Position = new SixAxisPoint(100 * n - 200, 150, 100, 0, 0, 0) })).ToArray();
-            foreach (var bay in _calibration.StorageBays.Bays) // the points the series-400 moves find the nearest bay by
-                bay.Minimums = new StorageBayMinimums { Points = { bay.Position.XYZ } };
-            foreach (var n in new[] { 3, 4, 5 })
-                _calibration.Channels.InputAnalogChannels.Add(new InputAnalogChannel { InputAnalogEnum = InputAnalogEnum.AmbientBayToolIdentification1 - n + 1, Channel = n + 1 });
+            FiveBays();
             Start();
             _board.SetAnalogInputStateFloat(3, 200); // the ambient tool on the arm
             Assert.True(_robot.MoveToSafety());
-            HandOverOn(3, 3, 2);
+            HandOver(200, (3, 3, 2));
 
             var token = Run(OrchestrationFactory.CreateReturnToolOrchestration(_robot, _events, _physical, null, null, null, null, null, null, Bay(1)));
 
@@ -164,6 +175,33 @@ namespace BioAssemblyBot.Core.Tests
             Assert.Equal("durationMinutes is required to be greater than 0", ul.FailureReasons.Single().Message);
             Assert.Equal(OrchestratalStatus.Faulted, pxl.Result);
             Assert.Equal("durationMinutes is required to be greater than 0", pxl.FailureReasons.Single().Message);
+            Assert.True(_robot.IsNear(_robot.GetSafety(0)));
+        }
+
+        [Fact]
+        public void HeightMapScanFetchesTheSensorScansTheStageAndReturnsIt()
+        {
+            _calibration.Identification.Tools.Add(new ToolIdentification(ToolType.DisplacementSensor, 4, 0.5f, 0.25f));
+            _calibration.PhysicalObjects.Tools = _calibration.PhysicalObjects.Tools.Concat(new[] { new Tool { ToolType = ToolType.DisplacementSensor, Identifier = Guid.NewGuid() } }).ToArray();
+            _calibration.Channels.InputDigitalChannels.Add(new InputDigitalChannel { InputDigitalEnum = InputDigitalEnum.DisplacementQ2, BitFieldValue = 8 });
+            _calibration.TipToStageOffset.PointOnStage = new Point3d(0, 0, 3);
+            FiveBays();
+            Start();
+            _board.SetAnalogInputStateFloat(1, 400); // the displacement sensor in bay 1
+            Assert.True(_robot.MoveToSafety());
+            HandOver(400, (2, 1, 3), (3, 3, 1));
+            var sensor = new InterfaceFake<IDisplacementProvider>();
+            sensor.On["NextDistanceAfter"] = a => _controller.Pose[2] - 100; // a flat stage at Z 100
+            var file = Path.Combine(Path.GetTempPath(), "scan-" + Guid.NewGuid() + ".json");
+
+            var token = Run(OrchestrationFactory.CreateAcquireHeightMapOrchestration(_events, _robot, sensor.Object, _physical, null, null, null, null, null, null,
+                _physical.Stages.First(), null, 0, 0, 2, 2, 150, 1, false, 0, 0, 0, file));
+
+            Assert.Equal(OrchestratalStatus.Finished, token.Result);
+            var scan = JsonConvert.DeserializeObject<ScanData>(File.ReadAllText(file));
+            File.Delete(file);
+            Assert.Equal(new double[] { 50, 50, 50, 50 }, scan.Values.Select(v => v.Distance));
+            Assert.Equal(ToolType.DisplacementSensor, Bay(0).CurrentTool(false)?.ToolType);
             Assert.True(_robot.IsNear(_robot.GetSafety(0)));
         }
     }
