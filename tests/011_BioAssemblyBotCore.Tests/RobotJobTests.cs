@@ -9,16 +9,8 @@ using System.Threading.Tasks;
 using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.Calibration.Gpio;
 using BioAssemblyBot.Core.Gpio;
-using BioAssemblyBot.Core.Orchestration.Brakes;
+using BioAssemblyBot.Core.Orchestration;
 using BioAssemblyBot.Core.Orchestration.Components;
-using BioAssemblyBot.Core.Orchestration.Demo._400;
-using BioAssemblyBot.Core.Orchestration.General;
-using BioAssemblyBot.Core.Orchestration.HepaFan;
-using BioAssemblyBot.Core.Orchestration.Interfaces;
-using BioAssemblyBot.Core.Orchestration.Movement;
-using BioAssemblyBot.Core.Orchestration.Movement.Speed;
-using BioAssemblyBot.Core.Orchestration.Temperature;
-using BioAssemblyBot.Core.Orchestration.ToolDetectTests;
 using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.Physical.Robots;
 using BioAssemblyBot.Core.Provider;
@@ -31,8 +23,8 @@ using Xunit;
 namespace BioAssemblyBot.Core.Tests
 {
     /// <summary>
-    /// Robot jobs built as OrchestrationFactory.Create… builds them (the factory is not in the build yet), run through a
-    /// Conductor on the shipped calibration: the Epson controller stand-in behind EpsonParallel, the microcontroller board.
+    /// Robot jobs from OrchestrationFactory.Create… run through a Conductor on the shipped calibration: the Epson
+    /// controller stand-in behind EpsonParallel, the microcontroller board.
     /// </summary>
     [Collection("Calibration file")]
     public sealed class RobotJobTests : IDisposable
@@ -92,9 +84,8 @@ namespace BioAssemblyBot.Core.Tests
             finally { CalibrationValues.ReleaseWritableLock(); }
         }
 
-        private OrchestratalToken Run(IOrchestration orchestration)
+        private OrchestratalToken Run(OrchestratalToken token)
         {
-            var token = new OrchestratalToken(orchestration);
             _conductor.Process(token);
             return token;
         }
@@ -110,18 +101,18 @@ namespace BioAssemblyBot.Core.Tests
         public void HepaFanSwitchesTheFanOutputOnTheController()
         {
             Start();
-            var token = Run(new HepaFanOrchestration(_robot)); // CreateHepaFanOrchestration(robotProvider)
-
-            Assert.Equal(OrchestratalStatus.Finished, token.Result);
-            Assert.True(_controller.GetOutput(HepaOutput));
+            foreach (var on in new[] { true, false }) // the job toggles the fan: on, then off again
+            {
+                Assert.Equal(OrchestratalStatus.Finished, Run(OrchestrationFactory.CreateHepaFanOrchestration(_robot)).Result);
+                Assert.Equal(on, _controller.GetOutput(HepaOutput));
+            }
         }
 
         [Fact]
         public void JointBrakeReleasesOneJointWithTheMotorOff()
         {
             Start();
-            // CreateJointBrakeOrchestration(robot, eventSender, jointIndex, status)
-            var token = Run(new SetJointBrakeOrchestration(_robot, _events, 1, false));
+            var token = Run(OrchestrationFactory.CreateJointBrakeOrchestration(_robot, _events, 1, false));
 
             Assert.Equal(OrchestratalStatus.Finished, token.Result);
             Assert.Empty(token.FailureReasons);
@@ -136,7 +127,7 @@ namespace BioAssemblyBot.Core.Tests
             _controller.SetEmergencyStop(true);
             Assert.True(WaitFor(() => !_robot.StatusOk));
 
-            var token = Run(new SetJointBrakeOrchestration(_robot, _events, 1, false));
+            var token = Run(OrchestrationFactory.CreateJointBrakeOrchestration(_robot, _events, 1, false));
 
             Assert.Equal(OrchestratalStatus.Faulted, token.Result);
             Assert.Equal("Robot is not ok", token.FailureReasons.Single().Message);
@@ -153,16 +144,10 @@ namespace BioAssemblyBot.Core.Tests
         {
             Start();
             var start = _controller.Pose;
-            IOrchestration job;
-            switch (jog)
-            {
-                case "relative": job = new RelativeMoveOrchestration(_robot, _events, _physical, new Point3d(10, 0, -20)); break; // CreateRelativeMovementOrchestration
-                case "linear": job = new LinearMoveOrchestration(_robot, _events, new Point3d(start[0], start[1] + 30, start[2] + 15)); break; // CreateLinearMovementOrchestration
-                case "joint": job = new RotateJointOrchestration(_robot, _events, 4, 30); break; // CreateRotateJointOrchestration
-                default: job = new RelativeToolRotationOrchestration(_robot, _events, 0, 0, 15); break; // CreateRelativeToolRotationOrchestration
-            }
-
-            var token = Run(job);
+            var token = Run(jog == "relative" ? OrchestrationFactory.CreateRelativeMovementOrchestration(_robot, _events, _physical, new Point3d(10, 0, -20))
+                : jog == "linear" ? OrchestrationFactory.CreateLinearMovementOrchestration(_robot, _events, _physical, new Point3d(start[0], start[1] + 30, start[2] + 15))
+                : jog == "joint" ? OrchestrationFactory.CreateRotateJointOrchestration(_robot, _events, 4, 30)
+                : OrchestrationFactory.CreateRelativeToolRotationOrchestration(_robot, _events, 0, 0, 15));
 
             Assert.Equal(OrchestratalStatus.Finished, token.Result);
             var end = _controller.Pose;
@@ -176,13 +161,9 @@ namespace BioAssemblyBot.Core.Tests
             Start();
             _robot.PrepareToMove();
             Assert.True(_robot.MoveToPoint(new SixAxisPoint(-50, 0, 200, 0, 0, 180)));
-            // CreateMoveHomeOrchestration, Series400 without leftSide: the return from a non-primary stage, then the plain
-            // move home (the robot is left of the safety point's X + 10)
-            Assert.True(_robot.Position.X < _robot.GetSafety(1).XYZ.X + 10);
-            var token = new OrchestratalToken(new ReturnFromNonPrimaryStagePointListBaseOrchestration(_robot, _events, _physical) { Name = "Go From Pedestal To Primary Stage" });
-            token.Orchestration.Add(new MoveHomeOrchestration(_robot, _events, _physical, null, null, null, true, true));
+            Assert.True(_robot.Position.X < _robot.GetSafety(1).XYZ.X + 10); // Series400: left of safety X + 10 takes the plain move home
 
-            _conductor.Process(token);
+            var token = Run(OrchestrationFactory.CreateMoveHomeOrchestration(_robot, _events, _physical, null, null, null, null, null, null));
 
             Assert.Equal(OrchestratalStatus.Finished, token.Result);
             Assert.Equal(new double[] { 0, 400, 300 }, _controller.Pose.Take(3));
@@ -197,8 +178,7 @@ namespace BioAssemblyBot.Core.Tests
             _board.SetAnalogInputStateFloat(3, 200); // 2 V on the robot's tool identification input: the ambient tool
             Assert.True(identified.Wait(5000));
 
-            // CreateCheckRobotToolTypeOrchestration(robot, eventSender, expectedToolType)
-            var token = Run(new CheckRobotToolTypeOrchestration(_physical.Robot, _events, ToolType.Ambient));
+            var token = Run(OrchestrationFactory.CreateCheckRobotToolTypeOrchestration(_physical.Robot, _events, ToolType.Ambient));
 
             Assert.Equal(OrchestratalStatus.Finished, token.Result);
         }
@@ -208,8 +188,8 @@ namespace BioAssemblyBot.Core.Tests
         {
             Start();
             _calibration.SelfTest.ServoTestStartDelay = 0;
-            var job = new ServoSelfTest400Orchestration(_robot, _physical, _io, _events); // CreateServoSelfTestOrchestration: a C4 takes the 400 test
-            var labels = (List<string>)job.GetType().GetMethod("LoadPointsToCheck", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(job, null);
+            var job = OrchestrationFactory.CreateServoSelfTestOrchestration(_robot, _physical, _io, _events);
+            var labels = (List<string>)job.Orchestration.GetType().GetMethod("LoadPointsToCheck", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(job.Orchestration, null);
             for (var i = 0; i < labels.Count; i++) // taught on the controller: the points the test checks for
                 _controller.TeachPoint(labels[i], -130 + 10 * i, 300, 200, 0, 0, 180);
             _controller.TeachPoint("121 (A01)", 0, 350, 250, 0, 0, 180);
@@ -229,8 +209,7 @@ namespace BioAssemblyBot.Core.Tests
         public void ResetControllersPowerCyclesTheRobotControllerThroughTheMicrocontroller()
         {
             Start();
-            // CreateResetControllerOrchestration(robot, dispenser, eventSender); no dispenser here
-            var token = Run(new ResetControllerOrchestration(_robot, null, _events));
+            var token = Run(OrchestrationFactory.CreateResetControllerOrchestration(_robot, null, _events)); // no dispenser here
 
             Assert.Equal(OrchestratalStatus.Finished, token.Result);
             Assert.Equal(1, _board.RobotControllerResets);
@@ -246,12 +225,7 @@ namespace BioAssemblyBot.Core.Tests
             _calibration.StorageBays.HighSpeed = _calibration.StorageBays.HighAcceleration = 50; // what the storage-bay speed step sets afterwards
             Assert.False(_controller.Lefty);
 
-            // CreateFlipArmOrchestration(robot, eventSender, physicalProvider, RobotPartArm.Righty) on a flippable series:
-            // arm-flip speed, go to the flip position on the opposite arm, storage-bay speed
-            var flip = new SpeedOrchestration(_robot, _events, SpeedType.ArmFlip, SpeedSetting.High);
-            flip.Then(new GoOrchestration(_robot, _events, _robot.Robot.Flip.Arm.Position, 1, RobotPartArm.Lefty, optimize: true))
-                .Then(new SpeedOrchestration(_robot, _events, SpeedType.StorageBay, SpeedSetting.High));
-            var token = Run(flip);
+            var token = Run(OrchestrationFactory.CreateFlipArmOrchestration(_robot, _events, _physical, RobotPartArm.Righty)); // flips to the opposite arm
 
             Assert.Equal(OrchestratalStatus.Finished, token.Result);
             Assert.True(_controller.Lefty);
@@ -262,9 +236,8 @@ namespace BioAssemblyBot.Core.Tests
         public void PrepareTemperaturesWaitsForTheOperatorToResume()
         {
             Start();
-            // CreatePrepareTemperaturesOrchestration(robot, physical, eventSender, stageMode: null, stageTemperature: null, printToolTemperatures: null):
             // nothing to heat, so the temperatures are reached at once and the job waits, paused, for the operator
-            var run = Task.Run(() => Run(new PrepareTemperaturesOrchestration(_robot, _physical, _events, null, null, null)));
+            var run = Task.Run(() => Run(OrchestrationFactory.CreatePrepareTemperaturesOrchestration(_robot, _physical, _events, null, null, null)));
             Assert.True(WaitFor(() => _robot.PrintState == PrintStates.Paused));
             Thread.Sleep(2000);
             _robot.RequestResume();
