@@ -81,6 +81,8 @@ namespace EpsonController
         public int ErrorCode { get { lock (_lock) return _errorCode; } }
         // What the operator sees on the controller: the tool centre point in world, the shoulder, brakes, joint ranges.
         public double[] Pose { get { lock (_lock) return Tcp(); } }
+        public double[] Flange { get { lock (_lock) return (double[])_flange.Clone(); } }
+        public double[] ToolOffset(int tool) { lock (_lock) return _tools.TryGetValue(tool, out var t) ? (double[])t.Clone() : null; }
         public bool Lefty { get { lock (_lock) return !_righty; } }
         public bool Brake(int joint) { lock (_lock) return _brakes[joint - 1]; }
         public double JointRange(int joint) { lock (_lock) return _jointRange[joint - 1]; }
