@@ -166,5 +166,23 @@ namespace BioAssemblyBot.Core.Tests
             for (int i = 0; i < 3; i++) Assert.InRange(measured[i], Tip[i] - 0.1, Tip[i] + 0.1);
             Assert.True(_robot.IsNear(_robot.GetSafety(0)));
         }
+
+        [Fact]
+        public void SetToolSensorPoseStoresThePoseThatCentresTheTip()
+        {
+            var sensor = Start();
+            var flangeOffset = TipInWorld(new double[] { 0, 0, 0, -112.5, 0, -180 }); // the tip from the flange at the default orientation
+            var centred = Enumerable.Range(0, 3).Select(i => Sensor[i] - flangeOffset[i]).ToArray();
+            _robot.PrepareToMove();
+            Assert.True(_robot.MoveToPoint(new SixAxisPoint(centred[0] + 1.2, centred[1] - 0.8, centred[2] + 1.5, -112.5f, 0, -180))); // jogged into the sensor by eye
+
+            var token = Run(OrchestrationFactory.CreateSetToolSensorPoseOrchestration(_events, _robot, _physical, _io, sensor, ToolSensorOrientation.First));
+
+            Assert.Empty(token.FailureReasons.Select(f => f.Message));
+            Assert.Equal(OrchestratalStatus.Finished, token.Result);
+            var pose = CalibrationValues.GetReadOnly().ToolSensor.SamplingPoints.Single(p => p.ToolType == ToolType.Ambient && p.Orientation == ToolSensorOrientation.First).Pose;
+            for (int i = 0; i < 3; i++) Assert.InRange(new[] { pose.XYZ.X, pose.XYZ.Y, pose.XYZ.Z }[i], centred[i] - 0.1, centred[i] + 0.1);
+            Assert.Equal(-112.5, (double)pose.UVW.U, 3);
+        }
     }
 }
