@@ -181,10 +181,10 @@ namespace BioAssemblyBot.Core.Orchestration
         public static OrchestratalToken CreateCalibrateTemperatureBiasOrchestration(IRobotProvider robot, IEventSender eventSender,
             IPhysicalProvider physicalProvider, IBioStorageBotController bioStorageBotController, IGantryController gantryController, IImagerController imagerController, IIncubatorController incubatorController, IMicroscopeController microscopeController, IPipetteController pipette8ChannelController, IMicrocontroller microcontroller, IGpioManager io, EventHandler<EventArgs> outputHandler)
         {
-            // Only bays that are movable, not yet calibrated, and neither impounded nor
-            // observation bays are calibrated. If all bays are fixed or calibrated, the method
+            // Only bays that are movable, calibrated (the retrieve refuses a bay that is not), and
+            // neither impounded nor observation bays are calibrated. If no bay is left, the method
             // returns null.
-            var temperatureBays = physicalProvider.TemperatureStorageBays.ToList().Where(o => !o.IsFixed && !o.IsCalibrated && !o.IsImpoundedBay && !o.IsObservationBay).ToList();
+            var temperatureBays = physicalProvider.TemperatureStorageBays.ToList().Where(o => !o.IsFixed && o.IsCalibrated && !o.IsImpoundedBay && !o.IsObservationBay).ToList();
 
             var orchestrations = new List<OrchestratalToken>();
 
