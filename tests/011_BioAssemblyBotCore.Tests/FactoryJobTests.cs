@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -6,12 +7,16 @@ using System.Threading;
 using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.Calibration.Gpio;
 using BioAssemblyBot.Core.Calibration.Identification;
+using BioAssemblyBot.Core.Calibration.RingLight;
+using BioAssemblyBot.Core.Calibration.Temperature;
 using BioAssemblyBot.Core.Gpio;
+using BioAssemblyBot.Core.LightController.CALBETOR;
 using BioAssemblyBot.Core.Orchestration;
 using BioAssemblyBot.Core.Orchestration.Components;
 using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.Provider;
 using BioAssemblyBot.Core.Scanning;
+using BioAssemblyBot.Core.Temperature;
 using BioAssemblyBot.Core.Tests.Tools;
 using BioAssemblyBot.Epson;
 using CALBETOR.Core.Geometry;
@@ -32,16 +37,23 @@ namespace BioAssemblyBot.Core.Tests
         private static readonly string BinFolder = Path.GetDirectoryName(typeof(CalibrationValues).Assembly.Location);
         private readonly EpsonControllerStandIn _controller = new EpsonControllerStandIn("secret");
         private readonly IEventSender _events = new InterfaceFake<IEventSender>().Object;
-        private readonly CalibrationValues _calibration;
+        private CalibrationValues _calibration;
         private MicrocontrollerBoard _board;
         private EpsonParallel _robot;
         private PhysicalProvider _physical;
+        private GpioManager _io;
 
         public FactoryJobTests()
         {
             File.WriteAllText(Path.Combine(BinFolder, "calibration_.xml"),
                 File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "calibration_Default.xml")));
             Reload();
+            Prepare();
+        }
+
+        /// <summary>Read the calibration file; set in memory what the shipped file lacks.</summary>
+        private void Prepare()
+        {
             _calibration = CalibrationValues.GetReadOnly();
             _calibration.StorageBays.HighSpeed = _calibration.StorageBays.HighAcceleration = 50; // the shipped file holds no bay speeds
             _calibration.StorageBays.LowSpeed = _calibration.StorageBays.LowAcceleration = 10;
@@ -62,8 +74,8 @@ namespace BioAssemblyBot.Core.Tests
             _robot.ReadyForCommands += (s, e) => ready.Set();
             _board = new MicrocontrollerBoard(_calibration.Channels);
             _board.Connect();
-            var io = new GpioManager(_robot, _board, _calibration);
-            _physical = new PhysicalProvider(_robot, _board, io, _calibration);
+            var io = _io = new GpioManager(_robot, _board, _calibration);
+            _physical = new PhysicalProvider(_robot, _board, io, _calibration, ringLightController: new CalbetorDigitalLightController(io));
             _robot.Robot = (Robot)_physical.Robot;
             _robot.SetGpioManager(io);
             Assert.True(ready.Wait(20000), "clients not started");
@@ -113,6 +125,15 @@ namespace BioAssemblyBot.Core.Tests
         }
 
         private StorageBay Bay(int number) => _physical.StorageBays.Single(b => b.Number == number);
+
+        /// <summary>Calibrated in the file as the calibration editor does (jobs that write the calibration read it there), then read back.</summary>
+        private void Calibrate(Action<CalibrationValues> change)
+        {
+            var writable = CalibrationValues.GetWritableLock();
+            try { change(writable); CalibrationValues.CommitWritableLock(writable); }
+            finally { CalibrationValues.ReleaseWritableLock(); }
+            Prepare();
+        }
 
         [Fact]
         public void SetStorageBayCalibrationTeachesTheRobotPoseToTheBay()
@@ -203,6 +224,45 @@ namespace BioAssemblyBot.Core.Tests
             Assert.Equal(new double[] { 50, 50, 50, 50 }, scan.Values.Select(v => v.Distance));
             Assert.Equal(ToolType.DisplacementSensor, Bay(0).CurrentTool(false)?.ToolType);
             Assert.True(_robot.IsNear(_robot.GetSafety(0)));
+        }
+
+        [Fact]
+        public void TemperatureBiasIsTheBayReadingLessTheArmReading()
+        {
+            var ringLight = Guid.NewGuid();
+            Calibrate(c =>
+            {
+                c.StorageBays.Bays.Single(b => b.Number == 0).Type = StorageBayType.Heating; // bay 1 holds the heated ring-light tool, its thermocouple on input 8
+                c.Channels.InputAnalogChannels.Add(new InputAnalogChannel { InputAnalogEnum = InputAnalogEnum.HeatingBayToolIdentification, Channel = 7 });
+                c.Channels.InputAnalogChannels.Add(new InputAnalogChannel { InputAnalogEnum = InputAnalogEnum.HeatingBayToolTemperatureValue, Channel = 8 });
+                c.Channels.InputAnalogChannels.Add(new InputAnalogChannel { InputAnalogEnum = InputAnalogEnum.RobotToolTemperatureValue, Channel = 9 });
+                c.Channels.OutputDigitalChannels.Add(new OutputDigitalChannel { OutputDigitalEnum = OutputDigitalEnum.HeatingBaySignal, Channel = 4 });
+                c.Channels.OutputDigitalChannels.Add(new OutputDigitalChannel { OutputDigitalEnum = OutputDigitalEnum.RobotToolHeatingCoolingSignal, Channel = 5 });
+                c.Identification.UniqueTools.Add(new ToolUniqueIdentification(ToolType.HeatingRingLight365) { Ids = new List<UniqueIdentification> { new UniqueIdentification(ringLight, 6, 0.5f, 0.25f) } });
+                c.PhysicalObjects.Tools = c.PhysicalObjects.Tools.Concat(new[] { new Tool { ToolType = ToolType.HeatingRingLight365, Identifier = ringLight } }).ToArray();
+                c.TemperatureSettings.TemperatureToolTypeSettings = new List<TemperatureToolTypeSetting> { new TemperatureToolTypeSetting { ToolType = ToolType.HeatingRingLight365,
+                    TemperaturePidModes = new List<TemperaturePidMode> { new TemperaturePidMode(TemperatureOperationMode.Heating, 100, 0, 0, null) } } };
+                c.RingLightMeasurement = new MeasureRingLightCalibration { RingLightPositions = new[] { new RingLightPosition { ToolType = ToolType.HeatingRingLight365 } } };
+                c.TemperatureHardware.TemperatureMeasurement.Add(new ThermocoupleTransducer(TemperatureMeasurementHardware.HeatingRingLight365Tool, "heating",
+                    new List<ThermocoupleTransducerDataPoint> { new ThermocoupleTransducerDataPoint(0, 0), new ThermocoupleTransducerDataPoint(100, 100) }, 0, 10, 1, null, 60, 10));
+            });
+            FiveBays();
+            _calibration.Pneumatics.EngageDelayMs = 2000; // the connector's engage time: the arm identifies the tool after the bay has let it go
+            Start();
+            _board.SetAnalogInputStateFloat(7, 600);
+            _board.SetAnalogInputStateFloat(8, 40); // 40 °C read in the bay
+            Assert.True(_robot.MoveToSafety());
+            HandOver(600, (2, 7, 3), (3, 3, 7));
+            var done = false;
+            new Thread(() => { while (!done) { _board.SetAnalogInputStateFloat(9, 37); Thread.Sleep(100); } }) { IsBackground = true }.Start(); // the arm's thermocouple reads 37 °C
+
+            var token = Run(OrchestrationFactory.CreateCalibrateTemperatureBiasOrchestration(_robot, _events, _physical, null, null, null, null, null, null, _board, _io, null));
+            done = true;
+
+            Assert.Equal(OrchestratalStatus.Finished, token.Result);
+            Assert.Empty(token.FailureReasons);
+            Assert.Equal(3, CalibrationValues.GetReadOnly().TemperatureHardware.Get(TemperatureMeasurementHardware.HeatingRingLight365Tool).Offsets.OffsetOnRobotArmCelsius, 3);
+            Assert.Equal(ToolType.HeatingRingLight365, Bay(0).CurrentTool(false)?.ToolType);
         }
     }
 }
