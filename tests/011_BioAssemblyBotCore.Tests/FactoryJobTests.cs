@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.Calibration.Gpio;
@@ -23,6 +24,9 @@ using CALBETOR.Core.Geometry;
 using EpsonController;
 using MicrocontrollerStandIn;
 using Newtonsoft.Json;
+using BioAssemblyBot.Core.Calibration.LightSensor;
+using GpioServer;
+using LightSensorServer;
 using Xunit;
 
 namespace BioAssemblyBot.Core.Tests
@@ -42,6 +46,7 @@ namespace BioAssemblyBot.Core.Tests
         private EpsonParallel _robot;
         private PhysicalProvider _physical;
         private GpioManager _io;
+        private CalbetorDigitalLightController _ringLight;
 
         public FactoryJobTests()
         {
@@ -75,7 +80,7 @@ namespace BioAssemblyBot.Core.Tests
             _board = new MicrocontrollerBoard(_calibration.Channels);
             _board.Connect();
             var io = _io = new GpioManager(_robot, _board, _calibration);
-            _physical = new PhysicalProvider(_robot, _board, io, _calibration, ringLightController: new CalbetorDigitalLightController(io));
+            _physical = new PhysicalProvider(_robot, _board, io, _calibration, ringLightController: _ringLight = new CalbetorDigitalLightController(io));
             _robot.Robot = (Robot)_physical.Robot;
             _robot.SetGpioManager(io);
             Assert.True(ready.Wait(20000), "clients not started");
@@ -263,6 +268,47 @@ namespace BioAssemblyBot.Core.Tests
             Assert.Empty(token.FailureReasons);
             Assert.Equal(3, CalibrationValues.GetReadOnly().TemperatureHardware.Get(TemperatureMeasurementHardware.HeatingRingLight365Tool).Offsets.OffsetOnRobotArmCelsius, 3);
             Assert.Equal(ToolType.HeatingRingLight365, Bay(0).CurrentTool(false)?.ToolType);
+        }
+
+        [Fact]
+        public void RingLightCalibrationRecordsTheSensorReadingForEachDutyCycle()
+        {
+            int FreePort() { var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); var port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop(); return port; }
+            using (var gpio = new GpioServiceStandIn { SystemId = "GPIO-7" })
+            using (var sensor = new LightSensorStandIn())
+            {
+                gpio.AddDevice("IO-A", 16, 16, 8, 8);
+                int gpioPort = FreePort(), sensorPort = FreePort();
+                gpio.Start(gpioPort);
+                sensor.AddSensor("ILT", 0, 5);
+                sensor.Start(sensorPort);
+                sensor.SetIrradiance("ILT", 2.5f); // W/cm² under the ring light
+                var ringLight = Guid.NewGuid();
+                Calibrate(c =>
+                {
+                    c.Identification.UniqueTools.Add(new ToolUniqueIdentification(ToolType.AmbientRingLight365) { Ids = new List<UniqueIdentification> { new UniqueIdentification(ringLight, 6, 0.5f, 0.25f) } });
+                    c.PhysicalObjects.Tools = c.PhysicalObjects.Tools.Concat(new[] { new Tool { ToolType = ToolType.AmbientRingLight365, Identifier = ringLight } }).ToArray();
+                    c.RingLightMeasurement = new MeasureRingLightCalibration { RingLightPositions = new[] { new RingLightPosition { ToolType = ToolType.AmbientRingLight365, SensorId = "ILT",
+                        PathFromHomeToSensorSafety = { new SixAxisPoint(0, -100, 250, 0, 0, 180) }, SensorReadingPosition = new SixAxisPoint(0, -100, 150, 0, 0, 180) } } };
+                    c.LightSensor.LightSensors.Add(new LightSensorHardwareCalibration { LightSensorId = "ILT", ServiceAddress = "127.0.0.1", ServicePort = sensorPort });
+                    c.Gpio.GpioServices.Add(new BioAssemblyBot.Core.Calibration.Gpio.GpioService { ServiceAddress = "127.0.0.1:" + gpioPort });
+                    c.Channels.OutputDigitalChannels.Add(new OutputDigitalChannel { OutputDigitalEnum = OutputDigitalEnum.PwmSignal1, Channel = 6, DeviceIdentifier = "IO-A" });
+                });
+                FiveBays();
+                Start();
+                _board.SetAnalogInputStateFloat(1, 600); // the ring light in bay 1
+                Assert.True(_robot.MoveToSafety());
+                HandOver(600, (2, 1, 3), (3, 3, 1));
+
+                var token = Run(OrchestrationFactory.CreateRingLightCalibrationOrchestration(_robot, _board, _events, _physical, null, null, null, null, null, null, Bay(0), _ringLight, _io, null));
+
+                // one sensor reading per duty cycle the light is driven at (PWM on the GPIO service board), saved as the tool's irradiance table
+                Assert.Equal(OrchestratalStatus.Finished, token.Result);
+                Assert.Empty(token.FailureReasons);
+                Assert.Equal(RingLightIrradianceValues.DutyCycleValues.Length, sensor.ReadingCount("ILT"));
+                Assert.Equal(2.5f, RingLightIrradianceValues.Load().GetMaximumIrradiance(ringLight).Irradiance);
+                Assert.Equal(ToolType.AmbientRingLight365, Bay(0).CurrentTool(false)?.ToolType);
+            }
         }
     }
 }
