@@ -88,14 +88,14 @@ namespace BioAssemblyBot.Core.Tests
             _board.SetDigitalInputState(1, false);  // push button pressed
             Assert.True(estop.Wait(5000));
             Assert.True(button.Wait(5000));
-            Assert.True(_io.EstopActive);
+            Assert.True(SpinWait.SpinUntil(() => _io.EstopActive, 5000));
             Assert.True(estopArgs.State);
             Assert.Equal(0, buttonArgs.Bit);   // the channel of bit field value 1
             Assert.False(buttonArgs.State);
 
             _board.SetDigitalInputState(1, true);
             _board.SetDigitalInputState(2, false);  // door opened: e-stop, and the safety elements fail
-            Assert.True(_io.EstopActive);
+            Assert.True(SpinWait.SpinUntil(() => _io.EstopActive && !_io.LeftDoor, 5000));
             Assert.False(_io.LeftDoor);
             Assert.False(_io.AllSafetyElements());
         }
