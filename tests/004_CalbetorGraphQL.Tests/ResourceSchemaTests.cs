@@ -58,6 +58,17 @@ public class ResourceSchemaTests
     }
 
     [Fact]
+    public async Task Schema_builder_overload_builds_the_executor_schema ()
+    {
+        var builder = SchemaBuilder.New ().AddQueryType<Root> ().AddSubscriptionType<SubscriptionType<BabSubscription>> ();
+        Library.ConfigureSchema (builder);
+        var schema = builder.Create ().ToString ();
+
+        Assert.Contains ("releaseReserved: MutationStatus!", schema);
+        Assert.Equal ((await Host (Library.ConfigureSchema)).Schema.ToString (), schema);
+    }
+
+    [Fact]
     public async Task Resource_is_reserved_and_read_by_query ()
     {
         var executor = await Host (Library.ConfigureSchema);

@@ -29,10 +29,10 @@ namespace Calbetor.GraphQL.BaseClasses
         /// <summary>
         /// The status of an earlier mutation of this resource, or null when the id is unknown.
         /// </summary>
-        public MutationStatus MutationStatus (MutationStatusInput input, ITopicEventSender eventSender)
+        public MutationStatus MutationStatus (MutationStatusInput input, [HotChocolate.Service] ITopicEventSender eventSender)
             => input?.MutationId != null && _mutations.TryGetValue (input.MutationId, out var status) ? status : null;
 
-        public MutationStatus SetReserved (ReserveResourceInput input, ITopicEventSender eventSender)
+        public MutationStatus SetReserved (ReserveResourceInput input, [HotChocolate.Service] ITopicEventSender eventSender)
         {
             Reserved = true;
             ReservedForExecutionTreeId = input.ExecutionTreeId;
@@ -41,14 +41,14 @@ namespace Calbetor.GraphQL.BaseClasses
             return Changed (eventSender, "Reserved");
         }
 
-        public MutationStatus SetBusy (ResourceBusyInput input, ITopicEventSender eventSender)
+        public MutationStatus SetBusy (ResourceBusyInput input, [HotChocolate.Service] ITopicEventSender eventSender)
         {
             var status = BusyFlag (input);
             Send (eventSender);
             return status;
         }
 
-        public MutationStatus ReleaseReserved (ITopicEventSender eventSender)
+        public MutationStatus ReleaseReserved ([HotChocolate.Service] ITopicEventSender eventSender)
         {
             Reserved = false;
             ReservedForExecutionTreeId = null;
