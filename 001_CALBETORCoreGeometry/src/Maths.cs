@@ -160,8 +160,7 @@ namespace CALBETOR.Core.Geometry
                 // Take the first point and normal, then determine if we need to interpolate because there is a large
                 // normal angle disparity between the current and next sets.
                 adjustedPoints.Add(points[i]);
-                // The last point is only added inside this loop when its step needs no
-                // interpolation; with fewer than two points nothing is output.
+                // With fewer than two points nothing is output.
                 var vector = vectors[i];
                 adjustedNormals.Add(new Point3d(vector.X, vector.Y, vector.Z));
 
@@ -198,6 +197,13 @@ namespace CALBETOR.Core.Geometry
                     nextVector = vector.Rotate(cross, MathNet.Spatial.Units.Angle.FromDegrees(angleChange * angleStep));
                     adjustedNormals.Add(new Point3d(nextVector.X, nextVector.Y, nextVector.Z));
                     dampenedCount++;
+                }
+
+                if (i == vectors.Length - 2)
+                {
+                    // Add the last point and normal after the interpolated ones.
+                    adjustedPoints.Add(p1);
+                    adjustedNormals.Add(new Point3d(vectors[i + 1].X, vectors[i + 1].Y, vectors[i + 1].Z));
                 }
             }
             _log.Info($"Added {dampenedCount} interpolated points to reduce orientation changes.");

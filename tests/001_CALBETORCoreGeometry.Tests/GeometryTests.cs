@@ -144,8 +144,9 @@ public class PathTests
 
         // Far apart, the turn is allowed but split into steps at unit distances.
         Maths.DampenTiltChanges(new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0) }, normals, out pts, out ns, 20);
-        Assert.True(pts[1].NearEqual(1f, 0f, 0f) && pts[3].NearEqual(3f, 0f, 0f));
-        for (var i = 0; i < 3; i++)
+        Assert.Equal(5, pts.Count);
+        Assert.True(pts[1].NearEqual(1f, 0f, 0f) && pts[3].NearEqual(3f, 0f, 0f) && pts[4].NearEqual(10f, 0f, 0f));
+        for (var i = 0; i < 4; i++)
             Assert.Equal(22.5, new Vector3D(ns[i].X, ns[i].Y, ns[i].Z).AngleTo(new Vector3D(ns[i + 1].X, ns[i + 1].Y, ns[i + 1].Z)).Degrees, 2);
     }
 
