@@ -158,6 +158,8 @@ public class MotorControllerTests
             await ez.WaitForReady(1);
 
             Assert.Equal(new int?[] { 1000, 0 }, new[] { (await ez.ReadPositions(1)).Positions.AxisOne, (await ez.ReadPositions(1)).Positions.AxisTwo });
+            var counts = (await ez.ReadEncoderPulseCounts(1)).PulseCounts;
+            Assert.Equal(new[] { 1000, 0 }, new[] { counts.AxisOne, counts.AxisTwo });
             Assert.Equal(DigitalInputs.Switch2, (await ez.ReadDigitalInputs(1, 1)).Inputs);
             Assert.Equal(DigitalInputs.Switch2 | DigitalInputs.Home, (await ez.ReadDigitalInputs(1, 2)).Inputs);
             Assert.True((await ez.SetVelocity(1, 2, 500)).Status.IsReadyForCommand);

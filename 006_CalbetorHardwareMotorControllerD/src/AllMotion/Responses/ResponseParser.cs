@@ -136,8 +136,8 @@ namespace Calbetor.Hardware.MotorController.Devices.AllMotion.Responses
 				}
 				array2[i] = result;
 			}
-			// The four counts are read from indexes 0 to 3 of the parsed array.
-			return new PulseCountsResponse(standardResponse, new EncoderPulseCounts(array2[0], array2[1], array2[2], array2[3]));
+			// One count per configured axis; axes the device lacks read zero.
+			return new PulseCountsResponse(standardResponse, new EncoderPulseCounts(array2[0], axisCount > 1 ? array2[1] : 0, axisCount > 2 ? array2[2] : 0, axisCount > 3 ? array2[3] : 0));
 		}
 
 		public static Response ParseStandardResponse(byte[] responseBuffer, int responseIndex, int responseLength)
