@@ -266,6 +266,7 @@ namespace BioAssemblyBot.Tools.Pipette
                 throw new TimeoutException("Timed out while connecting to pipette tool.");
             }
 
+            await connectTask;
             return _pipetteClient.GetStream();
         }
     }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using BioAssemblyBot.Tools.Pipette;
 using DeviceStandIns;
@@ -11,10 +12,17 @@ public class PipetteClientTests
     [Fact]
     public async Task CommandsAndRepliesThroughThePipette()
     {
-        using (var pipette = new PipetteStandIn(new IPEndPoint(IPAddress.Loopback, 0)))
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        var client = new TriContinentPipetteTcpClient(port);
+        // The pipette comes up 1.5 s after the first attempt; the retried send (5 attempts 1 s apart) reaches it.
+        var first = client.RetrySendCommandAsync("ASP 100");
+        await Task.Delay(1500);
+        using (var pipette = new PipetteStandIn(new IPEndPoint(IPAddress.Loopback, port)))
         {
-            var client = new TriContinentPipetteTcpClient(pipette.Port);
-            var notReady = await client.SendCommandAsync("ASP 100");
+            var notReady = await first;
             Assert.Equal(PipetteErrorCode.NotInitialized, notReady.ErrorCode);
             Assert.True(notReady.IsError && notReady.InitializationRequired && !notReady.IsBusy);
 
