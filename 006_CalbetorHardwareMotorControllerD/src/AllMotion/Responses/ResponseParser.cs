@@ -126,7 +126,7 @@ namespace Calbetor.Hardware.MotorController.Devices.AllMotion.Responses
 				string text3 = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
 				throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, text3));
 			}
-			int[] array2 = new int[axisCount];
+			int[] array2 = new int[4];
 			for (int i = 0; i < axisCount; i++)
 			{
 				if (!int.TryParse(array[i], out int result))
@@ -137,7 +137,7 @@ namespace Calbetor.Hardware.MotorController.Devices.AllMotion.Responses
 				array2[i] = result;
 			}
 			// One count per configured axis; axes the device lacks read zero.
-			return new PulseCountsResponse(standardResponse, new EncoderPulseCounts(array2[0], axisCount > 1 ? array2[1] : 0, axisCount > 2 ? array2[2] : 0, axisCount > 3 ? array2[3] : 0));
+			return new PulseCountsResponse(standardResponse, new EncoderPulseCounts(array2[0], array2[1], array2[2], array2[3]));
 		}
 
 		public static Response ParseStandardResponse(byte[] responseBuffer, int responseIndex, int responseLength)
