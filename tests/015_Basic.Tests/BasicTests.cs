@@ -78,6 +78,12 @@ namespace QuaviDex.Basic.Tests
 
                 rig.Basic.RunWearTest((int)WearTestEnum.MoveHome, 0);
                 Assert.Equal(QuaviDexBasicOperation.Error, rig.Statuses.Reverse().Skip(1).First().Item1);
+
+                // Ids 42 and 0 (Unknown) name no wear test: both forms refuse them with an Error status.
+                var seen = rig.Statuses.Count;
+                rig.Basic.RunWearTest(42, 1);
+                rig.Basic.RunWearTestAsync(0, 1);
+                Assert.Equal(2, rig.Statuses.Skip(seen).Count(s => s.Item1 == QuaviDexBasicOperation.Error));
             }
         }
 

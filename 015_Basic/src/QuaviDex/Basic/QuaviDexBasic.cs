@@ -561,7 +561,7 @@ namespace QuaviDex.Basic
         public void RunWearTest(int wearTestIdentifier, int numTimesToRunTest, bool connectedHardware = true)
         {
             //Determine what this is and stop if the identifier provided is not valid
-            if (!Enum.TryParse(wearTestIdentifier.ToString(), out WearTestEnum wearTestEnum) || numTimesToRunTest <= 0)
+            if (!Enum.TryParse(wearTestIdentifier.ToString(), out WearTestEnum wearTestEnum) || !Enum.IsDefined(typeof(WearTestEnum), wearTestEnum) || wearTestEnum == WearTestEnum.Unknown || numTimesToRunTest <= 0)
             {
                 _currentStatus = new QuaviDexBasicStatus(QuaviDexBasicOperation.Error, $"The wear test identifier [{wearTestIdentifier}] and number of tests to run [{numTimesToRunTest}] are not valid.", 0);
                 ReportStatus();
@@ -606,7 +606,7 @@ namespace QuaviDex.Basic
         public void RunWearTestAsync(int wearTestIdentifier, int numTimesToRunTest, bool connectedHardware = true)
         {
             //Determine what this is and stop if the identifier provided is not valid
-            if (!Enum.TryParse(wearTestIdentifier.ToString(), out WearTestEnum _) || numTimesToRunTest <= 0)
+            if (!Enum.TryParse(wearTestIdentifier.ToString(), out WearTestEnum wearTestEnum) || !Enum.IsDefined(typeof(WearTestEnum), wearTestEnum) || wearTestEnum == WearTestEnum.Unknown || numTimesToRunTest <= 0)
             {
                 _currentStatus = new QuaviDexBasicStatus(QuaviDexBasicOperation.Error, $"The wear test identifier [{wearTestIdentifier}] and number of tests to run [{numTimesToRunTest}] are not valid.", 0);
                 ReportStatus();
