@@ -96,8 +96,11 @@ namespace QuaviDex.Basic.Tests
                 Assert.Contains("G28 T", rig.Board.Received);
                 rig.Basic.MoveAbsolute(10, 20, 5);
                 Assert.Equal(new[] { 10.0, 20, 5 }, new[] { rig.Board.X, rig.Board.Y, rig.Board.Z });
+                rig.Basic.MoveRelative(1.5, -2, 3);
+                Assert.Equal(new[] { 11.5, 18, 8 }, new[] { rig.Board.X, rig.Board.Y, rig.Board.Z });
+                Assert.Equal("G90", rig.Board.Received.Last());
                 rig.Basic.HomeZ();
-                Assert.Equal(new[] { 10.0, 0 }, new[] { rig.Board.X, rig.Board.Z });
+                Assert.Equal(new[] { 11.5, 0 }, new[] { rig.Board.X, rig.Board.Z });
                 rig.Basic.ToolChange(2, false, true);
                 Assert.Equal(2, rig.Board.Tool);
                 Assert.False(rig.Board.TurretEngaged);

@@ -1097,7 +1097,11 @@ namespace QuaviDex.Basic
 
                     // Numbers are formatted with "#.###", so at most three decimals are sent. A
                     // zero value prints as an empty number, for example "X" with no digits.
-                    QuaviDexHardware.Execute($"G0 X{x:#.###} Y{y:#.###} Z{z:#.###} F3600", out _);
+                    var moveRelativeCommandBuilder = new StringBuilder();
+                    GCodes.SetCoordinateMode(moveRelativeCommandBuilder, CoordinateMode.Relative);
+                    moveRelativeCommandBuilder.Append($"G0 X{x:#.###} Y{y:#.###} Z{z:#.###} F3600\n");
+                    GCodes.SetCoordinateMode(moveRelativeCommandBuilder, CoordinateMode.Absolute);
+                    QuaviDexHardware.Execute(moveRelativeCommandBuilder.ToString(), out _);
                 });
 
             _printTask.Wait(_cancellationToken);
