@@ -74,28 +74,28 @@ namespace BioAssemblyBot.Core.Tests
         [Fact]
         public void SafetyInputChangeRaisesTheSafetyAndEStopEvents()
         {
-            var estop = new ManualResetEventSlim();
-            var button = new ManualResetEventSlim();
-            DiscreteValueChangedEventArgs estopArgs = null, buttonArgs = null;
-            _io.EStopChanged += (s, e) => { estopArgs = e; estop.Set(); };
-            _io.EmergencyPushButtonChanged += (s, e) => { buttonArgs = e; button.Set(); };
-
             _board.SetDigitalInputState(1, true);   // push button released (closed circuit)
             _board.SetDigitalInputState(2, true);   // door closed
             Assert.False(_io.EstopActive);
             Assert.True(_io.AllSafetyElements());
 
+            // The events run on the thread pool in any order: subscribed after the set-up's events, and
+            // set only by the states the press must raise.
+            var estop = new ManualResetEventSlim();
+            var button = new ManualResetEventSlim();
+            DiscreteValueChangedEventArgs buttonArgs = null;
+            _io.EStopChanged += (s, e) => { if (e.State) estop.Set(); };
+            _io.EmergencyPushButtonChanged += (s, e) => { if (!e.State) { buttonArgs = e; button.Set(); } };
+
             _board.SetDigitalInputState(1, false);  // push button pressed
             Assert.True(estop.Wait(5000));
             Assert.True(button.Wait(5000));
-            Assert.True(SpinWait.SpinUntil(() => _io.EstopActive, 5000));
-            Assert.True(estopArgs.State);
+            Assert.True(_io.EstopActive);
             Assert.Equal(0, buttonArgs.Bit);   // the channel of bit field value 1
-            Assert.False(buttonArgs.State);
 
             _board.SetDigitalInputState(1, true);
             _board.SetDigitalInputState(2, false);  // door opened: e-stop, and the safety elements fail
-            Assert.True(SpinWait.SpinUntil(() => _io.EstopActive && !_io.LeftDoor, 5000));
+            Assert.True(_io.EstopActive);
             Assert.False(_io.LeftDoor);
             Assert.False(_io.AllSafetyElements());
         }
