@@ -90,6 +90,10 @@ namespace BioAssemblyBot.Epson.Tests
             // with SPEL down, inputs are read over remote ethernet
             _controller.SetInput(2, true);
             Assert.True(_robot.GetDigitalInput(2));
+            // and outputs are set and read back by port (HOUTW) over it
+            foreach (var output in new[] { 1, 2, 4, 9 })
+                Assert.True(_robot.SetDigitalOutput(output, true));
+            Assert.Equal(new[] { 1, 2, 4, 9 }, _robot.GetDigitalOutputs().Outputs.Where(o => o.Value == 1).Select(o => o.Channel));
 
             var ready = new ManualResetEventSlim();
             _robot.ReadyForCommands += (s, e) => ready.Set();

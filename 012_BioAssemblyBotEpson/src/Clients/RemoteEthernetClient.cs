@@ -28,7 +28,7 @@ namespace BioAssemblyBot.Epson.Clients
         private readonly EpsonControllerStatus _controllerStatus = new EpsonControllerStatus();
         private readonly Regex _statusRegex = new Regex(@"(?i)(0|1),(0|1),(0|1),(0|1),(0|1),(0|1),(0|1),(0|1),(0|1),(0|1),(0|1),(\d+)", RegexOptions.Compiled);
         private readonly Regex _digitalInputRegex = new Regex(@"(?i)(?:sw\((\d+)\)\s=\s)((?:0|1))", RegexOptions.Compiled);
-        private readonly Regex _digitalOutputRegex = new Regex(@"(?i)(?:sw\((\d+)\)\s=\s)((?:0|1))", RegexOptions.Compiled);
+        private readonly Regex _digitalOutputRegex = new Regex(@"(?i)(?:sw\((\d+)\)\s=\s)(\d+)", RegexOptions.Compiled);
         private readonly Regex _portInputRegex = new Regex(@"(?i)([0-9A-Fa-f]+)", RegexOptions.Compiled);
         private readonly Regex _portOutputRegex = new Regex(@"(?i)([0-9A-Fa-f]+)", RegexOptions.Compiled);
         private readonly Regex _errorCodeRegex = new Regex(@".+\((-?\d+)\)");
