@@ -2,8 +2,9 @@
 // 127.0.0.1: remote ethernet (login, status, reset, start/stop of the ebtsup task, I/O), SPEL (one reply line per
 // command line, errors start "[ERROR]"), status stream (pushed pose line), health stream (pushed wear line) and the
 // points service (curve files). It keeps the robot's state (motor, power, pose of the flange in world, speed and
-// accelerations, tools, local frames, I/O bits, brakes, torque settings, errors, labelled points, curves) and
-// answers every command from it; moves change the pose the status stream pushes. Moves finish at once.
+// accelerations, tools, local frames, I/O bits (outputs 0-127: standard and expansion I/O), brakes, torque settings,
+// errors, labelled points, curves) and answers every command from it; moves change the pose the status stream pushes.
+// Moves finish at once.
 // Conventions taken from the callers: frame 0 (also LOCAL_0 and WORLD) is world, frames 1-15 are LOCAL frames
 // (origin and a rotation about Z); the first value of an absolute offset ("LMOVE cs,-x, y, z,…") carries one
 // leading '-' marker; a move outside the reach puts the controller in error 4001 until RESET.
@@ -48,7 +49,8 @@ namespace EpsonController
         private readonly bool[] _brakes = { true, true, true, true, true, true }, _collision = new bool[6], _jtStop = new bool[6], _pjtStop = new bool[6];
         private readonly int[][] _torqueLimits = { new[] { 30, 30, 30, 30, 30, 30 }, new[] { 100, 100, 100, 100, 100, 100 }, new[] { -1, -1, -1, -1, -1, -1 } };
         private readonly double[] _jointRange = new double[6];
-        private uint _inputs, _outputs;
+        private uint _inputs;
+        private readonly bool[] _outputs = new bool[128];
         private readonly Dictionary<int, double[]> _tools = new Dictionary<int, double[]> { { 0, new double[6] } };
         private readonly Dictionary<int, double[]> _locals = new Dictionary<int, double[]>();
         private readonly Dictionary<string, double[]> _labels = new Dictionary<string, double[]>(StringComparer.OrdinalIgnoreCase)
@@ -77,7 +79,7 @@ namespace EpsonController
         public void SetEmergencyStop(bool pressed) { lock (_lock) { _estopPressed = pressed; if (pressed) { _estopLatched = true; _running = false; _motor = false; } } }
         public void SetSafeguard(bool open) { lock (_lock) _safeguard = open; }
         public void SetInput(int bit, bool on) { lock (_lock) _inputs = on ? _inputs | (1u << bit) : _inputs & ~(1u << bit); }
-        public bool GetOutput(int bit) { lock (_lock) return (_outputs & (1u << bit)) != 0; }
+        public bool GetOutput(int bit) { lock (_lock) return _outputs[bit]; }
         public int ErrorCode { get { lock (_lock) return _errorCode; } }
         // What the operator sees on the controller: the tool centre point in world, the shoulder, brakes, joint ranges.
         public double[] Pose { get { lock (_lock) return Tcp(); } }
@@ -212,10 +214,10 @@ namespace EpsonController
                 var code = int.Parse(m.Groups[1].Value);
                 return code + " " + (code == 0 ? "No error." : Messages.TryGetValue(code, out var text) ? text : "Undocumented error.");
             }
-            if ((m = Regex.Match(query, @"^HSO(\d+)$", RegexOptions.IgnoreCase)).Success && int.Parse(m.Groups[1].Value) < 16)
-                return $"sw({m.Groups[1].Value}) = {((_outputs >> int.Parse(m.Groups[1].Value)) & 1)}";
-            if ((m = Regex.Match(query, @"^HOUTW(\d+)$", RegexOptions.IgnoreCase)).Success && int.Parse(m.Groups[1].Value) < 2)
-                return $"sw({m.Groups[1].Value}) = {((_outputs >> (8 * int.Parse(m.Groups[1].Value))) & 0xFF)}";
+            if ((m = Regex.Match(query, @"^HSO(\d+)$", RegexOptions.IgnoreCase)).Success && int.Parse(m.Groups[1].Value) < _outputs.Length)
+                return $"sw({m.Groups[1].Value}) = {(_outputs[int.Parse(m.Groups[1].Value)] ? 1 : 0)}";
+            if ((m = Regex.Match(query, @"^HOUTW(\d+)$", RegexOptions.IgnoreCase)).Success && int.Parse(m.Groups[1].Value) < _outputs.Length / 8)
+                return $"sw({m.Groups[1].Value}) = {OutputPort(int.Parse(m.Groups[1].Value))}";
             return RemoteError(query, 15).TrimEnd();
         }
 
@@ -398,7 +400,7 @@ namespace EpsonController
                 return SetOutput(int.Parse(m.Groups[1].Value), m.Groups[2].Value == "ON" || m.Groups[2].Value == "1") ? "OK" : Error(1);
             if ((m = Regex.Match(u, @"^PRINT ((?:BIT|OP) ?\(\d\)(?::(?:BIT|OP) ?\(\d\))*)$")).Success)
                 return string.Join(",", m.Groups[1].Value.Split(':').Select(item =>
-                    (item.StartsWith("BIT") ? _inputs : _outputs) >> (8 * int.Parse(Regex.Match(item, @"\d").Value)) & 0xFF));
+                    item.StartsWith("BIT") ? (int)(_inputs >> (8 * int.Parse(Regex.Match(item, @"\d").Value)) & 0xFF) : OutputPort(int.Parse(Regex.Match(item, @"\d").Value))));
 
             // frames, tools and points
             if ((m = Regex.Match(u, @"^PRINT VRDEF\(\d+,EPSONRC80MAJOR\)$")).Success) return "7050200";
@@ -597,9 +599,11 @@ namespace EpsonController
 
         private bool SetOutput(int bit, bool on)
         {
-            if (bit < 0 || bit > 15) return false;
-            _outputs = on ? _outputs | (1u << bit) : _outputs & ~(1u << bit);
+            if (bit < 0 || bit >= _outputs.Length) return false;
+            _outputs[bit] = on;
             return true;
         }
+
+        private int OutputPort(int port) => Enumerable.Range(0, 8).Sum(b => _outputs[8 * port + b] ? 1 << b : 0);
     }
 }

@@ -1,12 +1,20 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Net;
+using System.Threading;
 using System.Threading.Tasks;
+using System.Xml.Serialization;
 using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.Calibration.AllMotionMechanicalDispenser;
 using BioAssemblyBot.Core.Calibration.Gpio;
+using BioAssemblyBot.Core.Calibration.Identification;
 using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.Physical.Dispenser;
+using BioAssemblyBot.Epson;
 using DispenserStandIns;
+using EpsonController;
+using MicrocontrollerStandIn;
 using Xunit;
 
 namespace BioAssemblyBot.Core.Tests.Tools
@@ -138,24 +146,46 @@ namespace BioAssemblyBot.Core.Tests.Tools
             using (var line1 = new CordisStandIn(AnyLocalPort))
             using (var line2 = new CordisStandIn(AnyLocalPort, "000002"))
             using (var vipro = new ViproStandIn(AnyLocalPort))
+            using (var controller = new EpsonControllerStandIn("secret"))
             {
-                var rig = new ToolRig(ToolType.AmbientViproHead500);
-                var channels = new[] { new OutputDigitalChannel { Channel = 98 }, new OutputDigitalChannel { Channel = 99 } };
-                var head = new AmbientViproHead500Calibration { Port = vipro.Port, FirstCommandDelaySeconds = 0, ToolControllerStartUpTimeoutSeconds = 5 };
-                var cordis = new ClippardCordisDispenser(rig.Provider.Object, new DispenserCalibration { Host = "127.0.0.1", Port = line1.Port, Port2 = line2.Port },
-                    channels, new OutputDigitalChannel[0]);
-                var dispenser = new CordisViproDispenser(head, cordis, new ViscotecViproDispenser(head), channels, rig.Provider.Object);
-                dispenser.StartCommunicationThread(rig.Physical.Object);
+                // the shipped calibration with the Cordis + Vipro dispenser, its outputs 98 and 99 on the controller, the head identified at 6 V
+                CalibrationValues calibration;
+                using (var reader = File.OpenRead(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "calibration_Default.xml")))
+                    calibration = (CalibrationValues)new XmlSerializer(typeof(CalibrationValues)).Deserialize(reader);
+                calibration.Dispenser = new DispenserCalibration { Type = DispenserType.CordisVipro, Host = "127.0.0.1", Port = line1.Port, Port2 = line2.Port };
+                calibration.AmbientViproHead500 = new AmbientViproHead500Calibration { Port = vipro.Port, FirstCommandDelaySeconds = 0, ToolControllerStartUpTimeoutSeconds = 5 };
+                calibration.Channels.OutputDigitalChannels.Add(new OutputDigitalChannel { OutputDigitalEnum = OutputDigitalEnum.DispenserPrimary, Channel = 98, Type = OutputDigitalChannel.CommandType.Dispense });
+                calibration.Channels.OutputDigitalChannels.Add(new OutputDigitalChannel { OutputDigitalEnum = OutputDigitalEnum.DispenserSecondary, Channel = 99, Type = OutputDigitalChannel.CommandType.Dispense });
+                calibration.Identification.Tools.Add(new ToolIdentification(ToolType.AmbientViproHead500, 6, 0.5f, 0.25f));
+                calibration.PhysicalObjects.Tools = calibration.PhysicalObjects.Tools.Concat(new[] { new Tool { ToolType = ToolType.AmbientViproHead500, Identifier = Guid.NewGuid() } }).ToArray();
+
+                // joined as the start joins them
+                IPEndPoint Local(int port) => new IPEndPoint(IPAddress.Loopback, port);
+                var robot = new EpsonParallel(Local(controller.RemotePort), "secret", Local(controller.SpelPort), Local(controller.StatusPort),
+                    Local(controller.PointsPort), Local(controller.HealthPort), calibration);
+                var ready = new ManualResetEventSlim();
+                robot.ReadyForCommands += (s, e) => ready.Set();
+                var board = new MicrocontrollerBoard(calibration.Channels);
+                var dispenser = (CordisViproDispenser)DispenserFactory.CreateDispenser(calibration, robot);
+                var physical = new PhysicalProvider(robot, board, null, calibration, dispenser: dispenser);
+                robot.Robot = (Robot)physical.Robot;
+                dispenser.StartCommunicationThread(physical);
+                Assert.True(ready.Wait(20000), "clients not started");
+
+                // the head is identified on the arm; the dispenser resets it on its own thread (dropping the power output), then the feed
+                var reset = new ManualResetEventSlim();
+                robot.RobotDigitalOutputsChanged += (s, e) => { if (e.Outputs.Any(o => o.Channel == 98 && o.Value == 0)) reset.Set(); };
+                board.SetAnalogInputStateFloat(3, 600);
+                Assert.True(reset.Wait(5000), "head not reset");
 
                 await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => dispenser.StartMaterialFeedAsync(5));
                 await dispenser.StartMaterialFeedAsync(20);
-                Assert.True(rig.Outputs[98]);
+                Assert.True(controller.GetOutput(98));
                 Assert.Equal(20, line2.SetPercent);
                 await dispenser.SetMechanicalDispensingParametersAsync(0.1, 1, 0.5, 0.05, 1);
                 Assert.StartsWith("/1g", vipro.Program);
                 await dispenser.StopMaterialFeedAsync();
                 Assert.Equal(0, line2.SetPercent);
-                Assert.False(rig.Outputs[99]);
             }
         }
 

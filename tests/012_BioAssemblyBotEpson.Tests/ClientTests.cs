@@ -106,7 +106,7 @@ namespace BioAssemblyBot.Epson.Tests
             Assert.True(client.TryGetDigitalInput(10, out var input) && input);
             Assert.True(client.TryGetDigitalInputs(1, out var inputs) && inputs == 4);
             // an output the controller does not have is refused
-            Assert.Throws<RobotException>(() => client.SetDigitalOutput(40, true));
+            Assert.Throws<RobotException>(() => client.SetDigitalOutput(128, true));
             client.Stop();
         }
 
