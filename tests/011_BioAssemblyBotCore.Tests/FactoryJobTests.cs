@@ -54,6 +54,7 @@ namespace BioAssemblyBot.Core.Tests
                 File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "calibration_Default.xml")));
             Reload();
             Prepare();
+            Directory.CreateDirectory(Paths.Root); // the machine's data folder: the retrieve logs its peak torque there
         }
 
         /// <summary>Read the calibration file; set in memory what the shipped file lacks.</summary>
@@ -170,6 +171,21 @@ namespace BioAssemblyBot.Core.Tests
             Assert.True(_robot.IsNear(_robot.GetSafety(0)));
             Assert.Equal(ToolType.Ambient, _physical.Robot.CurrentTool(false)?.ToolType);
             Assert.False(Bay(0).HasTool(false));
+        }
+
+        [Fact]
+        public void RetrieveToolStuckInItsBayIsRolledBackOutOfTheBay()
+        {
+            Start();
+            _board.SetAnalogInputStateFloat(1, 200); // the ambient tool stays in bay 1: no hand-over when the connector engages
+            Assert.True(_robot.MoveToSafety());
+
+            var token = Run(OrchestrationFactory.CreateRetrieveToolOrchestration(_robot, _events, _physical, null, null, null, null, null, null, Bay(0)));
+
+            Assert.Equal(OrchestratalStatus.Faulted, token.Result);
+            Assert.Contains(token.FailureReasons, r => r.Message.EndsWith("Could not connect to tool."));
+            Assert.True(_robot.IsNear(_robot.GetSafety(0)), "the arm is left in the bay");
+            Assert.True(_controller.GetOutput(3)); // the quick connector let the tool go
         }
 
         [Fact]

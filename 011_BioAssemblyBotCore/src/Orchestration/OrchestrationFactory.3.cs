@@ -245,7 +245,7 @@ namespace BioAssemblyBot.Core.Orchestration
                                     bay, Constants.methodMoveToStorageBay200ClickWellRollback))
                             .Then(new PickUpToolOrchestration(robot, eventSender, physicalProvider, bay))
                             .WhenRolledBack(new PickUpToolRollbackOrchestration(robot, physicalProvider, bay,
-                                    Constants.methodPickUpToolClickWell200Rollback))
+                                    Constants.methodPickUpToolClickWell200Rollback, RobotPartArm.All))
                             .Then(new MoveAwayStorageBayOrchestration(robot, eventSender, physicalProvider, bay))
                             .WhenRolledBack(new MoveAwayStorageBayRollbackOrchestration(robot, physicalProvider,
                                     bay, Constants.methodMoveAwayStorageBay200ClickWellRollback));
@@ -294,7 +294,8 @@ namespace BioAssemblyBot.Core.Orchestration
                         moveAboveStorageBayNoToolClickWellOrchestration500);
 
                     // Unlike 200 ClickWell, no arm direction is passed to these steps, so they run
-                    // with their default arm setting.
+                    // with their default arm setting. The pick-up rollback has no arm by default
+                    // and refuses to run without one, so it gets the pick-up's own (All).
                     var retrieveAndRequestedAtMeasuredSpeed500Extended =
                             moveAboveStorageBayNoToolClickWellOrchestration500
                             .Then(new MoveToStorageBayOrchestration(robot, eventSender, physicalProvider, bay))
@@ -302,7 +303,7 @@ namespace BioAssemblyBot.Core.Orchestration
                                     bay, Constants.methodMoveToStorageBay200ClickWellRollback))
                             .Then(new PickUpToolOrchestration(robot, eventSender, physicalProvider, bay))
                             .WhenRolledBack(new PickUpToolRollbackOrchestration(robot, physicalProvider, bay,
-                                    Constants.methodPickUpToolClickWell200Rollback))
+                                    Constants.methodPickUpToolClickWell200Rollback, RobotPartArm.All))
                             .Then(new MoveAwayStorageBayOrchestration(robot, eventSender, physicalProvider, bay))
                             .WhenRolledBack(new MoveAwayStorageBayRollbackOrchestration(robot, physicalProvider,
                                     bay, Constants.methodMoveAwayStorageBay200ClickWellRollback))
