@@ -150,6 +150,22 @@ namespace BioAssemblyBot.Core.Tests
         }
 
         [Fact]
+        public async Task RockerStagesJobEndsOnlyWhenTheStagesAreLevelAgain()
+        {
+            using (var service = new MotorServiceStandIn(0, new[] { "M1" }))
+            {
+                var motor = new MotorControllerClient("127.0.0.1", service.Port);
+                var stage = new RockerStage(Guid.NewGuid(), "Rocker", "M1", 1, 1000, 0, null, null, null, null, motor, true, true, true, true);
+                var physical = new InterfaceFake<IPhysicalProvider>().Set(nameof(IPhysicalProvider.RockerStages), new List<RockerStage> { stage });
+
+                Assert.Equal(OrchestratalStatus.Finished, Run(OrchestrationFactory.CreateRockerStagesOrchestration(_events.Object, physical.Object, 0)).Result);
+
+                Assert.False(await motor.GetIsBusyAsync("M1", 1)); // levelled, rocked right and levelled again before the job ended
+                Assert.Equal(4000, await motor.GetAbsolutePositionAsync("M1", 1), 1);
+            }
+        }
+
+        [Fact]
         public async Task PipettePathAspiratesThenDispensesWithTheMountedPipette()
         {
             string saved = File.Exists(Paths.PipettePathData) ? File.ReadAllText(Paths.PipettePathData) : null;

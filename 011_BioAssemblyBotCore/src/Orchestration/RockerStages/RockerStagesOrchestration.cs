@@ -46,14 +46,13 @@ namespace BioAssemblyBot.Core.Orchestration.RockerStages
 			{
 				bool hadFailures = false;
 
-				// The async lambda makes each Rock call fire and forget from the point of view of
-				// ForEach, so failures raised after the first await may not be recorded before
-				// hadFailures is checked.
-				Parallel.ForEach(this.physical.RockerStages, async stage =>
+				// Each stage's Rock is waited for, so the run ends when every stage has ended and
+				// its failures are recorded before hadFailures is checked.
+				Parallel.ForEach(this.physical.RockerStages, stage =>
 				{
 					try
 					{
-						await stage.Rock(this.timeInSeconds);
+						stage.Rock(this.timeInSeconds).GetAwaiter().GetResult();
 					}
 					catch (Exception ex)
 					{
