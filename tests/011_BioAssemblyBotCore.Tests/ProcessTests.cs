@@ -123,7 +123,7 @@ namespace BioAssemblyBot.Core.Tests
         }
 
         [Fact]
-        public async Task RockerStagesTiltLeftLevelAndRightOnTheirMotor()
+        public async Task RockerStagesTiltLeftLevelRightAndRockOnTheirMotor()
         {
             using (var service = new MotorServiceStandIn(0, new[] { "M1" }))
             {
@@ -146,21 +146,10 @@ namespace BioAssemblyBot.Core.Tests
                 Assert.Equal(4000 - 4 * 8 * 17.8, positions[0], 1);
                 Assert.Equal(4000, positions[1], 1);
                 Assert.Equal(4000 + 4 * 8 * 17.8, positions[2], 1);
-            }
-        }
 
-        [Fact]
-        public async Task RockerStagesJobEndsOnlyWhenTheStagesAreLevelAgain()
-        {
-            using (var service = new MotorServiceStandIn(0, new[] { "M1" }))
-            {
-                var motor = new MotorControllerClient("127.0.0.1", service.Port);
-                var stage = new RockerStage(Guid.NewGuid(), "Rocker", "M1", 1, 1000, 0, null, null, null, null, motor, true, true, true, true);
-                var physical = new InterfaceFake<IPhysicalProvider>().Set(nameof(IPhysicalProvider.RockerStages), new List<RockerStage> { stage });
-
+                // the rock job ends only when its stage has levelled, rocked right and levelled again
                 Assert.Equal(OrchestratalStatus.Finished, Run(OrchestrationFactory.CreateRockerStagesOrchestration(_events.Object, physical.Object, 0)).Result);
-
-                Assert.False(await motor.GetIsBusyAsync("M1", 1)); // levelled, rocked right and levelled again before the job ended
+                Assert.False(await motor.GetIsBusyAsync("M1", 1));
                 Assert.Equal(4000, await motor.GetAbsolutePositionAsync("M1", 1), 1);
             }
         }
