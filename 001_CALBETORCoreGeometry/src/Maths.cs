@@ -170,12 +170,6 @@ namespace CALBETOR.Core.Geometry
 
                 if (angle <= maximumTiltChange)
                 {
-                    if (i == vectors.Length - 2)
-                    {
-                        // Add the last point and normal since we broke out of the loop.
-                        adjustedPoints.Add(points[i + 1]);
-                        adjustedNormals.Add(new Point3d(nextVector.X, nextVector.Y, nextVector.Z));
-                    }
                     continue;
                 }
 
@@ -198,13 +192,14 @@ namespace CALBETOR.Core.Geometry
                     adjustedNormals.Add(new Point3d(nextVector.X, nextVector.Y, nextVector.Z));
                     dampenedCount++;
                 }
+            }
 
-                if (i == vectors.Length - 2)
-                {
-                    // Add the last point and normal after the interpolated ones.
-                    adjustedPoints.Add(p1);
-                    adjustedNormals.Add(new Point3d(vectors[i + 1].X, vectors[i + 1].Y, vectors[i + 1].Z));
-                }
+            // Add the last point and normal, after any interpolated ones.
+            if (vectors.Length > 1)
+            {
+                adjustedPoints.Add(points[vectors.Length - 1]);
+                var lastVector = vectors[vectors.Length - 1];
+                adjustedNormals.Add(new Point3d(lastVector.X, lastVector.Y, lastVector.Z));
             }
             _log.Info($"Added {dampenedCount} interpolated points to reduce orientation changes.");
         }
