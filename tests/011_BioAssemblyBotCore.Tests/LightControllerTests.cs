@@ -75,14 +75,14 @@ namespace BioAssemblyBot.Core.Tests
             Assert.True(_light.HasPowerOn());
 
             Assert.True(_light.SetIrradiance(new List<LightHeadUsage> { new LightHeadUsage(LightHeadArmPositionEnum.PrintALayerCureALayer, null, 200, 2.6f) }, out _));
-            // Exposure time in tenths of a second.
+            // Exposure time in tenths of a second, timed from before the switch-on (its off timer starts inside LightOn).
+            var watch = Stopwatch.StartNew();
             Assert.True(_light.LightOn(ToolType.AmbientRingLight365, ToolId, 10));
             var on = Pwm();
             Assert.True((bool)on["enabled"]);
             Assert.Equal(60, (int)on["dutyCycle"]);
             Assert.Equal(500, (int)on["frequency"]);
 
-            var watch = Stopwatch.StartNew();
             while ((bool)Pwm()["enabled"])
             {
                 Assert.True(watch.ElapsedMilliseconds < 5000, "the light stayed on past its exposure time");

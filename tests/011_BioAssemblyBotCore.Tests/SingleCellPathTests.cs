@@ -55,6 +55,7 @@ namespace BioAssemblyBot.Core.Tests
         {
             int toolPort = FreePort(), stagePort = FreePort();
             Directory.CreateDirectory(_images);
+            Directory.CreateDirectory(Paths.Root); // the machine's data folder: the plate and tip station files are stored there
             _tool = new ToolServer($"http://127.0.0.1:{toolPort}/");
             _stage = new StageServer($"http://127.0.0.1:{stagePort}/", _images);
             _gpio.On["GetDigitalOutput"] = a => (bool?)_tool.Powered;
@@ -133,6 +134,7 @@ namespace BioAssemblyBot.Core.Tests
             var ct = CancellationToken.None;
             var stage = new SingleCellStageProvider.SingleCellStageProvider();
             var tool = new SingleCellProvider(_rig.Provider.Object, _gpio.Object, stage);
+            SingleCellToolTests.WarmUp(_tool, tool, ct);
             // Power on waits the tool's 65 s boot; two events per dispense, four cells drawn up.
             tool.InitializeAsync(_rig.Physical.Object, ct).Wait();
             tool.SetInitializationRequest(ct, 2, 100, 300, true, 15f).Wait();
@@ -152,7 +154,7 @@ namespace BioAssemblyBot.Core.Tests
             token.Orchestration.Child.OnUpdate += (s, e) => { if (e is WellStatusEventArgs well) wells.Add(well); };
             new Conductor().Process(token);
 
-            Assert.Equal(OrchestratalStatus.Finished, token.Result);
+            Assert.True(token.Result == OrchestratalStatus.Finished, token.FailureReasonsString);
             Assert.Equal(0, _tool.CellsInTip);
             Assert.False(_stage.LightOn);
             Assert.Equal(new[] { "Good", "Good" }, wells.Select(w => w.WellState.ToString()));

@@ -54,6 +54,17 @@ namespace BioAssemblyBot.Core.Tests
             _provider = new SingleCellProvider(new InterfaceFake<IRobotProvider>().Object, _gpio.Object, null);
         }
 
+        /// <summary>
+        /// The power-on pings the tool once after its boot wait, with a 500 ms timeout; a first request in this process
+        /// takes about that long under Mono (JIT of the HTTP and JSON paths), so one ping to the powered stand-in runs first.
+        /// </summary>
+        internal static void WarmUp(ToolServer tool, SingleCellProvider provider, CancellationToken ct)
+        {
+            tool.Powered = true;
+            provider.TryPingAsync(ct).Wait();
+            tool.Powered = false;
+        }
+
         [Fact]
         public void PowerInitialiseAspirateDispenseMetricsAndPowerOff()
         {
@@ -64,6 +75,7 @@ namespace BioAssemblyBot.Core.Tests
             // The impedance metrics are played back from the template beside the program.
             File.WriteAllLines(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\') + "\\unexported_calibration_file.txt", new[] { "150", "x", "260" });
 
+            WarmUp(_tool, _provider, ct);
             // Power on waits the tool's 65 s boot before it pings.
             _provider.InitializeAsync(new InterfaceFake<IPhysicalProvider>().Object, ct).Wait();
             Assert.True(_tool.Powered);
