@@ -58,7 +58,6 @@ namespace ZENSAZA
             var microcontroller = new MicrocontrollerBoard(calibration.Channels);
             microcontroller.Connect();
             var io = new GpioManager(robotProvider, microcontroller, calibration);
-            io.Run();
             robotProvider.SetGpioManager(io);
             // The two-camera tool sensor, when the calibration enables it: the camera service or the USB cameras.
             var toolSensorCalibration = calibration.ToolSensor;
@@ -88,6 +87,8 @@ namespace ZENSAZA
                 motorController: new MotorControllerClient(motorEndPoint.Address.ToString(), motorEndPoint.Port),
                 singleCellProvider: new SingleCellProvider(robotProvider, io, new SingleCellStageProvider()));
             robotProvider.Robot = (Robot)physical.Robot;
+            // The inputs are polled once the physical model hears them: a tool already on the arm is then seen as a change.
+            io.Run();
             dispenser?.StartCommunicationThread(physical);
             var conductor = new Conductor();
             var toolProxy = new ToolTcpProxy(calibration.ToolTcpProxy, microcontroller, physical);

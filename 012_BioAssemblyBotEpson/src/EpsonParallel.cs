@@ -846,6 +846,16 @@ namespace BioAssemblyBot.Epson
 			this._gpioManager = io;
 			if (this._gpioManager == null)
 				log.Warn($"Device not configured correctly for {nameof(SetGpioManager)}, this may cause failure in {nameof(IsSafetyOn)}. ");
+			else
+				this._gpioManager.ToolOnArmChanged += HandleToolOnArmChanged;
+		}
+
+		/// <summary>
+		/// Raise the tool presence event when the gpio manager reports the tool-on-arm input changed.
+		/// </summary>
+		private void HandleToolOnArmChanged(object sender, DiscreteValueChangedEventArgs e)
+		{
+			this.OnRobotToolPresenceChangedEvent?.Invoke(this, new RobotControllerInputDigitalEventArgs(DateTime.UtcNow, e.State, InputDigitalEnum.ToolOnArm));
 		}
 
 		/// <summary>

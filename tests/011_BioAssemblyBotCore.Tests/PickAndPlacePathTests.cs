@@ -42,6 +42,7 @@ namespace BioAssemblyBot.Core.Tests
         private readonly CalibrationValues _calibration;
         private EpsonParallel _robot;
         private PhysicalProvider _physical;
+        private GpioManager _io;
 
         public PickAndPlacePathTests()
         {
@@ -72,7 +73,8 @@ namespace BioAssemblyBot.Core.Tests
 
         /// <summary>
         /// A link layout B: one tool plate (the pick-and-place tool) known by a presence bit only, no tool power outputs, no bays;
-        /// the flip position as given.
+        /// the flip position as given. The plate is on the arm when the program starts: the tool-on-arm input on the controller
+        /// (input 4, bit field 16) is on.
         /// </summary>
         private void StartLinkLayoutB(SixAxisPoint flipPosition)
         {
@@ -84,12 +86,22 @@ namespace BioAssemblyBot.Core.Tests
             _calibration.Identification.ToolIdentificationType = ToolIdentificationTypeEnum.DigitalBitToolPresenceOnly;
             _calibration.Identification.Tools.Clear();
             _calibration.Identification.UniqueTools = new List<ToolUniqueIdentification> { new ToolUniqueIdentification { ToolType = ToolType.MechanicalPickAndPlace, Ids = { new UniqueIdentification { Identifier = plate.Identifier } } } };
-            _calibration.Channels.InputDigitalChannels.Add(new InputDigitalChannel { InputDigitalEnum = InputDigitalEnum.ToolOnArm, BitFieldValue = 16 });
+            _calibration.Channels.InputDigitalChannels.Add(new InputDigitalChannel { InputDigitalEnum = InputDigitalEnum.ToolOnArm, BitFieldValue = 16, DeviceIdentifier = GpioManager.RobotControllerDeviceName });
             _calibration.StorageBays.Bays = new StorageBay[0];
             _calibration.StorageBays.HighSpeed = _calibration.StorageBays.HighAcceleration = 50; // the shipped file holds no bay speeds
+            _controller.SetInput(4, true);
             Join(ModelSeries.SeriesQuaviDexLinkLayoutB);
-            for (var i = 0; i < 200 && !(_robot.StatusOk && _robot.PrintState == PrintStates.Ready); i++)
+            for (var i = 0; i < 200 && !(_robot.StatusOk && _robot.PrintState == PrintStates.Ready && _physical.Robot.CurrentTool(false) != null); i++)
                 Thread.Sleep(50);
+            Assert.NotNull(_physical.Robot.CurrentTool(false));
+        }
+
+        private void SetToolOnArm(bool on)
+        {
+            var changed = new ManualResetEventSlim();
+            _physical.RobotToolChanged += (s, e) => changed.Set();
+            _controller.SetInput(4, on);
+            Assert.True(changed.Wait(5000), "tool change not seen");
         }
 
         private MicrocontrollerBoard Join(ModelSeries series)
@@ -102,16 +114,18 @@ namespace BioAssemblyBot.Core.Tests
             _robot.ReadyForCommands += (s, e) => ready.Set();
             var board = new MicrocontrollerBoard(_calibration.Channels);
             board.Connect();
-            var io = new GpioManager(_robot, board, _calibration);
-            _physical = new PhysicalProvider(_robot, board, io, _calibration);
+            _io = new GpioManager(_robot, board, _calibration);
+            _robot.SetGpioManager(_io);
+            _physical = new PhysicalProvider(_robot, board, _io, _calibration);
             _robot.Robot = (Robot)_physical.Robot;
-            _robot.SetGpioManager(io);
+            _io.Run();
             Assert.True(ready.Wait(20000), "clients not started");
             return board;
         }
 
         public void Dispose()
         {
+            _io.Enabled = false;
             _controller.Dispose();
             _motors.Dispose();
             _paths.StopAsync().Wait();
@@ -160,11 +174,17 @@ namespace BioAssemblyBot.Core.Tests
         }
 
         [Fact]
-        public void LinkLayoutRefusesThePathWithoutItsToolOnTheArm()
+        public void LinkLayoutRunsThePathWithItsToolOnTheArmAndRefusesItWithout()
         {
             StartLinkLayoutB(new SixAxisPoint(0, 350, 250, 0, 0, 180));
             AddPath("place", Move("start", 0, 350, 250));
 
+            var token = Follow("place");
+
+            Assert.True(token.Result == OrchestratalStatus.Finished, token.FailureReasonsString);
+            Assert.Equal(new double[] { 0, 350, 250 }, _controller.Pose.Take(3));
+            SetToolOnArm(false);
+            Assert.Null(_physical.Robot.CurrentTool(false));
             var refused = Assert.Throws<Exception>(() => Follow("place"));
 
             Assert.Equal("No tool is attached and model series 'SeriesQuaviDexLinkLayoutB' cannot change tools.", refused.Message);
@@ -174,9 +194,8 @@ namespace BioAssemblyBot.Core.Tests
         public void PathStopsAtAFailedFlip()
         {
             StartLinkLayoutB(new SixAxisPoint(2000, 0, 250, 0, 0, 180)); // out of the arm's reach
-            // The presence bit has no handler (PhysicalProvider), so the plate is put on the arm here; the six-axis arm takes no flip
-            // position from the calibration (only the four-axis ones do, and the controller stand-in answers six joints' torque limits).
-            _physical.Robot.AddTool(_physical.Tools.Single());
+            // The six-axis arm takes no flip position from the calibration (only the four-axis ones do, and the controller stand-in
+            // answers six joints' torque limits).
             ((Robot)_physical.Robot).Flip = _calibration.PhysicalObjects.Robots[0].Flip;
             AddPath("flip",
                 Move("start", 0, 350, 250),

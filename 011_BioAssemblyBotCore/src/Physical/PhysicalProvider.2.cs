@@ -330,6 +330,10 @@ namespace BioAssemblyBot.Core.Physical {
         /// </summary>
         ~PhysicalProvider() {
             // Sometimes this class gets destroyed before the my hardware has had a chance to cancel its Observables
+            if (_robotProvider != null) {
+                _robotProvider.OnRobotToolPresenceChangedEvent -= _RobotController_OnRobotToolPresenceChangedEvent;
+            }
+
             if (_microcontroller != null) {
                 _microcontroller.OnRobotToolIdentificationChangedEvent -= _Microcontroller_OnRobotToolIdentificationChangedEvent;
                 _microcontroller.OnRobotToolValueChangedEvent -= _Microcontroller_OnRobotToolAnalogSignalChangedEvent;

@@ -216,7 +216,41 @@ namespace BioAssemblyBot.Core.Physical
 
     private void _RobotController_OnRobotToolPresenceChangedEvent(object sender, RobotControllerInputDigitalEventArgs e)
     {
+      var robot = TranslateToPhysicalObject(e.InputDigitalEnum) as Robot;
 
+      if (robot == null)
+      { return; }
+
+      lock (_lockAddRemoveToolsRobotArm)
+      {
+        // ignore updates that have been received out of order and/or while stage/robot has been re-homing
+        if (e.When < _lastToolIdentificationReceivedRobotArm) { return; }
+
+        // Presence changes carry no tool identity, so the single configured tool is assumed to
+        // be the one on the arm; any other count, including zero, throws.
+        if (Tools.Count() != 1)
+          throw new NotSupportedException($"{ModelSeries}: {Tools.Count()} robot tools are not yet supported (only 1) {Environment.NewLine} {nameof(PhysicalProvider)} has not been updated");
+
+        var tool = Tools.First();
+        var currentTool = robot.CurrentTool(false);
+
+        // Unlike the bay, the arm follows the input: on adds the tool to an empty arm, off removes it.
+        if (e.Signal ? currentTool == null : currentTool != null)
+        {
+          Log.Info($"Robot Arm Tool presence {e.Signal} for Tool Type {tool.ToolType} with identifier {tool.Identifier}. Event received at t={e.When}.");
+          robot.RemoveTool();
+
+          if (e.Signal)
+          {
+            robot.AddTool(tool);
+          }
+
+          var toolId = e.Signal ? new ToolIdentifier(tool.ToolType, tool.Identifier) : new ToolIdentifier(ToolType.Unknown, null);
+          Utilities.HandleBeginInvoke(RobotToolChanged, new RobotToolIdentifiedEventArgs(robot, toolId));
+        }
+
+        _lastToolIdentificationReceivedRobotArm = e.When;
+      }
     }
 
 

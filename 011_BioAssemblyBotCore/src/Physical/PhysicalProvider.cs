@@ -159,6 +159,7 @@ namespace BioAssemblyBot.Core.Physical
 			if (_robotProvider != null)
 			{
 				_robotProvider.OnError += RobotErrorOccurred;
+				_robotProvider.OnRobotToolPresenceChangedEvent += _RobotController_OnRobotToolPresenceChangedEvent;
 			}
 
 			if (_microcontroller != null)
