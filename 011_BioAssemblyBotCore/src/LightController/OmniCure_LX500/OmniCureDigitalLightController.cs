@@ -1162,16 +1162,15 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
             // blocks commands.
             jobCancellationTokenSource = new CancellationTokenSource();
             JobCancellationToken = jobCancellationTokenSource.Token;
-            // Returns before the event fires. The task raises PowerOnComplete about 50 ms later,
-            // and it does not switch the supply or run Initialize.
+            // Returns before the event fires. The task runs Initialize with the given heads (about
+            // 14.6 s: supply on, boot wait, port, connect) and then raises PowerOnComplete.
             Task.Factory.StartNew(async () =>
             {
                 await Task.Delay(50);
 
-                // HasValidPower is set false here as well as in the power-off path; no line shown
-                // sets it true. StopLight and LightsOff skip the device while it is false.
-                HasValidPower = false;
-                PowerOnComplete?.Invoke(this, new LightControllerPowerEventArgs(true));
+                // StopLight and LightsOff skip the device while HasValidPower is false.
+                HasValidPower = Initialize(lightHeads, JobCancellationToken);
+                PowerOnComplete?.Invoke(this, new LightControllerPowerEventArgs(HasValidPower));
                 log.Info("Fire PowerOnComplete for OmniCure light");
             }, JobCancellationToken);
 
