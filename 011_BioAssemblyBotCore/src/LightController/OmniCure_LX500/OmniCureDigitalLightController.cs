@@ -363,6 +363,10 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
 
             if (!string.IsNullOrEmpty(responseReceived))
             {
+                // ReadLine drops the CR the reply ends with. The reply patterns expect it; only the
+                // link, clear-alarm and disconnect commands compare the bare line.
+                if (!(command is LX500Command_Connect) && !(command is LX500Command_ClearAlarm) && !(command is LX500Command_Disconnect))
+                    responseReceived += "\r";
                 var returnValueEventArgs = new LX500ReturnValueEventArgs(command, responseReceived);
                 return command.HandleResponse(null, returnValueEventArgs);
             }
