@@ -238,11 +238,14 @@ namespace BioAssemblyBot.Core.Physical
         if (e.Signal ? currentTool == null : currentTool != null)
         {
           Log.Info($"Robot Arm Tool presence {e.Signal} for Tool Type {tool.ToolType} with identifier {tool.Identifier}. Event received at t={e.When}.");
-          robot.RemoveTool();
-
+          // The arm is empty when the input comes on, so only the off state removes a tool.
           if (e.Signal)
           {
             robot.AddTool(tool);
+          }
+          else
+          {
+            robot.RemoveTool();
           }
 
           var toolId = e.Signal ? new ToolIdentifier(tool.ToolType, tool.Identifier) : new ToolIdentifier(ToolType.Unknown, null);
