@@ -51,10 +51,11 @@ namespace CALBETOR.Core.Geometry
             r = Vector.Normalize(r);
             s = Vector.Normalize(s);
 
-            // Floating-point accumulation of dA can leave theta just under 2π, which would add a
-            // 37th sliver step.
-            for (var theta = 0d; theta < pi2; theta += dA)
+            // Counting whole steps keeps floating-point accumulation of dA from adding a 37th
+            // sliver step.
+            for (var i = 0; i < 36; i++)
             {
+                var theta = i * dA;
                 var c0X = OriginPoint.X + (Radius * System.Math.Cos(theta) * r.X) + (Radius * System.Math.Sin(theta) * s.X);
                 var c0Y = OriginPoint.Y + (Radius * System.Math.Cos(theta) * r.Y) + (Radius * System.Math.Sin(theta) * s.Y);
                 var c0Z = OriginPoint.Z + (Radius * System.Math.Cos(theta) * r.Z) + (Radius * System.Math.Sin(theta) * s.Z);
