@@ -715,8 +715,8 @@ namespace CALBETOR.Core.Geometry
         /// <returns></returns>
         public Point3d RelativeTo(double angle, double radius)
         {
-            // This point is all NaN, so the returned Z is always NaN and the result fails IsValid.
-            var center = new Point3d();
+            // This copies the current point, so the returned Z keeps this point's Z.
+            var center = new Point3d(this);
 
             // The angle is in radians and is measured from the +X axis.
             var cosTheta = Math.Cos(angle);
@@ -828,6 +828,11 @@ namespace CALBETOR.Core.Geometry
             }
 
             // When first and last coincide the vector has zero length and cannot be normalized.
+            if (v3D.Length == 0)
+            {
+                return new Point3d(first.X, first.Y, first.Z);
+            }
+
             var unit = v3D.Normalize();
             var point3D = first3D + unit.ScaleBy(cellIndex * distanceBetweenCells);
 
@@ -872,10 +877,14 @@ namespace CALBETOR.Core.Geometry
             var unitCol = vCol3D.Normalize();
             var onCol = firstRow3D + unitCol.ScaleBy(column * columnDistanceBetweenCells);
 
-            var unitRow = rowVector.Normalize();
-            // The row offset is added to the position along the first row, which makes the grid a
-            // parallelogram built from the two edge vectors.
-            var point3D = onCol + unitRow.ScaleBy(row * rowDistanceBetweenCells);
+            var point3D = onCol;
+            if (rowVector.Length > 0)
+            {
+                var unitRow = rowVector.Normalize();
+                // The row offset is added to the position along the first row, which makes the grid a
+                // parallelogram built from the two edge vectors.
+                point3D = onCol + unitRow.ScaleBy(row * rowDistanceBetweenCells);
+            }
 
             return new Point3d(point3D.X, point3D.Y, point3D.Z);
         }
