@@ -628,8 +628,8 @@ namespace CALBETOR.Core.Geometry
         /// <returns></returns>
         public PointUVW RelativeTo(double angle, int radius)
         {
-            // A new PointUVW is all NaN, so W in the result is always NaN.
-            var center = new PointUVW();
+            // The result keeps this point's W.
+            var center = this;
 
             var cosTheta = Math.Cos(angle);
             var sinTheta = Math.Sin(angle);
