@@ -18,7 +18,7 @@ namespace CALBETOR.Core.Geometry
         private readonly CoordinateSystem _lcsOrientationOnly;
         private readonly CoordinateSystem _lcsOrientationOnlyInverted;
 
-        private readonly object _lock = new object();
+        private static readonly object _lock = new object();
 
         /// <summary>
         /// The frame shifts by minus the definition's position, then rotates by the negated U, V
