@@ -9,10 +9,18 @@ namespace CALBETOR.Core.Geometry
         public Point3d c;
         public Point3d n;
         /// <summary>
-        /// Returns a new pseudo-random value on every read, so reading it twice gives different
-        /// ids. The fixed seed makes the sequence repeat from run to run.
+        /// Assigned once per triangle from a pseudo-random sequence, so every read returns the
+        /// same id. The fixed seed makes the sequence repeat from run to run.
         /// </summary>
-        public ushort Id => (ushort)_idGenerator.Next();
+        public ushort Id { get; } = NextId();
+
+        private static ushort NextId()
+        {
+            lock(_idGenerator)
+            {
+                return (ushort)_idGenerator.Next();
+            }
+        }
 
         /// <summary>
         /// The empty Z range (max below min) lets the first vertex that gets folded in set both
