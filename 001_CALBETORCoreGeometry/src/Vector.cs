@@ -73,8 +73,8 @@ namespace CALBETOR.Core.Geometry
 
         public double Angle(Vector v)
         {
-            // Rounding can push the cosine slightly past ±1, and Acos then returns NaN.
-            return Math.Acos(DotProduct(v));
+            // Rounding can push the cosine slightly past ±1, so it is clamped before Acos.
+            return Math.Acos(Math.Max(-1.0, Math.Min(1.0, (double)DotProduct(v))));
         }
 
         /// <summary>
