@@ -36,12 +36,12 @@ namespace Calbetor.Devices
                 throw new Exception($"Was expecting " + $@"asDDNNNN format, where DD is device type [00-FF] and NNNN is device identifier [0000-FFFF].  Got ({calbetorDeviceIdentifier})");
             }
 
-            // Enum.TryParse reads the two characters as a decimal number or a member name, not as
-            // hex, so a type above 9 written as "0a" will not parse this way.
-            if(!Enum.TryParse(calbetorDeviceIdentifier.Substring(2, 2), out deviceType))
+            // The two type characters are read as hex, so "0a" gives 10.
+            if(!Int32.TryParse(calbetorDeviceIdentifier.Substring(2, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var deviceTypeValue))
             {
-                throw new Exception($"Unrecognized device type, got ({deviceType}), was expecting [00-FF]");
+                throw new Exception($"Unrecognized device type, got ({calbetorDeviceIdentifier.Substring(2, 2)}), was expecting [00-FF]");
             }
+            deviceType = (DeviceTypes)deviceTypeValue;
 
             // The last four characters are read as hex, so "012C" gives 300.
             if(!Int32.TryParse(calbetorDeviceIdentifier.Substring(4, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out deviceIdentifier))
