@@ -48,10 +48,10 @@ namespace Calbetor.Hardware.Calibration
         {
             try
             {
-                // GetFilePath returns null when the file does not exist yet, so the directory
-                // check below throws and Save returns false; Save only overwrites a file already
-                // beside the assembly.
-                var path = GetFilePath();
+                // GetFilePath returns null when the file does not exist yet, so the path beside
+                // the assembly is then built here; Save creates or overwrites that file.
+                var path = GetFilePath() ?? Path.Combine(
+                    Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), calibrationFileName);
 
                 // make sure the directory of the config file exists
                 var dirName = Path.GetDirectoryName(path);
