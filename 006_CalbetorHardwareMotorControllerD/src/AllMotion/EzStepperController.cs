@@ -362,8 +362,8 @@ public sealed class EzStepperController
             throw new ArgumentOutOfRangeException(nameof(numRetries));
 
         var attempt = 0;
-        // numRetries 0 means a single attempt. Every catch block below rethrows, so in practice
-        // the loop runs once and never reaches the final throw.
+        // numRetries 0 means a single attempt. Only timeouts are retried; other errors rethrow at
+        // once, and the last timeout is rethrown, so the loop never reaches the final throw.
         while (attempt < numRetries + 1)
         {
             // write the command
@@ -458,7 +458,8 @@ public sealed class EzStepperController
                 _client = null;
                 await Task.Delay((int)TimeSpan.FromSeconds(_options.ReconnectionDelay).TotalMilliseconds,
                     cancelToken); // avoid rapid reconnect failures (due to firewall scenario described above)
-                throw; // unknown
+                if (attempt >= numRetries)
+                    throw;
             }
             catch (SocketException e) // errors typically caused by firewall persisting a previously established connection
             {
