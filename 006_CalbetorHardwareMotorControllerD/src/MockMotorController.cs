@@ -138,11 +138,11 @@ namespace Calbetor.Hardware.MotorController.Devices
         }
 
         /// <summary>
-        /// Bounds come from _caps, which stays empty until GetDeviceCaps runs, so before that every
-        /// axis returns false.
+        /// Bounds come from _caps, which GetDeviceCaps builds on first use.
         /// </summary>
         public bool GetPositionAbsoluteBounds(int axis, out int? minPosition, out int? maxPosition)
         {
+            GetDeviceCaps();
             if (axis < 0 || axis >= _caps.Axes.Count)
             {
                 minPosition = null;
