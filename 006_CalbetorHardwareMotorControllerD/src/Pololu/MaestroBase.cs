@@ -173,7 +173,14 @@ namespace Calbetor.Hardware.MotorController.Devices.Pololu
                 {
                     Log.Info($"Noticed socket to {this._ipEndPoint} is null/disconnected during call...attempting to reconnect");
 
-                    Initialize();
+                    try
+                    {
+                        Initialize();
+                    }
+                    catch (Exception e)
+                    {
+                        Log.Error($"Reconnection attempt to {this._ipEndPoint} raised: {e.Message}", e);
+                    }
 
                     if (_ethernetClient == null ||
                         !_ethernetClient.Connected)
@@ -266,9 +273,19 @@ namespace Calbetor.Hardware.MotorController.Devices.Pololu
                         // Pololu's APIs are unreliable in some way.  In any case, this helps.
                         Thread.Sleep(1);
 
-                        // A single Read may return fewer bytes than requested; that case is
-                        // reported as failure rather than retried.
-                        var read = this._serialClient.Port.Read(inBuffer, 0, (int) numberOfBytesToRead);
+                        // A single Read may return fewer bytes than requested, so reads repeat
+                        // until the full count arrives or the port's read timeout is hit.
+                        var read = 0;
+                        while (read < numberOfBytesToRead)
+                        {
+                            var thisRead = this._serialClient.Port.Read(inBuffer, read, (int) numberOfBytesToRead - read);
+                            if (thisRead <= 0)
+                            {
+                                break;
+                            }
+
+                            read += thisRead;
+                        }
                         if (read != numberOfBytesToRead)
                         {
                             Log.Error(
