@@ -49,7 +49,7 @@ namespace Calbetor.Hardware.MotorController.Devices.Pololu.Models.Maestro
         public override string CommunicationRequested { get; }
         public override string CommunicationVerified { get; set; }
 
-        public override string Model => "Mini-Maestro-8";
+        public override string Model => "Mini-Maestro-18";
 
         public string ProductIdentifier => "008B";
 
