@@ -61,6 +61,7 @@ namespace Calbetor.Hardware.MotorController.Devices.Zaber
 		private readonly object _ethernetClientLock = new object();
 		private TcpClient _ethernetClient;
 		private readonly byte[] _ethernetReadBuffer = new byte[1024];
+		private bool _ethernetCommandWritten;
 		const int _maximumEthernetReceiveTimeout = 5000;
 		const int _maximumEthernetSendTimeout = 5000;
 		const int _maximumEthernetConnectTimeout = 2000;
@@ -200,9 +201,11 @@ namespace Calbetor.Hardware.MotorController.Devices.Zaber
 			catch (System.Net.Sockets.SocketException socketException)
 			{
 				_log.Error($"Failed to send command: {socketException.Message}", socketException);
+				if (_ethernetCommandWritten)
+					return false;
 			}
 
-			//Always retry once when there is a socket exception
+			//Retry once when there is a socket exception before the command was written
 			return SendEthernetCommand(command);
 		}
 
@@ -231,7 +234,9 @@ namespace Calbetor.Hardware.MotorController.Devices.Zaber
 
 				_log.Debug($"{Model} writing: {command.CommandString}");
 				byte[] writeBytes = Encoding.Default.GetBytes(command.CommandString + "\n");
+				_ethernetCommandWritten = false;
 				_ethernetClient.GetStream().Write(writeBytes, 0, writeBytes.Length);
+				_ethernetCommandWritten = true;
 
 				_log.Debug($"{Model} reading for: {command.CommandString}");
 				byte[] readBuffer = new byte[1024];
