@@ -133,9 +133,8 @@ namespace BioAssemblyBot.Core.Action
                             stepDescription = customPauseMessage ?? "Machine door opened." + Environment.NewLine + "Time remaining: ";
                         }
                         TimeSpan timeRemaining = until.Subtract(now);
-                        // Formatting through DateTime shows the day as one more than the elapsed
-                        // days, and a negative span here would throw.
-                        stepDescription += new DateTime(timeRemaining.Ticks).ToString("d'.'h':'mm':'ss");
+                        // Formatted as days, 24-hour hours, minutes and seconds of the span.
+                        stepDescription += timeRemaining.ToString(@"d\.h\:mm\:ss");
                         robot.StepDescription = stepDescription;
 
                         // A resume seen after an Estop drops back to Paused once, so the user must
@@ -223,9 +222,8 @@ namespace BioAssemblyBot.Core.Action
             }
 
             //Now start temperature control on all temperature controllers
-            List<PrintToolTemperature> setTemperatures = printToolTemperatures?.Where(t => t.TemperatureMode != TemperatureOperationMode.Off).ToList();
-            // A null tool list skips the stage start too, so the stage temperature is only applied
-            // when a tool list is given.
+            List<PrintToolTemperature> setTemperatures = printToolTemperatures?.Where(t => t.TemperatureMode != TemperatureOperationMode.Off).ToList() ?? new List<PrintToolTemperature>();
+            // A null tool list is treated as empty, so the stage temperature is still applied.
             if (setTemperatures == null) { return true; }
 
             int settingToolTemperaturesCount = setTemperatures.Count();
