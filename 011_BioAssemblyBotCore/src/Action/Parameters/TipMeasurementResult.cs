@@ -77,9 +77,9 @@ namespace BioAssemblyBot.Core.Action.Parameters
         }
 
         /// <summary>
-        /// Not a DataMember, so a deserialized result always reads as two-axis and loses the
-        /// Y-based Center.
+        /// True when Y bounds were measured, enabling the Y-based Center.
         /// </summary>
+        [DataMember]
         public bool IsMultiAxis { get; set; }
 
         [DataMember]
