@@ -54,18 +54,29 @@ namespace BioAssemblyBot.Core.AirKnife
                 return _mock.StartAirKnife();
             }
 
-            // Blocks on the request; a timeout or an unreachable service throws instead of
-            // returning false.
-            var result = _httpClient.GetAsync("start");
-            return result.Result.IsSuccessStatusCode;
+            // Blocks on the request; a timeout or an unreachable service returns false.
+            try {
+                var result = _httpClient.GetAsync("start");
+                return result.Result.IsSuccessStatusCode;
+            }
+            catch (AggregateException ex) {
+                _log.Error("Failed to start the air knife", ex);
+                return false;
+            }
         }
         public bool StopAirKnife() {
             if (_simulationEnabled) {
                 return _mock.StopAirKnife();
             }
 
-            var result = _httpClient.GetAsync("stop");
-            return result.Result.IsSuccessStatusCode;
+            try {
+                var result = _httpClient.GetAsync("stop");
+                return result.Result.IsSuccessStatusCode;
+            }
+            catch (AggregateException ex) {
+                _log.Error("Failed to stop the air knife", ex);
+                return false;
+            }
         }
 
         public bool GetHardwareSimulated() {
