@@ -82,7 +82,7 @@ namespace BioAssemblyBot.Core.BioStorageBotController
                     continue;
 
                 // The position test runs last, only for bounds whose flag and tool already match.
-                if (!calibratedBounds.BoundingBox.Contains(_robotProvider.Position))
+                if (calibratedBounds.BoundingBox?.Contains(_robotProvider.Position) != true)
                     continue;
 
                 return true;
@@ -106,7 +106,7 @@ namespace BioAssemblyBot.Core.BioStorageBotController
                 if (_robotProvider.Robot.CurrentTool(false)?.ToolType != calibratedBounds.ToolType)
                     continue;
 
-                if (!calibratedBounds.BoundingBox.Contains(_robotProvider.Position))
+                if (calibratedBounds.BoundingBox?.Contains(_robotProvider.Position) != true)
                     continue;
 
                 return true;
@@ -130,7 +130,7 @@ namespace BioAssemblyBot.Core.BioStorageBotController
                 if (_robotProvider.Robot.CurrentTool(false)?.ToolType != calibratedBounds.ToolType)
                     continue;
 
-                if (!calibratedBounds.BoundingBox.Contains(_robotProvider.Position))
+                if (calibratedBounds.BoundingBox?.Contains(_robotProvider.Position) != true)
                     continue;
 
                 return true;
@@ -154,7 +154,7 @@ namespace BioAssemblyBot.Core.BioStorageBotController
                 if (_robotProvider.Robot.CurrentTool(false)?.ToolType != calibratedBounds.ToolType)
                     continue;
 
-                if (!calibratedBounds.BoundingBox.Contains(_robotProvider.Position))
+                if (calibratedBounds.BoundingBox?.Contains(_robotProvider.Position) != true)
                     continue;
 
                 return true;
@@ -179,7 +179,7 @@ namespace BioAssemblyBot.Core.BioStorageBotController
                 if (_robotProvider.Robot.CurrentTool(false)?.ToolType != calibratedBounds.ToolType)
                     continue;
 
-                if (!calibratedBounds.BoundingBox.Contains(_robotProvider.Position))
+                if (calibratedBounds.BoundingBox?.Contains(_robotProvider.Position) != true)
                     continue;
 
                 return true;
