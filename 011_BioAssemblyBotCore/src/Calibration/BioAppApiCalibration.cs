@@ -28,20 +28,20 @@ namespace BioAssemblyBot.Core.Calibration
             BioAssemblyBotId = Guid.Empty;
         }
 
-        public Guid PrinterId { get; set; }
-        public Guid StageManagerId { get; set; }
-        public Guid MediaContainerManagerId { get; set; }
-        public Guid ToolManagerId { get; set; }
-        public Guid ToolBayManagerId { get; set; }
-        public Guid DemoManagerId { get; set; }
+        [DataMember] public Guid PrinterId { get; set; }
+        [DataMember] public Guid StageManagerId { get; set; }
+        [DataMember] public Guid MediaContainerManagerId { get; set; }
+        [DataMember] public Guid ToolManagerId { get; set; }
+        [DataMember] public Guid ToolBayManagerId { get; set; }
+        [DataMember] public Guid DemoManagerId { get; set; }
 
-        public Guid PipetteId { get; set; }
-        public Guid PickAndPlaceId { get; set; }
-        public Guid SingleCellId { get; set; }
-        public Guid TissueAssemblyId { get; set; }
-        public Guid LinkControllerId { get; set; }
-        public Guid ImagerControllerId { get; set; }
-        public Guid BioStorageBotControllerId { get; set; }
-        public Guid BioAssemblyBotId { get; set; }
+        [DataMember] public Guid PipetteId { get; set; }
+        [DataMember] public Guid PickAndPlaceId { get; set; }
+        [DataMember] public Guid SingleCellId { get; set; }
+        [DataMember] public Guid TissueAssemblyId { get; set; }
+        [DataMember] public Guid LinkControllerId { get; set; }
+        [DataMember] public Guid ImagerControllerId { get; set; }
+        [DataMember] public Guid BioStorageBotControllerId { get; set; }
+        [DataMember] public Guid BioAssemblyBotId { get; set; }
     }
 }
