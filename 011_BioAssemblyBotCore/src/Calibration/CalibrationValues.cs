@@ -732,16 +732,15 @@ namespace BioAssemblyBot.Core.Calibration
                 if (ambientBayAnalogChannels.Count == 0)
                 {
                     _log.Error("No analog channels found this is a pre-urania system");
-                    // Returning here also skips every later step in this call. Deserialize still
-                    // sets Version to the expected value afterwards, so these steps do not run on
-                    // a later load.
-                    return;
+                    // Only the rest of this step is skipped; the later steps in this call still
+                    // run.
+                    goto AmbientBayToolIdentificationSkipped;
                 }
 
                 if (ambientBayAnalogChannels.Count > 1)
                 {
                     _log.Error("UL_A device defined more than once.  This is unsupported.");
-                    return;
+                    goto AmbientBayToolIdentificationSkipped;
                 }
 
                 // we are now on Urania or higher so we expect to have these new io pins
@@ -833,13 +832,13 @@ namespace BioAssemblyBot.Core.Calibration
                 List<StorageBay> realAmbient = StorageBays.Bays.Where(e => e.Type == StorageBayType.Ambient).ToList();
 
                 // The number of non-null inputs must equal the number of ambient bays. On a
-                // mismatch, nothing is renamed and the rest of the chain is skipped, as with the
-                // return statements above.
+                // mismatch, nothing is renamed and the rest of this step is skipped, as with the
+                // checks above.
                 if (realAmbient.Count != inputs.Count(e => e != null))
                 {
                     var message = string.Format("We has {0} available, but expected {1}", inputs.Count, realAmbient.Count);
                     _log.Error(message);
-                    return;
+                    goto AmbientBayToolIdentificationSkipped;
                 }
 
                 for (var i = 0; i < 9; i++)
@@ -886,6 +885,8 @@ namespace BioAssemblyBot.Core.Calibration
                 calibrationVersionActual = new Version(AppVersions.AmbientBayToolIdentification);
                 _log.Info($"Upgrade received from {Version} upgraded to {AppVersions.AmbientBayToolIdentification} Complete");
             }
+
+            AmbientBayToolIdentificationSkipped:
 
             //May be Deprecated prior to 1.6
             if (calibrationVersionActual < new Version(AppVersions.AmbientBayLargeCapacityToolIdentification))
