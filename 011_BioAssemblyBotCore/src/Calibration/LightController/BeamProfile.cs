@@ -66,9 +66,9 @@ namespace BioAssemblyBot.Core.Calibration.LightController
                 throw new ArgumentException("Cannot evaluate beam width with less than 3 points");
             }
 
-            // The threshold is half of the largest Diameter, not half of the largest irradiance,
-            // but it is compared against MaximumIrradiance below.
-            float halfMax = Points.Max(p => p.Diameter) / 2;
+            // The threshold is half of the largest irradiance, and it is compared against
+            // MaximumIrradiance below.
+            float halfMax = Points.Max(p => p.MaximumIrradiance) / 2;
             // Works on a copy sorted by irradiance, so the indices below refer to irradiance order
             // and not to diameter order.
             List<BeamProfilePoint> points = new List<BeamProfilePoint>(Points.OrderBy(p => p.MaximumIrradiance));
