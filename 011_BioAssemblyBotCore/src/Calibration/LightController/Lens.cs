@@ -47,9 +47,8 @@ namespace BioAssemblyBot.Core.Calibration.LightController
 
         public float getFocalDistance()
         {
-            // Uses the same query as GetDefocusDistance, so both return the largest profiled
-            // distance.
-            return BeamProfiles.Profiles.OrderBy(p => p.Distance).Last().Distance;
+            // Returns the smallest profiled distance, and throws when there are no profiles.
+            return BeamProfiles.Profiles.OrderBy(p => p.Distance).First().Distance;
         }
 
         /// <summary>
