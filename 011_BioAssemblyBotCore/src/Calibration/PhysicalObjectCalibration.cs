@@ -14,7 +14,7 @@ namespace BioAssemblyBot.Core.Calibration
     public sealed class PhysicalObjectCalibration
     {
         /// <summary>
-        /// Every array starts empty so callers can enumerate them, with two exceptions noted below.
+        /// Every array starts empty so callers can enumerate them, with one exception noted below.
         /// </summary>
         public PhysicalObjectCalibration()
         {
@@ -22,9 +22,7 @@ namespace BioAssemblyBot.Core.Calibration
             Stages = new Stage[0];
             StagesV2 = new StageV2[0];
             Tools = new Tool[0];
-            // WellPlates starts with one slot that holds null, not an empty array; enumerating it
-            // yields a null entry.
-            WellPlates = new WellPlate[1];
+            WellPlates = new WellPlate[0];
             VisionTipDetectors = new VisionTipDetector[0];
             MediaContainers = new MediaContainer[0];
             ModularStageInsertSets = new ModularStageInsertSet[0];
