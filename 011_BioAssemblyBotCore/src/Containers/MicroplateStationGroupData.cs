@@ -54,10 +54,10 @@ namespace BioAssemblyBot.Core.Containers
         public static void StoreMicroplateStationGroups(List<MicroplateStationGroup> microplateStationGroups)
         {
             var info = new System.IO.FileInfo(Paths.MicroplateStationGroupData);
-            // The backup is named from the file name plus the current time in the current culture,
+            // The backup is named from the file name plus the current time to the second,
             // and it goes into the Backups folder. A later store in the same second overwrites
             // that backup.
-            var filename = string.Format("{0}.{1}.{2}", info.Name, DateTime.Now, "txt");
+            var filename = string.Format("{0}.{1}.{2}", info.Name, DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss", System.Globalization.CultureInfo.InvariantCulture), "txt");
             var backupPath = System.IO.Path.Combine(Paths.Backups, filename);
             if (System.IO.File.Exists(Paths.MicroplateStationGroupData))
             {
