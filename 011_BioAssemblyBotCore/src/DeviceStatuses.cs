@@ -123,17 +123,16 @@ namespace BioAssemblyBot.Core
                 {
                     State s = State.Faulted; // Default if no services are present.
 
-                    // Array.IndexOf compares boxed enum values, so a Device key matches only if
-                    // SoftwareControlledDevice is the same enum type.
+                    // A Device key matches a SoftwareControlledDevice member with the same name.
                     if (statuses.Any(kvp => (kvp.Value.State == State.Faulted || kvp.Value.State == State.Unknown) &&
-                                                !(Array.IndexOf(Enum.GetValues(typeof(SoftwareControlledDevice)), kvp.Key) >= 0))) // Only leave faulted or unknown if its a simulated device
+                                                !Enum.IsDefined(typeof(SoftwareControlledDevice), kvp.Key.ToString()))) // Only leave faulted or unknown if its a simulated device
                     {
                         return new Status(Device.BioAssemblyBotGeneral, State.Faulted);
                     }
 
                     // Max relies on the numeric order of State values; it throws if every device
                     // is software-controlled.
-                    s = statuses.Where(kvp => !(Array.IndexOf(Enum.GetValues(typeof(SoftwareControlledDevice)), kvp.Key) >= 0))
+                    s = statuses.Where(kvp => !Enum.IsDefined(typeof(SoftwareControlledDevice), kvp.Key.ToString()))
                        .Max(kvp => kvp.Value.State); // Skip devices that are always in software control.
 
 
