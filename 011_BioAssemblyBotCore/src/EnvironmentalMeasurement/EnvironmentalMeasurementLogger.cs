@@ -41,7 +41,7 @@ namespace BioAssemblyBot.Core.EnvironmentalMeasurement
                 // reading taken just before midnight can land in the next day's file.
                 File.AppendAllLines(
                     Path.Combine(_measurementsPath, $"{DateTime.UtcNow:yyyy-MM-dd} - BAB EnvironmentalMeasurementLogger for {dataLabel}.txt"),
-                    new string[]{$"{result.WhenMeasured:yyyy-MM-dd HH:mm:ss.ffff},{result.Value}"});
+                    new string[]{FormattableString.Invariant($"{result.WhenMeasured:yyyy-MM-dd HH:mm:ss.ffff},{result.Value}")});
             }
             catch (Exception ex)
             {
