@@ -4,6 +4,7 @@ using log4net;
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 
@@ -165,7 +166,7 @@ namespace BioAssemblyBot.Core.FileUtil
         }
 
         /// <summary>
-        /// Only MinZ and MaxZ are set here; the X and Y bounds keep their previous values.
+        /// Sets the X, Y and Z bounds from the triangles read.
         /// </summary>
         private void ReadBinaryFile(Stream stream)
         {
@@ -184,6 +185,10 @@ namespace BioAssemblyBot.Core.FileUtil
                 // Start at the opposite extremes so the first triangle always replaces both.
                 var minZ = Double.MaxValue;
                 var maxZ = Double.MinValue;
+                var minX = Double.MaxValue;
+                var maxX = Double.MinValue;
+                var minY = Double.MaxValue;
+                var maxY = Double.MinValue;
                 for (var i = 0; i < (long) triangleCount; i++)
                 {
                     values[0] = reader.ReadSingle();
@@ -205,10 +210,19 @@ namespace BioAssemblyBot.Core.FileUtil
                         minZ = Triangles[i].minZ;
                     if (maxZ < Triangles[i].maxZ)
                         maxZ = Triangles[i].maxZ;
+                    var t = Triangles[i];
+                    minX = Math.Min(minX, Math.Min(t.a.X, Math.Min(t.b.X, t.c.X)));
+                    maxX = Math.Max(maxX, Math.Max(t.a.X, Math.Max(t.b.X, t.c.X)));
+                    minY = Math.Min(minY, Math.Min(t.a.Y, Math.Min(t.b.Y, t.c.Y)));
+                    maxY = Math.Max(maxY, Math.Max(t.a.Y, Math.Max(t.b.Y, t.c.Y)));
                 }
 
                 MaxZ = maxZ;
                 MinZ = minZ;
+                MinX = minX;
+                MaxX = maxX;
+                MinY = minY;
+                MaxY = maxY;
             }
         }
 
@@ -261,16 +275,16 @@ namespace BioAssemblyBot.Core.FileUtil
                             // we're going to check to make sure this is infact a triangle line.
                             var facetSpace = line.LastIndexOf(' ');
                             // Substring keeps the leading space, which TryParse tolerates.
-                            if (facetSpace > 0 && double.TryParse(line.Substring(facetSpace), out normalZ))
+                            if (facetSpace > 0 && double.TryParse(line.Substring(facetSpace), NumberStyles.Float, CultureInfo.InvariantCulture, out normalZ))
                             {
                                 var facetEnd = facetSpace;
                                 facetSpace = line.LastIndexOf(' ', facetEnd - 1);
-                                if (facetSpace > 0 && double.TryParse(line.Substring(facetSpace, facetEnd - facetSpace),
+                                if (facetSpace > 0 && double.TryParse(line.Substring(facetSpace, facetEnd - facetSpace), NumberStyles.Float, CultureInfo.InvariantCulture,
                                     out normalY))
                                 {
                                     facetEnd = facetSpace;
                                     facetSpace = line.LastIndexOf(' ', facetEnd - 1);
-                                    if (!(facetSpace > 0 && double.TryParse(line.Substring(facetSpace, facetEnd - facetSpace),
+                                    if (!(facetSpace > 0 && double.TryParse(line.Substring(facetSpace, facetEnd - facetSpace), NumberStyles.Float, CultureInfo.InvariantCulture,
                                         out normalX)))
                                     {
                                         goodline = false;
@@ -289,16 +303,16 @@ namespace BioAssemblyBot.Core.FileUtil
                             break;
                         case 'v':
                             var lastSpace = line.LastIndexOf(' ');
-                            if (lastSpace > 0 && double.TryParse(line.Substring(lastSpace), out x1))
+                            if (lastSpace > 0 && double.TryParse(line.Substring(lastSpace), NumberStyles.Float, CultureInfo.InvariantCulture, out x1))
                             {
                                 var subEnd = lastSpace;
                                 lastSpace = line.LastIndexOf(' ', subEnd - 1);
-                                if (lastSpace > 0 && double.TryParse(line.Substring(lastSpace, subEnd - lastSpace),
+                                if (lastSpace > 0 && double.TryParse(line.Substring(lastSpace, subEnd - lastSpace), NumberStyles.Float, CultureInfo.InvariantCulture,
                                     out z1))
                                 {
                                     subEnd = lastSpace;
                                     lastSpace = line.LastIndexOf(' ', subEnd - 1);
-                                    if (lastSpace > 0 && double.TryParse(line.Substring(lastSpace, subEnd - lastSpace),
+                                    if (lastSpace > 0 && double.TryParse(line.Substring(lastSpace, subEnd - lastSpace), NumberStyles.Float, CultureInfo.InvariantCulture,
                                         out y1))
                                     {
                                         // The last token goes to Z and the first to X, matching
