@@ -296,16 +296,16 @@ namespace BioAssemblyBot.Core.Gamepad
 
         /// <summary>
         /// Applies a cubic response curve blended with a linear one by scalar, removes the dead
-        /// zone offset, then zeroes results still inside the dead zone.
+        /// zone offset, then zeroes inputs still inside the dead zone.
         /// </summary>
         private static double ApplyDeadZoneAndScalar(double value, double deadZone, double scalar)
         {
             // With scalar 1 and dead zone 0.2: value 1 gives (1 − 0.008) / 0.992 = 1 and value 0.5
-            // gives 0.117 / 0.992 ≈ 0.118; with scalar 0.5, value 1 gives 0.896 / 1.096 ≈ 0.818.
-            var result = ((scalar * Math.Pow(value, 3) + (1 - scalar) * value) - (Math.Abs(value) / value) * (scalar * Math.Pow(deadZone, 3) + (1 - scalar) * deadZone)) / (1 - (scalar * Math.Pow(deadZone, 3) - (1 - scalar) * deadZone));
-            // The cut-off compares the curved output with the dead zone, so in the scalar 1
-            // example an input of 0.5 still ends up as 0.
-            if (Math.Abs(result) >= deadZone)
+            // gives 0.117 / 0.992 ≈ 0.118; with scalar 0.5, value 1 gives 0.896 / 0.896 = 1.
+            var result = ((scalar * Math.Pow(value, 3) + (1 - scalar) * value) - (Math.Abs(value) / value) * (scalar * Math.Pow(deadZone, 3) + (1 - scalar) * deadZone)) / (1 - (scalar * Math.Pow(deadZone, 3) + (1 - scalar) * deadZone));
+            // The cut-off compares the input with the dead zone, so in the scalar 1
+            // example an input of 0.5 keeps its curved value.
+            if (Math.Abs(value) >= deadZone)
                 return result;
             return 0;
         }
