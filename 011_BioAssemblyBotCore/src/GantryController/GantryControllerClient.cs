@@ -392,7 +392,7 @@ namespace BioAssemblyBot.Core.GantryController
 
             var request = new GraphQLRequest
             {
-                Query = @"{ gantry { states { shuttle_bay_6 } } }",
+                Query = $@"{{ gantry {{ states {{ {gantryShuttleBayName} }} }} }}",
             };
 
             try
@@ -404,9 +404,8 @@ namespace BioAssemblyBot.Core.GantryController
                     throw new Exception("Received null response from gantry. GantryShuttleBayName: " + gantryShuttleBayName + ".");
                 }
 
-                // Always reads shuttle_bay_6, whatever bay name is passed; the name is only
-                // checked against known gantries and used in messages.
-                string gantryState = ((dynamic)response.Data).gantry.states.shuttle_bay_6.ToString();
+                // Reads the state of the requested bay, indexed by the same name the query asked for.
+                string gantryState = ((dynamic)response.Data).gantry.states[gantryShuttleBayName].ToString();
 
                 return gantryState;
             }
@@ -604,7 +603,7 @@ namespace BioAssemblyBot.Core.GantryController
         /// <returns>Bool indicating whether the gantry is idle.</returns>
         private async Task<bool> TrackGantry()
         {
-            // Same single-bay query as GetGantryState, so idle always means shuttle_bay_6 is idle.
+            // Queries shuttle_bay_6 only, so idle always means shuttle_bay_6 is idle.
             var request = new GraphQLRequest
             {
                 Query = @"{ gantry { states { shuttle_bay_6 } } }",
