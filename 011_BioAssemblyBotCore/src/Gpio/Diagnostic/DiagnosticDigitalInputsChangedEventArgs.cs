@@ -66,6 +66,7 @@ namespace BioAssemblyBot.Core.Gpio.Diagnostic
             /// This holds the raw value. Inversion happens only when Value is read, so the stored
             /// value is never changed by it.
             /// </summary>
+            [DataMember(Name = "Value")]
             private int _value;
 
             /// <summary>
@@ -87,7 +88,6 @@ namespace BioAssemblyBot.Core.Gpio.Diagnostic
             /// <summary>
             /// The current value of this input.
             /// </summary>
-            [DataMember]
             public int Value
             {
                 get
