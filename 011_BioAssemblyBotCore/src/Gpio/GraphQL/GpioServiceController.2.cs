@@ -26,8 +26,8 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
                 return new GpioResult(false, doutName + ", is not configured on the GPIO board.");
             }
 
-            // A null channel becomes an empty argument in the mutation text.
-            var query = "mutation {Set(doutName: " + doutName + ", channel: " + channel + ", value: " + value + "){result}}";
+            // A null channel is sent as a null literal in the mutation text.
+            var query = "mutation {Set(doutName: " + doutName + ", channel: " + (channel?.ToString() ?? "null") + ", value: " + value + "){result}}";
             try
             {
                 GraphQLRequest request = new GraphQLRequest { Query = query };
