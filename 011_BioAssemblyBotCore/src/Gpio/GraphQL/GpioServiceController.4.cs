@@ -59,10 +59,10 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
             if (this.GpioServices.FirstOrDefault(x => x.Url == name) is null)
                 return new GpioResult(false, $"{name} does not exist in registered GPIO services");
 
-            // A null port is interpolated as an empty string, leaving "port: ," in the mutation
+            // A null port is sent as the GraphQL null literal in the mutation
             // text.
             var query = "mutation { " +
-                $"terminateBeginSolutionAssembly(hostname: \"{name}\", port: {port}, useSecure: {useSecure.ToString().ToLower()}, idx: {idx}, channel: {channel}) " +
+                $"terminateBeginSolutionAssembly(hostname: \"{name}\", port: {(port?.ToString() ?? "null")}, useSecure: {useSecure.ToString().ToLower()}, idx: {idx}, channel: {channel}) " +
                 "}";
         
             try
