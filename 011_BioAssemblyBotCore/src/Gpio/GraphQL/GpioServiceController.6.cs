@@ -50,7 +50,7 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
             {
                 new Tuple<int?, bool>(number, state)
             };
-            SetDigitalOutputs(name, numberToSetInPayload);
+            await SetDigitalOutputs(name, numberToSetInPayload);
             returnValue = new GpioResult(true, StringTable.Get(-86346922));
             return returnValue;
         }
