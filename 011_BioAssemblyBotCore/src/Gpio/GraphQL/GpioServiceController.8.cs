@@ -57,7 +57,7 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
                 GraphQLResponse<dynamic> graphQLResponse = 
                     await GpioService.Client.SendQueryAsync<dynamic>(graphQLRequest);
 
-                bool isSuccessful = (bool)graphQLResponse.Data.GpioControllerResponse.ResponseValue;
+                bool isSuccessful = (bool)graphQLResponse.Data.gpioSetAnalogOutput.gpioControllerResponse.responseValue;
                 gpioResult = new GpioResult(isSuccessful, string.Empty);
             }
             catch (Exception ex)
@@ -137,7 +137,7 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
 
                 GraphQLResponse<dynamic> graphQLResponse = await GpioService.Client.SendQueryAsync<dynamic>(graphQLRequest).ConfigureAwait(continueOnCapturedContext: false);
 
-                string jsonString = graphQLResponse.Data;
+                string jsonString = graphQLResponse.Data.ToString();
 
                 DiagnosticDigitalInputsChangedEventArgs digitalInputsEventArgs = JsonConvert.DeserializeObject<DiagnosticDigitalInputsChangedEventArgs>(jsonString);
 
@@ -168,7 +168,7 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
 
                 GraphQLResponse<dynamic> graphQLResponse = await GpioService.Client.SendQueryAsync<dynamic>(graphQLRequest).ConfigureAwait(continueOnCapturedContext: false);
 
-                string jsonString = graphQLResponse.Data;
+                string jsonString = graphQLResponse.Data.ToString();
 
                 DiagnosticDigitalPwmsChangedEventArgs digitalPwmOutputsEventArgs = JsonConvert.DeserializeObject<DiagnosticDigitalPwmsChangedEventArgs>(jsonString);
 
