@@ -52,6 +52,10 @@ namespace BioAssemblyBot.Core.IncubatorController
         /// </summary>
         public string GetIncubatorRobotIsIn()
         {
+            if (_physical.Incubator == null)
+            {
+                return null;
+            }
             foreach(var bound in _physical.Incubator)
             {
                 if(bound.BoundingBox != null)
@@ -83,7 +87,7 @@ namespace BioAssemblyBot.Core.IncubatorController
                 {
                     if (_robot.Robot.CurrentTool(false)?.ToolType == bound.ToolType)
                     {
-                        if (bound.BoundingBox.Contains(_robot.Position))
+                        if (bound.BoundingBox != null && bound.BoundingBox.Contains(_robot.Position))
                         {
                             return true;
                         }
@@ -105,7 +109,7 @@ namespace BioAssemblyBot.Core.IncubatorController
                 {
                     if (_robot.Robot.CurrentTool(false)?.ToolType == bound.ToolType)
                     {
-                        if (bound.BoundingBox.Contains(_robot.Position))
+                        if (bound.BoundingBox != null && bound.BoundingBox.Contains(_robot.Position))
                         {
                             return true;
                         }
@@ -139,7 +143,7 @@ namespace BioAssemblyBot.Core.IncubatorController
             {
                 return false; // if we don't stop on the current tool, we're always free to move
             }
-            if (bound.BoundingBox.Contains(_robot.Position))
+            if (bound.BoundingBox != null && bound.BoundingBox.Contains(_robot.Position))
             {
                 return true; // true for "should stop"
             }
