@@ -143,9 +143,11 @@ namespace BioAssemblyBot.Core.LightController.CALBETOR
         {
             Log.Info(Resources.LightController_Turning_Off_Light);
 
-            // Cancelling first stops a pending power-on task. The off task is queued with that
-            // same, now cancelled token, so it may never run.
+            // Cancelling first stops a pending power-on task. The off task is queued with a
+            // fresh token so it is not stopped by that cancellation.
             _cancellationTokenSource.Cancel();
+            _cancellationTokenSource = new CancellationTokenSource();
+            _powerCancellationToken = _cancellationTokenSource.Token;
             Task.Factory.StartNew(SetLightOffAndTriggerOffEvent, _powerCancellationToken);
 
             Log.Info(Resources.Light_Digital_Off_Power_Off_In_Progress);
