@@ -246,11 +246,11 @@ namespace BioAssemblyBot.Core.LightController.CALBETOR
                 throw new ArgumentNullException(msg);
             }
 
-            // The first entry's irradiance is read without a null check, so the first entry must
-            // have a value. An empty array throws here.
+            // The first entry is the starting pick; if it has no irradiance, any measured entry
+            // replaces it. An empty array throws here.
             RingLightIrradianceValue nearestSoFar = IrradianceValues[uniqueToolIdentifier].First();
 
-            var lowestOffsetSoFar = Math.Abs(irradiance - nearestSoFar.Irradiance.Value);
+            var lowestOffsetSoFar = nearestSoFar.Irradiance.HasValue ? Math.Abs(irradiance - nearestSoFar.Irradiance.Value) : float.MaxValue;
 
             foreach (var irradianceValue in IrradianceValues[uniqueToolIdentifier])
             {
