@@ -184,13 +184,13 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
             int errorCodeLightController;
             int lightSensorErrorCode;
 
-            // The calibrated (CA) flags are written into the IsCalibrating fields. The calibrating
-            // (CS) groups and the retest hours are never read. Every listed group must be present,
+            // The calibrating (CS) flags are written into the IsCalibrating fields. The calibrated
+            // (CA) groups and the retest hours are never read. Every listed group must be present,
             // or the whole reply is rejected.
-            if (!ParseMatch(match, "headOneCalibrated", out Head1IsCalibrating) ||
-                !ParseMatch(match, "headTwoCalibrated", out Head2IsCalibrating) ||
-                !ParseMatch(match, "headThreeCalibrated", out Head3IsCalibrating) ||
-                !ParseMatch(match, "headFourCalibrated", out Head4IsCalibrating) ||
+            if (!ParseMatch(match, "headOneCalibrating", out Head1IsCalibrating) ||
+                !ParseMatch(match, "headTwoCalibrating", out Head2IsCalibrating) ||
+                !ParseMatch(match, "headThreeCalibrating", out Head3IsCalibrating) ||
+                !ParseMatch(match, "headFourCalibrating", out Head4IsCalibrating) ||
                 !ParseMatch(match, "errorCodeLightController", out errorCodeLightController) ||
                 !ParseMatch(match, "lightSensorErrorCode", out lightSensorErrorCode))
             {
