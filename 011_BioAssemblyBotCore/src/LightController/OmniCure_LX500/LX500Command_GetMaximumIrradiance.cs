@@ -23,9 +23,8 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
 		public LX500Command_GetMaximumIrradiance()
 		{
 			this.CommandString = this.Command + "\r\n";
-			// The pattern has no whitespace between EIRAD and the first value, and [\d\.] does not
-			// accept a minus sign, so a -1 reply cannot match.
-			this.ResponseRegex = new Regex(this.Command + @"(?<Head1>[\d\.]+)\s+(?<Head2>[\d\.]+)\s+(?<Head3>[\d\.]+)\s+(?<Head4>[\d\.]+)\r", RegexOptions.Compiled);
+			// [\d\.] does not accept a minus sign, so a -1 reply cannot match.
+			this.ResponseRegex = new Regex(this.Command + @"\s*(?<Head1>[\d\.]+)\s+(?<Head2>[\d\.]+)\s+(?<Head3>[\d\.]+)\s+(?<Head4>[\d\.]+)\r", RegexOptions.Compiled);
 		}
 
 		#endregion
