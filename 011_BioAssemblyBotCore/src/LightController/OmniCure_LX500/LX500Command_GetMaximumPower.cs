@@ -23,9 +23,9 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
 		public LX500Command_GetMaximumPower()
 		{
 			this.CommandString = this.Command + "\r\n";
-			// The pattern has no whitespace after EWAT, so the spaced sample reply below cannot
-			// match. It also has no minus sign, so -1 cannot match.
-			this.ResponseRegex = new Regex(this.Command + @"(?<Head1>[\d\.]+)\s+(?<Head2>[\d\.]+)\s+(?<Head3>[\d\.]+)\s+(?<Head4>[\d\.]+)\r", RegexOptions.Compiled);
+			// The pattern allows whitespace after EWAT, as in the spaced sample reply below.
+			// It has no minus sign, so -1 cannot match.
+			this.ResponseRegex = new Regex(this.Command + @"\s+(?<Head1>[\d\.]+)\s+(?<Head2>[\d\.]+)\s+(?<Head3>[\d\.]+)\s+(?<Head4>[\d\.]+)\r", RegexOptions.Compiled);
 		}
 
 		#endregion
