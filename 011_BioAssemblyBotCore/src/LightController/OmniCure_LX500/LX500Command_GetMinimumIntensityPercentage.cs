@@ -27,9 +27,9 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
 		public LX500Command_GetMinimumIntensityPercentage()
 		{
 			this.CommandString = this.Command + "\r\n";
-			// Each group matches a single digit, so a two-digit reply like the sample "50" fails
-			// to match and the fields keep their old values.
-			this.ResponseRegex = new Regex(this.Command + @"\s+(?<Head1>[\d])\s+(?<Head2>[\d])\s+(?<Head3>[\d])\s+(?<Head4>[\d])\r", RegexOptions.Compiled);
+			// Each group matches one or more digits, so a multi-digit reply like the sample "50"
+			// is read for every head.
+			this.ResponseRegex = new Regex(this.Command + @"\s+(?<Head1>\d+)\s+(?<Head2>\d+)\s+(?<Head3>\d+)\s+(?<Head4>\d+)\r", RegexOptions.Compiled);
 		}
 
 		#endregion
