@@ -83,7 +83,7 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
 		public LX500SystemStatus SystemStatus { get; private set; }
 
 		/// <summary>
-		/// The list is created once for each instance and is never cleared.
+		/// The list is created once for each instance and is refilled on each successful reply.
 		/// </summary>
 		private readonly List<LX500HeadStatus> headStatusValue = new List<LX500HeadStatus>(4);
 
@@ -107,9 +107,8 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
 		#region Methods
 
 		/// <summary>
-		/// Each successful call appends four more entries to HeadStatus. Reusing one instance
-		/// therefore makes the list grow by four per call, and the Any checks below then see old
-		/// entries as well.
+		/// Each successful call replaces the entries in HeadStatus with the four latest head
+		/// statuses, so the Any checks below see only the latest reply.
 		/// </summary>
 		public override bool HandleResponse(object sender, LX500ReturnValueEventArgs eventArgs)
 		{
@@ -152,6 +151,7 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
 
 			// The list is filled only after all five fields have parsed, so a failed reply adds no
 			// entries.
+			this.headStatusValue.Clear();
 			this.headStatusValue.Add(new LX500HeadStatus(headStatusValue1));
 			this.headStatusValue.Add(new LX500HeadStatus(headStatusValue2));
 			this.headStatusValue.Add(new LX500HeadStatus(headStatusValue3));
