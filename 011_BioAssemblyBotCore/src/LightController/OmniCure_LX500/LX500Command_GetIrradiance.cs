@@ -44,7 +44,7 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
 		#region Methods
 
 		/// <summary>
-		/// There is no whitespace between the command and Head1 in the pattern. Values are kept as
+		/// Whitespace between the command and Head1 is optional in the pattern. Values are kept as
 		/// the raw integers with no 0.1 scaling, so 12243 stays 12243 and is not 1224.3.
 		/// </summary>
 		public override bool HandleResponse(object sender, LX500ReturnValueEventArgs eventArgs)

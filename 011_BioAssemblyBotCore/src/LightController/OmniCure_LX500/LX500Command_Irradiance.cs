@@ -10,7 +10,7 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
 		protected LX500Command_Irradiance()
 		{
 			this.CommandString = this.Command + "\r\n";
-			this.ResponseRegex = new Regex(this.Command + @"(?<Head1>[\d\.]+)\s+(?<Head2>[\d\.]+)\s+(?<Head3>[\d\.]+)\s+(?<Head4>[\d\.]+)\r", RegexOptions.Compiled);
+			this.ResponseRegex = new Regex(this.Command + @"\s*(?<Head1>[\d\.]+)\s+(?<Head2>[\d\.]+)\s+(?<Head3>[\d\.]+)\s+(?<Head4>[\d\.]+)\r", RegexOptions.Compiled);
 		}
 
 		protected override string Command
