@@ -69,9 +69,9 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
 				throw new NotSupportedException(string.Format("Head41 exposure time {0} is not within the allowable range of [1..9999].", head4ExposureTime));
 			}
 
-			// CR LF follows the first value, so any later values are appended after the
-			// terminator. For example, 300 and 200 gives "EXT 300\r\n 200".
-			this.CommandString = string.Format("{0} {1}\r\n", this.Command, head1ExposureTime);
+			// CR LF follows the last value, so every value precedes the
+			// terminator. For example, 300 and 200 gives "EXT 300 200\r\n".
+			this.CommandString = string.Format("{0} {1}", this.Command, head1ExposureTime);
 
 			if (head2ExposureTime.HasValue)
 			{
@@ -87,6 +87,8 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
 			{
 				this.CommandString += string.Format(" {0}", head4ExposureTime);
 			}
+
+			this.CommandString += "\r\n";
 
 			this.Head1ExposureTime = head1ExposureTime;
 			this.Head2ExposureTime = head2ExposureTime;
