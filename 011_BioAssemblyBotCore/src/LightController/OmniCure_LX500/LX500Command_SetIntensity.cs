@@ -96,8 +96,8 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
 				throw new NotSupportedException(string.Format("The intesity percentage {0} is not within the allowable range of [{0}..100] for head4.", minimumIntensityHead4Allowed));
 			}
 
-			// This replaces the pattern the base constructor already set with an identical one.
-			this.ResponseRegex = new Regex(this.Command + @"\s+(?<Head1>[\d])\s+(?<Head2>[\d])\s+(?<Head3>[\d])\s+(?<Head4>[\d])\r", RegexOptions.Compiled);
+			// This replaces the pattern the base constructor already set.
+			this.ResponseRegex = new Regex(this.Command + @"\s+(?<Head1>[\d]+)\s+(?<Head2>[\d]+)\s+(?<Head3>[\d]+)\s+(?<Head4>[\d]+)\r", RegexOptions.Compiled);
 
 			// Calling Value is safe at this point because the prefix rule guarantees head1 is set.
 			var head1IntensityString = ToIntensityFormStringUsedByLX500(head1Intensity.Value);
