@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
 {
@@ -196,11 +197,11 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
             if (value != null)
             {
                 // Rounded to two decimals, matching the 0.01 tolerance used when checking the
-                // reply; ToString uses the current culture.
-                return Math.Round((float)value, 2).ToString();
+                // reply; ToString uses the invariant culture.
+                return Math.Round((float)value, 2).ToString(CultureInfo.InvariantCulture);
             }
 
-            return min.ToString();
+            return min.ToString(CultureInfo.InvariantCulture);
         }
 
         #endregion
