@@ -36,12 +36,12 @@ namespace BioAssemblyBot.Core
         public double SecondaryPressure { get; set; }
 
         /// <summary>
-        /// Both temperature checks throw NullReferenceException when Material is null, as it is
-        /// after the Guid constructor.
+        /// Both temperature checks are false when Material is null, as it is after the Guid
+        /// constructor.
         /// </summary>
-        public bool NeedsCooling => Material.TemperatureControl == TemperatureControlType.Cooled;
+        public bool NeedsCooling => Material?.TemperatureControl == TemperatureControlType.Cooled;
 
-        public bool NeedsHeating => Material.TemperatureControl == TemperatureControlType.Heated;
+        public bool NeedsHeating => Material?.TemperatureControl == TemperatureControlType.Heated;
 
         [DataMember]
         public double LightIrradiance { get; set; }
@@ -227,7 +227,10 @@ namespace BioAssemblyBot.Core
                 // On failure, such as a null Material, it breaks into an attached debugger and
                 // then returns the type name instead of throwing.
                 System.Diagnostics.Trace.WriteLine("Failure in ToString");
-                Debugger.Break();
+                if (Debugger.IsAttached)
+                {
+                    Debugger.Break();
+                }
                 return base.ToString();
             }
         }
