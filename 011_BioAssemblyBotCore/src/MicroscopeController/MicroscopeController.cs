@@ -61,8 +61,13 @@ namespace BioAssemblyBot.Core.MicroscopeController
 
         public string GetMicroscopeRobotIsIn()
         {
-            // Unlike the Should* methods, this has no null guard on _physical.Microscope, but it
-            // does skip bounds without a box.
+            // Like the Should* methods, this guards against a null _physical.Microscope, and it
+            // also skips bounds without a box.
+            if (_physical.Microscope == null)
+            {
+                return null;
+            }
+
             foreach (BehaviorBound microscopeBound in _physical.Microscope)
             {
                 if (microscopeBound.BoundingBox != null &&
@@ -88,6 +93,7 @@ namespace BioAssemblyBot.Core.MicroscopeController
                 // bound's tool type, and the robot is inside the box.
                 if (microscopeBound.StopsPickAndPlaceWorkflow &&
                     (_robot.Robot.CurrentTool(false)?.ToolType == (ToolType?) microscopeBound.ToolType) &&
+                    microscopeBound.BoundingBox != null &&
                     microscopeBound.BoundingBox.Contains(_robot.Position))
                 {
                     return true;
@@ -107,6 +113,7 @@ namespace BioAssemblyBot.Core.MicroscopeController
             {
                 if (microscopeBound.StopsMoveToHome &&
                     (_robot.Robot.CurrentTool(false)?.ToolType == (ToolType?) microscopeBound.ToolType) &&
+                    microscopeBound.BoundingBox != null &&
                     microscopeBound.BoundingBox.Contains(_robot.Position))
                 {
                     return true;
@@ -145,7 +152,7 @@ namespace BioAssemblyBot.Core.MicroscopeController
             }
 
             // If robot is in microscope bounds.
-            if (microscopeBound.BoundingBox.Contains(_robot.Position))
+            if (microscopeBound.BoundingBox != null && microscopeBound.BoundingBox.Contains(_robot.Position))
             {
                 return true;
             }
