@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using System.Diagnostics.CodeAnalysis;
 using System.Collections.Generic;
 using System.Threading;
+using System.Globalization;
 using log4net;
 using Newtonsoft.Json;
 using System.Net.Http.Headers;
@@ -191,13 +192,13 @@ namespace BioAssemblyBot.Core.MotorController
                 {
                     retryCount++;
                     // Post is odd, that's not really what we're doing, but somehow Get with query parameters won't work
-                    var url = new Uri($"SetVelocity/{deviceIdentifier}/{axis}/{velocity}/{velocityUnit}", UriKind.Relative);
+                    var url = new Uri($"SetVelocity/{deviceIdentifier}/{axis}/{velocity.ToString(CultureInfo.InvariantCulture)}/{velocityUnit}", UriKind.Relative);
                     var response = await m_Client.PostAsync(new Uri(m_Uri, url), null, cancelToken).ConfigureAwait(false);
                     var json = await response.Content.ReadAsStringAsync();
 
                     if (response.IsSuccessStatusCode)
                     {
-                        if (!double.TryParse(json, out double result))
+                        if (!double.TryParse(json, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double result))
                         {
                             throw new Exception($"could not parse success response: {json}");
                         }
@@ -247,7 +248,7 @@ namespace BioAssemblyBot.Core.MotorController
                 {
                     retryCount++;
                     // Post is odd, that's not really what we're doing, but somehow Get with query parameters won't work
-                    var url = new Uri($"SetRunCurrent/{deviceIdentifier}/{axis}/{current}", UriKind.Relative);
+                    var url = new Uri($"SetRunCurrent/{deviceIdentifier}/{axis}/{current.ToString(CultureInfo.InvariantCulture)}", UriKind.Relative);
                     var response = await m_Client.PostAsync(new Uri(m_Uri, url), null, cancelToken).ConfigureAwait(false);
                     var json = await response.Content.ReadAsStringAsync();
 
@@ -298,13 +299,13 @@ namespace BioAssemblyBot.Core.MotorController
                 try
                 {
                     retryCount++;
-                    var url = new Uri($"MoveAbsolute/{deviceIdentifier}/{axis}/{position}/{units.ToString().ToLower()}", UriKind.Relative);
+                    var url = new Uri($"MoveAbsolute/{deviceIdentifier}/{axis}/{position.ToString(CultureInfo.InvariantCulture)}/{units.ToString().ToLower()}", UriKind.Relative);
                     var response = await m_Client.PostAsync(new Uri(m_Uri, url), null, cancelToken).ConfigureAwait(false);
                     var json = await response.Content.ReadAsStringAsync();
 
                     if (response.IsSuccessStatusCode)
                     {
-                        if (!double.TryParse(json, out double result))
+                        if (!double.TryParse(json, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double result))
                         {
                             throw new Exception($"could not parse success response: {json}");
                         }
@@ -359,7 +360,7 @@ namespace BioAssemblyBot.Core.MotorController
 
                     if (response.IsSuccessStatusCode)
                     {
-                        if (!double.TryParse(json, out double result))
+                        if (!double.TryParse(json, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double result))
                         {
                             throw new Exception($"could not parse success response: {json}");
                         }
