@@ -42,11 +42,12 @@ namespace BioAssemblyBot.Core.Orchestration.AirLines
                         // is skipped.
                         if (airline < 0 || dispenser.AirLineCount < airline + 1)
                             continue;
-                        // The tasks are not awaited, so Finished is set before the lines change.
-                        // Their faults never reach the catch below.
+                        // Each task is waited on, so Finished is set after the lines change.
+                        // Their faults reach the catch below.
                         if (airlineSetting.Status)
                             SetAirLine(airline, airlineSetting.Pressure).ContinueWith((ignore) =>
                             {
+                                ignore.GetAwaiter().GetResult();
                                 // Once a line has been set, removes " measured" from the step
                                 // text, if there is any.
                                 IRobotProvider hwi = Robot;
@@ -57,10 +58,11 @@ namespace BioAssemblyBot.Core.Orchestration.AirLines
                                     return;
                                 
                                 hwi.StepDescription = stepDescription.Replace(" measured", "");
-                            });
+                            }).GetAwaiter().GetResult();
                         else
                             SetAirLine(airline).ContinueWith((ignore) =>
                             {
+                                ignore.GetAwaiter().GetResult();
                                 IRobotProvider hwi = Robot;
                                 if (hwi == null)
                                     return;
@@ -68,7 +70,7 @@ namespace BioAssemblyBot.Core.Orchestration.AirLines
                                 if (string.IsNullOrWhiteSpace(stepDescription))
                                     return;
                                 hwi.StepDescription = stepDescription.Replace(" measured", "");
-                            });
+                            }).GetAwaiter().GetResult();
                     }
             }
             catch (Exception ex)
@@ -91,8 +93,8 @@ namespace BioAssemblyBot.Core.Orchestration.AirLines
         private async Task SetAirLine(int airLine)
         {
             var dispenser = _physicalProvider.Dispenser;
-            await dispenser.SetPressureAsync(0, airLine);
-            await dispenser.StopDispensingAsync(airLine);
+            await dispenser.SetPressureAsync(0, airLine).ConfigureAwait(false);
+            await dispenser.StopDispensingAsync(airLine).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -101,8 +103,8 @@ namespace BioAssemblyBot.Core.Orchestration.AirLines
         private async Task SetAirLine(int airLine, double pressure)
         {
             var dispenser = _physicalProvider.Dispenser;
-            await dispenser.SetPressureAsync(pressure, airLine);
-            await dispenser.DispenseAsync(airLine);
+            await dispenser.SetPressureAsync(pressure, airLine).ConfigureAwait(false);
+            await dispenser.DispenseAsync(airLine).ConfigureAwait(false);
         }
     }
 }
