@@ -101,7 +101,7 @@ namespace BioAssemblyBot.Core.Tests
             Assert.True(token.Result == OrchestratalStatus.Finished, token.FailureReasonsString);
             var stored = CalibrationValues.GetReadOnly().Displacement;
             Assert.Equal(100, stored.ValuePerDistance, 6);
-            Assert.Equal(950, stored.ValueMidpoint, 6); // readings 3100 (Z 301) to 5000 (Z 320)
+            Assert.Equal(4050, stored.ValueMidpoint, 6); // readings 3100 (Z 301) to 5000 (Z 320)
             Assert.Equal(PrintStates.Ready, _robot.PrintState);
         }
 

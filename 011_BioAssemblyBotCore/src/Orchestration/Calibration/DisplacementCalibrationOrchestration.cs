@@ -98,10 +98,10 @@ namespace BioAssemblyBot.Core.Orchestration.Calibration
                     // The slope is Z per reading, so its inverse gives reading per mm. For a slope
                     // of 0.5 mm per unit, this stores 2.
                     calibration.Displacement.ValuePerDistance = 1/fit.Item2;
-                    // Half the spread of readings, e.g. readings 10..30 give 10. This is not the
+                    // Middle of the range of readings, e.g. readings 10..30 give 20. This is the
                     // average of max and min.
                     calibration.Displacement.ValueMidpoint = (displacementMeasurements.Max() 
-                                                               - displacementMeasurements.Min())/2;
+                                                               + displacementMeasurements.Min())/2;
                     // Maps the midpoint reading back to a world Z through the fitted line.
                     var currentPositionAsDisplacement = fit.Item1 + calibration.Displacement.ValueMidpoint*fit.Item2;
                     positionAtZero.XYZ.Z = (float) currentPositionAsDisplacement;
