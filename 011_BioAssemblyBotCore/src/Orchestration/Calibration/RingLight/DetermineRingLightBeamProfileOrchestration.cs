@@ -47,10 +47,10 @@ public sealed class DetermineRingLightBeamProfileOrchestration : PrintStateOrche
 
     private float _irradiance;
     /// <summary>
-    /// This field is static, so it is shared by every instance of the class. The most recently
-    /// constructed instance sets the value used for the hours check.
+    /// Each instance holds its own value, the one given to its constructor, which is used for the
+    /// hours check.
     /// </summary>
-    private static Guid _toolUniqueIdentifier;
+    private Guid _toolUniqueIdentifier;
 
     public float Irradiance => _irradiance;
 
@@ -66,6 +66,12 @@ public sealed class DetermineRingLightBeamProfileOrchestration : PrintStateOrche
         var values = RingLightIrradianceValues.Load();
 
         var tool = _physical.Robot.CurrentTool(true) as Tool;
+        if (tool == null)
+        {
+            Status = OrchestratalStatus.Faulted;
+            FireOnUpdate(new RingLightBeamProfileDeterminationEventArgs(false, _orchestrationName + "Tool Required"));
+            return;
+        }
         var toolType = tool.ToolType;
         var toolUniqueId = tool.Identifier;
         var lightController = _physical.LightControllerForToolType(toolType) as CalbetorDigitalLightController;
@@ -80,7 +86,7 @@ public sealed class DetermineRingLightBeamProfileOrchestration : PrintStateOrche
 
         Status = OrchestratalStatus.Executing;
         
-        // This runs after the tool has already been dereferenced above, so a missing tool fails
+        // This runs after the tool has already been checked above, so a missing tool is reported
         // before this point is reached.
         if (_physical.Robot.CurrentTool(false) == null)
         {
