@@ -45,10 +45,10 @@ public sealed class GatherLightSensorDataOrchestration : PrintStateOrchestration
 
     private float _irradiance;
     /// <summary>
-    /// This field is static, so it is shared by all instances. It is set by the most recent
-    /// constructor call, not by the tool that is currently mounted.
+    /// Each instance holds its own value. It is set by the constructor, not by the tool that is
+    /// currently mounted.
     /// </summary>
-    private static Guid _toolUniqueIdentifier;
+    private Guid _toolUniqueIdentifier;
 
     public float Irradiance => _irradiance;
 
@@ -64,6 +64,12 @@ public sealed class GatherLightSensorDataOrchestration : PrintStateOrchestration
         var values = RingLightIrradianceValues.Load();
 
         var tool = _physical.Robot.CurrentTool(true) as Tool;
+        if (tool == null)
+        {
+            Status = OrchestratalStatus.Faulted;
+            FireOnUpdate(new LightHead.RingLightCalibrationEventArgs(false, _orchestrationName + "Tool Required", 0, null, null, false));
+            return;
+        }
         var toolType = tool.ToolType;
         var toolUniqueId = tool.Identifier;
         var lightController = _physical.LightControllerForToolType(toolType) as CalbetorDigitalLightController;
