@@ -98,7 +98,7 @@ namespace BioAssemblyBot.Core.Orchestration.Calibration
                 new OrchestrationValidation(() => ReadOnlyCalibration.AmbientDualTip.OffsetRotatingToSecondTipSecondPose != null, $"{Log_SecondPoseNull}"),
                 new OrchestrationValidation(() => ReadOnlyCalibration.AmbientDualTip.OffsetRotatingToSecondTipThirdPose != null, $"{Log_ThirdPoseNull}"),
                 new OrchestrationValidation(() => ReadOnlyCalibration.AmbientDualTip.RequiredEmptyBayIndices != null, $"{Log_RequiredEmptyBayNull}"),
-                new OrchestrationValidation(BaysAreClearForDualTip, $"{Log_BaysAreNotClearForDualTip}" + $"{string.Join(", ", ReadOnlyCalibration.AmbientDualTip.RequiredEmptyBayIndices.Select(i => i).ToArray())}{Log_BaysAreClearForDualTip2}"),
+                new OrchestrationValidation(BaysAreClearForDualTip, $"{Log_BaysAreNotClearForDualTip}" + $"{string.Join(", ", ReadOnlyCalibration?.AmbientDualTip.RequiredEmptyBayIndices?.Select(i => $"{i}") ?? Enumerable.Empty<string>())}{Log_BaysAreClearForDualTip2}"),
 
                 //---- robot reachability ----
                 new OrchestrationValidation(() =>
@@ -500,9 +500,10 @@ namespace BioAssemblyBot.Core.Orchestration.Calibration
                         }
                         else
                         {
-                            // This relies on a First sampling point already being stored. Any tool
-                            // type's First entry may be matched.
-                            var tsr = ReadOnlyCalibration.ToolSensor.SamplingPoints.FirstOrDefault(r => r.Orientation == ToolSensorOrientation.First);
+                            // The First sampling point of the current tool type is read from the saved
+                            // file, so a First measurement finds the point it has just stored.
+                            var tsr = CalibrationValues.GetReadOnly().ToolSensor.SamplingPoints.FirstOrDefault(r => r.ToolType == currentToolType && r.Orientation == ToolSensorOrientation.First)
+                                ?? throw new InvalidOperationException("No first sampling point is stored for the current tool.");
                             // Rotate to second tip at supplied position, with an offset Z to avoid collision.
                             var position = new Point3d(tsr.Pose.XYZ.X, tsr.Pose.XYZ.Y, tsr.Pose.XYZ.Z);
                             position.Z += ReadOnlyCalibration.ToolSensor.DistanceAboveToStart;
