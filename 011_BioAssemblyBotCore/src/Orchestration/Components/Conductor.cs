@@ -192,6 +192,8 @@ public sealed class Conductor : IConductor, IResourceConsumer
             // The lane's current token is replaced only when the lane is free. The completion
             // handlers read this slot to record results, so it has to refer to the running token
             // until completion.
+            token.Result = OrchestratalStatus.Executing;
+
             _currentOrchestrationToken[(int)orchestration.PriorityLevel] = token;
 
             return true;
@@ -270,8 +272,8 @@ public sealed class Conductor : IConductor, IResourceConsumer
 
         }
 
-        // This throws NullReferenceException if no Default token has ever been started.
-        _currentOrchestrationToken[(int)OrchestratalPriorityLevel.Default].FailureReasons.Clear();
+        // Nothing is cleared if no Default token has ever been started.
+        _currentOrchestrationToken[(int)OrchestratalPriorityLevel.Default]?.FailureReasons.Clear();
 
     }
 
@@ -484,6 +486,8 @@ public sealed class Conductor : IConductor, IResourceConsumer
 
 
 
+        Tuple<IOrchestrationToken, IOrchestration> tokenForNext;
+
         lock (_queueLocks[(int)prioritylevel])
 
         {
@@ -498,18 +502,17 @@ public sealed class Conductor : IConductor, IResourceConsumer
 
 
 
-            // The next item is dequeued and started while the queue lock is held. ProcessAsync
-            // then takes _padLock and may take the same queue lock again to re-queue. Monitor
-            // locks are re-entrant, so this works on the same thread.
-            Tuple<IOrchestrationToken, IOrchestration> tokenForNext =
+            // The next item is dequeued while the queue lock is held and started after it is
+            // released, so _padLock is never requested while a queue lock is held.
+            tokenForNext =
 
                 _pendingOrchestrations[(int)prioritylevel].Dequeue();
 
-
-
-            ProcessAsync(tokenForNext.Item1);
-
         }
+
+
+
+        ProcessAsync(tokenForNext.Item1);
 
     }
 
@@ -554,14 +557,14 @@ public sealed class Conductor : IConductor, IResourceConsumer
 
 
     /// <summary>
-    /// The resource values passed in are ignored. Pause throws if nothing is running on Default,
-    /// even when only Background is active.
+    /// The resource values passed in are ignored. Nothing is paused unless an orchestration is
+    /// running on Default.
     /// </summary>
     public void PauseResourceConsumption(float cpuAvailablePercent, float memoryAvailableMb)
 
     {
 
-        if (!IsActive())
+        if (!IsExecutingDefaultOrchestration())
 
         {
 
@@ -578,6 +581,14 @@ public sealed class Conductor : IConductor, IResourceConsumer
     public void ResumeResourceConsumption(float cpuAvailablePercent, float memoryAvailableMb)
 
     {
+
+        if (!IsPaused)
+
+        {
+
+            return;
+
+        }
 
         Resume();
 
