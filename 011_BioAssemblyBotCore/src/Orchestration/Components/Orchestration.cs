@@ -120,7 +120,10 @@ namespace BioAssemblyBot.Core.Orchestration.Components
 
             // The interval has to be recomputed here, because the constructor already set it from
             // the default timeout. A timeout of 30 gives 30000.
-            _timer.Interval = Timeout * 1000;
+            if (Timeout > 0)
+            {
+                _timer.Interval = Timeout * 1000;
+            }
             _retryOnFault = retryOnFault;
 
             // Only a node with no Parent yet may hold decisions. Parent is normally set afterwards
@@ -219,7 +222,7 @@ namespace BioAssemblyBot.Core.Orchestration.Components
                 OrchestratalStatus tempStatus = _status;
                 _status = value;
 
-                if (_status == OrchestratalStatus.Executing && _timer != null && _timer.Interval > 0)
+                if (_status == OrchestratalStatus.Executing && _timer != null && Timeout > 0)
                 {
                     _timer.Start();
                 }
