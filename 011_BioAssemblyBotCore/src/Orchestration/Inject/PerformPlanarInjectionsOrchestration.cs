@@ -381,9 +381,9 @@ namespace BioAssemblyBot.Core.Orchestration.Inject
                     // The Z unit vector is tilted about Y by the negated insertion angle to give
                     // the needle's direction.
                     var rotationPoint = UnitVector3D.ZAxis.ToVector3D().Rotate(UnitVector3D.YAxis, rotationAngle);
-                    // The second point is the tilted vector scaled to 1000 and used as a point, so
+                    // The second point is the height point moved 1000 along the tilted vector, so
                     // the line reaches the port line.
-                    var longInsertionPortVector = new Line3D(currentHeightPoint3D, (rotationPoint.ScaleBy(1000)).ToPoint3D());
+                    var longInsertionPortVector = new Line3D(currentHeightPoint3D, currentHeightPoint3D + rotationPoint.ScaleBy(1000));
                     // Where this line comes closest to the port line is the point above the port
                     // where the needle enters.
                     var (insertionPortPerspective, _) = injectionPortLine.ClosestPointsBetween(longInsertionPortVector);
@@ -610,7 +610,7 @@ namespace BioAssemblyBot.Core.Orchestration.Inject
 
                     if (_injectionSetMode == InjectionSetMode.InjectAll && i >= iInjectionSetCount - 1)
                     {
-                        i = -1;
+                        break;
                     }
 
                     // Single-injection modes run one pass of the loop only.
@@ -623,6 +623,7 @@ namespace BioAssemblyBot.Core.Orchestration.Inject
             catch (Exception ex)
             {
                 _log.Error("Unable to perform planar injection: " + ex.Message, ex);
+                throw;
             }
             finally
             {
