@@ -293,14 +293,13 @@ namespace BioAssemblyBot.Core.Orchestration.Materials
                 switch (_change.Property)
                 {
                     case ProjectMaterialProperty.Temperature:
-                        // Requires a loadout entry whose primary material matches; First throws
-                        // otherwise, and the orchestration faults. A null PrimaryMaterial in any
-                        // entry checked before a match also throws.
-                        var load = _printer.MaterialLoadOut.First(x => x.PrimaryMaterial.Material.Id == _change.MaterialId);
+                        // Looks for a loadout entry whose primary material matches. Entries with
+                        // no primary material are skipped.
+                        var load = _printer.MaterialLoadOut.FirstOrDefault(x => x.PrimaryMaterial?.Material.Id == _change.MaterialId);
                         // The temperature tool is found by the storage bay number that matches the
-                        // loadout position. When no bay matches, the change stays in the project
-                        // only.
-                        var tempTool = _physical.TemperatureStorageBays.FirstOrDefault(t => t.Number == load.Position);
+                        // loadout position. When no entry or bay matches, the change stays in the
+                        // project only.
+                        var tempTool = load == null ? null : _physical.TemperatureStorageBays.FirstOrDefault(t => t.Number == load.Position);
                         if (tempTool == null)
                         {
                             _logger.Warn($"A material saved was changed for material '{material.Material.Name}', but a temperature tool was not loaded.");
