@@ -155,8 +155,16 @@ namespace BioAssemblyBot.Core.Orchestration.MechanicalDispenser
 				FireOnExceptionThrown(new OrchestrationException(this, error));
 				eventSender.SendEvent(error, BabEvent.SeverityLevel.Error);
 
-				// On a fault the material feed is not stopped here. Only the screen text and the
+				// On a fault the material feed is stopped, then the screen text and the
 				// print state are reset.
+				try
+				{
+					dispenser.StopMaterialFeed();
+				}
+				catch (Exception stopEx)
+				{
+					log.Error("Could not stop material feed", stopEx);
+				}
 				robot.StepDescription = string.Empty;
 				if (robot.PrintState == PrintStates.Calibration)
 					robot.PrintState  = PrintStates.Ready;
