@@ -158,7 +158,7 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
         /// Clips one component to a restricted distance past the boundary gap. Components with
         /// magnitude at or below restrictedDistance pass unchanged. Example: original 10, distance
         /// 2, endValue 3 gives change 3, and 10 &gt; 5 yields 5. Original -10, startValue 3 gives
-        /// change -3, and -10 &lt; -1 yields -5.
+        /// change -3, and -10 &lt; -5 yields -5.
         /// </summary>
         float restrictCoordinatesByDirectedRestrictedDistance(float originalCoordinate, double restrictedDistance, float startValue, float endValue)
         {
@@ -190,9 +190,9 @@ namespace BioAssemblyBot.Core.Orchestration.Movement
                 //Restrict negative direction
                 else if (direction == -1)
                 {
-                    if (originalCoordinate < change + restrictedDistance)
+                    if (originalCoordinate < change - restrictedDistance)
                         originalCoordinate = (float)(change + (restrictedDistance * direction));
-                    else if (!(originalCoordinate > change + restrictedDistance))
+                    else if (!(originalCoordinate > change - restrictedDistance))
                         originalCoordinate = (float)restrictedDistance * direction;
                 }
             }
