@@ -44,10 +44,13 @@ namespace BioAssemblyBot.Core.Orchestration.Movement._200
                 new OrchestrationValidation(()=> LastBay != null, "No bay found with Number 4"),
                 new OrchestrationValidation(()=> Safety!= null, "No safety found"),
             };
-            // Built in the constructor, before the requirement checks can run, so a missing safety
-            // point or bay 0 throws here.
-            FrontCenterPoint = new SixAxisPoint(Safety.XYZ.X, FirstBay.DistanceOutsidePoint.Y, Safety.XYZ.Z, Safety.UVW.U,
-                Safety.UVW.V, Safety.UVW.W);
+            // Built in the constructor, before the requirement checks can run; left unset when the
+            // safety point or bay 0 is missing so the checks can report it.
+            if (Safety != null && FirstBay != null)
+            {
+                FrontCenterPoint = new SixAxisPoint(Safety.XYZ.X, FirstBay.DistanceOutsidePoint.Y, Safety.XYZ.Z, Safety.UVW.U,
+                    Safety.UVW.V, Safety.UVW.W);
+            }
             Requirements = requirements.AsReadOnly();
         }
 
