@@ -41,14 +41,15 @@ namespace BioAssemblyBot.Core.Orchestration.Movement._200
         }
 
         /// <summary>
-        /// Status is set to Finished even when MoveToSafetyFromCurrentPosition returned early after
-        /// setting Faulted, so a refused move still ends as Finished here.
+        /// Status is set to Finished only when MoveToSafetyFromCurrentPosition did not set
+        /// Faulted, so a refused move stays Faulted here.
         /// </summary>
         public override void Execute()
         {
             this.Status = OrchestratalStatus.Executing;
             MoveToSafetyFromCurrentPosition();
-            this.Status = OrchestratalStatus.Finished;
+            if (this.Status != OrchestratalStatus.Faulted)
+                this.Status = OrchestratalStatus.Finished;
         }
 
         /// <summary>
