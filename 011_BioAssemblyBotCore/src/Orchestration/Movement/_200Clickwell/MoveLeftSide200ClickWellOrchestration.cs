@@ -60,7 +60,7 @@ namespace BioAssemblyBot.Core.Orchestration.Movement._200Clickwell
                 new OrchestrationValidation(()=> PhysicalProvider.StorageBays.Any(x => x.Id == Bay.Id), Validation.StorageBayNeedsToBeValid),
                 new OrchestrationValidation(()=> PhysicalProvider.StorageBays.First(x => x.Id == Bay.Id).Equals(Bay), Validation.StorageBayInPhysicalProviderAndOrchestrationMustMatch),
                 new OrchestrationValidation(() => Math.Abs(this.firstBay.Position.XYZ.X - this.lastBay.Position.XYZ.X) % maxStep == 0,
-                                            $"Absolute difference {Math.Abs(this.FirstBay.Position.XYZ.X - this.LastBay.Position.XYZ.X)} of positions from first to last cannot be divided with reminder by {maxStep}"),
+                                            $"Absolute difference {(this.LastBay.Position != null ? Math.Abs(this.FirstBay.Position.XYZ.X - this.LastBay.Position.XYZ.X).ToString() : "n/a")} of positions from first to last cannot be divided with reminder by {maxStep}"),
             };
             Requirements = requirements.AsReadOnly();
         }
