@@ -38,7 +38,7 @@ namespace BioAssemblyBot.Core.Orchestration.Movement._400
 
             // The nearest bay only decides whether any move happens; the path itself is chosen
             // from the constructor's bay, which may be a different bay.
-            if (nearestStorageBay.Number >= 0 && nearestStorageBay.Number <= 4)
+            if (nearestStorageBay != null && nearestStorageBay.Number >= 0 && nearestStorageBay.Number <= 4)
             {
 
                 var pts = GetOutsideStorageBayWithOrientationPoint(storageBay);
