@@ -38,8 +38,8 @@ namespace BioAssemblyBot.Core.Orchestration.Movement._400
             this.safety = robot.GetSafety();
 
             // These checks run only when the framework evaluates Requirements. The
-            // FrontCenterPoint line below reads Safety and FirstBay straight away, so a null there
-            // fails in the constructor instead.
+            // FrontCenterPoint line below is skipped when Safety or FirstBay is null, so these
+            // checks can report it.
             List<OrchestrationValidation> requirements = new List<OrchestrationValidation>
             {
                 new OrchestrationValidation(() => this.FirstBay != null, "First storage bay must not be null to do this orchestration."),
@@ -50,7 +50,8 @@ namespace BioAssemblyBot.Core.Orchestration.Movement._400
 
             // Example: with safety at X 100, Z 300 and the first bay's outside Y at 50, the point
             // is (100, 50, 300) with the safety orientation.
-            FrontCenterPoint = new SixAxisPoint(Safety.XYZ.X, FirstBay.DistanceOutsidePoint.Y, Safety.XYZ.Z, Safety.UVW.U, Safety.UVW.V, Safety.UVW.W);
+            if (Safety != null && FirstBay != null)
+                FrontCenterPoint = new SixAxisPoint(Safety.XYZ.X, FirstBay.DistanceOutsidePoint.Y, Safety.XYZ.Z, Safety.UVW.U, Safety.UVW.V, Safety.UVW.W);
             Requirements = requirements.AsReadOnly();
         }
 
