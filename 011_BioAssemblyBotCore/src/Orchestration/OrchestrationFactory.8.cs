@@ -596,10 +596,9 @@ namespace BioAssemblyBot.Core.Orchestration
                     {
                         EventLog.AddEvent(new BabEvent($"Skipping testing of empty storage bay. {destination.Description} : {destination.Number + 1}",
                                     BabEvent.SeverityLevel.Normal));
-                        // An empty bay stops the whole build and returns null instead of skipping
-                        // to the next bay. Bays already chained stay attached to the caller's
-                        // token.
-                        return null;
+                        // An empty bay is skipped and the build continues with the next bay.
+                        // Bays already chained stay attached to the caller's token.
+                        continue;
                     }
 
                     // currentToken moves forward to each bay's ending event, so the next bay is
