@@ -193,9 +193,9 @@ namespace BioAssemblyBot.Core.Orchestration
                 leadingOrchestration = followPipettePathOrchestration;
             }
 
-            // A tool is returned only when shouldReturnTool is set and a bay came back from the
-            // pickup helper. If the helper reports no bay, the return step is silently skipped.
-            if (shouldReturnTool && initialStorageBay != null)
+            // A tool is returned whenever shouldReturnTool is set. The bay comes from the pickup
+            // helper, or else from the first bay registered for the tool type.
+            if (shouldReturnTool)
             { 
                 StorageBay storageBay = initialToolPickupOrchestration != null
                     ? initialStorageBay
@@ -214,7 +214,7 @@ namespace BioAssemblyBot.Core.Orchestration
                     incubatorController,
                     microscopeController,
                     pipette8Channel,
-                    initialStorageBay,
+                    storageBay,
                     true).Orchestration;
                 
                 // The return step follows the path step, so it runs last whether or not a pickup
@@ -304,9 +304,9 @@ namespace BioAssemblyBot.Core.Orchestration
                 leadingOrchestration = followSingleCellPathOrchestration;
             }
 
-            // The tool is returned only when it was requested and a bay is known from the pickup
-            // helper.
-            if (shouldReturnTool && initialStorageBay != null)
+            // The tool is returned whenever it was requested, using the bay from the pickup
+            // helper or else the first bay registered for the tool type.
+            if (shouldReturnTool)
             {
                 StorageBay storageBay = initialToolPickupOrchestration != null
                     ? initialStorageBay
@@ -325,7 +325,7 @@ namespace BioAssemblyBot.Core.Orchestration
                     incubatorController,
                     microscopeController,
                     pipette8ChannelController,
-                    initialStorageBay,
+                    storageBay,
                     true).Orchestration;
                 
                 // The return step is attached to the path step so that it runs after dispensing.
@@ -386,7 +386,7 @@ namespace BioAssemblyBot.Core.Orchestration
                 }
 
                 // Flat means both V and W are already within tolerance of the target after
-                // wrapping. Only then is a move built, and it just snaps the small residual error
+                // wrapping. A move is built only when the tool is not flat, and it sets V and W
                 // to the exact values.
                 bool isLyingFlat =
                     (Math.Abs(currentPosition.UVW.V - desiredVAngleForSingleTool) <= tolerance &&
@@ -394,7 +394,7 @@ namespace BioAssemblyBot.Core.Orchestration
 
                 // The pose is rewritten in place, so X, Y, Z and U stay where the robot currently
                 // is and only V and W change.
-                if (isLyingFlat)
+                if (!isLyingFlat)
                 {
                     currentPosition.UVW.V = desiredVAngleForSingleTool;
                     currentPosition.UVW.W = desiredWAngleForSingleTool;
@@ -410,7 +410,7 @@ namespace BioAssemblyBot.Core.Orchestration
                         completeHysteresis: 10));
                 }
 
-                // The small tool takes this path whenever it is not already within tolerance of
+                // The small tool takes this path whenever it is already within tolerance of
                 // flat. The method then returns null instead of a token, so callers must handle a
                 // null result.
                 log.Info(
