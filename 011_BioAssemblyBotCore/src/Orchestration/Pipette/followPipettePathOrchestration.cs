@@ -707,13 +707,13 @@ namespace BioAssemblyBot.Core.Orchestration.Pipette
                                     else if(channelCount > 1)
                                     {
                                         // When the channels span the columns, each group is
-                                        // RowCount entries further on in the sorted list and must
+                                        // ColumnCount entries further on in the sorted list and must
                                         // be 8 consecutive indexes. For example, with 8 columns,
-                                        // 12 rows and group 2, the group skips 24 wells and
+                                        // 12 rows and group 2, the group skips 16 wells and
                                         // expects indexes such as 16 to 23.
                                         if(microplate.ColumnCount == channelCount)
                                         {
-                                            wellIndexes = orderedWells.Skip(wellGroup * microplate.RowCount).Take(channelCount).ToList();
+                                            wellIndexes = orderedWells.Skip(wellGroup * microplate.ColumnCount).Take(channelCount).ToList();
                                             var expectedWells = Enumerable.Range(wellIndexes.First(), wellIndexes.Count());
                                             if(!wellIndexes.SequenceEqual(expectedWells))
                                             {
@@ -1160,10 +1160,10 @@ namespace BioAssemblyBot.Core.Orchestration.Pipette
                                             {
                                                 ValidateSameOrientation(tipStation.FirstTipLocation.UVW, tipStation.LastTipLocation.UVW);
                                                 // The row offset along the line is the first index
-                                                // divided by RowCount, out of RowCount steps.
+                                                // divided by ColumnCount, out of RowCount steps.
                                                 pipetteTipLocation = Point3d.PointOnLine(tipStation.FirstTipLocation.XYZ, tipStation.LastTipLocation.XYZ,
                                                     tipStation.RowCount,
-                                                    (indexesToUse.First() / tipStation.RowCount));
+                                                    (indexesToUse.First() / tipStation.ColumnCount));
                                             }
                                             else
                                             {
