@@ -3,6 +3,7 @@ namespace BioAssemblyBot.Core.Orchestration.RockerStages
 	using System;
 	using System.Collections.Generic;
 	using System.IO;
+	using System.Linq;
 	using System.Threading;
 	using System.Threading.Tasks;
 	using CALBETOR.Core.Geometry;
@@ -102,13 +103,12 @@ namespace BioAssemblyBot.Core.Orchestration.RockerStages
 
 					this.robot.StepDescription = "Configure rocker stages";
 
-					// Parallel.ForEach with an async lambda does not wait for the awaited moves,
-					// so this call can return before the stages have finished moving.
-					Parallel.ForEach(this.physical.RockerStages, async (rocker) => await rocker.MoveRight());
+					// The stage moves run together and this call waits until all of them have finished.
+					Task.WaitAll(this.physical.RockerStages.Select(rocker => rocker.MoveRight()).ToArray());
 
 					this.robot.StepDescription = "Reset rocker stage levels";
 
-					Parallel.ForEach(this.physical.RockerStages, async (rocker) => await rocker.MoveLevel());
+					Task.WaitAll(this.physical.RockerStages.Select(rocker => rocker.MoveLevel()).ToArray());
 
 					ushort rawValue;
 					double distance;
@@ -151,7 +151,7 @@ namespace BioAssemblyBot.Core.Orchestration.RockerStages
 
 						this.robot.StepDescription = "Configure rocker stages";
 
-						Parallel.ForEach(this.physical.RockerStages, async (rocker) => await rocker.MoveRight());
+						Task.WaitAll(this.physical.RockerStages.Select(rocker => rocker.MoveRight()).ToArray());
 
 						this.robot.MoveInLocal(this.leftFootPoint.XYZ, this.leftFootPoint.UVW.ToPoint3d());
 						this.robot.WaitForStop();
@@ -182,9 +182,8 @@ namespace BioAssemblyBot.Core.Orchestration.RockerStages
 
 						this.robot.StepDescription = "Reset rocker stage levels";
 
-						// Because the stage moves are not awaited, the next pass can start moving
-						// the robot while the stages are still leveling.
-						Parallel.ForEach(this.physical.RockerStages, async (rocker) => await rocker.MoveLevel());
+						// The stages finish leveling before the next pass starts moving the robot.
+						Task.WaitAll(this.physical.RockerStages.Select(rocker => rocker.MoveLevel()).ToArray());
 					}
 
 					this.Status = OrchestratalStatus.Finished;
