@@ -109,8 +109,9 @@ namespace BioAssemblyBot.Core.Orchestration.Scanning
 
                 // The estimate assumes one sensor frame plus 0.16 s per grid point. Example: at 50
                 // frames per second with 10 by 10 points it is (0.02 + 0.16) × 100 = 18 s. A frame
-                // rate of zero gives an infinite value.
-                TimeSpan estimatedTime = TimeSpan.FromSeconds(((1f / microcontroller.BallparkFrameRate + 0.16f) * numStepsX * numStepsY));
+                // rate of zero leaves out the frame term.
+                var frameSeconds = microcontroller.BallparkFrameRate > 0 ? 1f / microcontroller.BallparkFrameRate : 0f;
+                TimeSpan estimatedTime = TimeSpan.FromSeconds(((frameSeconds + 0.16f) * numStepsX * numStepsY));
 
                 // Each pass visits upper left, lower left, lower right and upper right, so the
                 // path traces the rectangle's perimeter.
