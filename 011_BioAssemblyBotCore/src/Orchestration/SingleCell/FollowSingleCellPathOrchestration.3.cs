@@ -43,7 +43,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
             ChangeSpeed(SingleCellToolSpeed.ApproachMediumSpeed);
             var zOffset = SetWellZOffset(microplate, 0.5f);
             var aspirationApproach = new SixAxisPoint(aspirationLocation);
-            aspirationApproach.XYZ.X += zOffset;
+            aspirationApproach.XYZ.Z += zOffset;
 
             Log.Info($"Moving {imageCoordFilename}'s dispense approach point, {aspirationLocation} up {zOffset} to ensure the pipette tip is below the well's rim." +
                      $" The aspiration approach location will be {aspirationApproach}");
