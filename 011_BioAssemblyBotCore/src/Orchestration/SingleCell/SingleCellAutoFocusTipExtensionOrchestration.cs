@@ -30,8 +30,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
         : base(name: "SCTipExtensionOrch")
         {
             _provider = singleCellProvider;
-            // Offset stays null here, and the returned offset is never copied into it, so readers
-            // see null even after a successful run.
+            // Offset stays null here until a successful run copies the returned offset into it.
             Offset    = null;
 
             List<OrchestrationValidation> _requirements = new List<OrchestrationValidation>
@@ -56,6 +55,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                     throw new Exception(message);
                 }
 
+                Offset = offset;
                 Status = OrchestratalStatus.Finished;
             }
             catch (Exception ex)
