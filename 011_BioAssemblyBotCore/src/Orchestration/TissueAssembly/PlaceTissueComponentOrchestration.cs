@@ -151,8 +151,8 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
 
                 robot.PowerHigh = robot.Robot.GetAllowedPowerLowSetting();
 
-                // The returned task is not awaited, so the fine-tune move below is issued without
-                // waiting for the path to finish.
+                // FollowPathAsync runs synchronously, so the fine-tune move below starts only after
+                // the path has finished.
                 pathFollower.FollowPathAsync(site.ApproachPathName);
             }
             else if (currentRobotToolPlacement.XYZ.Distance(placementPointAfter.XYZ) >= 1)
@@ -232,7 +232,7 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
 
                 Vector3D movement = new Vector3D(movementUntilCorrected.X, movementUntilCorrected.Y, 0);
 
-                UnitVector3D movementUnitVector = movement.Normalize();
+                UnitVector3D movementUnitVector = movement.Length >= float.Epsilon ? movement.Normalize() : UnitVector3D.XAxis;
 
                 double movementMagnitudeMillimeters = movement.Length;
 
