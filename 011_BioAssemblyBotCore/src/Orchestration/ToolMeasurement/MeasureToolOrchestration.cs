@@ -810,11 +810,11 @@ namespace BioAssemblyBot.Core.Orchestration.ToolMeasurement
       }
       Robot.SetAbsoluteOrientation(trueFirstPosition.Pose.UVW.U, 0, 0);
 
-      // Subtracting the two stage poses gives the offset. Both poses are read from frame 1.
+      // Half the difference of the two stage poses gives the offset. Both poses are read from frame 1.
       var diffab = rotatedPose - startPose;
       _Log.Info($"Downcasted difference calculated 1 to 1! =>{diffab}");
 
-      return (diffab.XYZ, firstTipFirstPose);
+      return (new Point3d(diffab.XYZ.X / 2d, diffab.XYZ.Y / 2d, diffab.XYZ.Z / 2d), firstTipFirstPose);
     }
 
     /// <summary>
