@@ -39,7 +39,7 @@ namespace BioAssemblyBot.Core.Orchestration.ToolMeasurement
         public override void Execute()
 		{
             Status = OrchestratalStatus.Executing;
-            // Captured so that it is available after the run; the shown code never writes it back.
+            // Captured so that it is available after the run; it is written back when the run ends.
             var previousState = Robot.PrintState;
 
             try
@@ -146,6 +146,14 @@ namespace BioAssemblyBot.Core.Orchestration.ToolMeasurement
                 else
                 {
                     FireOnExceptionThrown(new OrchestrationException(this, string.Join("\r\n", ae.InnerExceptions.Select(x => x.Message))));
+                }
+            }
+            finally
+            {
+                // A state set elsewhere during the run (a pause or an emergency stop) is kept.
+                if (Robot.PrintState == PrintStates.Calibration || Robot.PrintState == PrintStates.Unknown)
+                {
+                    Robot.PrintState = previousState;
                 }
             }
         }
