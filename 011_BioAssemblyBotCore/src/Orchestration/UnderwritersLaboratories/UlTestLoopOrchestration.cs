@@ -137,6 +137,15 @@ namespace BioAssemblyBot.Core.Orchestration.UnderwritersLaboratories
                     e = aggregateException.InnerException;
                 }
                 log.Error("Got a bad day with this:" + e.Message, e);
+                try
+                {
+                    // Make sure no pressure is left on after a failed cycle
+                    dispenser.StopAllAsync().Wait();
+                }
+                catch (Exception stopException)
+                {
+                    log.Error("Could not stop dispenser pressure: " + stopException.Message, stopException);
+                }
                 Status = OrchestratalStatus.Faulted;
             }
 
