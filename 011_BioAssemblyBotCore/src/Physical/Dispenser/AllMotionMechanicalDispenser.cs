@@ -796,8 +796,20 @@ namespace BioAssemblyBot.Core.Physical.Dispenser
                 return;
             }
 
-            // Blocks until the program is sent. This call does not take motorAccessSemaphore.
-            this.SyncSetMechanicalDispensingParametersAsync(this.retractSpeed, this.retractLength, this.dispenseSpeed, this.extendSpeed, this.extendLength).Wait();
+            // Blocks until the program is sent, holding motorAccessSemaphore for the exchange.
+            if (!this.motorAccessSemaphore.Wait(TimeSpan.FromSeconds(this.config.TimeoutSeconds)))
+            {
+                throw new TimeoutException("Unable to acquire the motor access semaphore in a timely fashion.");
+            }
+
+            try
+            {
+                this.SyncSetMechanicalDispensingParametersAsync(this.retractSpeed, this.retractLength, this.dispenseSpeed, this.extendSpeed, this.extendLength).Wait();
+            }
+            finally
+            {
+                this.motorAccessSemaphore.Release();
+            }
         }
 
         /// <summary>
@@ -831,8 +843,12 @@ namespace BioAssemblyBot.Core.Physical.Dispenser
                         try
                         {
                             // Clears the parameter cache, because the controller may have lost its
-                            // program.
-                            this.ResetMechanicalDepositionParameters();
+                            // program. In fixed-volume mode the cached values are the requested
+                            // ones and are always resent in full, so they are kept.
+                            if (!this.config.EnableFixedVolumeDispense)
+                            {
+                                this.ResetMechanicalDepositionParameters();
+                            }
                             var currentTool = this.physicalProvider.Robot.CurrentTool(false);
                             // Gives up quietly, with no retry, when the dispense tool is not
                             // fitted; the next tool change starts a new attempt.
