@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
@@ -204,9 +205,8 @@ namespace BioAssemblyBot.Core.Physical.Dispenser
             Int32 refPos = queryResp.IndexOf(' ') + 1;
 
             // The gain is the text after the first space, parsed with Double.TryParse under the
-            // current culture. A device reply such as "1.5" may fail to parse where the decimal
-            // separator is a comma.
-            if (refPos <= 0 || refPos >= queryResp.Length || !Double.TryParse(queryResp.Substring(refPos), out Double value))
+            // invariant culture, since the device replies with a dot as decimal separator.
+            if (refPos <= 0 || refPos >= queryResp.Length || !Double.TryParse(queryResp.Substring(refPos), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out Double value))
             {
                 throw new IOException($"Could not parse the value '{queryResp}' received from device '{this.host}:{this.port}' into a valid floating-point number.");
             }
@@ -237,8 +237,8 @@ namespace BioAssemblyBot.Core.Physical.Dispenser
             Int32 refPos = queryResp.IndexOf(' ') + 1;
 
             // Same parsing rule as the proportional gain: the text after the first space must
-            // parse as a Double under the current culture.
-            if (refPos <= 0 || refPos >= queryResp.Length || !Double.TryParse(queryResp.Substring(refPos), out Double value))
+            // parse as a Double under the invariant culture.
+            if (refPos <= 0 || refPos >= queryResp.Length || !Double.TryParse(queryResp.Substring(refPos), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out Double value))
             {
                 throw new IOException($"Could not parse the value '{queryResp}' received from device '{this.host}:{this.port}' into a valid floating-point number.");
             }
@@ -269,8 +269,8 @@ namespace BioAssemblyBot.Core.Physical.Dispenser
             Int32 refPos = queryResp.IndexOf(' ') + 1;
 
             // Same parsing rule as the gains: the text after the first space must parse as a
-            // Double under the current culture.
-            if (refPos <= 0 || refPos >= queryResp.Length || !Double.TryParse(queryResp.Substring(refPos), out Double value))
+            // Double under the invariant culture.
+            if (refPos <= 0 || refPos >= queryResp.Length || !Double.TryParse(queryResp.Substring(refPos), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out Double value))
             {
                 throw new IOException($"Could not parse the value '{queryResp}' received from device '{this.host}:{this.port}' into a valid floating-point number.");
             }
@@ -313,9 +313,9 @@ namespace BioAssemblyBot.Core.Physical.Dispenser
                 throw new ArgumentOutOfRangeException(nameof(percentOfFullScale), $"The value {percentOfFullScale} for device '{this.host}:{this.port}' is invalid: Percent of full tank cannot be outside the range [0, 100].");
             }
 
-            // The value is formatted by string interpolation under the current culture. With a
-            // comma as decimal separator, 12.5 is sent as "12,5".
-            String queryResp = await this.SendCommandAsync($"PS 1.0 = {percentOfFullScale}", cancelToken);
+            // The value is formatted under the invariant culture, so 12.5 is always sent as
+            // "12.5".
+            String queryResp = await this.SendCommandAsync($"PS 1.0 = {percentOfFullScale.ToString(CultureInfo.InvariantCulture)}", cancelToken);
 
             Int32 refPos = queryResp.IndexOf(' ') + 1;
 
@@ -324,7 +324,7 @@ namespace BioAssemblyBot.Core.Physical.Dispenser
                 throw new IOException($"Could not parse the value '{queryResp}' received from device '{this.host}:{this.port}' into a valid pressure value.");
             }
 
-            if (!Double.TryParse(queryResp.Substring(refPos), out Double value))
+            if (!Double.TryParse(queryResp.Substring(refPos), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out Double value))
             {
                 throw new IOException($"Could not parse the value '{queryResp}' received from device '{this.host}:{this.port}' into a valid pressure value.");
             }
