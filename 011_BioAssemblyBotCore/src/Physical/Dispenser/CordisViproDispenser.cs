@@ -349,8 +349,9 @@ namespace BioAssemblyBot.Core.Physical.Dispenser
             {
                 // On any failure, including the timeout, the piston controller is disconnected and
                 // the exception is rethrown, so callers see the original error. Pressure and the
-                // output are left as they were set.
+                // output are returned to the tool-change resting state first.
                 Vipro.DisconnectFromTool();
+                RefreshToolChange();
                 _logger.Error($"Starting material flow at requested pressure of '{materialFeedPressure}' failed.  '{ex.Message}'");
                 throw;
             }
