@@ -107,10 +107,10 @@ namespace BioAssemblyBot.Core.Physical.Dispenser
             {
                 var tool = _physicalProvider.Robot.CurrentTool();
 
-                // Only AmbientMechanicalDispense reads the mechanical log; with
-                // AmbientViproHead500 mounted, the regulator's log is returned even though
-                // pressure calls go to the mechanical dispenser.
-                return tool?.ToolType == ToolType.AmbientMechanicalDispense
+                // AmbientMechanicalDispense and AmbientViproHead500 read the mechanical log,
+                // matching where pressure calls go.
+                return tool?.ToolType is ToolType.AmbientMechanicalDispense
+                    or ToolType.AmbientViproHead500
                     ? AllMotion.PressureMonitoringLog
                     : _festo.PressureMonitoringLog;
             }
