@@ -143,10 +143,10 @@ public sealed class FestoIdeaDriveMechanicalDispenser : IDispenserProvider
     {
         if (_physicalProvider.Robot.CurrentTool(true)?.ToolType == ToolType.AmbientMechanicalDispenseCustom)
         {
-            return IdeaDrive.ResetPressureAsync();
+            return IdeaDrive.ResetAsync();
         }
 
-        return festo.ResetPressureAsync();
+        return festo.ResetAsync();
     }
 
     /// <summary>
