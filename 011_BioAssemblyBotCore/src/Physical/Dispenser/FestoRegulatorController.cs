@@ -374,7 +374,14 @@ namespace BioAssemblyBot.Core.Physical.Dispenser
                     }
                     // Every failure pulses the reset output, including plain communication
                     // timeouts. If no reset channel is configured, this only logs.
-                    ResetDispenser(_robotProvider);
+                    try
+                    {
+                        ResetDispenser(_robotProvider);
+                    }
+                    catch (Exception resetEx)
+                    {
+                        _log.Error("Dispenser reset failed in communication loop.", resetEx);
+                    }
                     Thread.Sleep(20); // Delay slightly to potentially resolve connection issues
                 }
                 // This is a fixed 25 ms pause between polling passes. WaitForPressureAsync uses
@@ -548,11 +555,13 @@ namespace BioAssemblyBot.Core.Physical.Dispenser
 
         /// <summary>
         /// This returns the cached value from the last poll. It does not query the device, and the
-        /// index is not flipped here.
+        /// index is flipped the same way as in the polling loop.
         /// </summary>
         public Task<double> GetPressureAsync(int dispenserIndex)
         {
-            return Task.FromResult(IntToDouble(_currentPressureSettings[dispenserIndex]));
+            var airLine = !_flipOutputs ? dispenserIndex
+                : dispenserIndex == 0 ? 1 : dispenserIndex == 1 ? 0 : dispenserIndex;
+            return Task.FromResult(IntToDouble(_currentPressureSettings[airLine]));
         }
 
         /// <summary>
