@@ -475,11 +475,11 @@ namespace BioAssemblyBot.Core.Physical.Dispenser
 
                 // The read is raced against a timer because, per the note above, this I/O does not
                 // take cancellation tokens. On timeout, closing the underlying socket leaves the
-                // stale ReadAsync to fail on its own. The client object is still set, so later
-                // calls will not reconnect through the "client is null" check.
+                // stale ReadAsync to fail on its own. The client object is cleared, so later
+                // calls will reconnect through the "client is null" check.
                 if ((await Task.WhenAny(delayTask, readTask)) == delayTask)
                 {
-                    client.Client.Close();
+                    DisconnectFromTool();
                     throw new TimeoutException($"Viscotec Tool response timed out");
                 }
 
