@@ -165,7 +165,7 @@ namespace BioAssemblyBot.Core.Physical {
     public bool IsToolIrradianceAllowed(float irradiance) {
       foreach (Tool tool in this.AmbientLightHeadTools.Union(this.RingLightTools)) {
         this.LightControllerForToolType(tool.ToolType).GetWavelengthRange(tool.ToolType, out float lowEnd, out float highEnd);
-        if (lowEnd >= irradiance && irradiance <= highEnd) {
+        if (lowEnd <= irradiance && irradiance <= highEnd) {
           return true;
         }
       }
