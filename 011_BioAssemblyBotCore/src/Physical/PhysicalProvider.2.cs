@@ -182,6 +182,9 @@ namespace BioAssemblyBot.Core.Physical {
                 // return the same instances.
                 var containers=  MediaStationData.GetMediaStations()?.ToList();
                 var ret = new List<MediaStationPhysical>();
+                if (containers == null) {
+                    return ret;
+                }
                 foreach (var c in containers) {
                     ret.Add(new MediaStationPhysical(c, this));
                 }
