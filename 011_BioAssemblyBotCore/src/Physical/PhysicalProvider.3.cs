@@ -209,13 +209,13 @@ namespace BioAssemblyBot.Core.Physical
                 }
             }
 
-            // All three flags start true and act as "nothing to object to" until a branch below
-            // recomputes them. While gotToolBayIdentificationAndTemperature stays true, the
-            // heating and cooling input errors further down cannot be raised. While
-            // hasUniversalBayToolHeatingCoolingSignals stays true, the heating and cooling output
-            // errors cannot be raised.
-            var gotToolBayIdentificationAndTemperature = true;
-            var hasUniversalBayToolHeatingCoolingSignals = true;
+            // The two universal bay flags start false and the last flag starts true until a branch
+            // below recomputes them. While gotToolBayIdentificationAndTemperature stays false, the
+            // heating and cooling input errors further down depend on the dedicated bay inputs
+            // alone. While hasUniversalBayToolHeatingCoolingSignals stays false, the heating and
+            // cooling output errors depend on the dedicated bay outputs alone.
+            var gotToolBayIdentificationAndTemperature = false;
+            var hasUniversalBayToolHeatingCoolingSignals = false;
             var hasHeatingCoolingSignals = true;
 
             //
@@ -229,7 +229,7 @@ namespace BioAssemblyBot.Core.Physical
                     CoolingV2Tools.Any())
                 {
                     // This is recomputed only when universal bays exist and at least one heating
-                    // or cooling tool is configured. Otherwise it keeps its default of true. The
+                    // or cooling tool is configured. Otherwise it keeps its default of false. The
                     // result is an alternative to the dedicated heating and cooling bay inputs
                     // checked further down, so those checks fail only when both routes are
                     // missing.
