@@ -119,41 +119,44 @@ namespace BioAssemblyBot.Core.Physical
                 }
             }
 
-            if (emptyIrradianceCalibrationFormularList.Any() && emptyIrradianceCalibrationFormularList.First().Item3.Any())
+            if (emptyIrradianceCalibrationFormularList.Any(entry => entry.Item3.Any()))
             {
                 hasError = true;
                 var error = "Empty irradiance calibration formular lists found!";
                 Log.Error(error);
-                foreach (var emptyIrradianceCalibrationFormular in emptyIrradianceCalibrationFormularList)
+                foreach (var emptyIrradianceCalibrationFormular in emptyIrradianceCalibrationFormularList.Where(entry => entry.Item3.Any()))
                 {
                     Log.Error(
                         $"Assemblies with ToolType = {emptyIrradianceCalibrationFormular.Item1} and lightControllerOperationMode = {emptyIrradianceCalibrationFormular.Item2} have a '{nameof(LightIrradianceCalibration)}' entry with Distance = {emptyIrradianceCalibrationFormular.Item3.First().Distance} present but missing ANY entries under '{nameof(LightIrradianceCalibration.IrradianceFormulars)}'. Fully complete that CalibrationList section.");
                 }
             }
 
-            if (emptyIrradianceIntensityFormulars.Any() && emptyIrradianceIntensityFormulars.First().Item3.First().IrradianceFormulars.Any())
+            if (emptyIrradianceIntensityFormulars.Any(entry => entry.Item3.Any(item => item.IrradianceFormulars.Any())))
             {
                 hasError = true;
                 var error = "Empty irradiance intensity calibration formular lists found!";
                 Log.Error(error);
-                foreach (var emptyIrradianceIntensityFormular in emptyIrradianceIntensityFormulars)
+                foreach (var emptyIrradianceIntensityFormular in emptyIrradianceIntensityFormulars.Where(entry => entry.Item3.Any(item => item.IrradianceFormulars.Any())))
                 {
+                    var incompleteCalibration = emptyIrradianceIntensityFormular.Item3.First(item => item.IrradianceFormulars.Any());
                     Log.Error(
-                        $"Assemblies with ToolType = {emptyIrradianceIntensityFormular.Item1} and lightControllerOperationMode = {emptyIrradianceIntensityFormular.Item2} have a '{nameof(LightIrradianceCalibration)}' entry with Distance = {emptyIrradianceIntensityFormular.Item3.First().Distance} present" +
-                        $" and a '{nameof(LightIrradianceCalibration.IrradianceFormulars)}' entry with Wavelength = {emptyIrradianceIntensityFormular.Item3.First().IrradianceFormulars.First().Wavelength} but missing ANY entries under 'IntensityFormulars'. Fully complete that CalibrationList section.");
+                        $"Assemblies with ToolType = {emptyIrradianceIntensityFormular.Item1} and lightControllerOperationMode = {emptyIrradianceIntensityFormular.Item2} have a '{nameof(LightIrradianceCalibration)}' entry with Distance = {incompleteCalibration.Distance} present" +
+                        $" and a '{nameof(LightIrradianceCalibration.IrradianceFormulars)}' entry with Wavelength = {incompleteCalibration.IrradianceFormulars.First().Wavelength} but missing ANY entries under 'IntensityFormulars'. Fully complete that CalibrationList section.");
                 }
             }
 
-            if (emptyIrradianceIntensityFormularCoefficientss.Any() && emptyIrradianceIntensityFormularCoefficientss.First().Item3.First().IrradianceFormulars.First().IntensityFormulars.Any())
+            if (emptyIrradianceIntensityFormularCoefficientss.Any(entry => entry.Item3.Any(item => item.IrradianceFormulars.Any(f => f.IntensityFormulars.Any()))))
             {
                 hasError = true;
                 var error = "Empty irradiance intensity formular Coefficient calibration formular lists found!";
                 Log.Error(error);
-                foreach (var emptyIrradianceIntensityFormularCoefficients in emptyIrradianceIntensityFormularCoefficientss)
+                foreach (var emptyIrradianceIntensityFormularCoefficients in emptyIrradianceIntensityFormularCoefficientss.Where(entry => entry.Item3.Any(item => item.IrradianceFormulars.Any(f => f.IntensityFormulars.Any()))))
                 {
+                    var incompleteCalibration = emptyIrradianceIntensityFormularCoefficients.Item3.First(item => item.IrradianceFormulars.Any(f => f.IntensityFormulars.Any()));
+                    var incompleteFormular = incompleteCalibration.IrradianceFormulars.First(f => f.IntensityFormulars.Any());
                     Log.Error(
-                        $"Assemblies with ToolType = {emptyIrradianceIntensityFormularCoefficients.Item1} and lightControllerOperationMode = {emptyIrradianceIntensityFormularCoefficients.Item2} have a '{nameof(LightIrradianceCalibration)}' entry with Distance = {emptyIrradianceIntensityFormularCoefficients.Item3.First().Distance}" +
-                        $", a '{nameof(LightIrradianceCalibration.IrradianceFormulars)}' entry with Wavelength = {emptyIrradianceIntensityFormularCoefficients.Item3.First().IrradianceFormulars.First().Wavelength} and an 'IntensityFormulars' entry with Intensity = {emptyIrradianceIntensityFormularCoefficients.Item3.First().IrradianceFormulars.First().IntensityFormulars.First().Intensity} present but missing 'Coefficients'. Fully complete that CalibrationList section.");
+                        $"Assemblies with ToolType = {emptyIrradianceIntensityFormularCoefficients.Item1} and lightControllerOperationMode = {emptyIrradianceIntensityFormularCoefficients.Item2} have a '{nameof(LightIrradianceCalibration)}' entry with Distance = {incompleteCalibration.Distance}" +
+                        $", a '{nameof(LightIrradianceCalibration.IrradianceFormulars)}' entry with Wavelength = {incompleteFormular.Wavelength} and an 'IntensityFormulars' entry with Intensity = {incompleteFormular.IntensityFormulars.First().Intensity} present but missing 'Coefficients'. Fully complete that CalibrationList section.");
                 }
             }
 
