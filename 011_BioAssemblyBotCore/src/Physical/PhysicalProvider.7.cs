@@ -27,11 +27,7 @@ namespace BioAssemblyBot.Core.Physical
 				case ModelSeries.Series500:
 					string error = string.Empty;
 					int singleStageInsertSetError = _calibrationValues.PhysicalObjects.StagesV2.Count(s => s.ModularStageInsertSetId.Equals(Guid.Empty));
-					if (singleStageInsertSetError == 0)
-					{
-						error += "One set of single stage calibration values have a noninitialized ModularStageInsertSetId.";
-					}
-					else if (singleStageInsertSetError > 1)
+					if (singleStageInsertSetError > 1)
 					{
 						error += $"{singleStageInsertSetError} sets of single stage calibration values have a noninitialized ModularStageInsertSetId.";
 					}
