@@ -2,6 +2,7 @@ using log4net;
 using System;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using BioAssemblyBot.ComputerVision;
 
 using BioAssemblyBot.Core.Calibration;
@@ -295,7 +296,7 @@ namespace BioAssemblyBot.Core.Physical
             // A locked tool type is only kept when the new reading is a different type and no
             // metal is sensed; the early return also skips the timestamp update below, so a later
             // event with an older time can still be applied.
-            if (changingToolType && robot.TemperatureToolHolder.IsToolTypeLocked && metalNotSensed)
+            if (changingToolType && robot.TemperatureToolHolder?.IsToolTypeLocked == true && metalNotSensed)
             {
               Log.Info($"Ignoring Tool Identification Signal Value for Robot Due To isToolTypeLocked while signal is {e.Signal}");
               return;
@@ -303,7 +304,8 @@ namespace BioAssemblyBot.Core.Physical
           }
 
           //Unlock the Tool type which was maybe locked from Pickup
-          Robot.TemperatureToolHolder.IsToolTypeLocked = false;
+          if (Robot.TemperatureToolHolder != null)
+            Robot.TemperatureToolHolder.IsToolTypeLocked = false;
 
           Log.Info($"New Value for Robot Arm Tool Type {ti.Type} with identifier {ti.Identifier} and strength {e.Signal}. Event received at t={e.When}.  Removing Tool");
 
@@ -496,10 +498,16 @@ namespace BioAssemblyBot.Core.Physical
         try
         {
           // InitializeAsync is not awaited, so the catch only sees exceptions thrown before its
-          // first await; later failures still leave the tools marked ready.
-          SingleCellProvider.InitializeAsync(this, CancellationToken.None);
+          // first await; later failures are handled by the continuation, which marks the tools not ready.
+          var initTask = SingleCellProvider.InitializeAsync(this, CancellationToken.None);
           foreach (var tool in AmbientSingleCellTools)
           { tool.Ready = true; }
+          initTask.ContinueWith(t =>
+          {
+            Log.Error("Single cell initialization failed.", t.Exception);
+            foreach (var tool in AmbientSingleCellTools)
+            { tool.Ready = false; }
+          }, TaskContinuationOptions.OnlyOnFaulted);
         }
         catch
         {
