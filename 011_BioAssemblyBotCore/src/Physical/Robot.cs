@@ -117,10 +117,10 @@ namespace BioAssemblyBot.Core.Physical
                     break;
 
                 case ModelSeries.Series200ClickWell:
-                    // This condition throws unless channels 1, 2 and 3 are all set, or only
-                    // channel 3 is set. For example, 1/2/3 set passes, only 3 set passes, and none
-                    // set throws because channel 3 is null.
-                    if ((toolOutputPowerChannel1 != null || toolOutputPowerChannel2 != null || toolOutputPowerChannel3 == null) &&
+                    // This condition throws unless channels 1, 2 and 3 are all set, only
+                    // channel 3 is set, or none is set. For example, 1/2/3 set passes, only 3 set
+                    // passes, and none set passes.
+                    if ((toolOutputPowerChannel1 != null || toolOutputPowerChannel2 != null || toolOutputPowerChannel3 != null) &&
                         (toolOutputPowerChannel1 == null || toolOutputPowerChannel2 == null || toolOutputPowerChannel3 == null) &&
                         (toolOutputPowerChannel1 != null || toolOutputPowerChannel2 != null || toolOutputPowerChannel3 == null))
                     {
