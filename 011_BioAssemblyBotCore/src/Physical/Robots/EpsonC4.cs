@@ -417,14 +417,15 @@ namespace BioAssemblyBot.Core.Physical.Robots
 				catch (Exception ex)
 				{
 					_log.Error($"Failed to send MoveZ {value} command to robot controller.{Environment.NewLine}Exception: {ex.Message}.{Environment.NewLine}Data: {ex.Data}.{Environment.NewLine}Inner Exception: {ex.InnerException}.{Environment.NewLine}Stack Trace: {ex.StackTrace}");
-					// A controller exception is logged but still reported as resolved, so the
-					// reset carries on without the arm being lowered.
-					return true;
+					// A controller exception is logged and reported as not resolved, because
+					// the arm was not lowered.
+					return false;
 				}
-				// A refused move is only logged and the method still returns true.
+				// A refused move is logged and reported as not resolved.
 				if (!flag)
 				{
 					_log.Error($"MoveZ command in Safety State. MoveZ: {value}.");
+					return false;
 				}
 			}
 			return true;
