@@ -4,7 +4,7 @@ using System.Runtime.Serialization;
 namespace BioAssemblyBot.Core.Physical.Robots
 {
     /// <summary>
-    /// NoWrist carries no EnumMember attribute, so the data contract serializer cannot send it by
+    /// NoWrist carries the EnumMember attribute, so the data contract serializer can send it by
     /// name.
     /// </summary>
     [Serializable]
@@ -12,7 +12,7 @@ namespace BioAssemblyBot.Core.Physical.Robots
     public enum RobotWristOrientationType
     {
         [EnumMember]
-        Unknown = 0, NoWrist, [EnumMember]
+        Unknown = 0, [EnumMember] NoWrist, [EnumMember]
         Flip,
         [EnumMember]
         NoFlip
