@@ -190,10 +190,16 @@ namespace BioAssemblyBot.Core.Physical
                     if (MinimumTiltDuration > 0)
                     {
                         Log.Info($@"RockerStage.Rock {Name} {timeInSeconds} MinimumTiltDuration = {MinimumTiltDuration} > 0.  Starting Delay({MinimumTiltDuration}).");
-                        // Cancelling during this pause throws TaskCanceledException, which skips
-                        // the closing moves and is rethrown from the catch below, so the stage is
-                        // not brought level.
-                        await Task.Delay(MinimumTiltDuration, _source.Token); // So it stays there for a minimum amount of time.
+                        // Cancelling during this pause ends the loop, and the closing moves still
+                        // bring the stage level.
+                        try
+                        {
+                            await Task.Delay(MinimumTiltDuration, _source.Token); // So it stays there for a minimum amount of time.
+                        }
+                        catch (OperationCanceledException)
+                        {
+                            break;
+                        }
                     }
 
                     // On the first pass the left move is always made even when time is up, so
@@ -220,7 +226,14 @@ namespace BioAssemblyBot.Core.Physical
                     if (MinimumTiltDuration > 0)
                     {
                         Log.Info($@"RockerStage.Rock {Name} {timeInSeconds} MinimumTiltDuration = {MinimumTiltDuration} > 0.  Starting Delay({MinimumTiltDuration}).");
-                        await Task.Delay(MinimumTiltDuration, _source.Token); // So it stays there for a minimum amount of time.
+                        try
+                        {
+                            await Task.Delay(MinimumTiltDuration, _source.Token); // So it stays there for a minimum amount of time.
+                        }
+                        catch (OperationCanceledException)
+                        {
+                            break;
+                        }
                     }
 
                     loopIterations = loopIterations + 1;
@@ -239,8 +252,7 @@ namespace BioAssemblyBot.Core.Physical
             }
             catch (Exception ex)
             {
-                // Logs and rethrows; the stage stays where the failed move or cancelled pause left
-                // it.
+                // Logs and rethrows; the stage stays where the failed move left it.
                 Log.Error($@"RockerStage.Rock {Name ?? ""} {ex.Message} {ex.Source} {ex.InnerException}");
                 throw;
             }
