@@ -650,7 +650,7 @@ namespace BioAssemblyBot.Core.Physical
                             }
                             else if (number >= 5 && number <= 9)
                             {
-                                this.DistanceOutsideVector = new Point3d(-1, 0, 0);
+                                this.DistanceOutsideVector = new Point3d(1, 0, 0);
                             }
                             else
                             {
