@@ -15,7 +15,7 @@ namespace BioAssemblyBot.Core.Physical
     {
         private static readonly ILog _log = LogManager.GetLogger(typeof(ToolsInBaysManager));
         private Thread _bgThread;
-        private bool _bgThreadCancel;
+        private volatile bool _bgThreadCancel;
         private readonly IPhysicalProvider _physical;
         private List<(StorageBay Bay, ToolType ToolType)> _previousState;
         public event EventHandler<ToolsInBaysEventArgs> StateChanged;
@@ -65,6 +65,7 @@ namespace BioAssemblyBot.Core.Physical
                 _bgThread = new Thread(Action)
                 {
                     Name = "BG Tools in bay manager",
+                    IsBackground = true,
                     Priority = ThreadPriority.Normal
                 };
                 _bgThread.Start();
@@ -75,7 +76,7 @@ namespace BioAssemblyBot.Core.Physical
         /// Loops every 2 s until cancelled. The comparison is order-sensitive, so the same pairs in
         /// another order count as a change.
         /// </summary>
-        private async void Action()
+        private void Action()
         {
             while (!_bgThreadCancel)
             {
@@ -99,7 +100,7 @@ namespace BioAssemblyBot.Core.Physical
                     Utilities.HandleBeginInvoke(StateChanged, new ToolsInBaysEventArgs(updatedState));
                 }
                 _previousState = updatedState;
-                await Task.Delay(2000);
+                Thread.Sleep(2000);
             }
         }
     }
