@@ -253,7 +253,7 @@ namespace BioAssemblyBot.Core.Pipette.TriContinent.MSeries
         }
         public override bool PipetteHasTipEjector(CancellationToken cancelToken = default)
         {
-            return false;
+            return true;
         }
         public override bool PipetteHasPressureStreaming(CancellationToken cancelToken = default)
         {
