@@ -295,7 +295,7 @@ namespace BioAssemblyBot.Core.Pipette.Tricontinent
                 }
                 else
                 {
-                    if (i < _sendCommandRetryMaxCount)
+                    if (i < _sendCommandRetryMaxCount - 1)
                     {
                         _log.Info($"Pipette retry aspiration unsuccessful, off by {distanceFromAccuracyId} uL." +
                                   " Retrying... ");
@@ -303,6 +303,7 @@ namespace BioAssemblyBot.Core.Pipette.Tricontinent
                     else
                     {
                         _log.Error($"Pipette retry aspiration has failed! Retried {_sendCommandRetryMaxCount} times to no avail!");
+                        throw new IOException($"Pipette retry aspiration has failed! Retried {_sendCommandRetryMaxCount} times to no avail!");
                     }
                 }
             }
@@ -394,7 +395,7 @@ namespace BioAssemblyBot.Core.Pipette.Tricontinent
                 }
                 else
                 {
-                    if (i < _sendCommandRetryMaxCount)
+                    if (i < _sendCommandRetryMaxCount - 1)
                     {
                         _log.Info($"Pipette retry dispense unsuccessful, off by {distanceFromAccuracyId} uL." +
                                   " Retrying... ");
@@ -402,6 +403,7 @@ namespace BioAssemblyBot.Core.Pipette.Tricontinent
                     else
                     {
                         _log.Error($"Pipette retry dispense has failed! Retried {_sendCommandRetryMaxCount} times to no avail!");
+                        throw new IOException($"Pipette retry dispense has failed! Retried {_sendCommandRetryMaxCount} times to no avail!");
                     }
                 }
             }
