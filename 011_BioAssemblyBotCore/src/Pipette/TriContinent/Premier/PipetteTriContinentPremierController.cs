@@ -230,7 +230,7 @@ namespace BioAssemblyBot.Core.Pipette.TriContinent.Premier
 
         public override async Task<bool?> PipetteHasTipAsync(CancellationToken cancelToken = default)
         {
-            bool nullCheck = default;
+            bool? nullCheck = default;
 
             // Tip status is read three times with 50 ms between reads. Only the last read decides
             // the result.
@@ -240,7 +240,7 @@ namespace BioAssemblyBot.Core.Pipette.TriContinent.Premier
                 response = await _pipetteClient.RetrySendCommandAsync("TIP_STATUS", cancelToken).ConfigureAwait(false);
                 // A tip counts as present when the status text contains this marker anywhere in
                 // it.
-                nullCheck = response.Data.Contains("TIP_PRESENT");
+                nullCheck = (response.IsError || response.Data is null) ? (bool?)null : response.Data.Contains("TIP_PRESENT");
 
                 await Task.Delay(_pipetteReadyForNextCommandDuration).ConfigureAwait(false);
             }
