@@ -46,8 +46,6 @@ namespace BioAssemblyBot.Core.ResourceConsumption
         /// <inheritdoc />
         public void SetMappingList(IList<Tuple<IResourceConsumer, IList<IResourceConsumer>>> mappingsList)
         {
-            this.mappingsList = mappingsList;
-
             if (thread != null)
             {
                 isActive = true;
@@ -65,6 +63,7 @@ namespace BioAssemblyBot.Core.ResourceConsumption
                 }
             }
             
+            this.mappingsList = mappingsList;
             isActive = false;
 
             thread = new Thread(Worker)
@@ -90,10 +89,10 @@ namespace BioAssemblyBot.Core.ResourceConsumption
             return this.ramCounter?.NextValue() ?? -1f;
         }
 
-        private async void Worker()
+        private void Worker()
         {
-            var activeConsumers = new List<bool>(mappingsList.Count);
-            for (var i = 0; i < mappingsList.Count; i++)
+            var activeConsumers = new List<bool>(mappingsList?.Count ?? 0);
+            for (var i = 0; i < (mappingsList?.Count ?? 0); i++)
             {
                 activeConsumers.Add(false);
             }
@@ -137,11 +136,11 @@ namespace BioAssemblyBot.Core.ResourceConsumption
 
                 if (isAnyActive)
                 {
-                    await Task.Delay(5000);
+                    Thread.Sleep(5000);
                 }
                 else
                 {
-                    await Task.Delay(250);
+                    Thread.Sleep(250);
                 }
             }
         }
