@@ -69,7 +69,7 @@ namespace BioAssemblyBot.Core.Scanning
                            select v).ToList();
             // Throws if no readings pass the filter, because Average fails on an empty sequence.
             var averageDistance = results.Select(d => d.Distance).Average();
-            var averageScanHeight = 2 * Math.Sqrt(results.Select(d => (d.ScanHeight - averageDistance) * (d.ScanHeight - averageDistance)).Average());
+            var averageScanHeight = results.Select(d => d.ScanHeight).Average();
             var valueCenterScans = (from v in results
                                     where Math.Abs(v.ScanHeight - averageScanHeight) < 1
                                     select v).ToList();
