@@ -136,13 +136,22 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
       {
         str = "Is Cancellation Requested right away.";
         SingleCellProviderMock._logger.Info((object) str);
+        this.SetIdle(false);
         throw new TaskCanceledException(str);
       }
       if (!dispenseTimeSeconds.HasValue)
         dispenseTimeSeconds = new float?((float) 60);
       // A missing time defaults to 60 s. The value is converted to whole milliseconds, so 1.5 s
       // gives 1500 ms.
-      await Task.Delay(new TimeSpan(0, 0, 0, 0, (int) ((double) dispenseTimeSeconds.Value * 1000.0)), cancellationToken);
+      try
+      {
+        await Task.Delay(new TimeSpan(0, 0, 0, 0, (int) ((double) dispenseTimeSeconds.Value * 1000.0)), cancellationToken);
+      }
+      catch
+      {
+        this.SetIdle(false);
+        throw;
+      }
       this.SetIdle(false);
       DateTime utcNow = DateTime.UtcNow;
       Random random = new Random();
@@ -199,6 +208,7 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
         string oneImageFileName = string.Format("my_stage_camera-{0}_attempt_{1}.jpg", (object) imageEpochTimestamp, (object) index1);
         string str1 = hardDrivePath + "/" + oneImageFileName;
         toDrawImage.Save(str1, ImageFormat.Jpeg);
+        toDrawImage.Dispose();
         string str2 = urlPath + "/" + oneImageFileName;
         fakeStageCameraImages.Add(str2);
       }
@@ -476,11 +486,20 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
       {
         str = "Is Cancellation Requested right away.";
         SingleCellProviderMock._logger.Info((object) str);
+        this.SetIdle(false);
         throw new TaskCanceledException(str);
       }
       // The thresholds and event count are stored only after the delay. A cancelled call leaves
       // the previous values in place.
-      await Task.Delay(100, cancellationToken);
+      try
+      {
+        await Task.Delay(100, cancellationToken);
+      }
+      catch
+      {
+        this.SetIdle(false);
+        throw;
+      }
       this.LowerEventThreshold = new int?(lowerEventThreshold);
       this.UpperEventThreshold = new int?(upperEventThreshold);
       this.NumberOfEvents = new int?(numEvents);
