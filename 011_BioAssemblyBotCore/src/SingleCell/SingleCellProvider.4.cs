@@ -227,11 +227,11 @@ namespace BioAssemblyBot.Core.SingleCell
             _log.Info($"Found next {nextXResult.XPixel}, {nextXResult.ZPixel} confidence {nextXResult.Confidence}");
             _log.Info($"Found unit length per Pixel {unitDeltaInX}, {unitDeltaInZ}");
 
-            // The correction scales the remaining pixel magnitude at the probe point. Continuing
-            // the example, 12 pixels times -0.0081 gives about -0.0975 mm, which is added to the
-            // probe X.
-            float XDeltaInMM = unitDeltaInX * Math.Abs((float)nextXResult.XPixel);
-            float ZDeltaInMM = unitDeltaInZ * Math.Abs((float)nextXResult.ZPixel);
+            // The correction scales the signed remaining pixel error at the probe point by the
+            // signed mm-per-pixel of the probe step. Continuing the example, 12 pixels times
+            // -0.0081 gives about -0.0975 mm, which is added to the probe X.
+            float XDeltaInMM = -unitDeltaInX * Math.Sign(myPoint.XYZ.X - lastPoint.XYZ.X) * (float)nextXResult.XPixel;
+            float ZDeltaInMM = -unitDeltaInZ * Math.Sign(myPoint.XYZ.Z - lastPoint.XYZ.Z) * (float)nextXResult.ZPixel;
 
             _log.Info($"Converted units into {XDeltaInMM} mm, {ZDeltaInMM}");
 
