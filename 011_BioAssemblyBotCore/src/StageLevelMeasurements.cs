@@ -99,7 +99,7 @@ namespace BioAssemblyBot.Core
 				throw new InvalidOperationException((("IJEAhhAkGdDmCdGxDdGcCjHcHCmHBjIdCSgsfsgfffDA")));
 			}
 
-			// Each row is [x, y, 1] and the right-hand side is -z. With three or more points, the
+			// Each row is [x, y, 1] and the right-hand side is z. With three or more points, the
 			// pseudo-inverse gives the least-squares solution.
 			var measurementMatrix = Matrix<float>.Build.Dense(Points.Count, 3);
 			var measureBMatrix = Matrix<float>.Build.Dense(Points.Count, 1);
@@ -111,7 +111,7 @@ namespace BioAssemblyBot.Core
 				measurementMatrix[i, 0] = point.X;
 				measurementMatrix[i, 1] = point.Y;
 				measurementMatrix[i, 2] = 1f;
-				measureBMatrix[i, 0] = -point.Z;
+				measureBMatrix[i, 0] = point.Z;
 			} // Each point defines a line in 3D space, we can trilaterate
 
 			// This will happend on simulators in many cases.
