@@ -389,7 +389,7 @@ namespace BioAssemblyBot.Core.Temperature
                 double integral = 0;
 
                 //last timestamp
-                var now = DateTime.Now;
+                var now = DateTime.UtcNow;
 
                 if (_lastTime != null)
                 {
@@ -439,7 +439,7 @@ namespace BioAssemblyBot.Core.Temperature
         /// </summary>
         private void ThreadFunc()
         {
-            while (threadEnabled)
+            while (threadEnabled && thread == Thread.CurrentThread)
             {
                 DateTime start = DateTime.UtcNow;
 
