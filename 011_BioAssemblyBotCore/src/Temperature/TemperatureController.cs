@@ -258,6 +258,8 @@ namespace BioAssemblyBot.Core.Temperature
 
             CurrentTemperatureChannelMode(channel);
 
+            _currentTemperatureMeasurement = null;
+
             // A tool-specific calibration is preferred, and the generic hardware calibration is
             // used when none exists. With no tool the lookup uses Guid.Empty.
             if (_isToolHolder)
@@ -674,11 +676,11 @@ namespace BioAssemblyBot.Core.Temperature
                     throw new NotSupportedException($"CurrentTemperatureChannelMode of {CurrentTemperatureChannelMode().OperationMode} not supported");
                 }
 
-                // GetPidMode returns null when no channel with the first channel's hardware has a
-                // PID mode for this operation, and the Throttle access would then throw.
-                var temperatureMode = GetPidMode(CurrentTemperatureChannelMode().OperationMode, MeasurementHardware.Value);
+                // GetPidMode returns null when no channel with the selected channel's hardware has a
+                // PID mode for this operation, and throttling is then skipped.
+                var temperatureMode = GetPidMode(CurrentTemperatureChannelMode().OperationMode, CurrentTemperatureChannelMode().TemperatureMeasurementEnum);
 
-                if (temperatureMode.Throttle != null && TemperatureMinimumAllowed != null && TemperatureMaximumAllowed != null)
+                if (temperatureMode?.Throttle != null && TemperatureMinimumAllowed != null && TemperatureMaximumAllowed != null)
                 {
                     outputThrottlePercentage = temperatureMode.Throttle.ThrottleRequest(
                         (float)outputThrottlePercentage,
@@ -809,10 +811,10 @@ namespace BioAssemblyBot.Core.Temperature
             var currentTemperature = GetCurrentTemperature();
 
             // Tolerance is half the hardware error rate, but never less than 1 degree. Example: an
-            // error rate of 3 gives 1.5, and an error rate of 1 gives 0.5, raised to 1. This reads
-            // _currentTemperatureMeasurement directly, so it throws when no measurement hardware
-            // was resolved.
-            var temperatureError = _currentTemperatureMeasurement.GetHardwareErrorRate() / 2f;
+            // error rate of 3 gives 1.5, and an error rate of 1 gives 0.5, raised to 1. When no
+            // measurement hardware can be resolved, the current temperature is null as well and
+            // the range checks return false.
+            var temperatureError = (GetTemperatureMeasurement()?.GetHardwareErrorRate() ?? 0f) / 2f;
 
             // On first attainment only one side of the band matters, so overshooting past the
             // target counts as reached.
