@@ -83,7 +83,8 @@ namespace BioAssemblyBot.Core.Temperature
             // Within the widest band of either allowed limit, band throttling is skipped and the
             // only rule is to cut power outside the range. For example, with a maximum of 40 and a
             // margin of 3, anything from 37 to 43 takes this path.
-            if (Math.Abs(currentTemperature.Value - targetTemperatureMaximum) < _temperatureThrottleVariationMax || Math.Abs(currentTemperature.Value - targetTemperatureMinimum) < _temperatureThrottleVariationMax)
+            double temperatureThrottleVariationMax = TemperatureThrottleSettings != null && TemperatureThrottleSettings.Any() ? TemperatureThrottleSettings.Max(ts => ts.TemperatureVariation) : _temperatureThrottleVariationMax;
+            if (Math.Abs(currentTemperature.Value - targetTemperatureMaximum) < temperatureThrottleVariationMax || Math.Abs(currentTemperature.Value - targetTemperatureMinimum) < temperatureThrottleVariationMax)
             {
                 // In that case, we just make sure to stop once outside the allowed range:
 
@@ -101,9 +102,9 @@ namespace BioAssemblyBot.Core.Temperature
             }
 
             // Only the first band that matches applies. For example, Throttling 75 turns a request
-            // of 80 into 80 * 25 / 100 = 20. If TemperatureThrottleSettings was never set, this
-            // loop throws.
-            foreach (TemperatureThrottleSetting temperatureThrottleSetting in TemperatureThrottleSettings)
+            // of 80 into 80 * 25 / 100 = 20. If TemperatureThrottleSettings was never set, no
+            // band applies.
+            foreach (TemperatureThrottleSetting temperatureThrottleSetting in (TemperatureThrottleSettings ?? new List<TemperatureThrottleSetting>()).OrderBy(ts => ts.TemperatureVariation))
             {
                 if (Math.Abs(currentTemperature.Value - targetTemperature) < temperatureThrottleSetting.TemperatureVariation)
                 {
