@@ -603,6 +603,7 @@ namespace BioAssemblyBot.Core.ToolSensor
                 .OrderByDescending(a => a.Y)
                 .ThenBy(a => a.X)
                 .ToArray();
+            if (tipCoords.Length == 0) return false;
 
             // Scan the tip coordinates and generate the average X for each tip line  
             // Determine the centre line from those lines
@@ -659,11 +660,11 @@ namespace BioAssemblyBot.Core.ToolSensor
             // Determine the linear-line for the regression
             var xValues = lines.Select(a => a.Y).ToArray();
             var yValues = lines.Select(a => a.X).ToArray();
-            bestFit = Fit.Line(yValues, xValues);
+            bestFit = Fit.Line(xValues, yValues);
 
             // We need a R2 value here..
-            var function = Fit.LineFunc(yValues, xValues);
-            GoodnessOfFit.RSquared(yValues.Select(a => function(a)), xValues);
+            var function = Fit.LineFunc(xValues, yValues);
+            GoodnessOfFit.RSquared(xValues.Select(a => function(a)), yValues);
 
             // Now scan up the tool until we reach the negative 
             int py, px, pv;
