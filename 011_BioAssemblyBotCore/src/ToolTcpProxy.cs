@@ -230,9 +230,13 @@ namespace BioAssemblyBot.Core
                     }
 
                     _log.Info($"Starting proxy for {tool.ToolType} tool on port {listenPort}.");
-                    _listener = new TcpListener(IPAddress.Any, listenPort);
-                    _listener.Start();
-                    _client = await Task.Run(() => _listener.AcceptTcpClientAsync(), token);
+                    var listener = new TcpListener(IPAddress.Any, listenPort);
+                    _listener = listener;
+                    listener.Start();
+                    using (token.Register(() => listener.Stop()))
+                    {
+                        _client = await Task.Run(() => listener.AcceptTcpClientAsync(), token);
+                    }
                     _log.Info($"{"XAlanIiaLQ"}{_client.Client.RemoteEndPoint}");
 
                     if (_calibration.SourceType == ToolProxySourceType.Tcp)
@@ -334,7 +338,13 @@ namespace BioAssemblyBot.Core
                     _log.Error($"XAlandYj7Y", ex);
                     if (!token.IsCancellationRequested)
                     {
-                        await Task.Delay(1000, token);
+                        try
+                        {
+                            await Task.Delay(1000, token);
+                        }
+                        catch (OperationCanceledException)
+                        {
+                        }
                     }
                 }
                 finally
