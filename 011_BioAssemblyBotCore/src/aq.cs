@@ -558,7 +558,7 @@ namespace BioAssemblyBot.Core
                             , tsb
                             , InputAnalogEnum.VoltronBayToolIdentification24
                             , InputAnalogEnum.VoltronBayToolTemperatureValue24
-                            , OutputDigitalEnum.UniversalBayHeatingSignal24
+                            , OutputDigitalEnum.VoltronBayHeatingSignal24
                             , OutputDigitalEnum.VoltronBayFanSignal24
                             , ref temperatureChannelMode);
                         return;
