@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -146,17 +147,18 @@ namespace BioAssemblyBot.Epson.Clients
 
                 lock (_healthSessionSync)
                 {
-                    // The list is emptied before parsing, so after an empty or malformed line
-                    // GetHealth returns nothing, or only the entries parsed before the failure.
-                    _healths.Clear();
-
-                    // An empty line, or no complete line in the buffer yet, also returns false,
-                    // which closes this connection.
+                    // An empty line, or no complete line in the buffer yet, returns true and keeps
+                    // the previous readings, so reading continues on this connection until the
+                    // robot closes it.
                     if (string.IsNullOrWhiteSpace(buffer))
                     {
                         _logger.Warn("Could not update health stream. No data available (though we received a reply).");
-                        return false;
+                        return !(tcpClient.Client.Poll(0, SelectMode.SelectRead) && tcpClient.Available == 0);
                     }
+
+                    // The list is emptied before parsing, so after a malformed line
+                    // GetHealth returns nothing, or only the entries parsed before the failure.
+                    _healths.Clear();
 
                     var matchCollection = _healthRegex.Matches(buffer);
                     try
@@ -199,9 +201,9 @@ namespace BioAssemblyBot.Epson.Clients
 
                             if (healthStreamName == "Health")
                             {
-                                // A Health line without its numbers makes int.Parse fail on the
+                                // A Health line without its numbers makes parsing fail on the
                                 // empty group, and the failure is caught below.
-                                var value = 100 - int.Parse(match.Groups["value1"].Value);
+                                var value = 100 - ParseFigure(match.Groups["value1"].Value);
                                 var health = new RobotHealth(robotPart, value);
                                 _healths.Add(health);
                             }
@@ -211,12 +213,12 @@ namespace BioAssemblyBot.Epson.Clients
                             {
                                 // Each of the six values is reported as 100 minus the received
                                 // figure, so a reading of 20 becomes 80.
-                                var value1 = 100 - int.Parse(match.Groups["value1"].Value);
-                                var value2 = 100 - int.Parse(match.Groups["value2"].Value);
-                                var value3 = 100 - int.Parse(match.Groups["value3"].Value);
-                                var value4 = 100 - int.Parse(match.Groups["value4"].Value);
-                                var value5 = 100 - int.Parse(match.Groups["value5"].Value);
-                                var value6 = 100 - int.Parse(match.Groups["value6"].Value);
+                                var value1 = 100 - ParseFigure(match.Groups["value1"].Value);
+                                var value2 = 100 - ParseFigure(match.Groups["value2"].Value);
+                                var value3 = 100 - ParseFigure(match.Groups["value3"].Value);
+                                var value4 = 100 - ParseFigure(match.Groups["value4"].Value);
+                                var value5 = 100 - ParseFigure(match.Groups["value5"].Value);
+                                var value6 = 100 - ParseFigure(match.Groups["value6"].Value);
                                 var health = new RobotHealthJoint(robotPart, value1, value2, value3, value4, value5, value6);
                                 _healths.Add(health);
                             }
@@ -237,6 +239,11 @@ namespace BioAssemblyBot.Epson.Clients
                 _logger.Warn("Failure to receive health stream", ex);
                 return false;
             }
+        }
+
+        private static int ParseFigure(string text)
+        {
+            return (int)Math.Round(double.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture));
         }
 
         public List<RobotHealth> GetHealth()
