@@ -4061,11 +4061,11 @@ namespace BioAssemblyBot.Epson
 				var shiftChunk = chunks.Last();
 				for (int i = 0; i < neededPoints; i++)
 				{
-					// Appends the borrowed points in reverse order, so the last point of the
-					// previous chunk arrives first.
-					var shiftPoint = nextLastChunk.Last();
+					// Moves the shared point back by one and prepends the new last point of the
+					// previous chunk, so both chunks still share an endpoint in order.
 					nextLastChunk.RemoveAt(nextLastChunk.Count - 1);
-					shiftChunk.Add(shiftPoint);
+					var shiftPoint = nextLastChunk.Last();
+					shiftChunk.Insert(0, shiftPoint);
 				}
 			}
 
