@@ -56,7 +56,7 @@ namespace BioAssemblyBot.Epson
 
         /// <summary>
         /// The string form and hash are computed once in the constructor. The public fields can
-        /// still be reassigned afterwards, and the cached hash then no longer matches them.
+        /// still be reassigned afterwards, so ToString and GetHashCode read the current fields.
         /// </summary>
         private readonly string _toString;
         private readonly int _cachedHashCode;
@@ -81,7 +81,7 @@ namespace BioAssemblyBot.Epson
 
         public override string ToString()
         {
-            return _toString;
+            return string.Format("{0}:{1},{2},{3},{4},{5},{6}", MeasuredToolNumber, X, Y, Z, U, V, W);
         }
 
         public override bool Equals(object obj)
@@ -99,12 +99,20 @@ namespace BioAssemblyBot.Epson
         }
 
         /// <summary>
-        /// Returns the hash cached at construction, not one computed from the current fields. A
-        /// default-constructed struct has a null string and hash 0.
+        /// Returns a hash computed from the current fields, consistent with Equals.
         /// </summary>
         public override int GetHashCode()
         {
-            return _cachedHashCode;
+            unchecked
+            {
+                return (((((MeasuredToolNumber * 31 + HashComponent(X)) * 31 + HashComponent(Y)) * 31
+                    + HashComponent(Z)) * 31 + HashComponent(U)) * 31 + HashComponent(V)) * 31 + HashComponent(W);
+            }
+        }
+
+        private static int HashComponent(float value)
+        {
+            return value == 0f ? 0 : value.GetHashCode();
         }
     }
 
