@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 
 namespace BioAssemblyBot.Epson.SpelOffsets
@@ -126,17 +127,17 @@ namespace BioAssemblyBot.Epson.SpelOffsets
                     // X=2.5).". Zero axes are skipped, so an all-zero offset renders as an empty
                     // string.
                     if (X != 0)
-                        sb.Append((X < 0 ? "-Shift(Here, X=" : "+Shift(Here, X=") + Math.Abs(X) + ").");
+                        sb.Append((X < 0 ? "-Shift(Here, X=" : "+Shift(Here, X=") + Math.Abs(X).ToString(CultureInfo.InvariantCulture) + ").");
                     if (Y != 0)
-                        sb.Append((Y < 0 ? "-Shift(Here, Y=" : "+Shift(Here, Y=") + Math.Abs(Y) + ").");
+                        sb.Append((Y < 0 ? "-Shift(Here, Y=" : "+Shift(Here, Y=") + Math.Abs(Y).ToString(CultureInfo.InvariantCulture) + ").");
                     if (Z != 0)
-                        sb.Append((Z < 0 ? "-Shift(Here, Z=" : "+Shift(Here, Z=") + Math.Abs(Z) + ").");
+                        sb.Append((Z < 0 ? "-Shift(Here, Z=" : "+Shift(Here, Z=") + Math.Abs(Z).ToString(CultureInfo.InvariantCulture) + ").");
                     if (U != 0)
-                        sb.Append((U < 0 ? "-Shift(Here, U=" : "+Shift(Here, U=") + Math.Abs(U) + ").");
+                        sb.Append((U < 0 ? "-Shift(Here, U=" : "+Shift(Here, U=") + Math.Abs(U).ToString(CultureInfo.InvariantCulture) + ").");
                     if (Rz != 0)
-                        sb.Append((Rz < 0 ? "-Shift(Here, Rz=" : "+Shift(Here, Rz=") + Math.Abs(Rz) + ").");
+                        sb.Append((Rz < 0 ? "-Shift(Here, Rz=" : "+Shift(Here, Rz=") + Math.Abs(Rz).ToString(CultureInfo.InvariantCulture) + ").");
                     if (ToolU != 0)
-                        sb.Append((ToolU < 0 ? "-Shift(Here, ToolU=" : "+Shift(Here, ToolU=") + Math.Abs(ToolU) + ").");
+                        sb.Append((ToolU < 0 ? "-Shift(Here, ToolU=" : "+Shift(Here, ToolU=") + Math.Abs(ToolU).ToString(CultureInfo.InvariantCulture) + ").");
 
                     // The Curve frame term is appended only when some rotation is present and no
                     // position is. A mixed offset carries its rotations only as Shift terms.
