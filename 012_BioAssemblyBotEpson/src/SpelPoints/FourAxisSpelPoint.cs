@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace BioAssemblyBot.Epson.SpelPoints
 {
@@ -114,9 +115,9 @@ namespace BioAssemblyBot.Epson.SpelPoints
                     var armString = RobotArm == Arm.Righty ? "/R" : "/L";
                     // The arm flag is preceded by the coordinate space as "/N". For example,
                     // (1,2,3,4) in space 0 with the Righty arm gives "X(1,)Y(2,)Z(3,)U(4,) /0 /R".
-                    return string.Format("X({0},)Y({1},)Z({2},)U({3},) /{4} {5}", X, Y, Z, U, CoordinateSpace, armString);
+                    return string.Format(CultureInfo.InvariantCulture, "X({0},)Y({1},)Z({2},)U({3},) /{4} {5}", X, Y, Z, U, CoordinateSpace, armString);
                 case SpelPointRenderEnum.PositionOnly:
-                    return string.Format("X({0},)Y({1},)Z({2},)U({3},)", X, Y, Z, U);
+                    return string.Format(CultureInfo.InvariantCulture, "X({0},)Y({1},)Z({2},)U({3},)", X, Y, Z, U);
                 default:
                     throw new NotImplementedException(string.Format("The Spel point enum {0} is not supported by this class.", renderEnum));
             }
@@ -130,7 +131,7 @@ namespace BioAssemblyBot.Epson.SpelPoints
         {
             // V and W are written as 0 because this point has only four axes. This keeps the Curve
             // form at six values.
-            return string.Format("XYZ({0},{1},{2},) UVW({3},{4},{5}) NF NT 0", X, Y, Z, U, 0, 0);
+            return string.Format(CultureInfo.InvariantCulture, "XYZ({0},{1},{2},) UVW({3},{4},{5}) NF NT 0", X, Y, Z, U, 0, 0);
         }
 
         public void FromSpelPrintCommandResponse(string response, int destinationCoordinateSpace)
@@ -146,12 +147,12 @@ namespace BioAssemblyBot.Epson.SpelPoints
             // If "V(" is missing, IndexOf returns -1 and Substring throws.
             var valueEnd = response.IndexOf("V(", StringComparison.Ordinal);
             // Each value is the text between one "X(", "Y(", "Z(" or "U(" marker and the next. The
-            // markers must appear in that order. Parsing is culture-sensitive and goes through
+            // markers must appear in that order. Parsing uses the invariant culture and goes through
             // float, so precision drops to single.
-            X = Convert.ToSingle(response.Substring(xIndex + 2, yIndex - (xIndex + 2)));
-            Y = Convert.ToSingle(response.Substring(yIndex + 2, zIndex - (yIndex + 2)));
-            Z = Convert.ToSingle(response.Substring(zIndex + 2, uIndex - (zIndex + 2)));
-            U = Convert.ToSingle(response.Substring(uIndex + 2, valueEnd - (uIndex + 2)));
+            X = Convert.ToSingle(response.Substring(xIndex + 2, yIndex - (xIndex + 2)), CultureInfo.InvariantCulture);
+            Y = Convert.ToSingle(response.Substring(yIndex + 2, zIndex - (yIndex + 2)), CultureInfo.InvariantCulture);
+            Z = Convert.ToSingle(response.Substring(zIndex + 2, uIndex - (zIndex + 2)), CultureInfo.InvariantCulture);
+            U = Convert.ToSingle(response.Substring(uIndex + 2, valueEnd - (uIndex + 2)), CultureInfo.InvariantCulture);
             // The coordinate space is taken from the caller and is not parsed from the reply.
             CoordinateSpace = destinationCoordinateSpace;
         }
