@@ -188,7 +188,7 @@ namespace BioAssemblyBot.Epson.SpelPoints
                     var j6FlagString = J6Flag ? "/J6Flag" : "/NJ6";
                     // The coordinate space and five flags follow the six values. For example, the
                     // default point in space 0 gives "... /0 /R /AB /F /NJ4 /NJ6".
-                    return string.Format("X({0},)Y({1},)Z({2},)U({3},)V({4},)W({5},) /{6} {7} {8} {9} {10}", X, Y, Z, U, V, W, CoordinateSpace, armString, elbowString, wristString, j4FlagString, j6FlagString);
+                    return string.Format("X({0},)Y({1},)Z({2},)U({3},)V({4},)W({5},) /{6} {7} {8} {9} {10} {11}", X, Y, Z, U, V, W, CoordinateSpace, armString, elbowString, wristString, j4FlagString, j6FlagString);
                 case SpelPointRenderEnum.PositionOnly:
                     return string.Format("X({0},)Y({1},)Z({2},)U({3},)V({4},)W({5},)", X, Y, Z, U, V, W);
                 default:
@@ -210,17 +210,17 @@ namespace BioAssemblyBot.Epson.SpelPoints
         public void FromSpelPrintCommandResponse(string response, int destinationCoordinateSpace)
         {
             RobotArm = response.Contains("/R") ? Arm.Righty : Arm.Lefty;
-            // The reading here is the reverse of rendering: "/NF" in the reply yields Flipped,
+            // The reading here mirrors rendering: "/NF" in the reply yields NotFlipped,
             // while rendering writes "/F" for Flipped.
-            RobotWrist = response.Contains("/NF") ? Wrist.Flipped : Wrist.NotFlipped;
-            // Likewise reversed: "/AB" in the reply yields Below, while rendering writes "/AB" for
+            RobotWrist = response.Contains("/NF") ? Wrist.NotFlipped : Wrist.Flipped;
+            // Likewise: "/AB" in the reply yields Above, as rendering writes "/AB" for
             // Above.
-            RobotElbow = response.Contains("/AB") ? Elbow.Below : Elbow.Above;
-            // Both J flags are set true when the "/NJ" tokens are present, which inverts the
-            // rendering convention. A round trip through render and parse therefore does not
-            // preserve them.
-            J4Flag = response.Contains("/NJ4");
-            J6Flag = response.Contains("/NJ6");
+            RobotElbow = response.Contains("/AB") ? Elbow.Above : Elbow.Below;
+            // Both J flags are set false when the "/NJ" tokens are present, which matches the
+            // rendering convention. A round trip through render and parse therefore
+            // preserves them.
+            J4Flag = !response.Contains("/NJ4");
+            J6Flag = !response.Contains("/NJ6");
             var xIndex = response.IndexOf("X(", StringComparison.Ordinal);
             var yIndex = response.IndexOf("Y(", StringComparison.Ordinal);
             var zIndex = response.IndexOf("Z(", StringComparison.Ordinal);
