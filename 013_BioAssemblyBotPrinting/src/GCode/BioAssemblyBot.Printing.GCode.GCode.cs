@@ -97,6 +97,7 @@ namespace BioAssemblyBot.Printing.GCode {
             if (moveOffStage) {
                 builder.SetCoordinateMode(CoordinateMode.Absolute);
                 builder.GoLinearlyXY(-75, 75, 33);
+                builder.Append('\n');
             }
             if (!engageTurret) {
                 // A disengaged turret is shown by adding 100 to the tool index, so tool 2 becomes
