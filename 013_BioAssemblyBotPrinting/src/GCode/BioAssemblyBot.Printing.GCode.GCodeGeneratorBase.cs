@@ -65,9 +65,9 @@ namespace BioAssemblyBot.Printing.GCode {
             }
             // Atan2 gives -π..π, so adding π maps the angle into 0..2π to match the probe angles.
             var angleToProbe = (float)(Math.Atan2(point.Y, point.X) + Math.PI);
-            var thetaBuff = stagePointList.OrderByDescending(p => p.UVW.W).FirstOrDefault(p => angleToProbe <= p.UVW.W)?.UVW.W
+            var thetaBuff = stagePointList.OrderByDescending(p => p.UVW.W).FirstOrDefault(p => angleToProbe >= p.UVW.W)?.UVW.W
                          ?? stagePointList.Max(p => p.UVW.W);
-            var thetaDelta = stagePointList.OrderBy(p => p.UVW.W).FirstOrDefault(p => angleToProbe >= p.UVW.W)?.UVW.W
+            var thetaDelta = stagePointList.OrderBy(p => p.UVW.W).FirstOrDefault(p => angleToProbe < p.UVW.W)?.UVW.W
                           ?? stagePointList.Min(p => p.UVW.W);
             var closestPointsToProbe = stagePointList.OrderBy(p => Math.Abs(p.UVW.W - angleToProbe)).Take(2).OrderBy(p => p.XYZ.Length2D).ToArray();
             var closestOppositePointsToProbe = stagePointList.OrderBy(p => Math.Abs(p.UVW.W - angleToProbe + Math.PI)).Take(2).OrderBy(p => p.XYZ.Length2D).ToArray();
