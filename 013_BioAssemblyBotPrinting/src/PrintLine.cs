@@ -40,9 +40,11 @@ namespace BioAssemblyBot.Printing
 
         public Point3d[] BuildEvenlySpacedPaths(double spacing, double z = 0)
         {
-            // Length is measured in 3D, while the generated points advance only in XY along
-            // AngleXY.
-            var dist = this.Length;
+            // The distance is measured in the XY plane, matching how the generated points
+            // advance along AngleXY.
+            var dx = this.EndPoint.X - this.StartPoint.X;
+            var dy = this.EndPoint.Y - this.StartPoint.Y;
+            var dist = Math.Sqrt(dx * dx + dy * dy);
             //if the distance is not more than the spacing provided we return one point at each end of this line segment
             if (dist > spacing)
             {
@@ -55,10 +57,11 @@ namespace BioAssemblyBot.Printing
                 var angleXY = AngleXY;
                 var cos = Math.Cos(angleXY);
                 var sin = Math.Sin(angleXY);
-                // The points are stepped by repeated addition, so whether a point is placed
-                // exactly at dist depends on floating-point rounding.
-                for (var d = 0.0; d <= dist; d += stepSize)
+                // The points are placed by step index, so the last point always lands at the
+                // end of the line.
+                for (var i = 0; i <= segments; i++)
                 {
+                    var d = i * stepSize;
                     path.Add(new Point3d(this.StartPoint.X + d * cos, this.StartPoint.Y + d * sin, z));
                 }
 
