@@ -187,7 +187,7 @@ namespace BioAssemblyBot.Printing
       // polyline names as its NextSibling.
       var printPolyline = printPolylines.Where(x => x.NextSibling == null).ToList();
 
-      for (var i = printPolylines.Count() - 1; i > 0; i--)
+      for (var i = printPolylines.Count() - 1; i >= 0; i--)
         if (printPolyline.Contains(printPolylines[i].NextSibling)) printPolyline.Remove(printPolylines[i].NextSibling);
 
       return printPolyline;
