@@ -45,8 +45,9 @@ public class PrintPressurePolyline : IPrintFeature
         set
         {
             if (_parent == value) return;
+            _parent?.Children.Remove(this);
             _parent = value;
-            _parent.Children.Add(this);
+            _parent?.Children.Add(this);
         }
     }
 
@@ -190,9 +191,9 @@ public class PrintPressurePolyline : IPrintFeature
                 currentDistanceAlongLine += currentDistanceSpace;
             }
 
-            // The first condition always holds after the loop, so the last vertex is appended
-            // whenever the final segment was subdivided.
-            if (currentDistanceAlongLine > distancen1n && i == Path.Count - 1) newDenseSplinePts.Add(_path[i].ToPoint());
+            // The first condition always holds after the loop. The end vertex is appended on the
+            // last segment, or where rounding stopped the loop a step short of it.
+            if (currentDistanceAlongLine > distancen1n && (i == Path.Count - 1 || currentDistanceAlongLine < distancen1n + currentDistanceSpace / 2)) newDenseSplinePts.Add(_path[i].ToPoint());
         }
 
         return newDenseSplinePts.ToArray();
