@@ -137,8 +137,15 @@ namespace QuaviDex.Basic.Automation
 			}
 
 			// This call goes out over the callback channel, so a faulted or closed client channel
-			// raises an exception on the printer's event thread.
-			_client.ReceiveStatus(presenterStatus);
+			// raises an exception, which is traced here instead of reaching the printer's event thread.
+			try
+			{
+				_client.ReceiveStatus(presenterStatus);
+			}
+			catch (Exception e)
+			{
+				Trace.WriteLine(string.Format("AutomationHost - Failed to send status to client. {0}", e));
+			}
 		}
 
 		private void Printer_NewMessage(string message)
