@@ -80,7 +80,8 @@ public class CalibrationTests
         File.Delete(path);
         var cal = new StageCalibration { Offset = 2.5, NotSaved = 9 };
         cal.Upgrade(new Version(1, 2));
-        Assert.False(cal.Save());
+        Assert.True(cal.Save());
+        Assert.True(File.Exists(path));
 
         File.WriteAllText(path, "{}");
         try
