@@ -10,10 +10,10 @@ namespace CALBETOR.Core.Geometry.Polyline
 	{
 		private static readonly Random _idGenerator = new Random(12345);
 		/// <summary>
-		/// A new value is drawn on every read, so two reads of Id on the same polyline differ; the
-		/// fixed seed makes the sequence repeat between runs.
+		/// Drawn once per polyline, so every read of Id returns the same value; the fixed seed
+		/// makes the sequence repeat between runs.
 		/// </summary>
-		public ushort Id => (ushort)_idGenerator.Next();
+		public ushort Id { get; } = (ushort)_idGenerator.Next();
 		public List<LineSegment> Lines = new List<LineSegment>();
 
 		#region Constructors
