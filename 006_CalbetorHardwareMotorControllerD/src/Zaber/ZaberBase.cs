@@ -222,7 +222,14 @@ namespace Calbetor.Hardware.MotorController.Devices.Zaber
 					// Initialize reconnects and also resends the alert-enable command through
 					// SendCommand. This works only because both locks are already held by this
 					// thread and Monitor locks are re-entrant.
-					Initialize();
+					try
+					{
+						Initialize();
+					}
+					catch (Exception e)
+					{
+						_log.Error($"Reconnection attempt to {_ipEndPoint} raised: {e.Message}", e);
+					}
 					if (_ethernetClient == null || !_ethernetClient.Connected)
 					{
 						_log.Info($"Reconnection attempt to {_ipEndPoint} failed");
