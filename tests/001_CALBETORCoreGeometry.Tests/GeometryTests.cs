@@ -88,6 +88,15 @@ public class SegmentAndMeshTests
     }
 
     [Fact]
+    public void CircleMeshesTheFullTurnInThirtySixSteps()
+    {
+        var circle = new Circle(new Point3d(5, 5, 2), 10, new Point3d(1, 0, 0), new Point3d(0, 1, 0));
+        Assert.Equal(36, circle.Mesh.Count);
+        Assert.Equal(36, circle.CircumferencePoints.Count);
+        Assert.True(circle.CircumferencePoints[35].NearEqual(15f, 5f, 2f), circle.CircumferencePoints[35].ToString());
+    }
+
+    [Fact]
     public void AggregateJoinsLooseSegmentsIntoOneClosedCcwPolyline()
     {
         var p = new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(10, 10, 0), new Point3d(0, 10, 0) };
