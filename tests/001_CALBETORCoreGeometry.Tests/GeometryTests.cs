@@ -16,6 +16,7 @@ public class PointMathsTests
         Assert.Equal(5.0, p.Distance(Point3d.Origin), 5);
         Assert.True(new Vector(1, 0, 0).Cross(new Vector(0, 1, 0)).Values.NearEqual(0f, 0f, 1f));
         Assert.Equal(Math.PI / 2, new Vector(1, 0, 0).Angle(new Vector(0, 3, 0)), 5);
+        Assert.Equal(0.0, new Vector(2, 3, 0).Angle(new Vector(4, 6, 0)), 3);
     }
 
     [Fact]
