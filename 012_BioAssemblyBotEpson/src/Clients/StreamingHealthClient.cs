@@ -194,7 +194,7 @@ namespace BioAssemblyBot.Epson.Clients
                             {
                                 // Integer division truncates before scaling: value 3 gives 3 / 6 *
                                 // 100 = 0, value 6 gives 100 and value 12 gives 200.
-                                var value = int.Parse(match.Groups["value1"].Value) / 6 * 100;
+                                var value = ParseFigure(match.Groups["value1"].Value) / 6 * 100;
                                 var health = new RobotHealth(robotPart, value);
                                 _healths.Add(health);
                             }
