@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace BioAssemblyBot.Epson.SpelPoints
 {
@@ -188,9 +189,9 @@ namespace BioAssemblyBot.Epson.SpelPoints
                     var j6FlagString = J6Flag ? "/J6Flag" : "/NJ6";
                     // The coordinate space and five flags follow the six values. For example, the
                     // default point in space 0 gives "... /0 /R /AB /F /NJ4 /NJ6".
-                    return string.Format("X({0},)Y({1},)Z({2},)U({3},)V({4},)W({5},) /{6} {7} {8} {9} {10} {11}", X, Y, Z, U, V, W, CoordinateSpace, armString, elbowString, wristString, j4FlagString, j6FlagString);
+                    return string.Format(CultureInfo.InvariantCulture, "X({0},)Y({1},)Z({2},)U({3},)V({4},)W({5},) /{6} {7} {8} {9} {10} {11}", X, Y, Z, U, V, W, CoordinateSpace, armString, elbowString, wristString, j4FlagString, j6FlagString);
                 case SpelPointRenderEnum.PositionOnly:
-                    return string.Format("X({0},)Y({1},)Z({2},)U({3},)V({4},)W({5},)", X, Y, Z, U, V, W);
+                    return string.Format(CultureInfo.InvariantCulture, "X({0},)Y({1},)Z({2},)U({3},)V({4},)W({5},)", X, Y, Z, U, V, W);
                 default:
                     throw new NotImplementedException(string.Format("The Spel point enum {0} is not supported by this class.", renderEnum));
             }
@@ -204,7 +205,7 @@ namespace BioAssemblyBot.Epson.SpelPoints
         {
             // The trailing "NF NT 0" is fixed text and does not reflect this point's wrist or J
             // flags.
-            return string.Format("XYZ({0},{1},{2},) UVW({3},{4},{5}) NF NT 0", X, Y, Z, U, V, W);
+            return string.Format(CultureInfo.InvariantCulture, "XYZ({0},{1},{2},) UVW({3},{4},{5}) NF NT 0", X, Y, Z, U, V, W);
         }
 
         public void FromSpelPrintCommandResponse(string response, int destinationCoordinateSpace)
@@ -231,13 +232,13 @@ namespace BioAssemblyBot.Epson.SpelPoints
             // token is present, the index is -1 and Substring throws.
             var wEndIndex = response.Contains("/R") ? response.IndexOf("/R", StringComparison.Ordinal) : response.IndexOf("/L", StringComparison.Ordinal);
             // All six markers must be present and in order X through W. A missing marker yields
-            // -1, and Substring then throws. Values are parsed as culture-sensitive floats.
-            X = Convert.ToSingle(response.Substring(xIndex + 2, yIndex - (xIndex + 2)));
-            Y = Convert.ToSingle(response.Substring(yIndex + 2, zIndex - (yIndex + 2)));
-            Z = Convert.ToSingle(response.Substring(zIndex + 2, uIndex - (zIndex + 2)));
-            U = Convert.ToSingle(response.Substring(uIndex + 2, vIndex - (uIndex + 2)));
-            V = Convert.ToSingle(response.Substring(vIndex + 2, wIndex - (vIndex + 2)));
-            W = Convert.ToSingle(response.Substring(wIndex + 2, wEndIndex - (wIndex + 2)));
+            // -1, and Substring then throws. Values are parsed as invariant-culture floats.
+            X = Convert.ToSingle(response.Substring(xIndex + 2, yIndex - (xIndex + 2)), CultureInfo.InvariantCulture);
+            Y = Convert.ToSingle(response.Substring(yIndex + 2, zIndex - (yIndex + 2)), CultureInfo.InvariantCulture);
+            Z = Convert.ToSingle(response.Substring(zIndex + 2, uIndex - (zIndex + 2)), CultureInfo.InvariantCulture);
+            U = Convert.ToSingle(response.Substring(uIndex + 2, vIndex - (uIndex + 2)), CultureInfo.InvariantCulture);
+            V = Convert.ToSingle(response.Substring(vIndex + 2, wIndex - (vIndex + 2)), CultureInfo.InvariantCulture);
+            W = Convert.ToSingle(response.Substring(wIndex + 2, wEndIndex - (wIndex + 2)), CultureInfo.InvariantCulture);
             CoordinateSpace = destinationCoordinateSpace;
         }
     }
