@@ -74,11 +74,11 @@ namespace BioAssemblyBot.Printing
       get => _parent;
       set
       {
-        // The setter adds this polyline to the new parent's Children. It does not remove it from
-        // the previous parent's list.
+        // The setter moves this polyline from the previous parent's Children to the new one's.
         if (_parent == value) return;
+        _parent?.Children.Remove(this);
         _parent = value;
-        _parent.Children.Add(this);
+        _parent?.Children.Add(this);
       }
     }
 
@@ -832,8 +832,8 @@ namespace BioAssemblyBot.Printing
 
         // Even out the increment so there is no left over sliver of a slice, we know we didn't end on the last vertex because of the above while loop
         if (k > distance)
-          // set last value to the final destination only on the last path segment (final polygon)
-          if (i == _path.Count() - 1)
+          // set last value to the final destination on the last path segment (final polygon), or where rounding stopped the loop a step short of it
+          if (i == _path.Count() - 1 || k < distance + numOfCuts / 2)
             newPoints.Add(_path[i]);
       }
       return newPoints.ToArray();
