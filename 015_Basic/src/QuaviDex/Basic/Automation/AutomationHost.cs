@@ -162,7 +162,14 @@ namespace QuaviDex.Basic.Automation
 				Trace.TraceError("A message is receieved before the presentation context is ready.");
 			}
 
-			_client.ReceiveMessage(message);
+			try
+			{
+				_client.ReceiveMessage(message);
+			}
+			catch (Exception e)
+			{
+				Trace.WriteLine(string.Format("AutomationHost - Failed to send message to client. {0}", e));
+			}
 		}
 
 
