@@ -124,7 +124,7 @@ public class GCodeTests
         b.SetCoordinateMode(CoordinateMode.Relative);
         b.ToolChange(2, engageTurret: false);
         b.DisableMotor(Motor.ToolChange);
-        Assert.Equal("G0 X1.000 Y2.000 Z3.000 F150\nG28 XZ\nM200 S005\nG91\nG90\nG1 X-75.000 Y75.000 F1980M6 T102\nM Motor Name: A Off\n", b.ToString());
+        Assert.Equal("G0 X1.000 Y2.000 Z3.000 F150\nG28 XZ\nM200 S005\nG91\nG90\nG1 X-75.000 Y75.000 F1980\nM6 T102\nM Motor Name: A Off\n", b.ToString());
 
         Assert.Equal(new[] { "M200 S000", "M200" }, GCodeGeneratorBase.GenerateEnd());
     }
