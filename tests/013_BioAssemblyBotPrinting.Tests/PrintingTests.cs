@@ -50,6 +50,15 @@ public class PrintPathTests
     }
 
     [Fact]
+    public void DensePathsKeepACornerWhoseStepsAddUpPastIt()
+    {
+        // 6.5 in seven equal steps sums to just over 6.5, and a short segment follows the corner.
+        var corners = new[] { new Point3d(0, 0, 1), new Point3d(6.5, 0, 1), new Point3d(6.5, 0.5, 1) };
+        Assert.Contains(corners[1], new PrintPolyline(corners).BuildEvenlySpacedPaths(1));
+        Assert.Contains(corners[1], new PrintPressurePolyline(corners.Select(p => new PressurePoint(0, p.X, p.Y, p.Z, 50))).BuildEvenlySpacedPaths(1));
+    }
+
+    [Fact]
     public void LayerCutsIntoSegmentsAndReadsBackEqualFromXml()
     {
         var layer = new PrintLayer { Z = 1.5f };
