@@ -137,6 +137,10 @@ namespace BioAssemblyBot.Core.Tests
             Assert.Equal(300, find.Height); // the stand-in's sensor input never trips: the search ends at the minimum height
             var saved = StageLevelMeasurements.Load(new Point3d(0, 0, 0)).Points;
             Assert.Equal(new[] { "0 350 10", "-100 250 12", "100 250 8" }, saved.Select(p => $"{p.X:0.###} {p.Y:0.###} {p.Z:0.###}"));
+            // The fitted plane keeps the stage's tilt: higher on the left, lower on the right.
+            var level = StageLevelMeasurements.Load(new Point3d(0, 350, 10));
+            Assert.Equal(12, level.StageHeight(-100, 250), 3);
+            Assert.Equal(8, level.StageHeight(100, 250), 3);
         }
     }
 }
