@@ -143,9 +143,9 @@ namespace BioAssemblyBot.Core.SingleCell
 
         public void SetSingleCellDetectionCameraSamplingPoint(IEventSender eventSender, SixAxisPoint samplingPoint)
         {
-            var calibration = CalibrationValues.GetWritableLock();
             try
             {
+                var calibration = CalibrationValues.GetWritableLock();
                 calibration.SingleCellStageProvider.SamplingPoint = samplingPoint;
                 CalibrationValues.CommitWritableLock(calibration);
             }
