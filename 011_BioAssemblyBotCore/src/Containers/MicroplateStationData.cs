@@ -110,10 +110,9 @@ namespace BioAssemblyBot.Core.Containers
             lock (InstanceDataLock)
             {
                 var info = new System.IO.FileInfo(Paths.MicroplateStationData);
-                // DateTime.Now is formatted using the current culture, so the backup name can
-                // contain characters such as ':' or '/' that are not valid in a path. Backups made
-                // within the same second overwrite each other.
-                var filename = String.Format("{0}.{1}.{2}", info.Name, DateTime.Now, "txt");
+                // The backup name holds the current time to the second. Backups made within the
+                // same second overwrite each other.
+                var filename = String.Format("{0}.{1}.{2}", info.Name, DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss", System.Globalization.CultureInfo.InvariantCulture), "txt");
                 var backupPath = System.IO.Path.Combine(Paths.Backups, filename);
                 if (System.IO.File.Exists(Paths.MicroplateStationData))
                 {
