@@ -37,6 +37,18 @@ namespace BioAssemblyBot.Core.Tests
             Assert.False(client.CanMoveGantryShuttleBay("shuttle_bay_1"));
             Assert.False(await client.MoveGantryShuttleBay("shuttle_bay_1", IngressEgressPosition.RETRACTED));
         }
+
+        [Fact]
+        public async Task StateIsReadForTheBayAsked()
+        {
+            using (var gantry = new GantryStandIn(0, new[] { "shuttle_bay_1" }, TimeSpan.FromMilliseconds(300)))
+            {
+                var robot = new Fake<IRobotProvider>(new Dictionary<string, object> { ["Robot"] = new Robot() }).Object;
+                var physical = new Fake<IPhysicalProvider>(new Dictionary<string, object> { ["Gantry"] = new List<BehaviorBound>() }).Object;
+                var client = new GantryControllerClient(Guid.NewGuid().ToString(), "127.0.0.1", gantry.Port.ToString(), robot, physical);
+                Assert.Equal("ERROR_STOP", await client.GetGantryState("shuttle_bay_1")); // not yet reset
+            }
+        }
     }
 
     /// <summary>Interface fake answering the named members; events are accepted, everything else throws.</summary>
