@@ -120,6 +120,18 @@ namespace BioAssemblyBot.Core.Tests
         }
 
         [Fact]
+        public void UpgradeWithoutTheAmbientBayAnalogDeviceStillRunsTheLaterSteps()
+        {
+            // The shipped Series400 file has no UL_A analog device, so the ambient bay tool identification step is skipped.
+            File.WriteAllText(CalibrationFile, Shipped.Replace("Version=\"1.9.0.0\"", "Version=\"1.0.0.0\""));
+
+            var writable = CalibrationValues.GetWritableLock();
+            CalibrationValues.ReleaseWritableLock();
+
+            Assert.Equal(155.0, writable.StorageBays.DistanceOutside); // raised by the 1.6 and 1.7 steps
+        }
+
+        [Fact]
         public void SavedValuesSurviveAReload()
         {
             var writable = CalibrationValues.GetWritableLock();
