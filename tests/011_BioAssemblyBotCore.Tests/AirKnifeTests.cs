@@ -45,6 +45,16 @@ namespace BioAssemblyBot.Core.Tests
         }
 
         [Fact]
+        public void UnreachableAirKnifeServiceReportsFailure()
+        {
+            Calibrate("127.0.0.1:" + _service.Port);
+            var airKnife = new AirKnifeProvider();
+            _service.Dispose();
+            Assert.False(airKnife.StartAirKnife());
+            Assert.False(airKnife.StopAirKnife());
+        }
+
+        [Fact]
         public void MissingAirKnifeCalibrationIsRefused()
         {
             Calibrate(null);
