@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 
@@ -53,7 +54,7 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
             outVal = 0;
 
             // An absent or empty group counts as a parse failure with outVal left at 0.
-            // float.TryParse uses the current culture.
+            // float.TryParse uses the invariant culture.
             return !string.IsNullOrEmpty(match.Groups[name].Value) && int.TryParse(match.Groups[name].Value, out outVal);
         }
 
@@ -61,7 +62,7 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
         {
             outVal = 0;
 
-            return !string.IsNullOrEmpty(match.Groups[name].Value) && float.TryParse(match.Groups[name].Value, out outVal);
+            return !string.IsNullOrEmpty(match.Groups[name].Value) && float.TryParse(match.Groups[name].Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out outVal);
         }
 
         protected static bool ParseMatch(Match match, string name, out bool outVal)
