@@ -83,6 +83,10 @@ namespace BioAssemblyBot.Core.ImagerController
         /// </summary>
         public string GetImagerRobotIsIn()
         {
+            if(_physical.Imager == null)
+            {
+                return null;
+            }
             var p = _robot.Position;
             foreach(var bound in _physical.Imager)
             {
@@ -97,8 +101,8 @@ namespace BioAssemblyBot.Core.ImagerController
         /// <summary>
         /// Stops only when a zone is flagged for this, the current tool type equals the zone's tool
         /// type and the robot lies inside the box. When there is no tool, the null-conditional
-        /// gives null, which matches no zone. Unlike GetImagerRobotIsIn, the box is not
-        /// null-checked here.
+        /// gives null, which matches no zone. As in GetImagerRobotIsIn, zones without a box are
+        /// skipped.
         /// </summary>
         public bool ShouldStopLinkGantryMovement()
         {
@@ -112,7 +116,7 @@ namespace BioAssemblyBot.Core.ImagerController
                 {
                     if(_robot.Robot.CurrentTool(false)?.ToolType == bound.ToolType)
                     {
-                        if(bound.BoundingBox.Contains(_robot.Position))
+                        if(bound.BoundingBox != null && bound.BoundingBox.Contains(_robot.Position))
                         {
                             return true;
                         }
@@ -134,7 +138,7 @@ namespace BioAssemblyBot.Core.ImagerController
                 {
                     if (_robot.Robot.CurrentTool(false)?.ToolType == bound.ToolType)
                     {
-                        if (bound.BoundingBox.Contains(_robot.Position))
+                        if (bound.BoundingBox != null && bound.BoundingBox.Contains(_robot.Position))
                         {
                             return true;
                         }
@@ -156,7 +160,7 @@ namespace BioAssemblyBot.Core.ImagerController
                 {
                     if (_robot.Robot.CurrentTool(false)?.ToolType == bound.ToolType)
                     {
-                        if (bound.BoundingBox.Contains(_robot.Position))
+                        if (bound.BoundingBox != null && bound.BoundingBox.Contains(_robot.Position))
                         {
                             return true;
                         }
@@ -190,7 +194,7 @@ namespace BioAssemblyBot.Core.ImagerController
             {
                 return false; // if we don't stop on the current tool, we're always free to move
             }
-            if(bound.BoundingBox.Contains(_robot.Position))
+            if(bound.BoundingBox != null && bound.BoundingBox.Contains(_robot.Position))
             {
                 return true; // true for "should stop"
             }
@@ -209,7 +213,7 @@ namespace BioAssemblyBot.Core.ImagerController
                 {
                     if (_robot.Robot.CurrentTool(false)?.ToolType == bound.ToolType)
                     {
-                        if (bound.BoundingBox.Contains(_robot.Position))
+                        if (bound.BoundingBox != null && bound.BoundingBox.Contains(_robot.Position))
                         {
                             return true;
                         }
