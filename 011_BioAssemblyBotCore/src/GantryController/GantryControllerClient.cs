@@ -429,7 +429,7 @@ namespace BioAssemblyBot.Core.GantryController
             {
                 // A behavior applies only when the current tool's type matches and the robot
                 // position lies in its box; the first match is enough to block.
-                if (gantryBehavior.StopsLinkGantryMovement && _robot.Robot.CurrentTool(false)?.ToolType == gantryBehavior.ToolType && gantryBehavior.BoundingBox.Contains(_robot.Position))
+                if (gantryBehavior.StopsLinkGantryMovement && _robot.Robot.CurrentTool(false)?.ToolType == gantryBehavior.ToolType && gantryBehavior.BoundingBox != null && gantryBehavior.BoundingBox.Contains(_robot.Position))
                 {
                     return true;
                 }
@@ -447,7 +447,7 @@ namespace BioAssemblyBot.Core.GantryController
 
             foreach (var gantryBehavior in _physical.Gantry)
             {
-                if (gantryBehavior.StopsPickAndPlaceWorkflow && _robot.Robot.CurrentTool(false)?.ToolType == gantryBehavior.ToolType && gantryBehavior.BoundingBox.Contains(_robot.Position))
+                if (gantryBehavior.StopsPickAndPlaceWorkflow && _robot.Robot.CurrentTool(false)?.ToolType == gantryBehavior.ToolType && gantryBehavior.BoundingBox != null && gantryBehavior.BoundingBox.Contains(_robot.Position))
                 {
                     return true;
                 }
@@ -465,7 +465,7 @@ namespace BioAssemblyBot.Core.GantryController
 
             foreach (var gantryBehavior in _physical.Gantry)
             {
-                if (gantryBehavior.StopsMoveToHome && _robot.Robot.CurrentTool(false)?.ToolType == gantryBehavior.ToolType && gantryBehavior.BoundingBox.Contains(_robot.Position))
+                if (gantryBehavior.StopsMoveToHome && _robot.Robot.CurrentTool(false)?.ToolType == gantryBehavior.ToolType && gantryBehavior.BoundingBox != null && gantryBehavior.BoundingBox.Contains(_robot.Position))
                 {
                     return true;
                 }
@@ -483,7 +483,7 @@ namespace BioAssemblyBot.Core.GantryController
 
             foreach (var gantryBehavior in _physical.Gantry)
             {
-                if (gantryBehavior.StopsImagerDoorMovement && _robot.Robot.CurrentTool(false)?.ToolType == gantryBehavior.ToolType && gantryBehavior.BoundingBox.Contains(_robot.Position))
+                if (gantryBehavior.StopsImagerDoorMovement && _robot.Robot.CurrentTool(false)?.ToolType == gantryBehavior.ToolType && gantryBehavior.BoundingBox != null && gantryBehavior.BoundingBox.Contains(_robot.Position))
                 {
                     return true;
                 }
@@ -501,7 +501,7 @@ namespace BioAssemblyBot.Core.GantryController
 
             foreach (var gantryBehavior in _physical.Gantry)
             {
-                if (gantryBehavior.StopsBioStorageBotGantryMovement && _robot.Robot.CurrentTool(false)?.ToolType == gantryBehavior.ToolType && gantryBehavior.BoundingBox.Contains(_robot.Position))
+                if (gantryBehavior.StopsBioStorageBotGantryMovement && _robot.Robot.CurrentTool(false)?.ToolType == gantryBehavior.ToolType && gantryBehavior.BoundingBox != null && gantryBehavior.BoundingBox.Contains(_robot.Position))
                 {
                     return true;
                 }
