@@ -66,5 +66,27 @@ namespace BioAssemblyBot.Core.Tests
             Assert.Equal(0.5, map.Spacing);
             Assert.True(HeightMap.Size(_stage) > 0);
         }
+
+        [Fact]
+        public void StageScanAtAnOrdinaryHeightGivesTheStagePlane()
+        {
+            var stage = new Fake<IStage>(new Dictionary<string, object>
+            {
+                ["Name"] = "T" + Guid.NewGuid().ToString("N"),
+                ["Bounds"] = new CalibrationBoundary(new Point3d(0, 0, 0), new Point3d(10, 10, 0)),
+                ["Center"] = new Point3d(5, 5, 0),
+            }).Object;
+            var values = new List<ScanValue>();
+            for (int x = 0; x <= 10; x += 2)
+                for (int y = 0; y <= 10; y += 2)
+                    values.Add(new ScanValue { X = x, Y = y, ScanHeight = 20, Distance = 0.5 });
+            var file = Paths.CreateFilename(Paths.StageHeightmap, stage);
+            File.WriteAllText(file, JsonConvert.SerializeObject(new ScanData { Values = values }));
+            try
+            {
+                Assert.Equal(19.5, new ScannedStage(stage).GetHeight(3, 7), 4);
+            }
+            finally { File.Delete(file); }
+        }
     }
 }

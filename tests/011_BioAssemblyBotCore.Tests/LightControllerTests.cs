@@ -89,6 +89,12 @@ namespace BioAssemblyBot.Core.Tests
                 Thread.Sleep(50);
             }
             Assert.True(watch.ElapsedMilliseconds > 500);
+
+            var poweredOff = new ManualResetEventSlim();
+            _light.PowerOffComplete += (s, e) => poweredOff.Set();
+            Assert.True(_light.RequestPowerOff(ToolType.AmbientRingLight365, ToolId));
+            Assert.True(poweredOff.Wait(5000));
+            Assert.False(_light.HasPowerOn());
         }
 
         [Fact]
@@ -119,9 +125,9 @@ namespace BioAssemblyBot.Core.Tests
         }
 
         /// <summary>Writes the command as a CR-terminated line and hands the CR-terminated reply to the command.</summary>
-        private bool Send(LX500Command command)
+        private bool Send(LX500Command command, TcpClient client = null)
         {
-            var stream = _client.GetStream();
+            var stream = (client ?? _client).GetStream();
             var bytes = Encoding.ASCII.GetBytes(command.CommandString + "\r");
             stream.Write(bytes, 0, bytes.Length);
             var reply = new StringBuilder();
@@ -153,6 +159,20 @@ namespace BioAssemblyBot.Core.Tests
             var running = new LX500Command_GetRunExposure();
             Assert.True(Send(running));
             Assert.False(running.Head1RunExposure);
+        }
+
+        [Fact]
+        public void ExposureTimesOfSeveralHeadsAllReachTheUnit()
+        {
+            using (var device = new Lx500StandIn(heads: 4, maximumIrradiance: 10))
+            using (var client = new TcpClient())
+            {
+                device.Start();
+                client.Connect(IPAddress.Loopback, device.Port);
+                var exposure = new LX500Command_SetExposureTime(5, 20, 30, 40);
+                Assert.True(Send(exposure, client));
+                Assert.Equal(new int?[] { 5, 20, 30, 40 }, new[] { exposure.Head1ExposureTime, exposure.Head2ExposureTime, exposure.Head3ExposureTime, exposure.Head4ExposureTime });
+            }
         }
 
         [Fact]
