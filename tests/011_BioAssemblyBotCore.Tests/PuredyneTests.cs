@@ -169,8 +169,10 @@ namespace BioAssemblyBot.Core.Tests
     {
         private static readonly string BinFolder = Path.GetDirectoryName(typeof(CalibrationValues).Assembly.Location);
 
-        [Fact]
-        public void OneInjectionRunsTheNeedleThroughThePortWhileTheToolDispenses()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)] // the whole set, here of one injection
+        public void OneInjectionRunsTheNeedleThroughThePortWhileTheToolDispenses(bool wholeSet)
         {
             var saved = new[] { Paths.PlanarInjectionCradle, Paths.PlanarInjectionSet }.Select(f => File.Exists(f) ? File.ReadAllText(f) : null).ToArray();
             Directory.CreateDirectory(Paths.Root);
@@ -213,8 +215,9 @@ namespace BioAssemblyBot.Core.Tests
                     var tool = new AmbientPuredyneDispensingTool(new AmbientPuredyneKitBCalibration { Port = ez.Port, TimeoutSeconds = 2 }, robot, new InterfaceFake<IDispenserProvider>().Object);
                     tool.StartCommunicationThread(physical);
 
-                    var token = OrchestrationFactory.CreatePerformSinglePlanarInjectionOrchestration(tool, 0, new InterfaceFake<IEventSender>().Object, robot);
-                    new Conductor().Process(token);
+                    var token = wholeSet ? OrchestrationFactory.CreatePerformPlanarInjectionsOrchestration(tool, new InterfaceFake<IEventSender>().Object, robot)
+                        : OrchestrationFactory.CreatePerformSinglePlanarInjectionOrchestration(tool, 0, new InterfaceFake<IEventSender>().Object, robot);
+                    Assert.True(Task.Run(() => new Conductor().Process(token)).Wait(TimeSpan.FromSeconds(60)), "the injections never end");
 
                     Assert.Equal(OrchestratalStatus.Finished, token.Result);
                     Assert.Equal(new[] { 350.0, 0, 300 }, controller.Pose.Take(3).Select(v => Math.Round(v, 3)));
