@@ -253,9 +253,7 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
 
                 Vector3D movement = new Vector3D(movementUntilCorrected.X, movementUntilCorrected.Y, 0);
 
-                // When the target equals positionBefore, the movement vector is zero. Normalizing
-                // it is then undefined, and the resulting behaviour depends on the library.
-                UnitVector3D movementUnitVector = movement.Normalize();
+                UnitVector3D movementUnitVector = movement.Length >= float.Epsilon ? movement.Normalize() : UnitVector3D.XAxis;
 
                 double movementMagnitudeMillimeters = movement.Length;
 
