@@ -185,8 +185,10 @@ namespace BioAssemblyBot.Core.Tests
             }
         }
 
-        [Fact]
-        public void TissueComponentIsPickedFromTheBoatAndPlacedOnTheMandrel()
+        [Theory]
+        [InlineData(0.1f)]
+        [InlineData(0f)] // the component is already centred over the bore and the mandrel
+        public void TissueComponentIsPickedFromTheBoatAndPlacedOnTheMandrel(float offset)
         {
             using (var workstation = new Workstation(TissueGripper.FreePort()) { BoatState = "TipSoaked", BoatPosition = "Picking" })
             {
@@ -204,8 +206,8 @@ namespace BioAssemblyBot.Core.Tests
                     ComponentSources = { new TissueComponentSource { Name = "boat", ToolPlacementBeforePicking = above, LowerToPickDistance = 1 } },
                     AssemblySites = { new TissueAssemblySite { Name = string.Empty, ToolPlacementBeforeAssembly = above } },
                 }.SaveAsync(Paths.TissueAssembly).Wait();
-                _gripper.PickUpOffset = new[] { 0.1f, 0.1f };
-                _gripper.DropOffOffset = new[] { -0.1f, 0.1f };
+                _gripper.PickUpOffset = new[] { offset, offset };
+                _gripper.DropOffOffset = new[] { -offset, offset };
                 var rig = new ToolRig(ToolType.AmbientTissueGripper);
                 rig.Provider.On["GetFullPositionAsSixAxisPoint"] = a => above;
                 // The workstation retracts the boat once the gripper holds the component.
