@@ -180,16 +180,12 @@ namespace BioAssemblyBot.Core.Physical.Dispenser
                 _                                  => _festo.ResetPressureAsync()
             };
 
-        /// <summary>
-        /// This forwards to ResetPressureAsync on both branches, so the same work is done as in
-        /// ResetPressureAsync.
-        /// </summary>
         public Task ResetAsync() =>
             _physicalProvider?.Robot?.CurrentTool()?.ToolType switch
             {
-                ToolType.AmbientMechanicalDispense => AllMotion.ResetPressureAsync(),
-                ToolType.AmbientViproHead500       => AllMotion.ResetPressureAsync(),
-                _                                  => _festo.ResetPressureAsync()
+                ToolType.AmbientMechanicalDispense => AllMotion.ResetAsync(),
+                ToolType.AmbientViproHead500       => AllMotion.ResetAsync(),
+                _                                  => _festo.ResetAsync()
             };
 
         public void SetNextDispenseDuration(double dispenseDurationMilliseconds)
