@@ -159,16 +159,12 @@ namespace BioAssemblyBot.Core.Physical.Dispenser
                 _ => _cordisDispenser.ResetPressureAsync(),
             };
 
-        /// <summary>
-        /// Both branches call ResetPressureAsync, so this does the same as ResetPressureAsync on
-        /// the selected device.
-        /// </summary>
         public Task ResetAsync() =>
             _physicalProvider?.Robot?.CurrentTool(false)?.ToolType switch
             {
                 ToolType.AmbientMechanicalDispense or ToolType.AmbientViproHead500 =>
-                    _allMotion.ResetPressureAsync(),
-                _ => _cordisDispenser.ResetPressureAsync(),
+                    _allMotion.ResetAsync(),
+                _ => _cordisDispenser.ResetAsync(),
             };
 
         /// <summary>
