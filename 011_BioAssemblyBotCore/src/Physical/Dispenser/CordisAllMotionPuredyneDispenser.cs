@@ -262,18 +262,17 @@ namespace BioAssemblyBot.Core.Physical.Dispenser
         }
 
         /// <summary>
-        /// Routed the same way as ResetPressureAsync, and calls ResetPressureAsync on the selected
-        /// device.
+        /// Routed the same way as ResetPressureAsync.
         /// </summary>
         public Task ResetAsync()
         {
             switch (_physicalProvider?.Robot?.CurrentTool(false)?.ToolType)
             {
                 case ToolType.AmbientMechanicalDispense:
-                    return _allMotion.ResetPressureAsync();
+                    return _allMotion.ResetAsync();
              
                 default:
-                    return _cordisDispenser.ResetPressureAsync();
+                    return _cordisDispenser.ResetAsync();
             }
         }
 
