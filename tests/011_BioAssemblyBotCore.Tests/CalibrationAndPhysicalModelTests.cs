@@ -57,6 +57,23 @@ namespace BioAssemblyBot.Core.Tests
         private const string StageV2DefaultName = BioAssemblyBot.Core.Calibration.PhysicalObject.StageV2.DefaultName;
 
         [Fact]
+        public void ShippedCalibrationWithItsStageOnAnInsertSetBuilds()
+        {
+            var calibration = CalibrationValues.GetReadOnly();
+            calibration.PhysicalObjects.Robots = new Robot[0]; // the model without its robot (it needs a robot provider)
+            var stage = Assert.Single(calibration.PhysicalObjects.StagesV2);
+            stage.ModularStageInsertSetId = Guid.NewGuid();
+            calibration.PhysicalObjects.ModularStageInsertSets = new[]
+            {
+                new BioAssemblyBot.Core.Physical.ModularStage.ModularStageInsertSet(stage.ModularStageInsertSetId, new List<Guid> { stage.Id }, null),
+            };
+
+            var provider = new PhysicalProvider(null, new MicrocontrollerBoard(calibration.Channels), null, calibration);
+
+            Assert.Equal(StageV2DefaultName, provider.PrimaryStage.Name);
+        }
+
+        [Fact]
         public void ToolReportedOnSecondAmbientInputLandsInBayTwo()
         {
             var calibration = CalibrationValues.GetReadOnly();
