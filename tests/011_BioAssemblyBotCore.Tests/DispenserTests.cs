@@ -52,6 +52,22 @@ namespace BioAssemblyBot.Core.Tests.Tools
         }
 
         [Fact]
+        public async Task WithFlippedOutputsTheRegulatorReportsThePressureOfTheDispenserAsked()
+        {
+            using (var festo = new FestoStandIn(AnyLocalPort))
+            {
+                var rig = new ToolRig(ToolType.Ambient);
+                var dispenser = new FestoRegulatorController(new IPEndPoint(IPAddress.Loopback, festo.Port), 0, 50, rig.Provider.Object, DispenseChannels(), false, true, null);
+                dispenser.StartCommunicationThread(rig.Physical.Object);
+
+                Assert.True(await dispenser.SetPressureAsync(12.5, 0));
+                Assert.Equal(125, festo.Setpoint(2));
+                Assert.Equal(12.5, await dispenser.GetPressureAsync(0));
+                Assert.Equal(0, await dispenser.GetPressureAsync(1));
+            }
+        }
+
+        [Fact]
         public async Task TheSyringeDispenserIsProgrammedOnceItsToolIsIdentified()
         {
             using (var festo = new FestoStandIn(AnyLocalPort))
