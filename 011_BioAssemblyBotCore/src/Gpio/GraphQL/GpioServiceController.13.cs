@@ -1,6 +1,0 @@
-namespace BioAssemblyBot.Core.Gpio.GraphQL
-{
-    public partial class GpioServiceController : IGpioServiceController
-    {
-    }
-}
