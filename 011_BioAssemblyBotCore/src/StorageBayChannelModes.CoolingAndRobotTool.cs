@@ -5,7 +5,7 @@ using BioAssemblyBot.Core.Temperature;
 using System;
 using System.Collections.Generic;
 
-internal static partial class aq
+internal static partial class StorageBayChannelModes
 {
     /// <summary>
     /// Each bay type is tested with its own independent check, so only the block matching the bay's

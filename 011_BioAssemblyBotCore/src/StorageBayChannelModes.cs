@@ -10,7 +10,7 @@ using BioAssemblyBot.Core.Temperature;
 
 namespace BioAssemblyBot.Core
 {
-    internal static partial class aq
+    internal static partial class StorageBayChannelModes
     {
         /// <summary>
         /// This method selects the identification input, temperature input, heater output and fan
