@@ -19,7 +19,7 @@ namespace BioAssemblyBot.Core
         /// when tsb is null or its Type name matches none of the three handled types. It throws
         /// NotSupportedException for an unhandled bay number of a numbered type.
         /// </summary>
-        public static void agz(
+        public static void AddStorageBayChannelModes(
             CalibrationValues calibrationValues
             , TemperatureStorageBay tsb
             , ref List<TemperatureChannelMode> temperatureChannelMode)
