@@ -14,8 +14,8 @@ namespace BioAssemblyBot.Core
     {
         /// <summary>
         /// This method selects the identification input, temperature input, heater output and fan
-        /// output for one storage bay, then hands them to agx together with the list. The list is
-        /// passed by ref, and agx may add to it or replace it. The method returns without a change
+        /// output for one storage bay, then hands them to AddTemperatureConfigurations together with the list. The list is
+        /// passed by ref, and AddTemperatureConfigurations may add to it or replace it. The method returns without a change
         /// when tsb is null or its Type name matches none of the three handled types. It throws
         /// NotSupportedException for an unhandled bay number of a numbered type.
         /// </summary>
@@ -32,7 +32,7 @@ namespace BioAssemblyBot.Core
             {
                 // A heating bay uses a single fixed set of inputs and outputs, and its Number is
                 // never read. Two heating bays with different Numbers get the same channels.
-                agx(
+                AddTemperatureConfigurations(
                     calibrationValues
                     , tsb
                     , InputAnalogEnum.HeatingBayToolIdentification
@@ -40,7 +40,7 @@ namespace BioAssemblyBot.Core
                     , OutputDigitalEnum.HeatingBaySignal
                     , OutputDigitalEnum.HeatingBayFanSignal
                     , ref temperatureChannelMode);
-                // Each branch returns as soon as agx finishes, so a bay is registered at most once
+                // Each branch returns as soon as AddTemperatureConfigurations finishes, so a bay is registered at most once
                 // per call, even if later type checks were to match too.
                 return;
             }
@@ -57,7 +57,7 @@ namespace BioAssemblyBot.Core
                         // identification input, temperature input, heater output, fan output. Keep
                         // that order when adding a position. In every case all four suffixes must
                         // equal the case number, so position n uses the channels numbered n.
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.UniversalBayToolIdentification1
@@ -69,7 +69,7 @@ namespace BioAssemblyBot.Core
                         // the switch.
                         return;
                     case 2:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.UniversalBayToolIdentification2
@@ -79,7 +79,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 3:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.UniversalBayToolIdentification3
@@ -89,7 +89,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 4:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.UniversalBayToolIdentification4
@@ -99,7 +99,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 5:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.UniversalBayToolIdentification5
@@ -109,7 +109,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 6:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.UniversalBayToolIdentification6
@@ -119,7 +119,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 7:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.UniversalBayToolIdentification7
@@ -129,7 +129,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 8:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.UniversalBayToolIdentification8
@@ -139,7 +139,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 9:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.UniversalBayToolIdentification9
@@ -149,7 +149,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 10:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.UniversalBayToolIdentification10
@@ -159,7 +159,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 11:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.UniversalBayToolIdentification11
@@ -169,7 +169,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 12:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.UniversalBayToolIdentification12
@@ -179,7 +179,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 13:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.UniversalBayToolIdentification13
@@ -189,7 +189,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 14:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.UniversalBayToolIdentification14
@@ -199,7 +199,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 15:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.UniversalBayToolIdentification15
@@ -209,7 +209,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 16:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.UniversalBayToolIdentification16
@@ -219,7 +219,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 17:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.UniversalBayToolIdentification17
@@ -229,7 +229,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 18:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.UniversalBayToolIdentification18
@@ -239,7 +239,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 19:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.UniversalBayToolIdentification19
@@ -249,7 +249,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 20:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.UniversalBayToolIdentification20
@@ -259,7 +259,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 21:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.UniversalBayToolIdentification21
@@ -269,7 +269,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 22:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.UniversalBayToolIdentification22
@@ -279,7 +279,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 23:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.UniversalBayToolIdentification23
@@ -289,7 +289,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 24:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.UniversalBayToolIdentification24
@@ -321,7 +321,7 @@ namespace BioAssemblyBot.Core
                         // These cases pass their channels in the same argument order as the
                         // universal cases: identification input, temperature input, heater output,
                         // fan output. The suffix on each channel follows the case label.
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.VoltronBayToolIdentification1
@@ -333,7 +333,7 @@ namespace BioAssemblyBot.Core
                         // successful registration.
                         return;
                     case 2:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.VoltronBayToolIdentification2
@@ -343,7 +343,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 3:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.VoltronBayToolIdentification3
@@ -353,7 +353,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 4:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.VoltronBayToolIdentification4
@@ -363,7 +363,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 5:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.VoltronBayToolIdentification5
@@ -373,7 +373,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 6:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.VoltronBayToolIdentification6
@@ -383,7 +383,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 7:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.VoltronBayToolIdentification7
@@ -393,7 +393,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 8:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.VoltronBayToolIdentification8
@@ -403,7 +403,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 9:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.VoltronBayToolIdentification9
@@ -413,7 +413,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 10:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.VoltronBayToolIdentification10
@@ -423,7 +423,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 11:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.VoltronBayToolIdentification11
@@ -433,7 +433,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 12:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.VoltronBayToolIdentification12
@@ -443,7 +443,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 13:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.VoltronBayToolIdentification13
@@ -453,7 +453,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 14:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.VoltronBayToolIdentification14
@@ -463,7 +463,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 15:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.VoltronBayToolIdentification15
@@ -473,7 +473,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 16:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.VoltronBayToolIdentification16
@@ -483,7 +483,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 17:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.VoltronBayToolIdentification17
@@ -493,7 +493,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 18:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.VoltronBayToolIdentification18
@@ -503,7 +503,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 19:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.VoltronBayToolIdentification19
@@ -513,7 +513,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 20:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.VoltronBayToolIdentification20
@@ -523,7 +523,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 21:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.VoltronBayToolIdentification21
@@ -533,7 +533,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 22:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.VoltronBayToolIdentification22
@@ -543,7 +543,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 23:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.VoltronBayToolIdentification23
@@ -553,7 +553,7 @@ namespace BioAssemblyBot.Core
                             , ref temperatureChannelMode);
                         return;
                     case 24:
-                        agx(
+                        AddTemperatureConfigurations(
                             calibrationValues
                             , tsb
                             , InputAnalogEnum.VoltronBayToolIdentification24
