@@ -8,7 +8,7 @@ namespace BioAssemblyBot.Core.Temperature
 	/// PID controller that runs Compute on its own background thread at _hzCompute. PV and SP are
 	/// scaled to -1..1, and the output is clamped to -1..1 before being mapped to OutMin..OutMax.
 	/// </summary>
-	public class PID : bt
+	public class PID : PidBase
     {
         #region variables
 

@@ -3,7 +3,7 @@ namespace BioAssemblyBot.Core.Temperature
     /// <summary>
     /// Base of <see cref="PID"/>. PID uses nothing inherited from it.
     /// </summary>
-    public abstract class bt
+    public abstract class PidBase
     {
     }
 }
