@@ -27,7 +27,7 @@ namespace Calbetor.Hardware.MotorController.Devices.AllMotion.Responses
 			}
 			// Example: with length 8 the payload is bytes 3 to 6 (8 - 3 - 1 = 4 bytes). The
 			// trailing byte is never part of it.
-			string result = Encoding.ASCII.GetString(responseBuffer, responseIndex + 3, responseLength - 3 - 1);
+			string result = Encoding.ASCII.GetString(responseBuffer, responseIndex + StandardResponsePrefixLength, responseLength - StandardResponsePrefixLength - StandardResponseSuffixLength);
 			return result;
 		}
 
@@ -39,7 +39,7 @@ namespace Calbetor.Hardware.MotorController.Devices.AllMotion.Responses
 				string text = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
 				throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, text));
 			}
-			string text2 = Encoding.ASCII.GetString(responseBuffer, responseIndex + 3, responseLength - 3 - 1);
+			string text2 = Encoding.ASCII.GetString(responseBuffer, responseIndex + StandardResponsePrefixLength, responseLength - StandardResponsePrefixLength - StandardResponseSuffixLength);
 			// The payload is a decimal integer, not a raw byte, so "12" becomes Home | UpperLimit.
 			if (!int.TryParse(text2, out var result))
 			{
@@ -57,7 +57,7 @@ namespace Calbetor.Hardware.MotorController.Devices.AllMotion.Responses
 				string text = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
 				throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, text));
 			}
-			string text2 = Encoding.ASCII.GetString(responseBuffer, responseIndex + 3, responseLength - 3 - 1);
+			string text2 = Encoding.ASCII.GetString(responseBuffer, responseIndex + StandardResponsePrefixLength, responseLength - StandardResponsePrefixLength - StandardResponseSuffixLength);
 			// Exactly four comma-separated fields are required. Only the last two are read.
 			string[] array = text2.Split(',');
 			if (array.Length != 4)
@@ -87,7 +87,7 @@ namespace Calbetor.Hardware.MotorController.Devices.AllMotion.Responses
 				string text = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
 				throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, text));
 			}
-			string text2 = Encoding.ASCII.GetString(responseBuffer, responseIndex + 3, responseLength - 3 - 1);
+			string text2 = Encoding.ASCII.GetString(responseBuffer, responseIndex + StandardResponsePrefixLength, responseLength - StandardResponsePrefixLength - StandardResponseSuffixLength);
 			// The field count must equal axisCount, so a device reporting more or fewer axes than
 			// configured is rejected.
 			string[] array = text2.Split(',');
@@ -119,7 +119,7 @@ namespace Calbetor.Hardware.MotorController.Devices.AllMotion.Responses
 				string text = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
 				throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, text));
 			}
-			string text2 = Encoding.ASCII.GetString(responseBuffer, responseIndex + 3, responseLength - 3 - 1);
+			string text2 = Encoding.ASCII.GetString(responseBuffer, responseIndex + StandardResponsePrefixLength, responseLength - StandardResponsePrefixLength - StandardResponseSuffixLength);
 			string[] array = text2.Split(',');
 			if (array.Length != axisCount)
 			{
@@ -148,7 +148,7 @@ namespace Calbetor.Hardware.MotorController.Devices.AllMotion.Responses
 			{
 				throw new IOException("Empty response");
 			}
-			if (responseLength < 3)
+			if (responseLength < StandardResponsePrefixLength)
 			{
 				string text = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
 				throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, text));
