@@ -22,13 +22,12 @@ namespace Calbetor.Hardware.MotorController.Devices.AllMotion.Responses
 			// empty.
 			if (responseLength < 4)
 			{
-				string text = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
-				throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, text));
+				string frameText = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
+				throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, frameText));
 			}
 			// Example: with length 8 the payload is bytes 3 to 6 (8 - 3 - 1 = 4 bytes). The
 			// trailing byte is never part of it.
-			string result = Encoding.ASCII.GetString(responseBuffer, responseIndex + StandardResponsePrefixLength, responseLength - StandardResponsePrefixLength - StandardResponseSuffixLength);
-			return result;
+			return Encoding.ASCII.GetString(responseBuffer, responseIndex + StandardResponsePrefixLength, responseLength - StandardResponsePrefixLength - StandardResponseSuffixLength);
 		}
 
 		public static DigitalInputsResponse ParseDigitalInputs(byte[] responseBuffer, int responseIndex, int responseLength, int axis)
@@ -36,17 +35,17 @@ namespace Calbetor.Hardware.MotorController.Devices.AllMotion.Responses
 			Response standardResponse = ParseStandardResponse(responseBuffer, responseIndex, responseLength);
 			if (responseLength < 4)
 			{
-				string text = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
-				throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, text));
+				string frameText = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
+				throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, frameText));
 			}
-			string text2 = Encoding.ASCII.GetString(responseBuffer, responseIndex + StandardResponsePrefixLength, responseLength - StandardResponsePrefixLength - StandardResponseSuffixLength);
+			string payload = Encoding.ASCII.GetString(responseBuffer, responseIndex + StandardResponsePrefixLength, responseLength - StandardResponsePrefixLength - StandardResponseSuffixLength);
 			// The payload is a decimal integer, not a raw byte, so "12" becomes Home | UpperLimit.
-			if (!int.TryParse(text2, out var result))
+			if (!int.TryParse(payload, out var inputs))
 			{
-				string text3 = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
-				throw new IOException(string.Format("Invalid response (length: {0}): (inputs '{1}') {2}", responseLength, text2, text3));
+				string frameText = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
+				throw new IOException(string.Format("Invalid response (length: {0}): (inputs '{1}') {2}", responseLength, payload, frameText));
 			}
-			return new DigitalInputsResponse(standardResponse, axis, (DigitalInputs)result);
+			return new DigitalInputsResponse(standardResponse, axis, (DigitalInputs)inputs);
 		}
 
 		public static AnalogInputsResponse ParseAnalogInputs(byte[] responseBuffer, int responseIndex, int responseLength, int axis)
@@ -54,29 +53,29 @@ namespace Calbetor.Hardware.MotorController.Devices.AllMotion.Responses
 			Response standardResponse = ParseStandardResponse(responseBuffer, responseIndex, responseLength);
 			if (responseLength < 4)
 			{
-				string text = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
-				throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, text));
+				string frameText = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
+				throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, frameText));
 			}
-			string text2 = Encoding.ASCII.GetString(responseBuffer, responseIndex + StandardResponsePrefixLength, responseLength - StandardResponsePrefixLength - StandardResponseSuffixLength);
+			string payload = Encoding.ASCII.GetString(responseBuffer, responseIndex + StandardResponsePrefixLength, responseLength - StandardResponsePrefixLength - StandardResponseSuffixLength);
 			// Exactly four comma-separated fields are required. Only the last two are read.
-			string[] array = text2.Split(',');
-			if (array.Length != 4)
+			string[] fields = payload.Split(',');
+			if (fields.Length != 4)
 			{
-				string text3 = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
-				throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, text3));
+				string frameText = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
+				throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, frameText));
 			}
-			if (!int.TryParse(array[3], out int result))
+			if (!int.TryParse(fields[3], out int input1))
 			{
-				string text4 = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
-				throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, text4));
+				string frameText = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
+				throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, frameText));
 			}
-			if (!int.TryParse(array[2], out int result2))
+			if (!int.TryParse(fields[2], out int input2))
 			{
-				string text5 = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
-				throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, text5));
+				string frameText = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
+				throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, frameText));
 			}
 			// The fourth field is passed as input1 and the third as input2.
-			return new AnalogInputsResponse(standardResponse, axis, result, result2);
+			return new AnalogInputsResponse(standardResponse, axis, input1, input2);
 		}
 
 		public static PositionsResponse ParsePositions(int axisCount, byte[] responseBuffer, int responseIndex, int responseLength)
@@ -84,31 +83,31 @@ namespace Calbetor.Hardware.MotorController.Devices.AllMotion.Responses
 			Response standardResponse = ParseStandardResponse(responseBuffer, responseIndex, responseLength);
 			if (responseLength < 4)
 			{
-				string text = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
-				throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, text));
+				string frameText = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
+				throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, frameText));
 			}
-			string text2 = Encoding.ASCII.GetString(responseBuffer, responseIndex + StandardResponsePrefixLength, responseLength - StandardResponsePrefixLength - StandardResponseSuffixLength);
+			string payload = Encoding.ASCII.GetString(responseBuffer, responseIndex + StandardResponsePrefixLength, responseLength - StandardResponsePrefixLength - StandardResponseSuffixLength);
 			// The field count must equal axisCount, so a device reporting more or fewer axes than
 			// configured is rejected.
-			string[] array = text2.Split(',');
-			if (array.Length != axisCount)
+			string[] fields = payload.Split(',');
+			if (fields.Length != axisCount)
 			{
-				string text3 = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
-				throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, text3));
+				string frameText = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
+				throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, frameText));
 			}
-			int[] array2 = new int[axisCount];
+			int[] positions = new int[axisCount];
 			for (int i = 0; i < axisCount; i++)
 			{
 				// Any field that is not a plain integer fails the whole reply. No partial
 				// positions are returned.
-				if (!int.TryParse(array[i], out int result))
+				if (!int.TryParse(fields[i], out int position))
 				{
-					string text4 = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
-					throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, text4));
+					string frameText = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
+					throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, frameText));
 				}
-				array2[i] = result;
+				positions[i] = position;
 			}
-			return new PositionsResponse(standardResponse, new CommandedPositions(array2));
+			return new PositionsResponse(standardResponse, new CommandedPositions(positions));
 		}
 
 		public static PulseCountsResponse ParsePulseCounts(int axisCount, byte[] responseBuffer, int responseIndex, int responseLength)
@@ -116,28 +115,28 @@ namespace Calbetor.Hardware.MotorController.Devices.AllMotion.Responses
 			Response standardResponse = ParseStandardResponse(responseBuffer, responseIndex, responseLength);
 			if (responseLength < 4)
 			{
-				string text = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
-				throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, text));
+				string frameText = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
+				throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, frameText));
 			}
-			string text2 = Encoding.ASCII.GetString(responseBuffer, responseIndex + StandardResponsePrefixLength, responseLength - StandardResponsePrefixLength - StandardResponseSuffixLength);
-			string[] array = text2.Split(',');
-			if (array.Length != axisCount)
+			string payload = Encoding.ASCII.GetString(responseBuffer, responseIndex + StandardResponsePrefixLength, responseLength - StandardResponsePrefixLength - StandardResponseSuffixLength);
+			string[] fields = payload.Split(',');
+			if (fields.Length != axisCount)
 			{
-				string text3 = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
-				throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, text3));
+				string frameText = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
+				throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, frameText));
 			}
-			int[] array2 = new int[4];
+			int[] counts = new int[4];
 			for (int i = 0; i < axisCount; i++)
 			{
-				if (!int.TryParse(array[i], out int result))
+				if (!int.TryParse(fields[i], out int count))
 				{
-					string text4 = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
-					throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, text4));
+					string frameText = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
+					throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, frameText));
 				}
-				array2[i] = result;
+				counts[i] = count;
 			}
 			// One count per configured axis; axes the device lacks read zero.
-			return new PulseCountsResponse(standardResponse, new EncoderPulseCounts(array2[0], array2[1], array2[2], array2[3]));
+			return new PulseCountsResponse(standardResponse, new EncoderPulseCounts(counts[0], counts[1], counts[2], counts[3]));
 		}
 
 		public static Response ParseStandardResponse(byte[] responseBuffer, int responseIndex, int responseLength)
@@ -150,19 +149,19 @@ namespace Calbetor.Hardware.MotorController.Devices.AllMotion.Responses
 			}
 			if (responseLength < StandardResponsePrefixLength)
 			{
-				string text = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
-				throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, text));
+				string frameText = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
+				throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, frameText));
 			}
 			// The address is a single ASCII digit, so only addresses 0 to 9 parse.
-			string s = Encoding.ASCII.GetString(responseBuffer, responseIndex + 1, 1);
-			if (!int.TryParse(s, out int result))
+			string addressText = Encoding.ASCII.GetString(responseBuffer, responseIndex + 1, 1);
+			if (!int.TryParse(addressText, out int address))
 			{
-				string text2 = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
-				throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, text2));
+				string frameText = Encoding.ASCII.GetString(responseBuffer, responseIndex, responseLength);
+				throw new IOException(string.Format("Invalid response (length: {0}): {1}", responseLength, frameText));
 			}
 			// The status is the raw third byte, not ASCII text.
 			Status status = new Status(responseBuffer[responseIndex + 2]);
-			return new Response(result, status);
+			return new Response(address, status);
 		}
 	}
 }
