@@ -58,7 +58,7 @@ namespace CALBETOR.Core.Geometry
         /// <param name="displacement"></param>
         /// <param name="p"></param>
         public DisplacementPoint(ushort displacement, Point3d p)
-            : this((int)displacement, p.X, p.Y, p.Z) { }
+            : this(displacement, p.X, p.Y, p.Z) { }
         /// <summary>
         /// Returns a string representation of object
         /// </summary>
