@@ -46,7 +46,7 @@ namespace BioAssemblyBot.Core.Calibration.Gpio
         {
             // The value is log2 of the mask, truncated, so 8 gives 3. A mask with several bits set
             // gives its highest bit. A mask of 0 gives the int cast of negative infinity.
-            get => (int)Math.Log((double)BitFieldValue, 2);
+            get => (int)Math.Log(BitFieldValue, 2);
         }
 
         [XmlAttribute]
