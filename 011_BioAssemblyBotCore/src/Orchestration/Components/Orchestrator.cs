@@ -192,7 +192,7 @@ namespace BioAssemblyBot.Core.Orchestration.Components
             }
             var wrapped = new Orchestration(orchestration);
             wrapped.Name = $"Orchestration of " + orchestration.Name + " of type " + orchestration.GetType().Name + $" using async";
-            return (BioAssemblyBot.Core.Orchestration.Interfaces.IOrchestration)wrapped;
+            return wrapped;
         }
 
         /// <summary>
