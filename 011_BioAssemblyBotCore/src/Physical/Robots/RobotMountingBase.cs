@@ -33,7 +33,7 @@ namespace BioAssemblyBot.Core.Physical.Robots
         /// <summary>
         /// Parameterless constructor for serializers; it passes a null provider to the base.
         /// </summary>
-        public RobotMountingBase() : base((IPhysicalProvider)null)
+        public RobotMountingBase() : base(null)
         {
         }
 
