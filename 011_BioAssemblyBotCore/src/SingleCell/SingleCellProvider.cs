@@ -818,7 +818,7 @@ namespace BioAssemblyBot.Core.SingleCell
 
             // get timestamp with milliseconds for an offset from current time
             // when outputting simulated impedance values
-            long unixMillisecondsTimestamp = (long)DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            long unixMillisecondsTimestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
             List<ImpedanceEntry> impedanceEntries = new List<ImpedanceEntry>();
             // Entries are spaced one millisecond apart, starting 1 ms after now. For example, the
