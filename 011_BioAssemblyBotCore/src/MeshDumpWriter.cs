@@ -431,7 +431,7 @@ internal sealed class EventQueue
         queueFront[firstNonEmpty] = result.akt;
 
         // Check if this item was the last item in the queue and set the list to be empty if so.
-        if ((object)result == (object)queueTail[firstNonEmpty])
+        if (result == queueTail[firstNonEmpty])
         {
             firstNonEmpty = nextNonEmpty[firstNonEmpty];
         }
