@@ -112,7 +112,7 @@ namespace LightSensorServer
                 ["Timestamp"] = DateTime.UtcNow.ToString("o"),
             };
             sensor.Readings.Add(reading);
-            var results = includeHistoric ? sensor.Readings.Select(r => (JToken)r.DeepClone()) : new[] { reading.DeepClone() };
+            var results = includeHistoric ? sensor.Readings.Select(r => r.DeepClone()) : new[] { reading.DeepClone() };
             return new JObject { ["results"] = new JArray(results) };
         }
 
