@@ -120,7 +120,7 @@ public class ResourceSchemaTests
         var provider = new ServiceCollection ().AddCalbetorGraphQL ().BuildServiceProvider ();
         var sender = provider.GetRequiredService<ITopicEventSender> ();
         var receiver = provider.GetRequiredService<ITopicEventReceiver> ();
-        Assert.Same ((object) sender, receiver);
+        Assert.Same (sender, receiver);
 
         var events = (await receiver.SubscribeAsync<object> ("resource")).ReadEventsAsync ().GetAsyncEnumerator ();
         var next = events.MoveNextAsync ().AsTask ();
