@@ -42,19 +42,19 @@ namespace BioAssemblyBot.Core.Physical.Robots
 		private const int MaximumTorqueHighPowerJAll = 100;
 
 		[DataMember]
-		public override double SafetyRepeatabilityRange => 0.05;
+		public override double SafetyRepeatabilityRange => SafetyRepeatability;
 
-		public override double RepeatabilityPrecision => 0.002;
+		public override double RepeatabilityPrecision => Repeatability;
 
 		public override double CurveRepeatabilityPrecision => 0.002;
 
-		public override double MaximumSpeed => 2000.0;
+		public override double MaximumSpeed => MaxSpeed;
 
-		public override double MaximumAcceleration => 25000.0;
+		public override double MaximumAcceleration => MaxAcceleration;
 
-		public override double MaximumRotationalSpeed => 1000.0;
+		public override double MaximumRotationalSpeed => MaxRotationalSpeed;
 
-		public override double MaximumRotationalAcceleration => 5000.0;
+		public override double MaximumRotationalAcceleration => MaxRotationalAcceleration;
 
 		/// <summary>
 		/// Builds a new list on each read, so changing the returned list never alters the robot's
@@ -122,17 +122,17 @@ namespace BioAssemblyBot.Core.Physical.Robots
 			{
 				for (int i = 0; i < NumberOfJoints; i++)
 				{
-					list.Add(100);
+					list.Add(MaximumTorqueHighPowerJAll);
 				}
 			}
 			else
 			{
-				list.Add(28);
-				list.Add(33);
-				list.Add(33);
-				list.Add(40);
-				list.Add(40);
-				list.Add(33);
+				list.Add(MaximumTorqueLowPowerJ1);
+				list.Add(MaximumTorqueLowPowerJ2);
+				list.Add(MaximumTorqueLowPowerJ3);
+				list.Add(MaximumTorqueLowPowerJ4);
+				list.Add(MaximumTorqueLowPowerJ5);
+				list.Add(MaximumTorqueLowPowerJ6);
 			}
 			return list;
 		}
@@ -184,19 +184,19 @@ namespace BioAssemblyBot.Core.Physical.Robots
 		private const int MaximumTorqueLowPowerJAll = 100;
 
 		[DataMember]
-		public override double SafetyRepeatabilityRange => 0.05;
+		public override double SafetyRepeatabilityRange => SafetyRepeatability;
 
-		public override double RepeatabilityPrecision => 0.002;
+		public override double RepeatabilityPrecision => Repeatability;
 
-		public override double CurveRepeatabilityPrecision => 0.05;
+		public override double CurveRepeatabilityPrecision => CurveRepeatability;
 
-		public override double MaximumSpeed => 2000.0;
+		public override double MaximumSpeed => MaxSpeed;
 
-		public override double MaximumAcceleration => 25000.0;
+		public override double MaximumAcceleration => MaxAcceleration;
 
-		public override double MaximumRotationalSpeed => 1000.0;
+		public override double MaximumRotationalSpeed => MaxRotationalSpeed;
 
-		public override double MaximumRotationalAcceleration => 5000.0;
+		public override double MaximumRotationalAcceleration => MaxRotationalAcceleration;
 
 		/// <summary>
 		/// Joints 1, 2 and 4 are listed; joint 3 is not.
@@ -222,7 +222,7 @@ namespace BioAssemblyBot.Core.Physical.Robots
 			List<int> list = new List<int>(NumberOfJoints);
 			for (int i = 0; i < NumberOfJoints; i++)
 			{
-				list.Add(powerHigh ? 100 : 100);
+				list.Add(powerHigh ? MaximumTorqueHighPowerJAll : MaximumTorqueLowPowerJAll);
 			}
 			return list;
 		}
@@ -247,19 +247,19 @@ namespace BioAssemblyBot.Core.Physical.Robots
 		private readonly ILog _log = LogManager.GetLogger(typeof(EpsonT3));
 
 		[DataMember]
-		public override double SafetyRepeatabilityRange => 0.1;
+		public override double SafetyRepeatabilityRange => SafetyRepeatability;
 
-		public override double RepeatabilityPrecision => 0.002;
+		public override double RepeatabilityPrecision => Repeatability;
 
-		public override double CurveRepeatabilityPrecision => 0.1;
+		public override double CurveRepeatabilityPrecision => CurveRepeatability;
 
-		public override double MaximumSpeed => 3700.0;
+		public override double MaximumSpeed => MaxSpeed;
 
-		public override double MaximumAcceleration => 25000.0;
+		public override double MaximumAcceleration => MaxAcceleration;
 
-		public override double MaximumRotationalSpeed => 2600.0;
+		public override double MaximumRotationalSpeed => MaxRotationalSpeed;
 
-		public override double MaximumRotationalAcceleration => 5000.0;
+		public override double MaximumRotationalAcceleration => MaxRotationalAcceleration;
 
 		public EpsonT3(IPhysicalProvider physical, IRobotProvider robotProvider, RobotType robotType, RobotControllerType controllerType, IMicrocontroller microcontroller, IGpioManager io, InputAnalogEnum? toolInputIdentificationEnum, OutputDigitalEnum? toolOutputPowerChannel1, OutputDigitalEnum? toolOutputPowerChannel2, OutputDigitalEnum? toolOutputPowerChannel3, OutputDigitalEnum? toolOutputPowerChannel4, OutputDigitalEnum? toolOutputPowerChannel5, bool heatingCoolingToolPlcUpdateApplied, RobotMountingBase robotMountingBase, RobotFlip? robotFlip, CalibrationValues? calibrationValues)
 			: base(physical, robotProvider, robotType, controllerType, microcontroller, io, toolInputIdentificationEnum, toolOutputPowerChannel1, toolOutputPowerChannel2, toolOutputPowerChannel3, toolOutputPowerChannel4, toolOutputPowerChannel5, heatingCoolingToolPlcUpdateApplied, robotMountingBase, robotFlip, calibrationValues)
@@ -297,19 +297,19 @@ namespace BioAssemblyBot.Core.Physical.Robots
 		private const double SafetyRepeatability = 0.1;
 
 		[DataMember]
-		public override double SafetyRepeatabilityRange => 0.1;
+		public override double SafetyRepeatabilityRange => SafetyRepeatability;
 
-		public override double RepeatabilityPrecision => 0.004;
+		public override double RepeatabilityPrecision => Repeatability;
 
-		public override double CurveRepeatabilityPrecision => 0.1;
+		public override double CurveRepeatabilityPrecision => CurveRepeatability;
 
-		public override double MaximumSpeed => 4180.0;
+		public override double MaximumSpeed => MaxSpeed;
 
-		public override double MaximumAcceleration => 25000.0;
+		public override double MaximumAcceleration => MaxAcceleration;
 
-		public override double MaximumRotationalSpeed => 1800.0;
+		public override double MaximumRotationalSpeed => MaxRotationalSpeed;
 
-		public override double MaximumRotationalAcceleration => 5000.0;
+		public override double MaximumRotationalAcceleration => MaxRotationalAcceleration;
 
 		public EpsonT6(IPhysicalProvider physical, IRobotProvider robotProvider, RobotType robotType, RobotControllerType controllerType, IMicrocontroller microcontroller, IGpioManager io, InputAnalogEnum? toolInputIdentificationEnum, OutputDigitalEnum? toolOutputPowerChannel1, OutputDigitalEnum? toolOutputPowerChannel2, OutputDigitalEnum? toolOutputPowerChannel3, OutputDigitalEnum? toolOutputPowerChannel4, OutputDigitalEnum? toolOutputPowerChannel5, bool heatingCoolingToolPlcUpdateApplied, RobotMountingBase robotMountingBase, RobotFlip? robotFlip, CalibrationValues? calibrationValues)
 			: base(physical, robotProvider, robotType, controllerType, microcontroller, io, toolInputIdentificationEnum, toolOutputPowerChannel1, toolOutputPowerChannel2, toolOutputPowerChannel3, toolOutputPowerChannel4, toolOutputPowerChannel5, heatingCoolingToolPlcUpdateApplied, robotMountingBase, robotFlip, calibrationValues)
@@ -357,17 +357,17 @@ namespace BioAssemblyBot.Core.Physical.Robots
 			_robotProvider.PowerHigh = _robotProvider.Robot.GetAllowedPowerHighSetting();
 			_robotProvider.SetTorqueLimits(powerHigh: false, new List<int>
 			{
-				100,
-				100,
-				100,
-				100
+				MaximumTorqueLowPowerJAll,
+				MaximumTorqueLowPowerJAll,
+				MaximumTorqueLowPowerJAll,
+				MaximumTorqueLowPowerJAll
 			});
 			_robotProvider.SetTorqueLimits(powerHigh: true, new List<int>
 			{
-				100,
-				100,
-				100,
-				100
+				MaximumTorqueHighPowerJAll,
+				MaximumTorqueHighPowerJAll,
+				MaximumTorqueHighPowerJAll,
+				MaximumTorqueHighPowerJAll
 			});
 			_robotProvider.SetTorqueLimitStop(new List<bool>
 			{
@@ -440,7 +440,7 @@ namespace BioAssemblyBot.Core.Physical.Robots
 			List<int> list = new List<int>(NumberOfJoints);
 			for (int i = 0; i < NumberOfJoints; i++)
 			{
-				list.Add(powerHigh ? 100 : 100);
+				list.Add(powerHigh ? MaximumTorqueHighPowerJAll : MaximumTorqueLowPowerJAll);
 			}
 			return list;
 		}
