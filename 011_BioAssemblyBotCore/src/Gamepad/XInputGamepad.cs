@@ -193,9 +193,9 @@ namespace BioAssemblyBot.Core.Gamepad
                                 // Button events fire on release: the bit was set in the previous
                                 // packet and is clear in the new one, so holding a button raises
                                 // nothing.
-                                if ((currentState.GamepadState.Buttons & (int) XInputButtons.Back) ==
-                                    (int) XInputButtons.Back &&
-                                    (newState.GamepadState.Buttons & (int) XInputButtons.Back) ==
+                                if ((currentState.GamepadState.Buttons & XInputButtons.Back) ==
+                                    XInputButtons.Back &&
+                                    (newState.GamepadState.Buttons & XInputButtons.Back) ==
                                     0)
                                 {
                                     BackPressed();
@@ -205,17 +205,17 @@ namespace BioAssemblyBot.Core.Gamepad
                                 // Start and X are only reported when it is enabled.
                                 if (IsEnabled)
                                 {
-                                    if ((currentState.GamepadState.Buttons & (int) XInputButtons.Start) ==
-                                        (int) XInputButtons.Start &&
-                                        (newState.GamepadState.Buttons & (int) XInputButtons.Start) ==
+                                    if ((currentState.GamepadState.Buttons & XInputButtons.Start) ==
+                                        XInputButtons.Start &&
+                                        (newState.GamepadState.Buttons & XInputButtons.Start) ==
                                         0)
                                     {
                                         StartPressed();
                                     }
 
-                                    if ((currentState.GamepadState.Buttons & (int)XInputButtons.X) ==
-                                        (int)XInputButtons.X &&
-                                        (newState.GamepadState.Buttons & (int)XInputButtons.X) ==
+                                    if ((currentState.GamepadState.Buttons & XInputButtons.X) ==
+                                        XInputButtons.X &&
+                                        (newState.GamepadState.Buttons & XInputButtons.X) ==
                                         0)
                                     {
                                         PressX();
@@ -253,14 +253,14 @@ namespace BioAssemblyBot.Core.Gamepad
                                     : (double)newState.GamepadState.TriggerRight / byte.MaxValue;
 
                                 IsShoulderLeftPressed =
-                                    (newState.GamepadState.Buttons & (int) XInputButtons.ShoulderLeft) ==
-                                    (int) XInputButtons.ShoulderLeft;
+                                    (newState.GamepadState.Buttons & XInputButtons.ShoulderLeft) ==
+                                    XInputButtons.ShoulderLeft;
                                 IsShoulderRightPressed =
-                                    (newState.GamepadState.Buttons & (int) XInputButtons.ShoulderRight) ==
-                                    (int) XInputButtons.ShoulderRight;
+                                    (newState.GamepadState.Buttons & XInputButtons.ShoulderRight) ==
+                                    XInputButtons.ShoulderRight;
                                 IsUpPressed =
-                                    (newState.GamepadState.Buttons & (int) XInputButtons.DigitalPadUp) ==
-                                    (int) XInputButtons.DigitalPadUp;
+                                    (newState.GamepadState.Buttons & XInputButtons.DigitalPadUp) ==
+                                    XInputButtons.DigitalPadUp;
 
                                 // Cache this packet
                                 currentState = newState;
