@@ -79,7 +79,7 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
       Random random = new Random();
       for (int index = 1; index <= numTrials; ++index)
         num1 += Math.Pow(random.NextDouble(), steepness);
-      double num2 = num1 / (double) numTrials;
+      double num2 = num1 / numTrials;
       return (maxValue - minValue) * num2 + minValue;
     }
 
@@ -135,12 +135,12 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
       if (cancellationToken.IsCancellationRequested)
       {
         str = "Is Cancellation Requested right away.";
-        SingleCellProviderMock._logger.Info((object) str);
+        SingleCellProviderMock._logger.Info(str);
         this.SetIdle(false);
         throw new TaskCanceledException(str);
       }
       if (!dispenseTimeSeconds.HasValue)
-        dispenseTimeSeconds = new float?((float) 60);
+        dispenseTimeSeconds = new float?(60);
       // A missing time defaults to 60 s. The value is converted to whole milliseconds, so 1.5 s
       // gives 1500 ms.
       try
@@ -163,7 +163,7 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
       {
         impedanceEvent = new ImpedanceEvent(epoch, random.Next(1000));
         impedanceEvents.Add(impedanceEvent);
-        epoch += (long) (random.Next(9) + 1);
+        epoch += random.Next(9) + 1;
       }
       DispenseCalibrateResponse calibrateData = new DispenseCalibrateResponse(new ImpedanceRangeDiscoveryResults(impedanceEvents, 20));
       return (true, calibrateData);
@@ -202,10 +202,10 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
       {
         Font font = new Font("Consolas", 18f);
         DateTime dateTime = SingleCellProvider.ConvertEpochToUTC(imageEpochTimestamp);
-        Image toDrawImage = (Image) this.DrawText("TIMESTAMP ms (from 0): " + Environment.NewLine + string.Format("{0} ms{1}", (object) imageEpochTimestamp, (object) Environment.NewLine) + string.Format("image index: {0}; range is [{1},{2})", (object) index1, (object) 0, (object) (numImages - 1)), dateTime, font, Color.White, Color.Black, 2028, 480);
+        Image toDrawImage = this.DrawText("TIMESTAMP ms (from 0): " + Environment.NewLine + string.Format("{0} ms{1}", imageEpochTimestamp, Environment.NewLine) + string.Format("image index: {0}; range is [{1},{2})", index1, 0, numImages - 1), dateTime, font, Color.White, Color.Black, 2028, 480);
         // File names combine the timestamp and the loop index. A second call in the same
         // millisecond overwrites the earlier images.
-        string oneImageFileName = string.Format("my_stage_camera-{0}_attempt_{1}.jpg", (object) imageEpochTimestamp, (object) index1);
+        string oneImageFileName = string.Format("my_stage_camera-{0}_attempt_{1}.jpg", imageEpochTimestamp, index1);
         string str1 = hardDrivePath + "/" + oneImageFileName;
         toDrawImage.Save(str1, ImageFormat.Jpeg);
         toDrawImage.Dispose();
@@ -226,24 +226,24 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
     {
       using (Bitmap image = new Bitmap(1, 1))
       {
-        using (Graphics position = Graphics.FromImage((Image) image))
+        using (Graphics position = Graphics.FromImage(image))
           position.MeasureString(text, font);
       }
       // The bitmap is portrait: 480 wide by 2028 high. The Bitmap constructor takes width first.
       Bitmap toDrawImage = new Bitmap(shorterLen, longerLen);
-      using (Graphics graphics = Graphics.FromImage((Image) toDrawImage))
+      using (Graphics graphics = Graphics.FromImage(toDrawImage))
       {
         graphics.Clear(backColor);
         using (SolidBrush solidBrush = new SolidBrush(textColor))
         {
-          graphics.DrawString(string.Format("Uploaded at {0} utc", (object) timestampUtc), font, (Brush) solidBrush, 0.0f, 0.0f);
+          graphics.DrawString(string.Format("Uploaded at {0} utc", timestampUtc), font, solidBrush, 0.0f, 0.0f);
           int num = Math.Max(longerLen, shorterLen);
           // The text starts at half the longer side, which is y = 1014 for the default size.
-          graphics.DrawString(text, font, (Brush) solidBrush, 0.0f, (float) (num / 2));
+          graphics.DrawString(text, font, solidBrush, 0.0f, num / 2);
           graphics.Save();
         }
       }
-      return (Image) toDrawImage;
+      return toDrawImage;
     }
 
     public async Task<ImpedanceMetricResponse> GetImpedanceDataAsync(
@@ -268,13 +268,13 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
       // 80k to 100k entries.
       int num1 = 80000 + rand.Next() % 20000;
       long val1 = this.EpochMillisecondsFromDateTime(startTimeUtc);
-      long num2 = val1 + (long) num1;
+      long num2 = val1 + num1;
       // The window is widened to 20 ms before the earliest event and 20 ms after the latest. This
       // ensures every event timestamp has a matching entry, so First below finds one.
       if (dispenseEvents.Any<DispenseEvent>())
       {
-        long val2 = dispenseEvents.Min<DispenseEvent>((Func<DispenseEvent, long>) (x => x.Event.ImpedanceEventTimestamp)) - 20L;
-        long val2_1 = dispenseEvents.Max<DispenseEvent>((Func<DispenseEvent, long>) (x => x.Event.ImpedanceEventTimestamp)) + 20L;
+        long val2 = dispenseEvents.Min<DispenseEvent>(x => x.Event.ImpedanceEventTimestamp) - 20L;
+        long val2_1 = dispenseEvents.Max<DispenseEvent>(x => x.Event.ImpedanceEventTimestamp) + 20L;
         val1 = Math.Min(val1, val2);
         num2 = Math.Max(num2, val2_1);
       }
@@ -290,7 +290,7 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
       foreach (DispenseEvent evt in dispenseEvents)
       {
         // Events are written over the noise baseline of 35000..36000 at their exact millisecond.
-        entries.First<ImpedanceEntry>((Func<ImpedanceEntry, bool>) (e => e.TimeStamp == evt.Event.ImpedanceEventTimestamp)).Impedance = evt.Event.ImpedanceValue;
+        entries.First<ImpedanceEntry>(e => e.TimeStamp == evt.Event.ImpedanceEventTimestamp).Impedance = evt.Event.ImpedanceValue;
       }
       return new ImpedanceMetricResponse()
       {
@@ -310,13 +310,13 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
       // The window is 80000..99999 ms, with one entry per millisecond.
       int durationMs = 80000 + rand.Next() % 20000;
       long impedanceStartTimestampMs = this.EpochMillisecondsFromDateTime(startTimeUtc);
-      long impedanceEndTimestampMs = impedanceStartTimestampMs + (long) durationMs;
+      long impedanceEndTimestampMs = impedanceStartTimestampMs + durationMs;
       // The window is widened to cover every event with a 20 ms margin, so the First lookup below
       // always has a match.
       if (dispenseEvents.Any<DispenseEvent>())
       {
-        long val1 = dispenseEvents.Min<DispenseEvent>((Func<DispenseEvent, long>) (x => x.Event.ImpedanceEventTimestamp)) - 20L;
-        long val2 = dispenseEvents.Max<DispenseEvent>((Func<DispenseEvent, long>) (x => x.Event.ImpedanceEventTimestamp)) + 20L;
+        long val1 = dispenseEvents.Min<DispenseEvent>(x => x.Event.ImpedanceEventTimestamp) - 20L;
+        long val2 = dispenseEvents.Max<DispenseEvent>(x => x.Event.ImpedanceEventTimestamp) + 20L;
         impedanceStartTimestampMs = Math.Min(impedanceStartTimestampMs, val1);
         impedanceEndTimestampMs = Math.Max(impedanceEndTimestampMs, val2);
       }
@@ -331,7 +331,7 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
       }
       foreach (DispenseEvent evt in dispenseEvents)
       {
-        entries.First<ImpedanceEntry>((Func<ImpedanceEntry, bool>) (e => e.TimeStamp == evt.Event.ImpedanceEventTimestamp)).Impedance = evt.Event.ImpedanceValue;
+        entries.First<ImpedanceEntry>(e => e.TimeStamp == evt.Event.ImpedanceEventTimestamp).Impedance = evt.Event.ImpedanceValue;
       }
       return new ImpedanceMetricResponse()
       {
@@ -359,27 +359,27 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
       int num3 = 17;
       // The span is 94040 ms, and integer division gives 94 s. At 17 samples per second, that
       // yields 1598 entries.
-      int count = (int) ((timestamp2 - timestamp1) / 1000L * (long) num3);
+      int count = (int) ((timestamp2 - timestamp1) / 1000L * num3);
       List<PumpPressureEntry> entries = new List<PumpPressureEntry>(count);
       for (int index = 0; index < count; ++index)
       {
         PumpPressureEntry pumpPressureEntry = new PumpPressureEntry()
         {
-          TimeStamp = timestamp1 + (long) index * (long) ((double) (1f / (float) num3) * 1000.0),
-          Pressure = -120f + (float) (rand.Next() % 100) / 1000f
+          TimeStamp = timestamp1 + index * (long) ((double) (1f / num3) * 1000.0),
+          Pressure = -120f + (rand.Next() % 100) / 1000f
         };
         entries.Add(pumpPressureEntry);
       }
       int num4 = 0;
       // The ramp covers the first min(count, 3000/17 = 176.47) entries, which is indices 0..176.
-      float num5 = Math.Min((float) entries.Count<PumpPressureEntry>(), (float) (3000 + num4) / (float) num3);
-      float num6 = num5 - (float) num4;
-      for (int index = num4; (double) index < (double) num5; ++index)
+      float num5 = Math.Min(entries.Count<PumpPressureEntry>(), (float) (3000 + num4) / num3);
+      float num6 = num5 - num4;
+      for (int index = num4; index < (double) num5; ++index)
       {
         // The pressure ramps from about 3.1 down to about -120 mbar before settling at the -120
         // baseline. For example, index 0 gives 3.8 - 123.8/176.47 ≈ 3.1.
-        entries[index].Pressure = 3.8f + -123.8f * (float) (index + 1) / num6;
-        entries[index].Pressure += (float) (rand.Next() % 100) / 1000f;
+        entries[index].Pressure = 3.8f + -123.8f * (index + 1) / num6;
+        entries[index].Pressure += (rand.Next() % 100) / 1000f;
       }
       // The final sample is pinned back to 3.8 mbar, which marks the end of the run.
       if (entries.Any<PumpPressureEntry>())
@@ -400,25 +400,25 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
       long timestamp1 = num1 - 20L;
       long timestamp2 = num2 + 20L;
       int num3 = 17;
-      int count = (int) ((timestamp2 - timestamp1) / 1000L * (long) num3);
+      int count = (int) ((timestamp2 - timestamp1) / 1000L * num3);
       List<PumpPressureEntry> entries = new List<PumpPressureEntry>(count);
       for (int index = 0; index < count; ++index)
       {
         PumpPressureEntry pumpPressureEntry = new PumpPressureEntry()
         {
-          TimeStamp = timestamp1 + (long) index * (long) ((double) (1f / (float) num3) * 1000.0),
-          Pressure = 12f + (float) (rand.Next() % 100) / 1000f
+          TimeStamp = timestamp1 + index * (long) ((double) (1f / num3) * 1000.0),
+          Pressure = 12f + (rand.Next() % 100) / 1000f
         };
         entries.Add(pumpPressureEntry);
       }
       int num4 = 0;
-      float num5 = Math.Min((float) entries.Count<PumpPressureEntry>(), (float) (3000 + num4) / (float) num3);
-      float num6 = num5 - (float) num4;
-      for (int index = num4; (double) index < (double) num5; ++index)
+      float num5 = Math.Min(entries.Count<PumpPressureEntry>(), (float) (3000 + num4) / num3);
+      float num6 = num5 - num4;
+      for (int index = num4; index < (double) num5; ++index)
       {
         // The pressure ramps up from about 3.85 to about 12 mbar over the first 177 samples.
-        entries[index].Pressure = 3.8f + 8.2f * (float) (index + 1) / num6;
-        entries[index].Pressure += (float) (rand.Next() % 100) / 1000f;
+        entries[index].Pressure = 3.8f + 8.2f * (index + 1) / num6;
+        entries[index].Pressure += (rand.Next() % 100) / 1000f;
       }
       // As with aspirate, the last sample returns to 3.8 mbar.
       if (entries.Any<PumpPressureEntry>())
@@ -441,7 +441,7 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
         if (cancellationToken.IsCancellationRequested)
         {
           str = "Is Cancellation Requested right away.";
-          SingleCellProviderMock._logger.Info((object) str);
+          SingleCellProviderMock._logger.Info(str);
           throw new TaskCanceledException(str);
         }
         await Task.Delay(new TimeSpan(0, 0, 0, 1), cancellationToken);
@@ -485,7 +485,7 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
       if (cancellationToken.IsCancellationRequested)
       {
         str = "Is Cancellation Requested right away.";
-        SingleCellProviderMock._logger.Info((object) str);
+        SingleCellProviderMock._logger.Info(str);
         this.SetIdle(false);
         throw new TaskCanceledException(str);
       }
@@ -560,7 +560,7 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
             // A configured result applies only when its Attempt value equals the current attempt
             // number for that well. This lets calibration values script a different outcome for
             // the first, second and later tries.
-            MockedWellResult mockedWellResult = this._values.SingleCell.SingleCellMockResult.MockedWellResults.FirstOrDefault<MockedWellResult>((Func<MockedWellResult, bool>) (x => x.Row == wellRow && x.Column == wellColumn && x.Attempt == this._currentAttempt));
+            MockedWellResult mockedWellResult = this._values.SingleCell.SingleCellMockResult.MockedWellResults.FirstOrDefault<MockedWellResult>(x => x.Row == wellRow && x.Column == wellColumn && x.Attempt == this._currentAttempt);
             if (mockedWellResult != null)
             {
               foundWell = true;
@@ -576,7 +576,7 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
         if (cancellationToken.IsCancellationRequested)
         {
           string str = "Is Cancellation Requested right away.";
-          SingleCellProviderMock._logger.Info((object) str);
+          SingleCellProviderMock._logger.Info(str);
           throw new TaskCanceledException(str);
         }
         if (foundWell)
@@ -705,7 +705,7 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
       }
       // Reached for any failure kind without a case above, including LowPressureResponse and any
       // configured failure other than the two impedance responses.
-      throw new NotImplementedException(string.Format("Not implemented DispenseFailureType: {0}", (object) dispenseFailureType));
+      throw new NotImplementedException(string.Format("Not implemented DispenseFailureType: {0}", dispenseFailureType));
     }
 
     public async Task<LogMessageMetricResponse> GetProtocolLogDataAsync(
@@ -745,7 +745,7 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
       {
         foreach (DispenseEvent dispenseEvent in dispenseEvents)
         {
-          entries.Add(new LogMessageEntry(num7, string.Format("Real Impedance Event, Timestamp = {0}, ", (object) dispenseEvent.Event.ImpedanceEventTimestamp) + string.Format("Value: {0}", (object) dispenseEvent.Event.ImpedanceValue)));
+          entries.Add(new LogMessageEntry(num7, string.Format("Real Impedance Event, Timestamp = {0}, ", dispenseEvent.Event.ImpedanceEventTimestamp) + string.Format("Value: {0}", dispenseEvent.Event.ImpedanceValue)));
           // Event lines are spaced 2 ms apart after the eight header lines, which sit 10 ms apart.
           num7 += 2L;
         }
@@ -754,7 +754,7 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
       // at the latest impedance timestamp.
       long num8 = epoch + 90000L;
       if (dispenseEvents != null && dispenseEvents.Any<DispenseEvent>())
-        num8 = dispenseEvents.Max<DispenseEvent>((Func<DispenseEvent, long>) (x => x.Event.ImpedanceEventTimestamp));
+        num8 = dispenseEvents.Max<DispenseEvent>(x => x.Event.ImpedanceEventTimestamp);
       long timestamp1 = num8;
       entries.Add(new LogMessageEntry(timestamp1, "syncedTimestamp"));
       long num9 = timestamp1 + 55L;
@@ -815,7 +815,7 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
       {
         foreach (DispenseEvent dispenseEvent in dispenseEvents)
         {
-          entries.Add(new LogMessageEntry(num8, string.Format("Real Impedance Event, Timestamp = {0}, ", (object) dispenseEvent.Event.ImpedanceEventTimestamp) + string.Format("Value: {0}", (object) dispenseEvent.Event.ImpedanceValue)));
+          entries.Add(new LogMessageEntry(num8, string.Format("Real Impedance Event, Timestamp = {0}, ", dispenseEvent.Event.ImpedanceEventTimestamp) + string.Format("Value: {0}", dispenseEvent.Event.ImpedanceValue)));
           num8 += 2L;
         }
       }
@@ -823,7 +823,7 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
       // The aspirate log anchors on the latest cell dispense timestamp, while the dispense log uses the
       // impedance timestamp.
       if (dispenseEvents != null && dispenseEvents.Any<DispenseEvent>())
-        num9 = dispenseEvents.Max<DispenseEvent>((Func<DispenseEvent, long>) (x => x.CellDispenseTimestamp));
+        num9 = dispenseEvents.Max<DispenseEvent>(x => x.CellDispenseTimestamp);
       long timestamp1 = num9;
       entries.Add(new LogMessageEntry(timestamp1, "Sync Time Stamp"));
       long num10 = timestamp1 + 55L;
