@@ -75,12 +75,12 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
       int numTrials,
       double steepness)
     {
-      double num1 = 0.0;
+      double sum = 0.0;
       Random random = new Random();
       for (int index = 1; index <= numTrials; ++index)
-        num1 += Math.Pow(random.NextDouble(), steepness);
-      double num2 = num1 / numTrials;
-      return (maxValue - minValue) * num2 + minValue;
+        sum += Math.Pow(random.NextDouble(), steepness);
+      double mean = sum / numTrials;
+      return (maxValue - minValue) * mean + minValue;
     }
 
     private void SetIdle(bool b)
@@ -131,13 +131,13 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
       CancellationToken cancellationToken)
     {
       this.SetIdle(true);
-      string str;
+      string message;
       if (cancellationToken.IsCancellationRequested)
       {
-        str = "Is Cancellation Requested right away.";
-        SingleCellProviderMock._logger.Info(str);
+        message = "Is Cancellation Requested right away.";
+        SingleCellProviderMock._logger.Info(message);
         this.SetIdle(false);
-        throw new TaskCanceledException(str);
+        throw new TaskCanceledException(message);
       }
       if (!dispenseTimeSeconds.HasValue)
         dispenseTimeSeconds = new float?(60);
@@ -156,10 +156,10 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
       DateTime utcNow = DateTime.UtcNow;
       Random random = new Random();
       List<ImpedanceEvent> impedanceEvents = new List<ImpedanceEvent>();
-      int num1 = random.Next(50) + 15;
+      int eventCount = random.Next(50) + 15;
       long epoch = this.EpochMillisecondsFromDateTime(utcNow);
       ImpedanceEvent impedanceEvent;
-      for (int index = 0; index < num1; ++index)
+      for (int index = 0; index < eventCount; ++index)
       {
         impedanceEvent = new ImpedanceEvent(epoch, random.Next(1000));
         impedanceEvents.Add(impedanceEvent);
@@ -171,7 +171,7 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
 
     private void CreateFakeDispenseCompletedEvents(DispenseEventResponse result)
     {
-      long num1 = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+      long imageEpochTimestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
       // The configured path is used as a directory for the JPEG files. It is created on first use.
       if (!Directory.Exists(this.MockedSingleCellStageCameraFilePath))
         Directory.CreateDirectory(this.MockedSingleCellStageCameraFilePath);
@@ -183,12 +183,12 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
         if (File.GetCreationTimeUtc(file) < tooOld)
           File.Delete(file);
       }
-      List<string> fakeStageCameraImages = this.CreateFakeStageCameraImages("/" + Environment.MachineName + "/stage-camera/photos/", this.MockedSingleCellStageCameraFilePath ?? string.Empty, num1, 9);
+      List<string> fakeStageCameraImages = this.CreateFakeStageCameraImages("/" + Environment.MachineName + "/stage-camera/photos/", this.MockedSingleCellStageCameraFilePath ?? string.Empty, imageEpochTimestamp, 9);
       // Image resources are stamped with an expiry seven days ahead, matching the cleanup age
       // above.
-      long num2 = (DateTimeOffset.UtcNow + this._maxImageAge).ToUnixTimeMilliseconds();
+      long expiration = (DateTimeOffset.UtcNow + this._maxImageAge).ToUnixTimeMilliseconds();
       foreach (string image in fakeStageCameraImages)
-        result.Images.Add(new SingleCellDetectionImageResource(num2, image));
+        result.Images.Add(new SingleCellDetectionImageResource(expiration, image));
     }
 
     public List<string> CreateFakeStageCameraImages(
@@ -198,19 +198,19 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
       int numImages)
     {
       List<string> fakeStageCameraImages = new List<string>();
-      for (int index1 = 0; index1 < numImages; ++index1)
+      for (int imageIndex = 0; imageIndex < numImages; ++imageIndex)
       {
         Font font = new Font("Consolas", 18f);
         DateTime dateTime = SingleCellProvider.ConvertEpochToUTC(imageEpochTimestamp);
-        Image toDrawImage = this.DrawText("TIMESTAMP ms (from 0): " + Environment.NewLine + string.Format("{0} ms{1}", imageEpochTimestamp, Environment.NewLine) + string.Format("image index: {0}; range is [{1},{2})", index1, 0, numImages - 1), dateTime, font, Color.White, Color.Black, 2028, 480);
+        Image toDrawImage = this.DrawText("TIMESTAMP ms (from 0): " + Environment.NewLine + string.Format("{0} ms{1}", imageEpochTimestamp, Environment.NewLine) + string.Format("image index: {0}; range is [{1},{2})", imageIndex, 0, numImages - 1), dateTime, font, Color.White, Color.Black, 2028, 480);
         // File names combine the timestamp and the loop index. A second call in the same
         // millisecond overwrites the earlier images.
-        string oneImageFileName = string.Format("my_stage_camera-{0}_attempt_{1}.jpg", imageEpochTimestamp, index1);
-        string str1 = hardDrivePath + "/" + oneImageFileName;
-        toDrawImage.Save(str1, ImageFormat.Jpeg);
+        string oneImageFileName = string.Format("my_stage_camera-{0}_attempt_{1}.jpg", imageEpochTimestamp, imageIndex);
+        string imageFilePath = hardDrivePath + "/" + oneImageFileName;
+        toDrawImage.Save(imageFilePath, ImageFormat.Jpeg);
         toDrawImage.Dispose();
-        string str2 = urlPath + "/" + oneImageFileName;
-        fakeStageCameraImages.Add(str2);
+        string imageUrl = urlPath + "/" + oneImageFileName;
+        fakeStageCameraImages.Add(imageUrl);
       }
       return fakeStageCameraImages;
     }
@@ -226,8 +226,8 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
     {
       using (Bitmap image = new Bitmap(1, 1))
       {
-        using (Graphics position = Graphics.FromImage(image))
-          position.MeasureString(text, font);
+        using (Graphics measureGraphics = Graphics.FromImage(image))
+          measureGraphics.MeasureString(text, font);
       }
       // The bitmap is portrait: 480 wide by 2028 high. The Bitmap constructor takes width first.
       Bitmap toDrawImage = new Bitmap(shorterLen, longerLen);
@@ -237,9 +237,9 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
         using (SolidBrush solidBrush = new SolidBrush(textColor))
         {
           graphics.DrawString(string.Format("Uploaded at {0} utc", timestampUtc), font, solidBrush, 0.0f, 0.0f);
-          int num = Math.Max(longerLen, shorterLen);
+          int longerSide = Math.Max(longerLen, shorterLen);
           // The text starts at half the longer side, which is y = 1014 for the default size.
-          graphics.DrawString(text, font, solidBrush, 0.0f, num / 2);
+          graphics.DrawString(text, font, solidBrush, 0.0f, longerSide / 2);
           graphics.Save();
         }
       }
@@ -266,19 +266,19 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
       List<ImpedanceEntry> entries = new List<ImpedanceEntry>();
       // The window is 80000..99999 ms, with one entry per millisecond, so a call builds roughly
       // 80k to 100k entries.
-      int num1 = 80000 + rand.Next() % 20000;
-      long val1 = this.EpochMillisecondsFromDateTime(startTimeUtc);
-      long num2 = val1 + num1;
+      int durationMs = 80000 + rand.Next() % 20000;
+      long impedanceStartTimestampMs = this.EpochMillisecondsFromDateTime(startTimeUtc);
+      long impedanceEndTimestampMs = impedanceStartTimestampMs + durationMs;
       // The window is widened to 20 ms before the earliest event and 20 ms after the latest. This
       // ensures every event timestamp has a matching entry, so First below finds one.
       if (dispenseEvents.Any<DispenseEvent>())
       {
-        long val2 = dispenseEvents.Min<DispenseEvent>(x => x.Event.ImpedanceEventTimestamp) - 20L;
-        long val2_1 = dispenseEvents.Max<DispenseEvent>(x => x.Event.ImpedanceEventTimestamp) + 20L;
-        val1 = Math.Min(val1, val2);
-        num2 = Math.Max(num2, val2_1);
+        long eventsStartMs = dispenseEvents.Min<DispenseEvent>(x => x.Event.ImpedanceEventTimestamp) - 20L;
+        long eventsEndMs = dispenseEvents.Max<DispenseEvent>(x => x.Event.ImpedanceEventTimestamp) + 20L;
+        impedanceStartTimestampMs = Math.Min(impedanceStartTimestampMs, eventsStartMs);
+        impedanceEndTimestampMs = Math.Max(impedanceEndTimestampMs, eventsEndMs);
       }
-      for (long index = val1; index < num2; ++index)
+      for (long index = impedanceStartTimestampMs; index < impedanceEndTimestampMs; ++index)
       {
         ImpedanceEntry impedanceEntry = new ImpedanceEntry()
         {
@@ -315,10 +315,10 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
       // always has a match.
       if (dispenseEvents.Any<DispenseEvent>())
       {
-        long val1 = dispenseEvents.Min<DispenseEvent>(x => x.Event.ImpedanceEventTimestamp) - 20L;
-        long val2 = dispenseEvents.Max<DispenseEvent>(x => x.Event.ImpedanceEventTimestamp) + 20L;
-        impedanceStartTimestampMs = Math.Min(impedanceStartTimestampMs, val1);
-        impedanceEndTimestampMs = Math.Max(impedanceEndTimestampMs, val2);
+        long eventsStartMs = dispenseEvents.Min<DispenseEvent>(x => x.Event.ImpedanceEventTimestamp) - 20L;
+        long eventsEndMs = dispenseEvents.Max<DispenseEvent>(x => x.Event.ImpedanceEventTimestamp) + 20L;
+        impedanceStartTimestampMs = Math.Min(impedanceStartTimestampMs, eventsStartMs);
+        impedanceEndTimestampMs = Math.Max(impedanceEndTimestampMs, eventsEndMs);
       }
       for (long x = impedanceStartTimestampMs; x < impedanceEndTimestampMs; ++x)
       {
@@ -352,33 +352,33 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
       DateTime startTimeUtc)
     {
       Random rand = new Random();
-      long num1 = this.EpochMillisecondsFromDateTime(startTimeUtc);
-      long num2 = num1 + 94000L;
-      long timestamp1 = num1 - 20L;
-      long timestamp2 = num2 + 20L;
-      int num3 = 17;
+      long startMs = this.EpochMillisecondsFromDateTime(startTimeUtc);
+      long endMs = startMs + 94000L;
+      long windowStartMs = startMs - 20L;
+      long windowEndMs = endMs + 20L;
+      int samplesPerSecond = 17;
       // The span is 94040 ms, and integer division gives 94 s. At 17 samples per second, that
       // yields 1598 entries.
-      int count = (int) ((timestamp2 - timestamp1) / 1000L * num3);
+      int count = (int) ((windowEndMs - windowStartMs) / 1000L * samplesPerSecond);
       List<PumpPressureEntry> entries = new List<PumpPressureEntry>(count);
       for (int index = 0; index < count; ++index)
       {
         PumpPressureEntry pumpPressureEntry = new PumpPressureEntry()
         {
-          TimeStamp = timestamp1 + index * (long) ((double) (1f / num3) * 1000.0),
+          TimeStamp = windowStartMs + index * (long) ((double) (1f / samplesPerSecond) * 1000.0),
           Pressure = -120f + (rand.Next() % 100) / 1000f
         };
         entries.Add(pumpPressureEntry);
       }
-      int num4 = 0;
+      int rampStartIndex = 0;
       // The ramp covers the first min(count, 3000/17 = 176.47) entries, which is indices 0..176.
-      float num5 = Math.Min(entries.Count<PumpPressureEntry>(), (float) (3000 + num4) / num3);
-      float num6 = num5 - num4;
-      for (int index = num4; index < (double) num5; ++index)
+      float rampEnd = Math.Min(entries.Count<PumpPressureEntry>(), (float) (3000 + rampStartIndex) / samplesPerSecond);
+      float rampLength = rampEnd - rampStartIndex;
+      for (int index = rampStartIndex; index < (double) rampEnd; ++index)
       {
         // The pressure ramps from about 3.1 down to about -120 mbar before settling at the -120
         // baseline. For example, index 0 gives 3.8 - 123.8/176.47 ≈ 3.1.
-        entries[index].Pressure = 3.8f + -123.8f * (index + 1) / num6;
+        entries[index].Pressure = 3.8f + -123.8f * (index + 1) / rampLength;
         entries[index].Pressure += (rand.Next() % 100) / 1000f;
       }
       // The final sample is pinned back to 3.8 mbar, which marks the end of the run.
@@ -395,29 +395,29 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
       DateTime startTimeUtc)
     {
       Random rand = new Random();
-      long num1 = this.EpochMillisecondsFromDateTime(startTimeUtc);
-      long num2 = num1 + 94000L;
-      long timestamp1 = num1 - 20L;
-      long timestamp2 = num2 + 20L;
-      int num3 = 17;
-      int count = (int) ((timestamp2 - timestamp1) / 1000L * num3);
+      long startMs = this.EpochMillisecondsFromDateTime(startTimeUtc);
+      long endMs = startMs + 94000L;
+      long windowStartMs = startMs - 20L;
+      long windowEndMs = endMs + 20L;
+      int samplesPerSecond = 17;
+      int count = (int) ((windowEndMs - windowStartMs) / 1000L * samplesPerSecond);
       List<PumpPressureEntry> entries = new List<PumpPressureEntry>(count);
       for (int index = 0; index < count; ++index)
       {
         PumpPressureEntry pumpPressureEntry = new PumpPressureEntry()
         {
-          TimeStamp = timestamp1 + index * (long) ((double) (1f / num3) * 1000.0),
+          TimeStamp = windowStartMs + index * (long) ((double) (1f / samplesPerSecond) * 1000.0),
           Pressure = 12f + (rand.Next() % 100) / 1000f
         };
         entries.Add(pumpPressureEntry);
       }
-      int num4 = 0;
-      float num5 = Math.Min(entries.Count<PumpPressureEntry>(), (float) (3000 + num4) / num3);
-      float num6 = num5 - num4;
-      for (int index = num4; index < (double) num5; ++index)
+      int rampStartIndex = 0;
+      float rampEnd = Math.Min(entries.Count<PumpPressureEntry>(), (float) (3000 + rampStartIndex) / samplesPerSecond);
+      float rampLength = rampEnd - rampStartIndex;
+      for (int index = rampStartIndex; index < (double) rampEnd; ++index)
       {
         // The pressure ramps up from about 3.85 to about 12 mbar over the first 177 samples.
-        entries[index].Pressure = 3.8f + 8.2f * (index + 1) / num6;
+        entries[index].Pressure = 3.8f + 8.2f * (index + 1) / rampLength;
         entries[index].Pressure += (rand.Next() % 100) / 1000f;
       }
       // As with aspirate, the last sample returns to 3.8 mbar.
@@ -435,19 +435,18 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
       float pressureMillibar)
     {
       this.SetIdle(true);
-      string str;
+      string message;
       try
       {
         if (cancellationToken.IsCancellationRequested)
         {
-          str = "Is Cancellation Requested right away.";
-          SingleCellProviderMock._logger.Info(str);
-          throw new TaskCanceledException(str);
+          message = "Is Cancellation Requested right away.";
+          SingleCellProviderMock._logger.Info(message);
+          throw new TaskCanceledException(message);
         }
         await Task.Delay(new TimeSpan(0, 0, 0, 1), cancellationToken);
-        bool flag = true;
         this.SetIdle(false);
-        return flag;
+        return true;
       }
       finally
       {
@@ -481,13 +480,13 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
       float holdingPressureMbar)
     {
       this.SetIdle(true);
-      string str;
+      string message;
       if (cancellationToken.IsCancellationRequested)
       {
-        str = "Is Cancellation Requested right away.";
-        SingleCellProviderMock._logger.Info(str);
+        message = "Is Cancellation Requested right away.";
+        SingleCellProviderMock._logger.Info(message);
         this.SetIdle(false);
-        throw new TaskCanceledException(str);
+        throw new TaskCanceledException(message);
       }
       // The thresholds and event count are stored only after the delay. A cancelled call leaves
       // the previous values in place.
@@ -575,9 +574,9 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
         this.SetIdle(true);
         if (cancellationToken.IsCancellationRequested)
         {
-          string str = "Is Cancellation Requested right away.";
-          SingleCellProviderMock._logger.Info(str);
-          throw new TaskCanceledException(str);
+          string message = "Is Cancellation Requested right away.";
+          SingleCellProviderMock._logger.Info(message);
+          throw new TaskCanceledException(message);
         }
         if (foundWell)
         {
@@ -606,7 +605,7 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
         // A null NumberOfEvents makes the lifted comparison false, so no events are produced. When
         // events are produced, both thresholds must already be set, because .Value is read on
         // them.
-        for (int num3 = 0; num3 < this.NumberOfEvents; ++num3)
+        for (int eventIndex = 0; eventIndex < this.NumberOfEvents; ++eventIndex)
         {
           long epoch = this.EpochMillisecondsFromDateTime(DateTime.UtcNow);
           // The single-cell impedance falls in [lower, upper). Upper must be greater than lower,
@@ -648,8 +647,8 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
         switch (dispenseFailureType.GetValueOrDefault())
         {
           case DispenseFailureType.HighImpedanceResponse:
-            int num6 = 0;
-            while (num6 < this.NumberOfEvents.Value)
+            int eventsAdded = 0;
+            while (eventsAdded < this.NumberOfEvents.Value)
             {
               long epoch = this.EpochMillisecondsFromDateTime(DateTime.UtcNow);
               long timestamp = epoch - 3L;
@@ -667,7 +666,7 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
                 DispenseEvent eventData = new DispenseEvent(CellState.BAD_UNCERTAIN, new ImpedanceEvent(epoch, this.UpperEventThreshold.Value + 1 + rand.Next() % (65530 - this.UpperEventThreshold.Value)), timestamp);
                 eventsList.Add(eventData);
               }
-              ++num6;
+              ++eventsAdded;
             }
             DispenseEventResponse resultHiZ = new DispenseEventResponse()
             {
@@ -682,7 +681,7 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
             // The event count is deliberately one above or one below the requested number, never
             // going below 0. For example, with 1 requested, it gives 2 or 0.
             int eventCount = rand.Next() % 2 == 0 ? this.NumberOfEvents.Value + 1 : Math.Max(0, this.NumberOfEvents.Value - 1);
-            for (int desiredPopulation = 0; desiredPopulation < eventCount; ++desiredPopulation)
+            for (int eventIndex = 0; eventIndex < eventCount; ++eventIndex)
             {
               long epoch = this.EpochMillisecondsFromDateTime(DateTime.UtcNow);
               long timeStamp = epoch - 3L;
@@ -726,61 +725,61 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
       List<LogMessageEntry> entries = new List<LogMessageEntry>(21);
       long timestamp = epoch;
       entries.Add(new LogMessageEntry(timestamp, "Message Read Failed"));
-      long num1 = timestamp + 10L;
-      entries.Add(new LogMessageEntry(num1, "Pressure Data"));
-      long num2 = num1 + 10L;
-      entries.Add(new LogMessageEntry(num2, "Last Pressure Sync Time Stamp"));
-      long tmp2 = num2 + 10L;
-      entries.Add(new LogMessageEntry(tmp2, "Last Sample index"));
-      long num3 = tmp2 + 10L;
-      entries.Add(new LogMessageEntry(num3, "Buffer index"));
-      long num4 = num3 + 10L;
-      entries.Add(new LogMessageEntry(num4, "finalIndex"));
-      long num5 = num4 + 10L;
-      entries.Add(new LogMessageEntry(num5, "heartbeat"));
-      long num6 = num5 + 10L;
-      entries.Add(new LogMessageEntry(num6, "syncTimestamp"));
-      long num7 = num6 + 10L;
+      long pressureDataAt = timestamp + 10L;
+      entries.Add(new LogMessageEntry(pressureDataAt, "Pressure Data"));
+      long lastPressureSyncAt = pressureDataAt + 10L;
+      entries.Add(new LogMessageEntry(lastPressureSyncAt, "Last Pressure Sync Time Stamp"));
+      long lastSampleIndexAt = lastPressureSyncAt + 10L;
+      entries.Add(new LogMessageEntry(lastSampleIndexAt, "Last Sample index"));
+      long bufferIndexAt = lastSampleIndexAt + 10L;
+      entries.Add(new LogMessageEntry(bufferIndexAt, "Buffer index"));
+      long finalIndexAt = bufferIndexAt + 10L;
+      entries.Add(new LogMessageEntry(finalIndexAt, "finalIndex"));
+      long heartbeatAt = finalIndexAt + 10L;
+      entries.Add(new LogMessageEntry(heartbeatAt, "heartbeat"));
+      long syncTimestampAt = heartbeatAt + 10L;
+      entries.Add(new LogMessageEntry(syncTimestampAt, "syncTimestamp"));
+      long eventAt = syncTimestampAt + 10L;
       if (dispenseEvents != null && dispenseEvents.Any<DispenseEvent>())
       {
         foreach (DispenseEvent dispenseEvent in dispenseEvents)
         {
-          entries.Add(new LogMessageEntry(num7, string.Format("Real Impedance Event, Timestamp = {0}, ", dispenseEvent.Event.ImpedanceEventTimestamp) + string.Format("Value: {0}", dispenseEvent.Event.ImpedanceValue)));
+          entries.Add(new LogMessageEntry(eventAt, string.Format("Real Impedance Event, Timestamp = {0}, ", dispenseEvent.Event.ImpedanceEventTimestamp) + string.Format("Value: {0}", dispenseEvent.Event.ImpedanceValue)));
           // Event lines are spaced 2 ms apart after the eight header lines, which sit 10 ms apart.
-          num7 += 2L;
+          eventAt += 2L;
         }
       }
       // Without events, the second log block starts 90 s after the start time. Otherwise it starts
       // at the latest impedance timestamp.
-      long num8 = epoch + 90000L;
+      long secondBlockStart = epoch + 90000L;
       if (dispenseEvents != null && dispenseEvents.Any<DispenseEvent>())
-        num8 = dispenseEvents.Max<DispenseEvent>(x => x.Event.ImpedanceEventTimestamp);
-      long timestamp1 = num8;
-      entries.Add(new LogMessageEntry(timestamp1, "syncedTimestamp"));
-      long num9 = timestamp1 + 55L;
-      entries.Add(new LogMessageEntry(num9, "Signal Raw: Rows: Impedance Magnitude,Impedance Measurement Phase, Pressure Pascal"));
-      long num10 = num9 + 10L;
-      entries.Add(new LogMessageEntry(num10, "Physical Raw, Count of samples:"));
-      long num11 = num10 + 10L;
-      entries.Add(new LogMessageEntry(num11, "35193.7,0.0"));
-      long num12 = num11 + 10L;
-      entries.Add(new LogMessageEntry(num12, "Pressure Data"));
-      long num13 = num12 + 10L;
-      entries.Add(new LogMessageEntry(num13, "Last Sample index"));
-      long num14 = num13 + 10L;
-      entries.Add(new LogMessageEntry(num14, "Buffer index"));
-      long num15 = num14 + 10L;
-      entries.Add(new LogMessageEntry(num15, "finalIndex"));
-      long num16 = num15 + 10L;
-      entries.Add(new LogMessageEntry(num16, "heartbeat"));
-      long num17 = num16 + 10L;
-      entries.Add(new LogMessageEntry(num17, "syncTimestamp"));
-      long num18 = num17 + 128L;
-      entries.Add(new LogMessageEntry(num18, "Dispensing - No Reports"));
-      long num19 = num18 + 10L;
-      entries.Add(new LogMessageEntry(num19, "dispense check extremes"));
-      long timestamp2 = num19 + 10L;
-      entries.Add(new LogMessageEntry(timestamp2, "Dispensing - no issues"));
+        secondBlockStart = dispenseEvents.Max<DispenseEvent>(x => x.Event.ImpedanceEventTimestamp);
+      long syncedTimestampAt = secondBlockStart;
+      entries.Add(new LogMessageEntry(syncedTimestampAt, "syncedTimestamp"));
+      long signalRawAt = syncedTimestampAt + 55L;
+      entries.Add(new LogMessageEntry(signalRawAt, "Signal Raw: Rows: Impedance Magnitude,Impedance Measurement Phase, Pressure Pascal"));
+      long physicalRawAt = signalRawAt + 10L;
+      entries.Add(new LogMessageEntry(physicalRawAt, "Physical Raw, Count of samples:"));
+      long rawValuesAt = physicalRawAt + 10L;
+      entries.Add(new LogMessageEntry(rawValuesAt, "35193.7,0.0"));
+      long secondPressureDataAt = rawValuesAt + 10L;
+      entries.Add(new LogMessageEntry(secondPressureDataAt, "Pressure Data"));
+      long secondLastSampleIndexAt = secondPressureDataAt + 10L;
+      entries.Add(new LogMessageEntry(secondLastSampleIndexAt, "Last Sample index"));
+      long secondBufferIndexAt = secondLastSampleIndexAt + 10L;
+      entries.Add(new LogMessageEntry(secondBufferIndexAt, "Buffer index"));
+      long secondFinalIndexAt = secondBufferIndexAt + 10L;
+      entries.Add(new LogMessageEntry(secondFinalIndexAt, "finalIndex"));
+      long secondHeartbeatAt = secondFinalIndexAt + 10L;
+      entries.Add(new LogMessageEntry(secondHeartbeatAt, "heartbeat"));
+      long secondSyncTimestampAt = secondHeartbeatAt + 10L;
+      entries.Add(new LogMessageEntry(secondSyncTimestampAt, "syncTimestamp"));
+      long noReportsAt = secondSyncTimestampAt + 128L;
+      entries.Add(new LogMessageEntry(noReportsAt, "Dispensing - No Reports"));
+      long extremesCheckAt = noReportsAt + 10L;
+      entries.Add(new LogMessageEntry(extremesCheckAt, "dispense check extremes"));
+      long noIssuesAt = extremesCheckAt + 10L;
+      entries.Add(new LogMessageEntry(noIssuesAt, "Dispensing - no issues"));
       return new LogMessageMetricResponse()
       {
         Entries = entries
@@ -796,60 +795,60 @@ namespace BioAssemblyBot.Core.SingleCell.Mock
       List<LogMessageEntry> entries = new List<LogMessageEntry>();
       long timestamp = epoch;
       entries.Add(new LogMessageEntry(timestamp, "Aspirate Initial Check"));
-      long num1 = timestamp + 10L;
-      entries.Add(new LogMessageEntry(num1, "Pressure Data"));
-      long num2 = num1 + 10L;
-      entries.Add(new LogMessageEntry(num2, "Last Pressure Sync Time Stamp"));
-      long num3 = num2 + 10L;
-      entries.Add(new LogMessageEntry(num3, "Last Sample index"));
-      long num4 = num3 + 10L;
-      entries.Add(new LogMessageEntry(num4, "Buffer index"));
-      long num5 = num4 + 10L;
-      entries.Add(new LogMessageEntry(num5, "Final index"));
-      long num6 = num5 + 10L;
-      entries.Add(new LogMessageEntry(num6, "heartbeat"));
-      long num7 = num6 + 10L;
-      entries.Add(new LogMessageEntry(num7, "syncTime"));
-      long num8 = num7 + 10L;
+      long pressureDataAt = timestamp + 10L;
+      entries.Add(new LogMessageEntry(pressureDataAt, "Pressure Data"));
+      long lastPressureSyncAt = pressureDataAt + 10L;
+      entries.Add(new LogMessageEntry(lastPressureSyncAt, "Last Pressure Sync Time Stamp"));
+      long lastSampleIndexAt = lastPressureSyncAt + 10L;
+      entries.Add(new LogMessageEntry(lastSampleIndexAt, "Last Sample index"));
+      long bufferIndexAt = lastSampleIndexAt + 10L;
+      entries.Add(new LogMessageEntry(bufferIndexAt, "Buffer index"));
+      long finalIndexAt = bufferIndexAt + 10L;
+      entries.Add(new LogMessageEntry(finalIndexAt, "Final index"));
+      long heartbeatAt = finalIndexAt + 10L;
+      entries.Add(new LogMessageEntry(heartbeatAt, "heartbeat"));
+      long syncTimeAt = heartbeatAt + 10L;
+      entries.Add(new LogMessageEntry(syncTimeAt, "syncTime"));
+      long eventAt = syncTimeAt + 10L;
       if (dispenseEvents != null && dispenseEvents.Any<DispenseEvent>())
       {
         foreach (DispenseEvent dispenseEvent in dispenseEvents)
         {
-          entries.Add(new LogMessageEntry(num8, string.Format("Real Impedance Event, Timestamp = {0}, ", dispenseEvent.Event.ImpedanceEventTimestamp) + string.Format("Value: {0}", dispenseEvent.Event.ImpedanceValue)));
-          num8 += 2L;
+          entries.Add(new LogMessageEntry(eventAt, string.Format("Real Impedance Event, Timestamp = {0}, ", dispenseEvent.Event.ImpedanceEventTimestamp) + string.Format("Value: {0}", dispenseEvent.Event.ImpedanceValue)));
+          eventAt += 2L;
         }
       }
-      long num9 = epoch + 90000L;
+      long secondBlockStart = epoch + 90000L;
       // The aspirate log anchors on the latest cell dispense timestamp, while the dispense log uses the
       // impedance timestamp.
       if (dispenseEvents != null && dispenseEvents.Any<DispenseEvent>())
-        num9 = dispenseEvents.Max<DispenseEvent>(x => x.CellDispenseTimestamp);
-      long timestamp1 = num9;
-      entries.Add(new LogMessageEntry(timestamp1, "Sync Time Stamp"));
-      long num10 = timestamp1 + 55L;
-      entries.Add(new LogMessageEntry(num10, "Signal Raw: Rows: Impedance Magnitude,Impedance Measurement Phase, Pressure Pascal"));
-      long num11 = num10 + 10L;
-      entries.Add(new LogMessageEntry(num11, "values=35193.7,0.0, 13232.2"));
-      long num12 = num11 + 10L;
-      entries.Add(new LogMessageEntry(num12, "35193.7,0.0"));
-      long num13 = num12 + 10L;
-      entries.Add(new LogMessageEntry(num13, "Pressure Data"));
-      long num14 = num13 + 10L;
-      entries.Add(new LogMessageEntry(num14, "Last Sample index"));
-      long num15 = num14 + 10L;
-      entries.Add(new LogMessageEntry(num15, "Buffer index"));
-      long num16 = num15 + 10L;
-      entries.Add(new LogMessageEntry(num16, "Final index"));
-      long num17 = num16 + 10L;
-      entries.Add(new LogMessageEntry(num17, "heartbeat"));
-      long num18 = num17 + 10L;
-      entries.Add(new LogMessageEntry(num18, "syncTime"));
-      long num19 = num18 + 128L;
-      entries.Add(new LogMessageEntry(num19, "TRY TO GET PRESSURE SAMPLES"));
-      long num20 = num19 + 10L;
-      entries.Add(new LogMessageEntry(num20, "TRY TO GET Signal SAMPLES"));
-      long num21 = num20 + 10L;
-      entries.Add(new LogMessageEntry(num21, "Aspirate Success"));
+        secondBlockStart = dispenseEvents.Max<DispenseEvent>(x => x.CellDispenseTimestamp);
+      long secondBlockSyncAt = secondBlockStart;
+      entries.Add(new LogMessageEntry(secondBlockSyncAt, "Sync Time Stamp"));
+      long signalRawAt = secondBlockSyncAt + 55L;
+      entries.Add(new LogMessageEntry(signalRawAt, "Signal Raw: Rows: Impedance Magnitude,Impedance Measurement Phase, Pressure Pascal"));
+      long valuesAt = signalRawAt + 10L;
+      entries.Add(new LogMessageEntry(valuesAt, "values=35193.7,0.0, 13232.2"));
+      long rawValuesAt = valuesAt + 10L;
+      entries.Add(new LogMessageEntry(rawValuesAt, "35193.7,0.0"));
+      long secondPressureDataAt = rawValuesAt + 10L;
+      entries.Add(new LogMessageEntry(secondPressureDataAt, "Pressure Data"));
+      long secondLastSampleIndexAt = secondPressureDataAt + 10L;
+      entries.Add(new LogMessageEntry(secondLastSampleIndexAt, "Last Sample index"));
+      long secondBufferIndexAt = secondLastSampleIndexAt + 10L;
+      entries.Add(new LogMessageEntry(secondBufferIndexAt, "Buffer index"));
+      long secondFinalIndexAt = secondBufferIndexAt + 10L;
+      entries.Add(new LogMessageEntry(secondFinalIndexAt, "Final index"));
+      long secondHeartbeatAt = secondFinalIndexAt + 10L;
+      entries.Add(new LogMessageEntry(secondHeartbeatAt, "heartbeat"));
+      long secondSyncTimeAt = secondHeartbeatAt + 10L;
+      entries.Add(new LogMessageEntry(secondSyncTimeAt, "syncTime"));
+      long pressureSamplesAt = secondSyncTimeAt + 128L;
+      entries.Add(new LogMessageEntry(pressureSamplesAt, "TRY TO GET PRESSURE SAMPLES"));
+      long signalSamplesAt = pressureSamplesAt + 10L;
+      entries.Add(new LogMessageEntry(signalSamplesAt, "TRY TO GET Signal SAMPLES"));
+      long aspirateSuccessAt = signalSamplesAt + 10L;
+      entries.Add(new LogMessageEntry(aspirateSuccessAt, "Aspirate Success"));
       return new LogMessageMetricResponse()
       {
         Entries = entries
