@@ -278,7 +278,7 @@ namespace BioAssemblyBot.Core.Physical {
             // Every "continue" inside the lock still passes through this finally block, so each
             // pass waits one second before checking again and the loop never spins without a
             // pause.
-            Thread.Sleep(TimeSpan.FromSeconds(1));
+            Thread.Sleep(TimeSpan.FromSeconds(TemperatureControlShutoffMonitorInterval));
           }
         }
       } catch (ThreadAbortException ex) {
