@@ -33,8 +33,6 @@ namespace BioAssemblyBot.Core.Orchestration.Calibration.LightHead
                 if (aboveLightSensorPosition == null) { throw new RobotException("Above Light sensor position must be defined"); }
                 var goToPosition = new CALBETOR.Core.Geometry.SixAxisPoint(new CALBETOR.Core.Geometry.Point3d(safetyPoint.XYZ.X, safetyPoint.XYZ.Y, aboveLightSensorPosition.XYZ.Z), aboveLightSensorPosition.UVW);
 
-                // The eventsender field is never assigned in this class, so the catch block
-                // depends on it being non-null when it sends the event.
                 if (!Robot.GoToPoint(goToPosition, 1, CALBETOR.Core.Geometry.RobotPartArm.All, false))
                     throw new RobotException("Unable to go to the position above the light sensor.");
             }

@@ -38,8 +38,6 @@ namespace BioAssemblyBot.Core.Orchestration.Calibration.LightHead
             {
                 Status = OrchestratalStatus.Faulted;
                 log.Error("Exception Thrown", ex);
-                // eventsender is never assigned in this class, and the catch block sends through
-                // it.
                 eventsender.SendEvent("Light Calibration System", BabEvent.SeverityLevel.Error, null);
                 FireOnExceptionThrown(new OrchestrationException(this,"Exception thrown: " + ex.Message));
                 return;
