@@ -224,7 +224,6 @@ namespace BioAssemblyBot.Core.Action
             //Now start temperature control on all temperature controllers
             List<PrintToolTemperature> setTemperatures = printToolTemperatures?.Where(t => t.TemperatureMode != TemperatureOperationMode.Off).ToList() ?? new List<PrintToolTemperature>();
             // A null tool list is treated as empty, so the stage temperature is still applied.
-            if (setTemperatures == null) { return true; }
 
             int settingToolTemperaturesCount = setTemperatures.Count();
             if (settingToolTemperaturesCount > 0 && targetStageTemperature != null) {
