@@ -69,6 +69,7 @@ namespace BioAssemblyBot.Core.ResourceConsumption
             thread = new Thread(Worker)
             {
                 Name = "ResourceConsumptionManager",
+                IsBackground = true,
                 Priority = ThreadPriority.Normal
             };
             thread.Start();
