@@ -175,9 +175,10 @@ namespace CALBETOR.Core.Geometry
 
                 var p0 = points[i];
                 var p1 = points[i + 1];
-                // For a 25 degree turn with a limit of 10 this gives 2 steps of 12.5 degrees,
-                // adding one point.
-                var steps = (int)(angle / maximumTiltChange);
+                // For a 25 degree turn with a limit of 10 this gives 3 steps of about 8.3 degrees,
+                // adding two points. A turn within PointUVW.epsilon of a whole number of limits (as a
+                // damped turn over a whole distance is) gets no extra step.
+                var steps = (int)Math.Ceiling((angle - PointUVW.epsilon) / maximumTiltChange);
                 var step = p1 - p0;
                 // Inserted points are placed at unit distances along p0 to p1, not spread across
                 // the span.

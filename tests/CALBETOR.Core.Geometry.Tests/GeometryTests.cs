@@ -152,12 +152,19 @@ public class PathTests
         Assert.Equal(2, pts.Count);
         Assert.Equal(20.0, new Vector3D(0, 0, 1).AngleTo(new Vector3D(ns[1].X, ns[1].Y, ns[1].Z)).Degrees, 3);
 
-        // Far apart, the turn is allowed but split into steps at unit distances.
+        // Far apart, the turn is allowed but split at unit distances into steps of at most the limit.
         Maths.DampenTiltChanges(new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0) }, normals, out pts, out ns, 20);
-        Assert.Equal(5, pts.Count);
-        Assert.True(pts[1].NearEqual(1f, 0f, 0f) && pts[3].NearEqual(3f, 0f, 0f) && pts[4].NearEqual(10f, 0f, 0f));
-        for (var i = 0; i < 4; i++)
-            Assert.Equal(22.5, new Vector3D(ns[i].X, ns[i].Y, ns[i].Z).AngleTo(new Vector3D(ns[i + 1].X, ns[i + 1].Y, ns[i + 1].Z)).Degrees, 2);
+        Assert.Equal(6, pts.Count);
+        Assert.True(pts[1].NearEqual(1f, 0f, 0f) && pts[4].NearEqual(4f, 0f, 0f) && pts[5].NearEqual(10f, 0f, 0f));
+        for (var i = 0; i < 5; i++)
+            Assert.Equal(18.0, new Vector3D(ns[i].X, ns[i].Y, ns[i].Z).AngleTo(new Vector3D(ns[i + 1].X, ns[i + 1].Y, ns[i + 1].Z)).Degrees, 2);
+
+        // A turn damped to exactly the limit per unit over a whole distance gets one step per unit, no point twice.
+        foreach (var d in new[] { 2, 3, 5 })
+        {
+            Maths.DampenTiltChanges(new[] { new Point3d(0, 0, 0), new Point3d(d, 0, 0) }, normals, out pts, out ns, 10);
+            Assert.Equal(d + 1, pts.Count);
+        }
     }
 
     [Fact]
