@@ -1,7 +1,11 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using BioAssemblyBot.Core;
 using BioAssemblyBot.Core.Physical.Robots;
 using BioAssemblyBot.Epson.Clients;
@@ -88,6 +92,42 @@ namespace BioAssemblyBot.Epson.Tests
             {
                 spel.Stop();
                 client.Stop();
+            }
+        }
+
+        [Fact]
+        public void UnterminatedReplyLeftFromAnEarlierReadGoesToTheWaitingCommand()
+        {
+            // a controller whose one read holds the first reply and the start of the second (an error)
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task.Run(() =>
+            {
+                using (var connection = listener.AcceptTcpClient())
+                {
+                    var stream = connection.GetStream();
+                    var reader = new StreamReader(stream, Encoding.ASCII);
+                    Action<string> write = text => stream.Write(Encoding.ASCII.GetBytes(text), 0, text.Length);
+                    write("SPEL ready\r\n");
+                    reader.ReadLine();
+                    reader.ReadLine();
+                    write("OK\r\n[ERROR] 4001");
+                    while (reader.ReadLine() != null)
+                        write("OK\r\n");
+                }
+            });
+            var spel = new SpelClient(Local(((IPEndPoint)listener.LocalEndpoint).Port));
+            try
+            {
+                spel.SendSpelCommand("SPEED 10", true);
+                spel.SendSpelCommand("ACCEL 10,10", true);
+                // the second command's error text reaches it, so the next send reports it
+                Assert.Throws<RobotException>(() => spel.SendSpelCommand("MOTOR ON"));
+            }
+            finally
+            {
+                spel.Stop();
+                listener.Stop();
             }
         }
 

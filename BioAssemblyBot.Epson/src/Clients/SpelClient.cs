@@ -171,7 +171,7 @@ namespace BioAssemblyBot.Epson.Clients
                         }
 
                         // An empty response means the communication thread gave up without a reply
-                        // line, for example after the buffered text lacked a CR LF.
+                        // line, for example when the client was stopped.
                         if (string.IsNullOrWhiteSpace(queueEntry.Response))
                             throw new IOException("Spel command failed (got no response): " + queueEntry.Command);
 
@@ -370,8 +370,8 @@ namespace BioAssemblyBot.Epson.Clients
                             }
                             else
                             {
-                                buffer = string.Empty;
                                 command.Response = buffer;
+                                buffer = string.Empty;
                             }
 
                             continue;
