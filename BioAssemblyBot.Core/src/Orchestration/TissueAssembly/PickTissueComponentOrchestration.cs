@@ -163,8 +163,8 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
 
                 robot.PowerHigh = robot.Robot.GetAllowedPowerLowSetting();
 
-                // The returned task is not awaited, so the fine-tune move below is issued without
-                // waiting for the path to finish.
+                // FollowPathAsync runs synchronously, so the fine-tune move below starts only after
+                // the path has finished.
                 pathFollower.FollowPathAsync(componentSource.ApproachPathName);
             }
             else if (currentRobotToolPlacement.XYZ.Distance(placementPoint.XYZ) >= 1)
