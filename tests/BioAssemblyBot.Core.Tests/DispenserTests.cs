@@ -127,6 +127,9 @@ namespace BioAssemblyBot.Core.Tests.Tools
 
             Assert.True(await dispenser.SetPressureAsync(50, 0));
             Assert.Equal(40, await dispenser.GetPressureAsync(0));
+            // a new pressure with the same tool still mounted is taken
+            Assert.True(await dispenser.SetPressureAsync(20, 0));
+            Assert.Equal(20, await dispenser.GetPressureAsync(0));
             Assert.Equal(DispenserState.Good, dispenser.DispenserState);
             await dispenser.DispenseAsync(0);
             Assert.True(rig.Outputs[5]);

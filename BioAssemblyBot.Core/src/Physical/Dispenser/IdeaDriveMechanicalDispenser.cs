@@ -257,10 +257,10 @@ namespace BioAssemblyBot.Core.Physical.Dispenser
       {
         lock (_consoleLock)
         {
-          // If the tool is the same one already prepared, nothing is sent and the call still
-          // reports true. The new pressure is not even stored in that case.
+          // If the tool is the same one already prepared and the pressure is unchanged, nothing
+          // is sent and the call still reports true.
           var toolType = this.physicalProvider.Robot.CurrentTool(false)?.ToolType;
-          if (toolType == toolToBeUsed)
+          if (toolType == toolToBeUsed && pressure == _pressureSettings[dispenserIndex])
             return true;
 
           // Clamp into [MinimumPressure, MaximumPressure]. For example, with bounds 5 and 40, a
@@ -303,8 +303,8 @@ namespace BioAssemblyBot.Core.Physical.Dispenser
             }
           }
 
-          // Record the tool even after a failed command, so the next call with the same tool is
-          // skipped. A null tool is stored as the enum default.
+          // Record the tool even after a failed command, so the next call with the same tool and
+          // pressure is skipped. A null tool is stored as the enum default.
           toolToBeUsed = toolType ?? default;
 
           return true;
