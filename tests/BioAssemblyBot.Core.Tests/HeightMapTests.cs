@@ -82,11 +82,16 @@ namespace BioAssemblyBot.Core.Tests
                     values.Add(new ScanValue { X = x, Y = y, ScanHeight = 20, Distance = 0.5 });
             var file = Paths.CreateFilename(Paths.StageHeightmap, stage);
             File.WriteAllText(file, JsonConvert.SerializeObject(new ScanData { Values = values }));
+            // a stage scan written without the point on the stage is measured from that plane
+            var scan = Paths.CreateFilename(Paths.ScanHeightmap, stage);
+            File.WriteAllText(scan, JsonConvert.SerializeObject(new ScanData { ScanReference = ScanReferenceEnum.StageScan, Values = new List<ScanValue> { new ScanValue { X = 3, Y = 7, ScanHeight = 22, Distance = 0.5 } } }));
             try
             {
                 Assert.Equal(19.5, new ScannedStage(stage).GetHeight(3, 7), 4);
+                using (var reader = new StreamReader(HeightMap.Load(stage)))
+                    Assert.Equal(2 + (CalibrationValues.GetReadOnly().Displacement.ScanDataOffset?.Z ?? 0), JsonConvert.DeserializeObject<HeightMap>(reader.ReadToEnd()).Points[0].Z, 4);
             }
-            finally { File.Delete(file); }
+            finally { File.Delete(file); File.Delete(scan); File.Delete(Paths.CreateFilename(Paths.ScanHeightmapOffset, stage)); }
         }
     }
 }

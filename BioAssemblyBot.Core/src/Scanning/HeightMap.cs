@@ -167,11 +167,12 @@ namespace BioAssemblyBot.Core.Scanning
 			var points = new List<Point3d>(rawData.Values.Count);
 
 			// The stage level model is anchored at the tip-to-stage X and Y but takes its Z from
-			// the scan, so it reads PointOnStageWorld before the branch that checks it for null.
+			// the scan. A file without PointOnStageWorld falls back to the tip-to-stage Z; only the
+			// PointOnStageOffset branch uses the model, and it refuses such a file.
 			var stageLevelMeasurements = StageLevelMeasurements.Load(new Point3d(
 				tipToStageOffset.X,
 				tipToStageOffset.Y,
-				rawData.PointOnStageWorld.Z));
+				rawData.PointOnStageWorld?.Z ?? tipToStageOffset.Z));
 
 			// A null or Unknown reference is handled as a stage scan, so older files without the
 			// field still load.
