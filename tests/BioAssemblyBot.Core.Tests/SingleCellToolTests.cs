@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -122,15 +123,22 @@ namespace BioAssemblyBot.Core.Tests
             Assert.False(_provider.TryPingAsync(ct).Result);
         }
 
-        [Fact]
-        public void PowerOffDuringTheBootCancelsThePowerOn()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void PowerOffDuringTheBootCancelsThePowerOn(bool poweredBefore)
         {
+            // a tool already powered is switched off, and answers no more, before it is switched on again
+            var switched = new List<bool>();
+            _gpio.On["SetDigitalOutput"] = a => { switched.Add((bool)a[1]); _tool.Powered = (bool)a[1]; return true; };
+            _tool.Powered = poweredBefore;
             bool? poweredOn = null;
             _provider.PowerOnComplete += (s, on) => poweredOn = on;
             var powerOn = _provider.PowerOnAsync(CancellationToken.None);
-            SpinWait.SpinUntil(() => _tool.Powered, 5000);
+            SpinWait.SpinUntil(() => switched.Contains(true), 5000);
             _provider.PowerOffAsync().Wait();
             Assert.True(powerOn.Wait(5000));
+            Assert.Equal(poweredBefore ? new[] { false, true, false } : new[] { true, false }, switched);
             Assert.False(poweredOn);
             Assert.False(_provider.PowerState());
             Assert.False(_tool.Powered);

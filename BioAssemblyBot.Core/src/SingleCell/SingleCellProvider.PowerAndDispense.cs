@@ -79,7 +79,8 @@ namespace BioAssemblyBot.Core.SingleCell
         }
         /// <summary>
         /// Turns on the robot's tool power output, then waits a fixed 65 s for boot and confirms
-        /// with a ping. Every exit except the cancelled boot wait throws on failure. Every exit
+        /// with a ping. An output already on is first turned off until the tool stops answering.
+        /// Every exit except the cancelled boot wait throws on failure. Every exit
         /// also reports to PowerOnComplete: true after a confirmed ping, false on every failure.
         /// </summary>
         public async Task PowerOnAsync(CancellationToken cancellationToken)
@@ -91,18 +92,19 @@ namespace BioAssemblyBot.Core.SingleCell
             if (_gpio.GetDigitalOutput(OutputDigitalEnum.RobotToolPowerSignal) == true)
             {
                 _log.Info("[PowerTool] Power signal was previously on, cycling power.");
+                _gpio.SetDigitalOutput(OutputDigitalEnum.RobotToolPowerSignal, false);
 
                 var now = DateTime.UtcNow;
 
                 bool? pinged;
 
                 // Pings about once a second (1000 ms delay) for up to 65000 ms, which is roughly
-                // 65 attempts. The loop exits early on the first ping that does not return false.
+                // 65 attempts. The loop exits early on the first ping that fails, as the tool is off.
                 do
                 {
                     pinged = await TryPingAsync(cancellationToken);
 
-                    if (pinged == false)
+                    if (pinged == true)
                     {
                         // Cancellation is only checked between pings. A ping already in flight is
                         // not interrupted here.
@@ -116,11 +118,11 @@ namespace BioAssemblyBot.Core.SingleCell
                         await Task.Delay(1000);
                     }
                 }
-                while (pinged == false && (DateTime.UtcNow - now).TotalMilliseconds < 65000);
+                while (pinged == true && (DateTime.UtcNow - now).TotalMilliseconds < 65000);
 
-                // The loop ended by timeout, not by a ping result other than false. Cancellation
-                // is reported separately so callers can tell it apart from a plain timeout.
-                if (pinged == false)
+                // The loop ended by timeout, with the tool still answering. Cancellation is
+                // reported separately so callers can tell it apart from a plain timeout.
+                if (pinged == true)
                 {
                     if (cancellationToken.IsCancellationRequested)
                     {
