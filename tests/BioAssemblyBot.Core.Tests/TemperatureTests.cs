@@ -115,6 +115,25 @@ namespace BioAssemblyBot.Core.Tests
         }
 
         [Fact]
+        public void TheRobotToolSignalDelayFollowsTheHeatingCoolingModeSwitch()
+        {
+            var holder = _physical.Robot.TemperatureToolHolder;
+            // without a heating/cooling tool nothing is switched, so only the base start's tool read (500 ms) is waited
+            var watch = Stopwatch.StartNew();
+            holder.Start(TemperatureOperationMode.Heating, 37);
+            Assert.InRange(watch.ElapsedMilliseconds, 0, 1000);
+
+            holder.AddTool(new Tool(null, ToolType.HeatingCooling, Guid.NewGuid()));
+            Thread.Sleep(1500); // the tool's own mode setting after it is added
+            TimeSpan? switched = null;
+            _board.DigitalOutputsChanged += (s, e) => switched = switched ?? watch.Elapsed;
+            watch.Restart();
+            holder.Start(TemperatureOperationMode.Heating, 37);
+            Assert.NotNull(switched);
+            Assert.True(watch.Elapsed - switched.Value >= TimeSpan.FromMilliseconds(757), "switched at " + switched + ", returned at " + watch.Elapsed);
+        }
+
+        [Fact]
         public void SetPointOutsideTheStageRangeIsRefused()
         {
             var stage = _physical.PrimaryTemperatureStage;

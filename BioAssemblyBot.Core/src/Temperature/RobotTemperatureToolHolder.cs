@@ -55,8 +55,6 @@ namespace BioAssemblyBot.Core.Temperature
 
         public override TemperatureStartResult Start(TemperatureOperationMode operationMode, float targetTemperature)
         {
-            // Blocks the calling thread for the signal delay before the tool type is read.
-            Thread.Sleep(TemperatureSignalInvalidDelay);
             // A heating/cooling tool must be switched into the requested mode before the base
             // start runs.
             if (CurrentTool(false)?.ToolType == ToolType.HeatingCooling)
@@ -74,6 +72,9 @@ namespace BioAssemblyBot.Core.Temperature
                     default:
                         throw new NotImplementedException($"Operation mode {operationMode} is not supported.");
                 }
+                // Blocks the calling thread for the signal delay after the mode switch, so the
+                // base start reads a valid temperature signal.
+                Thread.Sleep(TemperatureSignalInvalidDelay);
             }
             return base.Start(operationMode, targetTemperature);
         }
