@@ -145,6 +145,16 @@ namespace BioAssemblyBot.Core.Tests
         }
 
         [Fact]
+        public void APowerCycleWhoseToolDoesNotComeBackLeavesItUnpowered()
+        {
+            // the tool answers until it is switched off, and stays silent once switched on again
+            _gpio.On["SetDigitalOutput"] = a => { _tool.Powered &= (bool)a[1]; return true; };
+            _tool.Powered = true;
+            Assert.ThrowsAny<Exception>(() => _provider.PowerOnAsync(CancellationToken.None).GetAwaiter().GetResult());
+            Assert.False(_provider.PowerState());
+        }
+
+        [Fact]
         public void SimulatedToolNeedsNoService()
         {
             _tool.Dispose();

@@ -198,6 +198,11 @@ namespace BioAssemblyBot.Core.SingleCell
                 var errStr = $"[PowerTool] Tool failed to connect after waiting for it to boot {65}s!";
                 _log.Error(errStr);
 
+                lock (this._Mutex)
+                {
+                    this._IsPoweredOn = false;
+                }
+
                 PowerOnComplete?.Invoke(this, false);
 
                 throw new Exception(errStr);
