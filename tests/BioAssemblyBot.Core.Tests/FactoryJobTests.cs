@@ -315,6 +315,7 @@ namespace BioAssemblyBot.Core.Tests
                 _board.SetAnalogInputStateFloat(1, 600); // the ring light in bay 1
                 Assert.True(_robot.MoveToSafety());
                 HandOver(600, (2, 1, 3), (3, 3, 1));
+                RingLightIrradianceValues.IncrementHoursSinceLastCalibration(ringLight, 100); // the 100 hours between calibrations are used up
 
                 var token = Run(OrchestrationFactory.CreateRingLightCalibrationOrchestration(_robot, _board, _events, _physical, null, null, null, null, null, null, Bay(0), _ringLight, _io, null));
 
@@ -323,6 +324,7 @@ namespace BioAssemblyBot.Core.Tests
                 Assert.Empty(token.FailureReasons);
                 Assert.Equal(RingLightIrradianceValues.DutyCycleValues.Length, sensor.ReadingCount("ILT"));
                 Assert.Equal(2.5f, RingLightIrradianceValues.Load().GetMaximumIrradiance(ringLight).Irradiance);
+                Assert.Equal(0, RingLightIrradianceValues.Load().GetHoursSinceLastCalibration(ringLight)); // the expired calibration is renewed
                 Assert.Equal(ToolType.AmbientRingLight365, Bay(0).CurrentTool(false)?.ToolType);
             }
         }

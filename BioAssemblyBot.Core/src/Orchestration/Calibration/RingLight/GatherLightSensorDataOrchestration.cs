@@ -89,15 +89,6 @@ public sealed class GatherLightSensorDataOrchestration : PrintStateOrchestration
             return;
         }
 
-        // An expired calibration is refused here, so this step cannot itself renew a calibration
-        // that has already run out.
-        if (hoursRemaining <= 0)
-        {
-            Status = OrchestratalStatus.Faulted;
-            FireOnUpdate(new LightHead.RingLightCalibrationEventArgs(false, _orchestrationName + "Must Recalibrate", (int)hoursRemaining, null, null, false));
-            return;
-        }
-
         try
         { 
             // Output is set to a fixed 10 / 100 PWM, disabled, before the sweep starts.
