@@ -1,9 +1,12 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Serialization;
 using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.Orchestration.Components;
+using BioAssemblyBot.Core.Orchestration.Interfaces;
 using BioAssemblyBot.Core.Orchestration.Test_Orchestration;
 using Xunit;
 
@@ -97,6 +100,30 @@ namespace BioAssemblyBot.Core.Tests
             Assert.Equal(OrchestratalStatus.Faulted, steps["12"].Status);
             Assert.Equal(OrchestratalStatus.Ready, steps["13"].Status);
             Assert.Equal(OrchestratalStatus.Ready, steps["21"].Status);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ARunSentWhileAnotherIsQueuedIsRefused(bool behindResume)
+        {
+            var orchestrator = new Orchestrator();
+            var next = new TestImplementationOrchestration(false, 2, 0, false);
+            Task<IOrchestration> queued = null, refused = null;
+            // The completion handler runs on the processor, so the run it queues has not started yet.
+            orchestrator.OnCompleted += (s, e) =>
+            {
+                if (queued != null) return;
+                queued = behindResume ? orchestrator.ResumeAsync() : orchestrator.ExecuteAsync(new TestImplementationOrchestration(true, 3, 0, false));
+                refused = orchestrator.ExecuteAsync(next);
+            };
+
+            // Behind a resume, the first run pauses on a step that fails once.
+            Assert.True(orchestrator.ExecuteAsync(new TestImplementationOrchestration(behindResume, 1, 0, false, isPausableOnFault: true, retryOnResumeEnabled: true, failOnce: true)).Wait(5000));
+
+            Assert.True(queued.Wait(5000));
+            Assert.IsType<InvalidOperationException>(Assert.Throws<AggregateException>(() => refused.Wait(5000)).InnerException);
+            Assert.Equal(OrchestratalStatus.Ready, next.Status);
         }
     }
 

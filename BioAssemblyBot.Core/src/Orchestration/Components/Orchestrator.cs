@@ -49,6 +49,7 @@ namespace BioAssemblyBot.Core.Orchestration.Components
         private bool _pauseNextIteration;
         private bool _resumePaused;
         private bool _failedTempRetry;
+        private bool _runQueued;
         private int _iterationCount = 0;
         private Guid _executionID;
         private string _name;
@@ -77,6 +78,7 @@ namespace BioAssemblyBot.Core.Orchestration.Components
                     {
                         lock (_executionLock)
                         {
+                            _runQueued = false;
                             RunOrchestration(o, false);
                         }
                     }
@@ -117,6 +119,7 @@ namespace BioAssemblyBot.Core.Orchestration.Components
             lock (_executionLock)
             {
                 RunCheck();
+                _runQueued = true;
                 _orchestrations.Add(executingOrchestration);
             }
 
@@ -132,6 +135,7 @@ namespace BioAssemblyBot.Core.Orchestration.Components
             lock (_executionLock)
             {
                 var orchestration = PopOrchestration(false);
+                _runQueued = true;
                 executingOrchestration = new ExecutingOrchestration(orchestration);
                 _orchestrations.Add(executingOrchestration);
             }
@@ -146,6 +150,7 @@ namespace BioAssemblyBot.Core.Orchestration.Components
             lock (_executionLock)
             {
                 var orchestration = PopOrchestration(true);
+                _runQueued = true;
                 executingOrchestration = new ExecutingOrchestration(orchestration);
                 _orchestrations.Add(executingOrchestration);
             }
@@ -201,7 +206,7 @@ namespace BioAssemblyBot.Core.Orchestration.Components
         /// </summary>
         private void RunCheck()
         {
-            if (IsExecutingOrchestration)
+            if (IsExecutingOrchestration || _runQueued)
             {
                 throw new InvalidOperationException("Cannot Execute, an Orchestration is already currently executing");
             }
