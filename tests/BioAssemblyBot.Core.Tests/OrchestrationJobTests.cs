@@ -8,8 +8,10 @@ using BioAssemblyBot.Core.Gpio;
 using BioAssemblyBot.Core.Orchestration;
 using BioAssemblyBot.Core.Orchestration.Calibration;
 using BioAssemblyBot.Core.Orchestration.Components;
+using BioAssemblyBot.Core.Orchestration.Movement.Speed;
 using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.Pressure;
+using BioAssemblyBot.Core.Tests.Tools;
 using MicrocontrollerStandIn;
 using Xunit;
 
@@ -120,6 +122,23 @@ namespace BioAssemblyBot.Core.Tests
             Assert.Equal(OrchestratalPriorityLevel.Background, token.Orchestration.PriorityLevel);
             Assert.Equal(OrchestratalStatus.Finished, token.Result);
             Assert.Equal(shutoff, _physical.TemperatureControlShutoffTime);
+        }
+
+        [Theory]
+        [InlineData(SpeedType.Default, SpeedSetting.Medium)]
+        [InlineData(SpeedType.StorageBay, SpeedSetting.Unknown)]
+        [InlineData(SpeedType.TipDetect, SpeedSetting.Low)]
+        public void SpeedStepFaultsOnAnUnsupportedPairAndLeavesTheRobotSpeedAlone(SpeedType type, SpeedSetting setting)
+        {
+            var rig = new ToolRig(ToolType.Ambient);
+            rig.Provider.Set("Speed", 40.0).Set("Acceleration", 30.0);
+            var step = new SpeedOrchestration(rig.Provider.Object, new RecordingEventSender(), type, setting);
+
+            step.Execute();
+
+            Assert.Equal(OrchestratalStatus.Faulted, step.Status);
+            Assert.Equal(40.0, rig.Provider.Object.Speed);
+            Assert.Equal(30.0, rig.Provider.Object.Acceleration);
         }
 
         private sealed class RecordingEventSender : IEventSender

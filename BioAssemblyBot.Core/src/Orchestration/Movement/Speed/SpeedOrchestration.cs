@@ -28,8 +28,10 @@ namespace BioAssemblyBot.Core.Orchestration.Movement.Speed
                 bool powerHigh;
                 double speed, acceleration;
                 // getSpeedSettings catches its own errors, reports them and sets Status, then
-                // returns normally. The values it has already set are still applied below.
+                // returns normally; a faulted pair is then not applied.
                 getSpeedSettings(out powerHigh, out speed, out acceleration);
+                if (Status == OrchestratalStatus.Faulted)
+                    return;
 
                 Robot.PowerHigh = powerHigh;
                 Robot.Speed = speed;
