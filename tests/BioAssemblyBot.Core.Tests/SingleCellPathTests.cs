@@ -129,6 +129,23 @@ namespace BioAssemblyBot.Core.Tests
         }
 
         [Fact]
+        public void StartedPathCanBeStartedAgainAndStopsOnTheCallersToken()
+        {
+            File.WriteAllText(Paths.SingleCellPathData, JsonConvert.SerializeObject(new SingleCellPathData { Name = "wells", Paths = { new SingleCellPath { Name = "wells" } } }));
+            var path = new FollowSingleCellPathOrchestration(_rig.Provider.Object, _rig.Physical.Object, new InterfaceFake<ISingleCellProvider>().Object, null,
+                new TipStationData(), new InterfaceFake<IEventSender>().Object, "wells", false, "barcode");
+            OrchestratalStatus Start(CancellationToken token)
+            {
+                path.StartOrchestration(Guid.NewGuid(), Guid.NewGuid(), null, "wells", null, token).Wait();
+                return path.Status;
+            }
+
+            Assert.Equal(OrchestratalStatus.Finished, Start(CancellationToken.None));
+            Assert.Equal(OrchestratalStatus.Finished, Start(CancellationToken.None));
+            Assert.Equal(OrchestratalStatus.Faulted, Start(new CancellationToken(true)));
+        }
+
+        [Fact]
         public void TipExtensionDispensesOneCellEventInEachWellOfThePlate()
         {
             var ct = CancellationToken.None;

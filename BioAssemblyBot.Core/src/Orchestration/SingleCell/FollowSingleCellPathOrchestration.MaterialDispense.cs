@@ -30,8 +30,9 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
         {
 
             Status = OrchestratalStatus.Executing;
-            // The run uses the token of the instance's own source, and the finally block cancels
-            // that source after every run.
+            // Each run gets its own source, linked to the caller's token; the finally block cancels
+            // that source after the run.
+            _orchestrationCancellationTokenSourceUsed = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             _orchestrationCancellationTokenToUse = _orchestrationCancellationTokenSourceUsed.Token;
 
             _singleCellSource = GetToolPathData();
