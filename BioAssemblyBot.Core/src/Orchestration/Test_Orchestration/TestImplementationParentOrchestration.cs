@@ -29,7 +29,8 @@ namespace BioAssemblyBot.Core.Orchestration.Test_Orchestration
 
         public override void Execute()
         {
-            // The base runs the children first, so the copy below replaces anything they wrote.
+            // The engine runs this node before its children, so they read the copied text and
+            // what they write afterwards is kept.
             base.Execute();
             TestImplementationParentOrchestration parent = PreviousSibling as TestImplementationParentOrchestration;
       
