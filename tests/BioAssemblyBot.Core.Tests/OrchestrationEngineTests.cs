@@ -124,6 +124,11 @@ namespace BioAssemblyBot.Core.Tests
             Assert.True(queued.Wait(5000));
             Assert.IsType<InvalidOperationException>(Assert.Throws<AggregateException>(() => refused.Wait(5000)).InnerException);
             Assert.Equal(OrchestratalStatus.Ready, next.Status);
+
+            // Sent again once the queue is free, the refused run runs and the orchestrator is free after it.
+            Assert.True(orchestrator.ExecuteAsync(next).Wait(5000));
+            Assert.Equal(OrchestratalStatus.Finished, next.Status);
+            Assert.False(orchestrator.IsExecutingOrchestration);
         }
     }
 

@@ -109,17 +109,18 @@ namespace BioAssemblyBot.Core.Orchestration.Components
         #region Execute
 
         /// <summary>
-        /// Wrapping and the state check happen before queuing, so a busy or paused orchestrator
-        /// throws here on the caller's thread instead of on the processor.
+        /// The state check and then the wrapping happen before queuing, so a busy or paused
+        /// orchestrator throws here on the caller's thread instead of on the processor, and leaves
+        /// the refused orchestration unwrapped.
         /// </summary>
         public async Task<BioAssemblyBot.Core.Orchestration.Interfaces.IOrchestration> ExecuteAsync(BioAssemblyBot.Core.Orchestration.Interfaces.IOrchestration orchestration)
         {
-            var executableOrchestration = WrapOrchestration(orchestration);
-            var executingOrchestration = new ExecutingOrchestration(executableOrchestration);
+            ExecutingOrchestration executingOrchestration;
             lock (_executionLock)
             {
                 RunCheck();
                 _runQueued = true;
+                executingOrchestration = new ExecutingOrchestration(WrapOrchestration(orchestration));
                 _orchestrations.Add(executingOrchestration);
             }
 
