@@ -128,6 +128,7 @@ namespace BioAssemblyBot.Core.Tests
         [InlineData(SpeedType.Default, SpeedSetting.Medium)]
         [InlineData(SpeedType.StorageBay, SpeedSetting.Unknown)]
         [InlineData(SpeedType.TipDetect, SpeedSetting.Low)]
+        [InlineData(SpeedType.MaterialChange, SpeedSetting.Default)]
         public void SpeedStepFaultsOnAnUnsupportedPairAndLeavesTheRobotSpeedAlone(SpeedType type, SpeedSetting setting)
         {
             var rig = new ToolRig(ToolType.Ambient);

@@ -71,8 +71,8 @@ namespace BioAssemblyBot.Core.Orchestration.Movement.Speed
                 ArmFlip => Low, High
              */
             powerHigh = Robot.Robot.GetAllowedPowerLowSetting();
-            // Out parameters must be assigned before the try. Any type not handled below keeps 0
-            // speed and 0 acceleration.
+            // Out parameters must be assigned before the try. Any type not handled below is not
+            // supported.
             speed = 0.0;
             acceleration = 0.0;
             try
@@ -189,6 +189,10 @@ namespace BioAssemblyBot.Core.Orchestration.Movement.Speed
                             throw new NotSupportedException($"{speedType} has no implemenation for {speedSetting}");
                     }
 
+                }
+                else
+                {
+                    throw new NotSupportedException($"{speedType} has no implemenation for {speedSetting}");
                 }
             }
             catch (Exception e)
