@@ -207,6 +207,29 @@ namespace BioAssemblyBot.Core.Tests
             }
         }
 
+        // An existing file is backed up first; a date such as 12/14/2026 2:12:41 PM must not end up in the backup path.
+        [Fact]
+        public void StoringWashStationsOverAnExistingFileSavesThemUnderAUsualCulture()
+        {
+            Directory.CreateDirectory(Paths.Backups);
+            var saved = File.Exists(Paths.WashStationData) ? File.ReadAllText(Paths.WashStationData) : null;
+            var culture = Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                File.WriteAllText(Paths.WashStationData, "[]");
+                Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
+
+                WashStationData.StoreWashStations(new List<WashStation> { new WashStation { Name = "Wash1" } });
+
+                Assert.Equal("Wash1", Assert.Single(WashStationData.GetWashStations()).Name);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+                Restore(Paths.WashStationData, saved);
+            }
+        }
+
         private static void Restore(string path, string content)
         {
             if (content == null) File.Delete(path);

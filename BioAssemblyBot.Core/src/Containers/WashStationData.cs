@@ -49,9 +49,9 @@ namespace BioAssemblyBot.Core.Containers
         public static void StoreWashStations(List<WashStation> washStations)
         {
             var info = new System.IO.FileInfo(_washStationPath);
-            // The backup name uses the current time in the current culture, the same scheme as the
+            // The backup name holds the current time to the second, the same scheme as the
             // microplate and group files.
-            var filename = String.Format("{0}.{1}.{2}", info.Name, DateTime.Now, "txt");
+            var filename = String.Format("{0}.{1}.{2}", info.Name, DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss", System.Globalization.CultureInfo.InvariantCulture), "txt");
             var backupPath = System.IO.Path.Combine(Paths.Backups, filename);
             if (System.IO.File.Exists(_washStationPath))
             {
