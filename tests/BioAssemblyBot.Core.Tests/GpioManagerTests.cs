@@ -4,6 +4,9 @@ using System.Linq;
 using System.Threading;
 using BioAssemblyBot.Core.Calibration.Gpio;
 using BioAssemblyBot.Core.Gpio;
+using BioAssemblyBot.Core.Gpio.Diagnostic;
+using BioAssemblyBot.Core.Provider;
+using BioAssemblyBot.Core.Tests.Tools;
 using MicrocontrollerStandIn;
 using Xunit;
 
@@ -98,6 +101,21 @@ namespace BioAssemblyBot.Core.Tests
             Assert.True(_io.EstopActive);
             Assert.False(_io.LeftDoor);
             Assert.False(_io.AllSafetyElements());
+        }
+
+        [Fact]
+        public void RobotInputsAllReadingZeroAtStartRaiseTheEStop()
+        {
+            var robot = new InterfaceFake<IRobotProvider>();
+            robot.On["GetDigitalInputs"] = _ => new DiagnosticDigitalInputsChangedEventArgs { Inputs = { new DiagnosticDigitalInputsChangedEventArgs.DigitalInput(0, new List<InputDigitalEnum> { InputDigitalEnum.RightDoor }, null, false) { Value = 0 } } };
+            var io = new GpioManager(robot.Object, _board, Calibration(out _));
+            _board.SetDigitalInputState(1, true);   // push button released
+            _board.SetDigitalInputState(2, true);   // left door closed
+            Assert.False(io.EstopActive);
+
+            io.Run();   // the robot's right door reads 0 (open) from the first poll on
+            try { Assert.True(SpinWait.SpinUntil(() => io.EstopActive, 5000)); }
+            finally { io.Enabled = false; }
         }
 
         [Fact]

@@ -1966,10 +1966,11 @@ namespace BioAssemblyBot.Core.Gpio
         private DateTime _imagerDoorsDebounce = DateTime.MinValue;
         /// <summary>
         /// These hold the last robot input and output states as bit masks. Changes are detected by
-        /// comparing against them, and both start at 0. So an all-zero first reading raises no
-        /// event, and the robot input cache stays null until some bit is set.
+        /// comparing against them. The input mask starts unset, so the first input reading is
+        /// always evaluated, even when every input reads 0. The output mask starts at 0, so an
+        /// all-zero first output reading raises no event.
         /// </summary>
-        private ulong _lastRobotDIState;
+        private ulong? _lastRobotDIState;
         private ulong _lastRobotDOState;
 
         /// <summary>
