@@ -29,13 +29,19 @@ namespace BioAssemblyBot.Core.Tests
         }
 
         [Fact]
-        public async Task RefusedRequestIsRetriedUntilCancelledAndReportsDisconnect()
+        public async Task RefusedRequestFailsAtOnceWhileAnUnreachableServiceIsRetriedUntilCancelled()
         {
             var motor = new MotorControllerClient("127.0.0.1", _service.Port);
             int disconnects = 0;
             motor.Disconnected += (s, e) => disconnects++;
+            using (var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(3)))
+                Assert.Equal("unknown motor NOPE axis 0", (await Assert.ThrowsAsync<Exception>(() => motor.GetAbsolutePositionAsync("NOPE", 0, cancel.Token))).Message);
+            Assert.Equal(0, disconnects);
+
+            var unreachable = new MotorControllerClient("127.0.0.1", HttpStandIn.FreePort());
+            unreachable.Disconnected += (s, e) => disconnects++;
             using (var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(1)))
-                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => motor.GetAbsolutePositionAsync("NOPE", 0, cancel.Token));
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => unreachable.GetAbsolutePositionAsync("EZ1", 0, cancel.Token));
             Assert.Equal(1, disconnects);
         }
     }

@@ -111,7 +111,7 @@ namespace BioAssemblyBot.Core.MotorController
                     }
                     throw new Exception(message);
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
                 {
                     m_Log.Error($"exception contacting motor control, attempt {retryCount}, first attempt {firstFailure}: {ex.Message}", ex);
 
@@ -167,7 +167,7 @@ namespace BioAssemblyBot.Core.MotorController
                     }
                     throw new Exception(message);
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
                 {
                     m_Log.Error($"exception contacting motor control, attempt {retryCount}, first attempt {firstFailure}: {ex.Message}", ex);
 
@@ -223,7 +223,7 @@ namespace BioAssemblyBot.Core.MotorController
                     }
                     throw new Exception(message);
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
                 {
                     m_Log.Error($"exception contacting motor control, attempt {retryCount}, first attempt {firstFailure}: {ex.Message}", ex);
 
@@ -275,7 +275,7 @@ namespace BioAssemblyBot.Core.MotorController
                     }
                     throw new Exception(message);
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
                 {
                     m_Log.Error($"exception contacting motor control, attempt {retryCount}, first attempt {firstFailure}: {ex.Message}", ex);
 
@@ -330,7 +330,7 @@ namespace BioAssemblyBot.Core.MotorController
                     }
                     throw new Exception(message);
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
                 {
                     m_Log.Error($"exception contacting motor control, attempt {retryCount}, first attempt {firstFailure}: {ex.Message}", ex);
 
@@ -385,7 +385,7 @@ namespace BioAssemblyBot.Core.MotorController
                     }
                     throw new Exception(message);
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
                 {
                     m_Log.Error($"exception contacting motor control, attempt {retryCount}, first attempt {firstFailure}: {ex.Message}", ex);
 
