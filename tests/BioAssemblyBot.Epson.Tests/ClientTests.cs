@@ -132,6 +132,35 @@ namespace BioAssemblyBot.Epson.Tests
         }
 
         [Fact]
+        public void HealthLineWithTheSingleCostTypeIsReadWhole()
+        {
+            // a controller whose health line holds the single-cost type aTCost beside Health
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task.Run(() =>
+            {
+                using (var connection = listener.AcceptTcpClient())
+                {
+                    var line = Encoding.ASCII.GetBytes("Health = 20 0 0 0 0 0 aTCost = 3 0 0 0 0 0\r\n");
+                    connection.GetStream().Write(line, 0, line.Length);
+                    connection.GetStream().ReadByte();
+                }
+            });
+            var health = new StreamingHealthClient(Local(((IPEndPoint)listener.LocalEndpoint).Port));
+            try
+            {
+                Assert.True(WaitFor(() => health.GetHealth().Count == 2));
+                Assert.Equal(80, health.GetHealth()[0].Percent1);
+                Assert.Equal(RobotPart.Tool, health.GetHealth()[1].RobotPart);
+            }
+            finally
+            {
+                health.Stop();
+                listener.Stop();
+            }
+        }
+
+        [Fact]
         public void DigitalInputsAndOutputsOverRemoteEthernet()
         {
             var client = Supervise(out _);

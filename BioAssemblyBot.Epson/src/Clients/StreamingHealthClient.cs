@@ -181,16 +181,15 @@ namespace BioAssemblyBot.Epson.Clients
                                 case "uTCosts":
                                     robotPart = RobotPart.W;
                                     break;
+                                case "aTCost":
                                 case "uTCost":
                                     robotPart = RobotPart.Tool;
                                     break;
-                                // aTCost matches the pattern but has no case here, so a line
-                                // containing it throws and is dropped whole.
                                 default:
                                     throw new NotSupportedException("health client didn't recognize this stream type: " + healthStreamName);
                             }
 
-                            if (healthStreamName == "uTCost")
+                            if (healthStreamName == "uTCost" || healthStreamName == "aTCost")
                             {
                                 // Integer division truncates before scaling: value 3 gives 3 / 6 *
                                 // 100 = 0, value 6 gives 100 and value 12 gives 200.
