@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -182,6 +183,9 @@ namespace BioAssemblyBot.Epson.Tests
         [Fact]
         public void StatusStreamFollowsMovesAndHealthStreamReportsWear()
         {
+            // under a culture whose decimal separator is a comma; the clients' threads take it on
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             var spel = new SpelClient(Local(_controller.SpelPort));
             var status = new StreamingStatusClient(Local(_controller.StatusPort));
             var health = new StreamingHealthClient(Local(_controller.HealthPort));
@@ -200,6 +204,7 @@ namespace BioAssemblyBot.Epson.Tests
             }
             finally
             {
+                CultureInfo.CurrentCulture = culture;
                 spel.Stop();
                 status.Stop();
                 health.Stop();

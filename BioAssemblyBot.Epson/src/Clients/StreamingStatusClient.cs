@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
@@ -224,15 +225,15 @@ namespace BioAssemblyBot.Epson.Clients
                             _status.SetSafety(match.Groups["safety"].Value == "On");
                             _status.SetError(int.Parse(match.Groups["error"].Value));
                             _status.SetPause(match.Groups["pause"].Value == "On");
-                            _status.SetX(double.Parse(match.Groups["x"].Value));
-                            _status.SetY(double.Parse(match.Groups["y"].Value));
-                            _status.SetZ(double.Parse(match.Groups["z"].Value));
-                            _status.SetU(double.Parse(match.Groups["u"].Value));
-                            _status.SetV(double.Parse(match.Groups["v"].Value));
-                            _status.SetW(double.Parse(match.Groups["w"].Value));
+                            _status.SetX(double.Parse(match.Groups["x"].Value, CultureInfo.InvariantCulture));
+                            _status.SetY(double.Parse(match.Groups["y"].Value, CultureInfo.InvariantCulture));
+                            _status.SetZ(double.Parse(match.Groups["z"].Value, CultureInfo.InvariantCulture));
+                            _status.SetU(double.Parse(match.Groups["u"].Value, CultureInfo.InvariantCulture));
+                            _status.SetV(double.Parse(match.Groups["v"].Value, CultureInfo.InvariantCulture));
+                            _status.SetW(double.Parse(match.Groups["w"].Value, CultureInfo.InvariantCulture));
                             // Velocity is optional at the end of the line; without it the last value is kept.
                             if (match.Groups["vel"].Success)
-                                _status.SetVelocity(double.Parse(match.Groups["vel"].Value));
+                                _status.SetVelocity(double.Parse(match.Groups["vel"].Value, CultureInfo.InvariantCulture));
                             if (!string.IsNullOrEmpty(match.Groups["arm"].Value))
                             {
                                 switch (int.Parse(match.Groups["arm"].Value))
