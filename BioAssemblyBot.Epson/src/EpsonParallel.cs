@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
@@ -399,7 +400,7 @@ namespace BioAssemblyBot.Epson
 				if (SpelClient.IsSpelErrorResponse(speedResponse))
 					throw new RobotException(SpelClient.GetResponseError(speedResponse));
 
-				return double.Parse(this._ctlSpdPattern.Match(speedResponse).Groups[1].Value);
+				return double.Parse(this._ctlSpdPattern.Match(speedResponse).Groups[1].Value, CultureInfo.InvariantCulture);
 			}
 			set
 			{
@@ -445,7 +446,7 @@ namespace BioAssemblyBot.Epson
 				if (SpelClient.IsSpelErrorResponse(rotationSpeedResponse))
 					throw new RobotException(SpelClient.GetResponseError(rotationSpeedResponse));
 
-				return double.Parse(this._ctlSpdPattern.Match(rotationSpeedResponse).Groups[1].Value);
+				return double.Parse(this._ctlSpdPattern.Match(rotationSpeedResponse).Groups[1].Value, CultureInfo.InvariantCulture);
 			}
 			set
 			{
@@ -477,7 +478,7 @@ namespace BioAssemblyBot.Epson
 				if (SpelClient.IsSpelErrorResponse(rotationAccelResponse))
 					throw new RobotException(SpelClient.GetResponseError(rotationAccelResponse));
 
-				return double.Parse(this._ctlSpdPattern.Match(rotationAccelResponse).Groups[1].Value);
+				return double.Parse(this._ctlSpdPattern.Match(rotationAccelResponse).Groups[1].Value, CultureInfo.InvariantCulture);
 			}
 			set
 			{
@@ -509,7 +510,7 @@ namespace BioAssemblyBot.Epson
 				if (SpelClient.IsSpelErrorResponse(accelResponse))
 					throw new RobotException(SpelClient.GetResponseError(accelResponse));
 
-				return double.Parse(this._ctlSpdPattern.Match(accelResponse).Groups[1].Value);
+				return double.Parse(this._ctlSpdPattern.Match(accelResponse).Groups[1].Value, CultureInfo.InvariantCulture);
 			}
 			set
 			{
@@ -697,7 +698,7 @@ namespace BioAssemblyBot.Epson
 
 				var match = this._fullPointPattern.Match(pointResponse);
 
-				return new Point3d(double.Parse(match.Groups[1].Value), double.Parse(match.Groups[2].Value), double.Parse(match.Groups[3].Value));
+				return new Point3d(double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture), double.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture), double.Parse(match.Groups[3].Value, CultureInfo.InvariantCulture));
 			}
 		}
 
@@ -712,7 +713,7 @@ namespace BioAssemblyBot.Epson
 
 				var match = this._fullPointPattern.Match(pointResponse);
 
-				return new Point3d(double.Parse(match.Groups[1].Value), double.Parse(match.Groups[2].Value), double.Parse(match.Groups[3].Value));
+				return new Point3d(double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture), double.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture), double.Parse(match.Groups[3].Value, CultureInfo.InvariantCulture));
 			}
 		}
 
@@ -730,8 +731,8 @@ namespace BioAssemblyBot.Epson
 
 			return new[]
 			{
-				new Point3d(double.Parse(match.Groups[1].Value), double.Parse(match.Groups[2].Value), double.Parse(match.Groups[3].Value)),
-				new Point3d(double.Parse(match.Groups[4].Value), double.Parse(match.Groups[5].Value), double.Parse(match.Groups[6].Value))
+				new Point3d(double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture), double.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture), double.Parse(match.Groups[3].Value, CultureInfo.InvariantCulture)),
+				new Point3d(double.Parse(match.Groups[4].Value, CultureInfo.InvariantCulture), double.Parse(match.Groups[5].Value, CultureInfo.InvariantCulture), double.Parse(match.Groups[6].Value, CultureInfo.InvariantCulture))
 			};
 		}
 
@@ -807,8 +808,8 @@ namespace BioAssemblyBot.Epson
 			var arm = GetArm(match.Groups[7].Value);
 
 			return new SixAxisPoint(
-				new Point3d(double.Parse(match.Groups[1].Value), double.Parse(match.Groups[2].Value), double.Parse(match.Groups[3].Value)),
-				new Point3d(double.Parse(match.Groups[4].Value), double.Parse(match.Groups[5].Value), double.Parse(match.Groups[6].Value)), arm);
+				new Point3d(double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture), double.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture), double.Parse(match.Groups[3].Value, CultureInfo.InvariantCulture)),
+				new Point3d(double.Parse(match.Groups[4].Value, CultureInfo.InvariantCulture), double.Parse(match.Groups[5].Value, CultureInfo.InvariantCulture), double.Parse(match.Groups[6].Value, CultureInfo.InvariantCulture)), arm);
 		}
 
 		/// <summary>
@@ -1580,8 +1581,8 @@ namespace BioAssemblyBot.Epson
 			var arm = GetArm(match.Groups[7].Value);
 
 			return new SixAxisPoint(
-				new Point3d(double.Parse(match.Groups[1].Value), double.Parse(match.Groups[2].Value), double.Parse(match.Groups[3].Value)),
-				new Point3d(double.Parse(match.Groups[4].Value), double.Parse(match.Groups[5].Value), double.Parse(match.Groups[6].Value)), arm);
+				new Point3d(double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture), double.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture), double.Parse(match.Groups[3].Value, CultureInfo.InvariantCulture)),
+				new Point3d(double.Parse(match.Groups[4].Value, CultureInfo.InvariantCulture), double.Parse(match.Groups[5].Value, CultureInfo.InvariantCulture), double.Parse(match.Groups[6].Value, CultureInfo.InvariantCulture)), arm);
 		}
 
 		/// <inheritdoc cref="IEpsonRobot.GetSafety"/>
@@ -4383,8 +4384,8 @@ namespace BioAssemblyBot.Epson
 
 			var match = this._lcsPattern.Match(lcsDefinitionCommand);
 
-			return new SixAxisPoint(new Point3d(double.Parse(match.Groups[1].Value), double.Parse(match.Groups[2].Value), double.Parse(match.Groups[3].Value)),    // 	position (x,y,z)
-															new PointUVW(double.Parse(match.Groups[4].Value), double.Parse(match.Groups[5].Value), double.Parse(match.Groups[6].Value)));              // 	orientation as (u,v,w)
+			return new SixAxisPoint(new Point3d(double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture), double.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture), double.Parse(match.Groups[3].Value, CultureInfo.InvariantCulture)),    // 	position (x,y,z)
+															new PointUVW(double.Parse(match.Groups[4].Value, CultureInfo.InvariantCulture), double.Parse(match.Groups[5].Value, CultureInfo.InvariantCulture), double.Parse(match.Groups[6].Value, CultureInfo.InvariantCulture)));              // 	orientation as (u,v,w)
 		}
 
 		/// <summary>
@@ -4536,7 +4537,7 @@ namespace BioAssemblyBot.Epson
 			if (SpelClient.IsSpelErrorResponse(peakTorqueGetResponse))
 				throw new RobotException(SpelClient.GetResponseError(peakTorqueGetResponse));
 
-			return Regex.Matches(peakTorqueGetResponse, @"([-]?[0-9]+[.]?[0-9]*)").Cast<Match>().Select(m => m.Value).Select(double.Parse).ToArray();
+			return Regex.Matches(peakTorqueGetResponse, @"([-]?[0-9]+[.]?[0-9]*)").Cast<Match>().Select(m => m.Value).Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
 		}
 
 		/// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -110,8 +111,18 @@ namespace BioAssemblyBot.Epson.Tests
             Assert.True(_robot.MoveToPoint(new SixAxisPoint(100, 350, 250, 0, 0, 180)));
             Assert.True(WaitFor(() => _robot.LastFullPosition.XYZ.Distance(new Point3d(100, 350, 250)) < 1e-6));
 
-            Assert.True(_robot.MoveRelative(Direction.Up, 10));
-            Assert.Equal(260, _robot.Position.Z, 3);
+            Assert.True(_robot.MoveRelative(Direction.Up, 10.5));
+            // the controller's dot-decimal reply is read alike under a comma-decimal culture
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(260.5, _robot.Position.Z, 3);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
             Assert.True(_robot.GoToPoint(new SixAxisPoint(50, 300, 200, 0, 0, 180), 0, RobotPartArm.Righty, true));
             Assert.True(_robot.LinearMoveInLocal(60, 310, 220, 0));
             Assert.True(_robot.IsNear(new Point3d(60, 310, 220)));
