@@ -171,6 +171,13 @@ namespace BioAssemblyBot.Tools.Pipette
                         }
 
                         totalBytesRead += bytesRead;
+
+                        // A full buffer is logged and emptied, so leftovers longer than it are drained too.
+                        if (totalBytesRead == responseBuffer.Length)
+                        {
+                            _log.Warn("Unexpected data: " + Encoding.ASCII.GetString(responseBuffer));
+                            totalBytesRead = 0;
+                        }
                     }
                     catch (Exception ex)
                     {

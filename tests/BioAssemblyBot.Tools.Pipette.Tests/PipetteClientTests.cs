@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading.Tasks;
 using BioAssemblyBot.Tools.Pipette;
 using DeviceStandIns;
@@ -42,6 +43,36 @@ public class PipetteClientTests
             Assert.Equal(PipetteErrorCode.TipEjectError, (await client.SendCommandAsync("ETP")).ErrorCode);
             Assert.Equal(PipetteErrorCode.InvalidCommand, (await client.SendCommandAsync("NOPE")).ErrorCode);
         }
+    }
+
+    [Fact]
+    public async Task MoreThanABufferOfLeftoverBytesIsDrainedBeforeTheNextCommand()
+    {
+        // a pipette that follows its first reply with 3000 stray bytes
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var strayWritten = new TaskCompletionSource<bool>();
+        var pipette = Task.Run(() =>
+        {
+            using (var connection = listener.AcceptTcpClient())
+            {
+                var stream = connection.GetStream();
+                Action<string> write = text => stream.Write(Encoding.ASCII.GetBytes(text), 0, text.Length);
+                while (stream.ReadByte() != '\r') { }
+                write("/0`\x03\r\n" + new string('x', 3000));
+                strayWritten.SetResult(true);
+                while (stream.ReadByte() != '\r') { }
+                write("/0`DONE\x03\r\n");
+            }
+        });
+        var client = new TriContinentPipetteTcpClient(((IPEndPoint)listener.LocalEndpoint).Port);
+        Assert.False((await client.SendCommandAsync("STA")).IsError);
+        await strayWritten.Task;
+        var send = client.SendCommandAsync("POS");
+        Assert.Same(send, await Task.WhenAny(send, Task.Delay(10000)));
+        Assert.Equal("DONE", (await send).Data);
+        await pipette;
+        listener.Stop();
     }
 
     [Fact]
