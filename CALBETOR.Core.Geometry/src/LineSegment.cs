@@ -381,7 +381,7 @@ namespace CALBETOR.Core.Geometry
             }
         }
 
-        // Finds the one or two points of intersection between a circle and a line, and returns the closest.  May return null.
+        // Finds the one or two points of intersection between a circle and a line, and returns the closest to the start point.  May return null.
         public Point3d FindClosest2DCircleIntersections(Point3d circleCenter, float circleRadius)
         {
             // With one hit from the two-root branch only intersection2 may be set, hence both are
@@ -393,7 +393,7 @@ namespace CALBETOR.Core.Geometry
                     else if (intersection2 != null) return intersection2;
                     else break;
                 case 2:
-                    return intersection1.DistanceSqr2d(StartPoint()) < intersection2.DistanceSqr2d(EndPoint()) ? intersection1 : intersection2;
+                    return intersection1.DistanceSqr2d(StartPoint()) < intersection2.DistanceSqr2d(StartPoint()) ? intersection1 : intersection2;
             }
 
             // No hit return null.

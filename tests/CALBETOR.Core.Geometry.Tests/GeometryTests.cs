@@ -67,6 +67,14 @@ public class SegmentAndMeshTests
     }
 
     [Fact]
+    public void ClosestCircleIntersectionIsTheOneNearestTheStart()
+    {
+        // the segment enters the circle at x 1 and leaves it at x 5
+        var segment = new LineSegment(new Point3d(0, 0, 0), new Point3d(10, 0, 0));
+        Assert.True(segment.FindClosest2DCircleIntersections(new Point3d(3, 0, 0), 2).NearEqual(1f, 0f, 0f));
+    }
+
+    [Fact]
     public void DistanceBetweenLinesIsNullForParallelOrZeroLength()
     {
         var l1 = new LineSegment(new Point3d(0, 0, 0), new Point3d(0, 10, 0));
