@@ -471,6 +471,7 @@ namespace BioAssemblyBot.Core.Gpio
         private DiagnosticDigitalInputsChangedEventArgs _microcontrollerLastDiDiagnostic = null;
         private DiagnosticDigitalOutputsChangedEventArgs _robotProviderLastDoDiagnostic = null;
         private DiagnosticDigitalInputsChangedEventArgs _robotControllerLastDiDiagnostic = null;
+        private readonly object _digitalInputsLock = new object();
 
         /// <summary>
         /// Stores the new microcontroller snapshot first, then evaluates the union with the last
@@ -478,12 +479,15 @@ namespace BioAssemblyBot.Core.Gpio
         /// </summary>
         private void Microcontroller_DigitalInputsChanged(object sender, DiagnosticDigitalInputsChangedEventArgs e)
         {
-            _microcontrollerLastDiDiagnostic = e;
-            DiagnosticDigitalInputsChangedEventArgs microcontrollerDiagnostic = GetMicrocontrollerDigitalInputs();
-
-            if (microcontrollerDiagnostic != null)
+            lock (_digitalInputsLock)
             {
-                Microcontroller_DigitalInputsChanged(microcontrollerDiagnostic);
+                _microcontrollerLastDiDiagnostic = e;
+                DiagnosticDigitalInputsChangedEventArgs microcontrollerDiagnostic = GetMicrocontrollerDigitalInputs();
+
+                if (microcontrollerDiagnostic != null)
+                {
+                    Microcontroller_DigitalInputsChanged(microcontrollerDiagnostic);
+                }
             }
         }
 
@@ -493,11 +497,14 @@ namespace BioAssemblyBot.Core.Gpio
         /// </summary>
         private void RobotController_DigitalInputsChanged(object sender, DiagnosticDigitalInputsChangedEventArgs e)
         {
-            _robotControllerLastDiDiagnostic = e;
-            DiagnosticDigitalInputsChangedEventArgs robotControllerDiagnostic = GetMicrocontrollerDigitalInputs();
-            if (robotControllerDiagnostic != null)
+            lock (_digitalInputsLock)
             {
-                Microcontroller_DigitalInputsChanged(robotControllerDiagnostic);
+                _robotControllerLastDiDiagnostic = e;
+                DiagnosticDigitalInputsChangedEventArgs robotControllerDiagnostic = GetMicrocontrollerDigitalInputs();
+                if (robotControllerDiagnostic != null)
+                {
+                    Microcontroller_DigitalInputsChanged(robotControllerDiagnostic);
+                }
             }
         }
 
@@ -524,8 +531,8 @@ namespace BioAssemblyBot.Core.Gpio
         }
 
         /// <summary>
-        /// Runs on the microcontroller event thread and on the monitor thread. Nothing here locks,
-        /// so two sources arriving together can interleave their updates to the cached flags.
+        /// Runs on the microcontroller event thread and on the monitor thread, always under
+        /// _digitalInputsLock, so two sources arriving together update the cached flags in turn.
         /// </summary>
         private void Microcontroller_DigitalInputsChanged(DiagnosticDigitalInputsChangedEventArgs eventArgs)
         {
