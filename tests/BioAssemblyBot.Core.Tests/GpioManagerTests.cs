@@ -119,6 +119,21 @@ namespace BioAssemblyBot.Core.Tests
         }
 
         [Fact]
+        public void ImagerDoorsClosedAgainWithinTheDebounceWindowReadClosed()
+        {
+            var calibration = Calibration(out _);
+            calibration.Channels.InputDigitalChannels.Add(new InputDigitalChannel { InputDigitalEnum = InputDigitalEnum.ImagerAllDoorsSafety, BitFieldValue = 16 });
+            var board = new MicrocontrollerBoard(calibration.Channels);
+            var io = new GpioManager(null, board, calibration);
+            board.SetDigitalInputState(16, true);
+            board.SetDigitalInputState(16, false);  // imager doors opened
+            Assert.False(io.ImagerDoorsSafety);
+
+            board.SetDigitalInputState(16, true);   // closed again at once, and no input follows
+            Assert.True(SpinWait.SpinUntil(() => io.ImagerDoorsSafety, 5000));
+        }
+
+        [Fact]
         public void LightsSwitchOnTheMicrocontroller()
         {
             _io.SetLights(GpioManager.MicrocontrollerDeviceName, true, null);

@@ -656,10 +656,10 @@ namespace BioAssemblyBot.Core.Gpio
                 }
             }
 
-            // A change that arrives within 500 ms of the last accepted change is dropped, and the
-            // flag is left unchanged. The flag catches up only when a later evaluation arrives
-            // after the window. Example: an accepted change at t=0, another at t=300 ms (ignored),
-            // and the next evaluation at t=800 ms is accepted.
+            // A change that arrives within 500 ms of the last accepted change leaves the flag
+            // unchanged, and the inputs are evaluated again once the window has passed, so the
+            // flag catches up even when no later input arrives. Example: an accepted change at
+            // t=0, another at t=300 ms (held back), accepted by the evaluation at about t=500 ms.
             if (imagerDoorsSafety != _imagerDoorsSafety)
             {
                 var now = DateTime.Now;
@@ -672,6 +672,16 @@ namespace BioAssemblyBot.Core.Gpio
                     {
                         ImagerDoorsSafetyChanged.HandleBeginInvoke(new DiscreteValueChangedEventArgs((int)_calibration.Channels.InputDigital(InputDigitalEnum.ImagerAllDoorsSafety, true), _imagerDoorsSafety));
                     }
+                }
+                else
+                {
+                    System.Threading.Tasks.Task.Delay(TimeSpan.FromMilliseconds(501) - now.Subtract(_imagerDoorsDebounce)).ContinueWith(t =>
+                    {
+                        lock (_digitalInputsLock)
+                        {
+                            Microcontroller_DigitalInputsChanged(GetMicrocontrollerDigitalInputs());
+                        }
+                    });
                 }
             }
 
