@@ -1296,14 +1296,14 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
                 //the autocalibrate command waiting and the update cycle that checks.  (Both responses are looking at the same part of the delegate, not the command.)
                 //In light of that, I'm going to read the error state and store it, so IsCalibrationDueDateExpired just reads my stored value after requesting the update.
                 //This will not attempt to return IsCalibrationDueDateExpired and will still provide a useful error message that the disconnect can display to the user.
-                IsCalibrationDueDateExpired = getCalibrationCommand.ErrorStatusLightSensor == LS100CalibrationErrorEnum.CalibrationDueDateExpired;
-
                 if (!Connect(getCalibrationCommand))
                 {
                     humanReadableResult = $"Unable to schedule autocalibrate operation on Light Controller.";
                     log.Error(humanReadableResult);
                     return false;
                 }
+
+                IsCalibrationDueDateExpired = getCalibrationCommand.ErrorStatusLightSensor == LS100CalibrationErrorEnum.CalibrationDueDateExpired;
 
                 // During start, controller errors other than LS100Error are treated as success;
                 // only a sensor error aborts here.
@@ -1376,7 +1376,7 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
                 }
 
                 // Stored for GetCalibrationSystemExpiration, which reports this value and stays
-                // null until AutoCalibrate has run.
+                // null until AutoCalibrate has read the calibration status.
                 IsCalibrationDueDateExpired = errorStatusLightSensor == LS100CalibrationErrorEnum.CalibrationDueDateExpired;
 
                 var result = SuccessfulCalibrationValue(errorStatusLightController, errorStatusLightSensor, false, out humanReadableResult);
