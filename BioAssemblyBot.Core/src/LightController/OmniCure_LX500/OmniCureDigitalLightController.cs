@@ -1375,6 +1375,15 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
                     Thread.Sleep(1000);
                 }
 
+                // A failed status read or the time limit ends the loop before the head reported
+                // that it finished, so the unchanged error states do not show a success.
+                if (autoCalibrationInProgress)
+                {
+                    humanReadableResult = $"Light Controller did not finish the calibration.";
+                    log.Error(humanReadableResult);
+                    return false;
+                }
+
                 // Stored for GetCalibrationSystemExpiration, which reports this value and stays
                 // null until AutoCalibrate has read the calibration status.
                 IsCalibrationDueDateExpired = errorStatusLightSensor == LS100CalibrationErrorEnum.CalibrationDueDateExpired;
