@@ -156,6 +156,19 @@ namespace BioAssemblyBot.Core.Tests
                 Assert.False(rig.Outputs[5]);
             }
         }
+
+        [Fact]
+        public async Task WithTheSessionMockedCompletingACycleReachesNoDevice()
+        {
+            var closed = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            var port = ((IPEndPoint)closed.LocalEndpoint).Port;
+            closed.Stop();
+            var tool = new AmbientPuredyneDispensingTool(KitB(port), KitBRig().Provider.Object, new InterfaceFake<IDispenserProvider>().Object);
+            await tool.SetMockEnablementAsync(PuredyneMockEnablement.Enabled);
+
+            await tool.CompleteDispensingCycle(); // nothing listens on the port
+        }
     }
 
     /// <summary>

@@ -457,7 +457,7 @@ namespace BioAssemblyBot.Core.DispensingTool {
 
         public async Task CompleteDispensingCycle() {
             _mechanicalDispensingParameters.Clear();
-            await _motorController.WaitForReady(_motorControllerAddress);
+            await WaitForReady();
         }
 
         public async Task StopAsync(CancellationToken cancelToken = default) {
