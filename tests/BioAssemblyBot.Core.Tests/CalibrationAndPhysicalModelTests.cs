@@ -207,6 +207,32 @@ namespace BioAssemblyBot.Core.Tests
             }
         }
 
+        [Fact]
+        public void StationsThatAllUpdateInPlaceNeedNoReset()
+        {
+            Directory.CreateDirectory(Paths.Root);
+            var saved = File.Exists(Paths.MicroplateStationData) ? File.ReadAllText(Paths.MicroplateStationData) : null;
+            try
+            {
+                MicroplateStation Input(string plate) => new MicroplateStation { Name = "Input", ResetMicroplateCount = 2, MaxMicroplateCount = 4, MicroplateName = plate };
+                File.WriteAllText(Paths.MicroplateStationData, Newtonsoft.Json.JsonConvert.SerializeObject(new[] { Input("Plate96") }));
+                var calibration = CalibrationValues.GetReadOnly();
+                calibration.PhysicalObjects.Robots = new Robot[0]; // the model without its robot (it needs a robot provider)
+                var provider = new PhysicalProvider(null, new MicrocontrollerBoard(calibration.Channels), null, calibration);
+                Assert.Equal(2, provider.MicroplateStations.Single().MicroplateCount);
+
+                var inPlace = provider.CanUpdateMicroplateStationsWithoutReset(new List<MicroplateStation> { Input("Plate96") });
+                Assert.True(inPlace.canUpdate);
+                Assert.Single(inPlace.microplateStations);
+                // other plates on a loaded station need a reset
+                Assert.False(provider.CanUpdateMicroplateStationsWithoutReset(new List<MicroplateStation> { Input("Plate384") }).canUpdate);
+            }
+            finally
+            {
+                Restore(Paths.MicroplateStationData, saved);
+            }
+        }
+
         // An existing file is backed up first; a date such as 12/14/2026 2:12:41 PM must not end up in the backup path.
         [Fact]
         public void StoringWashStationsOverAnExistingFileSavesThemUnderAUsualCulture()

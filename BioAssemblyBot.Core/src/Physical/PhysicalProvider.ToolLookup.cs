@@ -289,8 +289,7 @@ namespace BioAssemblyBot.Core.Physical {
     }
 
     /// <summary>
-    /// canUpdate is true only when no existing station shares a name with any entry in the
-    /// updated list, since stations that can be updated in place are added to the list as well. The
+    /// canUpdate is true only when no existing station in the updated list needs a reset. The
     /// returned list holds the in-place updates first, then the stations that need a reset.
     /// </summary>
     public (bool canUpdate, List<MicroplateStation> microplateStations) CanUpdateMicroplateStationsWithoutReset(List<MicroplateStation> updatedMicroplateStationList) {
@@ -310,7 +309,7 @@ namespace BioAssemblyBot.Core.Physical {
       totalListUpdates.AddRange(microplateStationsToBeUpdated);
       totalListUpdates.AddRange(microplateStationsToBeReset);
       // Return whether all microplate stations are updateable as well as a list of microplate stations that require updates
-      return (canUpdate: totalListUpdates.Count == 0, microplateStations: totalListUpdates);
+      return (canUpdate: !microplateStationsToBeReset.Any(), microplateStations: totalListUpdates);
     }
 
     private void MicroplateStationDataChanged(object sender, EventArgs e) {
