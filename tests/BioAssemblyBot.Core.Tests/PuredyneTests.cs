@@ -158,16 +158,20 @@ namespace BioAssemblyBot.Core.Tests
         }
 
         [Fact]
-        public async Task WithTheSessionMockedCompletingACycleReachesNoDevice()
+        public async Task WithTheSessionMockedTheCycleReachesNoDevice()
         {
             var closed = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
             closed.Start();
             var port = ((IPEndPoint)closed.LocalEndpoint).Port;
             closed.Stop();
-            var tool = new AmbientPuredyneDispensingTool(KitB(port), KitBRig().Provider.Object, new InterfaceFake<IDispenserProvider>().Object);
+            var rig = KitBRig();
+            var tool = new AmbientPuredyneDispensingTool(KitB(port), rig.Provider.Object, new InterfaceFake<IDispenserProvider>().Object);
+            tool.StartCommunicationThread(rig.Physical.Object);
             await tool.SetMockEnablementAsync(PuredyneMockEnablement.Enabled);
 
-            await tool.CompleteDispensingCycle(); // nothing listens on the port
+            // nothing listens on the port
+            await tool.SetMechanicalDispensingParametersAsync(0.5, 1, 2, 0.25, 3);
+            await tool.CompleteDispensingCycle();
         }
     }
 

@@ -315,6 +315,10 @@ namespace BioAssemblyBot.Core.DispensingTool {
             if (dispenseRate <= 0) {
                 throw new ArgumentOutOfRangeException(nameof(dispenseRate), $"Value must be greater than 0");
             }
+            if (_mockEnabled) {
+                _log.Info($"Session is mocked, ignoring {nameof(ApplyMechanicalDispensingParametersAsync)}");
+                return;
+            }
 
             if (!await _deviceSemaphoreSlim.WaitAsync(TimeSpan.FromSeconds(_calibration.TimeoutSeconds))) {
                 throw new TimeoutException($"Time expired waiting for shared device");
