@@ -130,6 +130,23 @@ namespace BioAssemblyBot.Core.Tests
             Assert.Equal(OrchestratalStatus.Finished, next.Status);
             Assert.False(orchestrator.IsExecutingOrchestration);
         }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ARunThatThrowsLeavesTheOrchestratorFreeForTheNextRun(bool queued)
+        {
+            var orchestrator = new Orchestrator();
+            // An auto-retry step without a timeout is refused part-way through the run.
+            var noTimeout = new TestImplementationHeatingOrchestration("no timeout", 0, 30);
+            if (queued) orchestrator.ExecuteAsync(noTimeout).ContinueWith(t => { }).Wait(5000);
+            else Assert.Throws<InvalidOperationException>(() => orchestrator.Execute(noTimeout));
+
+            Assert.False(orchestrator.IsExecutingOrchestration);
+            var next = new TestImplementationOrchestration(false, 2, 0, false);
+            orchestrator.Execute(next);
+            Assert.Equal(OrchestratalStatus.Finished, next.Status);
+        }
     }
 
     /// <summary>

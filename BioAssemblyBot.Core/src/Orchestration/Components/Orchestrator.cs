@@ -79,7 +79,7 @@ namespace BioAssemblyBot.Core.Orchestration.Components
                         lock (_executionLock)
                         {
                             _runQueued = false;
-                            RunOrchestration(o, false);
+                            RunRootOrchestration(o);
                         }
                     }
                     catch (Exception e)
@@ -182,7 +182,7 @@ namespace BioAssemblyBot.Core.Orchestration.Components
             lock (_executionLock)
             {
                 RunCheck();
-                RunOrchestration(WrapOrchestration(orchestration));
+                RunRootOrchestration(WrapOrchestration(orchestration));
             }
         }
 
@@ -233,7 +233,7 @@ namespace BioAssemblyBot.Core.Orchestration.Components
             lock (_executionLock)
             {
                 var o = PopOrchestration();
-                RunOrchestration(o);
+                RunRootOrchestration(o);
             }
         }
 
@@ -243,7 +243,7 @@ namespace BioAssemblyBot.Core.Orchestration.Components
             lock (_executionLock)
             {
                 var o = PopOrchestration(true);
-                RunOrchestration(o);
+                RunRootOrchestration(o);
                 _pausedOrchestrationStack.Clear();
             }
         }
@@ -273,6 +273,24 @@ namespace BioAssemblyBot.Core.Orchestration.Components
             return o;
         }
         #endregion
+
+        /// <summary>
+        /// A run that throws part-way still frees the orchestrator before the exception goes on
+        /// to the caller.
+        /// </summary>
+        private void RunRootOrchestration(BioAssemblyBot.Core.Orchestration.Interfaces.IOrchestration orchestration)
+        {
+            try
+            {
+                RunOrchestration(orchestration);
+            }
+            catch (Exception) when (IsExecutingOrchestration)
+            {
+                IsExecutingOrchestration = false;
+                _resumePaused = false;
+                throw;
+            }
+        }
 
         /// <summary>
         /// Recursive: runs this node, then its children in sibling order, then its Finally step.
