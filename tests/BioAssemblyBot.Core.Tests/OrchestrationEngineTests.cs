@@ -147,6 +147,20 @@ namespace BioAssemblyBot.Core.Tests
             orchestrator.Execute(next);
             Assert.Equal(OrchestratalStatus.Finished, next.Status);
         }
+
+        [Fact]
+        public void AQueuedRunThatThrowsFaultsTheCallerAndReportsItsCompletion()
+        {
+            var orchestrator = new Orchestrator();
+            OrchestrationEventArgs completed = null;
+            orchestrator.OnCompleted += (s, e) => completed = e;
+
+            var run = orchestrator.ExecuteAsync(new TestImplementationHeatingOrchestration("no timeout", 0, 30));
+
+            Assert.IsType<InvalidOperationException>(Assert.Throws<AggregateException>(() => run.Wait(5000)).InnerException);
+            Assert.Equal(OrchestratalStatus.Faulted, completed.Status);
+            Assert.Equal("Retry on fault is enabled however no timeout has been set", completed.Exceptions.Last().Message);
+        }
     }
 
     /// <summary>

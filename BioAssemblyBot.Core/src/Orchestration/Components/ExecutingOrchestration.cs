@@ -1,3 +1,4 @@
+using System;
 using System.Threading;
 
 using BioAssemblyBot.Core.Orchestration.Interfaces;
@@ -19,6 +20,11 @@ public class ExecutingOrchestration
     /// once. A second Release without a wait throws SemaphoreFullException.
     /// </summary>
     public readonly SemaphoreSlim ExecutingFinished = new(0, 1);
+
+    /// <summary>
+    /// Set by the processor when the run threw, before it signals.
+    /// </summary>
+    public Exception Exception;
 
 
 

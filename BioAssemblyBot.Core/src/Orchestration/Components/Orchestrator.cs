@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using log4net;
@@ -65,7 +66,7 @@ namespace BioAssemblyBot.Core.Orchestration.Components
 
         /// <summary>
         /// Consumes queued runs one by one; each is released in the finally, so an awaiting caller
-        /// is never left blocked even when the run throws.
+        /// is never left blocked, and a run that throws hands its exception to that caller.
         /// </summary>
         private void ProcessOrchestration(object obj)
         {
@@ -85,6 +86,7 @@ namespace BioAssemblyBot.Core.Orchestration.Components
                     catch (Exception e)
                     {
                         _orchestratorLog.Error($"[{o?.Name ?? "NULL"}] Unhandled: {e.Message}", e);
+                        s.Exception = e;
                         continue;
                     }
                     finally
@@ -125,8 +127,12 @@ namespace BioAssemblyBot.Core.Orchestration.Components
             }
 
             // Completes once the processor has released this run, whether it finished, faulted,
-            // paused or threw.
+            // paused or threw; a run that threw rethrows here.
             await executingOrchestration.ExecutingFinished.WaitAsync();
+            if (executingOrchestration.Exception != null)
+            {
+                ExceptionDispatchInfo.Capture(executingOrchestration.Exception).Throw();
+            }
             return executingOrchestration.Orchestration;
         }
 
@@ -142,6 +148,10 @@ namespace BioAssemblyBot.Core.Orchestration.Components
             }
 
             await executingOrchestration.ExecutingFinished.WaitAsync();
+            if (executingOrchestration.Exception != null)
+            {
+                ExceptionDispatchInfo.Capture(executingOrchestration.Exception).Throw();
+            }
             return executingOrchestration.Orchestration;
         }
 
@@ -157,6 +167,10 @@ namespace BioAssemblyBot.Core.Orchestration.Components
             }
 
             await executingOrchestration.ExecutingFinished.WaitAsync();
+            if (executingOrchestration.Exception != null)
+            {
+                ExceptionDispatchInfo.Capture(executingOrchestration.Exception).Throw();
+            }
             // Cleared after the await, outside the lock, so it runs after the processor has
             // finished the ended run.
             _pausedOrchestrationStack.Clear();
@@ -275,8 +289,8 @@ namespace BioAssemblyBot.Core.Orchestration.Components
         #endregion
 
         /// <summary>
-        /// A run that throws part-way still frees the orchestrator before the exception goes on
-        /// to the caller.
+        /// A run that throws part-way still frees the orchestrator and reports itself faulted
+        /// before the exception goes on to the caller.
         /// </summary>
         private void RunRootOrchestration(BioAssemblyBot.Core.Orchestration.Interfaces.IOrchestration orchestration)
         {
@@ -284,10 +298,12 @@ namespace BioAssemblyBot.Core.Orchestration.Components
             {
                 RunOrchestration(orchestration);
             }
-            catch (Exception) when (IsExecutingOrchestration)
+            catch (Exception e) when (IsExecutingOrchestration)
             {
                 IsExecutingOrchestration = false;
                 _resumePaused = false;
+                _exceptions.Add(new OrchestrationException(orchestration, e.Message));
+                OnCompleted?.Invoke(this, new OrchestrationEventArgs(_exceptions.ToArray(), OrchestratalStatus.Faulted));
                 throw;
             }
         }
