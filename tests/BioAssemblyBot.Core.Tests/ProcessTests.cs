@@ -227,6 +227,7 @@ namespace BioAssemblyBot.Core.Tests
                 Assert.False(_gripper.HoldsComponent);
                 Assert.Equal(2, _gripper.PumpRuns);
                 Assert.Equal(PumpRotationalDirection.CLOCKWISE, _gripper.PumpDirection);
+                Assert.False(_gripper.PumpRunning);
             }
         }
 

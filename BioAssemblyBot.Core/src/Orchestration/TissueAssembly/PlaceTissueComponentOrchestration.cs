@@ -280,6 +280,7 @@ namespace BioAssemblyBot.Core.Orchestration.TissueAssembly
 
                         // The wait uses the placing pump duration in seconds from configuration.
                         await Task.Delay(TimeSpan.FromSeconds(configuration.TissueGripperPlacePumpDurationSeconds)).ConfigureAwait(false);
+                        await tissueGripperClient.StopPumpAsync().ConfigureAwait(false);
 
                         break;
                     }
