@@ -454,9 +454,8 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                     }
                 }
 
-                // This runs on every pass, including a successful one. That is why the check after
-                // the loop compares with '>': success on the last allowed attempt leaves the
-                // counter at max+1 but exits through the first loop condition.
+                // This runs on every pass, including a successful one: success on the last allowed
+                // attempt leaves the counter at max+1 but exits through the first loop condition.
                 extrusionFailureCounter++;
 
                 if (cancellationToken.IsCancellationRequested)
@@ -481,9 +480,10 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                 column);
 
             // A counter above max is also reached when the final allowed attempt succeeds, because
-            // the counter is incremented before the loop test. In that case this throws even
-            // though material came out.
-            if (extrusionFailureCounter > _singleCellProvider.GetMaxAllowedMaterialExtrusionFailures())
+            // the counter is incremented before the loop test, so only a dispense that extruded
+            // nothing throws.
+            if (dispenseResponse?.DispenseEventResponse?.MaterialExtruded != true &&
+                extrusionFailureCounter > _singleCellProvider.GetMaxAllowedMaterialExtrusionFailures())
             {
                 var msg = "Max extrusion failures exceed. " +
                           $"{_singleCellProvider.GetMaxAllowedMaterialExtrusionFailures()}";
