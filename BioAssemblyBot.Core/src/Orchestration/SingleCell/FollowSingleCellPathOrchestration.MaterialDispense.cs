@@ -518,7 +518,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                     string.Format("Number of events are zero for slice: {0}.", _singleCellProvider.NumberOfEvents) +
                     " Skipping dispense operations.", 
                     DispenseFailureType.FaultedState)
-                : _singleCellProvider.TryDispenseMaterialAsync(
+                : await _singleCellProvider.TryDispenseMaterialAsync(
                     cancellationToken,
                     correlationId,
                     trackedDuration,
@@ -528,7 +528,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                     row,
                     column,
                     pathName,
-                    isFirstOrLastBed).Result;
+                    isFirstOrLastBed);
 
             FireOnUpdate(new DispenseEventsToolStatusEventArgs(
                 Status, 
