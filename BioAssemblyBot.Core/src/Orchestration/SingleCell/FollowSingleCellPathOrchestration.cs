@@ -850,6 +850,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                 }
 
                 currentPosition = new SixAxisPoint(Robot.GetFullPositionAsSixAxisPoint(1));
+                SixAxisPoint previousPosition = currentPosition;
                 SixAxisPoint rotatedPosition = new SixAxisPoint(currentPosition);
                 // Turns U by 180 from the current value, e.g. 30 becomes -150. The response
                 // callback gets both poses so it can turn the head back.
@@ -883,7 +884,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                     "Press the button when finished to continue.",
                     BabEvent.SeverityLevel.Normal,
                     new string[] { "OK" },
-                    response => OnManualTipAccessResponse(response, previousPowerHigh, previousRobotSpeed, currentPosition, rotatedPosition));
+                    response => OnManualTipAccessResponse(response, previousPowerHigh, previousRobotSpeed, previousPosition, rotatedPosition));
             }
             catch (Exception exception)
             {
