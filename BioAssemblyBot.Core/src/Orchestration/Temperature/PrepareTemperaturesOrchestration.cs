@@ -455,7 +455,7 @@ namespace BioAssemblyBot.Core.Orchestration.Temperature
             if (location != string.Empty)
             {
                 // Ex: [Gantry - Heating Single] Current: 108.00°C Desired: 112.00°C
-                int tabsRequired = (int)Math.Round(Math.Max(0, 64 - toolName.Length - location.Length) / 12f, 0);
+                int tabsRequired = (int)Math.Round(Math.Max(0, 64 - (toolName?.Length ?? 0) - location.Length) / 12f, 0);
                 string tabs = string.Empty.PadRight(tabsRequired, '\t');
 
                 return $"[{toolName} - {location}]{tabs} Current: {current}°C Desired: {desired}°C{Environment.NewLine}";
