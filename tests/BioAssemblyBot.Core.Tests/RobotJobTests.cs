@@ -6,6 +6,7 @@ using System.Net;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using BAB_Service_Lib.Print;
 using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.Calibration.Gpio;
 using BioAssemblyBot.Core.Gpio;
@@ -14,6 +15,8 @@ using BioAssemblyBot.Core.Orchestration.Components;
 using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.Physical.Robots;
 using BioAssemblyBot.Core.Provider;
+using BioAssemblyBot.Core.Temperature;
+using BioAssemblyBot.Core.Tests.Tools;
 using BioAssemblyBot.Epson;
 using CALBETOR.Core.Geometry;
 using EpsonController;
@@ -245,6 +248,19 @@ namespace BioAssemblyBot.Core.Tests
             Assert.True(run.Wait(10000));
             Assert.Equal(OrchestratalStatus.Finished, run.Result.Result);
             Assert.Equal(PrintStates.Ready, _robot.PrintState);
+        }
+
+        [Fact]
+        public void PrepareTemperaturesNoLongerHearsTheBaysOnceItHasRun()
+        {
+            var robot = new InterfaceFake<IRobotProvider>();
+            var physical = new InterfaceFake<IPhysicalProvider>().Set("CalibrationValues", new CalibrationValues());
+            Assert.Equal(OrchestratalStatus.Finished, Run(OrchestrationFactory.CreatePrepareTemperaturesOrchestration(robot.Object, physical.Object, _events, null, null, new List<PrintToolTemperature>())).Result);
+
+            // printing again later, an ambient tool is put in a heating bay
+            robot.Set("PrintState", PrintStates.Printing).Set("StepDescription", "printing");
+            physical.Raise("StorageBayToolChanged", null, new StorageBayToolIdentifiedEventArgs(new TemperatureStorageBay { Type = StorageBayType.Heating }, new ToolIdentifier(ToolType.Ambient, null)));
+            Assert.Equal("printing", robot.Object.StepDescription);
         }
     }
 

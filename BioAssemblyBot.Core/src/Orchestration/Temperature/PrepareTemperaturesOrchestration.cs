@@ -60,7 +60,7 @@ namespace BioAssemblyBot.Core.Orchestration.Temperature
             continuePrinting = true;
 
             // The subscription keeps this object reachable from the provider, so the finalizer
-            // that unsubscribes cannot run while the provider is alive.
+            // cannot release it; Execute, which runs once, unsubscribes when it ends.
             physicalProvider.StorageBayToolChanged += OnStorageBayToolChanged;
         }
 
@@ -208,6 +208,10 @@ namespace BioAssemblyBot.Core.Orchestration.Temperature
                 Status = OrchestratalStatus.Faulted;
                 log.Warn($"Exception Thrown - { e.Message}\r\nSource - {e.Source}\r\n\r\nStack Trace - {e.StackTrace}\r\n\r\n Inner Exception { e.InnerException}");
                 FireOnExceptionThrown(new OrchestrationException(this, e.Message));
+            }
+            finally
+            {
+                physicalProvider.StorageBayToolChanged -= OnStorageBayToolChanged;
             }
         }
 
