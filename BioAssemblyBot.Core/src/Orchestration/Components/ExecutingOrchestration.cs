@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 
 using BioAssemblyBot.Core.Orchestration.Interfaces;
@@ -25,6 +26,17 @@ public class ExecutingOrchestration
     /// Set by the processor when the run threw, before it signals.
     /// </summary>
     public Exception Exception;
+
+    /// <summary>
+    /// Rethrows what the run threw, with its own stack, once the run has been released.
+    /// </summary>
+    public void RethrowIfThrown()
+    {
+        if (Exception != null)
+        {
+            ExceptionDispatchInfo.Capture(Exception).Throw();
+        }
+    }
 
 
 

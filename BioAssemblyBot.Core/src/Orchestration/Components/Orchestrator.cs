@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using log4net;
@@ -129,10 +128,7 @@ namespace BioAssemblyBot.Core.Orchestration.Components
             // Completes once the processor has released this run, whether it finished, faulted,
             // paused or threw; a run that threw rethrows here.
             await executingOrchestration.ExecutingFinished.WaitAsync();
-            if (executingOrchestration.Exception != null)
-            {
-                ExceptionDispatchInfo.Capture(executingOrchestration.Exception).Throw();
-            }
+            executingOrchestration.RethrowIfThrown();
             return executingOrchestration.Orchestration;
         }
 
@@ -148,10 +144,7 @@ namespace BioAssemblyBot.Core.Orchestration.Components
             }
 
             await executingOrchestration.ExecutingFinished.WaitAsync();
-            if (executingOrchestration.Exception != null)
-            {
-                ExceptionDispatchInfo.Capture(executingOrchestration.Exception).Throw();
-            }
+            executingOrchestration.RethrowIfThrown();
             return executingOrchestration.Orchestration;
         }
 
@@ -167,10 +160,7 @@ namespace BioAssemblyBot.Core.Orchestration.Components
             }
 
             await executingOrchestration.ExecutingFinished.WaitAsync();
-            if (executingOrchestration.Exception != null)
-            {
-                ExceptionDispatchInfo.Capture(executingOrchestration.Exception).Throw();
-            }
+            executingOrchestration.RethrowIfThrown();
             // Cleared after the await, outside the lock, so it runs after the processor has
             // finished the ended run.
             _pausedOrchestrationStack.Clear();
