@@ -156,6 +156,10 @@ namespace QuaviDex.Basic.Tests
                 Assert.Equal(151.25, value);
                 Assert.Single(Regex.Matches(File.ReadAllText(Path.Combine(rig.Board.DriveLetter, "configuration.mrlnc")), "CustomO"));
                 Assert.Equal(151.25, rig.Board.ExpectedRAxisLength);
+                Assert.True(rig.Basic.SetConfigurationSetting("Lights", "[1,2]", false));
+                Assert.True(rig.Basic.SetConfigurationSetting("Lights", "[3]", false));
+                Assert.True(rig.Basic.GetConfigurationSetting("Lights", out string lights));
+                Assert.Equal("[3]", lights);
                 File.AppendAllText(Path.Combine(rig.Board.DriveLetter, "configuration.mrlnc"), "DefaultY :7;\r\n");
                 Assert.True(rig.Basic.GetConfigurationSetting("DefaultY", out int defaultY));
                 Assert.Equal(0, defaultY);

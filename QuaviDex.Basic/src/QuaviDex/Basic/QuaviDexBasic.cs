@@ -1971,7 +1971,7 @@ namespace QuaviDex.Basic
             {
                 //Setting found, replace value in found setting
                 newSetting = newSetting.PadRight(63);
-                configFileContents = Regex.Replace(configFileContents, configurationMatch.Value, newSetting);
+                configFileContents = configFileContents.Replace(configurationMatch.Value, newSetting);
 
                 //Write file contents
                 WriteConfigFileContents(configFileContents);
