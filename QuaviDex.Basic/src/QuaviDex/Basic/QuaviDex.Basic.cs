@@ -224,6 +224,7 @@ namespace QuaviDex.Basic
         private List<IQuaviDexBasic> quaviDexBasics;
         private ManagementEventWatcher insertionWatcher, removalWatcher;
         private PortsChangedEventHandler portsChangedDelegate;
+        private readonly object portsChangedLock = new object();
 
         //Constructor
         public QuaviDexHardwareService()
@@ -272,9 +273,9 @@ namespace QuaviDex.Basic
         private void OnPortsChanged(QuaviDexBasicEventType eventType)
         {
             // Both watchers can fire on their own threads, so the lock keeps a scan and the list
-            // swap from running at the same time. The lock is taken on the list object that is
-            // then replaced, so a later caller locks a different object.
-            lock (QuaviDexBasics)
+            // swap from running at the same time. The lock is taken on a fixed object, not on the
+            // list that is then replaced, so every caller locks the same one.
+            lock (portsChangedLock)
             {
                 string driveLetterTmp = string.Empty;
                 // The drive letter is read before the rescan replaces the list, so the checks
