@@ -438,10 +438,15 @@ namespace QuaviDex.Basic
                 {
                     string resetResponse;
                     // A new board is kept only when the reset command succeeds and its reply
-                    // matches the firmware regex; otherwise it is left out of the list.
+                    // matches the firmware regex; otherwise its port is closed and it is left out
+                    // of the list.
                     if (boardCandidate.Execute(SmoothieboardCommandCodes.RESET, out resetResponse) && firmwareMessageReceivedRegex.Match(resetResponse).Success)
                     {
                         boards.Add(new QuaviDexBasic(boardCandidate));
+                    }
+                    else
+                    {
+                        boardCandidate.Dispose();
                     }
                 }
             }
