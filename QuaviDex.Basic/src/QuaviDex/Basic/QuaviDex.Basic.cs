@@ -681,6 +681,8 @@ namespace QuaviDex.Basic
                 Trace.WriteLine(e);
             }
 
+            // A board that did not answer is not kept, so its port is closed again.
+            port.Close();
             return false;
         }
         public bool Execute(string command, out string response)
