@@ -148,7 +148,7 @@ namespace CALBETOR.Core.Geometry
         /// </summary>
         private static bool AnglesWithinLinearTolerance(double a, double b)
         {
-            var angleDifference = Math.Abs(a - b);
+            var angleDifference = Math.Abs(a - b) % MathNet.Numerics.Constants.Pi;
             return angleDifference < LinearToleranceRadians || Math.Abs(angleDifference - MathNet.Numerics.Constants.Pi) < LinearToleranceRadians;
         }
 

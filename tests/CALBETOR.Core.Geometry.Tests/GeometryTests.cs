@@ -135,6 +135,9 @@ public class SegmentAndMeshTests
         LineSegment.LinearJoin(ref lines);
         Assert.Equal(2, lines.Count);
         Assert.True(lines[0].b.NearEqual(9f, 0f, 0f));
+        var left = new LineSegment(new Point3d(0, 0, 0), new Point3d(-5, 0.1f, 0));
+        Assert.True(left.LinearJoin(new LineSegment(new Point3d(-5, 0.1f, 0), new Point3d(-9, 0, 0))));
+        Assert.True(left.b.NearEqual(-9f, 0f, 0f));
     }
 }
 
