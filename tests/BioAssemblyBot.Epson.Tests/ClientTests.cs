@@ -177,6 +177,7 @@ namespace BioAssemblyBot.Epson.Tests
             Assert.True(client.TryGetDigitalInputs(1, out var inputs) && inputs == 4);
             // an output the controller does not have is refused
             Assert.Throws<RobotException>(() => client.SetDigitalOutput(128, true));
+            Assert.Throws<TimeoutException>(() => client.SetDigitalOutputRetryAsync(128, true).GetAwaiter().GetResult());
             client.Stop();
         }
 

@@ -1109,6 +1109,11 @@ namespace BioAssemblyBot.Epson.Clients
 
                 await Task.Delay(500);
             }
+
+            if (!acceptedByController)
+            {
+                throw new TimeoutException("Set digital output timeout");
+            }
         }
 
         internal string QueryMultiline(string cmd)
