@@ -1330,9 +1330,8 @@ namespace BioAssemblyBot.Epson
 				catch (Exception ex)
 				{
 					log.Info($"Couldn't get digital I/O of {inputNumber} due to {ex.Message},Source: {ex.Source},{ex.InnerException}");
-					// The fallback after a SPEL failure reads a digital output with the input
-					// number.
-					if (this._remoteEthernetClient.TryGetDigitalOutput(inputNumber, out var value))
+					// The fallback after a SPEL failure reads the input over remote ethernet.
+					if (this._remoteEthernetClient.TryGetDigitalInput(inputNumber, out var value))
 					{
 						return value;
 					}
