@@ -148,6 +148,10 @@ namespace BioAssemblyBot.Core.Tests
             Assert.Null(snapshot.MemoryStream);
             Assert.Equal(2028, snapshot.Height);
             Assert.Equal(10.13, stage.CaptureFocusYScoreAsync(ct).Result.YFocus);
+            // The mock's first two XZ presets are confident: (-28, 157) and (-11, 131).
+            var xz = new SingleCellStageProvider.Mock.SingleCellStageProviderMock().CaptureFocusXZScoreFilteredAsync(ct, 2).Result;
+            Assert.Equal(new int?[] { -19, 144 }, new[] { xz.XPixel, xz.ZPixel });
+            Assert.Equal(TipAlignmentConfidence.HIGH, xz.Confidence);
             Assert.True(stage.TurnLightTowerOnAsync(ct).Result);
             Assert.True(stage.GetLightTowerStatusAsync(ct).Result);
 

@@ -186,9 +186,9 @@ namespace BioAssemblyBot.Core.SingleCellStageProvider.Mock
             if (countUnsure >= countReasonable && countUnsure >= countConfident)
             {
                 scores = unsure;
-                // Averages the nullable TipX values and truncates toward zero, e.g. -1 and -3
+                // Averages the nullable XPixel values and truncates toward zero, e.g. -1 and -3
                 // average to -2, and -1 and 0 average to -0.5, which becomes 0. Value throws if
-                // every TipX in the group is null.
+                // every XPixel in the group is null.
                 var x = (int)scores.Select(y => y.XPixel).Average().Value;
                 var z = (int)scores.Select(y => y.ZPixel).Average().Value;
                 return new FocusXZScore(x, z, TipAlignmentConfidence.NONE);
@@ -203,8 +203,10 @@ namespace BioAssemblyBot.Core.SingleCellStageProvider.Mock
                 var z = (int)scores.Select(y => y.ZPixel).Average().Value;
                 return new FocusXZScore(x, z, TipAlignmentConfidence.LOW);
             }
-            // return not enough confidence default
-            return new FocusXZScore(null, null, TipAlignmentConfidence.NONE);
+            // Confident readings are the majority: their average, with High confidence.
+            var confidentX = (int)confident.Select(y => y.XPixel).Average().Value;
+            var confidentZ = (int)confident.Select(y => y.ZPixel).Average().Value;
+            return new FocusXZScore(confidentX, confidentZ, TipAlignmentConfidence.HIGH);
             
         }
 
