@@ -144,5 +144,13 @@ namespace BioAssemblyBot.Core.Tests.Tools
             Assert.Equal(new Point2D(200, 170), position.XAxis);
             Assert.False(position.IsVisibleOnYAxis);
         }
+
+        [Fact]
+        public async Task LearningTheBackgroundFailsWhenEveryAttemptFails()
+        {
+            // Dark frames without markers: the axes can't be identified, so the only attempt fails.
+            var dark = new List<int[]> { Frame(new int[0][]) };
+            await Assert.ThrowsAsync<Exception>(() => Sensor(dark, dark).LearnBackgroundAsync());
+        }
     }
 }

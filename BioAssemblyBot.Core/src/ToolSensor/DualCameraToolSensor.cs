@@ -1112,7 +1112,7 @@ namespace BioAssemblyBot.Core.ToolSensor
 
         /// <summary>
         /// Retries up to MaxCaptureRetries and stops at the first success. If every attempt fails,
-        /// it returns normally, so LearnBackgroundAsync still completes without error.
+        /// it throws, so LearnBackgroundAsync faults; with zero retries it throws at once.
         /// </summary>
         private void LearnBackgroundWorker()
         {
@@ -1184,6 +1184,12 @@ namespace BioAssemblyBot.Core.ToolSensor
                 }
 
                 break;
+            }
+
+            // Every attempt failed
+            if (pollCount >= toolSensorCalibration.MaxCaptureRetries)
+            {
+                throw new Exception($"{nameof(this.LearnBackgroundAsync)} failed to complete - retry count exceeded:{pollCount}");
             }
         }
 
