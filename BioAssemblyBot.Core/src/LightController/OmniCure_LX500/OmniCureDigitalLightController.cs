@@ -121,13 +121,13 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
                 return false;
             }
 
-            // A port that fails to open throws instead of returning false. The reconnect loop in
-            // ReconnectHead therefore ends at the first open failure.
+            // A port that fails to open returns false like the other failures, so the reconnect
+            // loop in ReconnectHead tries again.
             if (!Connect(port))
             {
                 var msg = $"Exception trying to open serial port {port} while initializing OmniCure Light Controller.";
                 log.Error(msg);
-                throw new Exception(msg);
+                return false;
             }
 
             LightHeads = lightHeads;
@@ -189,7 +189,15 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
                 var secondsSinceClosed = (DateTime.UtcNow - mLastShutdown).TotalMilliseconds;
                 if (secondsSinceClosed > 500)
                     Thread.Sleep(500);
-                mSerialPort.Open();
+                try
+                {
+                    mSerialPort.Open();
+                }
+                catch (Exception e)
+                {
+                    log.Error($"Exception occurred while opening serial port {port}: {e.Message}");
+                    return false;
+                }
             }
             return true;
         }
