@@ -221,13 +221,24 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
 
         /// <summary>
         /// Runs on a SerialPort worker thread, and performs a full reconnect (power cycle plus at
-        /// least 14 s of waiting) on that thread for any reported port error.
+        /// least 14 s of waiting) on that thread for any reported port error. The reconnect holds
+        /// portLocker, as the one in Connect does, so commands and a power-off wait for it; after
+        /// RequestPowerOff has cancelled the job token, the error is only logged.
         /// </summary>
         private void SerialPort_ErrorReceived(object sender, SerialErrorReceivedEventArgs e)
         {
             log.Error($"Serial port error {e.EventType}");
-            var didReconnect = ReconnectHead();
-            log.Info($"DID RECONNECT {didReconnect}");
+            lock (portLocker)
+            {
+                if (JobCancellationToken.IsCancellationRequested)
+                {
+                    log.Info("Skip reconnect because job cancellation was requested.");
+                    return;
+                }
+
+                var didReconnect = ReconnectHead();
+                log.Info($"DID RECONNECT {didReconnect}");
+            }
         }
 
         /// <summary>
