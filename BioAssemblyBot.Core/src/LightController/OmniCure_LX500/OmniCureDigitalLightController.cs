@@ -362,8 +362,8 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
                     }
                 }
 
-                // Checked again because ReconnectHead or the status recovery above can replace or
-                // close mSerialPort.
+                // Checked again because ReconnectHead above can replace or close mSerialPort; a
+                // status recovery that closes it has already returned false.
                 if (mSerialPort?.IsOpen == true)
                 {
                     log.Info($">>> TX: {command.CommandString} Enter");
@@ -395,9 +395,9 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
 
         /// <summary>
         /// Returns true when no error is reported, or when non-critical alarms were cleared. A
-        /// critical error, or a failed clear, leads to a power off followed by RequestPowerOn.
-        /// RequestPowerOn only starts a task and returns, so the unit is not re-initialized before
-        /// this method returns true.
+        /// critical error, or a failed clear, leads to a power off followed by RequestPowerOn, and
+        /// returns false: RequestPowerOn only starts a task and returns, so the unit is not
+        /// re-initialized before this method returns, and PowerOnComplete reports the outcome.
         /// </summary>
         private bool CheckLightControllerStatus()
         {
@@ -456,8 +456,8 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
                 }
             }
 
-            // Returning false only when the power cycle itself fails means a recovered unit lets
-            // the pending command go out.
+            // Only a unit without errors, or whose alarms were cleared, lets the pending command
+            // go out; a power cycle leaves the port closed until the power-on task reopens it.
             if (!recover)
             {
                 return true;
@@ -478,8 +478,8 @@ namespace BioAssemblyBot.Core.LightController.OmniCure_LX500
                 return false;
             }
 
-            log.Info("OmniCure Light Controller connectivity recovered successfully.");
-            return true;
+            log.Info("OmniCure Light Controller power on requested to recover connectivity.");
+            return false;
         }
 
         #endregion
