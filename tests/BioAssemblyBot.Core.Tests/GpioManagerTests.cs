@@ -75,6 +75,17 @@ namespace BioAssemblyBot.Core.Tests
         }
 
         [Fact]
+        public void BatchSetWritesMicrocontrollerAndServiceOutputs()
+        {
+            Assert.True(_io.SetDigitalOutputs(new List<Tuple<OutputDigitalEnum, bool>>
+            {
+                Tuple.Create(OutputDigitalEnum.Lights, true), Tuple.Create(OutputDigitalEnum.PwmSignal1, true)
+            }));
+            Assert.Equal(1, _board.DigitalOutputs.Outputs.Single(o => o.Channel == 0).Value);
+            Assert.True(Server.DigitalOutput("IO-A", 6));
+        }
+
+        [Fact]
         public void SafetyInputChangeRaisesTheSafetyAndEStopEvents()
         {
             _board.SetDigitalInputState(1, true);   // push button released (closed circuit)

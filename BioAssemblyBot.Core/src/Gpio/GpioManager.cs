@@ -1645,6 +1645,7 @@ namespace BioAssemblyBot.Core.Gpio
                 }
             }
 
+            bool success = true;
             // microcontroller and robot controller outputs are set one at a time,
             // GPIO service outputs are grouped by device and sent in bulk
             List<Tuple<string, int?, bool>> channelValueList = new List<Tuple<string, int?, bool>>();
@@ -1657,11 +1658,11 @@ namespace BioAssemblyBot.Core.Gpio
 
                 (string deviceId, int digChannel) = _outputDigitalChannels[it.Item1];
 
-                // Local devices are written one by one here. They are still added to the grouped
-                // list, so their group also goes through the service lookup below.
+                // Local devices are written one by one here and kept out of the grouped list.
                 if (deviceId == MicrocontrollerDeviceName || deviceId == RobotControllerDeviceName)
                 {
-                    SetDigitalOutput(it.Item1, it.Item2);
+                    success &= SetDigitalOutput(it.Item1, it.Item2);
+                    continue;
                 }
 
                 channelValueList.Add(new Tuple<string, int?, bool>(deviceId, digChannel, it.Item2));
@@ -1670,14 +1671,12 @@ namespace BioAssemblyBot.Core.Gpio
             // Grouping by device turns each service device into one bulk call.
             var deviceGroups = channelValueList.GroupBy(c => c.Item1);
 
-            bool success = true;
-
             foreach (var deviceGroup in deviceGroups)
             {
                 var gpioService = _gpioServices.FirstOrDefault(ds => ds.FindDevice(deviceGroup.Key) != null);
                 List<Tuple<int?, bool>> innerChannelValueList = deviceGroup.Select(c => new Tuple<int?, bool>(c.Item2, c.Item3)).ToList();
-                // A failed group does not stop the others. The result is true only if every group
-                // was found and reported success.
+                // A failed group does not stop the others. The result is true only if every local
+                // write succeeded and every group was found and reported success.
                 if (gpioService == null || !gpioService.SetDigitalOutputs(deviceGroup.Key, innerChannelValueList).Result.CommandSuccess)
                 {
                     success = false;
