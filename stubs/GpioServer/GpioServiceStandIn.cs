@@ -281,7 +281,7 @@ namespace GpioServer
                         {
                             ["pinNumber"] = i, ["cardNumber"] = 0, ["signalName"] = prefix + i, ["type"] = type,
                             ["invertedLogic"] = false, ["physicalPort"] = physical, ["dotNetInterfaceType"] = null,
-                            ["pressureSensorPowerSupply"] = null, ["resistanceInterfaceType"] = null, ["description"] = prefix + " " + i
+                            ["pressureSensorPowerSupply"] = null, ["resistance"] = type == 2 ? 250 : (int?)null, ["description"] = prefix + " " + i
                         });
                 }
                 Add(DigitalInputs.Length, 0, "DI", true);

@@ -52,5 +52,15 @@ namespace BioAssemblyBot.Core.Tests
             Assert.False(controller.SetDigitalOutput("IO-B", 9, true).Result.CommandSuccess);
             Assert.False(controller.SetDigitalOutput("IO-B", null, true).Result.CommandSuccess);
         }
+
+        [Fact]
+        public void SignalConfigurationsCarryTheResistance()
+        {
+            var service = new GpioService(Address);
+            // The resistance is the configuration's eighth value, RequestedTimeBetweenUpdatesMs.
+            var analogInput = service.GpioDevices[0].SignalConfigurations.Single(s => s.ChannelName == "AI0");
+            Assert.Equal(250, analogInput.RequestedTimeBetweenUpdatesMs);
+        }
+
     }
 }

@@ -168,7 +168,7 @@ namespace BioAssemblyBot.Core.Gpio
             // Uses the ids gathered by GetGpioDevices, so this must run after GpioDevices is
             // filled. Each returned device is matched back to an existing GpioDevice by id.
             string query = "{gpioConfiguration {devices (ids: [" + deviceIds + "*]){id signalConfigurations {pinNumber cardNumber signalName type " +
-                " invertedLogic physicalPort dotNetInterfaceType pressureSensorPowerSupply resistanceInterfaceType description } } } }";
+                " invertedLogic physicalPort dotNetInterfaceType pressureSensorPowerSupply resistance description } } } }";
 
             try
             {
@@ -208,7 +208,7 @@ namespace BioAssemblyBot.Core.Gpio
                         bool physicalPort = (bool)signal.physicalPort;
                         string dotNetInterfaceType = (string)signal.dotNetInterfaceType;
                         float? pressureSensorPowerSupply = (float?)signal.pressureSensorPowerSupply;
-                        int? resistance = (int?)signal.resistanceInterfaceType;
+                        int? resistance = (int?)signal.resistance;
                         string description = (string)signal.description;
 
 
