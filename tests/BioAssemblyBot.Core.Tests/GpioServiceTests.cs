@@ -1,6 +1,7 @@
 using System.Linq;
 using BioAssemblyBot.Core.Gpio;
 using BioAssemblyBot.Core.Gpio.GraphQL;
+using GpioServer;
 using Xunit;
 
 namespace BioAssemblyBot.Core.Tests
@@ -62,5 +63,18 @@ namespace BioAssemblyBot.Core.Tests
             Assert.Equal(250, analogInput.RequestedTimeBetweenUpdatesMs);
         }
 
+        [Fact]
+        public void EachServiceTalksToItsOwnAddress()
+        {
+            using (var other = new GpioServiceStandIn { SystemId = "GPIO-8" })
+            {
+                other.AddDevice("IO-C", 2, 2, 1, 1);
+                var calibration = Calibration(out _);
+                calibration.Gpio.GpioServices.Add(new Calibration.Gpio.GpioService { ServiceAddress = Start(other) });
+                var controller = new GpioServiceController(calibration);
+                Assert.True(controller.SetDigitalOutput("IO-A", 5, true).Result.CommandSuccess);
+                Assert.True(Server.DigitalOutput("IO-A", 5));
+            }
+        }
     }
 }

@@ -10,8 +10,7 @@ using Xunit;
 namespace BioAssemblyBot.Core.Tests
 {
     /// <summary>
-    /// GpioService keeps one static GraphQL client, so every test that talks to a GPIO service runs
-    /// in this one collection, one at a time.
+    /// Every test that talks to a GPIO service runs in this one collection, one at a time.
     /// </summary>
     [CollectionDefinition("GPIO service")]
     public sealed class GpioServiceCollection
@@ -28,12 +27,18 @@ namespace BioAssemblyBot.Core.Tests
         {
             Server.AddDevice("IO-A", 16, 16, 8, 8);
             Server.AddDevice("IO-B", 4, 4, 2, 2);
+            Address = Start(Server);
+        }
+
+        /// <summary>Starts a stand-in on a free port and gives its address.</summary>
+        protected static string Start(GpioServiceStandIn server)
+        {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            Server.Start(port);
-            Address = "127.0.0.1:" + port;
+            server.Start(port);
+            return "127.0.0.1:" + port;
         }
 
         /// <summary>A calibration with no channels and this GPIO service.</summary>

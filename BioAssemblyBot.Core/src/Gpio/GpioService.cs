@@ -18,7 +18,7 @@ namespace BioAssemblyBot.Core.Gpio
         private string id;
         private readonly QueuedLock readLock = new QueuedLock();
 
-        public static GraphQLHttpClient Client { get; set; }
+        public GraphQLHttpClient Client { get; set; }
 
         private static readonly ILog Log = LogManager.GetLogger(typeof(GpioService));
 
@@ -33,8 +33,6 @@ namespace BioAssemblyBot.Core.Gpio
         public GpioService(string gpioServiceAddress)
         {
             serviceAddress = gpioServiceAddress;
-            // Client is static, so creating another GpioService replaces the client that every
-            // existing instance uses.
             Client = new GraphQLHttpClient($"http://{Address}/GraphQL", new NewtonsoftJsonSerializer());
 
             // Blocks on .Result inside the constructor. The id is loaded first so that failures

@@ -28,7 +28,7 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
                 Resources.GetAnalogInputsQueryNoPrefix;
             try
             {
-                GraphQLResponse<dynamic> gpioResponse = await GpioService.Client.SendQueryAsync<dynamic>(new GraphQLRequest { Query = query });
+                GraphQLResponse<dynamic> gpioResponse = await gpioService.Client.SendQueryAsync<dynamic>(new GraphQLRequest { Query = query });
                 var outputs = gpioResponse.Data["controller"]["analogInputs"];
                 // Only a response naming exactly one controller entry is read; zero or several
                 // entries fall through to the "none found" result below.
@@ -83,7 +83,7 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
             string query = "mutation MyMutation { controller gpios(id: \"" + gpioService.Id + Resources.GraphQlSetAnalogOutputMutation;
             try
             {
-                GraphQLResponse<dynamic> gpioResponse = await GpioService.Client.SendQueryAsync<dynamic>(new GraphQLRequest { Query = query });
+                GraphQLResponse<dynamic> gpioResponse = await gpioService.Client.SendQueryAsync<dynamic>(new GraphQLRequest { Query = query });
                 var payloadErrors = gpioResponse.Data["controller"]["gpios"]["analogOutputs"]["payload"]["errors"];
                 var payloadErrorsCount = payloadErrors.Count;
                 // One or more payload errors marks the whole set as failed.

@@ -32,7 +32,7 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
 
             try
             {
-                var response = await GpioService.Client.SendQueryAsync<object>(new GraphQLRequest { Query = query });
+                var response = await service.Client.SendQueryAsync<object>(new GraphQLRequest { Query = query });
 
                 if (((dynamic)response.Data).getInputPointState.results.Count == 1)
                 {

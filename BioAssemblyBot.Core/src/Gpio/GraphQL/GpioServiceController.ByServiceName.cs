@@ -23,7 +23,7 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
                 };
 
                 GraphQLResponse<dynamic> graphQLResponse = 
-                    await GpioService.Client.SendQueryAsync<dynamic>(graphQLRequest);
+                    await GetGpioService(gpioName).Client.SendQueryAsync<dynamic>(graphQLRequest);
 
                 gpioResult = new GpioResult(graphQLResponse.Data.GpioControllerResponse.GpioService.Enabled, string.Empty);
             }
@@ -55,7 +55,7 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
                 };
 
                 GraphQLResponse<dynamic> graphQLResponse = 
-                    await GpioService.Client.SendQueryAsync<dynamic>(graphQLRequest);
+                    await GetGpioService(gpioName).Client.SendQueryAsync<dynamic>(graphQLRequest);
 
                 bool isSuccessful = (bool)graphQLResponse.Data.gpioSetAnalogOutput.gpioControllerResponse.responseValue;
                 gpioResult = new GpioResult(isSuccessful, string.Empty);
@@ -135,7 +135,7 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
                     Query = graphQLQuery
                 };
 
-                GraphQLResponse<dynamic> graphQLResponse = await GpioService.Client.SendQueryAsync<dynamic>(graphQLRequest).ConfigureAwait(continueOnCapturedContext: false);
+                GraphQLResponse<dynamic> graphQLResponse = await GetGpioService(gpioName).Client.SendQueryAsync<dynamic>(graphQLRequest).ConfigureAwait(continueOnCapturedContext: false);
 
                 string jsonString = graphQLResponse.Data.ToString();
 
@@ -166,7 +166,7 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
                     Query = graphQLQuery
                 };
 
-                GraphQLResponse<dynamic> graphQLResponse = await GpioService.Client.SendQueryAsync<dynamic>(graphQLRequest).ConfigureAwait(continueOnCapturedContext: false);
+                GraphQLResponse<dynamic> graphQLResponse = await gpioService.Client.SendQueryAsync<dynamic>(graphQLRequest).ConfigureAwait(continueOnCapturedContext: false);
 
                 string jsonString = graphQLResponse.Data.ToString();
 

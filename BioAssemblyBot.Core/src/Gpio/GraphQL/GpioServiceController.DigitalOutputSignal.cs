@@ -22,7 +22,7 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
             string json = $"{{getDigitalOutputSignal (name: \"{name}\")}}";
             try
             {
-                var result = await GpioService.Client.SendQueryAsync<object>(new GraphQLRequest { Query = json });
+                var result = await gpioService.Client.SendQueryAsync<object>(new GraphQLRequest { Query = json });
                 if ((result.Data as dynamic).data.getDigitalOutputSignal.Count == 1)
                 {
                     dynamic signals = (result.Data as dynamic).data.getDigitalOutputSignal[0].signals;

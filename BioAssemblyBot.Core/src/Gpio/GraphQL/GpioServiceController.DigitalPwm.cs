@@ -35,7 +35,7 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
             var query = $@"query {{ pwms(name: ""{name}"") }}";
             try
             {
-                var response = await GpioService.Client.SendQueryAsync<object>(new GraphQLRequest { Query = query });
+                var response = await service.Client.SendQueryAsync<object>(new GraphQLRequest { Query = query });
                 dynamic data = response.Data;
 
                 if (data.pwms.services.Count == 1)

@@ -31,7 +31,7 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
             try
             {
                 GraphQLRequest request = new GraphQLRequest { Query = query };
-                GraphQLResponse<dynamic> response = await GpioService.Client.SendQueryAsync<dynamic>(request);
+                GraphQLResponse<dynamic> response = await FindGpioServiceByDeviceId(GetOutput(doutName).DeviceIdentifier).Client.SendQueryAsync<dynamic>(request);
                 // The dynamic cast throws if the service returns no Set field or a non-boolean
                 // result; the catch turns that into a failed result.
                 var r = (bool)response.Data.Set.result;

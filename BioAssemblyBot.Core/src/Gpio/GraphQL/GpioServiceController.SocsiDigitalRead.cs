@@ -46,7 +46,7 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
 
                 // The dynamic payload means every member access below is resolved at run time, so
                 // a missing field throws inside the try and is reported as a connection error.
-                var graphQuery = await GpioService.Client.SendQueryAsync<dynamic>(request);
+                var graphQuery = await targetGpioService.Client.SendQueryAsync<dynamic>(request);
 
                 // Only a response with exactly one readInputs entry counts as success; zero or
                 // several entries fall through to the generic read failure after the catch.

@@ -17,7 +17,7 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
             {
                 var result = new GpioResult();
 
-                var response = await GpioService.Client.SendQueryAsync<dynamic>(new global::GraphQL.GraphQLRequest
+                var response = await gpioService.Client.SendQueryAsync<dynamic>(new global::GraphQL.GraphQLRequest
                 {
                     Query = strings.StartQuery
                 });

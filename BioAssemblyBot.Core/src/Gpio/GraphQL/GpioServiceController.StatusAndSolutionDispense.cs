@@ -31,7 +31,7 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
                 var query = GpioService.AllIoQuery;
                 try
                 {
-                    var res = GpioService.Client.SendQueryAsync<dynamic>(query).Result;
+                    var res = service.Client.SendQueryAsync<dynamic>(query).Result;
                     // List<T> is not thread-safe; the lock keeps parallel Adds from corrupting the
                     // shared list.
                     lock (threadLock)
@@ -67,7 +67,7 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
         
             try
             {
-                var res = await GpioService.Client.SendQueryAsync<dynamic>(new GraphQLRequest { Query = query });
+                var res = await this.GpioServices.First(x => x.Url == name).Client.SendQueryAsync<dynamic>(new GraphQLRequest { Query = query });
 
                 var result = new GpioResult((bool)res.Data.terminateBeginSolutionAssembly.connect, string.Empty);
                 return result;
@@ -90,7 +90,7 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
 
             try
             {
-                var res = await GpioService.Client.SendQueryAsync<dynamic>(query);
+                var res = await gpioService.Client.SendQueryAsync<dynamic>(query);
 
                 dynamic info = JsonConvert.DeserializeObject<ExpandoObject>(res.Data.ToString());
 
