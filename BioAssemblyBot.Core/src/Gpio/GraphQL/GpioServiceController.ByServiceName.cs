@@ -75,8 +75,8 @@ namespace BioAssemblyBot.Core.Gpio.GraphQL
             if (gpioService == null)
                 return new GpioResult(false, $"{gpioName}. 'gpio' not found.");
 
-            gpioService.SetDigitalOutputs(gpioName, digitalPinOutputs);
-            return new GpioResult(true, "Success");
+            var result = await gpioService.SetDigitalOutputs(gpioName, digitalPinOutputs);
+            return result.CommandSuccess ? new GpioResult(true, "Success") : result;
         }
 
         public async Task<Tuple<GpioResult, DiagnosticAnalogOutputsChangedEventArgs, DiagnosticDigitalOutputsChangedEventArgs>> Outputs(string gpioName)
