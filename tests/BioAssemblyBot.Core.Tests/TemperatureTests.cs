@@ -3,11 +3,15 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
+using BAB_Service_Lib.Print;
 using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.Calibration.Gpio;
 using BioAssemblyBot.Core.Calibration.PhysicalObject;
 using BioAssemblyBot.Core.Calibration.Temperature;
 using BioAssemblyBot.Core.Gpio;
+using BioAssemblyBot.Core.Orchestration;
+using BioAssemblyBot.Core.Orchestration.Components;
 using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.Physical.Robots;
 using BioAssemblyBot.Core.Provider;
@@ -31,6 +35,7 @@ namespace BioAssemblyBot.Core.Tests
         private static readonly TemperatureThrottle Throttle = new TemperatureThrottle(new[] { new TemperatureThrottleSetting(2, 50) });
         private readonly MicrocontrollerBoard _board;
         private readonly PhysicalProvider _physical;
+        private readonly InterfaceFake<IRobotProvider> _robot = new InterfaceFake<IRobotProvider>();
 
         public TemperatureTests()
         {
@@ -69,11 +74,10 @@ namespace BioAssemblyBot.Core.Tests
                 ToolDigitalOutputChannel1 = OutputDigitalEnum.RobotToolPowerSignal, ToolDigitalOutputChannel2 = OutputDigitalEnum.EngageSchunk, ToolDigitalOutputChannel3 = OutputDigitalEnum.DisengageSchunk,
             } };
 
-            var robot = new InterfaceFake<IRobotProvider>();
-            robot.Set("IsConnected", true).Set("PrintState", PrintStates.Ready);
+            _robot.Set("IsConnected", true).Set("PrintState", PrintStates.Ready);
             _board = new MicrocontrollerBoard(local);
             var io = new GpioManager(null, _board, calibration);
-            _physical = new PhysicalProvider(robot.Object, _board, io, calibration);
+            _physical = new PhysicalProvider(_robot.Object, _board, io, calibration);
         }
 
         private bool Output(int channel) => Server.DigitalOutput("IO-A", channel);
@@ -143,6 +147,20 @@ namespace BioAssemblyBot.Core.Tests
             Assert.Equal(TemperatureStartResult.FailureTemperatureTooLow, stage.Start(TemperatureOperationMode.Cooling, 9, TemperatureOffsetType.Stage));
             Assert.False(Output(Heating));
             Assert.False(Output(Cooling));
+        }
+
+        [Fact]
+        public void PreparingOnlyTheChamberFinishesOnceTheStageIsInRange()
+        {
+            CoreCalibrationFile.Ensure(); // a job reads the calibration file when it is made
+            _board.SetAnalogInputStateFloat(0, 37);
+            _physical.CalibrationValues.TemperatureSettings.AutomaticallyContinueWhenTemperaturesHit = true;
+            _robot.Set("StatusOk", true).On["RequestPause"] = a => { _robot.Set("PrintState", PrintStates.Paused); return null; };
+            // the print names no tools: an empty list, not a null one
+            var token = OrchestrationFactory.CreatePrepareTemperaturesOrchestration(_robot.Object, _physical, new Events(), TemperatureOperationMode.Heating, 37, new List<PrintToolTemperature>());
+
+            Assert.True(Task.Run(() => new Conductor().Process(token)).Wait(10000), "the wait for temperatures never ended");
+            Assert.Equal(OrchestratalStatus.Finished, token.Result);
         }
     }
 }

@@ -270,7 +270,7 @@ namespace BioAssemblyBot.Core.Orchestration.Temperature
 
                     // Check for off temperatures
                     bool allTemperaturesWithinRange = temperatureTools == null;
-                    if (temperatureTools != null && temperatureTools.Any() && temperatureTools.ToList().TrueForAll(x => x.TemperatureStorageBay.TemperatureToolHolder.IsWithinTemperatureRange(x.TemperatureValueSet)))
+                    if (temperatureTools != null && temperatureTools.ToList().TrueForAll(x => x.TemperatureStorageBay.TemperatureToolHolder.IsWithinTemperatureRange(x.TemperatureValueSet)))
                         allTemperaturesWithinRange = true;
 
                     bool chamberTemperatureWithinRange = !chamberTemperature.HasValue;
