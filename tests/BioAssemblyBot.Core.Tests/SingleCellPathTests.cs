@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.Calibration.SingleCellStageProvider;
 using BioAssemblyBot.Core.Containers;
@@ -110,7 +111,7 @@ namespace BioAssemblyBot.Core.Tests
             _stage.Dispose();
         }
 
-        private OrchestratalToken Follow(SingleCellProvider tool) =>
+        private OrchestratalToken Follow(ISingleCellProvider tool) =>
             OrchestrationFactory.CreateFollowSingleCellPathOrchestration(_rig.Provider.Object, _rig.Physical.Object, null, null, null, null, null, null, tool,
                 new SingleCellStageProvider.SingleCellStageProvider(), new TipStationData(), new InterfaceFake<IEventSender>().Object, "wells", false, "barcode");
 
@@ -178,6 +179,31 @@ namespace BioAssemblyBot.Core.Tests
             // Into each well, back to 5 above it and aside.
             var wellMoves = _moves.Where(m => m.XYZ.X >= 100 && m.XYZ.Y == 0 || m.XYZ.Y == 50).Select(m => $"{m.XYZ.X},{m.XYZ.Y},{m.XYZ.Z}");
             Assert.Equal(new[] { "100,0,15", "100,0,10", "100,0,15", "0,50,70", "109,0,15", "109,0,10", "109,0,15", "0,50,70" }, wellMoves);
+        }
+
+        [Fact]
+        public void WashBetweenWellsThatCannotGoDownIntoItsStationFailsThePath()
+        {
+            File.WriteAllText(Paths.SingleCellPathData, JsonConvert.SerializeObject(new SingleCellPathData
+            {
+                Name = "wells",
+                WayPoints = { new SingleCellWayPoint { Name = "dispense", SequenceNumber = 1, Action = SingleCellAction.DispenseSingleEventInNextWellIndex, MicroplateName = "plate",
+                    IsPathFollowedBetweenWells = true, WellCountBetweenFollowingPath = 1, PathToFollow = new SingleCellPath { Name = "wash", WayPoints = {
+                        new SingleCellWayPoint { Name = "wash", Action = SingleCellAction.AddTipsToTipStation, WashStationName = "wash", WashSequenceType = SingleCellToolWashSequenceType.DipShake, Duration = 1 } } } } }
+            }));
+            _rig.Physical.On["WashStation"] = a => new WashStationPhysical { Station = new WashStation { Name = "wash", CenterAreaLocation = new SixAxisPoint(new Point3d(-200, 100, 40), new PointUVW(90, 0, 180)) } };
+            var move = _rig.Provider.On["MoveToPoint"];
+            _rig.Provider.On["MoveToPoint"] = a => ((SixAxisPoint)a[0]).XYZ.X != -200 && (bool)move(a); // the move down to the station's spray point is refused
+            _rig.Provider.On["MoveToSafety"] = a => true;
+            var tool = new InterfaceFake<ISingleCellProvider>().Set("HasTipExtension", true);
+            tool.On["TryPingAsync"] = a => Task.FromResult(true);
+            tool.On["TryDispenseMaterialAsync"] = a => Task.FromResult(new WrappedDispenseEventResponse());
+
+            var token = Follow(tool.Object);
+            new Conductor().Process(token);
+
+            Assert.Equal(OrchestratalStatus.Faulted, token.Result);
+            Assert.DoesNotContain(_moves, m => m.XYZ.X == 109); // the second well is not dispensed
         }
     }
 }

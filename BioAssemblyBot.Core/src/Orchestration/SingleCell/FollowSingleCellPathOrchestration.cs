@@ -1131,10 +1131,10 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                 {
                     if (!Robot.MoveToPoint(tipStationMountActionPosition, 1))
                     {
-                        _logger.Error($"Workflow going to skip spot because move request to tip station action position {tipStationMountActionPosition} did not return success.");
-                        // A failed move returns without throwing or sending an event, so the
-                        // caller still reports the wash as successful.
-                        return;
+                        string message = $"Workflow going to skip spot because move request to tip station action position {tipStationMountActionPosition} did not return success.";
+                        _logger.Error(message);
+
+                        throw new Exception(message);
                     }
 
                     if (cancellationToken.IsCancellationRequested)
@@ -1170,8 +1170,10 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                 {
                     if (!Robot.MoveToPoint(tipStationMountActionPosition, 1))
                     {
-                        _logger.Error($"Workflow going to skip spot because move request to tip station action position {tipStationMountActionPosition} did not return success.");
-                        return;
+                        string message = $"Workflow going to skip spot because move request to tip station action position {tipStationMountActionPosition} did not return success.";
+                        _logger.Error(message);
+
+                        throw new Exception(message);
                     }
 
                     if (cancellationToken.IsCancellationRequested)
