@@ -13,6 +13,7 @@ using BioAssemblyBot.Core.Calibration.Temperature;
 using BioAssemblyBot.Core.Gpio;
 using BioAssemblyBot.Core.LightController.CALBETOR;
 using BioAssemblyBot.Core.Orchestration;
+using BioAssemblyBot.Core.Orchestration.Calibration.RingLight;
 using BioAssemblyBot.Core.Orchestration.Components;
 using BioAssemblyBot.Core.Physical;
 using BioAssemblyBot.Core.Provider;
@@ -326,6 +327,40 @@ namespace BioAssemblyBot.Core.Tests
                 Assert.Equal(2.5f, RingLightIrradianceValues.Load().GetMaximumIrradiance(ringLight).Irradiance);
                 Assert.Equal(0, RingLightIrradianceValues.Load().GetHoursSinceLastCalibration(ringLight)); // the expired calibration is renewed
                 Assert.Equal(ToolType.AmbientRingLight365, Bay(0).CurrentTool(false)?.ToolType);
+            }
+        }
+
+        [Fact]
+        public void RingLightBeamProfileReportsSuccessWhenEveryHeightIsMeasured()
+        {
+            using (var sensor = new LightSensorStandIn())
+            {
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+                sensor.AddSensor("ILT", 0, 5);
+                sensor.Start(port);
+                sensor.SetIrradiance("ILT", 2.5f);
+                Calibrate(c =>
+                {
+                    c.RingLightMeasurement = new MeasureRingLightCalibration { RingLightPositions = new[] { new RingLightPosition { ToolType = ToolType.AmbientRingLight365, SensorId = "ILT",
+                        SensorReadingPosition = new SixAxisPoint(0, -100, 150, 0, 0, 180) } } };
+                    c.LightSensor.LightSensors.Add(new LightSensorHardwareCalibration { LightSensorId = "ILT", ServiceAddress = "127.0.0.1", ServicePort = port });
+                });
+                var rig = new ToolRig(ToolType.AmbientRingLight365); // the ring light on the arm
+                rig.Provider.On["MoveToPoint"] = a => true;
+                var io = new InterfaceFake<IGpioManager>();
+                io.On["SetDigitalOutputPwm"] = a => true;
+                rig.Physical.On["LightControllerForToolType"] = a => new CalbetorDigitalLightController(io.Object);
+                var profile = new DetermineRingLightBeamProfileOrchestration(rig.Provider.Object, io.Object, rig.Physical.Object, ToolType.AmbientRingLight365, Guid.NewGuid());
+                RingLightBeamProfileDeterminationEventArgs reported = null;
+                profile.OnUpdate += (s, e) => reported = e as RingLightBeamProfileDeterminationEventArgs;
+
+                profile.Execute();
+
+                Assert.Equal(OrchestratalStatus.Finished, profile.Status);
+                Assert.True(reported.Success, reported.Message);
             }
         }
     }

@@ -197,9 +197,7 @@ public sealed class DetermineRingLightBeamProfileOrchestration : PrintStateOrche
                 Status = OrchestratalStatus.Finished;
             }
 
-            // The success flag is always false here. Only the status text tells success from
-            // failure.
-            FireOnUpdate(new RingLightBeamProfileDeterminationEventArgs(false, $"{Status}"));
+            FireOnUpdate(new RingLightBeamProfileDeterminationEventArgs(Status == OrchestratalStatus.Finished, $"{Status}"));
         }
     }
 }
