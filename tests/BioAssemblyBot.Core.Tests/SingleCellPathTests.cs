@@ -181,8 +181,10 @@ namespace BioAssemblyBot.Core.Tests
             Assert.Equal(new[] { "100,0,15", "100,0,10", "100,0,15", "0,50,70", "109,0,15", "109,0,10", "109,0,15", "0,50,70" }, wellMoves);
         }
 
-        [Fact]
-        public void WashBetweenWellsThatCannotGoDownIntoItsStationFailsThePath()
+        [Theory]
+        [InlineData(true)] // the move down to the station's spray point is refused
+        [InlineData(false)] // the move back to safety after the wash is refused
+        public void WashBetweenWellsThatCannotGoDownIntoItsStationOrBackToSafetyFailsThePath(bool refuseStation)
         {
             File.WriteAllText(Paths.SingleCellPathData, JsonConvert.SerializeObject(new SingleCellPathData
             {
@@ -193,11 +195,18 @@ namespace BioAssemblyBot.Core.Tests
             }));
             _rig.Physical.On["WashStation"] = a => new WashStationPhysical { Station = new WashStation { Name = "wash", CenterAreaLocation = new SixAxisPoint(new Point3d(-200, 100, 40), new PointUVW(90, 0, 180)) } };
             var move = _rig.Provider.On["MoveToPoint"];
-            _rig.Provider.On["MoveToPoint"] = a => ((SixAxisPoint)a[0]).XYZ.X != -200 && (bool)move(a); // the move down to the station's spray point is refused
-            _rig.Provider.On["MoveToSafety"] = a => true;
+            var atStation = false;
+            var safetyRefusals = refuseStation ? 0 : 1;
+            _rig.Provider.On["MoveToPoint"] = a =>
+            {
+                atStation |= ((SixAxisPoint)a[0]).XYZ.X == -200;
+                return !(refuseStation && ((SixAxisPoint)a[0]).XYZ.X == -200) && (bool)move(a);
+            };
+            _rig.Provider.On["MoveToSafety"] = a => !(atStation && safetyRefusals-- > 0);
             var tool = new InterfaceFake<ISingleCellProvider>().Set("HasTipExtension", true);
             tool.On["TryPingAsync"] = a => Task.FromResult(true);
             tool.On["TryDispenseMaterialAsync"] = a => Task.FromResult(new WrappedDispenseEventResponse());
+            tool.On["TryDispenseAsync"] = a => Task.FromResult(true); // the wash itself
 
             var token = Follow(tool.Object);
             new Conductor().Process(token);

@@ -1005,6 +1005,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                     return false;
                 }
 
+                bool movedToSafety = true;
                 try
                 {
                     PerformTipStationToolWorkflow(
@@ -1027,6 +1028,7 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                     if (!Robot.MoveToSafety(false, false))
                     {
                         _logger.Error("Moving back to safety after the tool wash failed for tip station named: " + wellName);
+                        movedToSafety = false;
 
                         // The earlier power is restored here and again just below, so the earlier
                         // value is in place whether or not the move to safety worked.
@@ -1054,7 +1056,12 @@ namespace BioAssemblyBot.Core.Orchestration.SingleCell
                     overallWayPointIndex,
                     wayPointStart,
                     DateTime.UtcNow - wayPointStart,
-                    true));
+                    movedToSafety));
+
+                if (!movedToSafety)
+                {
+                    return false;
+                }
             }
             else
             {
