@@ -99,10 +99,23 @@ namespace EpsonController
             lock (_clients) foreach (var c in _clients) c.Close();
         }
 
+        // A port that a stand-in of this process has served is not taken again: the clients of a
+        // robot left running keep reconnecting to their old ports, and would reach a later stand-in.
+        private static readonly HashSet<int> ServedPorts = new HashSet<int>();
+
         private int Listen(int port, Action<NetworkStream> serve)
         {
             var listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
+            var served = new List<TcpListener>();
+            lock (ServedPorts)
+                while (port == 0 && !ServedPorts.Add(((IPEndPoint)listener.LocalEndpoint).Port))
+                {
+                    served.Add(listener); // held until a new port is found, so it isn't handed out again
+                    listener = new TcpListener(IPAddress.Loopback, 0);
+                    listener.Start();
+                }
+            served.ForEach(l => l.Stop());
             _listeners.Add(listener);
             new Thread(() =>
             {
