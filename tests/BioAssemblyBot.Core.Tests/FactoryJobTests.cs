@@ -335,10 +335,7 @@ namespace BioAssemblyBot.Core.Tests
         {
             using (var sensor = new LightSensorStandIn())
             {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
+                int port = ServiceStandIns.HttpStandIn.FreePort();
                 sensor.AddSensor("ILT", 0, 5);
                 sensor.Start(port);
                 sensor.SetIrradiance("ILT", 2.5f);

@@ -1,6 +1,4 @@
 using System;
-using System.Net;
-using System.Net.Sockets;
 using BioAssemblyBot.Core.Calibration;
 using BioAssemblyBot.Core.Calibration.Gpio;
 using BioAssemblyBot.Core.Calibration.Microcontroller;
@@ -33,10 +31,7 @@ namespace BioAssemblyBot.Core.Tests
         /// <summary>Starts a stand-in on a free port and gives its address.</summary>
         protected static string Start(GpioServiceStandIn server)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = ServiceStandIns.HttpStandIn.FreePort();
             server.Start(port);
             return "127.0.0.1:" + port;
         }
