@@ -22,6 +22,25 @@ namespace QuaviDex.Basic.Tests
         [Fact]
         public void ServesAClientOverNetTcp()
         {
+            // The host's named-pipe listener keeps a Mono thread-pool thread blocked in its accept after the host
+            // closes, and unloading the domain that owns that thread crashes the runtime. So the service runs in a
+            // domain of its own, set up as this one (with this assembly's App.config), which is never unloaded.
+            AppDomain.CreateDomain(nameof(ServesAClientOverNetTcp), null, AppDomain.CurrentDomain.SetupInformation).DoCallBack(() =>
+            {
+                // xunit's assertion exceptions can't cross domains, so a failure crosses as its text.
+                try
+                {
+                    Serve();
+                }
+                catch (Exception e)
+                {
+                    throw new Exception(e.ToString());
+                }
+            });
+        }
+
+        private static void Serve()
+        {
             using (var rig = new Rig())
             {
                 // Joined as the start joins them (see the notes): the two events open and print a project.
