@@ -198,7 +198,7 @@ namespace QuaviDex.Basic.Tests
             var last = (QuaviDexBasicOperation.Unavailable, 0, "");
             printer.StatusChanged += (o, p, m) => last = (o, p, m);
             printer.Run("any");
-            Thread.Sleep(350);
+            SpinWait.SpinUntil(() => last.Item3.StartsWith("Progress: "), 10000);
             Assert.Equal(QuaviDexBasicOperation.Running, last.Item1);
             Assert.StartsWith("Progress: ", last.Item3);
             printer.Cancel();
@@ -215,7 +215,8 @@ namespace QuaviDex.Basic.Tests
                 rig.Basic.NewMessageEvent += m => { inPrint.Set(); release.Wait(); };
                 rig.Basic.RunWearTestAsync((int)WearTestEnum.ToolChange, 1);
                 Assert.True(inPrint.Wait(5000));
-                var move = Task.Run(() => rig.Basic.MoveAbsolute(1, 2, 3));
+                // On a thread of its own: the print holds a pool thread, and under load the pool may be slow to add one.
+                var move = Task.Factory.StartNew(() => rig.Basic.MoveAbsolute(1, 2, 3), TaskCreationOptions.LongRunning);
                 SpinWait.SpinUntil(() => rig.Statuses.Any(s => s.Item1 == QuaviDexBasicOperation.Error), 5000);
                 release.Set();
                 Assert.True(move.Wait(10000));
